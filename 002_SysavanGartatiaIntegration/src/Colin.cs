@@ -72,7 +72,7 @@ namespace Sysavan.Gartatia.Integration
             cloneInfo.baseDamage = 12f;
             cloneInfo.levelDamage = 2.4f;
             GartatiaSkinFactory.AssignClone(clone);
-            clone.AddComponent<ColinFormAppearance>().Configure(FamiliarMode.Leech);
+            clone.AddComponent<ColinFormAppearance>().Configure(FamiliarMode.BloodClone);
             Clone = MakeMaster(groundMaster, clone, "SysavanColinCloneMaster");
 
             regeneration = ScriptableObject.CreateInstance<BuffDef>();
@@ -99,7 +99,7 @@ namespace Sysavan.Gartatia.Integration
             GameObject golem = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/GolemMaster");
             if (!golem) golem = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Golem/GolemMaster.prefab").WaitForCompletion();
             GameObject master = AlternateMaster(golem, "Mummy", "SYSAVAN_COLIN_MUMMY",
-                FamiliarMode.Tank, 0.5f);
+                FamiliarMode.WormThatWalks, 0.5f);
             CharacterBody tank = master.GetComponent<CharacterMaster>().bodyPrefab.GetComponent<CharacterBody>();
             tank.baseMaxHealth = 500f;
             tank.levelMaxHealth = 150f;
@@ -118,7 +118,7 @@ namespace Sysavan.Gartatia.Integration
             CharacterSpawnCard source = handle.WaitForCompletion();
             if (!source) throw new InvalidOperationException("Magma Worm spawn card unavailable");
             GameObject master = AlternateMaster(source.prefab, "Beast", "SYSAVAN_COLIN_BEAST",
-                FamiliarMode.Beast, 0.25f);
+                FamiliarMode.ApocalypseBeast, 0.25f);
             CharacterBody body = master.GetComponent<CharacterMaster>().bodyPrefab.GetComponent<CharacterBody>();
             body.baseMaxHealth = 240f;
             body.levelMaxHealth = 72f;
@@ -387,7 +387,7 @@ namespace Sysavan.Gartatia.Integration
             model.baseRendererInfos = data;
             // The blood clone keeps its particles, lights and trails; every other form has them
             // switched off and cleared.
-            if (form != FamiliarMode.Leech)
+            if (form != FamiliarMode.BloodClone)
             {
                 foreach (var particle in model.GetComponentsInChildren<ParticleSystem>(true))
                 {
@@ -408,7 +408,7 @@ namespace Sysavan.Gartatia.Integration
         static Material Surface(FamiliarMode mode)
         {
             Material source = ColinMitePose.Fallback;
-            if (mode == FamiliarMode.Tank)
+            if (mode == FamiliarMode.WormThatWalks)
             {
                 if (wraps) return wraps;
                 wraps = GartatiaMaterials.OpaqueCopy(source, "Colin · blood beneath linen", Color.white);
@@ -417,7 +417,7 @@ namespace Sysavan.Gartatia.Integration
                 if (wraps.HasProperty("_BaseMap")) wraps.SetTexture("_BaseMap", cloth);
                 return wraps;
             }
-            bool gummyForm = mode == FamiliarMode.Leech;
+            bool gummyForm = mode == FamiliarMode.BloodClone;
             if (gummyForm && gummy) return gummy;
             if (!gummyForm && blood) return blood;
             Color color = gummyForm ? new Color(0.86f, 0.022f, 0.034f, 1f) : new Color(1f, 0.014f, 0.022f, 1f);

@@ -87,7 +87,7 @@ internal bool Accept(CharacterMaster actor)
   // For example, 200 full health gives a cost of 70, so health must be above 71. Each actor can
   // offer only once.
   var h=actor.GetBody().healthComponent;var cost=h.fullHealth*.35f;if(h.health<=cost+1||!offered.Add(actor.netId.Value))return false;
-  h.Networkhealth-=cost;participants.Add(actor);var e=new ContractSignal{Kind=ContractSignalKind.Prepare,Actor=actor.netId.Value,Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Success|(actor==owner.Master?ContractFlags.Owner:ContractFlags.Ally)};Send(e);
+  h.Networkhealth-=cost;participants.Add(actor);var e=new ContractSignal{Kind=ContractSignalKind.HealthOffer,Actor=actor.netId.Value,Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Successful|(actor==owner.Master?ContractFlags.Owner:ContractFlags.Ally)};Send(e);
   // Mission 97 needs two distinct offerers. The first offer reports true but leaves the encounter
   // unaccepted.
   if(id==97&&participants.Count<2)return true;
@@ -112,7 +112,7 @@ internal bool Accept(CharacterMaster actor)
   if(!target)target=Spawn(center,false);
   if(!target){Fail();return false;}
   trial.BoundTarget=ContractEvents.Actor(target);
-  if(id==84)Send(new(){Kind=ContractSignalKind.Prepare,Actor=ContractEvents.Owner(owner),Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Success|ContractFlags.Owner});
+  if(id==84)Send(new(){Kind=ContractSignalKind.HealthOffer,Actor=ContractEvents.Owner(owner),Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Successful|ContractFlags.Owner});
   Beacons[0].Target=trial.BoundTarget;Beacons[0].Label=mission.Title;
   // Only buffs added here are recorded, so Dispose removes just those and leaves naturally elite
   // enemies alone.
@@ -129,18 +129,18 @@ internal bool Accept(CharacterMaster actor)
  if(id==82||id==90||id==97||id==98||id==100){startedWaves=true;SpawnWave();}
  return true;
 }
-void Seal(){var choices=new[]{AbilityId.Lancer,AbilityId.Verdict,AbilityId.Timestop,AbilityId.Pilgrim}.Where(id=>owner.Progress.Snapshot().Has(id)).ToArray();
+void Seal(){var choices=new[]{AbilityId.Haemorrhage,AbilityId.Verdict,AbilityId.Punition,AbilityId.Castigate}.Where(id=>owner.Progress.Snapshot().Has(id)).ToArray();
  if(choices.Length==0){failed=true;return;}sealedAbility=choices[UnityEngine.Random.Range(0,choices.Length)];restricted=true;Beacons[0].Label="Sealed: "+AbilityCatalog.Get(sealedAbility).Name;}
 internal void ParticipantDied(CharacterMaster master){if(participants.Contains(master))Fail();}
 /// <summary>
 /// For mission 50, Survive signals count only after acceptance while the seal is active.
 /// </summary>
-internal bool Allows(ContractSignal signal)=>id!=50||signal.Kind!=ContractSignalKind.Survive||accepted&&restricted;
+internal bool Allows(ContractSignal signal)=>id!=50||signal.Kind!=ContractSignalKind.Encounter||accepted&&restricted;
 internal bool Blocks(AbilityId ability)=>Valid&&accepted&&restricted&&ability==sealedAbility;
 internal void Observe(ContractSignal e)
 {
  if(!Valid)return;
- if(id==98&&!accepted&&e.Kind==ContractSignalKind.Place&&e.Actor==ContractEvents.Owner(owner))
+ if(id==98&&!accepted&&e.Kind==ContractSignalKind.Drone&&e.Actor==ContractEvents.Owner(owner))
  {
   escort=CharacterMaster.readOnlyInstancesList.FirstOrDefault(m=>ContractEvents.Id(m)==e.Target);
   if(escort)
@@ -148,7 +148,7 @@ internal void Observe(ContractSignal e)
    accepted=true;participants.Add(escort);startedWaves=true;SpawnWave();
   }
  }
- if(id==90||id==97||id==98||id==100){if(e.Kind==ContractSignalKind.Defeat&&target&&e.Target==ContractEvents.Actor(target))target=null;}
+ if(id==90||id==97||id==98||id==100){if(e.Kind==ContractSignalKind.Kill&&target&&e.Target==ContractEvents.Actor(target))target=null;}
 }
 internal void Purchased(PurchaseInteraction p,string category)
 {
@@ -161,9 +161,9 @@ internal void Purchased(PurchaseInteraction p,string category)
 internal void BeforeKill(CharacterBody body,ref ContractFlags flags,ref string source)
 {
  if(!Valid||!accepted||body!=target)return;
- if(id==81||id==84)flags|=ContractFlags.RecentBuff;
- if(id==83)flags|=ContractFlags.Success;
- if(id==87&&restricted)flags|=ContractFlags.SealedRule;
+ if(id==81||id==84)flags|=ContractFlags.Empowered;
+ if(id==83)flags|=ContractFlags.Successful;
+ if(id==87&&restricted)flags|=ContractFlags.RestrictionIntact;
  if(id==89)source="Mirror";
 }
 internal void Tick(float dt)
@@ -175,7 +175,7 @@ internal void Tick(float dt)
  if(id==15||id==34||id==37)
  {
   var position=id==37&&target?target.corePosition:center;
-  if(Vector3.Distance(body.corePosition,position)<4){Send(new(){Kind=ContractSignalKind.Reach,Target=trial.BoundTarget,Height=position.y-start.y,Distance=Vector3.Distance(start,position)});}
+  if(Vector3.Distance(body.corePosition,position)<4){Send(new(){Kind=ContractSignalKind.Visit,Target=trial.BoundTarget,Height=position.y-start.y,Distance=Vector3.Distance(start,position)});}
  }
  if(id==31||id==38||id==39||id==85)
  {
@@ -188,7 +188,7 @@ internal void Tick(float dt)
    if(id==85&&stepTime>45){Fail();return;}
    if(Vector3.Distance(body.corePosition,beacon.Position)<3)
    {
-    Send(new(){Kind=id==39||id==85?ContractSignalKind.Observe:ContractSignalKind.Reach,Target=beacon.Target,Flags=ContractFlags.Success});
+    Send(new(){Kind=id==39||id==85?ContractSignalKind.Fragment:ContractSignalKind.Visit,Target=beacon.Target,Flags=ContractFlags.Successful});
     if(id!=38)Beacons.Remove(beacon);
     sequence++;stepTime=0;if(id==85&&sequence<chase.Count)Beacons.Add(chase[sequence]);
    }
@@ -199,7 +199,7 @@ internal void Tick(float dt)
   var shade=modifiers.FirstOrDefault();
   if(shade&&Vector3.Distance(shade.Body.corePosition,center)<3)
   {
-   Send(new(){Kind=ContractSignalKind.Reach,Actor=ContractEvents.Actor(shade.Body),Target=trial.BoundTarget,Flags=ContractFlags.Requested});
+   Send(new(){Kind=ContractSignalKind.Visit,Actor=ContractEvents.Actor(shade.Body),Target=trial.BoundTarget,Flags=ContractFlags.Shade});
   }
  }
  // The chest being used up or gone before the trial completes counts as failure.
@@ -210,10 +210,10 @@ internal void Tick(float dt)
  if(participants.Any(p=>!p||!ContractEvents.Live(p.GetBody()))){Fail();return;}
  if(!accepted)return;
  if(id==83&&modifiers.Any(m=>m&&m.Arrived)){Fail();return;}
- if(id==82)Send(new(){Kind=ContractSignalKind.Hold,Target=trial.BoundTarget,Delta=dt,Distance=Vector3.Distance(body.corePosition,center),Count=ContractEvents.Nearby(body,20)});
- if(id==86)Send(new(){Kind=ContractSignalKind.Hold,Delta=dt,Flags=ContractFlags.RecentBuff,Count=modifiers.Count(m=>m&&ContractEvents.Live(m.Body))});
+ if(id==82)Send(new(){Kind=ContractSignalKind.FrameTick,Target=trial.BoundTarget,Delta=dt,Distance=Vector3.Distance(body.corePosition,center),Count=ContractEvents.Nearby(body,20)});
+ if(id==86)Send(new(){Kind=ContractSignalKind.FrameTick,Delta=dt,Flags=ContractFlags.Empowered,Count=modifiers.Count(m=>m&&ContractEvents.Live(m.Body))});
  if(id==47&&Beacons.Count>0)Beacons[0].Label="Survive the Void Cradle · "+Mathf.CeilToInt(Mathf.Max(0,30-elapsed))+"s";
- if(id==47&&elapsed>=30)Send(new(){Kind=ContractSignalKind.Survive,Target=trial.BoundTarget,Flags=ContractFlags.Success|ContractFlags.BossRoom});
+ if(id==47&&elapsed>=30)Send(new(){Kind=ContractSignalKind.Encounter,Target=trial.BoundTarget,Flags=ContractFlags.Successful|ContractFlags.AllSurvived});
  if(trial.Complete){Dispose();return;}
  if(!startedWaves)return;
  if(id!=90&&id!=97&&id!=98&&id!=100&&id!=82&&id!=86)return;
@@ -227,7 +227,7 @@ internal void Tick(float dt)
  if(id==86){if(elapsed<42)SpawnWave();return;}
  // Missions 90 and 100 need three waves and the others one. wave is counted in SpawnWave, so this
  // fires after the last wave is cleared.
- if(wave>=(id==90?3:id==100?3:1))Send(new(){Kind=ContractSignalKind.Survive,Target=trial.BoundTarget,Flags=ContractFlags.Success|ContractFlags.BossRoom,Category=id==98?"DroneEscort":""});else SpawnWave();
+ if(wave>=(id==90?3:id==100?3:1))Send(new(){Kind=ContractSignalKind.Encounter,Target=trial.BoundTarget,Flags=ContractFlags.Successful|ContractFlags.AllSurvived,Category=id==98?"DroneEscort":""});else SpawnWave();
 }
 void SpawnWave()
 {

@@ -127,7 +127,7 @@ namespace Sysavan.Gartatia.Integration {
         internal static void Owned(GartatiaProgressionRuntime.PlayerState p, ContractSignal e) {
             if (!NetworkServer.active || !Run.instance) return;
             e.Id = Next(); e.Time = Time.time; e.Actor = Owner(p); e.CreditOwner = e.Actor;
-            e.Flags |= ContractFlags.Self; p.Contracts.Observe(p, e);
+            e.Flags |= ContractFlags.Owner; p.Contracts.Observe(p, e);
         }
         internal static void Install() {
             // Installing twice is a no-op while patches exist; Dispose clears patches so a fresh
@@ -144,26 +144,26 @@ namespace Sysavan.Gartatia.Integration {
             }
             if (Hook(typeof(HealthComponent), "TakeDamageProcess",
                     nameof(DamageBefore), nameof(DamageAfter)))
-                Hooks |= ContractCapability.DirectDamage | ContractCapability.OverkillEvidence | ContractCapability.ProvenEnemyApply;
+                Hooks |= ContractCapability.Combat | ContractCapability.DoomGrowth | ContractCapability.Afflictions;
             Hook(typeof(HealthComponent), "set_Networkhealth", null, nameof(HealthWritten), new[] { typeof(float) });
             if (Hook(typeof(HealthComponent), "Heal", nameof(HealBefore),
                     nameof(HealAfter), new[] { typeof(float), typeof(ProcChainMask), typeof(bool) }))
-                Hooks |= ContractCapability.RemainingHealth;
+                Hooks |= ContractCapability.Health;
             if (Hook(typeof(OverlapAttack), "Fire", null, nameof(MissedOverlap), new[] { typeof(List<HurtBox>) }))
-                Hooks |= ContractCapability.ProvenEnemyMiss;
+                Hooks |= ContractCapability.Misses;
             if (stateBody != null &&
                 Hook(typeof(TakaMeleeState), "OnEnter", null, nameof(ComboStart)) &&
-                Hook(typeof(TakaMeleeState), "OnExit", nameof(ComboEnd), null)) Hooks |= ContractCapability.ComboSequence;
+                Hook(typeof(TakaMeleeState), "OnExit", nameof(ComboEnd), null)) Hooks |= ContractCapability.Combo;
             if (Hook(typeof(GenericPickupController), "AttemptGrant", nameof(PickupBefore),
                     null, new[] { typeof(CharacterBody) }, nameof(PickupFinally))) {
                 GenericPickupController.onPickupConsumed += Pickup;
-                Hooks |= ContractCapability.ItemPickup;
+                Hooks |= ContractCapability.Pickups;
             }
             if (Hook(typeof(ShrineChanceBehavior), "AddShrineStack", nameof(ChanceBefore),
-                    nameof(ChanceAfter), null, nameof(ChanceFinally))) Hooks |= ContractCapability.ChanceOutcome;
-            if (Hook(typeof(PingerController), "SetCurrentPing", null, nameof(Ping))) Hooks |= ContractCapability.PingOutcome;
+                    nameof(ChanceAfter), null, nameof(ChanceFinally))) Hooks |= ContractCapability.Shrines;
+            if (Hook(typeof(PingerController), "SetCurrentPing", null, nameof(Ping))) Hooks |= ContractCapability.Ping;
             if (Hook(typeof(BarrelInteraction), "OnInteractionBegin", nameof(BarrelBefore), nameof(BarrelAfter)))
-                Hooks |= ContractCapability.BarrelOpen;
+                Hooks |= ContractCapability.Interactions;
             Hook(typeof(HealthComponent), "AddBarrier", nameof(BarrierBefore), nameof(BarrierAfter), new[] { typeof(float) });
             Hook(typeof(NecroticAffliction), "ApplyOne", nameof(NecroticBefore), nameof(NecroticAfter));
             Hook(typeof(DotController), "OnDotStackAddedServer", null, nameof(DotAdded));
@@ -178,8 +178,8 @@ namespace Sysavan.Gartatia.Integration {
             EquipmentSlot.onServerEquipmentActivated += Equipment;
             ScrapperController.onItemScrapped += Scrapped;
             ShrineCombatBehavior.onDefeatedServerGlobal += CombatFinished;
-            Hooks |= ContractCapability.ChestOpen | ContractCapability.ShrineActivation | ContractCapability.ActiveOutcome
-                | ContractCapability.EquipmentActivation | ContractCapability.LocalActor;
+            Hooks |= ContractCapability.Gold | ContractCapability.Shrines | ContractCapability.Blood
+                | ContractCapability.Equipment | ContractCapability.Inventory;
             RecalculateStatsAPI.GetStatCoefficients += ContractActor.Stats;
         }
         static bool Hook(Type type, string method, string before, string after, Type[] args = null, string final = null)
@@ -209,7 +209,7 @@ namespace Sysavan.Gartatia.Integration {
             ScrapperController.onItemScrapped -= Scrapped;
             ShrineCombatBehavior.onDefeatedServerGlobal -= CombatFinished;
             GenericPickupController.onPickupConsumed -= Pickup;
-            patches?.UnpatchSelf(); patches = null; Hooks = ContractCapability.None; WardPulsesAvailable = false;
+            patches?.UnpatchAll(patches.Id); patches = null; Hooks = ContractCapability.None; WardPulsesAvailable = false;
             StagePurchases.Clear();
             Reset();
         }
@@ -280,11 +280,11 @@ namespace Sysavan.Gartatia.Integration {
             // A scope actor overrides the attack id; 0 means no scope set one.
             if (__state.Actor != 0) signal.Attack = __state.Actor;
             if (__0.dotIndex != DotController.DotIndex.None || (__0.damageType.damageType & DamageType.DoT) != 0)
-                signal.Flags |= ContractFlags.DamageOverTime;
+                signal.Flags |= ContractFlags.Affliction;
             if (attacker && GartatiaProgressionRuntime.Hostile(attacker, victim))
-                signal.Flags |= ContractFlags.ProvenEnemyHit;
+                signal.Flags |= ContractFlags.GenuineEnemyDamage;
             // Example: with fullHealth 300, a hit removing 30 or more health is Heavy.
-            if (absorbed >= __instance.fullHealth * 0.1f) signal.Flags |= ContractFlags.Heavy;
+            if (absorbed >= __instance.fullHealth * 0.1f) signal.Flags |= ContractFlags.Significant;
             if (attacker) ContractDefense.AllyArmor(attacker, victim, __0, total);
             var barrier = ContractDefense.Absorbed(__instance, __state.Barrier, barrierLost);
             foreach (var p in GartatiaProgressionRuntime.Instance?.QuestPlayers.ToArray() ?? Array.Empty<GartatiaProgressionRuntime.PlayerState>()) {
@@ -296,7 +296,7 @@ namespace Sysavan.Gartatia.Integration {
                         // Barrier absorption is credited only to the player whose own body or one
                         // of whose Gordon took the hit.
                         if (body == victim || p.Gordon.Contains(victim)) Owned(p, new ContractSignal {
-                            Kind = ContractSignalKind.BarrierAbsorbed, Value = barrier, Flags = ContractFlags.Gordon });
+                            Kind = ContractSignalKind.Barrier, Value = barrier, Flags = ContractFlags.Gordon });
                     }
                 }
                 catch (Exception e) when (EffectFailure.Recoverable(e)) { EffectFailure.Reject("damage quest for one recipient", e); }
@@ -349,7 +349,7 @@ namespace Sysavan.Gartatia.Integration {
                 if (!Live(attacker) || !attacker.master) return;
                 // Only AI-driven attackers count, and only when their current enemy is alive and
                 // within 10 units.
-                var ai = attacker.master.GetComponent<CharacterAI.BaseAI>();
+                var ai = attacker.master.GetComponent<RoR2.CharacterAI.BaseAI>();
                 if (!ai || ai.currentEnemy == null) return;
                 CharacterBody target;
                 // currentEnemy.gameObject can throw for a target destroyed in between; that case
@@ -361,8 +361,8 @@ namespace Sysavan.Gartatia.Integration {
                 catch (MissingReferenceException) { return; }
                 catch (NullReferenceException) { return; }
                 if (Live(target) && Vector3.Distance(attacker.corePosition, target.corePosition) < 10)
-                    Publish(new ContractSignal { Kind = ContractSignalKind.AttackMissed,
-                        Actor = Actor(attacker), Target = Actor(target), Flags = ContractFlags.Local });
+                    Publish(new ContractSignal { Kind = ContractSignalKind.AttackMiss,
+                        Actor = Actor(attacker), Target = Actor(target), Flags = ContractFlags.Enemy });
             });
         }
         /// <summary>
@@ -392,10 +392,10 @@ namespace Sysavan.Gartatia.Integration {
             if (def == null || def.itemIndex == ItemIndex.None) return;
             var item = ItemCatalog.GetItemDef(def.itemIndex);
             if (!item) return;
-            var flags = ContractFlags.Self | (pickupSource == "Chest" ? ContractFlags.ChestSource : ContractFlags.None)
-                | (pickupFresh ? ContractFlags.FreshPickup : ContractFlags.None);
+            var flags = ContractFlags.Owner | (pickupSource == "Chest" ? ContractFlags.FromContainer : ContractFlags.None)
+                | (pickupFresh ? ContractFlags.Fresh : ContractFlags.None);
             var signal = new ContractSignal {
-                Kind = ContractSignalKind.ItemPickup, Actor = Actor(body), Flags = flags,
+                Kind = ContractSignalKind.Item, Actor = Actor(body), Flags = flags,
                 ItemTier = Tier(item.tier), Source = pickupSource ?? "Ground",
                 Category = pickupSource == "Multishop" ? item.name : pickupCategory ?? ""
             };
@@ -412,36 +412,36 @@ namespace Sysavan.Gartatia.Integration {
         static Exception ChanceFinally(Exception __exception, ChanceState __state) { __state.Scope.Dispose(); return __exception; }
         static void ChanceAfter(ShrineChanceBehavior __instance, Interactor __0, ChanceState __state) => Protect(() => {
             var who = __0 ? __0.GetComponent<CharacterBody>() : null;
-            Publish(new ContractSignal { Kind = ContractSignalKind.ShrineResolved, Actor = Actor(who), Target = Id(__instance.gameObject),
-                Category = "Chance", Flags = ContractFlags.Self | (Read<int>(__instance, "successfulPurchaseCount") > __state.Count ? ContractFlags.ActualOutcome : ContractFlags.None) });
+            Publish(new ContractSignal { Kind = ContractSignalKind.ShrineResult, Actor = Actor(who), Target = Id(__instance.gameObject),
+                Category = "Chance", Flags = ContractFlags.Owner | (Read<int>(__instance, "successfulPurchaseCount") > __state.Count ? ContractFlags.Successful : ContractFlags.None) });
         });
         static void Equipment(EquipmentSlot slot, EquipmentIndex equipment) => Protect(() => {
             if (slot && slot.characterBody) Publish(new ContractSignal { Kind = ContractSignalKind.Equipment,
-                Actor = Actor(slot.characterBody), Flags = ContractFlags.ActualOutcome | ContractFlags.Self,
+                Actor = Actor(slot.characterBody), Flags = ContractFlags.Successful | ContractFlags.Owner,
                 Count = Nearby(slot.characterBody) });
         });
         static void Scrapped(ItemTier tier, Interactor interactor) => Protect(() => {
             var body = interactor ? interactor.GetComponent<CharacterBody>() : null;
             Publish(new ContractSignal { Kind = ContractSignalKind.Scrap, Actor = Actor(body),
-                Flags = ContractFlags.ActualOutcome | ContractFlags.Self, Category = tier.ToString() });
+                Flags = ContractFlags.Successful | ContractFlags.Owner, Category = tier.ToString() });
         });
         static void CombatFinished(ShrineCombatBehavior shrine) => Protect(() => {
-            Publish(new ContractSignal { Kind = ContractSignalKind.ShrineResolved, Target = Id(shrine.gameObject),
-                Flags = ContractFlags.AllLiving | ContractFlags.ActualOutcome, Category = "Combat" });
+            Publish(new ContractSignal { Kind = ContractSignalKind.Encounter, Target = Id(shrine.gameObject),
+                Flags = ContractFlags.AllSurvived | ContractFlags.Successful, Category = "Combat" });
         });
         static void Ping(PingerController __instance, PingerController.PingInfo __0) => Protect(() => {
             if (!__0.active || !__0.targetNetworkIdentity) return;
             var master = __instance.GetComponent<CharacterMaster>();
             var body = master ? master.GetBody() : __instance.GetComponent<CharacterBody>();
             Publish(new ContractSignal { Kind = ContractSignalKind.Ping, Actor = Actor(body),
-                Target = Id(__0.targetNetworkIdentity.gameObject), Category = Category(__0.targetNetworkIdentity.gameObject), Flags = ContractFlags.Self });
+                Target = Id(__0.targetNetworkIdentity.gameObject), Category = Category(__0.targetNetworkIdentity.gameObject), Flags = ContractFlags.Owner });
         });
         static void BarrelBefore(BarrelInteraction __instance, out bool __state) => __state = Read<bool>(__instance, "opened");
         static void BarrelAfter(BarrelInteraction __instance, Interactor __0, bool __state) => Protect(() => {
             // Publishes only on the change from closed to opened, so interacting with a barrel
             // that was already open counts nothing.
             if (__state || !Read<bool>(__instance, "opened")) return;
-            Publish(new ContractSignal { Kind = ContractSignalKind.ChestOpened, Actor = Actor(__0 ? __0.GetComponent<CharacterBody>() : null), Target = Id(__instance.gameObject), Category = "Barrel", Flags = ContractFlags.ActualOutcome | ContractFlags.Self });
+            Publish(new ContractSignal { Kind = ContractSignalKind.Interact, Actor = Actor(__0 ? __0.GetComponent<CharacterBody>() : null), Target = Id(__instance.gameObject), Category = "Barrel", Flags = ContractFlags.Successful | ContractFlags.Owner });
         });
         static void HealAfter(HealthComponent __instance, float __state) {
             if (!NetworkServer.active || !Run.instance || !__instance.body) return;
@@ -463,12 +463,12 @@ namespace Sysavan.Gartatia.Integration {
             if (Hook(typeof(ShopTerminalBehavior), "DropPickup", nameof(ShopBefore), null, new[] { typeof(bool) }, nameof(SourceFinally))
                 & Hook(typeof(PickupDropletController), "OnEnable", null, nameof(DropletEnabled))
                 & Hook(typeof(PickupDropletController), "CreatePickup", nameof(DropletBefore), null, null, nameof(SourceFinally))
-                & Hook(typeof(GenericPickupController), "CreatePickup", null, nameof(CreatedPickup))) Hooks |= ContractCapability.SaleSource;
+                & Hook(typeof(GenericPickupController), "CreatePickup", null, nameof(CreatedPickup))) Hooks |= ContractCapability.ItemEffects;
             if (Hook(typeof(SummonMasterBehavior), "OpenSummonReturnMaster", null, nameof(DroneSummoned)))
-                Hooks |= ContractCapability.CleanupSummon;
+                Hooks |= ContractCapability.Drones;
             if (stateBody != null && Hook(typeof(HandOfReaperState), "OnExit", nameof(GrappleMissed), null, null, null) &&
                     Hook(typeof(ReaperTravelState), "OnExit", nameof(GrappleExited), null, null, null))
-                Hooks |= ContractCapability.GrappleOutcome;
+                Hooks |= ContractCapability.Grapple;
             TeleporterInteraction.onTeleporterChargedGlobal += TeleporterCharged;
         }
         /// <summary>
@@ -502,7 +502,7 @@ namespace Sysavan.Gartatia.Integration {
         static void DroneSummoned(Interactor __0, CharacterMaster __result) => Protect(() => {
             if (!NetworkServer.active || !__result || !__0) return;
             var body = __0.GetComponent<CharacterBody>();
-            Publish(new ContractSignal { Kind = ContractSignalKind.Drone, Actor = Actor(body), Target = Id(__result), Flags = ContractFlags.ActualOutcome | ContractFlags.Self });
+            Publish(new ContractSignal { Kind = ContractSignalKind.Drone, Actor = Actor(body), Target = Id(__result), Flags = ContractFlags.Successful | ContractFlags.Owner });
         });
         static void GrappleMissed(HandOfReaperState __instance) => Protect(() => {
             if (!NetworkServer.active || !Live(StateBody(__instance)) || Read<bool>(__instance, "handedOff")) return;
@@ -514,7 +514,7 @@ namespace Sysavan.Gartatia.Integration {
             var anchor = __instance.anchor; var body = StateBody(__instance);
             // Exit alone is not arrival: success needs the anchor to be reachable and the body to end up close to it.
             // Without a target HurtBox the anchor point itself identifies the grapple target.
-            var success = anchor.Reachable(body, required: true)
+            var success = anchor.Reachable(body, followEnemy: true)
                 && Vector3.Distance(body.corePosition, anchor.Point) <= Mathf.Max(3f, body.radius + 2f);
             foreach (var p in GartatiaProgressionRuntime.Instance?.Players.Values.ToArray() ?? Array.Empty<GartatiaProgressionRuntime.PlayerState>())
                 if (p.Master.GetBody() == body) p.Contracts.Grappled(p, anchor.HurtBox ? Actor(anchor.HurtBox.healthComponent.body) : PointIdentity(anchor.Point), success);

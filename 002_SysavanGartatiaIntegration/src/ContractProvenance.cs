@@ -47,8 +47,8 @@ internal static class ContractProvenance
         // goes to nobody.
         var divisor = System.Math.Max(live, total);
         foreach (var share in shares)
-            yield return new ContractSignal { Kind = ContractSignalKind.IndirectDamage, Actor = share.Actor,
-                Target = ContractEvents.Actor(victim.body), Flags = share.Family | ContractFlags.Direct,
+            yield return new ContractSignal { Kind = ContractSignalKind.Damage, Actor = share.Actor,
+                Target = ContractEvents.Actor(victim.body), Flags = share.Family | ContractFlags.Enemy,
                 Value = measured * share.Stacks / divisor, Source = "Dark" };
     }
     internal static void Prune()

@@ -80,9 +80,9 @@ internal sealed class ContractRuntime
         // player's body is live.
         if (!NetworkServer.active || !p.Master || signal.CreditOwner != ContractEvents.Owner(p) || !ContractEvents.Live(p.Master.GetBody())) return;
         // OwnerAction is always recomputed from Actor, so a caller cannot set or clear it.
-        if (signal.Actor != ContractEvents.Owner(p)) signal.Flags &= ~ContractFlags.OwnerAction;
-        else signal.Flags |= ContractFlags.OwnerAction;
-        if (signal.Kind == ContractSignalKind.DroneMaster && signal.Actor == ContractEvents.Owner(p))
+        if (signal.Actor != ContractEvents.Owner(p)) signal.Flags &= ~ContractFlags.Owner;
+        else signal.Flags |= ContractFlags.Owner;
+        if (signal.Kind == ContractSignalKind.Drone && signal.Actor == ContractEvents.Owner(p))
         {
             var drone = CharacterMaster.readOnlyInstancesList.FirstOrDefault(m => ContractEvents.Id(m) == signal.Target);
             if (drone) drones[signal.Target] = drone;
@@ -90,10 +90,10 @@ internal sealed class ContractRuntime
         if (signal.Kind == ContractSignalKind.Heal && signal.Target == ContractEvents.Owner(p)) observedHeal = UnityEngine.Time.time;
         // An interaction with a shrine or void cradle this player bought counts as the owner's own
         // action, whoever touched it.
-        if (signal.Kind == ContractSignalKind.Interaction && shrineOwners.ContainsKey(signal.Target))
+        if (signal.Kind == ContractSignalKind.Encounter && shrineOwners.ContainsKey(signal.Target))
         {
             signal.Actor = ContractEvents.Owner(p);
-            signal.Flags |= ContractFlags.OwnerAction;
+            signal.Flags |= ContractFlags.Owner;
         }
         // The trials are iterated from a snapshot, so the dictionary can change while signals are
         // being processed.
@@ -160,14 +160,14 @@ internal sealed class ContractRuntime
             ContractEvents.Owned(p, new ContractSignal
             {
                 Kind = ContractSignalKind.Combo,
-                Flags = comboGood && comboStep == 3 ? ContractFlags.Perfect : 0
+                Flags = comboGood && comboStep == 3 ? ContractFlags.Successful : 0
             });
         }
     }
 
     ContractFlags TargetFlags(CharacterBody b)
     {
-        return ContractFlags.Hostile | (b.isElite ? ContractFlags.Elite : 0) | (b.isChampion ? ContractFlags.Champion : 0);
+        return ContractFlags.Enemy | (b.isElite ? ContractFlags.Elite : 0) | (b.isChampion ? ContractFlags.Elite : 0);
     }
 
     /// <summary>
@@ -227,20 +227,20 @@ internal sealed class ContractRuntime
         if (!ownerSource && !ally) return;
         // Familiar, reaper-bind and scepter damage is credited to its attack id and skips the
         // per-target history.
-        if (template.Attack != 0 && (template.Flags & (ContractFlags.Familiar | ContractFlags.ReaperBind | ContractFlags.ScepterGrace)) != 0)
+        if (template.Attack != 0 && (template.Flags & (ContractFlags.Shade | ContractFlags.Colin | ContractFlags.Gordon)) != 0)
         {
             signal.Actor = template.Attack; signal.Flags |= TargetFlags(victim); Emit(p, signal); return;
         }
         if (ownerSource && signal.Source == "Dark")
             foreach (var projected in ContractProvenance.Contributions(source, victim.healthComponent, total)) Emit(p, projected);
-        signal.Flags |= TargetFlags(victim) | (ownerSource ? ContractFlags.OwnerAction : ContractFlags.Ally);
+        signal.Flags |= TargetFlags(victim) | (ownerSource ? ContractFlags.Owner : ContractFlags.Ally);
         var record = History(victim);
         if (source.master && drones.ContainsKey(ContractEvents.Id(source.master)))
             record.DroneAssists.Add(ContractEvents.Id(source.master));
         if (source.master && source.master.playerCharacterMasterController)
-            signal.Flags |= ContractFlags.OwnerClientAction;
+            signal.Flags |= ContractFlags.Player;
         record.Contributors.Add(signal.Actor);
-        record.Familiar |= signal.Flags & (ContractFlags.Familiar | ContractFlags.ReaperBind | ContractFlags.ScepterGrace);
+        record.Familiar |= signal.Flags & (ContractFlags.Shade | ContractFlags.Colin | ContractFlags.Gordon);
         // Any hit from someone other than the owner ends SwordOnly for this target.
         if (!ownerSource) { record.SwordOnly = false; Emit(p, signal); return; }
         var weapon = EntityStateMachine.FindByCustomName(owner.gameObject, "Weapon");
@@ -249,16 +249,16 @@ internal sealed class ContractRuntime
         // owner with a proc coefficient above 0, is not a DoT, and lands while the weapon is in a
         // melee swing or the body is landing a plunge.
         var natural = (string.IsNullOrEmpty(signal.Source) || signal.Source == "Sword")
-            && damage.inflictor == owner.gameObject && damage.procCoefficient > 0 && !signal.Has(ContractFlags.Dot)
+            && damage.inflictor == owner.gameObject && damage.procCoefficient > 0 && !signal.Has(ContractFlags.Affliction)
             && (weapon && weapon.state is TakaMeleeState || body && body.state is DoomPlungeLandState);
         record.MeleeLanded |= natural || signal.Source == "SwordOnHit";
         // SwordOnly survives owner hits that are natural, DoT, Dark, SwordOnHit, or item damage.
         // Any other owner source clears it for this target.
-        record.SwordOnly &= natural || signal.Has(ContractFlags.Dot) || signal.Source == "Dark" || signal.Source == "SwordOnHit"
+        record.SwordOnly &= natural || signal.Has(ContractFlags.Affliction) || signal.Source == "Dark" || signal.Source == "SwordOnHit"
             || ContractEvents.ItemDamage(damage) != "";
         if (natural)
         {
-            signal.Flags |= ContractFlags.SwordProject;
+            signal.Flags |= ContractFlags.Sword;
             // Step 3 is the fourth swing, the finisher of the combo.
             if (comboStep == 3) signal.Flags |= ContractFlags.Finisher;
             comboContact = true;
@@ -268,7 +268,7 @@ internal sealed class ContractRuntime
             signal.Source = "Sword";
         }
         record.LastSource = signal.Source;
-        if (owner.characterMotor && !owner.characterMotor.isGrounded) signal.Flags |= ContractFlags.Aerial;
+        if (owner.characterMotor && !owner.characterMotor.isGrounded) signal.Flags |= ContractFlags.Airborne;
         signal.Height = fallen;
         signal.Count = AfflictionCount(p, victim);
         // Value2 is the number of owner-damage hits the target's full health is worth; for
@@ -279,7 +279,7 @@ internal sealed class ContractRuntime
         // Emit gives each send its own id.
         if (natural)
         {
-            signal.Kind = ContractSignalKind.Sword;
+            signal.Kind = ContractSignalKind.SwordHit;
             Emit(p, signal);
         }
     }
@@ -319,10 +319,10 @@ internal sealed class ContractRuntime
         var natural = (string.IsNullOrEmpty(ContractEvents.Origin) || ContractEvents.Origin == "Sword")
             && damage.procCoefficient > 0 && !dot && damage.inflictor == attacker.gameObject
             && (weapon && weapon.state is TakaMeleeState || body && body.state is DoomPlungeLandState);
-        var flags = TargetFlags(victim) | (ownerKill ? ContractFlags.OwnerAction : ContractFlags.Ally)
-            | (natural ? ContractFlags.SwordProject : 0) | (dot ? ContractFlags.Dot : 0);
+        var flags = TargetFlags(victim) | (ownerKill ? ContractFlags.Owner : ContractFlags.Ally)
+            | (natural ? ContractFlags.Sword : 0) | (dot ? ContractFlags.Affliction : 0);
         if (attacker.master && attacker.master.playerCharacterMasterController)
-            flags |= ContractFlags.OwnerClientAction;
+            flags |= ContractFlags.Player;
         if (natural && comboStep == 3) flags |= ContractFlags.Finisher;
         var sword = ContractEvents.Origin == "SwordOnHit";
         // SwordOnly on a kill needs the owner to land the killing blow with an unbroken history.
@@ -333,25 +333,25 @@ internal sealed class ContractRuntime
             flags |= ContractFlags.SwordOnly;
         // NoHeal means no owner heal was seen since first contact with this target. Equal times
         // still count as no heal.
-        if (observedHeal <= record.LastHeal) flags |= ContractFlags.NoHeal;
-        if (owner.characterMotor && !owner.characterMotor.isGrounded) flags |= ContractFlags.Aerial;
+        if (observedHeal <= record.LastHeal) flags |= ContractFlags.NoHealing;
+        if (owner.characterMotor && !owner.characterMotor.isGrounded) flags |= ContractFlags.Airborne;
         var cloakedKill = GartatiaCloakGlide.Observed(owner);
-        if (cloakedKill) flags |= ContractFlags.CloakGlide;
+        if (cloakedKill) flags |= ContractFlags.Glide;
         // Partner is set when another living player is within 15 units of the owner.
         if (PlayerCharacterMasterController.instances.Any(pc => pc && pc.master && pc.master != p.Master
-            && ContractEvents.Live(pc.master.GetBody()) && Vector3.Distance(pc.master.GetBody().corePosition, owner.corePosition) < 15)) flags |= ContractFlags.Partner;
+            && ContractEvents.Live(pc.master.GetBody()) && Vector3.Distance(pc.master.GetBody().corePosition, owner.corePosition) < 15)) flags |= ContractFlags.NearbyAlly;
         var victimAI = victim.master ? victim.master.GetComponent<RoR2.CharacterAI.BaseAI>() : null;
         var enemy = victimAI ? victimAI.currentEnemy?.gameObject : null;
         var target = enemy ? enemy.GetComponent<CharacterBody>() : null;
         // EnemyPairing is set when the victim's AI was targeting a member of the owner's team
         // other than the owner.
         if (target && target != owner && target.teamComponent && target.teamComponent.teamIndex == owner.teamComponent.teamIndex)
-            flags |= ContractFlags.EnemyPairing;
+            flags |= ContractFlags.TargetingAlly;
         // When a family source is set, the kill stops counting as the owner's own action and takes
         // that family's flags instead.
         if (ContractEvents.SourceFamily != ContractFlags.None)
         {
-            flags &= ~ContractFlags.OwnerAction;
+            flags &= ~ContractFlags.Owner;
             flags |= ContractEvents.SourceFamily;
         }
         var lethalItem = ContractEvents.ItemDamage(damage);
@@ -385,7 +385,7 @@ internal sealed class ContractRuntime
         foreach (var droneId in record.DroneAssists)
             Emit(p, new ContractSignal { Kind = ContractSignalKind.Kill, Actor = ContractEvents.Owner(p),
                 Target = victimId, Attack = droneId, Category = "DroneAssist",
-                Flags = ContractFlags.Hostile | ContractFlags.OwnerAction });
+                Flags = ContractFlags.Enemy | ContractFlags.Owner });
     }
 
     internal void Purchased(GartatiaProgressionRuntime.PlayerState p, CostTypeDef.PayCostContext c, CostTypeDef.PayCostResults result)
@@ -396,15 +396,15 @@ internal sealed class ContractRuntime
         // binding below.
         if (category == "Woods" && p.Board.Slots.Any(m => m?.DefinitionId == 44)) Synchronize(p);
         var id = ContractEvents.Id(purchase.gameObject);
-        var flags = ContractFlags.Perfect
-            | (purchase.costType == CostTypeIndex.Money ? ContractFlags.Money : 0);
+        var flags = ContractFlags.Successful
+            | (purchase.costType == CostTypeIndex.Money ? ContractFlags.PaidGold : 0);
         if (category == "Mountain") mountains.Add(id);
         // The purchase time is recorded, and Observe then credits later interactions with this
         // object to the owner.
         if (purchase.isShrine || category == "VoidCradle") shrineOwners[id] = UnityEngine.Time.time;
         ContractEvents.Owned(p, new ContractSignal
         {
-            Kind = ContractSignalKind.Purchase, Target = id, Category = category,
+            Kind = ContractSignalKind.Interact, Target = id, Category = category,
             Source = purchase.isShrine ? "Shrine" : "Purchase", Value = c.cost,
             Flags = flags
         });
@@ -428,7 +428,7 @@ internal sealed class ContractRuntime
                 .Any(item => item && item.name?.StartsWith("Scrap", StringComparison.Ordinal) == true);
             ContractEvents.Owned(p, new ContractSignal
             {
-                Kind = ContractSignalKind.Recycle, Target = id,
+                Kind = ContractSignalKind.Printed, Target = id,
                 Category = c.costTypeDef.itemTier.ToString(),
                 Source = scrap ? "Scrap" : "Item", Flags = flags
             });
@@ -533,8 +533,8 @@ internal sealed class ContractRuntime
         }
         else { peakY = position.y; fallen = 0; }
         var travel = new ContractSignal {
-            Kind = ContractSignalKind.Travel, Delta = dt,
-            Flags = (grounded ? 0 : ContractFlags.Aerial) | (owner.isSprinting ? ContractFlags.Sprinting : 0),
+            Kind = ContractSignalKind.FrameTick, Delta = dt,
+            Flags = (grounded ? 0 : ContractFlags.Airborne) | (owner.isSprinting ? ContractFlags.Sprinting : 0),
             Health = owner.healthComponent.health / Mathf.Max(1f, owner.healthComponent.fullHealth),
             Count = ContractEvents.Nearby(owner, 15), Distance = measuredDistance > Mathf.Max(2f, owner.moveSpeed * dt * 1.5f) ? 0 : measuredDistance,
             Value = p.Master.money, Height = fallen, Position = ContractEvents.Point(position)
@@ -542,7 +542,7 @@ internal sealed class ContractRuntime
         ContractEvents.Owned(p, travel);
         if (TeleporterInteraction.instance && TeleporterInteraction.instance.isIdle
             && Vector3.Distance(position, TeleporterInteraction.instance.transform.position) < 8f)
-            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Target,
+            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Visit,
                 Category = "TeleporterIdle" });
         // A snapshot is taken because dead targets are removed from history inside the loop.
         foreach (var state in history.ToArray())
@@ -550,7 +550,7 @@ internal sealed class ContractRuntime
             if (!ContractEvents.Live(state.Value.Target)) { history.Remove(state.Key); continue; }
             var memory = state.Value;
             ContractEvents.Owned(p, new ContractSignal {
-                Kind = ContractSignalKind.Travel, Target = ContractEvents.Actor(memory.Target),
+                Kind = ContractSignalKind.FrameTick, Target = ContractEvents.Actor(memory.Target),
                 Category = Ranged(memory.Target) ? "Ranged" : "", Distance = Vector3.Distance(position, memory.Target.corePosition),
                 Health = travel.Health
             });
@@ -568,16 +568,16 @@ internal sealed class ContractRuntime
                 if (count > 0) clustered++;
                 var doom = target.healthComponent.GetComponent<DoomVictimEffects>()?.Find(p);
                 if (count > 0)
-                    ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Affliction,
+                    ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Afflictions,
                         Target = ContractEvents.Actor(target), Count = count,
                         Value = count, Value2 = target.healthComponent.fullHealth / Mathf.Max(1f, owner.damage),
                         Source = doom != null && UnityEngine.Time.time - doom.LastGrowthTime < 12 ? "DoomGrowth" : "" });
                 if (Ranged(target))
-                    ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Travel,
+                    ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.FrameTick,
                         Target = ContractEvents.Actor(target), Category = "Ranged", Distance = Vector3.Distance(position, target.corePosition), Health = travel.Health });
             }
             // SimultaneousTargets is sent on every scan, even when the count is 0.
-            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Affliction,
+            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Afflictions,
                 Category = "SimultaneousTargets", Count = clustered });
         }
         completedDeaths.RemoveWhere(b => ContractEvents.Live(b));
@@ -587,22 +587,22 @@ internal sealed class ContractRuntime
             var held = 0;
             foreach (var body in CharacterBody.readOnlyInstancesList)
                 if (body && body.GetComponent<ReaperGatherForce>()?.IsHolding(owner) == true) held++;
-            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Travel,
+            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.FrameTick,
                 Category = "ReaperBind", Count = held, Delta = dt, Health = travel.Health });
         }
         if (p.Shade.Bond.Mode == FamiliarMode.Manifested)
             ContractEvents.Owned(p, new ContractSignal {
-                Kind = ContractSignalKind.Travel, Flags = ContractFlags.Familiar,
+                Kind = ContractSignalKind.FrameTick, Flags = ContractFlags.Shade,
                 Count = UnityEngine.Time.time - lastCombatAt <= 5 ? travel.Count : 0,
                 Value = p.Shade.Actors.Count(a => a && ContractEvents.Live(a.GetBody())),
                 Delta = dt, Health = travel.Health });
         // Advance fires on the frame any familiar moves from Awakened to Ascendant. The previous
         // modes must be saved after this check.
-        if ((previousColinMode == FamiliarMode.Awakened && p.Colin.Bond.Mode == FamiliarMode.Ascendant)
-            || (previousShadeMode == FamiliarMode.Awakened && p.Shade.Bond.Mode == FamiliarMode.Ascendant)
-            || (previousGordonMode == FamiliarMode.Awakened && p.Gordon.Bond.Mode == FamiliarMode.Ascendant))
-            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Advance,
-                Flags = ContractFlags.Perfect, Count = travel.Count });
+        if ((previousColinMode == FamiliarMode.Ritual && p.Colin.Bond.Mode == FamiliarMode.Internal)
+            || (previousShadeMode == FamiliarMode.Ritual && p.Shade.Bond.Mode == FamiliarMode.Internal)
+            || (previousGordonMode == FamiliarMode.Ritual && p.Gordon.Bond.Mode == FamiliarMode.Internal))
+            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Ritual,
+                Flags = ContractFlags.Successful, Count = travel.Count });
         previousColinMode = p.Colin.Bond.Mode;
         previousShadeMode = p.Shade.Bond.Mode;
         previousGordonMode = p.Gordon.Bond.Mode;
@@ -678,12 +678,12 @@ internal sealed class ContractRuntime
         // DurableEnemies.
         var allies = CharacterBody.readOnlyInstancesList.Where(t => ContractEvents.Live(t) && GartatiaProgressionRuntime.Hostile(b, t)).ToArray();
         var availability = new ContractAvailability {
-            Capabilities = ContractEvents.Hooks | ContractCapability.ProgressHook | ContractCapability.DamageHook
-                | ContractCapability.InteractionHook,
+            Capabilities = ContractEvents.Hooks | ContractCapability.Movement | ContractCapability.Encounters
+                | ContractCapability.Navigation,
             SafeStage = SceneInfo.instance && SceneInfo.instance.groundNodes && !Run.instance.isRunStopwatchPaused,
             Grounded = b.characterMotor && b.characterMotor.isGrounded,
             Rank = p.Board.IsParty ? (Rank)Math.Min(7, Run.instance.stageClearCount - 1)
-                : snapshot.Tier(Essence.Kinetic) ?? Rank.None,
+                : snapshot.Tier(Essence.Dark) ?? Rank.Unranked,
             PlayerCount = PlayerCharacterMasterController.instances.Count(pc => pc && pc.master && ContractEvents.Live(pc.master.GetBody())),
             EnemyCount = allies.Length,
             EliteCount = allies.Count(t => t.isElite),
@@ -704,53 +704,53 @@ internal sealed class ContractRuntime
         };
         foreach (var shrine in categories.Where(c => new[] { "Chance", "Combat", "Mountain", "Woods", "Blood" }.Contains(c)))
             availability.Shrines.Add(shrine);
-        if (snapshot.Has(AbilityId.Dash)) availability.Capabilities |= ContractCapability.DashHook;
-        if (!snapshot.Has(AbilityId.PylonDash)) availability.Capabilities &= ~ContractCapability.SwordProjectHook;
-        if (snapshot.Has(AbilityId.TaintaintJump)) availability.Capabilities |= ContractCapability.JumpHook;
-        if (snapshot.Has(AbilityId.CloakGlide) && ownerShadeAvailable(p)) availability.Capabilities |= ContractCapability.CloakGlideHook | ContractCapability.TravelHook;
-        if (snapshot.Has(AbilityId.AerialSlam) && SinEffects.Ready) availability.Capabilities |= ContractCapability.AerialSlamHook;
-        if (snapshot.Has(AbilityId.ReaperGrasp)) availability.Capabilities |= ContractCapability.ReaperGraspHook;
-        if (snapshot.Has(AbilityId.ReaperTravel)) availability.Capabilities |= ContractCapability.ReaperTravelHook;
-        if (snapshot.Has(AbilityId.ReaperLifesteal)) availability.Capabilities |= ContractCapability.HealingHook;
-        if (snapshot.Has(AbilityId.GordonRetreat) && GordonContent.MasterPrefab && p.Gordon.Bond.Remaining > 0
-            && p.Gordon.Bond.Usable(snapshot.Tier(Essence.Vitality) ?? Rank.None))
-            availability.Capabilities |= ContractCapability.DroneHook | ContractCapability.DroneAssistHook;
-        if (snapshot.Has(AbilityId.ColinProjectile) && ColinContent.Ready
-            && p.Colin.Bond.Usable(snapshot.Tier(Essence.Spirit) ?? Rank.None))
-            availability.Capabilities |= ContractCapability.FamiliarHook;
+        if (snapshot.Has(AbilityId.PathOfShadows)) availability.Capabilities |= ContractCapability.Teleport;
+        if (!snapshot.Has(AbilityId.InexorableDoom)) availability.Capabilities &= ~ContractCapability.DoomGrowth;
+        if (snapshot.Has(AbilityId.CloakOfNight)) availability.Capabilities |= ContractCapability.Glide;
+        if (snapshot.Has(AbilityId.Shade) && ownerShadeAvailable(p)) availability.Capabilities |= ContractCapability.Shade | ContractCapability.ShadeDamage;
+        if (snapshot.Has(AbilityId.Hegemony) && SinEffects.Ready) availability.Capabilities |= ContractCapability.AllyDefense;
+        if (snapshot.Has(AbilityId.Punition)) availability.Capabilities |= ContractCapability.Punition;
+        if (snapshot.Has(AbilityId.Verdict)) availability.Capabilities |= ContractCapability.Verdict;
+        if (snapshot.Has(AbilityId.LeechBite)) availability.Capabilities |= ContractCapability.Sacrifice;
+        if (snapshot.Has(AbilityId.Gordon) && GordonContent.MasterPrefab && p.Gordon.Bond.Remaining > 0
+            && p.Gordon.Bond.Usable(snapshot.Tier(Essence.Doom) ?? Rank.Unranked))
+            availability.Capabilities |= ContractCapability.Gordon | ContractCapability.GordonShield;
+        if (snapshot.Has(AbilityId.Colin) && ColinContent.Ready
+            && p.Colin.Bond.Usable(snapshot.Tier(Essence.Blood) ?? Rank.Unranked))
+            availability.Capabilities |= ContractCapability.Colin;
         // A durable enemy has full health of at least 15 × the owner's damage.
         availability.DurableEnemies = allies.Count(t => t.healthComponent.fullHealth >= b.damage * 15f);
         // The base of 1 plus 2, 2 and 3 gives at most 8.
-        availability.AvailableAfflictions = 1 + (snapshot.Has(AbilityId.NecroticTaint) ? 2 : 0)
-            + (snapshot.Has(AbilityId.LeechingGrasp) ? 2 : 0) + (snapshot.Has(AbilityId.FatalHex) ? 3 : 0);
-        availability.DamageEssences = 1 + (snapshot.Has(AbilityId.Spin) || snapshot.Has(AbilityId.CrushingWave) ? 1 : 0)
-            + (snapshot.Has(AbilityId.LeechingGrasp) ? 1 : 0)
-            + (snapshot.Has(AbilityId.ReaperGrasp) || snapshot.Has(AbilityId.ReaperTravel) ? 1 : 0);
-        availability.ActiveSkills = new[] { AbilityId.ReaperGrasp, AbilityId.ReaperTravel, AbilityId.Spin, AbilityId.ScannerMode }.Count(snapshot.Has);
+        availability.AvailableAfflictions = 1 + (snapshot.Has(AbilityId.LeechBite) ? 2 : 0)
+            + (snapshot.Has(AbilityId.Punish) ? 2 : 0) + (snapshot.Has(AbilityId.BladeOfDoom) ? 3 : 0);
+        availability.DamageEssences = 1 + (snapshot.Has(AbilityId.Haemorrhage) || snapshot.Has(AbilityId.FeastOfBlood) ? 1 : 0)
+            + (snapshot.Has(AbilityId.Punish) ? 1 : 0)
+            + (snapshot.Has(AbilityId.Punition) || snapshot.Has(AbilityId.Verdict) ? 1 : 0);
+        availability.ActiveSkills = new[] { AbilityId.Punition, AbilityId.Verdict, AbilityId.Haemorrhage, AbilityId.Castigate }.Count(snapshot.Has);
         availability.AlliedSources = availability.PlayerCount
             + CharacterMaster.readOnlyInstancesList.Count(m => m && ContractEvents.Live(m.GetBody()) && m.GetBody().teamComponent
                 && m.GetBody().teamComponent.teamIndex == b.teamComponent.teamIndex && !m.playerCharacterMasterController);
-        if (!snapshot.Has(AbilityId.BloodHarvest) && !snapshot.Has(AbilityId.CrushingWave))
-            availability.Capabilities &= ~ContractCapability.LethalItemHook;
-        if ((ColinContent.Ready && Activatable(p.Colin.Bond, AbilityId.ColinProjectile, Essence.Spirit))
-            || Activatable(p.Shade.Bond, AbilityId.CloakGlide, Essence.Kinetic)
-            || Activatable(p.Gordon.Bond, AbilityId.GordonRetreat, Essence.Vitality))
-            availability.Capabilities |= ContractCapability.SpentResourceHook;
+        if (!snapshot.Has(AbilityId.BloodHarvest) && !snapshot.Has(AbilityId.FeastOfBlood))
+            availability.Capabilities &= ~ContractCapability.Blood;
+        if ((ColinContent.Ready && Activatable(p.Colin.Bond, AbilityId.Colin, Essence.Blood))
+            || Activatable(p.Shade.Bond, AbilityId.Shade, Essence.Dark)
+            || Activatable(p.Gordon.Bond, AbilityId.Gordon, Essence.Doom))
+            availability.Capabilities |= ContractCapability.Ritual;
         // A familiar is activatable when its ability is known, the bond is not usable now, and the
         // player can pay the price.
         bool Activatable(FamiliarBond bond, AbilityId ability, Essence essence) =>
-            snapshot.Has(ability) && !bond.Usable(snapshot.Tier(essence) ?? Rank.None)
-                && p.Master.money >= FamiliarBond.Price(snapshot.Tier(essence) ?? Rank.None);
+            snapshot.Has(ability) && !bond.Usable(snapshot.Tier(essence) ?? Rank.Unranked)
+                && p.Master.money >= FamiliarBond.Price(snapshot.Tier(essence) ?? Rank.Unranked);
         var eligible = ContractEligibility.Available(availability)
-            .Where(id => !p.Board.IsParty || ContractAudience.For(id) == Audience.PartySafe)
+            .Where(id => !p.Board.IsParty || ContractAudience.For(id) == Audience.Shared)
             .Where(id => !unavailableUntil.TryGetValue(id, out var time) || time <= UnityEngine.Time.time)
             .ToList();
         if (p.Board.IsParty && availability.SafeStage)
         {
-            if (availability.Has(ContractCapability.AttackHook) && availability.EnemyCount > 0)
+            if (availability.Has(ContractCapability.Combat) && availability.EnemyCount > 0)
             { eligible.Add(1); eligible.Add(7); eligible.Add(61);
               if (availability.EliteCount > 0) eligible.Add(68); }
-            if ((ContractEvents.Hooks & ContractCapability.LethalItemHook) != 0) eligible.Add(64);
+            if ((ContractEvents.Hooks & ContractCapability.Blood) != 0) eligible.Add(64);
         }
         if (!snapshot.Has(AbilityId.BloodHarvest)) eligible.Remove(65);
         if (!ContractContent.Mirror) eligible.Remove(89);
@@ -768,7 +768,7 @@ internal sealed class ContractRuntime
     internal void MountainFinished(GartatiaProgressionRuntime.PlayerState p)
     {
         foreach (var id in mountains)
-            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Interaction, Target = id, Flags = ContractFlags.Perfect });
+            ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Encounter, Target = id, Flags = ContractFlags.Successful });
     }
     internal void ParticipantDied(CharacterMaster master)
     {
@@ -777,20 +777,20 @@ internal sealed class ContractRuntime
     internal void Teleported(GartatiaProgressionRuntime.PlayerState p, uint target)
     {
         ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Teleport,
-            Target = target, Flags = ContractFlags.Perfect });
+            Target = target, Flags = ContractFlags.Successful });
     }
     internal void Grappled(GartatiaProgressionRuntime.PlayerState p, ulong target, bool success)
     {
         ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Grapple,
-            Target = target, Flags = success ? ContractFlags.Perfect : 0 });
+            Target = target, Flags = success ? ContractFlags.Successful : 0 });
     }
     internal void Harvested(GartatiaProgressionRuntime.PlayerState p, int count)
     {
-        ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Purchase,
-            Source = "BloodHarvest", Count = count, Flags = ContractFlags.Perfect });
+        ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Interact,
+            Source = "BloodHarvest", Count = count, Flags = ContractFlags.Successful });
     }
     static bool ownerShadeAvailable(GartatiaProgressionRuntime.PlayerState p) => p.Shade.Bond.Remaining > 0
-        && p.Shade.Bond.Usable(p.Progress.Snapshot().Tier(Essence.Kinetic) ?? Rank.None);
+        && p.Shade.Bond.Usable(p.Progress.Snapshot().Tier(Essence.Dark) ?? Rank.Unranked);
     internal bool Blocks(AbilityId ability) => trials.Values.Any(t => t.World?.Blocks(ability) == true);
     internal bool Accept(CharacterMaster p, ulong mission)
     {
@@ -835,7 +835,7 @@ internal sealed class ContractRuntime
         if (name.Length > 90) name = name[..90];
         // The party prefix is indexed by Quality, so only 0 to 2 are valid here.
         if (party) name = new[]{"Common","Uncommon","Legendary"}[reward.Quality] + " · " + name;
-        reward.Prepare((int)item, 0, reward.Kind == MissionRewardKind.ThreeMinute
+        reward.Prepare((int)item, 0, reward.Kind == MissionRewardKind.TemporaryItem
             ? "2 × " + name + " · 180s" : name);
     }
     internal void Grant(GartatiaProgressionRuntime.PlayerState owner, MissionReward reward)
@@ -855,7 +855,7 @@ internal sealed class ContractRuntime
         {
             if (reward.Gold > 0) { owner.Master.GiveMoney(reward.Gold, true); return; }
             var index = (ItemIndex)reward.ItemKey;
-            if (reward.Kind != MissionRewardKind.ThreeMinute) { inventory.GiveItemPermanent(index, 1); return; }
+            if (reward.Kind != MissionRewardKind.TemporaryItem) { inventory.GiveItemPermanent(index, 1); return; }
             var generation = leaseGeneration;
             var before = inventory.GetItemCountChanneled(index);
             try { inventory.GiveItemChanneled(index, 2); }
@@ -946,7 +946,7 @@ internal sealed class ContractRuntime
             while (combat >= 1)
             {
                 combat -= 1;
-                service.RecordContract(owner, MissionAction.Combat);
+                service.RecordContract(owner, MissionAction.CombatSeconds);
             }
         }
         else combat = 0;

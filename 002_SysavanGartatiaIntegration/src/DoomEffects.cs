@@ -30,7 +30,7 @@ internal static class DoomEffects
         nextTrack = Time.time + 1;
         foreach (var owner in owners)
         {
-            if (!owner.Master || !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BlackLedger, out _)) continue;
+            if (!owner.Master || !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.InexorableDoom, out _)) continue;
             var player = owner.Master.GetBody();
             foreach (var target in CharacterBody.readOnlyInstancesList)
             {
@@ -66,25 +66,25 @@ internal static class DoomEffects
         DoomPower power;
         // Either ability is enough to claim the victim and publish. Stacks below are added only on
         // melee hits with TheSting that the victim does not resist.
-        if (!DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BlackLedger, out _) &&
-            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.TheSting, out power)) return;
+        if (!DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.InexorableDoom, out _) &&
+            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out power)) return;
         var target = DoomVictimEffects.Get(victim);
         var entry = target.Own(owner, player);
-        if (melee && DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.TheSting, out var sting) &&
+        if (melee && DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out var sting) &&
             !SinEffects.TryResistAffliction(victim))
         {
             // The total is taken before stacking so only stacks actually added are credited. A
             // count already at 64 stays 64 and adds 0.
             int before = entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price;
-            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable + 1, 1, 64);
-            if (sting.Rank >= 1)
+            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable, 1, 64);
+            if (sting.Rank >= Rank.Bronze)
             {
-                entry.Spirit = SinRules.ClampStacks(entry.Spirit + 1, 1, 64);
-                entry.Blood = SinRules.ClampStacks(entry.Blood + 1, 1, 64);
-                entry.Flesh = SinRules.ClampStacks(entry.Flesh + 1, 1, 64);
+                entry.Spirit = SinRules.ClampStacks(entry.Spirit, 1, 64);
+                entry.Blood = SinRules.ClampStacks(entry.Blood, 1, 64);
+                entry.Flesh = SinRules.ClampStacks(entry.Flesh, 1, 64);
             }
-            if (sting.Rank >= 2)
-                entry.Price = SinRules.ClampStacks(entry.Price + 1, 1, 64);
+            if (sting.Rank >= Rank.Silver)
+                entry.Price = SinRules.ClampStacks(entry.Price, 1, 64);
             GartatiaProgressionRuntime.Instance?.Applied(player,
                 entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price - before);
         }
@@ -135,7 +135,7 @@ internal static class DoomEffects
                 // hits.
                 if (trackers == 0) continue;
                 multiplier = power.PunitionCoefficient(trackers) * SinEffects.NecroticMultiplier(player, victim);
-                if (power.Rank >= 1)
+                if (power.Rank >= Rank.Bronze)
                 {
                     // Progress is credited only when Penitence was not already running. Recasting
                     // while it lasts just pushes the end out to 15 seconds from now.
@@ -149,9 +149,9 @@ internal static class DoomEffects
                 // Health fraction with a floor of 1 on the divisor so zero max health cannot
                 // divide by zero. For example, 250/1000 gives .25.
                 multiplier = power.VerdictCoefficient(victim.health / MathF.Max(1, victim.fullHealth), legacy);
-                if (power.Rank >= 1)
+                if (power.Rank >= Rank.Bronze)
                     SinVictimEffects.Get(victim).AddPenance(owner, player, 2 + power.Step);
-                if (power.Rank >= 2)
+                if (power.Rank >= Rank.Silver)
                 {
                     // Same rule as Penitence: credit once per fresh Sanction, and refresh the
                     // 15-second timer otherwise.
@@ -161,7 +161,7 @@ internal static class DoomEffects
             }
             target.Publish();
             DoomCastVisual.Emit(id == AbilityId.Verdict, player.corePosition, body.corePosition);
-            if (SinEffects.Deal(player, victim, player.damage * multiplier))
+            if (SinEffects.Deal(player, victim, player.damage * multiplier, false))
             {
                 // After damage the victim may be destroyed or its body swapped. Such a target is
                 // dropped without counting a hit or a reward.
@@ -171,7 +171,7 @@ internal static class DoomEffects
                 if (id == AbilityId.Verdict && !victim.alive && !rewardedBodies.Contains(victim))
                 {
                     rewardedBodies.Add(victim);
-                    GartatiaProgressionRuntime.Instance?.Advance(owner, TrialKind.KillTwentyDooms);
+                    GartatiaProgressionRuntime.Instance?.Advance(owner, TrialKind.Verdict, 1);
                     if (Reward(body.corePosition)) killed++;
                 }
             }

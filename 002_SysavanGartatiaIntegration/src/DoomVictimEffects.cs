@@ -198,14 +198,14 @@ namespace Sysavan.Gartatia.Integration
                 foreach (var e in entries.ToArray())
                 {
                     if (!Valid(e)) continue;
-                    if (Time.time >= e.NextGrowth && DoomRules.TryAbility(e.Owner.Progress.Snapshot(), AbilityId.DoomGrowth, out var power))
+                    if (Time.time >= e.NextGrowth && DoomRules.TryAbility(e.Owner.Progress.Snapshot(), AbilityId.InexorableDoom, out var power))
                     {
                         e.NextGrowth = Time.time + power.GrowthInterval;
                         Grow(e, power);
                     }
                     int marked = e.Spirit + e.Blood + e.Flesh;
-                    if (marked > 0 && DoomRules.TryAbility(e.Owner.Progress.Snapshot(), AbilityId.VitalRuin, out var ruin))
-                        SinEffects.Deal(e.Source, victim, e.Source.damage * marked * ruin.RuinationTick * 0.5f * SinEffects.NecroticMultiplier(e.Source, victim));
+                    if (marked > 0 && DoomRules.TryAbility(e.Owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out var ruin))
+                        SinEffects.Deal(e.Source, victim, e.Source.damage * marked * ruin.RuinationTick * 0.5f * SinEffects.NecroticMultiplier(e.Source, victim), true);
                 }
                 Publish();
             }

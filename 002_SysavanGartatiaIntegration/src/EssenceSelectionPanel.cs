@@ -165,7 +165,7 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 		var essenceAllowed = (allowedMask & preview) != 0;
 		var access = essenceAllowed
 			? "Starts with " + string.Join(" + ", order.Tiers.Where(e => (previewMask & e) != 0).Select(EssenceOrder.Name)) + "."
-			: preview == Essence.Ninth ? "Clear Elite Endurance to unlock Doom." : "Complete the preceding mastery to unlock this starter.";
+			: preview == Essence.Doom ? "Clear Elite Endurance to unlock Doom." : "Complete the preceding mastery to unlock this starter.";
 		Text(panel, descriptions[Array.IndexOf(EssenceProgression.Essences.ToArray(), preview)] + "\n\n" + abilityText +
 			"\n\n" + access + " Each Essence grants its first ability. Its four other abilities require Awakening Stones.", .07f, .20f, .93f, .58f, 25f);
 		var cancel = Box(panel, "Cancel", .15f, .055f, .43f, .16f, tile);

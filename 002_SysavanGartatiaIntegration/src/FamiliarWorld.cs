@@ -82,7 +82,7 @@ namespace Sysavan.Gartatia.Integration
             CharacterBody body = owner.Master.GetBody();
             EssenceSnapshot snapshot = owner.Progress.Snapshot();
             if (!GartatiaProgressionRuntime.IsGartatia(body)) return false;
-            if (!ContractEvents.Live(body) || !snapshot.Has(AbilityId.BloodPact))
+            if (!ContractEvents.Live(body) || !snapshot.Has(AbilityId.Colin))
             {
                 owner.Notice = "Awaken Sanguine Horror with the Apocalypse stone";
                 return false;
@@ -118,22 +118,22 @@ namespace Sysavan.Gartatia.Integration
                 GartatiaProgressionRuntime.Diagnostic(owner, "Colin ritual started at " + rank);
                 return true;
             }
-            if (command != FamiliarCommand.Internal && command != FamiliarCommand.Distribute &&
-                command != FamiliarCommand.Clone && command != FamiliarCommand.Worm &&
-                command != FamiliarCommand.Beast)
+            if (command != FamiliarCommand.Withdraw && command != FamiliarCommand.Swarm &&
+                command != FamiliarCommand.BloodClone && command != FamiliarCommand.WormThatWalks &&
+                command != FamiliarCommand.ApocalypseBeast)
                 return false;
             // && binds tighter than ||, so each mode is checked only against its own prefab.
-            if (command == FamiliarCommand.Worm && !ColinContent.Mummy ||
-                command == FamiliarCommand.Beast && !ColinContent.Beast)
+            if (command == FamiliarCommand.WormThatWalks && !ColinContent.Mummy ||
+                command == FamiliarCommand.ApocalypseBeast && !ColinContent.Beast)
             { owner.Notice = SelectorCatalog.Label(command) + " is unavailable"; return false; }
             FamiliarMode before = Bond.Mode;
             if (!Bond.Command(command, rank))
             {
-                owner.Notice = command == FamiliarCommand.Clone && (int)rank < (int)Rank.Silver
+                owner.Notice = command == FamiliarCommand.BloodClone && (int)rank < (int)Rank.Silver
                     ? "Blood Clone requires Silver Blood"
-                    : command == FamiliarCommand.Worm && (int)rank < (int)Rank.Bronze
+                    : command == FamiliarCommand.WormThatWalks && (int)rank < (int)Rank.Bronze
                         ? "The Worm That Walks requires Bronze Blood"
-                    : command == FamiliarCommand.Beast && (int)rank < (int)Rank.Gold
+                    : command == FamiliarCommand.ApocalypseBeast && (int)rank < (int)Rank.Gold
                         ? "Apocalypse Beast requires Gold Blood"
                         : "Summon Colin at your current Blood rank";
                 return false;
@@ -151,7 +151,7 @@ namespace Sysavan.Gartatia.Integration
         internal void Tick(GartatiaProgressionRuntime.PlayerState owner, float dt)
         {
             if (!NetworkServer.active || !Run.instance || !float.IsFinite(dt) || dt <= 0f) return;
-            if (Bond.Mode == FamiliarMode.Dormant || Bond.Mode == FamiliarMode.Permanent) return;
+            if (Bond.Mode == FamiliarMode.Unsummoned || Bond.Mode == FamiliarMode.Exhausted) return;
             CharacterBody body = owner.Master ? owner.Master.GetBody() : null;
             if (revision != owner.Progress.Revision)
             {
@@ -211,9 +211,9 @@ namespace Sysavan.Gartatia.Integration
             if (!ColinPlacement.TryFind(body, vessels.Count, Bond.Mode, out position)) { PlacementFailed(owner); return; }
             MasterSummon summon = new MasterSummon
             {
-                masterPrefab = Bond.Mode == FamiliarMode.Clone ? ColinContent.Clone :
-                    Bond.Mode == FamiliarMode.Mummy ? ColinContent.Mummy :
-                    Bond.Mode == FamiliarMode.Beast ? ColinContent.Beast : ColinContent.Mite,
+                masterPrefab = Bond.Mode == FamiliarMode.BloodClone ? ColinContent.Clone :
+                    Bond.Mode == FamiliarMode.WormThatWalks ? ColinContent.Mummy :
+                    Bond.Mode == FamiliarMode.ApocalypseBeast ? ColinContent.Beast : ColinContent.Mite,
                 position = position,
                 rotation = body.transform.rotation,
                 summonerBodyObject = body.gameObject,
@@ -318,7 +318,7 @@ namespace Sysavan.Gartatia.Integration
                 Kind = ContractSignalKind.FamiliarHit, Actor = ContractEvents.Actor(attacker),
                 Target = ContractEvents.Actor(victim), CreditOwner = ContractEvents.Owner(owner),
                 Id = ContractEvents.Next(), Time = Time.time, Value = report.damageDealt,
-                Flags = ContractFlags.FamiliarActor | ContractFlags.DamageApplied
+                Flags = ContractFlags.Colin | ContractFlags.Enemy
             };
             owner.Contracts.Observe(owner, signal);
 
@@ -327,7 +327,7 @@ namespace Sysavan.Gartatia.Integration
                 !ContractEvents.Live(gartatia) || info.dotIndex != DotController.DotIndex.None ||
                 (info.damageType.damageType & DamageType.DoT) != 0 ||
                 (info.inflictor && info.inflictor != attacker.gameObject)) return;
-            if (Bond.Mode == FamiliarMode.Clone)
+            if (Bond.Mode == FamiliarMode.BloodClone)
             {
                 EntityStateMachine weapon = EntityStateMachine.FindByCustomName(attacker.gameObject, "Weapon");
                 // A Clone feeds only from hits landed while its Weapon machine is in
@@ -346,8 +346,8 @@ namespace Sysavan.Gartatia.Integration
             // Leftover food is dropped once full, so damage dealt at capacity is not banked for
             // later.
             food = Bond.Remaining >= capacity ? 0f : available - accepted;
-            if (Bond.Mode == FamiliarMode.Clone && ContractEvents.Live(victim))
-                using (new ContractEvents.Scope("Colin", signal.Actor, ContractFlags.FamiliarActor))
+            if (Bond.Mode == FamiliarMode.BloodClone && ContractEvents.Live(victim))
+                using (new ContractEvents.Scope("Colin", signal.Actor, ContractFlags.Colin))
                     PowerEffects.OnHit(owner, victim.healthComponent, false, true);
         }
 

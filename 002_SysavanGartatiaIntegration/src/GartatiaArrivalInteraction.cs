@@ -40,12 +40,12 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
     internal void ShowDepartureOnAward()
     {
         // Lets a client show the departure as soon as its award arrives, ahead of the phase sync.
-        if (phase < ArrivalPhase.Departing) Present(ArrivalPhase.Departing);
+        if (phase < ArrivalPhase.Smoke) Present(ArrivalPhase.Smoke);
     }
 
     public string GetContextString(Interactor activator) => "Check on the stranger";
     public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
-    public bool ShouldShowOnScanner() => phase == ArrivalPhase.Awaiting;
+    public bool ShouldShowOnScanner() => phase == ArrivalPhase.Inactive;
     public bool ShouldProximityHighlight() => true;
     public int GetInteractablePriority(Interactor activator) => 0;
     public bool ShouldSpawnLesserInteractionRewards(Interactor activator) => false;
@@ -60,10 +60,10 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
 
     public Interactability GetInteractability(Interactor activator)
     {
-        if (phase != ArrivalPhase.Awaiting) return Interactability.Disabled;
+        if (phase != ArrivalPhase.Inactive) return Interactability.Disabled;
         var player = Player(activator); if (!player) return Interactability.Disabled;
         var status = GartatiaArrivalService.Status(player);
-        return status == UnlockKnowledge.Eligible || (Replay && status == UnlockKnowledge.Completed)
+        return status == UnlockKnowledge.Locked || (Replay && status == UnlockKnowledge.RememberedUnlocked)
             ? Interactability.Available : Interactability.Disabled;
     }
 
@@ -77,28 +77,28 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
         helper = Player(activator);
         // The reward is set only for an eligible helper. A replay by someone who has already
         // completed it plays the scene without an award.
-        rewardPending = GartatiaArrivalService.Status(helper) == UnlockKnowledge.Eligible;
+        rewardPending = GartatiaArrivalService.Status(helper) == UnlockKnowledge.Locked;
         Change(sequence.Phase);
     }
 
     void Update()
     {
-        if (!NetworkServer.active || phase == ArrivalPhase.Awaiting) return;
+        if (!NetworkServer.active || phase == ArrivalPhase.Inactive) return;
         // If the helper leaves before Departing, the scene resets so someone else can start it.
         // From Departing on, it finishes.
-        if (!helper && phase < ArrivalPhase.Departing)
+        if (!helper && phase < ArrivalPhase.Smoke)
         {
-            helper = null; rewardPending = false; sequence = new(); Change(ArrivalPhase.Awaiting); return;
+            helper = null; rewardPending = false; sequence = new(); Change(ArrivalPhase.Inactive); return;
         }
         if (!sequence.Advance(Time.time)) return;
         Change(sequence.Phase);
-        if (phase == ArrivalPhase.Departing && helper && rewardPending)
+        if (phase == ArrivalPhase.Smoke && helper && rewardPending)
         {
             // Cleared before Award so the unlock is awarded only once per encounter.
             rewardPending = false;
             GartatiaArrivalService.Award(helper, netId.Value);
         }
-        if (phase == ArrivalPhase.Complete) NetworkServer.Destroy(gameObject);
+        if (phase == ArrivalPhase.Finished) NetworkServer.Destroy(gameObject);
     }
 
     void Change(ArrivalPhase next)
@@ -111,22 +111,22 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
     {
         // Once the phase reaches Departing, earlier phases are ignored, so a late sync or an early
         // departure from ShowDepartureOnAward is never rolled back.
-        if (phase == next || (phase >= ArrivalPhase.Departing && next < phase)) return;
+        if (phase == next || (phase >= ArrivalPhase.Smoke && next < phase)) return;
         phase = next;
-        Target.enabled = phase == ArrivalPhase.Awaiting;
-        Prone.SetActive(phase == ArrivalPhase.Awaiting || phase == ArrivalPhase.Sick);
-        Standing.SetActive(phase == ArrivalPhase.Rising);
+        Target.enabled = phase == ArrivalPhase.Inactive;
+        Prone.SetActive(phase == ArrivalPhase.Inactive || phase == ArrivalPhase.Sick);
+        Standing.SetActive(phase == ArrivalPhase.Standing);
         // Batch mode has no player to hear or read the lines.
         if (Application.isBatchMode) return;
         if (phase == ArrivalPhase.Sick)
             Speak("Ugh. I think I’m going to be sick.", GartatiaArrivalFigure.Sick);
-        if (phase == ArrivalPhase.Rising)
+        if (phase == ArrivalPhase.Standing)
         {
             var facing = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
             Standing.transform.rotation = Quaternion.LookRotation(facing, Vector3.up);
             Speak("thanks bloke", GartatiaArrivalFigure.Thanks);
         }
-        if (phase == ArrivalPhase.Departing) GartatiaArrivalFigure.Puff(transform.position);
+        if (phase == ArrivalPhase.Smoke) GartatiaArrivalFigure.Puff(transform.position);
     }
 
     void Speak(string text, AudioClip clip)
@@ -198,16 +198,16 @@ public sealed class GartatiaArrivalService : MonoBehaviour
     /// </summary>
     internal static UnlockKnowledge Status(NetworkUser user)
     {
-        if (!user) return UnlockKnowledge.Blocked;
+        if (!user) return UnlockKnowledge.JustLearned;
         var local = user.localUser?.userProfile;
         if (local != null)
         {
-            if (!local.canSave || LobbyProfiles.Definitions == null) return UnlockKnowledge.Blocked;
+            if (!local.canSave || LobbyProfiles.Definitions == null) return UnlockKnowledge.JustLearned;
             return local.HasUnlockable(LobbyProfiles.Definitions.Resolve("Sysavan.Gartatia.Otherworlder"))
-                ? UnlockKnowledge.Completed : UnlockKnowledge.Eligible;
+                ? UnlockKnowledge.RememberedUnlocked : UnlockKnowledge.Locked;
         }
         return NetworkServer.active && service && service.remote.TryGetValue(user, out var value)
-            ? value : UnlockKnowledge.Blocked;
+            ? value : UnlockKnowledge.JustLearned;
     }
 
     IEnumerable<PlayerUnlockStatus> Players()
@@ -264,7 +264,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
         if (!Run.instance || !stage || spawned || !ClassicStageInfo.instance || rolled && !chosen) return;
         var scene = SceneCatalog.GetSceneDefForCurrentScene();
         if (!scene || scene.sceneType != SceneType.Stage
-            || ArrivalEligibility.Evaluate(true, Players()) != ArrivalDecision.Placed) return;
+            || ArrivalEligibility.Evaluate(true, Players()) != ArrivalDecision.Eligible) return;
         if (!rolled)
         {
             rolled = true;
@@ -286,7 +286,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
         if (!graph) return false;
         foreach (var user in NetworkUser.readOnlyInstancesList)
         {
-            if (!user || !user.isParticipating || Status(user) != UnlockKnowledge.Eligible) continue;
+            if (!user || !user.isParticipating || Status(user) != UnlockKnowledge.Locked) continue;
             var body = user.GetCurrentBody();
             if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
             var origin = body.footPosition;
@@ -340,7 +340,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
     {
         if (!NetworkServer.active || message.conn == null) return;
         var packet = message.ReadMessage<ArrivalMessage>();
-        if (packet.Knowledge != (byte)UnlockKnowledge.Eligible && packet.Knowledge != (byte)UnlockKnowledge.Completed) return;
+        if (packet.Knowledge != (byte)UnlockKnowledge.Locked && packet.Knowledge != (byte)UnlockKnowledge.RememberedUnlocked) return;
         // The user must match both the netId and the sending connection, so a client can only
         // report status for its own users.
         var user = NetworkUser.readOnlyInstancesList.FirstOrDefault(n =>
@@ -350,7 +350,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
         // Echoes the status back so the client stops resending it.
         message.conn.Send(Grant, new ArrivalMessage { User = packet.User, Knowledge = packet.Knowledge });
         // Completed means the client saved the unlock, so the award no longer needs to be retried.
-        if (packet.Knowledge == (byte)UnlockKnowledge.Completed) service.pending.Remove(user);
+        if (packet.Knowledge == (byte)UnlockKnowledge.RememberedUnlocked) service.pending.Remove(user);
     }
 
     internal static void Award(NetworkUser user, uint encounterId)
@@ -393,14 +393,14 @@ public sealed class GartatiaArrivalService : MonoBehaviour
             var target = ClientScene.FindLocalObject(new NetworkInstanceId(packet.Encounter));
             if (target) target.GetComponent<GartatiaArrivalInteraction>()?.ShowDepartureOnAward();
             // Reporting Completed makes the server drop this pending award.
-            if (Save(user)) message.conn.Send(Report, new ArrivalMessage { User = user.netId.Value, Knowledge = (byte)UnlockKnowledge.Completed });
+            if (Save(user)) message.conn.Send(Report, new ArrivalMessage { User = user.netId.Value, Knowledge = (byte)UnlockKnowledge.RememberedUnlocked });
         }
     }
 
     static bool Save(NetworkUser user)
     {
         // A false result leaves the award pending for another attempt.
-        if (Status(user) == UnlockKnowledge.Blocked) return false;
+        if (Status(user) == UnlockKnowledge.JustLearned) return false;
         try
         {
             var store = new NativeProfileUnlockStore(user.localUser.userProfile, LobbyProfiles.Definitions,
@@ -408,7 +408,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
             var result = ProfileUnlocks.GrantOtherworlder(store);
             user.SendServerUnlockables();
             // The unlock message is shown only when the grant reports Completed.
-            if (result == UnlockGrantResult.Completed)
+            if (result == UnlockGrantResult.Added)
                 Chat.AddMessage("<color=#eccb80>Survivor unlocked: Gartatia Asano (Otherworlder)</color>");
             return true;
         }
@@ -430,7 +430,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
         var user = local.currentNetworkUser;
         var body = local.cachedBody;
         if (!body || !body.healthComponent || !body.healthComponent.alive || !user
-            || Status(user) == UnlockKnowledge.Blocked) return;
+            || Status(user) == UnlockKnowledge.JustLearned) return;
         var facing = Vector3.ProjectOnPlane(body.inputBank ? body.inputBank.aimDirection : body.transform.forward, Vector3.up).normalized;
         if (facing.sqrMagnitude < 0.1f) facing = Vector3.forward;
         var side = Vector3.Cross(Vector3.up, facing);

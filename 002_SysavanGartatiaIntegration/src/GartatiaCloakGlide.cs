@@ -30,15 +30,15 @@ namespace Sysavan.Gartatia.Integration
         /// </summary>
         internal static bool Unlocked(CharacterBody b, out Rank rank)
         {
-            rank = Rank.None;
+            rank = Rank.Unranked;
             var runtime = GartatiaProgressionRuntime.Instance;
             if (!runtime || !b || !b.master || !GartatiaProgressionRuntime.IsGartatia(b)) { return false; }
             EssenceSnapshot progress = null;
             GartatiaProgressionRuntime.PlayerState state;
             if (NetworkServer.active && runtime.Players.TryGetValue(b.master.netId.Value, out state)) { progress = state.Progress.Snapshot(); }
             else { ProgressionPacket packet; if (runtime.Views.TryGetValue(b.master.netId.Value, out packet) && Run.instance && packet.RunNetwork == Run.instance.netId.Value) { progress = packet.Snapshot(); } }
-            if (progress == null || !progress.Has(AbilityId.Blink)) { return false; }
-            rank = progress.Tier(Essence.Sharp) ?? Rank.None;
+            if (progress == null || !progress.Has(AbilityId.CloakOfNight)) { return false; }
+            rank = progress.Tier(Essence.Dark) ?? Rank.Unranked;
             return true;
         }
         private static bool CanControlFall(CharacterBody b, EntityStateMachine[] states)

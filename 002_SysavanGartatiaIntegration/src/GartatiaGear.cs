@@ -99,7 +99,7 @@ namespace Sysavan.Gartatia.Integration
 
         internal static void Uninstall()
         {
-            if (hooks != null) { hooks.UnpatchSelf(); }
+            if (hooks != null) { hooks.UnpatchAll(hooks.Id); }
             hooks = null;
         }
 
@@ -116,16 +116,16 @@ namespace Sysavan.Gartatia.Integration
                 if (current != b) { returnsAt = 0f; }
                 current = b; revision = p.Progress.Revision;
                 EssenceSnapshot s = p.Progress.Snapshot();
-                Rank f = s.Tier(Essence.Sharp) ?? Rank.None, g = s.CompleteRank ?? Rank.None;
+                Rank f = s.Tier(Essence.Dark) ?? Rank.Unranked, g = s.CompleteRank ?? Rank.Unranked;
                 int rank = (int)g;
                 // Gives Sharp tier + 1 hands stacks, clamped to 0..8, only with Nova: tier 2 gives
                 // 3 extra strikes.
-                Set(b, Hands, s.Has(AbilityId.Nova) ? Math.Min(8, Math.Max(0, (int)f + 1)) : 0);
+                Set(b, Hands, s.Has(AbilityId.HandOfTheReaper) ? Math.Min(8, Math.Max(0, (int)f + 1)) : 0);
                 Set(b, Sword, Math.Max(0, rank - 1 + 1));
                 Set(b, Diamond, rank >= 4 ? 1 : 0);
-                Set(b, CloakForm, GartatiaProgressionRuntime.IsGartatia(b) && s.Has(AbilityId.Blink) ? 1 : 0);
-                DoomPower cost = default(DoomPower); Set(b, DoomBlade, GartatiaProgressionRuntime.IsGartatia(b) && DoomRules.TryAbility(s, AbilityId.Rend, ref cost) ? 1 : 0);
-                Set(b, Wings, (int)f >= 3 && s.Has(AbilityId.Blink) ? 1 : 0);
+                Set(b, CloakForm, GartatiaProgressionRuntime.IsGartatia(b) && s.Has(AbilityId.CloakOfNight) ? 1 : 0);
+                DoomPower cost = default(DoomPower); Set(b, DoomBlade, GartatiaProgressionRuntime.IsGartatia(b) && DoomRules.TryAbility(s, AbilityId.BladeOfDoom, out cost) ? 1 : 0);
+                Set(b, Wings, (int)f >= 3 && s.Has(AbilityId.CloakOfNight) ? 1 : 0);
                 // highest only rises, so each new best complete rank grants one revival charge.
                 // Charges do not stack.
                 if (rank > highest) { highest = rank; Charge = true; p.Notice = "Star Phoenix · one revival ready"; }

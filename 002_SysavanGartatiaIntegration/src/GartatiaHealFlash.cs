@@ -92,6 +92,6 @@ internal static class GartatiaHealFlash{
     internal static float AmountFor(float native,RoR2.CharacterModel model)=>
         ShieldedGartatia(model)?0f:native;
 
-    internal static void Uninstall(){hooks?.UnpatchSelf();hooks=null;}
+    internal static void Uninstall(){hooks?.UnpatchAll(hooks.Id);hooks=null;}
 }
 }

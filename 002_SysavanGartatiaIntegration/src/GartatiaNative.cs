@@ -29,9 +29,9 @@ public sealed class AwakenedReaperSkill:SkillDef{
         // The server reads player state directly. Clients use the replicated view, and only when
         // its run id matches the current run, so a view from an earlier run is ignored.
         if(NetworkServer.active&&runtime.Players.TryGetValue(network,out var state))
-            return state.Progress.Snapshot().Has(AbilityId.Awakened);
+            return state.Progress.Snapshot().Has(AbilityId.HandOfTheReaper);
         return runtime.Views.TryGetValue(network,out var view)&&
-            view.RunNetwork==Run.instance.netId.Value&&view.Snapshot().Has(AbilityId.Awakened);
+            view.RunNetwork==Run.instance.netId.Value&&view.Snapshot().Has(AbilityId.HandOfTheReaper);
     }
 }
 public sealed class GartatiaInterfaceTarget:MonoBehaviour,IPointerEnterHandler,IPointerClickHandler{

@@ -48,13 +48,13 @@ internal sealed class GartatiaOutlines : IDisposable
         nextScan = Time.unscaledTime + 0.4f;
         wanted.Clear();
 
-        if (state.Has(AbilityId.Spade))
+        if (state.Has(AbilityId.MidnightEyes))
         {
             // With tier value t, the radius is 15 + 5 * min(5, 1 + t): t = 0 gives 20, t ≥ 4 gives
             // 40.
             float radius = 15 + 5 * System.Math.Min(
                 5,
-                1 + (int)(state.Tier(Essence.Ability) ?? Rank.None));
+                1 + (int)(state.Tier(Essence.Dark) ?? Rank.Unranked));
             var interactor = viewer.GetComponent<RoR2.Interactor>();
             int count = Physics.OverlapSphereNonAlloc(viewer.corePosition, radius, nearby, ~0,
                 QueryTriggerInteraction.Collide);

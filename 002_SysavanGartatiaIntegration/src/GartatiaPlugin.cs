@@ -111,7 +111,7 @@ primary.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.WayOfTheReaper);
         var shadow=Skill("PATH_OF_SHADOWS",typeof(PathOfShadowsState),true);shadow.baseRechargeInterval=5f;shadow.stockToConsume=1;shadow.mustKeyPress=true;shadow.interruptPriority=InterruptPriority.Skill;
         shadow.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.PathOfShadows);
 var bonds=Skill("INTERFACE",typeof(Idle),false);bonds.baseMaxStock=1;bonds.mustKeyPress=true;        bonds.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.Interface);
-var special=Skill("HAND_OF_REAPER",typeof(HandOfReaperState),true);special.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.HandOfReaper);special.baseRechargeInterval=4;special.stockToConsume=1;special.mustKeyPress=true;special.interruptPriority=InterruptPriority.Skill;
+var special=Skill("HAND_OF_REAPER",typeof(HandOfReaperState),true);special.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.HandOfTheReaper);special.baseRechargeInterval=4;special.stockToConsume=1;special.mustKeyPress=true;special.interruptPriority=InterruptPriority.Skill;
 var locatorSkills=go.GetComponent<SkillLocator>();locatorSkills.passiveSkill.enabled=true;locatorSkills.passiveSkill.skillNameToken="SYSAVAN_GARTATIA_PARTY";locatorSkills.passiveSkill.skillDescriptionToken="SYSAVAN_GARTATIA_PARTY_DESC";        locatorSkills.passiveSkill.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.PartySystem);
 // Slot order is primary, secondary, utility, special, so the secondary slot gets Hand of the
 // Reaper, utility gets Path of Shadows and special gets Interface. The family is written into a

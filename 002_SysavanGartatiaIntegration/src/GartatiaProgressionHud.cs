@@ -242,7 +242,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         {
             // A chant object is created only when a ritual starts. If the localized text does not
             // parse, the familiar is skipped every frame until a ritual finds valid text.
-            if (mode != FamiliarMode.Ritualizing) return;
+            if (mode != FamiliarMode.Ritual) return;
             string source = RoR2.Language.GetString("SYSAVAN_GARTATIA_CHANT_" + kind.ToString().ToUpperInvariant());
             chants[index] = SummonChant.FromText(source);
             if (chants[index] == null) return;
@@ -257,7 +257,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         if (!text.gameObject.activeSelf) text.gameObject.SetActive(true);
         // Once the ritual ends, seconds is -1 and the header reads "<kind> summoned" with no
         // countdown.
-        int seconds = mode == FamiliarMode.Ritualizing ? remaining : -1;
+        int seconds = mode == FamiliarMode.Ritual ? remaining : -1;
         // The label string is rebuilt only when the line or the second changes, which avoids
         // allocating a new string every frame.
         if (chantLines[index] != line || chantSeconds[index] != seconds)
@@ -339,11 +339,11 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             // Gordon by Doom.
             if (group < 3) service.Request(master, choices[group][chosen.Value]);
             else if (group == 3) service.RequestFamiliar(master, FamiliarKind.Shade,
-                SelectorCatalog.CommandAt(SelectorGroup.Shade, state.Tier(Essence.Mysticism), chosen.Value));
+                SelectorCatalog.CommandAt(SelectorGroup.Shade, state.Tier(Essence.Dark), chosen.Value));
             else if (group == 5) service.RequestFamiliar(master, FamiliarKind.Gordon,
                 SelectorCatalog.CommandAt(SelectorGroup.Gordon, state.Tier(Essence.Doom), chosen.Value));
             else if (group == 4) service.RequestFamiliar(master, FamiliarKind.Colin,
-                SelectorCatalog.CommandAt(SelectorGroup.Colin, state.Tier(Essence.Corruption), chosen.Value));
+                SelectorCatalog.CommandAt(SelectorGroup.Colin, state.Tier(Essence.Blood), chosen.Value));
         }
         else if (!Input.GetKey(keys[group].Value)) Cancel();
     }
@@ -351,13 +351,13 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
     private int Count(int group, EssenceSnapshot state)
     {
         return group < 3 ? choices[group].Count
-            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(Essence.Corruption));
+            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(Essence.Blood));
     }
 
     private string ChoiceLabel(int group, int index, EssenceSnapshot state)
     {
         if (group < 3) return AbilityCatalog.Get(choices[group][index]).Name;
-        Rank? corruption = state.Tier(Essence.Corruption);
+        Rank? corruption = state.Tier(Essence.Blood);
         FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)group, corruption, index);
         if (group == 4 && command == FamiliarCommand.Summon && corruption.HasValue)
             return $"Summon · ${FamiliarBond.Price(corruption.Value)}";
@@ -366,12 +366,12 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
 
     private static string ColinDetail(ProgressionPacket packet) => !ColinContent.Ready ? "Unavailable" : packet.ColinMode switch
     {
-        FamiliarMode.Ritualizing => packet.ColinSecondsLeft + "s ritual",
-        FamiliarMode.Swarming => "Swarm · " + packet.ColinDeployed + "/" + packet.ColinRemaining + " out",
-        FamiliarMode.Tanking => packet.ColinDeployed == 0 ? "Tank · forming" : "Tank · guarding Gartatia",
-        FamiliarMode.Beasting => packet.ColinDeployed == 0 ? "Beast · forming" : "Beast · " + packet.ColinRemaining + " biomass",
-        FamiliarMode.Cloning => packet.ColinDeployed == 0 ? "Clone · forming" : "Clone · " + packet.ColinRemaining + " biomass",
-        FamiliarMode.Dormant => "Internal · " + packet.ColinRemaining + " biomass",
+        FamiliarMode.Ritual => packet.ColinSecondsLeft + "s ritual",
+        FamiliarMode.Swarm => "Swarm · " + packet.ColinDeployed + "/" + packet.ColinRemaining + " out",
+        FamiliarMode.WormThatWalks => packet.ColinDeployed == 0 ? "Tank · forming" : "Tank · guarding Gartatia",
+        FamiliarMode.ApocalypseBeast => packet.ColinDeployed == 0 ? "Beast · forming" : "Beast · " + packet.ColinRemaining + " biomass",
+        FamiliarMode.BloodClone => packet.ColinDeployed == 0 ? "Clone · forming" : "Clone · " + packet.ColinRemaining + " biomass",
+        FamiliarMode.Internal => "Internal · " + packet.ColinRemaining + " biomass",
         _ => packet.ColinMode.ToString()
     };
 
@@ -389,7 +389,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         string code = key.ToString().Replace("Alpha", "");
         // This maps each slot to the essence whose rank it shows: slots 0 and 4 use Corruption, 1
         // uses Artificing, 3 uses Mysticism, and 2 and 5 use Doom.
-        Essence driver = i switch { 0 or 4 => Essence.Corruption, 3 => Essence.Mysticism, 1 => Essence.Artificing, _ => Essence.Doom };
+        Essence driver = i switch { 0 or 4 => Essence.Blood, 3 => Essence.Dark, 1 => Essence.Sin, _ => Essence.Doom };
         Rank? rank = state.Tier(driver);
         bool expandedSlot = active == i && selectors[i].Open;
         box.Root.GetComponent<Image>().color = expandedSlot
@@ -416,7 +416,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             box.Name.text = AbilityCatalog.Get(ability).Name;
             box.Icon.sprite = GartatiaAbilityIcons.Ability(ability);
             box.Icon.color = Color.white;
-            bool mysticValue = ability is AbilityId.MysticApplication or AbilityId.MysticArtillery or AbilityId.MysticBinding || SinEffects.IsActive(ability) || DoomEffects.IsActive(ability);
+            bool mysticValue = ability is AbilityId.BloodHarvest or AbilityId.Haemorrhage or AbilityId.FeastOfBlood || SinEffects.IsActive(ability) || DoomEffects.IsActive(ability);
             box.Detail.text = (SinEffects.IsActive(ability) || DoomEffects.IsActive(ability)) && !SinEffects.Ready
                 ? "Unavailable"
                 : mysticValue ? cooldown > 0f ? Mathf.CeilToInt(cooldown) + "s" : rank.HasValue ? BossRanks.Name(rank.Value) : "Locked"
@@ -425,21 +425,21 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         }
 
         string title = i == 4 ? "Colin" : i == 3 ? "Shade" : "Gordon";
-        AbilityId mystic = i == 4 ? AbilityId.MysticColin : i == 3 ? AbilityId.MysticShade : AbilityId.MysticGordon;
+        AbilityId mystic = i == 4 ? AbilityId.Colin : i == 3 ? AbilityId.Shade : AbilityId.Gordon;
         box.Key.text = code + " " + title;
         box.Name.text = ChoiceLabel(i, selectors[i].Selected, state);
         box.Detail.text = state.Has(mystic)
-            ? i == 5 ? packet.GordonMode == FamiliarMode.Ritualizing
+            ? i == 5 ? packet.GordonMode == FamiliarMode.Ritual
                 ? Mathf.CeilToInt(20f - packet.GordonElapsed) + "s ritual"
                 : packet.GordonMode + " · " + packet.GordonRemaining
-            : i == 3 ? packet.ShadeMode == FamiliarMode.Ritualizing
+            : i == 3 ? packet.ShadeMode == FamiliarMode.Ritual
                 ? Mathf.CeilToInt(20f - packet.RitualElapsed) + "s ritual"
                 : packet.ShadeMode + " · " + packet.ShadeRemaining
                 : ColinDetail(packet) : "Locked";
         // Gordon cannot be summoned without its master prefab, so this overrides the mode text
         // built above.
         if (i == 5 && state.Has(mystic) && GordonContent.MasterPrefab == null) box.Detail.text = "Unavailable";
-        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)i, state.Tier(Essence.Corruption), selectors[i].Selected);
+        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)i, state.Tier(Essence.Blood), selectors[i].Selected);
         box.Icon.sprite = GartatiaAbilityIcons.Familiar(mystic, command);
         box.Icon.color = Color.white;
     }

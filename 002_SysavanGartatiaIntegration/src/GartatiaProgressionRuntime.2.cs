@@ -87,7 +87,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         foreach (PlayerState player in Players.Values)
         {
             player.Contracts.Clear();
-            if (NetworkServer.active) { player.Shade.Despawn(dropFlowers: false); player.Colin.Dispose(); GordonOrbit.Clear(player); player.Gordon.Despawn(dropFlowers: false); }
+            if (NetworkServer.active) { player.Shade.Despawn(rememberHealth: false); player.Colin.Dispose(); GordonOrbit.Clear(player); player.Gordon.Despawn(rememberHealth: false); }
         }
         EffectFailure.Reset(); Guardian.Reset(); ResetExpansion(); ContractEvents.Reset();
         Players.Clear(); Views.Clear(); bossDeaths.Clear(); bossMasters.Clear(); deaths.Clear(); corpses.Clear();
@@ -257,11 +257,11 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (killer != null && victim.teamComponent && TeamMask.GetEnemyTeams(TeamIndex.Player).HasTeam(victim.teamComponent.teamIndex))
         {
             if (killer.Colin.Contains(report.attackerBody)) killer.Colin.Feed();
-            List<MissionAction> actions = [MissionAction.KillAny, MissionAction.KillBelow35];
-            if (victim.isElite) actions.Add(MissionAction.KillElite);
-            if (reward) actions.Add(MissionAction.KillBoss);
-            if (report.attackerBody && report.attackerBody.characterMotor && !report.attackerBody.characterMotor.isGrounded) actions.Add(MissionAction.AerialKill);
-            if (report.damageInfo != null && ((int)report.damageInfo.dotIndex != -1 || ((uint)report.damageInfo.damageType.damageType & 0x4000000u) != 0)) actions.Add(MissionAction.VoidKill);
+            List<MissionAction> actions = [MissionAction.Kill, MissionAction.FlawlessKill];
+            if (victim.isElite) actions.Add(MissionAction.EliteKill);
+            if (reward) actions.Add(MissionAction.BossKill);
+            if (report.attackerBody && report.attackerBody.characterMotor && !report.attackerBody.characterMotor.isGrounded) actions.Add(MissionAction.AirKill);
+            if (report.damageInfo != null && ((int)report.damageInfo.dotIndex != -1 || ((uint)report.damageInfo.damageType.damageType & 0x4000000u) != 0)) actions.Add(MissionAction.AfflictionKill);
             RecordMany(killer, actions.ToArray(), deathId);
         }
     }
@@ -302,8 +302,8 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (player == null) return;
         PurchaseInteraction purchase = context.purchaseInteraction;
         ContractEvents.Protect(() => player.Contracts.Purchased(player, context, results), "OnPurchase");
-        if (purchase.isShrine) Record(player, MissionAction.OpenShrine, eventSerial++);
-        else if (purchase.GetComponent<ChestBehavior>()) Record(player, MissionAction.OpenChest, eventSerial++);
+        if (purchase.isShrine) Record(player, MissionAction.Shrine, eventSerial++);
+        else if (purchase.GetComponent<ChestBehavior>()) Record(player, MissionAction.Chest, eventSerial++);
     }
     internal void RecordTravel(PlayerState owner, int meters)
     {
@@ -313,6 +313,34 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         Rewards(owner, rewards); NotifyProgress(owner, before);
     }
     internal void RecordContract(PlayerState p, MissionAction action) => Record(p, action, eventSerial++);
+    private void Record(PlayerState p, MissionAction action, ulong id) => RecordMany(p, [action], id);
+    /// <summary>
+    /// A damage instance counts once per victim. Any hit by a quest owner or its familiar is a Hit
+    /// for party boards; Gartatia's own sword or plunge landing is also a melee hit, and it starts
+    /// the on-hit powers.
+    /// </summary>
+    private void OnDamage(DamageReport report)
+    {
+        if (!NetworkServer.active || !Run.instance || report?.damageInfo == null || !report.victim || !report.victimBody) return;
+        if (!ReferenceEquals(activeRun, Run.instance)) ResetRun(Run.instance);
+        if (contactTime != Time.time) { contactTime = Time.time; contacts.Clear(); }
+        if (!contacts.Add((report.damageInfo, report.victim))) return;
+        if (report.damageDealt > 0) DirectQuestOwner(report.victimBody)?.Board.Damaged();
+        SinEffects.OnDamage(report, Players.Values);
+        foreach (PlayerState state in Players.Values) if (state.Colin.Contains(report.attackerBody)) state.Colin.Hit(state, report);
+        CharacterBody attacker = report.attackerBody; DamageInfo info = report.damageInfo;
+        PlayerState owner = QuestOwner(attacker);
+        if (owner == null || !Hostile(attacker, report.victimBody)) return;
+        bool air = attacker.characterMotor && !attacker.characterMotor.isGrounded;
+        var weapon = EntityStateMachine.FindByCustomName(attacker.gameObject, "Weapon"); var locomotion = EntityStateMachine.FindByCustomName(attacker.gameObject, "Body");
+        bool melee = ReferenceEquals(owner.Master, attacker.master) && info.inflictor == attacker.gameObject && info.procCoefficient > 0
+            && DoomRules.DirectHit(true, !info.rejected, (int)info.dotIndex != -1 || (info.damageType.damageType & DamageType.DoT) != 0, SinEffects.IsGenerated(info))
+            && (weapon && weapon.state is TakaMeleeState || locomotion && locomotion.state is DoomPlungeLandState);
+        List<MissionAction> actions = [air ? MissionAction.AirHit : MissionAction.Hit];
+        if (melee) actions.Add(air ? MissionAction.AirMeleeHit : MissionAction.MeleeHit);
+        RecordMany(owner, actions.ToArray(), eventSerial++);
+        if (melee && Players.ContainsValue(owner)) PowerEffects.OnHit(owner, report.victim, false, melee: true);
+    }
     private void RecordMany(PlayerState p, MissionAction[] actions, ulong id)
     {
         var before = p.Progress.Snapshot();
@@ -431,9 +459,9 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         // The familiar commands below each need the other two familiars to be non-dormant. Ability
         // 0 targets Shade, 2 targets Gordon and 1 targets Colin.
         if (request.Kind == 9) GuardianWard.Transfer(p);
-        else if (request.Kind == 1 && request.Ability == 0 && p.Gordon.Bond.Mode != FamiliarMode.Dormant && p.Colin.Bond.Mode != FamiliarMode.Dormant && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Shade.Command(p, (FamiliarCommand)request.Command);
-        else if (request.Kind == 1 && request.Ability == 2 && p.Shade.Bond.Mode != FamiliarMode.Dormant && p.Colin.Bond.Mode != FamiliarMode.Dormant && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Gordon.Command(p, (FamiliarCommand)request.Command);
-        else if (request.Kind == 1 && request.Ability == 1 && Enum.IsDefined(typeof(FamiliarCommand), request.Command) && p.Shade.Bond.Mode != FamiliarMode.Dormant && p.Gordon.Bond.Mode != FamiliarMode.Dormant) p.Colin.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 0 && p.Gordon.Bond.Mode != FamiliarMode.Internal && p.Colin.Bond.Mode != FamiliarMode.Internal && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Shade.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 2 && p.Shade.Bond.Mode != FamiliarMode.Internal && p.Colin.Bond.Mode != FamiliarMode.Internal && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Gordon.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 1 && Enum.IsDefined(typeof(FamiliarCommand), request.Command) && p.Shade.Bond.Mode != FamiliarMode.Internal && p.Gordon.Bond.Mode != FamiliarMode.Internal) p.Colin.Command(p, (FamiliarCommand)request.Command);
         else if (request.Kind == 2) { if (p.Shade.Teleport(p, request.Target)) p.Contracts.Teleported(p, request.Target); else p.Notice = "Path of Shadows: select a clear, living Shade waypoint"; }
         else if (request.Kind == 3 && Players.TryGetValue(request.ContractOwner, out var owner)) owner.Contracts.Accept(p.Master, request.Target);
         // The publish runs after any request that passed the throttle, even one that was rejected.
@@ -569,7 +597,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
             if (client.handlers.TryGetValue(SnapshotMessage, out var clientHandler) && clientHandler == (NetworkMessageDelegate)ReceiveSnapshot) client.UnregisterHandler(SnapshotMessage);
         // This is the same teardown as ResetRun, so no familiars or contracts outlive the
         // component.
-        foreach (PlayerState player in Players.Values) { player.Contracts.Clear(); if (NetworkServer.active) { player.Shade.Despawn(dropFlowers: false); player.Colin.Dispose(); GordonOrbit.Clear(player); player.Gordon.Despawn(dropFlowers: false); } }
+        foreach (PlayerState player in Players.Values) { player.Contracts.Clear(); if (NetworkServer.active) { player.Shade.Despawn(rememberHealth: false); player.Colin.Dispose(); GordonOrbit.Clear(player); player.Gordon.Despawn(rememberHealth: false); } }
         EffectFailure.Reset(); Guardian.Reset(); ResetExpansion(); LobbyProfiles.Dispose(); ContractEvents.Dispose();
         Players.Clear(); Views.Clear(); if (ReferenceEquals(Instance, this)) Instance = null;
     }

@@ -72,7 +72,7 @@ partial class GartatiaProgressionRuntime
         // Kind 5 accepts and 6 declines, and either needs the ticket that was issued. Accepting
         // also needs both bodies alive and a non-Gartatia actor. The member's board seed is
         // unchecked, so the multiply may overflow.
-        if (r.Kind is 5 or 6) { if (!invited.TryGetValue(actorId, out uint ticket) || ticket != r.Target) return; if (r.Kind == 5 && (!ContractEvents.Live(actor.GetBody()) || !ContractEvents.Live(owner.Master.GetBody())) || IsGartatia(actor.GetBody()) || !roster.Reply(actorId, r.ContractOwner, r.Kind == 5)) return; invited.Remove(actorId); if (r.Kind == 5) { var progress = new EssenceProgression(runId, new(true), Essence.None); var member = new PlayerState { Master = actor, Progress = progress, Board = new(progress, unchecked((int)actorId * 397 ^ runId.GetHashCode()), true) }; Members[actorId] = member; member.Board.SetStage(Run.instance.stageClearCount); Publish(member); } }
+        if (r.Kind is 5 or 6) { if (!invited.TryGetValue(actorId, out uint ticket) || ticket != r.Target) return; if (r.Kind == 5 && (!ContractEvents.Live(actor.GetBody()) || !ContractEvents.Live(owner.Master.GetBody())) || IsGartatia(actor.GetBody()) || !roster.Reply(actorId, r.ContractOwner, r.Kind == 5)) return; invited.Remove(actorId); if (r.Kind == 5) { var progress = new EssenceProgression(runId, new(true, Essence.None), Essence.None); var member = new PlayerState { Master = actor, Progress = progress, Board = new(progress, unchecked((int)actorId * 397 ^ runId.GetHashCode()), true) }; Members[actorId] = member; member.Board.SetStage(Run.instance.stageClearCount); Publish(member); } }
         else
         {
             // Only the owning Gartatia player, outside Phoenix, may invite, remove members or start
@@ -83,10 +83,10 @@ partial class GartatiaProgressionRuntime
             else if (r.Kind == 8 && r.Ability < 5 && ContractEvents.Live(actor.GetBody()))
             {
                 var trial = (TrialKind)r.Ability;
-                if (trial == TrialKind.Execution && !owner.Progress.Snapshot().Has(AbilityId.Verdict)) { owner.Notice = "Awaken Verdict before activating execution mastery."; return; }
+                if (trial == TrialKind.Verdict && !owner.Progress.Snapshot().Has(AbilityId.Verdict)) { owner.Notice = "Awaken Verdict before activating execution mastery."; return; }
                 if (!owner.Milestones.Start(trial, r.Command == 1)) return;
                 // Only elite trials build an arena, and any existing arena is disposed first.
-                if (trial is TrialKind.Elite or TrialKind.EliteEndurance) { owner.Arena?.Dispose(); owner.Arena = new(owner, trial); owner.Arena.Begin(); }
+                if (trial is TrialKind.Waves or TrialKind.Endurance) { owner.Arena?.Dispose(); owner.Arena = new(owner, trial); owner.Arena.Begin(); }
             }
         }
         Publish(owner);
@@ -94,7 +94,7 @@ partial class GartatiaProgressionRuntime
     internal void ActualHealth(HealthComponent health)
     {
         if (!NetworkServer.active || !health || !health.body || !health.body.master) return; var master = health.body.master;
-        if (ReferenceEquals(master.GetBody(), health.body) && Players.TryGetValue(master.netId.Value, out var player) && player.Milestones.Active is TrialKind.EliteEndurance)
+        if (ReferenceEquals(master.GetBody(), health.body) && Players.TryGetValue(master.netId.Value, out var player) && player.Milestones.Active is TrialKind.Endurance)
         {
             // Active becoming null after the health check is treated as an Endurance failure.
             player.Milestones.CheckHealth(health.health, health.fullHealth); if (player.Milestones.Active is null) player.Arena?.Fail("Elite Endurance failed: health fell below 50%.");
@@ -105,7 +105,7 @@ partial class GartatiaProgressionRuntime
         // Zero, negative and non-finite amounts are ignored.
         if (!NetworkServer.active || !float.IsFinite(amount) || !(amount > 0) || !health || !ContractEvents.Live(health.body)) return;
         var player = MasterOwner(health.body.master); if (player == null || !ReferenceEquals(player.Master.GetBody(), health.body)) return;
-        if (!player.Board.IsParty) Advance(player, TrialKind.Recovery, amount);
+        if (!player.Board.IsParty) Advance(player, TrialKind.Healing, amount);
         // Healing is passed as a fraction of full health. 50 healed on 200 gives 0.25. The Max(1)
         // keeps a zero full health from dividing by zero.
         if (!ContractEvents.Faulted) try { player.Contracts.Healed(player, amount / Mathf.Max(1, health.fullHealth)); } catch (Exception exception) when (EffectFailure.Recoverable(exception)) { EffectFailure.Reject("healing quest observation", exception); }
@@ -114,14 +114,14 @@ partial class GartatiaProgressionRuntime
     {
         if (amount <= 0 || !NetworkServer.active || !source || !source.master || !Players.TryGetValue(source.master.netId.Value, out var player)) return;
         if (player.Gear.Amulet && ReferenceEquals(player.Master.GetBody(), source)) GuardianWard.For(source).Earn(amount);
-        Advance(player, TrialKind.Untouchable, amount);
+        Advance(player, TrialKind.Afflictions, amount);
     }
     internal void Advance(PlayerState p, TrialKind trial, double amount)
     {
         if (!NetworkServer.active || p.Milestones is null || !p.Milestones.Advance(trial, amount, p.Progress)) return;
         // This is the Execution notice. Other trials overwrite it below.
         p.Notice = "Verdict mastery completed";
-        if (trial != TrialKind.Execution)
+        if (trial != TrialKind.Verdict)
         {
             var order = p.Milestones.Order;
             Essence completed = order.Tiers.First(e => MilestoneRun.Trial(e) == trial), next = order.Next(completed);

@@ -66,7 +66,7 @@ internal sealed class ProgressionPacket : MessageBase {
     /// The default order lists the four essences once each, which ReadExtra requires of received
     /// data.
     /// </summary>
-    internal byte[] Order = new[] { (byte)Essence.Chest, (byte)Essence.Shrine, (byte)Essence.Teleporter, (byte)Essence.Boss };
+    internal byte[] Order = new[] { (byte)Essence.Dark, (byte)Essence.Blood, (byte)Essence.Sin, (byte)Essence.Doom };
     internal uint[] Invitations = Array.Empty<uint>(), Membership = Array.Empty<uint>();
     internal uint[] InvitationTickets = Array.Empty<uint>();
     internal float ChantReceivedAt;
@@ -142,23 +142,23 @@ internal sealed class ProgressionPacket : MessageBase {
             throw new FormatException("Contract marker");
         if(Master==0||RunNetwork==0||Serial==0||Run.Length!=32||Notice.Length>512) throw new FormatException("Snapshot header");
         // With no shrine rank the tier is -1, so every tier-gated Colin mode fails below.
-        var tier=Snapshot().Tier(Essence.Shrine)??(Rank)(-1);
-        if(!System.Enum.IsDefined(typeof(FamiliarMode),ColinMode)||ColinMode==FamiliarMode.Awaiting
+        var tier=Snapshot().Tier(Essence.Blood)??(Rank)(-1);
+        if(!System.Enum.IsDefined(typeof(FamiliarMode),ColinMode)||ColinMode==FamiliarMode.Manifested
             ||ColinRemaining<0||ColinRemaining>FamiliarBond.ColinCapacity(tier)||ColinDeployed<0
             ||ColinDeployed>ColinRemaining
-            ||(ColinMode==FamiliarMode.FrozenPyreDuo&&(int)tier<2)
-            ||(ColinMode==FamiliarMode.ResonantPatrol&&(int)tier<1)
-            ||(ColinMode==FamiliarMode.TripleAnchor&&(int)tier<3)
-            ||((FamiliarBond.IsColinMerged(ColinMode)?ColinDeployed>1:ColinMode!=FamiliarMode.Bellkeeper&&ColinDeployed!=0)
+            ||(ColinMode==FamiliarMode.BloodClone&&(int)tier<2)
+            ||(ColinMode==FamiliarMode.WormThatWalks&&(int)tier<1)
+            ||(ColinMode==FamiliarMode.ApocalypseBeast&&(int)tier<3)
+            ||((FamiliarBond.IsColinMerged(ColinMode)?ColinDeployed>1:ColinMode!=FamiliarMode.Swarm&&ColinDeployed!=0)
             ||!float.IsFinite(ColinElapsed)||ColinElapsed<0f||ColinElapsed>20
             ||!ReaperAnchor.Finite(ColinOrigin)))throw new FormatException("Colin snapshot");
         if(Blessings<0) throw new FormatException("Guardian snapshot");
         if(!System.Enum.IsDefined(typeof(FamiliarMode),GordonMode)||FamiliarBond.IsColinMerged(GordonMode)
-            ||GordonRemaining<0||GordonRemaining>42||GordonRank<-2||GordonRank>(int)Rank.Zenith
+            ||GordonRemaining<0||GordonRemaining>42||GordonRank<-2||GordonRank>(int)Rank.AstralNexus
             ||!ReaperAnchor.Finite(GordonOrigin)
             ||!float.IsFinite(GordonElapsed)||GordonElapsed<0f||GordonElapsed>20)throw new FormatException("Gordon snapshot");
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ShadeMode)||FamiliarBond.IsColinMerged(ShadeMode)
-            ||ShadeRemaining<0||ShadeRemaining>42||ShadeRank<-2||ShadeRank>(int)Rank.Zenith
+            ||ShadeRemaining<0||ShadeRemaining>42||ShadeRank<-2||ShadeRank>(int)Rank.AstralNexus
             ||!ReaperAnchor.Finite(RitualOrigin)||float.IsNaN(RitualElapsed)||RitualElapsed<0f
             ||RitualElapsed>20||ShadeActors.Length>4||ShadeActors.Any(id=>id==0)
             ||ShadeActors.Distinct().Count()!=ShadeActors.Length)throw new FormatException("Familiar snapshot");
@@ -233,7 +233,7 @@ internal sealed class ProgressionPacket : MessageBase {
     }
     void ReadExtra(NetworkReader r)
     { Ranking=r.ReadBoolean();Leader=r.ReadUInt32();Amount=r.ReadInt32();Reserve=r.ReadInt32();Permanent=r.ReadByte();
-        for(var i=0;i<5;i++){Status[i]=r.ReadByte();if(Status[i]>(byte)StoneState.Done) throw new FormatException("Trial status");}
+        for(var i=0;i<5;i++){Status[i]=r.ReadByte();if(Status[i]>(byte)TrialStatus.Completed) throw new FormatException("Trial status");}
         for(var i=0;i<4;i++)Order[i]=r.ReadByte();
         // Order must be a permutation of the four progression essences. Permanent must not exceed
         // 15.

@@ -24,16 +24,16 @@ namespace Sysavan.Gartatia.Integration {
         internal static void UpdateOwner(GartatiaProgressionRuntime.PlayerState owner, GordonWorld world) {
             DoomPower power = default;
             if (!NetworkServer.active || !DoomEffects.Ready || !owner.Master ||
-                    !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.Orbs, ref power)) {
+                    !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.Gordon, out power)) {
                 Clear(owner); return;
             }
             CharacterBody source = owner.Master.GetBody();
             if (!source || !source.healthComponent || !source.healthComponent.alive ||
                     !world.Bond.Usable(power.Rank) ||
-                    (world.Bond.Mode != FamiliarMode.Self && world.Bond.Mode != FamiliarMode.Line)) {
+                    (world.Bond.Mode != FamiliarMode.Internal && world.Bond.Mode != FamiliarMode.Manifested)) {
                 Clear(owner); return;
             }
-            bool self = world.Bond.Mode == FamiliarMode.Self;
+            bool self = world.Bond.Mode == FamiliarMode.Internal;
             // In Line mode the orbs circle the first actor that has a body.
             CharacterBody host = self ? source : world.Actors.FirstOrDefault(a => a && a.GetBody())?.GetBody();
             if (!host || !host.healthComponent || !host.healthComponent.alive) { Clear(owner); return; }
@@ -77,7 +77,7 @@ namespace Sysavan.Gartatia.Integration {
                 DoomCastVisual.EmitRay(origin, target.corePosition,
                     (i & 1) != 0);
                 // The coefficient is 0.7 plus 0.08 per step: step 5 gives 1.1× the owner's damage.
-                if (SinEffects.Deal(source, key, source.damage * (0.7f + 0.08f * power.Step))) {
+                if (SinEffects.Deal(source, key, source.damage * (0.7f + 0.08f * power.Step), false)) {
                     // The target is checked again after Deal, because it may have died or changed
                     // its health component.
                     if (target && key && target.healthComponent == key &&
@@ -87,12 +87,12 @@ namespace Sysavan.Gartatia.Integration {
             }
             // From Retribution rank: every 6 s, or every 3 s at Wrath, spreads effects from one
             // foe to others. This needs at least two targets.
-            if (power.Rank >= GordonRank.Retribution && Time.time >= world.NextButterfly && targets.Length > 1) {
-                world.NextButterfly = Time.time + (power.Rank >= GordonRank.Wrath ? 3 : 6);
+            if (power.Rank >= Rank.Silver && Time.time >= world.NextButterfly && targets.Length > 1) {
+                world.NextButterfly = Time.time + (power.Rank >= Rank.Gold ? 3 : 6);
                 CharacterBody origin = System.Array.Find(targets, b =>
                     b && b.healthComponent && b.healthComponent.alive);
                 if (!origin) return;
-                int jumps = power.Rank >= GordonRank.Wrath ? 3 : 1;
+                int jumps = power.Rank >= Rank.Gold ? 3 : 1;
                 // Jumps go to up to 1 foe (3 at Wrath) within 15 units of the origin, taken in
                 // targets' order.
                 foreach (CharacterBody next in targets.Where(b => origin &&

@@ -13,7 +13,7 @@ namespace Sysavan.Gartatia.Integration {
     internal sealed class GordonRitualView : IDisposable {
         GameObject portal; Material material;
         internal void Update(CharacterBody body, ProgressionPacket packet) {
-            if (packet.GordonMode != FamiliarMode.Boss) {
+            if (packet.GordonMode != FamiliarMode.Ritual) {
                 if (portal) portal.SetActive(false); return;
             }
             if (!portal) {

@@ -56,9 +56,9 @@ namespace Sysavan.Gartatia.Integration
                 return false;
             }
             var doom = snap.Tier(Essence.Doom).Value;
-            if (command == FamiliarCommand.Toggle)
+            if (command == FamiliarCommand.Summon)
             {
-                if (Bond.Mode == FamiliarMode.Channeling)
+                if (Bond.Mode == FamiliarMode.Ritual)
                 {
                     Cancel(owner, "Gordon ritual cancelled");
                     return true;
@@ -106,12 +106,12 @@ namespace Sysavan.Gartatia.Integration
             if (stage != Run.instance.stageClearCount)
             {
                 stage = Run.instance.stageClearCount;
-                if (Bond.Mode == FamiliarMode.Channeling) Cancel(owner, "Ritual interrupted by stage transition");
+                if (Bond.Mode == FamiliarMode.Ritual) Cancel(owner, "Ritual interrupted by stage transition");
                 Despawn(true);
                 Bond.Suspend();
             }
-            var doom = owner.Progress.Snapshot().Tier(Essence.Doom) ?? Rank.Levelm1;
-            if (Bond.Mode == FamiliarMode.Channeling)
+            var doom = owner.Progress.Snapshot().Tier(Essence.Doom) ?? Rank.Unranked;
+            if (Bond.Mode == FamiliarMode.Ritual)
             {
                 GordonOrbit.Clear(owner);
                 // Leaving the ground, moving more than 1.25 m from the origin, dying or changing
@@ -120,7 +120,7 @@ namespace Sysavan.Gartatia.Integration
                     body.characterMotor.isGrounded &&
                     Vector3.Distance(body.footPosition, RitualOrigin) <= 1.25f;
                 var step = Bond.Tick(dt, owns, doom);
-                if (step == RitualStep.Interrupted)
+                if (step == RitualStep.Cancelled)
                     Cancel(owner, "Gordon ritual interrupted; gold returned");
                 else if (step == RitualStep.Completed)
                 {
@@ -158,7 +158,7 @@ namespace Sysavan.Gartatia.Integration
                 }
             }
             GordonOrbit.UpdateOwner(owner, this);
-            if (Bond.Mode != FamiliarMode.Guarding) return;
+            if (Bond.Mode != FamiliarMode.Manifested) return;
             // Spawning is tried at most once per second. The timer is set before the attempt, so
             // failures also wait.
             if (Time.time < spawnRetry) return;

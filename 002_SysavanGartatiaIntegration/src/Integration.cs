@@ -159,7 +159,7 @@ namespace Sysavan.Gartatia.Integration
         {
             // Price damage needs both the entry's Price timer and the Price buff on the body.
             if (amount <= 0 || entry.PriceUntil <= Time.time || !victim.body.HasBuff(SinEffects.Price) || !Valid(entry)) return;
-            SinPower power; if (!SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Price, out power)) return;
+            SinPower power; if (!SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Punish, out power)) return;
             SinEffects.Deal(entry.Source, victim, entry.Source.damage * SinRules.PriceDamageCoefficient(power, amount), true);
         }
         /// <summary>
@@ -187,14 +187,14 @@ namespace Sysavan.Gartatia.Integration
                 foreach (Entry entry in new List<Entry>(entries))
                 {
                     if (!victim.alive) break;
-                    if (entry.Wages > 0 && SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Price, out SinPower price)) SinEffects.Deal(entry.Source, victim, entry.Source.damage * price.WagesTickCoefficient * entry.Wages * .5f * SinRules.NecroticDamageMultiplier(price, entry.Sin, true), true);
+                    if (entry.Wages > 0 && SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Punish, out SinPower price)) SinEffects.Deal(entry.Source, victim, entry.Source.damage * price.WagesTickCoefficient * entry.Wages * .5f * SinRules.NecroticDamageMultiplier(price, entry.Sin, true), true);
                     if (entry.Penance > 0 && victim.alive)
                     {
                         float before = victim.combinedHealth + victim.barrier;
                         // Per stack, 0.08 of the source's damage per second plus 0.02 per Legacy
                         // tier step, halved for the half-second pulse. With no tier the bonus is
                         // 0, and at tier 2 the rate is 0.14.
-                        SinEffects.Deal(entry.Source, victim, entry.Source.damage * (.08f + .02f * (((int?)entry.Owner.Progress.Snapshot().Tier(Essence.Legacy) ?? -1) + 1)) * entry.Penance * .5f, true);
+                        SinEffects.Deal(entry.Source, victim, entry.Source.damage * (.08f + .02f * (((int?)entry.Owner.Progress.Snapshot().Tier(Essence.Sin) ?? -1) + 1)) * entry.Penance * .5f, true);
                         // Penance decays according to whether this pulse lowered health plus
                         // barrier and whether its pause is still running.
                         entry.Penance = SinRules.PenanceAfterTick(entry.Penance, victim.combinedHealth + victim.barrier < before, Time.time < entry.PenancePauseUntil);
@@ -303,7 +303,7 @@ namespace Sysavan.Gartatia.Integration
             get
             {
                 if (kind == FamiliarKind.Shade) return new Color32(0, 0, 0, 255);
-                if (kind == FamiliarKind.Glutton) return new Color32(255, 57, 63, 255);
+                if (kind == FamiliarKind.Colin) return new Color32(255, 57, 63, 255);
                 return new Color32(255, 255, 255, 255);
             }
         }

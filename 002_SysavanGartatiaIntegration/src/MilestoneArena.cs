@@ -48,7 +48,7 @@ namespace Sysavan.Gartatia.Integration
         {
             nextWave = false; assembled = false; wave++; refused = unready = outside = 0;
             lastCard = lastException = "";
-            var bosses = trial == TrialKind.MilestoneEliteEndurance;
+            var bosses = trial == TrialKind.Endurance;
             cards = BossRegistry.MilestoneCards(bosses);
             if (cards.Length == 0) { PlacementFailed("This stage has no eligible " + (bosses ? "elite boss" : "elite monster") + " spawn card."); return; }
             // Wave is 1-based once it has been incremented, so wave one reads Waves[0].
@@ -117,13 +117,13 @@ namespace Sysavan.Gartatia.Integration
             if (!assembled && slots.All(s => s.Armed || s.Defeated))
             {
                 assembled = true;
-                beacon.Label = trial == TrialKind.MilestoneEliteEndurance
+                beacon.Label = trial == TrialKind.Endurance
                     ? "Elite Endurance · stay above or at 50% HP"
                     : "Elite Onslaught · wave " + wave + " / 5";
                 GartatiaPlugin.Log("Milestone " + trial + " wave " + wave + " deployed " + slots.Length + " elites. " + Diagnostics());
             }
             else if (!assembled)
-                beacon.Label = (trial == TrialKind.MilestoneEliteEndurance ? "Deploying elite bosses" : "Deploying wave " + wave) + " · " + slots.Count(s => s.Armed || s.Defeated) + " / " + slots.Length;
+                beacon.Label = (trial == TrialKind.Endurance ? "Deploying elite bosses" : "Deploying wave " + wave) + " · " + slots.Count(s => s.Armed || s.Defeated) + " / " + slots.Length;
         }
 
         private void CheckBody(EnemySlot slot)
@@ -137,8 +137,8 @@ namespace Sysavan.Gartatia.Integration
             {
                 master.inventory.SetEquipmentIndex(RoR2Content.Equipment.AffixRed.equipmentIndex);
                 // For onslaught wave 3 this gives 18 BoostHp and 5 BoostDamage.
-                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, trial == TrialKind.MilestoneEliteEndurance ? 30 : 6 + wave * 4);
-                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, trial == TrialKind.MilestoneEliteEndurance ? 10 : 2 + wave);
+                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, trial == TrialKind.Endurance ? 30 : 6 + wave * 4);
+                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, trial == TrialKind.Endurance ? 10 : 2 + wave);
                 slot.Armed = true;
             }
             else if (Time.time >= slot.ReadyBy)
@@ -161,7 +161,7 @@ namespace Sysavan.Gartatia.Integration
             var body = owner.Master ? owner.Master.GetBody() : null;
             // Endurance also fails as soon as the owner drops below half of fullHealth.
             return ContractEvents.Live(body) && scene == SceneManager.GetActiveScene().handle && Vector3.Distance(body.footPosition, Beacon.Position) <= Beacon.Radius
-                && (trial != TrialKind.MilestoneEliteEndurance || body.healthComponent.health >= body.healthComponent.fullHealth * .5f);
+                && (trial != TrialKind.Endurance || body.healthComponent.health >= body.healthComponent.fullHealth * .5f);
         }
 
         internal void Tick()
@@ -191,15 +191,15 @@ namespace Sysavan.Gartatia.Integration
             if (!OwnerInArena()) { Fail(); return; }
             // An unarmed placeholder, or an endurance boss killed before every boss is placed, is
             // reclaimed rather than credited.
-            if (!s.Armed || (trial == TrialKind.MilestoneEliteEndurance && !assembled)) { Reclaim(s); return; }
+            if (!s.Armed || (trial == TrialKind.Endurance && !assembled)) { Reclaim(s); return; }
             if (!credited) { Fail("An encounter enemy was defeated by another source."); return; }
             s.Defeated = true;
             var complete = slots.All(x => x.Defeated);
-            if (trial == TrialKind.MilestoneEliteEndurance) GartatiaPlugin.Log("Elite Endurance credited boss " + slots.Count(x => x.Defeated) + "/" + slots.Length + " for master " + owner.Master.netId.Value + ".");
+            if (trial == TrialKind.Endurance) GartatiaPlugin.Log("Elite Endurance credited boss " + slots.Count(x => x.Defeated) + "/" + slots.Length + " for master " + owner.Master.netId.Value + ".");
             // Endurance advances on every boss kill. Onslaught advances only when a whole wave is
             // down.
-            if (trial == TrialKind.MilestoneEliteEndurance || complete)
-                GartatiaProgressionRuntime.Instance.Advance(owner, trial);
+            if (trial == TrialKind.Endurance || complete)
+                GartatiaProgressionRuntime.Instance.Advance(owner, trial, 1);
             // Advance may move the owner off this trial. Disposal then waits for the next Tick.
             if (owner.Milestones.Active != trial) { retire = true; Beacon = null; return; }
             if (complete) nextWave = true;

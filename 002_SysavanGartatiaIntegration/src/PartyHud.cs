@@ -13,6 +13,9 @@ using UnityEngine.UI;
 
 namespace Sysavan.Gartatia.Integration;
 
+/// <summary>The party replies among the progression request kinds (ProgressionRequest.Kind).</summary>
+internal enum ProgressionAction : byte { AcceptInvite = 5, DeclineInvite = 6 }
+
 /// <summary>Bounded party interaction and quest display panel.</summary>
 internal sealed class PartyHud : IDisposable
     {
@@ -231,7 +234,7 @@ internal sealed class PartyHud : IDisposable
             CharacterBody source=owner.Master.GetBody();
             if(!source||!source.healthComponent||!source.healthComponent.alive||!GartatiaProgressionRuntime.Hostile(source,target.body))return;
             NecroticAffliction.ApplyOne(target,source);
-            if(owner.Progress.Snapshot().Has(AbilityId.LeechToxin))LeechToxinEffect.Apply(target,source);
+            if(owner.Progress.Snapshot().Has(AbilityId.LeechBite))LeechToxinEffect.Apply(target,source);
             SinEffects.OnHit(owner,target,retaliation,melee);
             DoomEffects.OnHit(owner,target,melee);
         }

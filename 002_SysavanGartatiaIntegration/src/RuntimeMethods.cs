@@ -86,6 +86,15 @@ internal static class InputNames
 }
 
 /// <summary>
+/// Atlas tiles 20 to 31, after the twenty AbilityId tiles. The value is the tile index.
+/// </summary>
+internal enum GartatiaSymbol
+{
+    Locked = 20, BloodEssence, SinEssence, DoomEssence, Withdraw, Swarm, WormThatWalks, BloodClone,
+    ApocalypseBeast, WayOfTheReaper, Interface, PartySystem
+}
+
+/// <summary>
 /// Cuts icons lazily from one 8x4 atlas of 96-pixel tiles embedded in the assembly. Sprites stay
 /// cached until Release.
 /// </summary>
@@ -116,14 +125,14 @@ internal static class GartatiaAbilityIcons
         {
             return Symbol(GartatiaSymbol.Withdraw);
         }
-        if (familiar == AbilityId.BloodClone)
+        if (familiar == AbilityId.Colin)
         {
             switch (command)
             {
                 case FamiliarCommand.Swarm: return Symbol(GartatiaSymbol.Swarm);
-                case FamiliarCommand.Worm: return Symbol(GartatiaSymbol.WormThatWalks);
+                case FamiliarCommand.WormThatWalks: return Symbol(GartatiaSymbol.WormThatWalks);
                 case FamiliarCommand.BloodClone: return Symbol(GartatiaSymbol.BloodClone);
-                case FamiliarCommand.Apocalypse: return Symbol(GartatiaSymbol.ApocalypseBeast);
+                case FamiliarCommand.ApocalypseBeast: return Symbol(GartatiaSymbol.ApocalypseBeast);
             }
         }
         return Ability(familiar);

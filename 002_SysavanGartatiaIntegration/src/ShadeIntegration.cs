@@ -274,7 +274,7 @@ namespace Sysavan.Gartatia.Integration
             var body = owner.Master.GetBody(); var snapshot = owner.Progress.Snapshot();
             if (!body || !body.healthComponent || !body.healthComponent.alive) return false;
             if (!ShadeContent.MasterPrefab) { owner.Notice = "Shade is unavailable in this session"; return false; }
-            if (!snapshot.Has(AbilityId.ShadeBond)) { owner.Notice = "Shade is not unlocked"; return false; }
+            if (!snapshot.Has(AbilityId.Shade)) { owner.Notice = "Shade is not unlocked"; return false; }
             var level = snapshot.Tier(Essence.Dark).Value;
             if (command == FamiliarCommand.Summon)
             {

@@ -22,7 +22,7 @@ namespace Sysavan.Gartatia.Integration
                 Dispose();
                 owner = body;
             }
-            bool active = packet.ShadeMode == FamiliarMode.Active;
+            bool active = packet.ShadeMode == FamiliarMode.Ritual;
             uint target = ShadeWorld.Select(body);
             // A target of 0 means nothing is selected. With no ritual and no target, the objects
             // are hidden rather than destroyed, so they can be shown again without rebuilding.

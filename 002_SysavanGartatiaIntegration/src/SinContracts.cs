@@ -57,7 +57,7 @@ namespace Sysavan.Gartatia.Integration
                 CharacterBody body = state.Master.GetBody();
                 if (body == target || !ContractEvents.Live(body) || !body.teamComponent || !target.teamComponent ||
                     body.teamComponent.teamIndex != target.teamComponent.teamIndex || !Hostile(source, target)) continue;
-                if (!SinRules.TryAbility(state.Progress.Snapshot(), AbilityId.Hegemony, ref aura)) continue;
+                if (!SinRules.TryAbility(state.Progress.Snapshot(), AbilityId.Hegemony, out aura)) continue;
                 float radius = aura.AuraRadius * (GordonContent.Internal && body.HasBuff(GordonContent.Internal) ? 2 : 1);
                 if (Vector3.Distance(body.corePosition, target.corePosition) > radius ||
                     Mathf.Abs(SinRules.AuraArmor(aura, true, 0) - debt) > .1f) continue;
@@ -69,10 +69,10 @@ namespace Sysavan.Gartatia.Integration
                 if (!(loss > 0f)) break;
                 ContractEvents.Owned(state, new ContractSignal
                 {
-                    Kind = ContractSignalKind.DamageTaken,
+                    Kind = ContractSignalKind.Barrier,
                     Target = ContractEvents.Actor(target),
                     Value = loss,
-                    Flags = ContractFlags.DirectHit,
+                    Flags = ContractFlags.Ally,
                     Source = "Hegemony"
                 });
                 break;

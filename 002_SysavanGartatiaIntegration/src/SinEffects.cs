@@ -39,7 +39,7 @@ internal static class SinEffects {
   internal static void Deactivate(){
     Ready=false;
     try{RecalculateStatsAPI.GetStatCoefficients-=Stats;}catch(Exception e){ReportOnce(e);}
-    try{hooks?.UnpatchSelf();}catch(Exception e){ReportOnce(e);}finally{hooks=null;}
+    try{hooks?.UnpatchAll(hooks.Id);}catch(Exception e){ReportOnce(e);}finally{hooks=null;}
     try{Reset();}catch(Exception e){ReportOnce(e);}
   }
   internal static void Reset(){
@@ -51,7 +51,7 @@ internal static class SinEffects {
   /// Only the first failure is logged until a successful install clears reported.
   /// </summary>
   static void ReportOnce(Exception e){if(reported)return;reported=true;FailureReason=e.GetBaseException().Message;GartatiaPlugin.Error("Sin effects disabled; Gartatia's movement and other powers remain available: "+FailureReason);}
-  internal static bool IsActive(AbilityId ability)=>ability==AbilityId.Feast||ability==AbilityId.Castigate;
+  internal static bool IsActive(AbilityId ability)=>ability==AbilityId.FeastOfAbsolution||ability==AbilityId.Castigate;
   internal static bool IsGenerated(DamageInfo damage)=>generated.Contains(damage);
   static bool Live(CharacterBody body)=>body&&body.healthComponent&&body.healthComponent.alive;
   internal static bool Eligible(CharacterBody source,HealthComponent target)=>Live(source)&&target&&target.alive&&target.body&&GartatiaProgressionRuntime.Hostile(source,target.body)&&!target.godMode&&!target.body.HasBuff(RoR2Content.Buffs.Immune)&&!target.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility);
@@ -61,7 +61,7 @@ internal static class SinEffects {
     if(!Ready||!NetworkServer.active||!owner.Master)return;var source=owner.Master.GetBody();if(!Eligible(source,target))return;
     try{
       if(retaliation){if(Power(owner,AbilityId.Hegemony,out var h)&&h.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,h.RetaliationSinStacks);return;}
-      if(!melee||!Power(owner,AbilityId.Necromancy,out var n))return;
+      if(!melee||!Power(owner,AbilityId.Punish,out var n))return;
       // previousTotal lets Applied report only the net stacks this hit added.
       var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(n,own.Sin,own.Penance,true);
       for(int i=0;i<plan.Necrotic;i++)NecroticAffliction.ApplyOne(target,source);
@@ -92,7 +92,7 @@ internal static class SinEffects {
         var target=Aim(source,power.CastigateRange);if(!Eligible(source,target)){outcome="Castigate: aim at an enemy within 60m";return false;}
         var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);if(own.MarkedUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.MarkedUntil=Time.time+power.CastigateDuration;entry.Publish();outcome="Castigate: marked · affliction damage ×"+power.CastigateMultiplier.ToString("F2");cooldown=power.CastigateCooldown;return true;
       }
-      if(ability!=AbilityId.Feast)return false;
+      if(ability!=AbilityId.FeastOfAbsolution)return false;
       int count=0;int hit=0;
       // The list is copied before the loop, so bodies added or removed during it do not disturb
       // it.
@@ -207,7 +207,7 @@ internal static class SinEffects {
     // TakeDamage throws.
     if(!Eligible(source,target)||!float.IsFinite(damage)||damage<=0)return false;var info=new DamageInfo{attacker=source.gameObject,inflictor=source.gameObject,damage=damage,procCoefficient=0,crit=false,position=target.body.corePosition,dotIndex=DotController.DotIndex.None,damageType=dot?DamageType.DoT:DamageType.Generic};generated.Add(info);try{target.TakeDamage(info);return !info.rejected;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Gartatia damage to one target",e);return false;}finally{generated.Remove(info);}
   }
-  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.Feast,out var c)&&target?SinRules.LegacyDamageMultiplier(c,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
-  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Necromancy,out var n)&&target?SinRules.NecroticDamageMultiplier(n,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
+  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.FeastOfAbsolution,out var c)&&target?SinRules.LegacyDamageMultiplier(c,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
+  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Punish,out var n)&&target?SinRules.NecroticDamageMultiplier(n,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
 }
 }

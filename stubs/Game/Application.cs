@@ -1,0 +1,143 @@
+// A stand-in for the host, not the host: the game's start-up (catalogs, load event), layer table, legacy resources and small utilities. Only the members the plug-in calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    /// <summary>
+    /// The game application. The host part calls <c>RoR2Application.StandInLoad()</c> once the plug-ins have woken: it fills every
+    /// catalog from the game's own content and what ContentAddition received, reads the language files, raises
+    /// <c>onStandInCatalogsInit</c> (other stand-in areas hook their catalogs there), then raises <c>onLoad</c>.
+    /// </summary>
+    public class RoR2Application : MonoBehaviour
+    {
+        public static RoR2Application instance { get; private set; }
+        public static event Action onLoad;
+        public static event Action onStart;
+        public static event Action onUpdate;
+        public static event Action onFixedUpdate;
+        public static event Action onLateUpdate;
+        /// <summary>Stand-in: raised by StandInLoad after R's catalogs are filled and before onLoad.</summary>
+        public static event Action onStandInCatalogsInit;
+        public static bool loadFinished { get; private set; }
+        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus((ulong)DateTime.UtcNow.Ticks);
+        public static bool isModded = true;
+        public static bool isInSinglePlayer => NetworkServer.active && LocalUserManager.readOnlyLocalUsersList.Count == 1 && NetworkUser.readOnlyInstancesList.All(u => !u || u.localUser != null);
+        public static bool isInMultiPlayer => NetworkServer.active && !isInSinglePlayer || !NetworkServer.active && NetworkClient.active;
+        public static bool isInLocalMultiPlayer => LocalUserManager.readOnlyLocalUsersList.Count > 1;
+
+        public static void StandInLoad()
+        {
+            if (!instance) { var go = new GameObject("RoR2Application"); DontDestroyOnLoad(go); go.AddComponent<RoR2Application>(); }
+            BuffCatalog.Init(RoR2Content.Buffs.All.Concat(R2API.ContentAddition.StandInBuffDefs));
+            EliteCatalog.Init(RoR2Content.Elites.All);
+            ItemCatalog.Init(RoR2Content.Items.All);
+            EquipmentCatalog.Init(RoR2Content.Equipment.All);
+            PickupCatalog.Init();
+            BodyCatalog.Init(StandInGameAssets.Bodies.Concat(R2API.ContentAddition.StandInBodies));
+            MasterCatalog.Init(StandInGameAssets.Masters.Concat(R2API.ContentAddition.StandInMasters));
+            SurvivorCatalog.Init(StandInGameAssets.Survivors.Concat(R2API.ContentAddition.StandInSurvivors));
+            UnlockableCatalog.Init(R2API.ContentAddition.StandInUnlockables.Concat(R2API.ContentAddition.StandInSurvivors.Select(s => s.unlockableDef)).Where(u => u));
+            SceneCatalog.Init();
+            Language.StandInReload();
+            onStandInCatalogsInit?.Invoke();
+            loadFinished = true;
+            onLoad?.Invoke();
+            onStart?.Invoke();
+        }
+
+        void Awake() { instance = this; }
+        void Update() => onUpdate?.Invoke();
+        void FixedUpdate() => onFixedUpdate?.Invoke();
+        void LateUpdate() => onLateUpdate?.Invoke();
+    }
+
+    /// <summary>The game's physics layers (names from the engine stand-in's layer table) and common masks.</summary>
+    public struct LayerIndex
+    {
+        public int intVal;
+        public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
+        public LayerMask collisionMask => mask;
+        public LayerIndex(string name) { intVal = LayerMask.NameToLayer(name); }
+        public static readonly LayerIndex defaultLayer = new LayerIndex("Default"), transparentFX = new LayerIndex("TransparentFX"), ignoreRaycast = new LayerIndex("Ignore Raycast"),
+            water = new LayerIndex("Water"), ui = new LayerIndex("UI"), ragdoll = new LayerIndex("Ragdoll"), projectile = new LayerIndex("Projectile"), debris = new LayerIndex("Debris"),
+            world = new LayerIndex("World"), collideWithCharacterHullOnly = new LayerIndex("CollideWithCharacterHullOnly"), pickups = new LayerIndex("Pickups"), entity = new LayerIndex("Entity"),
+            interactable = new LayerIndex("Interactable"), fakeActor = new LayerIndex("FakeActor"), entityPrecise = new LayerIndex("EntityPrecise"), noCollision = new LayerIndex("NoCollision"),
+            playerOnly = new LayerIndex("PlayerOnly"), triggerZone = new LayerIndex("TriggerZone");
+        public static class CommonMasks
+        {
+            public static readonly LayerMask bullet = world.mask | entityPrecise.mask | defaultLayer.mask;
+            public static readonly LayerMask characterBodiesOrDefault = entity.mask | defaultLayer.mask;
+            public static readonly LayerMask interactable = world.mask | defaultLayer.mask | pickups.mask | LayerIndex.interactable.mask;
+            public static readonly LayerMask interactableNoWorld = pickups.mask | LayerIndex.interactable.mask;
+            public static readonly LayerMask laser = world.mask | entityPrecise.mask;
+        }
+    }
+
+    /// <summary>Networks an object the game creates at run time: gives it a NetworkIdentity and spawns it while the server runs.</summary>
+    internal static class StandInNet
+    {
+        internal static GameObject Spawn(GameObject go)
+        {
+            if (!go) return go;
+            if (!go.GetComponent<NetworkIdentity>()) go.AddComponent<NetworkIdentity>();
+            if (NetworkServer.active) NetworkServer.Spawn(go);
+            return go;
+        }
+    }
+
+    /// <summary>Loads the game's own assets by their legacy resource path (answered by StandInGameAssets).</summary>
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) where T : UnityEngine.Object => StandInGameAssets.Load<T>(path);
+        public static UnityEngine.Object Load(string path) => StandInGameAssets.Load<UnityEngine.Object>(path);
+        public static T[] LoadAll<T>(string path) where T : UnityEngine.Object => StandInGameAssets.LoadAll<T>(path);
+    }
+
+    public static class Util
+    {
+        public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) || !gameObject ? 0u : ++s_SoundId;
+        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);
+        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
+        static uint s_SoundId;
+        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
+        {
+            if (percentChance <= 0f) return false;
+            int rolls = 1 + (int)Math.Abs(Math.Round(luck));
+            for (int i = 0; i < rolls; i++) { bool hit = UnityEngine.Random.Range(0f, 100f) < percentChance; if (luck >= 0f ? hit : !hit) return luck >= 0f; }
+            return luck < 0f;
+        }
+        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
+        public static string GetBestBodyName(GameObject bodyObject)
+        {
+            if (!bodyObject) return "???";
+            var body = bodyObject.GetComponent<CharacterBody>();
+            if (!body) return bodyObject.name;
+            var user = body.master && body.master.playerCharacterMasterController ? body.master.playerCharacterMasterController.networkUser : null;
+            return user ? user.userName : body.GetDisplayName();
+        }
+        public static string GetBestMasterName(CharacterMaster master)
+        {
+            if (!master) return "???";
+            var user = master.playerCharacterMasterController ? master.playerCharacterMasterController.networkUser : null;
+            if (user) return user.userName;
+            var prefab = master.bodyPrefab ? master.bodyPrefab.GetComponent<CharacterBody>() : null;
+            return prefab ? prefab.GetDisplayName() : master.name;
+        }
+        public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject && (NetworkServer.active || NetworkClient.active);
+        public static bool HasEffectiveAuthority(NetworkIdentity identity) => identity && HasEffectiveAuthority(identity.gameObject);
+        public static Vector3 GetCorePosition(GameObject target) { var b = target ? target.GetComponent<CharacterBody>() : null; return b ? b.corePosition : target ? target.transform.position : Vector3.zero; }
+        public static Vector3 GetCorePosition(CharacterBody body) => body ? body.corePosition : Vector3.zero;
+        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
+        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplification) => (1f - 100f / (100f + amplification)) * 100f;
+        public static float OnHitProcDamage(float damageThatProccedIt, float damageStat, float damageCoefficient) => damageThatProccedIt * damageCoefficient;
+        public static bool IsPrefab(GameObject gameObject) => gameObject && !gameObject.scene.IsValid();
+        public static string EscapeRichTextForTextMeshPro(string text) => text?.Replace("<", "<noparse><</noparse>");
+        public static void ShuffleList<T>(List<T> list, Xoroshiro128Plus rng) { for (int i = list.Count - 1; i > 0; i--) { int j = rng.RangeInt(0, i + 1); (list[i], list[j]) = (list[j], list[i]); } }
+    }
+}

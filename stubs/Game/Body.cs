@@ -1,0 +1,245 @@
+// A stand-in for the host, not the host: the character body (stats, buffs, positions, the components it carries). Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using EntityStates;
+using RoR2.Skills;
+
+namespace RoR2
+{
+    public enum BodyIndex { None = -1 }
+
+    public class CharacterBody : NetworkBehaviour
+    {
+        [Flags]
+        public enum BodyFlags : uint
+        {
+            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, ImmuneToExecutes = 16, SprintAnyDirection = 32, ResistantToAOE = 64,
+            HasBackstabPassive = 128, HasBackstabImmunity = 256, OverheatImmune = 512, Void = 1024, ImmuneToVoidDeath = 2048, IgnoreItemUpdates = 4096, Devotion = 8192, IgnoreKnockback = 16384, UsesAmbientLevel = 32768,
+        }
+
+        static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
+        public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = new ReadOnlyCollection<CharacterBody>(instancesList);
+        public static event Action<CharacterBody> onBodyAwakeGlobal;
+        public static event Action<CharacterBody> onBodyStartGlobal;
+        public static event Action<CharacterBody> onBodyDestroyGlobal;
+        public static event Action<CharacterBody> onBodyInventoryChangedGlobal;
+        public event Action<GenericSkill> onSkillActivatedServer;
+        public event Action<GenericSkill> onSkillActivatedAuthority;
+        public event Action onInventoryChanged;
+        public event Action<CharacterBody> onRecalculateStats;
+
+        // What the prefab declares.
+        public string baseNameToken = ""; public string subtitleNameToken = ""; public string customKillTotalStatName;
+        public BodyFlags bodyFlags; public bool isChampion; public bool rootMotionInMainState; public bool hideCrosshair; public bool autoCalculateLevelStats;
+        public Color bodyColor = Color.clear; public Texture portraitIcon; public GameObject preferredPodPrefab; public SerializableEntityStateType preferredInitialStateType;
+        public GameObject defaultCrosshairPrefab; public Transform coreTransform; public Transform aimOriginTransform; public HullClassification hullClassification;
+        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = .2f, baseMaxShield, levelMaxShield;
+        public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
+        public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor;
+        public int baseJumpCount = 1; public float sprintingSpeedMultiplier = 1.45f; public float radius = 1f; public float spreadBloomDecayTime = .45f;
+        public GameObject masterObject; public BodyIndex bodyIndex = BodyIndex.None;
+
+        // What RecalculateStats computes.
+        public float level { get; set; } = 1f;
+        public float maxHealth { get; set; } public float regen { get; set; } public float maxShield { get; set; } public float maxBarrier { get; set; } public float barrierDecayRate { get; set; }
+        public float moveSpeed { get; set; } public float acceleration { get; set; } public float jumpPower { get; set; } public int maxJumpCount { get; set; }
+        public float damage { get; set; } public float attackSpeed { get; set; } public float crit { get; set; } public float critMultiplier { get; set; } = 2f; public float armor { get; set; }
+        public float cursePenalty { get; set; } = 1f; public bool statsDirty { get; private set; } = true;
+
+        // State.
+        public bool isSprinting; public bool outOfCombat => outOfCombatStopwatch >= 5f; public bool outOfDanger => outOfDangerStopwatch >= 7f;
+        public float outOfCombatStopwatch = 100f, outOfDangerStopwatch = 100f;
+        public bool isPlayerControlled => master && master.playerCharacterMasterController;
+        public bool isBoss => master && master.isBoss;
+        public bool isElite => activeBuffsList.Any(b => BuffCatalog.GetBuffDef(b)?.isElite == true);
+        public bool isFlying => characterMotor == null;
+        public bool hasEffectiveAuthority => NetworkServer.active || Util.HasEffectiveAuthority(gameObject);
+        public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
+        public int multiKillCount; public float lastHitTime;
+
+        // Components (same object, or found through the master and model).
+        public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+        public Inventory inventory => master ? master.inventory : null;
+        public HealthComponent healthComponent => GetComponent<HealthComponent>();
+        public TeamComponent teamComponent => GetComponent<TeamComponent>();
+        public InputBankTest inputBank => GetComponent<InputBankTest>();
+        public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
+        public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
+        public SkillLocator skillLocator => GetComponent<SkillLocator>();
+        public ModelLocator modelLocator => GetComponent<ModelLocator>();
+        public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
+        public RigidbodyMotor rigidbodyMotor => GetComponent<RigidbodyMotor>();
+        public Rigidbody rigidbody => GetComponent<Rigidbody>();
+        public HurtBoxGroup hurtBoxGroup => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
+        public HurtBox mainHurtBox => hurtBoxGroup ? hurtBoxGroup.mainHurtBox : null;
+        public CharacterModel characterModel => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
+
+        // Positions: the body's transform is its centre; the feet are one radius below.
+        public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
+        public Vector3 footPosition => transform.position + Vector3.down * radius;
+        public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
+        public float bestFitRadius => radius;
+
+        // Buffs: a count per BuffIndex, and timers for timed stacks.
+        int[] buffs = Array.Empty<int>();
+        public readonly List<BuffIndex> activeBuffsList = new List<BuffIndex>();
+        public class TimedBuff { public BuffIndex buffIndex; public float timer; public float totalDuration; }
+        readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
+        public IReadOnlyList<TimedBuff> timedBuffsList => timedBuffs;
+
+        public int GetBuffCount(BuffIndex index) => index >= 0 && (int)index < buffs.Length ? buffs[(int)index] : 0;
+        public int GetBuffCount(BuffDef def) => def ? GetBuffCount(def.buffIndex) : 0;
+        public bool HasBuff(BuffIndex index) => GetBuffCount(index) > 0;
+        public bool HasBuff(BuffDef def) => def && HasBuff(def.buffIndex);
+        public void AddBuff(BuffIndex index) { if (index == BuffIndex.None) return; var def = BuffCatalog.GetBuffDef(index); if (def && !def.canStack && HasBuff(index)) return; SetBuffCount(index, GetBuffCount(index) + 1); }
+        public void AddBuff(BuffDef def) { if (def) AddBuff(def.buffIndex); }
+        public void RemoveBuff(BuffIndex index) { if (index != BuffIndex.None && HasBuff(index)) SetBuffCount(index, GetBuffCount(index) - 1); }
+        public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
+        public void RemoveOldestTimedBuff(BuffIndex index) { var t = timedBuffs.Where(x => x.buffIndex == index).OrderBy(x => x.timer).FirstOrDefault(); if (t != null) { timedBuffs.Remove(t); RemoveBuff(index); } }
+        public void RemoveOldestTimedBuff(BuffDef def) { if (def) RemoveOldestTimedBuff(def.buffIndex); }
+        public void ClearTimedBuffs(BuffIndex index) { foreach (var t in timedBuffs.Where(x => x.buffIndex == index).ToArray()) { timedBuffs.Remove(t); RemoveBuff(index); } }
+        public void ClearTimedBuffs(BuffDef def) { if (def) ClearTimedBuffs(def.buffIndex); }
+
+        /// <summary>Every buff change goes through here.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void SetBuffCount(BuffIndex buffType, int newCount)
+        {
+            if (buffType < 0 || (int)buffType >= BuffCatalog.buffCount) return;
+            if ((int)buffType >= buffs.Length) Array.Resize(ref buffs, BuffCatalog.buffCount);
+            newCount = Math.Max(0, newCount);
+            int old = buffs[(int)buffType];
+            if (old == newCount) return;
+            buffs[(int)buffType] = newCount;
+            if (old == 0) activeBuffsList.Add(buffType);
+            if (newCount == 0) { activeBuffsList.Remove(buffType); timedBuffs.RemoveAll(t => t.buffIndex == buffType); }
+            MarkAllStatsDirty();
+        }
+
+        public void AddTimedBuff(BuffDef def, float duration) { if (def) AddTimedBuff(def.buffIndex, duration); }
+        public void AddTimedBuff(BuffDef def, float duration, int maxStacks)
+        {
+            if (!def) return;
+            if (def.canStack && GetBuffCount(def) >= maxStacks && maxStacks > 0)
+            {
+                var oldest = timedBuffs.Where(x => x.buffIndex == def.buffIndex).OrderBy(x => x.timer).FirstOrDefault();
+                if (oldest != null) { oldest.timer = duration; oldest.totalDuration = duration; }
+                return;
+            }
+            AddTimedBuff(def.buffIndex, duration);
+        }
+        public void AddTimedBuff(BuffIndex index, float duration)
+        {
+            var def = BuffCatalog.GetBuffDef(index); if (!def) return;
+            if (!def.canStack && HasBuff(index))
+            {
+                var t = timedBuffs.FirstOrDefault(x => x.buffIndex == index);
+                if (t != null) { t.timer = Math.Max(t.timer, duration); t.totalDuration = Math.Max(t.totalDuration, duration); }
+                return;
+            }
+            AddBuff(index);
+            timedBuffs.Add(new TimedBuff { buffIndex = index, timer = duration, totalDuration = duration });
+        }
+
+        public void MarkAllStatsDirty() => statsDirty = true;
+
+        /// <summary>Stats from the base values, the level, a few items, buffs, and the stat hook that R2API lets plug-ins add to.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void RecalculateStats()
+        {
+            statsDirty = false;
+            var m = master;
+            if (m) level = Math.Max(1f, TeamManager.instance.GetTeamLevel(m.teamIndex));
+            float lv = level - 1f;
+            var inv = inventory;
+            int boostHp = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostHp) : 0, boostDamage = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostDamage) : 0;
+            var a = R2API.RecalculateStatsAPI.StandInRaise(this);
+            float oldMaxHealth = maxHealth, oldMaxShield = maxShield;
+            maxHealth = (baseMaxHealth + levelMaxHealth * lv + a.baseHealthAdd + a.levelHealthAdd * lv) * (1f + .1f * boostHp + a.healthMultAdd) / Math.Max(1f, cursePenalty);
+            maxShield = (baseMaxShield + levelMaxShield * lv + a.baseShieldAdd + a.levelShieldAdd * lv) * (1f + a.shieldMultAdd);
+            regen = (baseRegen + levelRegen * lv + a.baseRegenAdd + a.levelRegenAdd * lv) * (1f + a.regenMultAdd);
+            float speed = (baseMoveSpeed + levelMoveSpeed * lv + a.baseMoveSpeedAdd + a.levelMoveSpeedAdd * lv) * (1f + a.moveSpeedMultAdd);
+            if (isSprinting) speed *= sprintingSpeedMultiplier;
+            float slow = a.moveSpeedReductionMultAdd + (HasBuff(RoR2Content.Buffs.Slow60) ? 1.5f : 0f) + (HasBuff(RoR2Content.Buffs.Cripple) ? .5f : 0f);
+            moveSpeed = speed / (1f + slow) * (a.moveSpeedRootCount > 0 ? 0f : 1f);
+            acceleration = baseAcceleration * (moveSpeed / Math.Max(.01f, baseMoveSpeed));
+            jumpPower = (baseJumpPower + levelJumpPower * lv + a.baseJumpPowerAdd) * (1f + a.jumpPowerMultAdd);
+            maxJumpCount = baseJumpCount;
+            damage = (baseDamage + levelDamage * lv + a.baseDamageAdd + a.levelDamageAdd * lv) * (1f + .1f * boostDamage + a.damageMultAdd);
+            attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv + a.baseAttackSpeedAdd + a.levelAttackSpeedAdd * lv) * (1f + a.attackSpeedMultAdd) / (1f + a.attackSpeedReductionMultAdd);
+            crit = baseCrit + levelCrit * lv + a.critAdd + a.levelCritAdd * lv;
+            critMultiplier = 2f + a.critDamageMultAdd;
+            armor = baseArmor + levelArmor * lv + a.armorAdd + a.levelArmorAdd * lv - (HasBuff(RoR2Content.Buffs.Cripple) ? 20f : 0f);
+            maxBarrier = maxHealth + maxShield; barrierDecayRate = maxBarrier / 30f;
+            var hc = healthComponent; if (hc) hc.OnStatsChanged(oldMaxHealth, oldMaxShield);
+            onRecalculateStats?.Invoke(this);
+        }
+
+        public string GetDisplayName() => Language.GetString(baseNameToken);
+        public string GetSubtitle() => Language.GetString(subtitleNameToken);
+        public string GetUserName()
+        {
+            var user = master && master.playerCharacterMasterController ? master.playerCharacterMasterController.networkUser : null;
+            return user ? user.userName : GetDisplayName();
+        }
+        public string GetColoredUserName() => GetUserName();
+
+        public void OnSkillActivated(GenericSkill skill)
+        {
+            if (skill && skill.isCombatSkill) outOfCombatStopwatch = 0f;
+            if (NetworkServer.active) onSkillActivatedServer?.Invoke(skill);
+            if (hasEffectiveAuthority) onSkillActivatedAuthority?.Invoke(skill);
+        }
+        internal void OnDamageDealt() { outOfCombatStopwatch = 0f; }
+        internal void OnTakeDamage() { outOfCombatStopwatch = 0f; outOfDangerStopwatch = 0f; }
+        internal void OnInventoryChanged()
+        {
+            var inv = inventory;
+            if (inv) foreach (var eq in EquipmentCatalog.equipmentDefs)
+                    if (eq.passiveBuffDef && eq.passiveBuffDef.buffIndex != BuffIndex.None) SetBuffCount(eq.passiveBuffDef.buffIndex, inv.currentEquipmentIndex == eq.equipmentIndex ? 1 : 0);
+            MarkAllStatsDirty();
+            onInventoryChanged?.Invoke();
+            onBodyInventoryChangedGlobal?.Invoke(this);
+        }
+
+        public void SetAimTimer(float duration) { aimTimer = duration; }
+        public float aimTimer;
+        public void AddSpreadBloom(float value) { spreadBloom = Mathf.Clamp01(spreadBloom + value); }
+        public float spreadBloom;
+
+        void Awake()
+        {
+            if (bodyIndex == BodyIndex.None) bodyIndex = BodyCatalog.FindBodyIndex(gameObject);
+            onBodyAwakeGlobal?.Invoke(this);
+        }
+        void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
+        void OnDisable() { instancesList.Remove(this); }
+        void Start()
+        {
+            RecalculateStats();
+            var hc = healthComponent; if (hc) hc.FillUp();
+            OnInventoryChanged();
+            if (statsDirty) RecalculateStats();
+            var m = master; if (m) m.OnBodyStart(this);
+            onBodyStartGlobal?.Invoke(this);
+        }
+        void FixedUpdate()
+        {
+            float dt = Time.fixedDeltaTime;
+            outOfCombatStopwatch += dt; outOfDangerStopwatch += dt; aimTimer = Math.Max(0f, aimTimer - dt);
+            if (NetworkServer.active)
+                for (int i = timedBuffs.Count - 1; i >= 0; i--)
+                {
+                    if (i >= timedBuffs.Count) continue;
+                    var t = timedBuffs[i]; t.timer -= dt;
+                    if (t.timer <= 0f) { timedBuffs.Remove(t); RemoveBuff(t.buffIndex); }
+                }
+            if (statsDirty) RecalculateStats();
+        }
+        void OnDestroy() { instancesList.Remove(this); onBodyDestroyGlobal?.Invoke(this); var m = master; if (m) m.OnBodyDestroyed(this); }
+    }
+
+}

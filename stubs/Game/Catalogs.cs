@@ -1,0 +1,142 @@
+// A stand-in for the host, not the host: the catalogs of survivors, bodies, masters and unlockables, filled when the game loads. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum SurvivorIndex { None = -1 }
+    public enum UnlockableIndex { None = -1 }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public string cachedName; public GameObject bodyPrefab; public GameObject displayPrefab; public UnlockableDef unlockableDef;
+        public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken; public Color primaryColor; public float desiredSortPosition; public bool hidden;
+        public SurvivorIndex survivorIndex = SurvivorIndex.None;
+        public bool CheckRequiredExpansionEnabled() => true;
+        public bool CheckUserHasRequiredEntitlement(LocalUser user) => true;
+    }
+
+    public static class SurvivorCatalog
+    {
+        static SurvivorDef[] s_Defs = Array.Empty<SurvivorDef>();
+        public static IEnumerable<SurvivorDef> allSurvivorDefs => s_Defs;
+        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => s_Defs.OrderBy(s => s.desiredSortPosition);
+        public static int survivorCount => s_Defs.Length;
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
+        public static SurvivorDef FindSurvivorDef(string cachedName) => s_Defs.FirstOrDefault(s => s.cachedName == cachedName);
+        public static SurvivorIndex FindSurvivorIndex(string cachedName) { var s = FindSurvivorDef(cachedName); return s ? s.survivorIndex : SurvivorIndex.None; }
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => body ? s_Defs.FirstOrDefault(s => s.bodyPrefab == body) : null;
+        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex index) { var p = BodyCatalog.GetBodyPrefab(index); var s = FindSurvivorDefFromBody(p); return s ? s.survivorIndex : SurvivorIndex.None; }
+        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex index) { var s = GetSurvivorDef(index); return s ? BodyCatalog.FindBodyIndex(s.bodyPrefab) : BodyIndex.None; }
+        internal static void Init(IEnumerable<SurvivorDef> defs)
+        {
+            s_Defs = defs.Where(d => d).Distinct().ToArray();
+            for (int i = 0; i < s_Defs.Length; i++) { s_Defs[i].survivorIndex = (SurvivorIndex)i; if (string.IsNullOrEmpty(s_Defs[i].cachedName)) s_Defs[i].cachedName = s_Defs[i].name; }
+        }
+    }
+
+    /// <summary>Body prefabs by index and name (the game's own, then those given to ContentAddition).</summary>
+    public static class BodyCatalog
+    {
+        static GameObject[] s_Prefabs = Array.Empty<GameObject>();
+        public static int bodyCount => s_Prefabs.Length;
+        public static IEnumerable<GameObject> allBodyPrefabs => s_Prefabs;
+        public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents => s_Prefabs.Select(p => p.GetComponent<CharacterBody>());
+        public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < s_Prefabs.Length ? s_Prefabs[(int)index] : null;
+        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.GetComponent<CharacterBody>() : null; }
+        public static string GetBodyName(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.name : null; }
+        public static BodyIndex FindBodyIndex(string bodyName) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && s_Prefabs[i].name == bodyName) return (BodyIndex)i; return BodyIndex.None; }
+        public static BodyIndex FindBodyIndexCaseInsensitive(string bodyName) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && string.Equals(s_Prefabs[i].name, bodyName, StringComparison.OrdinalIgnoreCase)) return (BodyIndex)i; return BodyIndex.None; }
+        /// <summary>The index of a body prefab; for a body made from a prefab, the index its prefab has.</summary>
+        public static BodyIndex FindBodyIndex(GameObject body)
+        {
+            if (!body) return BodyIndex.None;
+            for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] == body) return (BodyIndex)i;
+            var cb = body.GetComponent<CharacterBody>();
+            return cb ? cb.bodyIndex : BodyIndex.None;
+        }
+        public static BodyIndex FindBodyIndex(Component component) => component ? FindBodyIndex(component.gameObject) : BodyIndex.None;
+        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
+        public static GameObject FindBodyPrefab(CharacterBody body) => body ? GetBodyPrefab(body.bodyIndex) : null;
+        public static string GetBodyDisplayName(BodyIndex index) { var b = GetBodyPrefabBodyComponent(index); return b ? b.GetDisplayName() : ""; }
+        internal static void Init(IEnumerable<GameObject> prefabs)
+        {
+            s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterBody>()).Distinct().ToArray();
+            for (int i = 0; i < s_Prefabs.Length; i++) s_Prefabs[i].GetComponent<CharacterBody>().bodyIndex = (BodyIndex)i;
+        }
+    }
+
+    /// <summary>Master prefabs by index and name.</summary>
+    public static class MasterCatalog
+    {
+        public struct MasterIndex : IEquatable<MasterIndex>
+        {
+            readonly int i;
+            public MasterIndex(int value) { i = value < 0 ? -1 : value; }
+            public static readonly MasterIndex none = new MasterIndex(-1);
+            public bool isValid => i >= 0;
+            public bool Equals(MasterIndex o) => i == o.i;
+            public override bool Equals(object o) => o is MasterIndex m && Equals(m);
+            public override int GetHashCode() => i;
+            public static bool operator ==(MasterIndex a, MasterIndex b) => a.i == b.i;
+            public static bool operator !=(MasterIndex a, MasterIndex b) => a.i != b.i;
+            public static explicit operator int(MasterIndex m) => m.i;
+            public static explicit operator MasterIndex(int v) => new MasterIndex(v);
+            public override string ToString() => i.ToString();
+        }
+        static GameObject[] s_Prefabs = Array.Empty<GameObject>();
+        public static int masterCount => s_Prefabs.Length;
+        public static IEnumerable<CharacterMaster> allMasters => s_Prefabs.Select(p => p.GetComponent<CharacterMaster>());
+        public static IEnumerable<CharacterMaster> allAiMasters => allMasters.Where(m => !m.GetComponent<PlayerCharacterMasterController>());
+        public static GameObject GetMasterPrefab(MasterIndex index) => index.isValid && (int)index < s_Prefabs.Length ? s_Prefabs[(int)index] : null;
+        public static MasterIndex FindMasterIndex(string name) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && s_Prefabs[i].name == name) return new MasterIndex(i); return MasterIndex.none; }
+        public static MasterIndex FindMasterIndex(GameObject prefab) { if (!prefab) return MasterIndex.none; for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] == prefab) return new MasterIndex(i); return MasterIndex.none; }
+        public static GameObject FindMasterPrefab(string name) => GetMasterPrefab(FindMasterIndex(name));
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex body) { var p = BodyCatalog.GetBodyPrefab(body); for (int i = 0; i < s_Prefabs.Length; i++) { var m = s_Prefabs[i].GetComponent<CharacterMaster>(); if (p && m.bodyPrefab == p && !m.GetComponent<PlayerCharacterMasterController>()) return new MasterIndex(i); } return MasterIndex.none; }
+        internal static void Init(IEnumerable<GameObject> prefabs)
+        {
+            s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterMaster>()).Distinct().ToArray();
+            for (int i = 0; i < s_Prefabs.Length; i++) s_Prefabs[i].GetComponent<CharacterMaster>().masterIndex = new MasterIndex(i);
+        }
+    }
+
+    public class UnlockableDef : ScriptableObject
+    {
+        public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
+        [SerializeField] string _cachedName;
+        public string nameToken; public bool hidden; public Sprite achievementIcon; public int sortScore; public UnlockableIndex index = UnlockableIndex.None;
+        public Func<string> getHowToUnlockString = () => ""; public Func<string> getUnlockedString = () => "";
+    }
+
+    public static class UnlockableCatalog
+    {
+        static UnlockableDef[] s_Defs = Array.Empty<UnlockableDef>();
+        static readonly Dictionary<string, UnlockableDef> s_ByName = new Dictionary<string, UnlockableDef>();
+        public static int unlockableCount => s_Defs.Length;
+        public static IEnumerable<UnlockableDef> allUnlockableDefs => s_Defs;
+        public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
+        public static UnlockableDef GetUnlockableDef(string name) => name != null && s_ByName.TryGetValue(name, out var d) ? d : null;
+        internal static void Init(IEnumerable<UnlockableDef> defs)
+        {
+            s_Defs = defs.Where(d => d).Distinct().ToArray(); s_ByName.Clear();
+            for (int i = 0; i < s_Defs.Length; i++) { s_Defs[i].index = (UnlockableIndex)i; s_ByName[s_Defs[i].cachedName] = s_Defs[i]; }
+        }
+    }
+
+    /// <summary>The logbook/loadout tree of viewable things; kept as plain nodes.</summary>
+    public static class ViewablesCatalog
+    {
+        public class Node
+        {
+            public readonly string name; public readonly bool isFolder; public Node parent; public readonly List<Node> children = new List<Node>();
+            public Func<bool> shouldShowUnviewed;
+            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; parent?.children.Add(this); }
+            public string fullName => parent == null ? "/" + name : parent.fullName + (parent.isFolder ? "/" : "") + name;
+        }
+        static readonly Dictionary<string, Node> s_Nodes = new Dictionary<string, Node>();
+        public static void AddNodeToRoot(Node node) { s_Nodes[node.fullName] = node; }
+        public static Node FindNode(string fullName) => s_Nodes.TryGetValue(fullName, out var n) ? n : null;
+    }
+}

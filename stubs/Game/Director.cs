@@ -1,0 +1,161 @@
+// A stand-in for the host, not the host: spawn cards, director cards and placement. The directors decide nothing; TrySpawnObject places a card's prefab. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using RoR2.Navigation;
+
+namespace RoR2
+{
+    public class SpawnCard : ScriptableObject
+    {
+        public struct SpawnResult { public GameObject spawnedInstance; public SpawnCard spawnCard; public DirectorSpawnRequest spawnRequest; public Vector3 position; public Quaternion rotation; public bool success; }
+        public GameObject prefab; public bool sendOverNetwork = true; public HullClassification hullSize = HullClassification.Human; public MapNodeGroup.GraphType nodeGraphType = MapNodeGroup.GraphType.Ground;
+        public int directorCreditCost = 10; public bool occupyPosition; public EliteRules eliteRules;
+        public enum EliteRules { Default, ArtifactOnly, Lunar }
+        /// <summary>Instantiates the prefab at the position (a character card makes a master with its body).</summary>
+        public virtual SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest request)
+        {
+            var go = Instantiate(prefab, position, rotation);
+            if (sendOverNetwork && go.GetComponent<NetworkIdentity>() && NetworkServer.active) NetworkServer.Spawn(go);
+            return new SpawnResult { spawnedInstance = go, spawnCard = this, spawnRequest = request, position = position, rotation = rotation, success = true };
+        }
+    }
+
+    public class CharacterSpawnCard : SpawnCard
+    {
+        public bool noElites; public bool forbiddenAsBoss; public ItemCountPair[] itemsToGrant = Array.Empty<ItemCountPair>(); public EquipmentDef[] equipmentToGrant = Array.Empty<EquipmentDef>();
+        [Serializable] public struct ItemCountPair { public ItemDef itemDef; public int count; }
+        public override SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest request)
+        {
+            var summoner = request?.summonerBodyObject;
+            var master = new MasterSummon
+            {
+                masterPrefab = prefab, position = position, rotation = rotation, summonerBodyObject = summoner, ignoreTeamMemberLimit = request != null && request.ignoreTeamMemberLimit,
+                teamIndexOverride = request?.teamIndexOverride ?? TeamIndex.Monster,
+                preSpawnSetupCallback = m =>
+                {
+                    var inv = m.inventory; if (!inv) return;
+                    foreach (var pair in itemsToGrant ?? Array.Empty<ItemCountPair>()) if (pair.itemDef) inv.GiveItemPermanent(pair.itemDef, pair.count);
+                    if (equipmentToGrant != null && equipmentToGrant.Length > 0 && equipmentToGrant[0]) inv.SetEquipmentIndex(equipmentToGrant[0].equipmentIndex);
+                },
+            }.Perform();
+            return new SpawnResult { spawnedInstance = master ? master.gameObject : null, spawnCard = this, spawnRequest = request, position = position, rotation = rotation, success = master };
+        }
+    }
+
+    public class InteractableSpawnCard : SpawnCard { public bool orientToFloor = true; public bool slightlyRandomizeOrientation; public bool skipSpawnWhenSacrificeArtifactEnabled; }
+
+    public class DirectorPlacementRule
+    {
+        public enum PlacementMode { Direct, Approximate, ApproximateSimple, NearestNode, Random, RandomNormalized }
+        public PlacementMode placementMode = PlacementMode.Direct; public Transform spawnOnTarget; public Vector3? position; public float minDistance; public float maxDistance;
+        public bool preventOverhead; public bool IgnoreSwarmsArtifact;
+        public Vector3 targetPosition => spawnOnTarget ? spawnOnTarget.position : position ?? Vector3.zero;
+    }
+
+    public class DirectorSpawnRequest
+    {
+        public SpawnCard spawnCard; public DirectorPlacementRule placementRule; public Xoroshiro128Plus rng; public GameObject summonerBodyObject;
+        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public bool forbiddenAsBoss; public Action<SpawnCard.SpawnResult> onSpawnedServer;
+        public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng) { this.spawnCard = spawnCard; this.placementRule = placementRule; this.rng = rng; }
+    }
+
+    /// <summary>Places spawn requests. Direct uses the position; the approximate modes pick a point between the min and max distance
+    /// (snapped to the nearest ground node when the scene has a node graph, else on the flat ground).</summary>
+    public class DirectorCore : MonoBehaviour
+    {
+        public static DirectorCore instance { get; private set; }
+        public readonly List<GameObject> spawnedObjects = new List<GameObject>();
+        void OnEnable() { instance = this; }
+        void OnDisable() { if (instance == this) instance = null; }
+        public static DirectorCore StandInEnsure() { if (!instance) new GameObject("DirectorCore").AddComponent<DirectorCore>(); return instance; }
+
+        public GameObject TrySpawnObject(DirectorSpawnRequest request)
+        {
+            if (!NetworkServer.active || request?.spawnCard == null || !request.spawnCard.prefab) return null;
+            var rule = request.placementRule ?? new DirectorPlacementRule();
+            var rng = request.rng ?? (Run.instance ? Run.instance.spawnRng : new Xoroshiro128Plus(0UL));
+            if (!TryPlace(rule, request.spawnCard, rng, out var position)) return null;
+            var rotation = Quaternion.Euler(0f, rng.RangeFloat(0f, 360f), 0f);
+            var result = request.spawnCard.DoSpawn(position, rotation, request);
+            if (!result.success || !result.spawnedInstance) return null;
+            spawnedObjects.Add(result.spawnedInstance);
+            request.onSpawnedServer?.Invoke(result);
+            return result.spawnedInstance;
+        }
+
+        static bool TryPlace(DirectorPlacementRule rule, SpawnCard card, Xoroshiro128Plus rng, out Vector3 position)
+        {
+            var target = rule.targetPosition;
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Direct) { position = target; return true; }
+            var graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(card.nodeGraphType) : null;
+            float min = Math.Max(0f, rule.minDistance), max = Math.Max(min, rule.maxDistance > 0f ? rule.maxDistance : min + 10f);
+            for (int attempt = 0; attempt < 16; attempt++)
+            {
+                float angle = rng.RangeFloat(0f, 360f) * Mathf.Deg2Rad, distance = rng.RangeFloat(min, max);
+                var candidate = new Vector3(target.x + Mathf.Cos(angle) * distance, target.y, target.z + Mathf.Sin(angle) * distance);
+                if (graph)
+                {
+                    var node = graph.FindClosestNode(candidate, card.hullSize, max);
+                    if (!node.isValid || !graph.GetNodePosition(node, out var at)) continue;
+                    float d = Vector3.Distance(new Vector3(at.x, target.y, at.z), target);
+                    if (d < min || d > max) continue;
+                    position = at; return true;
+                }
+                if (Physics.Raycast(candidate + Vector3.up * 50f, Vector3.down, out var hit, 1000f, LayerIndex.world.mask)) { position = hit.point; return true; }
+            }
+            position = target;
+            return false;
+        }
+    }
+
+    public class DirectorCard
+    {
+        public SpawnCard spawnCard; public int selectionWeight = 1; public int minimumStageCompletions; public bool preventOverhead; public UnlockableDef requiredUnlockableDef; public UnlockableDef forbiddenUnlockableDef;
+        public enum MonsterSpawnDistance { Standard, Close, Far }
+        public MonsterSpawnDistance spawnDistance;
+        public SpawnCard GetSpawnCard() => spawnCard;
+        public bool IsAvailable() => spawnCard && (!Run.instance || Run.instance.stageClearCount >= minimumStageCompletions);
+        public int cost => spawnCard ? spawnCard.directorCreditCost : 0;
+    }
+
+    public class DirectorCardCategorySelection : ScriptableObject
+    {
+        [Serializable] public struct Category { public string name; public DirectorCard[] cards; public float selectionWeight; }
+        public Category[] categories = Array.Empty<Category>();
+        public int AddCategory(string name, float selectionWeight) { categories = categories.Append(new Category { name = name, cards = Array.Empty<DirectorCard>(), selectionWeight = selectionWeight }).ToArray(); return categories.Length - 1; }
+        public int AddCard(int categoryIndex, DirectorCard card) { if (categoryIndex < 0 || categoryIndex >= categories.Length) return -1; categories[categoryIndex].cards = (categories[categoryIndex].cards ?? Array.Empty<DirectorCard>()).Append(card).ToArray(); return categories[categoryIndex].cards.Length - 1; }
+        public void Clear() => categories = Array.Empty<Category>();
+    }
+
+    public class DccsPool : ScriptableObject
+    {
+        [Serializable] public class PoolEntry { public DirectorCardCategorySelection dccs; public float weight = 1f; }
+        [Serializable] public class ConditionalPoolEntry : PoolEntry { public ScriptableObject[] requiredExpansions = Array.Empty<ScriptableObject>(); }
+        [Serializable] public class Category { public string name; public float categoryWeight = 1f; public PoolEntry[] alwaysIncluded = Array.Empty<PoolEntry>(); public ConditionalPoolEntry[] includedIfConditionsMet = Array.Empty<ConditionalPoolEntry>(); public PoolEntry[] includedIfNoConditionsMet = Array.Empty<PoolEntry>(); }
+        public Category[] poolCategories = Array.Empty<Category>();
+    }
+
+    /// <summary>The stage's spawn tables.</summary>
+    public class ClassicStageInfo : MonoBehaviour
+    {
+        public static ClassicStageInfo instance { get; private set; }
+        public DirectorCardCategorySelection monsterCategories; public DirectorCardCategorySelection modifiableMonsterCategories; public DccsPool monsterDccsPool;
+        public DirectorCardCategorySelection interactableCategories; public DccsPool interactableDccsPool; public int sceneDirectorInteractibleCredits = 200; public int sceneDirectorMonsterCredits = 20;
+        void OnEnable() { instance = this; }
+        void OnDisable() { if (instance == this) instance = null; }
+    }
+
+    /// <summary>The combat director: it keeps its credit and decides nothing here.</summary>
+    public class CombatDirector : MonoBehaviour
+    {
+        public static readonly List<CombatDirector> instancesList = new List<CombatDirector>();
+        public float monsterCredit; public DirectorCardCategorySelection monsterCards; public TeamIndex teamIndex = TeamIndex.Monster; public bool isHalcyonShrineSpawn;
+        void OnEnable() => instancesList.Add(this);
+        void OnDisable() => instancesList.Remove(this);
+    }
+
+    public class SceneDirector : MonoBehaviour { public int interactableCredit; public int monsterCredit; }
+}

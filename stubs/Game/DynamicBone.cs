@@ -1,0 +1,24 @@
+// A stand-in for the host, not the host: the dynamic-bone sway components of the game's third-party assembly. Parameters are kept; nothing sways. Only the members the plug-in calls.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class DynamicBoneColliderBase : MonoBehaviour
+{
+    public enum Direction { X, Y, Z }
+    public enum Bound { Outside, Inside }
+    public Direction m_Direction = Direction.Y; public Vector3 m_Center = Vector3.zero; public Bound m_Bound = Bound.Outside;
+}
+
+public class DynamicBoneCollider : DynamicBoneColliderBase { public float m_Radius = .5f; public float m_Height; }
+
+public class DynamicBone : MonoBehaviour
+{
+    public enum UpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum FreezeAxis { None, X, Y, Z }
+    public Transform m_Root; public float m_UpdateRate = 60f; public UpdateMode m_UpdateMode = UpdateMode.Normal;
+    public float m_Damping = .1f, m_Elasticity = .1f, m_Stiffness = .1f, m_Inert, m_Radius, m_EndLength;
+    public Vector3 m_EndOffset = Vector3.zero, m_Gravity = Vector3.zero, m_Force = Vector3.zero;
+    public List<DynamicBoneCollider> m_Colliders = new List<DynamicBoneCollider>();
+    public List<Transform> m_Exclusions = new List<Transform>();
+    public FreezeAxis m_FreezeAxis = FreezeAxis.None; public bool m_DistantDisable; public Transform m_ReferenceObject; public float m_DistanceToObject = 20f;
+}

@@ -1,0 +1,164 @@
+// A stand-in for the host, not the host: the character model (renderers, visibility, overlays, heal flash), skins and aim animation. Rendering does nothing; the state is kept. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.AddressableAssets;
+
+namespace RoR2
+{
+    public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
+
+    /// <summary>A material shown over a character model for a while; the model holds the list.</summary>
+    public class TemporaryOverlayInstance
+    {
+        public GameObject assignedGameObject; public float duration = 1f, stopwatch; public bool animateShaderAlpha, destroyComponentOnEnd, destroyObjectOnEnd;
+        public AnimationCurve alphaCurve; public Material originalMaterial, materialInstance; public CharacterModel inspectorCharacterModel;
+        public TemporaryOverlayInstance() { }
+        public TemporaryOverlayInstance(GameObject assignedGameObject) { this.assignedGameObject = assignedGameObject; }
+        public bool isFinished => stopwatch >= duration;
+        public void AddToCharacterModel(CharacterModel characterModel) { inspectorCharacterModel = characterModel; if (characterModel && characterModel.temporaryOverlays != null && !characterModel.temporaryOverlays.Contains(this)) characterModel.temporaryOverlays.Add(this); }
+        public void RemoveFromCharacterModel() { if (inspectorCharacterModel && inspectorCharacterModel.temporaryOverlays != null) inspectorCharacterModel.temporaryOverlays.Remove(this); inspectorCharacterModel = null; }
+    }
+
+    /// <summary>
+    /// The model's renderers and how the body looks: visibility from the invisibility count and the cloak buff, overlays from the
+    /// body's state, and a heal flash that rises when health goes up and fades (the colour applied is kept in currentHealFlashColor).
+    /// </summary>
+    public class CharacterModel : MonoBehaviour
+    {
+        [Serializable]
+        public struct RendererInfo
+        {
+            public Renderer renderer; public Material defaultMaterial; public AssetReferenceT<Material> defaultMaterialAddress; public ShadowCastingMode defaultShadowCastingMode;
+            public bool ignoreOverlays; public bool hideOnDeath; public bool ignoresMaterialOverrides;
+        }
+        [Serializable] public struct LightInfo { public Light light; public Color defaultColor; }
+
+        public static Color healFlashColor = new Color(.3f, 1f, .3f, 1f);
+        public static Material gummyCloneMaterial = Overlay("matGummyClone"), energyShieldMaterial = Overlay("matEnergyShield"), voidShieldMaterial = Overlay("matVoidShield"),
+            shieldBoosterOverlay = Overlay("matShieldBoosterOverlay"), voidShieldBoosterOverlay = Overlay("matVoidShieldBoosterOverlay"), cloakedMaterial = Overlay("matCloaked"), revealedMaterial = Overlay("matRevealed");
+        static Material Overlay(string name) => new Material(Shader.Find("Standard")) { name = name };
+
+        public CharacterBody body; public ItemDisplayRuleSet itemDisplayRuleSet; public bool autoPopulateLightInfos = true; public int invisibilityCount; public bool isDoppelganger; public bool isGhost;
+        public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>(); public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
+        public List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();
+        private SkinnedMeshRenderer mainSkinnedMeshRenderer;
+        private float healFlashValue;
+        public Color currentHealFlashColor { get; private set; }
+        public readonly List<Material> currentOverlays = new List<Material>();
+        float lastHealth = -1f;
+
+        public SkinnedMeshRenderer mainSkinnedMeshRendererView => mainSkinnedMeshRenderer;
+        public VisibilityLevel visibility
+        {
+            get
+            {
+                if (invisibilityCount > 0) return VisibilityLevel.Invisible;
+                if (body && body.hasCloakBuff) return body.healthComponent && body.healthComponent.timeSinceLastHit < 1.5f ? VisibilityLevel.Revealed : VisibilityLevel.Cloaked;
+                return VisibilityLevel.Visible;
+            }
+        }
+        public bool IsVisible() => visibility >= VisibilityLevel.Revealed;
+
+        void Awake()
+        {
+            if (!mainSkinnedMeshRenderer) mainSkinnedMeshRenderer = baseRendererInfos.Select(i => i.renderer).OfType<SkinnedMeshRenderer>().FirstOrDefault();
+            if (autoPopulateLightInfos && (baseLightInfos == null || baseLightInfos.Length == 0))
+                baseLightInfos = GetComponentsInChildren<Light>(true).Select(l => new LightInfo { light = l, defaultColor = l.color }).ToArray();
+        }
+
+        void LateUpdate()
+        {
+            var health = body ? body.healthComponent : null;
+            if (health)
+            {
+                if (lastHealth >= 0f && health.health > lastHealth + .01f) healFlashValue = 1f;
+                lastHealth = health.health;
+            }
+            healFlashValue = Math.Max(0f, healFlashValue - Time.deltaTime * 2f);
+            temporaryOverlays.RemoveAll(o => { if (o == null) return true; o.stopwatch += Time.deltaTime; return o.stopwatch >= o.duration && o.destroyComponentOnEnd; });
+            UpdateMaterials();
+        }
+
+        /// <summary>What each renderer would show this frame: the heal flash and the overlays for the body's state.</summary>
+        private void UpdateMaterials()
+        {
+            Color flash = healFlashColor;
+            float amount = healFlashValue;
+            flash.a *= amount;
+            currentHealFlashColor = flash;
+            currentOverlays.Clear();
+            var health = body ? body.healthComponent : null;
+            if (health && health.shield > 0f && energyShieldMaterial) currentOverlays.Add(energyShieldMaterial);
+            var v = visibility;
+            if (v == VisibilityLevel.Cloaked && cloakedMaterial) currentOverlays.Add(cloakedMaterial);
+            if (v == VisibilityLevel.Revealed && revealedMaterial) currentOverlays.Add(revealedMaterial);
+            foreach (var o in temporaryOverlays) if (o?.materialInstance ?? o?.originalMaterial) currentOverlays.Add(o.materialInstance ? o.materialInstance : o.originalMaterial);
+            foreach (var info in baseRendererInfos)
+                if (info.renderer) info.renderer.enabled = v != VisibilityLevel.Invisible && !(info.hideOnDeath && health && !health.alive);
+        }
+    }
+
+    public class SkinDefParams : ScriptableObject
+    {
+        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
+        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
+        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab; public GameObject projectileGhostReplacementPrefab; }
+        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>(); public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
+        public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>(); public ProjectileGhostReplacement[] projectileGhostReplacements = Array.Empty<ProjectileGhostReplacement>();
+        public MinionSkinReplacement[] minionSkinReplacements = Array.Empty<MinionSkinReplacement>(); public CharacterModel.LightInfo[] lightReplacements = Array.Empty<CharacterModel.LightInfo>();
+    }
+
+    public class SkinDef : ScriptableObject
+    {
+        public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins = Array.Empty<SkinDef>(); public UnlockableDef unlockableDef;
+        public SkinDefParams skinDefParams; public AssetReferenceT<SkinDefParams> skinDefParamsAddress; public SkinDefParams optimizedSkinDefParams; public AssetReferenceT<SkinDefParams> optimizedSkinDefParamsAddress;
+        public SkinIndex skinIndex = SkinIndex.None;
+        /// <summary>Puts the skin's materials, meshes and activations on the model (base skins first).</summary>
+        public void Apply(GameObject modelObject)
+        {
+            foreach (var b in baseSkins ?? Array.Empty<SkinDef>()) if (b) b.Apply(modelObject);
+            var p = optimizedSkinDefParams ? optimizedSkinDefParams : skinDefParams; if (!p || !modelObject) return;
+            var model = modelObject.GetComponent<CharacterModel>();
+            if (model && p.rendererInfos != null && p.rendererInfos.Length > 0) model.baseRendererInfos = (CharacterModel.RendererInfo[])p.rendererInfos.Clone();
+            foreach (var info in p.rendererInfos ?? Array.Empty<CharacterModel.RendererInfo>()) if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>()) if (m.renderer is SkinnedMeshRenderer s) s.sharedMesh = m.mesh; else if (m.renderer && m.renderer.GetComponent<MeshFilter>()) m.renderer.GetComponent<MeshFilter>().sharedMesh = m.mesh;
+            foreach (var a in p.gameObjectActivations ?? Array.Empty<SkinDefParams.GameObjectActivation>()) if (a.gameObject) a.gameObject.SetActive(a.shouldActivate);
+        }
+    }
+    public enum SkinIndex { None = -1 }
+
+    public class ModelSkinController : MonoBehaviour
+    {
+        public SkinDef[] skins = Array.Empty<SkinDef>(); public int currentSkinIndex = -1;
+        public CharacterModel characterModel => GetComponent<CharacterModel>();
+        public void ApplySkin(int skinIndex)
+        {
+            if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
+            currentSkinIndex = skinIndex; skins[skinIndex].Apply(gameObject);
+        }
+        void Start() { if (currentSkinIndex < 0 && skins != null && skins.Length > 0) ApplySkin(0); }
+    }
+
+    /// <summary>Turns the model toward the aim; the angles are kept, nothing is animated.</summary>
+    public class AimAnimator : MonoBehaviour
+    {
+        public InputBankTest inputBank; public CharacterDirection directionComponent;
+        public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -135f, yawRangeMax = 135f, pitchGiveupRange = 30f, yawGiveupRange = 10f, giveupDuration = 3f;
+        public float raisedApproachSpeed = 720f, loweredApproachSpeed = 360f, smoothTime = .1f; public bool fullYaw; public bool enableAimWeight;
+        public float pitch { get; private set; } public float yaw { get; private set; }
+        public void AimImmediate() { }
+    }
+
+    /// <summary>A worm's body segments and impact behaviour; the values are kept, nothing moves.</summary>
+    public class WormBodyPositions2 : MonoBehaviour
+    {
+        public float[] segmentLengths = { 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f };
+        public float spawnDepth = 30f, undergroundTestYOffset = 4f, jawOpenDistance = 10f, jawClosedDistance = 5f, blastAttackRadius = 10f, blastAttackDamageCoefficient = 1f;
+        public bool shouldFireMeatballsOnEnter = true, shouldFireMeatballsOnExit = true, shouldFireMeatballsOnImpact, shouldFireBlastAttackOnImpact = true;
+        public Transform[] bones = Array.Empty<Transform>();
+    }
+}

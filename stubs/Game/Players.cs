@@ -1,0 +1,224 @@
+// A stand-in for the host, not the host: players (network users, local users, profiles, player masters) and chat. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using RoR2.UI;
+
+namespace RoR2
+{
+    /// <summary>Marks a master as a player's: links it to its NetworkUser.</summary>
+    public class PlayerCharacterMasterController : NetworkBehaviour
+    {
+        static readonly List<PlayerCharacterMasterController> s_Instances = new List<PlayerCharacterMasterController>();
+        public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(s_Instances);
+        public static event Action<PlayerCharacterMasterController> onPlayerAdded;
+        public static event Action<PlayerCharacterMasterController> onPlayerRemoved;
+        public GameObject networkUserObject;
+        public NetworkUser networkUser { get => networkUserObject ? networkUserObject.GetComponent<NetworkUser>() : null; set => networkUserObject = value ? value.gameObject : null; }
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+        public CharacterBody body => master ? master.GetBody() : null;
+        public bool isConnected => networkUser;
+        public bool preventGameOver => master && master.preventGameOver;
+        public string GetDisplayName() => networkUser ? networkUser.userName : "";
+        void OnEnable() { if (!s_Instances.Contains(this)) { s_Instances.Add(this); onPlayerAdded?.Invoke(this); } }
+        void OnDisable() { if (s_Instances.Remove(this)) onPlayerRemoved?.Invoke(this); }
+    }
+
+    public struct NetworkPlayerName
+    {
+        public ulong steamId; public string nameOverride;
+        public string GetResolvedName() => nameOverride ?? "";
+    }
+
+    /// <summary>
+    /// One connected player. Host part: <c>NetworkUser.StandInCreate(name, localUser)</c> makes one (a local player when a LocalUser
+    /// is given) and <c>user.StandInSpawnPlayer(bodyPrefab, position)</c> gives it a player master and body.
+    /// </summary>
+    public class NetworkUser : NetworkBehaviour
+    {
+        static readonly List<NetworkUser> s_All = new List<NetworkUser>(), s_Local = new List<NetworkUser>();
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(s_All);
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = new ReadOnlyCollection<NetworkUser>(s_Local);
+        public static event Action<NetworkUser> onNetworkUserDiscovered;
+        public static event Action<NetworkUser> onNetworkUserLost;
+        public static event Action<NetworkUser> onPostNetworkUserStart;
+        public static event Action<NetworkUser> onNetworkUserUnlockablesUpdated;
+        public event Action onMasterChanged;
+
+        public string userName = ""; public bool isParticipating; public GameObject masterObject; public byte rewiredPlayerId;
+        public LocalUser localUser; public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
+        SurvivorDef survivorPreference;
+        public NetworkPlayerName GetNetworkPlayerName() => new NetworkPlayerName { nameOverride = userName };
+        public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+        public PlayerCharacterMasterController masterController => masterObject ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
+        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
+        public bool isLocalUser => localUser != null;
+        public SurvivorDef GetSurvivorPreference() => survivorPreference;
+        public void SetSurvivorPreferenceClient(SurvivorDef survivor) => survivorPreference = survivor;
+        public bool HasUnlockable(UnlockableDef def) => def && (unlockables.Contains(def) || localUser?.userProfile != null && localUser.userProfile.HasUnlockable(def));
+        /// <summary>Client → server: the local profile's unlockables become this user's server-side list (loopback).</summary>
+        public void SendServerUnlockables()
+        {
+            if (localUser?.userProfile == null) return;
+            unlockables.Clear(); unlockables.AddRange(localUser.userProfile.unlockables);
+            onNetworkUserUnlockablesUpdated?.Invoke(this);
+        }
+        public void ServerHandleUnlock(UnlockableDef def) { if (def && !unlockables.Contains(def)) { unlockables.Add(def); onNetworkUserUnlockablesUpdated?.Invoke(this); } }
+
+        /// <summary>
+        /// A player's network user: a local player's (given its LocalUser) is the host's own connection's player; a remote player's
+        /// is the player object of that client's connection (pass <c>client.StandInServerConnection</c>).
+        /// </summary>
+        public static NetworkUser StandInCreate(string userName, LocalUser localUser = null, NetworkConnection connection = null)
+        {
+            var go = new GameObject("NetworkUser(" + userName + ")");
+            go.SetActive(false);
+            go.AddComponent<NetworkIdentity>();
+            var user = go.AddComponent<NetworkUser>();
+            user.userName = userName; user.localUser = localUser; user.isParticipating = Run.instance;
+            if (localUser != null) localUser.currentNetworkUser = user;
+            go.SetActive(true);
+            if (NetworkServer.active)
+            {
+                connection ??= localUser != null ? NetworkServer.localConnections.FirstOrDefault() : null;
+                short controller = (short)s_All.Count(u => u && u != user && u.connectionToClient == connection);
+                if (connection != null) NetworkServer.AddPlayerForConnection(connection, go, controller); else NetworkServer.Spawn(go);
+            }
+            return user;
+        }
+        /// <summary>Creates this player's master (inventory, player controller, team Player) and its body at a foot position.</summary>
+        public CharacterMaster StandInSpawnPlayer(GameObject bodyPrefab, Vector3 footPosition)
+        {
+            var go = new GameObject("PlayerMaster(" + userName + ")");
+            go.SetActive(false);
+            go.AddComponent<NetworkIdentity>();
+            var master = go.AddComponent<CharacterMaster>();
+            if (!go.GetComponent<Inventory>()) go.AddComponent<Inventory>();
+            var pc = go.AddComponent<PlayerCharacterMasterController>();
+            master.bodyPrefab = bodyPrefab; master.teamIndex = TeamIndex.Player; master.destroyOnBodyDeath = false; master.preventGameOver = true;
+            pc.networkUser = this; masterObject = go; isParticipating = true;
+            go.SetActive(true);
+            if (NetworkServer.active && !NetworkServer.SpawnWithClientAuthority(go, gameObject)) NetworkServer.Spawn(go);
+            var body = master.SpawnBody(footPosition, Quaternion.identity);
+            if (body) body.transform.position = footPosition + Vector3.up * body.radius;
+            Run.RaisePlayerCreated(pc);
+            onMasterChanged?.Invoke();
+            if (localUser != null) localUser.OnMasterChanged();
+            return master;
+        }
+
+        void OnEnable() { if (!s_All.Contains(this)) { s_All.Add(this); onNetworkUserDiscovered?.Invoke(this); } if (localUser != null && !s_Local.Contains(this)) s_Local.Add(this); }
+        void Start() { onPostNetworkUserStart?.Invoke(this); }
+        void OnDisable() { s_Local.Remove(this); if (s_All.Remove(this)) onNetworkUserLost?.Invoke(this); }
+    }
+
+    /// <summary>A player sitting at this machine: their profile, input, camera and current network user.</summary>
+    public class LocalUser
+    {
+        public int id; public UserProfile userProfile; public NetworkUser currentNetworkUser; public Rewired.Player inputPlayer;
+        public MPEventSystem eventSystem; public CameraRigController cameraRigController; public bool isUIFocusedOverride;
+        public event Action onBodyChanged; public event Action onMasterChanged; public event Action<NetworkUser> onNetworkUserFound; public event Action<NetworkUser> onNetworkUserLost;
+        public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
+        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
+        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
+        public bool isUIFocused => isUIFocusedOverride || eventSystem && eventSystem.isCursorVisible;
+        internal void OnMasterChanged() { onMasterChanged?.Invoke(); onBodyChanged?.Invoke(); }
+    }
+
+    public static class LocalUserManager
+    {
+        static readonly List<LocalUser> s_Users = new List<LocalUser>();
+        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(s_Users);
+        public static event Action<LocalUser> onUserSignIn;
+        public static event Action<LocalUser> onUserSignOut;
+        public static event Action onLocalUsersUpdated;
+        public static bool isAnyUserSignedIn => s_Users.Count > 0;
+        public static LocalUser GetFirstLocalUser() => s_Users.FirstOrDefault();
+        public static LocalUser FindLocalUser(int id) => s_Users.FirstOrDefault(u => u.id == id);
+        /// <summary>Host part: signs a local user in with a profile (created when none is given).</summary>
+        public static LocalUser StandInSignIn(UserProfile profile = null, string name = "Player")
+        {
+            var user = new LocalUser { id = s_Users.Count + 1, userProfile = profile ?? UserProfile.StandInCreate(name) };
+            s_Users.Add(user); onUserSignIn?.Invoke(user); onLocalUsersUpdated?.Invoke();
+            return user;
+        }
+        public static void StandInSignOut(LocalUser user) { if (user != null && s_Users.Remove(user)) { onUserSignOut?.Invoke(user); onLocalUsersUpdated?.Invoke(); } }
+    }
+
+    /// <summary>
+    /// A player's saved profile. Unlockables are kept by name. A save writes "&lt;fileName&gt;.txt" (one unlockable name per line)
+    /// into <c>StandInSaveDirectory</c> when the host part sets one; <c>StandInLoad</c> reads it back.
+    /// </summary>
+    public class UserProfile
+    {
+        public static string StandInSaveDirectory;
+        public string name = "Player"; public string fileName = "Player"; public bool canSave = true;
+        readonly List<string> unlockableNames = new List<string>();
+        public bool saveRequested { get; private set; }
+        public int saveCount { get; private set; }
+        public static event Action<UserProfile, UnlockableDef> onUnlockableGranted;
+        public IEnumerable<UnlockableDef> unlockables => unlockableNames.Select(UnlockableCatalog.GetUnlockableDef).Where(d => d);
+        public IReadOnlyList<string> unlockableNameList => unlockableNames;
+        public bool HasUnlockable(UnlockableDef def) => def && HasUnlockable(def.cachedName);
+        public bool HasUnlockable(string name) => !string.IsNullOrEmpty(name) && unlockableNames.Contains(name);
+        public void GrantUnlockable(UnlockableDef def)
+        {
+            if (!def || HasUnlockable(def)) return;
+            unlockableNames.Add(def.cachedName); RequestEventualSave(); onUnlockableGranted?.Invoke(this, def);
+        }
+        public void RevokeUnlockable(UnlockableDef def) { if (def && unlockableNames.Remove(def.cachedName)) RequestEventualSave(); }
+        public void RequestEventualSave() => saveRequested = true;
+        public void RecordNeedsSave() => saveRequested = true;
+        public void SaveIfNecessary() { if (saveRequested) Save(); }
+        public void Save()
+        {
+            if (!canSave) return;
+            saveRequested = false; saveCount++;
+            if (!string.IsNullOrEmpty(StandInSaveDirectory)) { Directory.CreateDirectory(StandInSaveDirectory); File.WriteAllLines(Path.Combine(StandInSaveDirectory, fileName + ".txt"), unlockableNames); }
+        }
+        public static UserProfile StandInCreate(string name) => new UserProfile { name = name, fileName = name };
+        public static UserProfile StandInLoad(string fileName)
+        {
+            var profile = StandInCreate(fileName);
+            var path = string.IsNullOrEmpty(StandInSaveDirectory) ? null : Path.Combine(StandInSaveDirectory, fileName + ".txt");
+            if (path != null && File.Exists(path)) profile.unlockableNames.AddRange(File.ReadAllLines(path).Where(l => l.Length > 0));
+            return profile;
+        }
+    }
+
+    public abstract class ChatMessageBase : MessageBase { public abstract string ConstructChatString(); }
+    public class SimpleChatMessage : ChatMessageBase
+    {
+        public string baseToken; public string[] paramTokens;
+        public override string ConstructChatString() { var s = Language.GetString(baseToken); if (paramTokens != null && paramTokens.Length > 0) try { s = string.Format(s, paramTokens.Select(t => (object)Language.GetString(t)).ToArray()); } catch (FormatException) { } return s; }
+    }
+    public class UserChatMessage : ChatMessageBase
+    {
+        public GameObject sender; public string text;
+        public override string ConstructChatString() { var u = sender ? sender.GetComponent<NetworkUser>() : null; return (u ? u.userName : "?") + ": " + text; }
+    }
+    public class SubjectChatMessage : ChatMessageBase
+    {
+        public GameObject subjectAsNetworkUser; public CharacterBody subjectAsCharacterBody; public string baseToken;
+        public override string ConstructChatString() => Language.GetString(baseToken);
+    }
+
+    /// <summary>The chat log: every message as its final string, in order.</summary>
+    public static class Chat
+    {
+        static readonly List<string> s_Log = new List<string>();
+        public static readonly ReadOnlyCollection<string> readOnlyLog = new ReadOnlyCollection<string>(s_Log);
+        public static event Action onChatChanged;
+        public static void AddMessage(string message) { s_Log.Add(message ?? ""); onChatChanged?.Invoke(); }
+        public static void AddMessage(ChatMessageBase message) { if (message != null) AddMessage(message.ConstructChatString()); }
+        public static void SendBroadcastChat(ChatMessageBase message) => AddMessage(message);
+        public static void SendBroadcastChat(ChatMessageBase message, int channelIndex) => AddMessage(message);
+        public static void Clear() { s_Log.Clear(); onChatChanged?.Invoke(); }
+    }
+}

@@ -1,0 +1,152 @@
+// A stand-in for the host, not the host: Unity's Addressables (load by key, handles, locations). Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine.ResourceManagement.AsyncOperations;
+using UnityEngine.ResourceManagement.ResourceLocations;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus { None, Succeeded, Failed }
+
+    // The operation behind a handle; loads here finish at once.
+    internal sealed class StandInOperation
+    {
+        internal object Result;
+        internal AsyncOperationStatus Status;
+        internal Exception Error;
+        internal bool Released;
+    }
+
+    public struct AsyncOperationHandle
+    {
+        internal StandInOperation m_Op;
+        internal AsyncOperationHandle(StandInOperation op) { m_Op = op; }
+        public bool IsValid() => m_Op != null && !m_Op.Released;
+        public bool IsDone => m_Op != null;
+        public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
+        public object Result => m_Op?.Result;
+        public Exception OperationException => m_Op?.Error;
+        public float PercentComplete => m_Op != null ? 1f : 0f;
+        public object WaitForCompletion() => Result;
+    }
+
+    public struct AsyncOperationHandle<TObject>
+    {
+        internal StandInOperation m_Op;
+        internal AsyncOperationHandle(StandInOperation op) { m_Op = op; }
+        public bool IsValid() => m_Op != null && !m_Op.Released;
+        public bool IsDone => m_Op != null;
+        public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
+        public TObject Result => m_Op?.Result is TObject t ? t : default;
+        public Exception OperationException => m_Op?.Error;
+        public float PercentComplete => m_Op != null ? 1f : 0f;
+        /// <summary>The load is already done: returns the result (default when the key was not found).</summary>
+        public TObject WaitForCompletion() => Result;
+        /// <summary>Subscribing to a finished load calls the handler at once, as Unity does.</summary>
+        public event Action<AsyncOperationHandle<TObject>> Completed { add { value?.Invoke(this); } remove { } }
+        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.m_Op);
+    }
+}
+
+namespace UnityEngine.ResourceManagement.ResourceLocations
+{
+    public interface IResourceLocation
+    {
+        string InternalId { get; }
+        string PrimaryKey { get; }
+        Type ResourceType { get; }
+    }
+}
+
+namespace UnityEngine.AddressableAssets
+{
+    public class InvalidKeyException : Exception
+    {
+        public object Key { get; }
+        public Type Type { get; }
+        public InvalidKeyException(object key, Type type) : base($"No Location found for Key={key}, Type={type}") { Key = key; Type = type; }
+    }
+
+    /// <summary>
+    /// Loads assets by address. Addresses are answered from a registry that the game's side fills with
+    /// <c>Addressables.StandInRegister(key, asset)</c> (on first use, the game's asset holder <c>RoR2.StandInGameAssets</c>,
+    /// if present, is initialized so it can register). An unknown key gives a failed handle whose result is null.
+    /// </summary>
+    public static class Addressables
+    {
+        static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>(StringComparer.Ordinal);
+        static bool s_Primed;
+
+        public static void StandInRegister(string key, Object asset) { if (key != null) s_Assets[key] = asset; }
+        public static void StandInUnregister(string key) { if (key != null) s_Assets.Remove(key); }
+
+        sealed class Location : IResourceLocation
+        {
+            public string InternalId { get; set; }
+            public string PrimaryKey { get; set; }
+            public Type ResourceType { get; set; }
+        }
+
+        static void Prime()
+        {
+            if (s_Primed) return;
+            s_Primed = true;
+            var holder = typeof(Addressables).Assembly.GetType("RoR2.StandInGameAssets");
+            if (holder != null) RuntimeHelpers.RunClassConstructor(holder.TypeHandle);
+        }
+        static string KeyOf(object key) => key switch
+        {
+            IResourceLocation l => l.PrimaryKey,
+            AssetReference r => r.RuntimeKey as string,
+            _ => key?.ToString(),
+        };
+        static Object Find(object key, Type type)
+        {
+            Prime();
+            var k = KeyOf(key);
+            return k != null && s_Assets.TryGetValue(k, out var o) && o && type.IsInstanceOfType(o) ? o : null;
+        }
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            var found = Find(key, typeof(TObject));
+            var op = found != null
+                ? new StandInOperation { Result = found, Status = AsyncOperationStatus.Succeeded }
+                : new StandInOperation { Status = AsyncOperationStatus.Failed, Error = new InvalidKeyException(KeyOf(key), typeof(TObject)) };
+            return new AsyncOperationHandle<TObject>(op);
+        }
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(IResourceLocation location) => LoadAssetAsync<TObject>((object)location);
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
+        {
+            var found = Find(key, type ?? typeof(Object));
+            IList<IResourceLocation> list = found != null
+                ? new List<IResourceLocation> { new Location { InternalId = KeyOf(key), PrimaryKey = KeyOf(key), ResourceType = found.GetType() } }
+                : new List<IResourceLocation>();
+            return new AsyncOperationHandle<IList<IResourceLocation>>(new StandInOperation { Result = list, Status = AsyncOperationStatus.Succeeded });
+        }
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
+        public static void Release(AsyncOperationHandle handle)
+        {
+            if (!handle.IsValid()) { Debug.LogError("Addressables.Release was called on an invalid handle."); return; }
+            handle.m_Op.Released = true;
+        }
+    }
+
+    /// <summary>An address stored in a game asset: RuntimeKey is the GUID text.</summary>
+    [Serializable]
+    public class AssetReference
+    {
+        [SerializeField] protected internal string m_AssetGUID = "";
+        public AssetReference() { }
+        public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
+        public string AssetGUID => m_AssetGUID;
+        public virtual object RuntimeKey => m_AssetGUID;
+        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
+        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
+        public override string ToString() => "[" + m_AssetGUID + "]";
+    }
+    [Serializable] public class AssetReferenceT<TObject> : AssetReference where TObject : Object { public AssetReferenceT() { } public AssetReferenceT(string guid) : base(guid) { } }
+    [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject() { } public AssetReferenceGameObject(string guid) : base(guid) { } }
+}

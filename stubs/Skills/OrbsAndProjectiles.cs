@@ -1,0 +1,100 @@
+// A stand-in for the host, not the host: orbs (delayed hits that travel to a target) and projectiles. The plug-in imports these namespaces but calls none of them; only their base types are here.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2.Orbs
+{
+    /// <summary>Something that travels from an origin to a target hurt box and acts when it arrives.</summary>
+    public abstract class Orb
+    {
+        public Vector3 origin;
+        public HurtBox target;
+        public float duration;
+        internal float arrivalTime;
+        public float timeUntilArrival => arrivalTime - Time.fixedTime;
+        public float distanceToTarget => target ? Vector3.Distance(target.transform.position, origin) : 0f;
+        public virtual void Begin() { }
+        public virtual void OnArrival() { }
+    }
+
+    /// <summary>Holds the travelling orbs; each arrives (OnArrival) once its duration has passed in the frame loop.</summary>
+    public class OrbManager : MonoBehaviour
+    {
+        static OrbManager s_Instance;
+        readonly List<Orb> travelling = new List<Orb>();
+        public static OrbManager instance
+        {
+            get { if (!s_Instance) { var go = new GameObject("OrbManager"); DontDestroyOnLoad(go); s_Instance = go.AddComponent<OrbManager>(); } return s_Instance; }
+        }
+        public int travellingCount => travelling.Count;
+        public void AddOrb(Orb orb)
+        {
+            if (orb == null) return;
+            orb.Begin();
+            orb.arrivalTime = Time.fixedTime + orb.duration;
+            travelling.Add(orb);
+        }
+        void FixedUpdate()
+        {
+            foreach (var orb in travelling.ToArray())
+                if (Time.fixedTime >= orb.arrivalTime) { travelling.Remove(orb); orb.OnArrival(); }
+        }
+    }
+}
+
+namespace RoR2.Projectile
+{
+    /// <summary>On a projectile prefab: who fired it.</summary>
+    public class ProjectileController : MonoBehaviour
+    {
+        public GameObject owner, ghostPrefab;
+        public ProcChainMask procChainMask;
+        public float procCoefficient = 1f;
+        public TeamIndex teamIndex = TeamIndex.None;
+    }
+
+    /// <summary>On a projectile prefab: the damage it carries.</summary>
+    public class ProjectileDamage : MonoBehaviour
+    {
+        public float damage, force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public DamageTypeCombo damageType;
+    }
+
+    public struct FireProjectileInfo
+    {
+        public GameObject projectilePrefab, owner, target;
+        public Vector3 position;
+        public Quaternion rotation;
+        public float damage, force;
+        public bool crit;
+        public DamageColorIndex damageColorIndex;
+        public ProcChainMask procChainMask;
+    }
+
+    /// <summary>Fires a projectile: a copy of the prefab at the given place, told its owner and damage.</summary>
+    public class ProjectileManager : MonoBehaviour
+    {
+        static ProjectileManager s_Instance;
+        public static ProjectileManager instance
+        {
+            get { if (!s_Instance) { var go = new GameObject("ProjectileManager"); DontDestroyOnLoad(go); s_Instance = go.AddComponent<ProjectileManager>(); } return s_Instance; }
+        }
+        public GameObject FireProjectile(FireProjectileInfo info)
+        {
+            if (!info.projectilePrefab) return null;
+            var copy = Instantiate(info.projectilePrefab, info.position, info.rotation);
+            var controller = copy.GetComponent<ProjectileController>();
+            if (controller)
+            {
+                controller.owner = info.owner; controller.procChainMask = info.procChainMask;
+                var team = info.owner ? info.owner.GetComponent<TeamComponent>() : null;
+                if (team) controller.teamIndex = team.teamIndex;
+            }
+            var damage = copy.GetComponent<ProjectileDamage>();
+            if (damage) { damage.damage = info.damage; damage.force = info.force; damage.crit = info.crit; damage.damageColorIndex = info.damageColorIndex; }
+            return copy;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+// A stand-in for the host, not the host: the input library's players, controllers and button maps. Only the members the plug-in calls.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rewired
+{
+    public enum ControllerType { Keyboard, Mouse, Joystick, Custom }
+
+    public class Controller
+    {
+        public ControllerType type;
+        public string name = "";
+        public Controller(ControllerType type) { this.type = type; name = type.ToString(); }
+    }
+
+    /// <summary>One binding: an action on a controller element, named as the player sees it ("Q", "Mouse 1").</summary>
+    public class ActionElementMap
+    {
+        public int actionId;
+        public string elementIdentifierName = "";
+        public bool enabled = true;
+        public ControllerType controllerType;
+    }
+
+    /// <summary>An input player: its controllers, the last one used, and its button maps (filled by the host part).</summary>
+    public class Player
+    {
+        public int id;
+        public string name = "";
+        public readonly ControllerHelper controllers = new ControllerHelper();
+        public Player(int id = 0, string name = "Player") { this.id = id; this.name = name; }
+        // Buttons by action id: a press is "down" for the frame it is made in and the next frame (like the engine's keys).
+        readonly Dictionary<int, int> pressedAt = new Dictionary<int, int>();
+        readonly HashSet<int> held = new HashSet<int>();
+        public bool GetButton(int actionId) => held.Contains(actionId);
+        public bool GetButtonDown(int actionId) => held.Contains(actionId) && pressedAt.TryGetValue(actionId, out var f) && UnityEngine.Time.frameCount <= f + 1;
+        public void StandInPress(int actionId) { if (held.Add(actionId)) pressedAt[actionId] = UnityEngine.Time.frameCount; }
+        public void StandInRelease(int actionId) => held.Remove(actionId);
+
+        public class ControllerHelper
+        {
+            public readonly List<Controller> all = new List<Controller>();
+            public Controller lastActive;
+            public readonly MapHelper maps = new MapHelper();
+            public bool hasKeyboard => all.Any(c => c.type == ControllerType.Keyboard);
+            public bool hasMouse => all.Any(c => c.type == ControllerType.Mouse);
+            public int joystickCount => all.Count(c => c.type == ControllerType.Joystick);
+            public Controller GetLastActiveController() => lastActive ?? all.FirstOrDefault();
+            /// <summary>Adds a controller; it becomes the last active one.</summary>
+            public Controller StandInAdd(ControllerType type) { var c = new Controller(type); all.Add(c); lastActive = c; return c; }
+
+            public class MapHelper
+            {
+                public readonly List<ActionElementMap> buttonMaps = new List<ActionElementMap>();
+                public ActionElementMap GetFirstButtonMapWithAction(ControllerType controllerType, int actionId, bool skipDisabledMaps) =>
+                    buttonMaps.FirstOrDefault(m => m.controllerType == controllerType && m.actionId == actionId && (!skipDisabledMaps || m.enabled));
+                /// <summary>Binds an action to a named element of a controller type.</summary>
+                public ActionElementMap StandInBind(ControllerType controllerType, int actionId, string elementName)
+                {
+                    var m = new ActionElementMap { controllerType = controllerType, actionId = actionId, elementIdentifierName = elementName };
+                    buttonMaps.Add(m); return m;
+                }
+            }
+        }
+    }
+}

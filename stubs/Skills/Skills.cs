@@ -1,0 +1,231 @@
+// A stand-in for the host, not the host: skill definitions, families, slots and the locator. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using EntityStates;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace RoR2.Skills
+{
+    /// <summary>What a skill is: the state it starts on which machine, its stocks and recharge, its texts and icon.</summary>
+    public class SkillDef : ScriptableObject
+    {
+        public class BaseSkillInstanceData { }
+
+        public string skillName = "", skillNameToken = "", skillDescriptionToken = "";
+        public string[] keywordTokens = Array.Empty<string>();
+        public Sprite icon;
+        public string activationStateMachineName = "Weapon";
+        public SerializableEntityStateType activationState;
+        public InterruptPriority interruptPriority = InterruptPriority.Any;
+        public float baseRechargeInterval = 1f;
+        public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
+        public bool attackSpeedBuffsRestockSpeed; public float attackSpeedBuffsRestockSpeed_Multiplier = 1f;
+        public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd, isCooldownBlockedUntilManuallyReset;
+        public bool cancelSprintingOnActivation = true, forceSprintDuringState, canceledFromSprinting, isCombatSkill = true, mustKeyPress, hideStockCount, autoHandleLuminousShot = true;
+        public int skillIndex { get; internal set; } = -1;
+
+        public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
+        public virtual void OnUnassigned(GenericSkill skillSlot) { }
+        public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) => icon;
+        public virtual string GetCurrentNameToken(GenericSkill skillSlot) => skillNameToken;
+        public virtual string GetCurrentDescriptionToken(GenericSkill skillSlot) => skillDescriptionToken;
+        public virtual int GetMaxStock(GenericSkill skillSlot) => baseMaxStock;
+        public virtual float GetRechargeInterval(GenericSkill skillSlot) => baseRechargeInterval;
+        public virtual int GetRechargeStock(GenericSkill skillSlot) => rechargeStock;
+        public virtual void OnFixedUpdate(GenericSkill skillSlot, float deltaTime)
+        {
+            if (!isCooldownBlockedUntilManuallyReset && !(beginSkillCooldownOnSkillEnd && skillSlot.stateMachine && skillSlot.stateMachine.state != null && skillSlot.stateMachine.state.GetType() == activationState.stateType))
+                skillSlot.RunRecharge(deltaTime);
+        }
+        protected bool HasRequiredStockAndDelay(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
+        public virtual bool IsReady(GenericSkill skillSlot) => HasRequiredStockAndDelay(skillSlot);
+        /// <summary>Ready, and the slot's machine has nothing pending and can be interrupted at this skill's priority.</summary>
+        public virtual bool CanExecute(GenericSkill skillSlot) =>
+            IsReady(skillSlot) && skillSlot.stateMachine && !skillSlot.stateMachine.HasPendingState() && skillSlot.stateMachine.CanInterruptState(interruptPriority);
+        protected virtual EntityState InstantiateNextState(GenericSkill skillSlot)
+        {
+            var state = activationState.Instantiate();
+            if (state is ISkillState skillState) skillState.activatorSkillSlot = skillSlot;
+            return state;
+        }
+        /// <summary>Puts the activation state into the slot's machine and uses the stock.</summary>
+        public virtual void OnExecute(GenericSkill skillSlot)
+        {
+            skillSlot.stateMachine.SetInterruptState(InstantiateNextState(skillSlot), interruptPriority);
+            var body = skillSlot.characterBody;
+            if (cancelSprintingOnActivation && body) body.isSprinting = false;
+            skillSlot.stock -= stockToConsume;
+            if (resetCooldownTimerOnUse) skillSlot.rechargeStopwatch = 0f;
+            if (body) body.OnSkillActivated(skillSlot);
+        }
+    }
+
+    /// <summary>The choices for one slot; the first (default) variant is what a slot gets without a loadout.</summary>
+    public class SkillFamily : ScriptableObject
+    {
+        [Serializable]
+        public struct Variant { public SkillDef skillDef; public UnlockableDef unlockableDef; public string unlockableName; public ViewablesCatalog.Node viewableNode; }
+        public Variant[] variants = Array.Empty<Variant>();
+        public uint defaultVariantIndex;
+        public int catalogIndex { get; internal set; } = -1;
+        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
+        public int GetVariantIndex(SkillDef skillDef) => variants == null ? -1 : Array.FindIndex(variants, v => v.skillDef == skillDef);
+    }
+
+    /// <summary>The skill definitions and families the content system registered, by index.</summary>
+    public static class SkillCatalog
+    {
+        static readonly List<SkillDef> s_Defs = new List<SkillDef>();
+        static readonly List<SkillFamily> s_Families = new List<SkillFamily>();
+        public static IEnumerable<SkillDef> allSkillDefs => s_Defs;
+        public static IEnumerable<SkillFamily> allSkillFamilies => s_Families;
+        public static int skillCount => s_Defs.Count;
+        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < s_Defs.Count ? s_Defs[skillDefIndex] : null;
+        public static SkillFamily GetSkillFamily(int index) => index >= 0 && index < s_Families.Count ? s_Families[index] : null;
+        public static int FindSkillIndexByName(string skillName) => s_Defs.FindIndex(d => d && d.skillName == skillName);
+        public static string GetSkillName(int skillDefIndex) => GetSkillDef(skillDefIndex)?.skillName;
+        /// <summary>Fills the catalog when the game loads: these definitions, these families, and every variant's definition.</summary>
+        internal static void Init(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> families)
+        {
+            s_Defs.Clear(); s_Families.Clear();
+            foreach (var f in families.Where(f => f).Distinct()) { f.catalogIndex = s_Families.Count; s_Families.Add(f); }
+            var all = defs.Concat(s_Families.SelectMany(f => (f.variants ?? Array.Empty<SkillFamily.Variant>()).Select(v => v.skillDef)));
+            foreach (var d in all.Where(d => d).Distinct()) { d.skillIndex = s_Defs.Count; s_Defs.Add(d); }
+        }
+    }
+}
+
+namespace RoR2
+{
+    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
+
+    /// <summary>
+    /// One skill slot of a body: the skill it holds (its family's default unless overridden), the
+    /// stocks and the recharge, which ticks every fixed step.
+    /// </summary>
+    public class GenericSkill : MonoBehaviour
+    {
+        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
+        struct SkillOverride { public object source; public SkillDef skillDef; public SkillOverridePriority priority; }
+
+        [SerializeField] SkillFamily _skillFamily;
+        public string skillName = "";
+        public bool hideInCharacterSelect;
+        public SkillFamily skillFamily => _skillFamily;
+        public SkillDef baseSkill { get; private set; }
+        public SkillDef skillDef { get; private set; }
+        public SkillDef.BaseSkillInstanceData skillInstanceData { get; set; }
+        readonly List<SkillOverride> skillOverrides = new List<SkillOverride>();
+
+        public int stock;
+        public float rechargeStopwatch;
+        public int maxStock { get; private set; } = 1;
+        public int bonusStockFromBody;
+        public float cooldownScale = 1f, flatCooldownReduction, temporaryCooldownPenalty;
+        public float baseRechargeInterval => skillDef ? skillDef.GetRechargeInterval(this) : 0f;
+        public float finalRechargeInterval { get { float b = baseRechargeInterval; return b <= 0f ? 0f : Mathf.Min(b, Mathf.Max(0.5f, b * cooldownScale - flatCooldownReduction)) + temporaryCooldownPenalty; } }
+        public float cooldownRemaining => stock >= maxStock || finalRechargeInterval <= 0f ? 0f : finalRechargeInterval - rechargeStopwatch;
+        public int rechargeStock => skillDef ? skillDef.GetRechargeStock(this) : 1;
+        public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
+        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
+        public string skillNameToken => skillDef ? skillDef.GetCurrentNameToken(this) : "";
+        public string skillDescriptionToken => skillDef ? skillDef.GetCurrentDescriptionToken(this) : "";
+        public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
+        public CharacterBody characterBody => GetComponent<CharacterBody>();
+        public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
+
+        // Instantiate copies the family but not what the slot holds at run time.
+        void Awake() { baseSkill = skillDef = null; skillInstanceData = null; skillOverrides.Clear(); stock = 0; rechargeStopwatch = 0f; EnsureBaseSkill(); }
+        void Start() => EnsureBaseSkill();
+        void OnDestroy() { if (skillDef) skillDef.OnUnassigned(this); }
+        void EnsureBaseSkill() { if (!baseSkill && _skillFamily) SetBaseSkill(_skillFamily.defaultSkillDef); }
+
+        void FixedUpdate() { if (skillDef) skillDef.OnFixedUpdate(this, Time.fixedDeltaTime); }
+
+        public void SetBaseSkill(SkillDef newSkillDef) { baseSkill = newSkillDef; Refresh(); }
+        public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
+        {
+            if (skillOverrides.Any(o => o.source == source && o.skillDef == skillDef && o.priority == priority)) return;
+            skillOverrides.Add(new SkillOverride { source = source, skillDef = skillDef, priority = priority }); Refresh();
+        }
+        public void UnsetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
+        {
+            int i = skillOverrides.FindIndex(o => o.source == source && o.skillDef == skillDef && o.priority == priority);
+            if (i >= 0) { skillOverrides.RemoveAt(i); Refresh(); }
+        }
+        public bool HasSkillOverrideOfPriority(SkillOverridePriority priority) => skillOverrides.Any(o => o.priority == priority);
+        void Refresh()
+        {
+            var chosen = skillOverrides.Count > 0 ? skillOverrides.OrderByDescending(o => o.priority).First().skillDef : baseSkill;
+            if (chosen == skillDef) return;
+            if (skillDef) skillDef.OnUnassigned(this);
+            skillDef = chosen; skillInstanceData = null;
+            if (!skillDef) { stock = 0; maxStock = 0; return; }
+            skillInstanceData = skillDef.OnAssigned(this);
+            RecalculateMaxStock();
+            if (skillDef.fullRestockOnAssign) { stock = maxStock; rechargeStopwatch = 0f; }
+            else if (skillDef.dontAllowPastMaxStocks) stock = Mathf.Min(stock, maxStock);
+        }
+
+        public void RecalculateValues() { RecalculateMaxStock(); if (skillDef && skillDef.dontAllowPastMaxStocks) stock = Mathf.Min(stock, maxStock); }
+        public void RecalculateMaxStock() => maxStock = skillDef ? skillDef.GetMaxStock(this) + bonusStockFromBody : 0;
+        public void RunRecharge(float dt)
+        {
+            if (stock >= maxStock) { rechargeStopwatch = 0f; return; }
+            float interval = finalRechargeInterval;
+            rechargeStopwatch += dt;
+            if (interval <= 0f || rechargeStopwatch >= interval) { rechargeStopwatch = interval > 0f ? rechargeStopwatch - interval : 0f; RestockSteplike(); }
+        }
+        void RestockSteplike() => stock = Mathf.Min(maxStock, stock + rechargeStock);
+        public void AddOneStock() { stock++; }
+        public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
+        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
+        public void Reset() { rechargeStopwatch = 0f; stock = Mathf.Max(stock, maxStock); }
+        public void ApplyAmmoPack() { if (stock < maxStock) { stock += rechargeStock; if (stock > maxStock) stock = maxStock; } }
+        public void RunRecharge() => RunRecharge(Time.fixedDeltaTime);
+
+        public bool IsReady() => skillDef && skillDef.IsReady(this);
+        public bool CanExecute() => skillDef && skillDef.CanExecute(this);
+        public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
+        /// <summary>Executes the skill when it can execute; the way every key press and AI order reaches a skill.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ExecuteIfReady()
+        {
+            if (!CanExecute()) return false;
+            OnExecute();
+            return true;
+        }
+    }
+
+    /// <summary>The body's four skill slots and its passive.</summary>
+    public class SkillLocator : MonoBehaviour
+    {
+        [Serializable]
+        public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
+        public GenericSkill primary, secondary, utility, special;
+        public PassiveSkill passiveSkill;
+        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
+        public int skillSlotCount => allSkills.Length;
+        public GenericSkill GetSkill(SkillSlot skillSlot) => skillSlot switch
+        {
+            SkillSlot.Primary => primary, SkillSlot.Secondary => secondary, SkillSlot.Utility => utility, SkillSlot.Special => special, _ => null,
+        };
+        public SkillSlot FindSkillSlot(GenericSkill skillComponent)
+        {
+            if (!skillComponent) return SkillSlot.None;
+            if (skillComponent == primary) return SkillSlot.Primary;
+            if (skillComponent == secondary) return SkillSlot.Secondary;
+            if (skillComponent == utility) return SkillSlot.Utility;
+            if (skillComponent == special) return SkillSlot.Special;
+            return SkillSlot.None;
+        }
+        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
+        public GenericSkill FindSkillByDef(SkillDef skillDef) => allSkills.FirstOrDefault(s => s.skillDef == skillDef);
+        public GenericSkill GetSkillAtIndex(int index) { var all = allSkills; return index >= 0 && index < all.Length ? all[index] : null; }
+        public int GetSkillSlotIndex(GenericSkill skillSlot) => Array.IndexOf(allSkills, skillSlot);
+        public void ResetSkills() { foreach (var s in allSkills) s.Reset(); }
+    }
+}

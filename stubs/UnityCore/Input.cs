@@ -1,0 +1,134 @@
+// A stand-in for the host, not the host: the engine's Input, Random, PlayerPrefs, Screen, Cursor and Resources. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32, Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
+        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122, Delete = 127,
+        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265, KeypadEnter = 271,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293,
+        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+    }
+
+    // Driven by the host part through StandInHost.PressKey/ReleaseKey/SetMousePosition/Scroll; Down and Up last one frame.
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
+        internal static Vector3 s_MousePosition;
+        internal static Vector2 s_Scroll;
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
+        public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
+        public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
+        public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
+        static bool TryKey(string name, out KeyCode k) => Enum.TryParse(name?.Replace(" ", ""), true, out k);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool anyKey => s_Held.Count > 0;
+        public static bool anyKeyDown => s_Down.Count > 0;
+        public static Vector3 mousePosition => s_MousePosition;
+        public static Vector2 mouseScrollDelta => s_Scroll;
+        public static bool mousePresent => true;
+        public static string inputString => "";
+        public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
+
+        internal static void Press(KeyCode k) { if (s_Held.Add(k)) s_Down.Add(k); }
+        internal static void Release(KeyCode k) { if (s_Held.Remove(k)) s_Up.Add(k); }
+        internal static void SetAxis(string name, float value) => s_Axes[name] = value;
+        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_Scroll = Vector2.zero; }
+        internal static void ResetState() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); s_MousePosition = Vector3.zero; }
+    }
+
+    public static class Random
+    {
+        static System.Random s_Random = new System.Random(0);
+        static int s_Seed;
+        public static void InitState(int seed) { s_Seed = seed; s_Random = new System.Random(seed); }
+        [Obsolete] public static int seed { get => s_Seed; set => InitState(value); }
+        public static float value => (float)(s_Random.Next(0, 16777217) / 16777216.0);
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Random.Next(minInclusive, maxExclusive);
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
+                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
+            }
+        }
+        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
+        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(value); return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a)); } }
+        public static Quaternion rotation => rotationUniform;
+        public static Quaternion rotationUniform => Quaternion.AngleAxis(Range(0f, 360f), onUnitSphere);
+        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
+        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin = 0f, float saturationMax = 1f, float valueMin = 0f, float valueMax = 1f, float alphaMin = 1f, float alphaMax = 1f)
+        {
+            var c = Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax), true);
+            c.a = Range(alphaMin, alphaMax);
+            return c;
+        }
+    }
+
+    public static class PlayerPrefs
+    {
+        static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
+        public static void SetInt(string key, int value) => s_Values[key] = value;
+        public static int GetInt(string key, int defaultValue = 0) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+        public static void SetFloat(string key, float value) => s_Values[key] = value;
+        public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+        public static void SetString(string key, string value) => s_Values[key] = value;
+        public static string GetString(string key, string defaultValue = "") => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        public static bool HasKey(string key) => s_Values.ContainsKey(key);
+        public static void DeleteKey(string key) => s_Values.Remove(key);
+        public static void DeleteAll() => s_Values.Clear();
+        public static void Save() { }
+    }
+
+    public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static Rect safeArea => new Rect(0, 0, width, height);
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
+    }
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public static class Resources
+    {
+        internal static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance) =>
+            s_Assets.TryGetValue(path, out var o) && Object.Alive(o) && systemTypeInstance.IsInstanceOfType(o) ? o : null;
+        public static T[] LoadAll<T>(string path) where T : Object =>
+            s_Assets.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && kv.Value is T && Object.Alive(kv.Value)).Select(kv => (T)kv.Value).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_Live.OfType<T>().Where(Object.Alive).ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_Live.Where(o => type.IsInstanceOfType(o) && Object.Alive(o)).ToArray();
+        public static void UnloadAsset(Object assetToUnload) { }
+    }
+}

@@ -1,0 +1,387 @@
+// A stand-in for the host, not the host: the engine's physics queries over a flat world. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+
+    public struct LayerMask
+    {
+        int m_Mask;
+        public int value { get => m_Mask; set => m_Mask = value; }
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        // The stand-in's fixed layer table: the engine's built-in layers and the world layer the ground sits on.
+        static readonly string[] s_Names = new string[32];
+        static LayerMask()
+        {
+            s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
+            s_Names[8] = "Ragdoll"; s_Names[9] = "Projectile"; s_Names[10] = "Debris"; s_Names[11] = "World"; s_Names[12] = "CollideWithCharacterHullOnly";
+            s_Names[13] = "Pickups"; s_Names[14] = "Entity"; s_Names[15] = "Interactable"; s_Names[16] = "FakeActor"; s_Names[17] = "EntityPrecise";
+            s_Names[18] = "NoCollision"; s_Names[19] = "PlayerOnly"; s_Names[20] = "TriggerZone";
+        }
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
+        public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
+        public static int GetMask(params string[] layerNames)
+        {
+            int m = 0;
+            foreach (var n in layerNames) { var l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
+            return m;
+        }
+        public override string ToString() => m_Mask.ToString();
+    }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Vector3 barycentricCoordinate { get; set; }
+        public int triangleIndex => -1;
+        public Vector2 textureCoord => Vector2.zero;
+        public Collider collider => m_Collider;
+        public int colliderInstanceID => m_Collider ? m_Collider.GetInstanceID() : 0;
+        public Transform transform => m_Collider ? m_Collider.transform : null;
+        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
+    }
+
+    public class PhysicMaterial : Object
+    {
+        public float dynamicFriction { get; set; } = 0.6f;
+        public float staticFriction { get; set; } = 0.6f;
+        public float bounciness { get; set; }
+        public PhysicMaterial() { }
+        public PhysicMaterial(string name) { this.name = name; }
+    }
+
+    public class Collider : Component
+    {
+        internal static readonly List<Collider> s_All = new List<Collider>();
+        public Collider() { s_All.Add(this); }
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public float contactOffset { get; set; } = 0.01f;
+        public PhysicMaterial sharedMaterial { get; set; }
+        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Rigidbody attachedRigidbody => gameObject ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
+        public Bounds bounds => WorldBounds();
+        internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
+        internal virtual bool WorldSphere(out Vector3 center, out float radius) { center = default; radius = 0f; return false; }
+        internal static Bounds BoxBounds(Transform t, Vector3 center, Vector3 size)
+        {
+            var m = t.localToWorldMatrix;
+            var h = size * 0.5f;
+            var b = new Bounds(m.MultiplyPoint3x4(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
+            return b;
+        }
+        internal static float MaxScale(Transform t) { var s = t.lossyScale; return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); }
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            if (WorldSphere(out var c, out var r)) { var d = position - c; return d.magnitude <= r ? position : c + d.normalized * r; }
+            return WorldBounds().ClosestPoint(position);
+        }
+        public Vector3 ClosestPointOnBounds(Vector3 position) => WorldBounds().ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.CastOne(this, ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
+    }
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds WorldBounds() => BoxBounds(transform, center, size);
+    }
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override bool WorldSphere(out Vector3 c, out float r) { c = transform.TransformPoint(center); r = radius * MaxScale(transform); return true; }
+        internal override Bounds WorldBounds() { WorldSphere(out var c, out var r); return new Bounds(c, Vector3.one * (2f * r)); }
+    }
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        internal override Bounds WorldBounds()
+        {
+            var size = Vector3.one * (2f * radius);
+            size[direction] = Math.Max(height, 2f * radius);
+            return BoxBounds(transform, center, size);
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        internal static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+        public Rigidbody() { s_All.Add(this); }
+        Vector3 m_Velocity;
+        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public bool freezeRotation { get; set; }
+        public float maxAngularVelocity { get; set; } = 7f;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        bool m_Sleeping;
+        public void MovePosition(Vector3 position) { transform.position = position; }
+        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            m_Velocity += mode switch
+            {
+                ForceMode.Force => force / mass * Time.fixedDeltaTime,
+                ForceMode.Acceleration => force * Time.fixedDeltaTime,
+                ForceMode.Impulse => force / mass,
+                _ => force,
+            };
+        }
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            var d = worldCenterOfMass - explosionPosition;
+            if (d.magnitude > explosionRadius) return;
+            var dir = (d + Vector3.up * upwardsModifier).normalized;
+            AddForce(dir * explosionForce * (1f - d.magnitude / Math.Max(explosionRadius, 1e-6f)), mode);
+        }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? torque : torque * Time.fixedDeltaTime; }
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(angularVelocity * Mathf.Deg2Rad, worldPoint - worldCenterOfMass);
+        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; angularVelocity = Vector3.zero; }
+        public void WakeUp() => m_Sleeping = false;
+        public bool IsSleeping() => m_Sleeping;
+        public void SetDensity(float density) { }
+        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
+        public void ResetInertiaTensor() { }
+
+        // Integrates one fixed step: gravity, drag and movement; the ground stops the fall.
+        internal void Step(float dt)
+        {
+            if (isKinematic || m_Sleeping || !gameObject.activeInHierarchy) return;
+            if (useGravity) m_Velocity += Physics.gravity * dt;
+            if (drag > 0f) m_Velocity *= Math.Max(0f, 1f - drag * dt);
+            var p = transform.position + m_Velocity * dt;
+            if (StandInHost.GroundEnabled && p.y < 0f && transform.position.y >= 0f) { p.y = 0f; if (m_Velocity.y < 0f) m_Velocity.y = 0f; }
+            transform.position = p;
+            if (!freezeRotation && angularVelocity.sqrMagnitude > 0f)
+                transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * Mathf.Rad2Deg * dt, angularVelocity) * transform.rotation;
+        }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool autoSimulation { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        public static float defaultContactOffset { get; set; } = 0.01f;
+        static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
+        static GameObject s_Ground;
+
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) s_Ignored.Add((a, b)); else { s_Ignored.Remove((a, b)); s_Ignored.Remove((b, a)); } }
+        public static bool GetIgnoreCollision(Collider a, Collider b) => s_Ignored.Contains((a, b)) || s_Ignored.Contains((b, a));
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
+        public static void Simulate(float step) => Step(step);
+        internal static void Step(float dt)
+        {
+            Rigidbody.s_All.RemoveAll(x => x.m_Destroyed);
+            foreach (var o in Rigidbody.s_All.ToArray()) if (Object.Alive(o)) o.Step(dt);
+        }
+
+        // The flat world: a wide box whose top face is the plane y = 0, on the world layer. Made again when a reset destroyed it.
+        internal static GameObject Ground
+        {
+            get
+            {
+                if (!StandInHost.GroundEnabled) return null;
+                if (!s_Ground)
+                {
+                    s_Ground = new GameObject("StandInGround") { layer = LayerMask.NameToLayer("World"), hideFlags = HideFlags.HideAndDontSave };
+                    var box = s_Ground.AddComponent<BoxCollider>();
+                    box.size = new Vector3(200000f, 20f, 200000f); box.center = new Vector3(0f, -10f, 0f);
+                    Object.DontDestroyOnLoad(s_Ground);
+                }
+                return s_Ground;
+            }
+        }
+
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+        {
+            _ = Ground;
+            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            Collider.s_All.RemoveAll(x => x.m_Destroyed);
+            foreach (var c in Collider.s_All.ToArray())
+                if (Object.Alive(c) && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
+                    yield return c;
+        }
+
+        // Sweeps a sphere of the given radius (0 for a ray) against one collider; a start inside the collider does not hit.
+        internal static bool CastOne(Collider c, Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            var dir = direction.normalized;
+            if (dir.sqrMagnitude < 1e-12f) return false;
+            float t; Vector3 normal;
+            if (c.WorldSphere(out var center, out var r))
+            {
+                float R = r + radius; var oc = origin - center;
+                float b = Vector3.Dot(oc, dir), cc = oc.sqrMagnitude - R * R;
+                if (cc <= 0f) return false;
+                float disc = b * b - cc;
+                if (disc < 0f || b > 0f) return false;
+                t = -b - (float)Math.Sqrt(disc);
+                normal = (origin + dir * t - center).normalized;
+            }
+            else
+            {
+                var bounds = c.WorldBounds();
+                bounds.Expand(radius * 2f);
+                if (bounds.Contains(origin)) return false;
+                if (!bounds.IntersectRay(new Ray(origin, dir), out t)) return false;
+                var p = origin + dir * t - bounds.center; var e = bounds.extents;
+                int axis = 0; float best = -1f;
+                for (int i = 0; i < 3; i++) { float k = e[i] > 0f ? Math.Abs(p[i]) / e[i] : 1f; if (k > best) { best = k; axis = i; } }
+                normal = Vector3.zero; normal[axis] = Math.Sign(p[axis]) == 0 ? 1f : Math.Sign(p[axis]);
+            }
+            if (t > maxDistance) return false;
+            hit = new RaycastHit { m_Collider = c, distance = t, normal = normal, point = origin + dir * t - normal * radius };
+            return true;
+        }
+        static List<RaycastHit> Cast(Vector3[] origins, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Candidates(layerMask, q))
+            {
+                RaycastHit best = default; bool any = false;
+                foreach (var o in origins)
+                    if (CastOne(c, o, direction, radius, maxDistance, out var h) && (!any || h.distance < best.distance)) { best = h; any = true; }
+                if (any) hits.Add(best);
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+        static bool First(List<RaycastHit> hits, out RaycastHit hit) { hit = hits.Count > 0 ? hits[0] : default; return hits.Count > 0; }
+        static Vector3[] Segment(Vector3 a, Vector3 b) => Enumerable.Range(0, 5).Select(i => Vector3.Lerp(a, b, i / 4f)).ToArray();
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(Cast(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
+
+        // Overlaps: spheres exactly, other colliders by their world bounds.
+        static float SqrDistance(Collider c, Vector3 p)
+        {
+            if (c.WorldSphere(out var center, out var r)) { var d = Math.Max(0f, (p - center).magnitude - r); return d * d; }
+            return c.WorldBounds().SqrDistance(p);
+        }
+        static bool Touches(Collider c, Vector3 a, Vector3 b, float radius)
+        {
+            float lo = 0f, hi = 1f;
+            for (int i = 0; i < 40; i++)
+            {
+                float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
+                if (SqrDistance(c, Vector3.LerpUnclamped(a, b, m1)) <= SqrDistance(c, Vector3.LerpUnclamped(a, b, m2))) hi = m2; else lo = m1;
+            }
+            return SqrDistance(c, Vector3.LerpUnclamped(a, b, (lo + hi) * 0.5f)) <= radius * radius;
+        }
+        static Bounds BoxQuery(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            var b = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            return b;
+        }
+        static bool BoxTouches(Collider c, Bounds q) => c.WorldSphere(out var center, out var r) ? q.SqrDistance(center) <= r * r : c.WorldBounds().Intersects(q);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => SqrDistance(c, position) <= radius * radius).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => Touches(c, point0, point1, radius)).ToArray();
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var q = BoxQuery(center, halfExtents, orientation.w == 0f && orientation.x == 0f && orientation.y == 0f && orientation.z == 0f ? Quaternion.identity : orientation);
+            return Candidates(layerMask, queryTriggerInteraction).Where(c => BoxTouches(c, q)).ToArray();
+        }
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
+        public static bool ComputePenetration(Collider a, Vector3 positionA, Quaternion rotationA, Collider b, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            var ba = a.WorldBounds(); var bb = b.WorldBounds();
+            direction = Vector3.zero; distance = 0f;
+            if (!ba.Intersects(bb)) return false;
+            var d = ba.center - bb.center; direction = d.sqrMagnitude > 0f ? d.normalized : Vector3.up;
+            distance = Math.Max(0f, (ba.extents + bb.extents).magnitude - d.magnitude);
+            return true;
+        }
+    }
+}

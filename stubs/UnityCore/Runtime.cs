@@ -1,0 +1,212 @@
+// A stand-in for the host, not the host: the engine's Time, Debug, Application and the frame loop. Only the members the plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get => inFixedTimeStep ? fixedTime : s_Time; internal set => s_Time = value; }
+        internal static float s_Time;
+        public static float deltaTime => inFixedTimeStep ? fixedDeltaTime : s_DeltaTime;
+        internal static float s_DeltaTime;
+        public static float unscaledTime { get; internal set; }
+        public static float unscaledDeltaTime { get; internal set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+        public static float fixedTime { get; internal set; }
+        public static float fixedUnscaledTime { get; internal set; }
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; internal set; }
+        public static float realtimeSinceStartup => unscaledTime;
+        public static double realtimeSinceStartupAsDouble => unscaledTime;
+        public static double timeAsDouble => time;
+        public static float timeSinceLevelLoad => time - s_LevelLoadTime;
+        internal static float s_LevelLoadTime;
+        public static float smoothDeltaTime => deltaTime;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static bool inFixedTimeStep { get; internal set; }
+        internal static void Reset()
+        {
+            s_Time = unscaledTime = fixedTime = fixedUnscaledTime = s_DeltaTime = unscaledDeltaTime = s_LevelLoadTime = 0f;
+            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0; inFixedTimeStep = false;
+        }
+    }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    public static class Debug
+    {
+        public static bool isDebugBuild => true;
+        public static bool developerConsoleVisible { get; set; }
+        static void Write(LogType type, object message)
+        {
+            string text = message?.ToString() ?? "Null";
+            string prefix = type switch { LogType.Log => "[Unity] ", LogType.Warning => "[Unity warning] ", _ => "[Unity error] " };
+            if (StandInHost.EchoLog) Console.WriteLine(prefix + text);
+            Application.RaiseLog(text, "", type);
+        }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void Log(object message, Object context) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
+        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
+    }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        public static event Action onBeforeRender;
+        internal static void RaiseLog(string text, string stack, LogType type)
+        {
+            logMessageReceived?.Invoke(text, stack, type);
+            logMessageReceivedThreaded?.Invoke(text, stack, type);
+        }
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode => true;
+        public static bool isFocused => true;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static string version => "1.0";
+        public static string unityVersion => "2021.3";
+        public static string productName => "StandInHost";
+        public static string companyName => "StandIn";
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
+        static string s_DataRoot;
+        static string DataRoot
+        {
+            get
+            {
+                if (s_DataRoot == null) { s_DataRoot = Path.Combine(Path.GetTempPath(), "standin-host-" + Environment.ProcessId); Directory.CreateDirectory(s_DataRoot); }
+                return s_DataRoot;
+            }
+        }
+        public static string persistentDataPath { get { var p = Path.Combine(DataRoot, "persistent"); Directory.CreateDirectory(p); return p; } }
+        public static string temporaryCachePath { get { var p = Path.Combine(DataRoot, "cache"); Directory.CreateDirectory(p); return p; } }
+        public static string dataPath => AppContext.BaseDirectory;
+        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static void Quit() { quitting?.Invoke(); }
+        public static void OpenURL(string url) { }
+    }
+
+    public enum SystemLanguage { English = 10, Unknown = 43 }
+
+    // The frame loop of the stand-in: tests and the example drive the engine through it.
+    public static class StandInHost
+    {
+        public static bool EchoLog = true;
+        public static readonly List<Exception> Exceptions = new List<Exception>();
+        public static Action<GameObject, PrimitiveType> OnPrimitiveCreated;
+        // When on, the physics queries see the flat ground (the plane y = 0, layer "World").
+        public static bool GroundEnabled = true;
+
+        // Input: a pressed key is held until released; GetKeyDown/GetKeyUp are true during the next frame only.
+        public static void PressKey(KeyCode key) => Input.Press(key);
+        public static void ReleaseKey(KeyCode key) => Input.Release(key);
+        public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
+        public static void Scroll(Vector2 delta) => Input.s_Scroll += delta;
+        public static void SetAxis(string axisName, float value) => Input.SetAxis(axisName, value);
+        // Resources.Load answers what the host part registered under a path.
+        public static void RegisterResource(string path, Object asset) => Resources.s_Assets[path] = asset;
+        static float s_FixedAccumulator;
+
+        public static void RunFrames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) RunFrame(dt); }
+        public static void RunFrame(float dt = 1f / 60f)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = dt;
+            Time.unscaledTime += dt;
+            Time.s_DeltaTime = Mathf.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
+            Time.s_Time += Time.s_DeltaTime;
+
+            foreach (var o in Object.s_Scheduled.Where(o => o.m_DestroyAt <= Time.time).ToArray()) { Object.s_Scheduled.Remove(o); Object.Destroy(o); }
+
+            foreach (var b in Lifecycle.Snapshot())
+                if (!b.m_Started && b.isActiveAndEnabled)
+                {
+                    b.m_Started = true;
+                    if (Lifecycle.Call(b, "Start") is System.Collections.IEnumerator routine && b.isActiveAndEnabled) b.StartCoroutine(routine);
+                }
+
+            s_FixedAccumulator += Time.s_DeltaTime;
+            while (s_FixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
+            {
+                s_FixedAccumulator -= Time.fixedDeltaTime;
+                Time.fixedTime += Time.fixedDeltaTime;
+                Time.fixedUnscaledTime += Time.fixedDeltaTime;
+                Time.inFixedTimeStep = true;
+                try
+                {
+                    Each("FixedUpdate");
+                    if (Physics.autoSimulation) Physics.Step(Time.fixedDeltaTime);
+                    foreach (var b in Lifecycle.Snapshot()) if (b.isActiveAndEnabled) StepCoroutines(b, Coroutine.Phase.Fixed);
+                }
+                finally { Time.inFixedTimeStep = false; }
+            }
+
+            Each("Update");
+            foreach (var b in Lifecycle.Snapshot()) if (!b.m_Destroyed && b.gameObject.activeInHierarchy) b.RunInvokes();
+            foreach (var b in Lifecycle.Snapshot()) if (!b.m_Destroyed && b.gameObject.activeInHierarchy) StepCoroutines(b, Coroutine.Phase.Update);
+            Each("LateUpdate");
+            foreach (var b in Lifecycle.Snapshot()) if (!b.m_Destroyed && b.gameObject.activeInHierarchy) StepCoroutines(b, Coroutine.Phase.EndOfFrame);
+            Input.EndFrame();
+        }
+
+        static void Each(string message)
+        {
+            foreach (var b in Lifecycle.Snapshot())
+                if (b.m_Started && b.isActiveAndEnabled) Lifecycle.Call(b, message);
+        }
+        static void StepCoroutines(MonoBehaviour b, Coroutine.Phase phase)
+        {
+            foreach (var c in b.m_Coroutines.ToArray())
+            {
+                if (b.m_Destroyed || !b.gameObject.activeInHierarchy) return;
+                if (!c.Step(phase)) b.m_Coroutines.Remove(c);
+            }
+        }
+
+        // Destroys every GameObject (with its components); keepPersistent spares those kept by DontDestroyOnLoad
+        // (prefab holders, runtime singletons); includeAssets also destroys every other live object (materials, meshes,
+        // ScriptableObjects). Resets Time, Input, Random's seed, scheduled destroys and the list of exceptions.
+        public static void Reset(bool keepPersistent = false, bool includeAssets = false)
+        {
+            foreach (var o in Object.s_Live.ToArray())
+                if (o is GameObject g && Object.Alive(g) && g.m_Transform.m_Parent == null && !(keepPersistent && g.m_DontDestroyOnLoad)) Object.DestroyImmediate(g);
+            if (includeAssets) foreach (var o in Object.s_Live.ToArray()) if (Object.Alive(o) && !(o is Component) && !(o is GameObject)) Object.DestroyImmediate(o);
+            Time.Reset();
+            Input.ResetState();
+            Random.InitState(0);
+            s_FixedAccumulator = 0f;
+            Object.s_Scheduled.Clear();
+            Exceptions.Clear();
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public class UnityException : SystemException { public UnityException() { } public UnityException(string message) : base(message) { } public UnityException(string message, Exception inner) : base(message, inner) { } }
+    public class MissingReferenceException : SystemException { public MissingReferenceException() { } public MissingReferenceException(string message) : base(message) { } public MissingReferenceException(string message, Exception inner) : base(message, inner) { } }
+    public class MissingComponentException : SystemException { public MissingComponentException() { } public MissingComponentException(string message) : base(message) { } }
+    public class UnassignedReferenceException : SystemException { public UnassignedReferenceException() { } public UnassignedReferenceException(string message) : base(message) { } }
+}

@@ -1,0 +1,261 @@
+// A stand-in for the host, not the host: the TextMesh Pro text components and their text info. Only the members the plug-in calls.
+// The text is stored; ForceMeshUpdate lays it out plainly (every glyph a quad of fixed proportions, lines split on newlines and,
+// with word wrapping, at the rect width) so the text info, the generated mesh and the preferred size follow the text's length.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
+        Left = 513, Center = 514, Right = 516, Justified = 520, Flush = 528, CenterGeoAligned = 544,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032, BottomFlush = 1040, BottomGeoAligned = 1056,
+        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, BaselineJustified = 2056, BaselineFlush = 2064, BaselineGeoAligned = 2080,
+        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104, MidlineFlush = 4112, MidlineGeoAligned = 4128,
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
+        Converted = 65535,
+    }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+
+    public struct VertexGradient
+    {
+        public Color topLeft, topRight, bottomLeft, bottomRight;
+        public VertexGradient(Color color) { topLeft = topRight = bottomLeft = bottomRight = color; }
+        public VertexGradient(Color color0, Color color1, Color color2, Color color3) { topLeft = color0; topRight = color1; bottomLeft = color2; bottomRight = color3; }
+    }
+
+    public class TMP_Asset : ScriptableObject { public int hashCode; public Material material; }
+    public class TMP_FontAsset : TMP_Asset
+    {
+        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
+        // A font asset with its distance-field material, as the package creates them.
+        public static TMP_FontAsset StandInCreate(string name)
+        {
+            var f = CreateInstance<TMP_FontAsset>(); f.name = name;
+            f.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" };
+            return f;
+        }
+    }
+    public static class TMP_Settings
+    {
+        static TMP_FontAsset s_Default;
+        public static TMP_FontAsset defaultFontAsset => s_Default ? s_Default : s_Default = TMP_FontAsset.StandInCreate("LiberationSans SDF");
+        public static float defaultFontSize => 36f;
+        public static bool enableWordWrapping => true;
+    }
+
+    public struct Extents { public Vector2 min, max; public Extents(Vector2 min, Vector2 max) { this.min = min; this.max = max; } }
+    public struct TMP_CharacterInfo
+    {
+        public char character; public int index, stringLength, lineNumber, pageNumber, vertexIndex, materialReferenceIndex;
+        public bool isVisible; public float pointSize, ascender, descender, baseLine, xAdvance, scale, aspectRatio;
+        public Vector3 bottomLeft, topLeft, topRight, bottomRight, origin;
+        public Color32 color; public FontStyles style;
+    }
+    public struct TMP_LineInfo
+    {
+        public int characterCount, visibleCharacterCount, spaceCount, wordCount, firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
+        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width, marginLeft, marginRight;
+        public TextAlignmentOptions alignment; public Extents lineExtents;
+    }
+    public struct TMP_MeshInfo
+    {
+        public Mesh mesh; public int vertexCount; public Material material;
+        public Vector3[] vertices, normals; public Vector4[] tangents; public Vector2[] uvs0, uvs2; public Color32[] colors32; public int[] triangles;
+    }
+    public class TMP_TextInfo
+    {
+        public TMP_Text textComponent;
+        public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount, materialCount;
+        public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
+        public TMP_LineInfo[] lineInfo = Array.Empty<TMP_LineInfo>();
+        public TMP_MeshInfo[] meshInfo = Array.Empty<TMP_MeshInfo>();
+        public TMP_TextInfo() { }
+        public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
+        public void Clear() { characterCount = spaceCount = wordCount = lineCount = 0; pageCount = 1; }
+        public TMP_MeshInfo[] CopyMeshInfoVertexData() => meshInfo.Select(m => { m.vertices = (Vector3[])m.vertices?.Clone(); return m; }).ToArray();
+    }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        string m_Text = "";
+        TMP_FontAsset m_Font; Material m_FontMaterial;
+        TMP_TextInfo m_Info;
+        Mesh m_Mesh;
+        public event Action<TMP_TextInfo> OnPreRenderText;
+
+        public string text { get => m_Text; set { if (m_Text == (value ?? "")) return; m_Text = value ?? ""; havePropertiesChanged = true; } }
+        public void SetText(string sourceText) => text = sourceText;
+        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
+        public TMP_FontAsset font { get => m_Font; set { if (m_Font == value) return; m_Font = value; m_FontMaterial = value ? value.material : null; havePropertiesChanged = true; } }
+        public virtual Material fontSharedMaterial { get => m_FontMaterial; set { m_FontMaterial = value; havePropertiesChanged = true; } }
+        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
+        public override Material material { get => fontSharedMaterial; set => fontSharedMaterial = value; }
+        public override Color color { get => base.color; set { base.color = value; havePropertiesChanged = true; } }
+        public float fontSize { get => m_Size; set { m_Size = value; havePropertiesChanged = true; } }
+        float m_Size = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get => m_Alignment; set { m_Alignment = value; havePropertiesChanged = true; } }
+        TextAlignmentOptions m_Alignment = TextAlignmentOptions.TopLeft;
+        public bool richText { get; set; } = true;
+        public bool enableWordWrapping { get => m_Wrap; set { m_Wrap = value; havePropertiesChanged = true; } }
+        bool m_Wrap = true;
+        public TextWrappingModes textWrappingMode { get => m_Wrap ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value == TextWrappingModes.Normal || value == TextWrappingModes.PreserveWhitespace; }
+        public TextOverflowModes overflowMode { get; set; }
+        public VertexGradient colorGradient { get; set; } = new VertexGradient(Color.white);
+        public bool enableVertexGradient { get; set; }
+        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
+        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
+        public float outlineWidth { get; set; }
+        public float characterSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public Vector4 margin { get; set; }
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public int maxVisibleLines { get; set; } = 99999;
+        public bool isOverlay { get; set; }
+        public bool extraPadding { get; set; }
+        public bool parseCtrlCharacters { get; set; } = true;
+        public bool enableKerning { get; set; } = true;
+        public bool autoSizeTextContainer { get; set; }
+        public bool isRightToLeftText { get; set; }
+        public bool havePropertiesChanged { get; set; } = true;
+        public TMP_TextInfo textInfo => m_Info ??= new TMP_TextInfo(this);
+        public Mesh mesh => m_Mesh;
+        public bool isTextOverflowing => GetPreferredValues(m_Text, rectTransform ? rectTransform.rect.width : 0f, 0f).y > (rectTransform ? rectTransform.rect.height : 0f);
+        public float preferredWidth => GetPreferredValues().x;
+        public float preferredHeight => GetPreferredValues().y;
+        public float renderedWidth => textInfo.lineInfo.Take(textInfo.lineCount).Select(l => l.width).DefaultIfEmpty(0f).Max();
+        public float renderedHeight => textInfo.lineInfo.Take(textInfo.lineCount).Sum(l => l.lineHeight);
+
+        // Glyph proportions: each character advances 0.55 of the size and a line is 1.2 sizes high (ascender 0.8, descender -0.25).
+        protected virtual float UnitsPerPoint => 1f;
+        float Size => m_Size * UnitsPerPoint;
+        float Advance => Size * 0.55f + characterSpacing * 0.01f * Size;
+        float LineHeight => Size * 1.2f + lineSpacing * 0.01f * Size;
+        string Shown => (fontStyle & FontStyles.UpperCase) != 0 ? m_Text.ToUpperInvariant() : (fontStyle & FontStyles.LowerCase) != 0 ? m_Text.ToLowerInvariant() : m_Text;
+
+        // Splits the text into lines: at newlines, and at spaces where a line would pass the width (word wrapping on).
+        List<(int start, int length)> Lines(string value, float width)
+        {
+            var lines = new List<(int, int)>(); int start = 0;
+            for (int i = 0; i <= value.Length; i++)
+            {
+                if (i < value.Length && value[i] != '\n') continue;
+                int s = start, end = i;
+                while (m_Wrap && width > 0f && (end - s) * Advance > width)
+                {
+                    int fit = Math.Max(1, (int)(width / Advance)), cut = -1;
+                    for (int j = Math.Min(s + fit, end - 1); j > s; j--) if (value[j] == ' ') { cut = j; break; }
+                    if (cut > s) { lines.Add((s, cut - s)); s = cut + 1; }
+                    else { lines.Add((s, fit)); s += fit; }
+                }
+                lines.Add((s, end - s)); start = i + 1;
+            }
+            return lines;
+        }
+        public Vector2 GetPreferredValues() => GetPreferredValues(m_Text, rectTransform && m_Wrap ? rectTransform.rect.width : 0f, 0f);
+        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_Text, width, height);
+        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
+        public Vector2 GetPreferredValues(string text, float width, float height)
+        {
+            text ??= ""; if (text.Length == 0) return Vector2.zero;
+            var lines = Lines(text, float.IsInfinity(width) ? 0f : width);
+            return new Vector2(lines.Max(l => l.length) * Advance + margin.x + margin.z, lines.Count * LineHeight + margin.y + margin.w);
+        }
+
+        // Lays the text out into the text info and the generated mesh, then raises OnPreRenderText, as the package does.
+        public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
+        public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
+        {
+            if (!ignoreActiveState && !isActiveAndEnabled) return;
+            var value = Shown; var rt = rectTransform; var box = rt ? rt.rect : new Rect(0, 0, 0, 0);
+            var lines = Lines(value, box.width);
+            var info = textInfo; info.Clear(); info.textComponent = this;
+            info.characterInfo = new TMP_CharacterInfo[value.Length]; info.lineInfo = new TMP_LineInfo[lines.Count];
+            var verts = new List<Vector3>(); var uvs = new List<Vector2>(); var uv2 = new List<Vector2>(); var cols = new List<Color32>(); var tris = new List<int>();
+            int h = (int)m_Alignment & 0xFF, v = (int)m_Alignment & 0xFF00;
+            float total = lines.Count * LineHeight;
+            float top = v == 256 ? box.yMax : v == 1024 ? box.yMin + total : box.center.y + total / 2f;
+            Color32 tint = color;
+            for (int l = 0; l < lines.Count; l++)
+            {
+                var (start, length) = lines[l]; float width = length * Advance;
+                float left = (h & 2) != 0 ? box.center.x - width / 2f : (h & 4) != 0 ? box.xMax - width : box.xMin;
+                float baseLine = top - l * LineHeight - Size * 0.8f, asc = baseLine + Size * 0.8f, desc = baseLine - Size * 0.25f;
+                int visible = 0, firstVisible = -1, lastVisible = -1, spaces = 0;
+                for (int k = 0; k < length; k++)
+                {
+                    int i = start + k; char c = value[i]; bool shown = !char.IsWhiteSpace(c);
+                    float x0 = left + k * Advance, x1 = x0 + Advance;
+                    var ci = new TMP_CharacterInfo { character = c, index = i, stringLength = 1, lineNumber = l, isVisible = shown, pointSize = m_Size, ascender = asc, descender = desc, baseLine = baseLine, xAdvance = x1, scale = 1f, color = tint, style = fontStyle, origin = new Vector3(x0, baseLine), bottomLeft = new Vector3(x0, desc), topLeft = new Vector3(x0, asc), topRight = new Vector3(x1, asc), bottomRight = new Vector3(x1, desc), vertexIndex = verts.Count };
+                    if (shown)
+                    {
+                        verts.Add(ci.bottomLeft); verts.Add(ci.topLeft); verts.Add(ci.topRight); verts.Add(ci.bottomRight);
+                        uvs.Add(new Vector2(0, 0)); uvs.Add(new Vector2(0, 1)); uvs.Add(new Vector2(1, 1)); uvs.Add(new Vector2(1, 0));
+                        for (int q = 0; q < 4; q++) { uv2.Add(new Vector2(0, 1)); cols.Add(tint); }
+                        int b = ci.vertexIndex; tris.AddRange(new[] { b, b + 1, b + 2, b + 2, b + 3, b });
+                        visible++; if (firstVisible < 0) firstVisible = i; lastVisible = i;
+                    }
+                    else spaces++;
+                    info.characterInfo[i] = ci;
+                }
+                info.lineInfo[l] = new TMP_LineInfo { characterCount = length, visibleCharacterCount = visible, spaceCount = spaces, firstCharacterIndex = start, lastCharacterIndex = start + Math.Max(0, length - 1), firstVisibleCharacterIndex = Math.Max(firstVisible, start), lastVisibleCharacterIndex = Math.Max(lastVisible, start), length = width, width = box.width, lineHeight = LineHeight, ascender = asc, baseline = baseLine, descender = desc, maxAdvance = Advance, alignment = m_Alignment, lineExtents = new Extents(new Vector2(left, desc), new Vector2(left + width, asc)) };
+                info.spaceCount += spaces;
+            }
+            // Newlines between lines keep their own (invisible) entries.
+            for (int i = 0; i < value.Length; i++) if (value[i] == '\n') info.characterInfo[i] = new TMP_CharacterInfo { character = '\n', index = i, lineNumber = Math.Max(0, lines.FindLastIndex(x => x.start <= i)), vertexIndex = verts.Count };
+            info.characterCount = value.Length; info.lineCount = lines.Count; info.pageCount = 1; info.materialCount = 1;
+            info.wordCount = value.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            if (!m_Mesh) m_Mesh = new Mesh { name = "TextMeshPro Mesh" };
+            m_Mesh.Clear(); m_Mesh.SetVertices(verts); m_Mesh.SetUVs(0, uvs); m_Mesh.SetUVs(1, uv2); m_Mesh.SetColors(cols); m_Mesh.SetTriangles(tris, 0);
+            m_Mesh.SetNormals(Enumerable.Repeat(Vector3.back, verts.Count).ToList()); m_Mesh.SetTangents(Enumerable.Repeat(new Vector4(-1, 0, 0, 1), verts.Count).ToList());
+            info.meshInfo = new[] { new TMP_MeshInfo { mesh = m_Mesh, vertexCount = verts.Count, material = fontSharedMaterial, vertices = verts.ToArray(), normals = Enumerable.Repeat(Vector3.back, verts.Count).ToArray(), tangents = Enumerable.Repeat(new Vector4(-1, 0, 0, 1), verts.Count).ToArray(), uvs0 = uvs.ToArray(), uvs2 = uv2.ToArray(), colors32 = cols.ToArray(), triangles = tris.ToArray() } };
+            havePropertiesChanged = false;
+            OnPreRenderText?.Invoke(info);
+            UpdateGeometry(m_Mesh, 0);
+        }
+        // Hands a mesh to whatever shows this text (the canvas renderer, or the mesh filter for world text).
+        public virtual void UpdateGeometry(Mesh mesh, int index) { }
+        public virtual void UpdateVertexData() => UpdateGeometry(m_Mesh, 0);
+        public virtual void UpdateMeshPadding() { }
+        public virtual void ClearMesh() { if (m_Mesh) m_Mesh.Clear(); }
+
+        protected virtual void Awake() { if (!m_Font) font = TMP_Settings.defaultFontAsset; }
+    }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+        public override void UpdateGeometry(Mesh mesh, int index) { var cr = canvasRenderer; if (cr) cr.SetMesh(mesh); }
+    }
+
+    [RequireComponent(typeof(MeshRenderer)), RequireComponent(typeof(MeshFilter))]
+    public class TextMeshPro : TMP_Text
+    {
+        protected override float UnitsPerPoint => 0.1f;
+        public int sortingOrder { get => renderer ? renderer.sortingOrder : 0; set { if (renderer) renderer.sortingOrder = value; } }
+        public Renderer renderer => GetComponent<MeshRenderer>();
+        public MeshFilter meshFilter => GetComponent<MeshFilter>();
+        public override Material fontSharedMaterial { get => base.fontSharedMaterial; set { base.fontSharedMaterial = value; if (renderer) renderer.sharedMaterial = value; } }
+        public override void UpdateGeometry(Mesh mesh, int index) { var f = meshFilter; if (f) f.sharedMesh = mesh; }
+        // World text starts with the package's 20 x 5 text container.
+        protected override void Awake() { if (rectTransform && rectTransform.sizeDelta == new Vector2(100f, 100f)) rectTransform.sizeDelta = new Vector2(20f, 5f); base.Awake(); if (renderer) renderer.sharedMaterial = fontSharedMaterial; }
+    }
+
+    public class TMP_InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused => m_Selected;
+        public TMP_Text textComponent { get; set; }
+        public int characterLimit { get; set; }
+    }
+}

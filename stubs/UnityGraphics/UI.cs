@@ -1,0 +1,514 @@
+// A stand-in for the host, not the host: the engine's UI (RectTransform, Canvas, UnityEngine.UI, UnityEngine.EventSystems). Only the members the plug-in calls.
+// Rect layout is computed for real (anchors, offsets, pivot inside the parent's rect; a root canvas spans the screen); nothing is drawn
+// and no pointer raycasts happen: events reach handlers through ExecuteEvents.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    public sealed class RectTransform : Transform
+    {
+        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
+        Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
+        // The anchor reference point used when localPosition was last written: anchoredPosition is localPosition minus it.
+        Vector2 m_Reference;
+        Vector3 m_Written;
+        RectTransform() { }
+
+        RectTransform ParentRect => parent as RectTransform;
+        Rect ParentRectValue => ParentRect ? ParentRect.rect : new Rect(0, 0, 0, 0);
+        Vector2 Reference() { var p = ParentRectValue; return p.min + Vector2.Scale(p.size, m_AnchorMin + Vector2.Scale(m_AnchorMax - m_AnchorMin, m_Pivot)); }
+        void Write(Vector2 xy) { var p = localPosition; p.x = xy.x; p.y = xy.y; localPosition = p; m_Written = p; }
+        void Relayout() { var a = anchoredPosition; m_Reference = Reference(); Write(m_Reference + a); RelayoutChildren(); }
+        void RelayoutChildren() { foreach (Transform child in this) if (child is RectTransform r) r.Relayout(); }
+        // Sent when the parent changes: a kept localPosition keeps the anchored values; a moved one (world position kept) is re-read.
+        void OnTransformParentChanged()
+        {
+            if (localPosition == m_Written) Relayout();
+            else { m_Reference = Reference(); m_Written = localPosition; RelayoutChildren(); }
+        }
+
+        public Vector2 anchorMin { get => m_AnchorMin; set { var a = anchoredPosition; m_AnchorMin = value; Rebase(a); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { var a = anchoredPosition; m_AnchorMax = value; Rebase(a); } }
+        public Vector2 pivot { get => m_Pivot; set { var a = anchoredPosition; m_Pivot = value; Rebase(a); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; RelayoutChildren(); } }
+        void Rebase(Vector2 anchored) { m_Reference = Reference(); Write(m_Reference + anchored); RelayoutChildren(); }
+        public Vector2 anchoredPosition { get => (Vector2)localPosition - m_Reference; set { m_Reference = Reference(); Write(m_Reference + value); } }
+        public Vector3 anchoredPosition3D { get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { var p = localPosition; p.z = value.z; localPosition = p; anchoredPosition = value; } }
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
+            set { var offset = value - offsetMin; var a = anchoredPosition + Vector2.Scale(offset, Vector2.one - m_Pivot); m_SizeDelta -= offset; anchoredPosition = a; RelayoutChildren(); }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
+            set { var offset = value - offsetMax; var a = anchoredPosition + Vector2.Scale(offset, m_Pivot); m_SizeDelta += offset; anchoredPosition = a; RelayoutChildren(); }
+        }
+        public Rect rect
+        {
+            get
+            {
+                Canvas.DriveRoot(this);
+                var size = Vector2.Scale(ParentRectValue.size, m_AnchorMax - m_AnchorMin) + m_SizeDelta;
+                return new Rect(-Vector2.Scale(m_Pivot, size), size);
+            }
+        }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis; var sd = m_SizeDelta; sd[i] = size - ParentRectValue.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]); sizeDelta = sd;
+        }
+        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
+        {
+            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0; bool end = edge == Edge.Top || edge == Edge.Right;
+            var min = m_AnchorMin; var max = m_AnchorMax; min[axis] = max[axis] = end ? 1f : 0f; anchorMin = min; anchorMax = max;
+            var sd = m_SizeDelta; sd[axis] = size; sizeDelta = sd;
+            var a = anchoredPosition; a[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis]; anchoredPosition = a;
+        }
+        public void GetLocalCorners(Vector3[] fourCornersArray)
+        {
+            var r = rect;
+            fourCornersArray[0] = new Vector3(r.xMin, r.yMin); fourCornersArray[1] = new Vector3(r.xMin, r.yMax);
+            fourCornersArray[2] = new Vector3(r.xMax, r.yMax); fourCornersArray[3] = new Vector3(r.xMax, r.yMin);
+        }
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            GetLocalCorners(fourCornersArray);
+            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
+        }
+        public void ForceUpdateRectTransforms() => Relayout();
+        internal void Drive(Vector2 size, Vector3 position, Vector3 scale, Quaternion rotation)
+        {
+            m_AnchorMin = m_AnchorMax = Vector2.zero; m_Pivot = new Vector2(0.5f, 0.5f); bool changed = m_SizeDelta != size; m_SizeDelta = size;
+            m_Reference = Vector2.zero; localPosition = position; m_Written = position; localScale = scale; localRotation = rotation;
+            if (changed) RelayoutChildren();
+        }
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public sealed class Canvas : Behaviour
+    {
+        public delegate void WillRenderCanvases();
+        public static event WillRenderCanvases willRenderCanvases;
+        public static event WillRenderCanvases preWillRenderCanvases;
+        public static void ForceUpdateCanvases() { preWillRenderCanvases?.Invoke(); willRenderCanvases?.Invoke(); }
+        RenderMode m_Mode; Camera m_Camera; float m_Plane = 100f;
+        public Canvas() { }
+        public RenderMode renderMode { get => m_Mode; set { m_Mode = value; Drive(); } }
+        public Camera worldCamera { get => m_Camera; set { m_Camera = value; Drive(); } }
+        public float planeDistance { get => m_Plane; set { m_Plane = value; Drive(); } }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public int sortingLayerID { get; set; }
+        public bool pixelPerfect { get; set; }
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
+        public Canvas rootCanvas { get { Canvas top = this; for (var t = transform.parent; t; t = t.parent) { var c = t.GetComponent<Canvas>(); if (c) top = c; } return top; } }
+        public float scaleFactor
+        {
+            get { var scaler = GetComponent<UI.CanvasScaler>(); return isRootCanvas && m_Mode != RenderMode.WorldSpace && scaler ? scaler.Computed() : m_Scale; }
+            set => m_Scale = value;
+        }
+        float m_Scale = 1f;
+        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
+        void OnEnable() => Drive();
+
+        // A root screen-space canvas spans the screen: overlay in pixel space, camera mode on a plane in front of its camera.
+        internal static void DriveRoot(RectTransform rt) { var c = rt.GetComponent<Canvas>(); if (c && c.isActiveAndEnabled) c.Drive(); }
+        bool m_Driving;
+        void Drive()
+        {
+            if (m_Driving || m_Mode == RenderMode.WorldSpace || !(transform is RectTransform rt) || !isRootCanvas) return;
+            m_Driving = true;
+            try
+            {
+                float s = scaleFactor; var size = new Vector2(Screen.width / s, Screen.height / s);
+                if (m_Mode == RenderMode.ScreenSpaceCamera && m_Camera)
+                {
+                    var cam = m_Camera.transform; float worldHeight = m_Camera.orthographic ? m_Camera.orthographicSize * 2f : 2f * m_Plane * Mathf.Tan(m_Camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+                    float k = worldHeight / size.y;
+                    rt.Drive(size, cam.position + cam.forward * m_Plane, new Vector3(k, k, k), cam.rotation);
+                }
+                else rt.Drive(size, new Vector3(Screen.width / 2f, Screen.height / 2f, 0f), new Vector3(s, s, s), Quaternion.identity);
+            }
+            finally { m_Driving = false; }
+        }
+    }
+
+    public sealed class CanvasRenderer : Component
+    {
+        Mesh m_Mesh; Color m_Color = Color.white; readonly List<Material> m_Materials = new List<Material>(); Texture m_Texture;
+        public void SetMesh(Mesh mesh) => m_Mesh = mesh;
+        public Mesh GetMesh() => m_Mesh;
+        public void Clear() { m_Mesh = null; m_Materials.Clear(); m_Texture = null; }
+        public void SetColor(Color color) => m_Color = color;
+        public Color GetColor() => m_Color;
+        public void SetAlpha(float alpha) => m_Color.a = alpha;
+        public float GetAlpha() => m_Color.a;
+        public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); if (m_Materials.Count > value) m_Materials.RemoveRange(value, m_Materials.Count - value); } }
+        public void SetMaterial(Material material, int index) { if (m_Materials.Count <= index) materialCount = index + 1; m_Materials[index] = material; }
+        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
+        public Material GetMaterial() => GetMaterial(0);
+        public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
+        public void SetTexture(Texture texture) => m_Texture = texture;
+        public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
+        public bool hasMoved => false;
+        public int absoluteDepth => 0;
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    public static class RectTransformUtility
+    {
+        // A screen point meets the rectangle's plane: straight on for an overlay (camera null), along the camera's ray otherwise.
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = Vector3.zero;
+            var ray = cam ? cam.ScreenPointToRay(screenPoint) : new Ray(new Vector3(screenPoint.x, screenPoint.y, -100000f), Vector3.forward);
+            var plane = new Plane(rect.rotation * Vector3.back, rect.position);
+            if (!plane.Raycast(ray, out float enter)) return false;
+            worldPoint = ray.GetPoint(enter);
+            return true;
+        }
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            if (!ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out var world)) return false;
+            localPoint = rect.InverseTransformPoint(world);
+            return true;
+        }
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p) && rect.rect.Contains(p);
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
+    }
+
+    // Frame callbacks of the renderer: the host part calls Render() when a test needs them.
+    public static class StandInGraphics
+    {
+        public static void Render()
+        {
+            Canvas.ForceUpdateCanvases();
+            foreach (var cam in Camera.allCameras.OrderBy(c => c.depth)) cam.Render();
+        }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
+    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
+
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+        public bool IsDestroyed() => !this;
+    }
+
+    public abstract class AbstractEventData
+    {
+        protected bool m_Used;
+        public virtual bool used => m_Used;
+        public virtual void Use() => m_Used = true;
+        public virtual void Reset() => m_Used = false;
+    }
+    public class BaseEventData : AbstractEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        readonly EventSystem m_EventSystem;
+        public GameObject selectedObject { get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null; set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); } }
+    }
+    public struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+        public BaseRaycaster module;
+        public float distance, index;
+        public int depth, sortingLayer, sortingOrder, displayIndex;
+        public Vector3 worldPosition, worldNormal;
+        public Vector2 screenPosition;
+        public bool isValid => module != null && gameObject != null;
+        public void Clear() => this = default;
+    }
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public InputButton button { get; set; }
+        public int pointerId { get; set; } = -1;
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public int clickCount { get; set; }
+        public float clickTime { get; set; }
+        public bool eligibleForClick { get; set; }
+        public bool dragging { get; set; }
+        public bool useDragThreshold { get; set; } = true;
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
+        public GameObject rawPointerPress { get; set; }
+        public GameObject pointerDrag { get; set; }
+        public GameObject pointerClick { get; set; }
+        public RaycastResult pointerCurrentRaycast { get; set; }
+        public RaycastResult pointerPressRaycast { get; set; }
+        public List<GameObject> hovered = new List<GameObject>();
+        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
+        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
+    }
+
+    public abstract class BaseRaycaster : UIBehaviour
+    {
+        public virtual Camera eventCamera => null;
+        public virtual int sortOrderPriority => int.MinValue;
+        public virtual int renderOrderPriority => int.MinValue;
+        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+    }
+    public abstract class BaseInputModule : UIBehaviour { }
+
+    public class EventSystem : UIBehaviour
+    {
+        static readonly List<EventSystem> s_Systems = new List<EventSystem>();
+        GameObject m_Selected;
+        bool m_Selecting;
+        public static EventSystem current { get => s_Systems.FirstOrDefault(s => s && s.isActiveAndEnabled); set { if (value) { s_Systems.Remove(value); s_Systems.Insert(0, value); } } }
+        public GameObject currentSelectedGameObject => m_Selected ? m_Selected : null;
+        public GameObject firstSelectedGameObject { get; set; }
+        public bool sendNavigationEvents { get; set; } = true;
+        public int pixelDragThreshold { get; set; } = 10;
+        public bool alreadySelecting => m_Selecting;
+        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
+        public bool isFocused => true;
+        protected virtual void OnEnable() { if (!s_Systems.Contains(this)) s_Systems.Add(this); }
+        protected virtual void OnDisable() => s_Systems.Remove(this);
+        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
+        // Selection moves with OnDeselect to the old object and OnSelect to the new one.
+        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        {
+            if (m_Selecting) { Debug.LogError("Attempting to select while already selecting an object."); return; }
+            m_Selecting = true;
+            try
+            {
+                if (selected == m_Selected) return;
+                ExecuteEvents.Execute(m_Selected, pointer, ExecuteEvents.deselectHandler);
+                m_Selected = selected;
+                ExecuteEvents.Execute(m_Selected, pointer, ExecuteEvents.selectHandler);
+            }
+            finally { m_Selecting = false; }
+        }
+        // No pointer raycasts happen in the stand-in, so the pointer is over no UI object and raycasts find nothing.
+        public bool IsPointerOverGameObject() => false;
+        public bool IsPointerOverGameObject(int pointerId) => false;
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
+    }
+
+    // Sends an event to the handlers on an object, the way the input module would after a raycast.
+    public static class ExecuteEvents
+    {
+        public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
+        public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException($"Invalid type: {data?.GetType()} passed to event expecting {typeof(T)}");
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
+        public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
+        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
+        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
+        static IEnumerable<T> Handlers<T>(GameObject go) => go ? go.GetComponents<Component>().Where(c => !(c is Behaviour b) || b.isActiveAndEnabled).OfType<T>() : Enumerable.Empty<T>();
+        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Any();
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            var handlers = Handlers<T>(target).ToList();
+            foreach (var h in handlers) { try { functor(h, eventData); } catch (Exception e) { Debug.LogException(e); } }
+            return handlers.Count > 0;
+        }
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (var t = root ? root.transform : null; t; t = t.parent) if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
+            return null;
+        }
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        {
+            var target = GetEventHandler<T>(root);
+            if (target) Execute(target, eventData, callbackFunction);
+            return target;
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform)), RequireComponent(typeof(CanvasRenderer))]
+    public abstract class Graphic : UIBehaviour
+    {
+        Color m_Color = Color.white; Material m_Material;
+        public static Material defaultGraphicMaterial => Material.DefaultUI;
+        public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
+        public virtual bool raycastTarget { get; set; } = true;
+        public Vector4 raycastPadding { get; set; }
+        public virtual Material material { get => m_Material ? m_Material : defaultMaterial; set { m_Material = value; SetMaterialDirty(); } }
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material materialForRendering => material;
+        public virtual Texture mainTexture => Texture2D.whiteTexture;
+        public RectTransform rectTransform => transform as RectTransform;
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public int depth => -1;
+        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetNativeSize() { }
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { if (canvasRenderer) canvasRenderer.SetColor(targetColor); }
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { if (canvasRenderer) canvasRenderer.SetAlpha(alpha); }
+        public virtual void Rebuild() { }
+    }
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+        public bool isMaskingGraphic { get; set; }
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
+        Sprite m_Sprite;
+        public Sprite sprite { get => m_Sprite; set { m_Sprite = value; SetAllDirty(); } }
+        public Sprite overrideSprite { get => m_Override ? m_Override : m_Sprite; set => m_Override = value; }
+        Sprite m_Override;
+        public Type type { get; set; }
+        public bool preserveAspect { get; set; }
+        public bool fillCenter { get; set; } = true;
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public float fillAmount { get => m_Fill; set => m_Fill = Mathf.Clamp01(value); }
+        float m_Fill = 1f;
+        public bool fillClockwise { get; set; } = true;
+        public int fillOrigin { get; set; }
+        public bool useSpriteMesh { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float alphaHitTestMinimumThreshold { get; set; }
+        public override Texture mainTexture => overrideSprite ? overrideSprite.texture : base.mainTexture;
+        public override void SetNativeSize() { var s = overrideSprite; if (s && rectTransform) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = s.rect.size / pixelsPerUnitMultiplier; } }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
+        public override Texture mainTexture => texture ? texture : base.mainTexture;
+        public override void SetNativeSize() { if (texture && rectTransform) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height); } }
+    }
+
+    public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        protected bool m_Hovered, m_Pressed, m_Selected;
+        // A selectable under a CanvasGroup that is not interactable cannot be used, as in the engine.
+        public virtual bool IsInteractable() => interactable && !GetComponentsInParent<CanvasGroup>().Any(g => !g.interactable);
+        public virtual void OnPointerEnter(PointerEventData eventData) => m_Hovered = true;
+        public virtual void OnPointerExit(PointerEventData eventData) => m_Hovered = false;
+        public virtual void OnPointerDown(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) m_Pressed = true; }
+        public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) m_Pressed = false; }
+        public virtual void OnSelect(BaseEventData eventData) => m_Selected = true;
+        public virtual void OnDeselect(BaseEventData eventData) => m_Selected = false;
+        public virtual void Select() { var es = EventSystem.current; if (es && !es.alreadySelecting) es.SetSelectedGameObject(gameObject); }
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
+        public virtual void OnSubmit(BaseEventData eventData) => Press();
+    }
+
+    public class InputField : Selectable
+    {
+        public string text { get; set; } = "";
+        public bool isFocused => m_Selected;
+        public int characterLimit { get; set; }
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+        public int layoutPriority { get; set; } = 1;
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+        public bool ignoreReversedGraphics { get; set; } = true;
+        public BlockingObjects blockingObjects { get; set; }
+        public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c && c.renderMode != RenderMode.ScreenSpaceOverlay ? c.worldCamera : null; } }
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public ScaleMode uiScaleMode { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
+        // The canvas scale the settings give for the current screen size.
+        internal float Computed()
+        {
+            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
+            float w = Screen.width / referenceResolution.x, h = Screen.height / referenceResolution.y;
+            return screenMatchMode switch
+            {
+                ScreenMatchMode.Expand => Mathf.Min(w, h),
+                ScreenMatchMode.Shrink => Mathf.Max(w, h),
+                _ => Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight)),
+            };
+        }
+    }
+}
