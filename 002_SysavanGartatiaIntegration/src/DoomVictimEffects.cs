@@ -209,8 +209,9 @@ namespace Sysavan.Gartatia.Integration
                 }
                 Publish();
             }
-            catch (Exception error) when (EffectFailure.Recoverable(error))
+            catch (Exception error)
             {
+                if (!EffectFailure.Recoverable(error)) throw;
                 EffectFailure.Reject("Doom target tick", error);
             }
         }

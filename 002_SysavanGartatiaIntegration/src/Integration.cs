@@ -204,7 +204,7 @@ namespace Sysavan.Gartatia.Integration
             // Published again because the pulses changed Penance.
             timer = Mathf.Min(timer, .5f); Publish();
             }
-            catch (Exception exception) when (EffectFailure.Recoverable(exception)) { EffectFailure.Reject("Sin target tick", exception); }
+            catch (Exception exception) { if (!EffectFailure.Recoverable(exception)) throw; EffectFailure.Reject("Sin target tick", exception); }
         }
         private void Clear() { entries.Clear(); timer = 0; Publish(); }
         internal static void ClearAll()

@@ -101,7 +101,7 @@ internal static class SinEffects {
       // A Feast that cleanses nothing fails and sets no cooldown.
       if(count==0){outcome="Feast of Absolution: no eligible afflictions to cleanse (cannot target self)";return false;}
       outcome="Feast of Absolution: "+count+" afflictions cleansed on "+hit+" targets";cooldown=power.FeastCooldown;return true;
-    }catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin activation",e);outcome="Sin effect interrupted";return false;}
+    }catch(Exception e){if(!EffectFailure.Recoverable(e))throw;EffectFailure.Reject("Sin activation",e);outcome="Sin effect interrupted";return false;}
   }
   /// <summary>
   /// The world layer is included, so walls block the aim.

@@ -236,8 +236,6 @@ namespace RoR2
         public EntityState state { get; private set; }
         public EntityState nextState { get; private set; }
         public bool destroying { get; private set; }
-        public int networkIndex = -1;
-        public event Action<EntityState> onStateChanged;
 
         // A copy made by Instantiate starts afresh: the running state is not part of what is copied.
         void Awake() { state = new Uninitialized { outer = this }; nextState = null; destroying = false; }
@@ -259,7 +257,6 @@ namespace RoR2
             if (old != null) { old.ModifyNextState(newState); old.OnExit(); }
             state = newState;
             newState.OnEnter();
-            onStateChanged?.Invoke(newState);
         }
         public void SetNextState(EntityState newNextState) { if (newNextState == null) return; newNextState.outer = this; nextState = newNextState; }
         public void SetNextStateToMain() => SetNextState(mainStateType.Instantiate() ?? new Idle());
@@ -271,7 +268,6 @@ namespace RoR2
         }
         public bool HasPendingState() => nextState != null;
         public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-        public bool IsInInitialState() => state != null && state.GetType() == initialStateType.stateType;
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
             if (!gameObject) return null;

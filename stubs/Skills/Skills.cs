@@ -184,8 +184,6 @@ namespace RoR2
         public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
         public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
         public void Reset() { rechargeStopwatch = 0f; stock = Mathf.Max(stock, maxStock); }
-        public void ApplyAmmoPack() { if (stock < maxStock) { stock += rechargeStock; if (stock > maxStock) stock = maxStock; } }
-        public void RunRecharge() => RunRecharge(Time.fixedDeltaTime);
 
         public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
