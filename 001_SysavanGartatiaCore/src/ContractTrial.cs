@@ -155,11 +155,7 @@ case 68:if(e.Kind==ContractSignalKind.Damage&&Own(e)&&Source(e,"Verdict")&&e.Has
 case 69:if(e.Kind==ContractSignalKind.Afflictions&&Own(e)&&e.Target!=0&&Source(e,"DoomGrowth")&&e.Value2>=15){if(!lastContact.TryGetValue(e.Target,out var growthLast)||e.Time-growthLast>1.5f)hits[e.Target]=e.Time;lastContact[e.Target]=e.Time;Set(e.Time-hits[e.Target]);}break;
 case 70:string doomSource=e.Source=="Punition"||e.Source=="Verdict"?"Doom":e.Source;if(Kill(e))if((doomSource=="Blood"||doomSource=="Dark"||doomSource=="Sin"||doomSource=="Doom")&&categories.Add(doomSource))Add();break;
 case 71:if(Kill(e)&&e.Time-teleport<=5)Win();break;
-// Owner, Player and Ally flag bits are OR-ed together, and a gap of more than 30 s since the
-// previous qualifying hit clears them. The gap is measured between consecutive hits, not from the
-// first.
-case 80:if((e.Kind==ContractSignalKind.Damage||e.Kind==ContractSignalKind.FamiliarHit)&&e.Value>0&&e.Has(ContractFlags.Enemy)){if(e.Time-timer>30)attackKey=0;timer=e.Time;attackKey|=(ulong)e.Flags&((ulong)ContractFlags.Owner|(ulong)ContractFlags.Player|(ulong)ContractFlags.Ally);if(attackKey==((ulong)ContractFlags.Owner|(ulong)ContractFlags.Player|(ulong)ContractFlags.Ally))Win();}break;
-case 72:case 79:case 91:case 99:
+case 72:case 79:case 80:case 91:case 99:
 if((e.Kind==ContractSignalKind.Damage||e.Kind==ContractSignalKind.FamiliarHit)&&e.Value>0&&e.Has(ContractFlags.Enemy)){if((Own(e)||(e.Flags&(ContractFlags.Ally|ContractFlags.Shade|ContractFlags.Colin|ContractFlags.Gordon))!=0)){if(Definition.Id==91&&!e.Has(ContractFlags.Player))break;contributions[e.Target]=contributions.TryGetValue(e.Target,out var f)?f|e.Flags:e.Flags;if(!allies.TryGetValue(e.Target,out var set))allies[e.Target]=set=new HashSet<ulong>();set.Add(e.Actor);}}
 // Kills credit only enemies that already have a contribution entry; contributions and allies are
 // always filled together, so allies[e.Target] exists here.

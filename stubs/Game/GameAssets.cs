@@ -23,6 +23,15 @@ namespace RoR2
         static readonly List<SurvivorDef> s_Survivors = new List<SurvivorDef>();
         static Transform s_Holder;
 
+        // The addresses the game's assets have ("RoR2/<pack>/<folder>/<name>.<ext>"), registered with Addressables on first use.
+        static readonly Dictionary<string, string> s_Folders = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["Commando"] = "Base/Commando", ["CommandoMonster"] = "Base/Commando", ["Huntress"] = "Base/Huntress", ["HuntressMonster"] = "Base/Huntress", ["Wisp"] = "Base/Wisp",
+            ["Beetle"] = "Base/Beetle", ["VoidInfestor"] = "DLC1/EliteVoid", ["Golem"] = "Base/Golem", ["TracerGolem"] = "Base/Golem", ["Lemurian"] = "Base/Lemurian",
+            ["BeetleQueen2"] = "Base/Beetle", ["BeetleQueen"] = "Base/Beetle", ["ClayBoss"] = "Base/ClayBoss", ["MagmaWorm"] = "Base/MagmaWorm",
+        };
+        static StandInGameAssets() { Ensure(); }
+
         public static IEnumerable<GameObject> Bodies { get { Ensure(); return s_Bodies; } }
         public static IEnumerable<GameObject> Masters { get { Ensure(); return s_Masters; } }
         public static IEnumerable<SurvivorDef> Survivors { get { Ensure(); return s_Survivors; } }
@@ -92,7 +101,15 @@ namespace RoR2
             Add(tracer);
         }
 
-        static void Add(UnityEngine.Object asset) => s_Assets[asset.name] = asset;
+        static void Add(UnityEngine.Object asset)
+        {
+            s_Assets[asset.name] = asset;
+            var n = asset.name;
+            var stem = n.StartsWith("csc", StringComparison.Ordinal) ? n.Substring(3) : n;
+            foreach (var suffix in new[] { "Body", "Master", "Display" }) if (stem.EndsWith(suffix, StringComparison.Ordinal)) { stem = stem.Substring(0, stem.Length - suffix.Length); break; }
+            var folder = s_Folders.TryGetValue(stem, out var f) ? f : "Base/" + stem;
+            UnityEngine.AddressableAssets.Addressables.StandInRegister("RoR2/" + folder + "/" + n + (asset is GameObject ? ".prefab" : ".asset"), asset);
+        }
         static GameObject Prefab(string name) { var go = new GameObject(name); go.transform.SetParent(s_Holder, false); return go; }
         static GameObject Child(string name, Transform parent, int layer = 0) { var go = new GameObject(name) { layer = layer }; go.transform.SetParent(parent, false); return go; }
         static readonly FieldInfo s_FamilyField = typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);

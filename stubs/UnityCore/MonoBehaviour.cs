@@ -142,12 +142,15 @@ namespace UnityEngine
         static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
         internal static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
 
+        // The engine's own messages take no argument; SendMessage and Invoke may also find a method with one.
+        static readonly HashSet<string> s_NoArgument = new HashSet<string> { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDisable", "OnDestroy" };
         internal static MethodInfo Find(Type type, string name)
         {
             if (s_Methods.TryGetValue((type, name), out var m)) return m;
+            int most = s_NoArgument.Contains(name) ? 0 : 1;
             for (var t = type; t != null && t != typeof(Object) && m == null; t = t.BaseType)
                 m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                     .Where(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethodDefinition)
+                     .Where(x => x.Name == name && x.GetParameters().Length <= most && !x.IsGenericMethodDefinition)
                      .OrderBy(x => x.GetParameters().Length).FirstOrDefault();
             return s_Methods[(type, name)] = m;
         }

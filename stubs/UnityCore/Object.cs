@@ -192,7 +192,5 @@ namespace UnityEngine
             Lifecycle.Call(so, "OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className) =>
-            CreateInstance(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetTypes().FirstOrDefault(t => t.Name == className || t.FullName == className)).First(t => t != null));
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine
         }
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => StandInHost.BatchMode;
         public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
@@ -118,6 +118,8 @@ namespace UnityEngine
         public static Action<GameObject, PrimitiveType> OnPrimitiveCreated;
         // When on, the physics queries see the flat ground (the plane y = 0, layer "World").
         public static bool GroundEnabled = true;
+        // What Application.isBatchMode answers: off by default, so the plug-in's visual paths run (and keep state).
+        public static bool BatchMode;
 
         // Input: a pressed key is held until released; GetKeyDown/GetKeyUp are true during the next frame only.
         public static void PressKey(KeyCode key) => Input.Press(key);

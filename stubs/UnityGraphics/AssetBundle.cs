@@ -92,7 +92,6 @@ namespace UnityEngine
         static string AssetPath(Node n) => n.text.Substring(n.text.IndexOf(':') + 1).Trim();
         InvalidDataException Bad(Node n, string what) => new InvalidDataException($"Asset bundle listing {Path.GetFileName(m_File)}, line {n.line}: {what}");
 
-        public bool isStreamedSceneAssetBundle => false;
         public string[] GetAllAssetNames() => m_Assets.Select(a => AssetPath(a).ToLowerInvariant()).ToArray();
         public bool Contains(string name) => Find(name) != null;
         Node Find(string name)
@@ -123,8 +122,6 @@ namespace UnityEngine
             s_Loaded.Remove(this);
             Destroy(this);
         }
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (var b in s_Loaded.ToArray()) if (b) b.Unload(unloadAllObjects); }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.Where(b => b).ToArray();
 
         Object Build(Node asset)
         {

@@ -50,22 +50,11 @@ namespace UnityEngine
         }
         internal static string NameOf(int id) { lock (s_Ids) return s_Ids.FirstOrDefault(p => p.Value == id).Key; }
         public int renderQueue { get; private set; }
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
         public int passCount => 1;
-        public int GetPropertyCount() => m_PropertyNames.Count;
-        public string GetPropertyName(int index) => m_PropertyNames[index];
-        public int FindPropertyIndex(string propertyName) => m_PropertyNames.IndexOf(propertyName);
         internal bool Declares(int id) => m_Defaults.ContainsKey(id);
 
         public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int id, float value) => s_Globals[id] = value;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[PropertyToID(name)] = (Vector4)value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(string name, Texture value) => s_Globals[PropertyToID(name)] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Vector4 f ? f : default;
-        public static Texture GetGlobalTexture(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) ? v as Texture : null;
         public static void EnableKeyword(string keyword) => s_GlobalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_GlobalKeywords.Remove(keyword);
         public static bool IsKeywordEnabled(string keyword) => s_GlobalKeywords.Contains(keyword);
@@ -104,16 +93,12 @@ namespace UnityEngine
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : m_Shader ? m_Shader.renderQueue : 2000; set => m_RenderQueue = value; }
-        public int rawRenderQueue => m_RenderQueue;
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public int passCount => m_Shader ? m_Shader.passCount : 0;
-        public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? Array.Empty<string>(), StringComparer.Ordinal); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
         // A property exists when the shader declares it or a value was set on this material.
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -146,8 +131,6 @@ namespace UnityEngine
         public bool HasTexture(string name) => HasProperty(name);
         public void SetTextureOffset(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
         public void SetTextureScale(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
-        public Vector2 GetTextureOffset(string name) { var st = GetST(name); return new Vector2(st.z, st.w); }
-        public Vector2 GetTextureScale(string name) { var st = GetST(name); return new Vector2(st.x, st.y); }
         Vector4 GetST(string name) { var id = Shader.PropertyToID(name + "_ST"); return HasProperty(id) ? Value(id, new Vector4(1, 1, 0, 0)) : new Vector4(1, 1, 0, 0); }
         public string[] GetTexturePropertyNames() => (m_Shader ? m_Shader.m_PropertyNames.Where(p => m_Shader.m_Defaults[Shader.PropertyToID(p)] == null || p.EndsWith("Tex") || p.EndsWith("Map")) : Enumerable.Empty<string>())
             .Concat(m_Sheet.m_Values.Where(p => p.Value is TextureSlot).Select(p => Shader.NameOf(p.Key))).Distinct().ToArray();
@@ -163,7 +146,6 @@ namespace UnityEngine
             m_Sheet.m_Values = new Dictionary<int, object>(mat.m_Sheet.m_Values);
             m_Keywords = new HashSet<string>(mat.m_Keywords, StringComparer.Ordinal);
         }
-        public bool SetPass(int pass) => true;
 
         // A texture reference held by a material; kept in a box so a null texture still counts as a set value.
         internal sealed class TextureSlot { public readonly Texture texture; public TextureSlot(Texture t) { texture = t; } }
@@ -195,9 +177,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => m_Sheet.Get<Texture>(Shader.PropertyToID(name), null);
         public bool HasProperty(string name) => m_Sheet.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => m_Sheet.Has(nameID);
-        public bool HasFloat(string name) => m_Sheet.m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float;
-        public bool HasColor(string name) => m_Sheet.m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4;
-        public bool HasVector(string name) => HasColor(name);
         public bool HasTexture(string name) => m_Sheet.m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Texture;
     }
 
@@ -211,12 +190,9 @@ namespace UnityEngine
         public TextureWrapMode wrapModeW { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
         public uint updateCount { get; internal set; }
-        public void IncrementUpdateCount() => updateCount++;
     }
 
     // Pixels are kept per mip level, row by row from the bottom, as the engine addresses them.
@@ -247,7 +223,6 @@ namespace UnityEngine
         public override int height { get => m_Height; set => throw new InvalidOperationException("Texture2D.height cannot be set; use Reinitialize."); }
         public override int mipmapCount => m_Mips.Length;
         public override bool isReadable => m_Readable;
-        public bool alphaIsTransparency { get; set; }
 
         static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
         static Texture2D Solid(ref Texture2D cache, string n, Color c)
@@ -259,9 +234,6 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture => Solid(ref s_White, "UnityWhite", Color.white);
         public static Texture2D blackTexture => Solid(ref s_Black, "UnityBlack", new Color(0, 0, 0, 0));
-        public static Texture2D grayTexture => Solid(ref s_Gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D normalTexture => Solid(ref s_Normal, "UnityNormalMap", new Color(0.5f, 0.5f, 1f, 1f));
-        public static Texture2D redTexture => Solid(ref s_Red, "UnityRed", Color.red);
 
         void Readable() { if (!m_Readable) throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
         bool EightBit => format is TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.RGB24 or TextureFormat.BGRA32 or TextureFormat.Alpha8 or TextureFormat.R8 or TextureFormat.RG16;
@@ -317,7 +289,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel) => SetPixels(colors?.Select(c => (Color)c).ToArray(), miplevel);
-        public byte[] GetRawTextureData() { Readable(); return m_Mips[0].SelectMany(c => { Color32 k = c; return new[] { k.r, k.g, k.b, k.a }; }).ToArray(); }
         public void LoadRawTextureData(byte[] data)
         {
             Readable(); var px = new Color[m_Width * m_Height];
@@ -355,16 +326,6 @@ namespace UnityEngine
         internal void MarkUnreadable() => m_Readable = false;
     }
 
-    public sealed class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public int depth { get; set; }
-        public bool IsCreated() => m_Created;
-        public bool Create() => m_Created = true;
-        public void Release() => m_Created = false;
-        bool m_Created;
-        public static RenderTexture active { get; set; }
-    }
 
     public sealed class Sprite : Object
     {
@@ -383,8 +344,6 @@ namespace UnityEngine
         Vector2 m_Pivot;
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => new Vector2(m_Pivot.x * rect.width, m_Pivot.y * rect.height);
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }

@@ -95,7 +95,6 @@ namespace UnityEngine
         }
         public int blendShapeCount => m_BlendShapes.Count;
         public int vertexBufferCount => Layout().Select(a => a.stream).Distinct().Count();
-        public int vertexAttributeCount => Layout().Length;
 
         // Attribute arrays; an array whose length is not the vertex count is refused, as the engine does.
         public Vector3[] vertices { get => Readable((Vector3[])m_Vertices.Clone()); set => SetVertices(value); }
@@ -105,8 +104,6 @@ namespace UnityEngine
         public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value?.Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => GetUV2(0); set => SetUVs(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUVs(3, value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set { if (Fits(value, "boneWeights")) m_BoneWeights = Copy(value); } }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? Array.Empty<Matrix4x4>()).Clone(); }
         public int[] triangles
@@ -143,18 +140,14 @@ namespace UnityEngine
         static T[] Fit<T>(T[] a, int n) => a.Length == n ? a : Array.Empty<T>();
         public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices?.ToArray());
         public void SetVertices(List<Vector3> inVertices, int start, int length) => SetVertices(inVertices.GetRange(start, length).ToArray());
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(vertices); }
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(normals); }
         public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void GetTangents(List<Vector4> list) { list.Clear(); list.AddRange(tangents); }
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void GetColors(List<Color> list) { list.Clear(); list.AddRange(colors); }
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 2);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 2);
         public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 3);
@@ -165,7 +158,6 @@ namespace UnityEngine
         public void GetUVs(int channel, List<Vector2> list) { list.Clear(); list.AddRange(GetUV2(channel)); }
         public void GetUVs(int channel, List<Vector3> list) { list.Clear(); list.AddRange(Readable(m_UVs[channel]).Select(v => (Vector3)v)); }
         public void GetUVs(int channel, List<Vector4> list) { list.Clear(); list.AddRange(Readable(m_UVs[channel])); }
-        public void SetBoneWeights(BoneWeight[] weights) => boneWeights = weights;
 
         // Submeshes: each keeps its own index list; the index buffer is their concatenation.
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
@@ -192,9 +184,7 @@ namespace UnityEngine
         public int[] GetIndices(int submesh) { var s = m_SubMeshes[submesh]; return Readable(s.indices.Select(i => i + s.baseVertex).ToArray()); }
         public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(GetTriangles(submesh)); }
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
-        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indices.Length;
         public uint GetIndexStart(int submesh) => (uint)m_SubMeshes.Take(submesh).Sum(s => s.indices.Length);
-        public uint GetBaseVertex(int submesh) => (uint)m_SubMeshes[submesh].baseVertex;
         public SubMeshDescriptor GetSubMesh(int index)
         {
             var s = m_SubMeshes[index];
@@ -212,8 +202,6 @@ namespace UnityEngine
             m_SubMeshes = new List<SubMesh> { new SubMesh() }; m_BlendShapes.Clear(); m_Bounds = default; m_Layout = null;
         }
         public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void Optimize() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         static Bounds BoundsOf(IEnumerable<Vector3> points)
@@ -276,10 +264,6 @@ namespace UnityEngine
             shape.weights.Add(frameWeight); shape.vertices.Add((Vector3[])deltaVertices.Clone());
             shape.normals.Add((Vector3[])deltaNormals?.Clone()); shape.tangents.Add((Vector3[])deltaTangents?.Clone());
         }
-        public string GetBlendShapeName(int shapeIndex) => m_BlendShapes[shapeIndex].name;
-        public int GetBlendShapeIndex(string blendShapeName) => m_BlendShapes.FindIndex(s => s.name == blendShapeName);
-        public int GetBlendShapeFrameCount(int shapeIndex) => m_BlendShapes[shapeIndex].weights.Count;
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => m_BlendShapes[shapeIndex].weights[frameIndex];
         public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             var s = m_BlendShapes[shapeIndex];
@@ -287,7 +271,6 @@ namespace UnityEngine
             if (deltaNormals != null) (s.normals[frameIndex] ?? new Vector3[vertexCount]).CopyTo(deltaNormals, 0);
             if (deltaTangents != null) (s.tangents[frameIndex] ?? new Vector3[vertexCount]).CopyTo(deltaTangents, 0);
         }
-        public void ClearBlendShapes() => m_BlendShapes.Clear();
         // The summed delta of one shape at a weight (0..100 style, as the renderer passes it), interpolated between frames.
         internal Vector3 BlendDelta(int shape, int vertex, float weight)
         {
@@ -312,7 +295,6 @@ namespace UnityEngine
             return m_Layout = list.ToArray();
         }
         public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])Layout().Clone();
-        public bool HasVertexAttribute(VertexAttribute attr) => Layout().Any(a => a.attribute == attr);
         VertexAttributeDescriptor? Find(VertexAttribute attr) { foreach (var a in Layout()) if (a.attribute == attr) return a; return null; }
         public int GetVertexAttributeStream(VertexAttribute attr) => Find(attr)?.stream ?? -1;
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => Find(attr)?.format ?? VertexAttributeFormat.Float32;

@@ -73,18 +73,13 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public Vector3 angularVelocity3D { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
             public float startSize { get; set; }
-            public Vector3 startSize3D { get; set; }
             public Color32 startColor { get; set; }
             public float startLifetime { get; set; }
             public float remainingLifetime { get; set; }
             public uint randomSeed { get; set; }
-            public Color32 GetCurrentColor(ParticleSystem system) => startColor;
-            public float GetCurrentSize(ParticleSystem system) => startSize;
         }
 
         public struct EmitParams
@@ -97,16 +92,13 @@ namespace UnityEngine
             public float startSize { get => m_Size; set { m_Size = value; hasSize = true; } }
             public float startLifetime { get => m_Lifetime; set { m_Lifetime = value; hasLifetime = true; } }
             public float rotation { get => m_Rotation; set { m_Rotation = value; hasRotation = true; } }
-            public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() => hasPosition = false;
-            public void ResetStartColor() => hasColor = false;
         }
 
-        internal sealed class MainData { public float duration = 5f, simulationSpeed = 1f, gravityModifierMultiplier; public bool loop = true, playOnAwake = true, prewarm; public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local; public int maxParticles = 1000; public Transform customSimulationSpace; }
-        internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance; }
-        internal sealed class ShapeData { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, angle = 25f, arc = 360f; public Vector3 position, rotation, scale = Vector3.one; }
-        internal sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; public Vector2 range = new Vector2(0, 1); }
-        internal sealed class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1)), startFrame; }
+        [Serializable] internal sealed class MainData { public float duration = 5f, simulationSpeed = 1f, gravityModifierMultiplier; public bool loop = true, playOnAwake = true, prewarm; public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local; public int maxParticles = 1000; public Transform customSimulationSpace; }
+        [Serializable] internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance; }
+        [Serializable] internal sealed class ShapeData { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, angle = 25f, arc = 360f; public Vector3 position, rotation, scale = Vector3.one; }
+        [Serializable] internal sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; public Vector2 range = new Vector2(0, 1); }
+        [Serializable] internal sealed class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1)), startFrame; }
 
         public struct MainModule
         {
@@ -117,7 +109,6 @@ namespace UnityEngine
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
             public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-            public float startLifetimeMultiplier { get => d.startLifetime.constantMax; set { var c = d.startLifetime; c.constantMax = value; d.startLifetime = c; } }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
             public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
@@ -134,7 +125,6 @@ namespace UnityEngine
             internal EmissionData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => d.rateOverTime.constantMax; set { var c = d.rateOverTime; c.constantMax = value; d.rateOverTime = c; } }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
         }
         public struct ShapeModule
@@ -198,7 +188,6 @@ namespace UnityEngine
         public int particleCount => m_Particles.Count;
         public float time { get => m_Playing ? Time.time - m_StartTime : 0f; set => m_StartTime = Time.time - value; }
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
 
         IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
@@ -265,13 +254,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
         public Mesh mesh { get; set; }
-        public float sortingFudge { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public Material trailMaterial { get; set; }
         public ParticleSystemRenderSpace alignment { get; set; }
         public ParticleSystemRenderer() { sharedMaterial = Material.DefaultLit; }
     }

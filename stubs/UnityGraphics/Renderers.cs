@@ -8,32 +8,19 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
 }
 
 namespace UnityEngine
 {
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
     public enum LineAlignment { View = 0, TransformZ = 1 }
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
 
     // The graphics device: the stand-in draws nothing, so it reports the null device, as a headless player does.
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
-        public static bool supportsComputeShaders => false;
-        public static int graphicsMemorySize => 0;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string deviceUniqueIdentifier => "stand-in";
     }
 
     public class Renderer : Component
@@ -50,12 +37,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingLayerID { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public Transform probeAnchor { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -74,8 +55,6 @@ namespace UnityEngine
             set { sharedMaterials = value; for (int i = 0; i < m_Instanced.Length; i++) m_Instanced[i] = true; }
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
         public void SetMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
 
         // Property blocks: the renderer keeps a copy; index -1 is the whole renderer, others one material slot.
@@ -91,7 +70,6 @@ namespace UnityEngine
             dest.Clear();
             if (m_Blocks.TryGetValue(materialIndex, out var block)) dest.CopyFrom(block);
         }
-        public bool HasPropertyBlock() => m_Blocks.Count > 0;
 
         internal virtual Bounds LocalBoundsForWorld => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual Matrix4x4 BoundsSpace => transform.localToWorldMatrix;
@@ -103,8 +81,6 @@ namespace UnityEngine
         Bounds? m_WorldBounds;
         public Bounds localBounds { get => m_LocalBounds ?? LocalBoundsForWorld; set => m_LocalBounds = value; }
         internal Bounds? m_LocalBounds;
-        public void ResetBounds() { m_WorldBounds = null; m_LocalBounds = null; }
-        public void ResetLocalBounds() => m_LocalBounds = null;
         internal static Bounds Transformed(Bounds b, Matrix4x4 m)
         {
             var c = m.MultiplyPoint3x4(b.center);
@@ -136,8 +112,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex { get; set; }
         internal override Bounds LocalBoundsForWorld { get { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : default; } }
     }
 
@@ -150,8 +124,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
         internal override Bounds LocalBoundsForWorld => m_LocalBounds ?? (sharedMesh ? sharedMesh.bounds : default);
         internal override Matrix4x4 BoundsSpace => (rootBone ? rootBone : transform).localToWorldMatrix;
 
@@ -204,8 +176,6 @@ namespace UnityEngine
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) { if (index < 0 || index >= m_Positions.Length) { Debug.LogError($"LineRenderer.SetPosition index {index} out of bounds"); return; } m_Positions[index] = position; }
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { for (int i = 0; i < Math.Min(positions.Length, m_Positions.Length); i++) m_Positions[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get => widthCurve.Evaluate(0f) * 1f; set => widthCurve = new AnimationCurve(new Keyframe(0f, value), new Keyframe(1f, endWidth)); }
@@ -220,8 +190,6 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public bool generateLightingData { get; set; }
-        public Vector2 textureScale { get; set; } = Vector2.one;
-        public float shadowBias { get; set; }
         internal override Bounds LocalBoundsForWorld { get { if (m_Positions.Length == 0) return default; var b = new Bounds(m_Positions[0], Vector3.zero); foreach (var p in m_Positions) b.Encapsulate(p); return b; } }
         internal override Matrix4x4 BoundsSpace => useWorldSpace ? Matrix4x4.identity : transform.localToWorldMatrix;
     }
@@ -231,8 +199,6 @@ namespace UnityEngine
     {
         readonly List<Vector3> m_Positions = new List<Vector3>();
         public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
         public bool emitting { get; set; } = true;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 1f));
         public float widthMultiplier { get; set; } = 1f;
@@ -248,8 +214,6 @@ namespace UnityEngine
         public bool generateLightingData { get; set; }
         public int positionCount => m_Positions.Count;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void AddPosition(Vector3 position) => m_Positions.Add(position);
-        public void AddPositions(Vector3[] positions) => m_Positions.AddRange(positions);
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public void Clear() => m_Positions.Clear();
         internal override Bounds LocalBoundsForWorld { get { if (m_Positions.Count == 0) return new Bounds(transform.position, Vector3.zero); var b = new Bounds(m_Positions[0], Vector3.zero); foreach (var p in m_Positions) b.Encapsulate(p); return b; } }
@@ -261,9 +225,6 @@ namespace UnityEngine
         public SpriteRenderer() { sharedMaterial = Material.DefaultSprite; }
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
         internal override Bounds LocalBoundsForWorld => sprite ? sprite.bounds : default;
     }

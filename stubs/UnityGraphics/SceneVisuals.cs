@@ -7,10 +7,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -22,30 +19,20 @@ namespace UnityEngine
         public static Camera main => s_Cameras.FirstOrDefault(c => c && c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
         public static Camera current { get; internal set; }
         public static Camera[] allCameras => s_Cameras.Where(c => c && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect { get => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height); set => rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height); }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
         public float aspect { get => m_Aspect ?? (pixelHeight > 0 ? pixelWidth / (float)pixelHeight : 1f); set => m_Aspect = value; }
         float? m_Aspect;
-        public void ResetAspect() => m_Aspect = null;
         public Vector3 velocity => Vector3.zero;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         // Pinhole projection: view space is the camera's local space (z forward); screen y grows upward.
         float HalfHeight(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -61,14 +48,12 @@ namespace UnityEngine
             return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
         }
         public Vector3 ScreenToViewportPoint(Vector3 position) { var p = pixelRect; return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { var p = pixelRect; return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z); }
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             float hh = HalfHeight(position.z), hw = hh * aspect;
             var local = new Vector3((position.x - 0.5f) * 2f * hw, (position.y - 0.5f) * 2f * hh, position.z);
             return transform.position + transform.rotation * local;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Ray ViewportPointToRay(Vector3 position)
         {
             if (orthographic) return new Ray(ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane)), transform.forward);
@@ -83,15 +68,8 @@ namespace UnityEngine
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float colorTemperature { get; set; } = 6570f;
     }
 
     // Curves: keys sorted by time; Evaluate interpolates linearly between keys and holds the end values.
@@ -108,7 +86,6 @@ namespace UnityEngine
         public WeightedMode weightedMode { get; set; }
     }
     public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     [Serializable]
     public sealed class AnimationCurve
@@ -119,8 +96,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); } }
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
         public float Evaluate(float time)
         {
             if (m_Keys.Count == 0) return 0f;
@@ -140,16 +115,12 @@ namespace UnityEngine
             m_Keys.Add(key); m_Keys = m_Keys.OrderBy(k => k.time).ToList();
             return m_Keys.IndexOf(key);
         }
-        public int MoveKey(int index, Keyframe key) { m_Keys.RemoveAt(index); return AddKey(key); }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void ClearKeys() => m_Keys.Clear();
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -187,7 +158,6 @@ namespace UnityEngine
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public sealed class AnimatorControllerParameter
@@ -206,13 +176,6 @@ namespace UnityEngine
         public bool isHuman { get; internal set; }
     }
 
-    public sealed class AnimationClip : Object
-    {
-        public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
-        public bool isLooping { get; set; }
-    }
 
     // What an animator controller declares: its layers (each with its states) and parameters. Filled by the asset bundle
     // placeholder or by the host part; the stand-in does not play animation.
@@ -220,7 +183,6 @@ namespace UnityEngine
     {
         internal readonly List<(string name, List<string> states)> m_Layers = new List<(string, List<string>)>();
         internal readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
-        public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
         public void StandInAddLayer(string layer, params string[] states) { var l = m_Layers.FirstOrDefault(x => x.name == layer); if (l.name == null) m_Layers.Add((layer, states.ToList())); else l.states.AddRange(states); }
         public void StandInAddParameter(string parameter, AnimatorControllerParameterType type) => m_Parameters.Add(new AnimatorControllerParameter { name = parameter, type = type });
     }
@@ -229,16 +191,12 @@ namespace UnityEngine
     {
         internal int m_FullPath, m_Short; internal float m_Time, m_Length, m_Speed; internal bool m_Loop;
         public int fullPathHash => m_FullPath;
-        public int shortNameHash => m_Short;
         public int nameHash => m_FullPath;
         public float normalizedTime => m_Time;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => 1f;
         public bool loop => m_Loop;
-        public int tagHash => 0;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_FullPath || h == m_Short; }
-        public bool IsTag(string tag) => false;
     }
     public struct AnimatorTransitionInfo
     {
@@ -247,14 +205,13 @@ namespace UnityEngine
         public int nameHash => m_FullPath;
         public float normalizedTime => m_Time;
         public float duration => m_Duration;
-        public bool anyState => false;
         public bool IsName(string name) => Animator.StringToHash(name) == m_FullPath;
     }
 
     // Parameters and per-layer states are kept; Play switches at once, CrossFade switches after its duration of game time.
     public sealed class Animator : Behaviour
     {
-        sealed class Layer { public string name; public List<string> states = new List<string>(); public float weight; public string current, next, previous; public float at, fadeStart, fadeLength; }
+        [Serializable] sealed class Layer { public string name; public List<string> states = new List<string>(); public float weight; public string current, next, previous; public float at, fadeStart, fadeLength; }
         RuntimeAnimatorController m_Controller;
         List<Layer> m_Layers = new List<Layer>();
         Dictionary<int, object> m_Values = new Dictionary<int, object>();
@@ -264,26 +221,12 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public float speed { get; set; } = 1f;
-        public float playbackTime { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
         public bool logWarnings { get; set; } = true;
-        public bool fireEvents { get; set; } = true;
         public bool isInitialized => m_Controller && gameObject && gameObject.activeInHierarchy;
-        public bool hasBoundPlayables => m_Controller;
         public bool isHuman => avatar && avatar.isHuman;
-        public bool hasRootMotion => false;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 bodyPosition { get => transform.position; set { } }
         public int layerCount => m_Layers.Count;
         public AnimatorControllerParameter[] parameters => m_Controller ? m_Controller.m_Parameters.ToArray() : Array.Empty<AnimatorControllerParameter>();
-        public int parameterCount => parameters.Length;
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         public void Rebind()
         {
@@ -374,13 +317,8 @@ namespace UnityEngine
             return l.next == null ? default : new AnimatorTransitionInfo { m_FullPath = StringToHash(l.current + " -> " + l.next), m_Time = Mathf.Clamp01((Time.time - l.fadeStart) / Math.Max(1e-6f, l.fadeLength)), m_Duration = l.fadeLength };
         }
         public void Update(float deltaTime) { foreach (var l in m_Layers) Settle(l); }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-        public void StandInRebindIfNeeded() { if (m_Controller && m_Layers.Count == 0) Rebind(); }
     }
-    public enum HumanBodyBones { Hips = 0, Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftHand = 17, RightHand = 18 }
 
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
 
     // Samples are kept interleaved as floats; nothing is played.
     public sealed class AudioClip : Object
@@ -402,10 +340,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => samples / (float)frequency;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool loadInBackground => false;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
         public bool SetData(float[] data, int offsetSamples)
         {
             int at = offsetSamples * channels; if (at < 0 || at > m_Data.Length) return false;
@@ -427,19 +361,14 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
-        public bool bypassEffects { get; set; }
         public float time { get => m_Playing ? (Time.time - m_Start) * Math.Abs(pitch) % (clip ? clip.length : 1f) : 0f; set => m_Start = Time.time - value / Math.Max(1e-6f, Math.Abs(pitch)); }
-        public int timeSamples => clip ? (int)(time * clip.frequency) : 0;
         bool Running(AudioClip c, float start) => c && (Time.time - start) * Math.Abs(pitch) < c.length;
         public bool isPlaying => !m_Paused && ((m_Playing && clip && (loop || Running(clip, m_Start))) || m_OneShots.Any(s => Running(s.clip, s.start)));
         public AudioClip StandInLastOneShot => m_OneShots.Count > 0 ? m_OneShots[m_OneShots.Count - 1].clip : null;
@@ -447,12 +376,10 @@ namespace UnityEngine
         void OnDisable() => Stop();
         public void Play() { m_Playing = true; m_Paused = false; m_Start = Time.time; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); m_Start += delay; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (!clip) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; } m_OneShots.RemoveAll(s => !Running(s.clip, s.start)); m_OneShots.Add((clip, Time.time, volumeScale)); }
         public void Stop() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); }
         public void Pause() => m_Paused = true;
-        public void UnPause() => m_Paused = false;
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
@@ -461,5 +388,4 @@ namespace UnityEngine
             Object.Destroy(go, clip ? clip.length : 0f);
         }
     }
-    public sealed class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
 }

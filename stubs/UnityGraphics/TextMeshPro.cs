@@ -20,8 +20,6 @@ namespace TMPro
         Converted = 65535,
     }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
     public struct VertexGradient
     {
@@ -33,7 +31,6 @@ namespace TMPro
     public class TMP_Asset : ScriptableObject { public int hashCode; public Material material; }
     public class TMP_FontAsset : TMP_Asset
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
         // A font asset with its distance-field material, as the package creates them.
         public static TMP_FontAsset StandInCreate(string name)
         {
@@ -46,7 +43,6 @@ namespace TMPro
     {
         static TMP_FontAsset s_Default;
         public static TMP_FontAsset defaultFontAsset => s_Default ? s_Default : s_Default = TMP_FontAsset.StandInCreate("LiberationSans SDF");
-        public static float defaultFontSize => 36f;
         public static bool enableWordWrapping => true;
     }
 
@@ -69,7 +65,7 @@ namespace TMPro
         public Mesh mesh; public int vertexCount; public Material material;
         public Vector3[] vertices, normals; public Vector4[] tangents; public Vector2[] uvs0, uvs2; public Color32[] colors32; public int[] triangles;
     }
-    public class TMP_TextInfo
+    [Serializable] public class TMP_TextInfo
     {
         public TMP_Text textComponent;
         public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount, materialCount;
@@ -79,7 +75,6 @@ namespace TMPro
         public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
         public void Clear() { characterCount = spaceCount = wordCount = lineCount = 0; pageCount = 1; }
-        public TMP_MeshInfo[] CopyMeshInfoVertexData() => meshInfo.Select(m => { m.vertices = (Vector3[])m.vertices?.Clone(); return m; }).ToArray();
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -95,7 +90,6 @@ namespace TMPro
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public TMP_FontAsset font { get => m_Font; set { if (m_Font == value) return; m_Font = value; m_FontMaterial = value ? value.material : null; havePropertiesChanged = true; } }
         public virtual Material fontSharedMaterial { get => m_FontMaterial; set { m_FontMaterial = value; havePropertiesChanged = true; } }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public override Material material { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public override Color color { get => base.color; set { base.color = value; havePropertiesChanged = true; } }
         public float fontSize { get => m_Size; set { m_Size = value; havePropertiesChanged = true; } }
@@ -109,33 +103,16 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public bool enableWordWrapping { get => m_Wrap; set { m_Wrap = value; havePropertiesChanged = true; } }
         bool m_Wrap = true;
-        public TextWrappingModes textWrappingMode { get => m_Wrap ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; set => enableWordWrapping = value == TextWrappingModes.Normal || value == TextWrappingModes.PreserveWhitespace; }
-        public TextOverflowModes overflowMode { get; set; }
         public VertexGradient colorGradient { get; set; } = new VertexGradient(Color.white);
         public bool enableVertexGradient { get; set; }
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
-        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-        public float outlineWidth { get; set; }
         public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
-        public bool isOverlay { get; set; }
-        public bool extraPadding { get; set; }
-        public bool parseCtrlCharacters { get; set; } = true;
-        public bool enableKerning { get; set; } = true;
-        public bool autoSizeTextContainer { get; set; }
-        public bool isRightToLeftText { get; set; }
         public bool havePropertiesChanged { get; set; } = true;
         public TMP_TextInfo textInfo => m_Info ??= new TMP_TextInfo(this);
         public Mesh mesh => m_Mesh;
-        public bool isTextOverflowing => GetPreferredValues(m_Text, rectTransform ? rectTransform.rect.width : 0f, 0f).y > (rectTransform ? rectTransform.rect.height : 0f);
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
-        public float renderedWidth => textInfo.lineInfo.Take(textInfo.lineCount).Select(l => l.width).DefaultIfEmpty(0f).Max();
-        public float renderedHeight => textInfo.lineInfo.Take(textInfo.lineCount).Sum(l => l.lineHeight);
 
         // Glyph proportions: each character advances 0.55 of the size and a line is 1.2 sizes high (ascender 0.8, descender -0.25).
         protected virtual float UnitsPerPoint => 1f;
@@ -226,9 +203,7 @@ namespace TMPro
         }
         // Hands a mesh to whatever shows this text (the canvas renderer, or the mesh filter for world text).
         public virtual void UpdateGeometry(Mesh mesh, int index) { }
-        public virtual void UpdateVertexData() => UpdateGeometry(m_Mesh, 0);
         public virtual void UpdateMeshPadding() { }
-        public virtual void ClearMesh() { if (m_Mesh) m_Mesh.Clear(); }
 
         protected virtual void Awake() { if (!m_Font) font = TMP_Settings.defaultFontAsset; }
     }

@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class RectTransform : Transform
     {
@@ -41,7 +40,6 @@ namespace UnityEngine
         public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; RelayoutChildren(); } }
         void Rebase(Vector2 anchored) { m_Reference = Reference(); Write(m_Reference + anchored); RelayoutChildren(); }
         public Vector2 anchoredPosition { get => (Vector2)localPosition - m_Reference; set { m_Reference = Reference(); Write(m_Reference + value); } }
-        public Vector3 anchoredPosition3D { get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { var p = localPosition; p.z = value.z; localPosition = p; anchoredPosition = value; } }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
@@ -83,7 +81,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-        public void ForceUpdateRectTransforms() => Relayout();
         internal void Drive(Vector2 size, Vector3 position, Vector3 scale, Quaternion rotation)
         {
             m_AnchorMin = m_AnchorMax = Vector2.zero; m_Pivot = new Vector2(0.5f, 0.5f); bool changed = m_SizeDelta != size; m_SizeDelta = size;
@@ -103,16 +100,11 @@ namespace UnityEngine
         public Canvas() { }
         public RenderMode renderMode { get => m_Mode; set { m_Mode = value; Drive(); } }
         public Camera worldCamera { get => m_Camera; set { m_Camera = value; Drive(); } }
-        public float planeDistance { get => m_Plane; set { m_Plane = value; Drive(); } }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingLayerID { get; set; }
-        public bool pixelPerfect { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
-        public Canvas rootCanvas { get { Canvas top = this; for (var t = transform.parent; t; t = t.parent) { var c = t.GetComponent<Canvas>(); if (c) top = c; } return top; } }
         public float scaleFactor
         {
             get { var scaler = GetComponent<UI.CanvasScaler>(); return isRootCanvas && m_Mode != RenderMode.WorldSpace && scaler ? scaler.Computed() : m_Scale; }
@@ -161,17 +153,12 @@ namespace UnityEngine
         public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
         public void SetTexture(Texture texture) => m_Texture = texture;
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasMoved => false;
-        public int absoluteDepth => 0;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public static class RectTransformUtility
@@ -217,19 +204,13 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => !this;
     }
 
     public abstract class AbstractEventData
@@ -243,55 +224,30 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
         readonly EventSystem m_EventSystem;
-        public GameObject selectedObject { get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null; set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); } }
     }
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
         public BaseRaycaster module;
         public float distance, index;
-        public int depth, sortingLayer, sortingOrder, displayIndex;
-        public Vector3 worldPosition, worldNormal;
-        public Vector2 screenPosition;
         public bool isValid => module != null && gameObject != null;
         public void Clear() => this = default;
     }
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool eligibleForClick { get; set; }
-        public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
     {
         public virtual Camera eventCamera => null;
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
         public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
-    public abstract class BaseInputModule : UIBehaviour { }
 
     public class EventSystem : UIBehaviour
     {
@@ -300,11 +256,7 @@ namespace UnityEngine.EventSystems
         bool m_Selecting;
         public static EventSystem current { get => s_Systems.FirstOrDefault(s => s && s.isActiveAndEnabled); set { if (value) { s_Systems.Remove(value); s_Systems.Insert(0, value); } } }
         public GameObject currentSelectedGameObject => m_Selected ? m_Selected : null;
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
         public bool alreadySelecting => m_Selecting;
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         public bool isFocused => true;
         protected virtual void OnEnable() { if (!s_Systems.Contains(this)) s_Systems.Add(this); }
         protected virtual void OnDisable() => s_Systems.Remove(this);
@@ -339,11 +291,9 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
         static IEnumerable<T> Handlers<T>(GameObject go) => go ? go.GetComponents<Component>().Where(c => !(c is Behaviour b) || b.isActiveAndEnabled).OfType<T>() : Enumerable.Empty<T>();
         public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Any();
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -375,10 +325,8 @@ namespace UnityEngine.UI
         public static Material defaultGraphicMaterial => Material.DefaultUI;
         public virtual Color color { get => m_Color; set { m_Color = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public virtual Material material { get => m_Material ? m_Material : defaultMaterial; set { m_Material = value; SetMaterialDirty(); } }
         public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
@@ -387,48 +335,28 @@ namespace UnityEngine.UI
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
         public virtual void SetNativeSize() { }
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { if (canvasRenderer) canvasRenderer.SetColor(targetColor); }
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { if (canvasRenderer) canvasRenderer.SetAlpha(alpha); }
         public virtual void Rebuild() { }
     }
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
         Sprite m_Sprite;
         public Sprite sprite { get => m_Sprite; set { m_Sprite = value; SetAllDirty(); } }
         public Sprite overrideSprite { get => m_Override ? m_Override : m_Sprite; set => m_Override = value; }
         Sprite m_Override;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => m_Fill; set => m_Fill = Mathf.Clamp01(value); }
         float m_Fill = 1f;
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
         public override Texture mainTexture => overrideSprite ? overrideSprite.texture : base.mainTexture;
         public override void SetNativeSize() { var s = overrideSprite; if (s && rectTransform) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = s.rect.size / pixelsPerUnitMultiplier; } }
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
-        public override Texture mainTexture => texture ? texture : base.mainTexture;
-        public override void SetNativeSize() { if (texture && rectTransform) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height); } }
-    }
 
     public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
     {
@@ -467,22 +395,16 @@ namespace UnityEngine.UI
 
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
         public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c && c.renderMode != RenderMode.ScreenSpaceOverlay ? c.worldCamera : null; } }
     }
 
@@ -497,7 +419,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
         // The canvas scale the settings give for the current screen size.
         internal float Computed()
         {

@@ -27,6 +27,7 @@ public class ContractTests
     [Theory]
     [InlineData(3, "unsafe")]
     [InlineData(45, "rank")]
+    [InlineData(61, "rank")]
     [InlineData(92, "solo")]
     [InlineData(31, "encounter")]
     [InlineData(5, "noElite")]

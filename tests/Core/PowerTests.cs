@@ -61,6 +61,7 @@ public class PowerTests
         Assert.Equal(0, SinRules.PlanPunish(Sin(58), 1, 1, false).Necrotic + SinRules.PlanPunish(default, 1, 1, true).Necrotic);
         Assert.Equal((0, 0, 3, 64), (SinRules.PlanFeast(Sin(6), false, false, 3).Penance, SinRules.PlanFeast(Sin(30), true, true, 3).Resistant, SinRules.PlanFeast(Sin(16), false, false, 3).Penance, SinRules.PlanFeast(Sin(30), true, false, 100).Integrity));
         Assert.Equal((64, 0, 64), (SinRules.ClampStacks(63, 5), SinRules.ClampStacks(2, -5), SinRules.ClampStacks(int.MaxValue, 1)));
+        Assert.Equal((10f, -11f), (SinRules.AuraArmor(Sin(30), true, 9), SinRules.AuraArmor(Sin(30), false, 2)));
         Assert.Equal((5, 4, 0), (SinRules.PenanceAfterTick(5, false, true), SinRules.PenanceAfterTick(5, true, false), SinRules.PenanceAfterTick(5, false, false)));
     }
 
