@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using UnityEngine.Events;
 using RoR2.UI;
 using KinematicCharacterController;
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
 namespace Sysavan.Gartatia.Integration
 {
 [BepInPlugin(Id,"Gartatia Asano","1.0.2")][BepInDependency("com.bepis.r2api.prefab",BepInDependency.DependencyFlags.HardDependency)][BepInDependency("com.bepis.r2api.content_management",BepInDependency.DependencyFlags.HardDependency)][BepInDependency("com.bepis.r2api.recalculatestats",BepInDependency.DependencyFlags.HardDependency)]
