@@ -72,6 +72,20 @@ public class ContractTests
     }
 
     [Fact]
+    public void ThreefoldPact_NeedsShadeColinAndGordonOnOneKill()
+    {
+        var t = new ContractTrial(80, Me);
+        t.Observe(Sig(1, K.Damage, F.Owner | F.Player | F.Enemy, value: 5));
+        t.Observe(Sig(2, K.FamiliarHit, F.Ally | F.Enemy, value: 5));
+        t.Observe(Sig(3, K.Kill, F.Enemy));
+        Assert.False(t.Complete);
+        ulong id = 4;
+        foreach (var familiar in new[] { F.Shade, F.Colin, F.Gordon }) t.Observe(Sig(id++, K.FamiliarHit, familiar | F.Enemy, 200, value: 5));
+        t.Observe(Sig(id, K.Kill, F.Enemy, 200));
+        Assert.True(t.Complete);
+    }
+
+    [Fact]
     public void Progress_SlidingWindowAndPartyDamage()
     {
         var window = new ContractTrial(1, Me);
