@@ -17,6 +17,8 @@ namespace Sysavan.Gartatia.Tests;
 internal static class GartatiaHost
 {
     internal static readonly List<string> Log = new();
+    /// <summary>The plug-in's log lines up to the end of its start.</summary>
+    internal static string[] StartLog = [];
     static GartatiaPlugin plugin;
     static LocalUser local;
 
@@ -29,6 +31,7 @@ internal static class GartatiaHost
         plugin = StandInChainloader.Load<GartatiaPlugin>();
         RoR2Application.StandInLoad();
         StandInHost.RunFrames(2);
+        lock (Log) StartLog = Log.ToArray();
         return plugin;
     }
 

@@ -21,10 +21,7 @@ public class StartTests
         Assert.NotNull(UnlockableCatalog.GetUnlockableDef("Sysavan.Gartatia.Otherworlder"));
         Assert.NotNull(plugin.GetComponent<GartatiaProgressionRuntime>());
         Assert.NotNull(plugin.GetComponent<GartatiaArrivalService>());
-        lock (GartatiaHost.Log)
-        {
-            Assert.Contains(GartatiaHost.Log, l => l.Contains("roster check PASS"));
-            Assert.DoesNotContain(GartatiaHost.Log, l => l.StartsWith("Error") || l.StartsWith("Warning"));
-        }
+        Assert.Contains(GartatiaHost.StartLog, l => l.Contains("roster check PASS"));
+        Assert.DoesNotContain(GartatiaHost.StartLog, l => l.StartsWith("Error") || l.StartsWith("Warning"));
     }
 }
