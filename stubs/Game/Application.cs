@@ -82,11 +82,11 @@ namespace RoR2
     /// <summary>Networks an object the game creates at run time: gives it a NetworkIdentity and spawns it while the server runs.</summary>
     internal static class StandInNet
     {
-        internal static GameObject Spawn(GameObject go)
+        internal static GameObject Spawn(GameObject go, GameObject authorityOwner = null)
         {
             if (!go) return go;
             if (!go.GetComponent<NetworkIdentity>()) go.AddComponent<NetworkIdentity>();
-            if (NetworkServer.active) NetworkServer.Spawn(go);
+            if (NetworkServer.active && !(authorityOwner && NetworkServer.SpawnWithClientAuthority(go, authorityOwner))) NetworkServer.Spawn(go);
             return go;
         }
     }
@@ -129,8 +129,9 @@ namespace RoR2
             var prefab = master.bodyPrefab ? master.bodyPrefab.GetComponent<CharacterBody>() : null;
             return prefab ? prefab.GetDisplayName() : master.name;
         }
-        public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject && (NetworkServer.active || NetworkClient.active);
-        public static bool HasEffectiveAuthority(NetworkIdentity identity) => identity && HasEffectiveAuthority(identity.gameObject);
+        /// <summary>This peer controls the object: it holds client authority over it, or it is the server and no client does.</summary>
+        public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject && HasEffectiveAuthority(gameObject.GetComponent<NetworkIdentity>());
+        public static bool HasEffectiveAuthority(NetworkIdentity identity) => identity && (identity.hasAuthority || identity.isServer && identity.clientAuthorityOwner == null);
         public static Vector3 GetCorePosition(GameObject target) { var b = target ? target.GetComponent<CharacterBody>() : null; return b ? b.corePosition : target ? target.transform.position : Vector3.zero; }
         public static Vector3 GetCorePosition(CharacterBody body) => body ? body.corePosition : Vector3.zero;
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);

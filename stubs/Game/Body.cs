@@ -57,7 +57,7 @@ namespace RoR2
         public bool isBoss => master && master.isBoss;
         public bool isElite => activeBuffsList.Any(b => BuffCatalog.GetBuffDef(b)?.isElite == true);
         public bool isFlying => characterMotor == null;
-        public bool hasEffectiveAuthority => NetworkServer.active || Util.HasEffectiveAuthority(gameObject);
+        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
         public int multiKillCount; public float lastHitTime;
 

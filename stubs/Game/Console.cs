@@ -59,7 +59,13 @@ namespace RoR2
         public int GetArgInt(int index) => int.TryParse(GetArgString(index), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not an integer.");
         public ulong GetArgULong(int index) => ulong.TryParse(GetArgString(index), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not an unsigned integer.");
         public float GetArgFloat(int index) => float.TryParse(GetArgString(index), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not a number.");
-        public bool GetArgBool(int index) { var s = GetArgString(index); return s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) || (s != "0" && !s.Equals("false", StringComparison.OrdinalIgnoreCase) ? throw new ArgumentException($"Argument {index} is not a boolean.") : false); }
+        public bool GetArgBool(int index)
+        {
+            var s = GetArgString(index);
+            if (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase)) return true;
+            if (s == "0" || s.Equals("false", StringComparison.OrdinalIgnoreCase)) return false;
+            throw new ArgumentException($"Argument {index} is not a boolean.");
+        }
         public int? TryGetArgInt(int index) => index < Count && int.TryParse(userArgs[index], out var v) ? v : (int?)null;
         public string TryGetArgString(int index) => index < Count ? userArgs[index] : null;
     }

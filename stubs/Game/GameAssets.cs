@@ -90,6 +90,11 @@ namespace RoR2
             Card("cscBeetleQueen", queenMaster, 600, HullClassification.BeetleQueen, false);
             Card("cscClayBoss", clayMaster, 600, HullClassification.Golem, false);
             Card("cscMagmaWorm", wormMaster, 800, HullClassification.BeetleQueen, false);
+            // A stage's monster table (the stage start hands it to its ClassicStageInfo).
+            var dccs = ScriptableObject.CreateInstance<DirectorCardCategorySelection>(); dccs.name = "dccsStandInMonsters";
+            foreach (var (category, weight, cards) in new[] { ("Basic Monsters", 3f, new[] { "cscBeetle", "cscLemurian", "cscWisp" }), ("Minibosses", 2f, new[] { "cscGolem" }), ("Champions", 2f, new[] { "cscBeetleQueen", "cscClayBoss", "cscMagmaWorm" }) })
+            { int i = dccs.AddCategory(category, weight); foreach (var card in cards) dccs.AddCard(i, new DirectorCard { spawnCard = (SpawnCard)s_Assets[card] }); }
+            Add(dccs);
 
             Survivor("Commando", commando, "COMMANDO_BODY_NAME", 10f);
             Survivor("Huntress", huntress, "HUNTRESS_BODY_NAME", 20f);

@@ -238,8 +238,6 @@ namespace RoR2
         public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => true;
         public bool ShouldProximityHighlight() => true;
-        public float GetInteractablePriority() => 1f;
-        public bool ShouldSpawnLesserInteractionRewards() => false;
         void OnEnable() => instancesList.Add(this);
         void OnDisable() => instancesList.Remove(this);
     }

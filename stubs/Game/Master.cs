@@ -30,7 +30,7 @@ namespace RoR2
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public bool hasEffectiveAuthority => NetworkServer.active || Util.HasEffectiveAuthority(gameObject);
+        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool IsDeadAndOutOfLivesServer() => lostBodyToDeath && !GetBody();
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
@@ -50,7 +50,9 @@ namespace RoR2
             var team = go.GetComponent<TeamComponent>(); if (team) team.teamIndex = teamIndex;
             bodyInstanceObject = go; lostBodyToDeath = false;
             if (!go.activeSelf) go.SetActive(true);
-            StandInNet.Spawn(go);
+            // A player's body is under that player's client authority, as its master is.
+            var user = playerCharacterMasterController ? playerCharacterMasterController.networkUser : null;
+            StandInNet.Spawn(go, user ? user.gameObject : null);
             // The body has its stats and full health at once (its Start follows at the next frame).
             body.RecalculateStats(); var hc = body.healthComponent; if (hc) hc.FillUp();
             return body;
@@ -72,6 +74,8 @@ namespace RoR2
             if (body.gameObject != bodyInstanceObject) return;
             lostBodyToDeath = true; deathFootPosition = body.footPosition;
             onBodyDeath?.Invoke(body);
+            // A master with no more use for its body goes shortly after it (players' masters stay).
+            if (NetworkServer.active && destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
         internal void OnBodyDestroyed(CharacterBody body)
         {
@@ -105,8 +109,6 @@ namespace RoR2
     {
         public GameObject masterPrefab; public Vector3 position; public Quaternion rotation = Quaternion.identity; public GameObject summonerBodyObject;
         public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public bool? useAmbientLevel; public Inventory inventoryToCopy; public Action<CharacterMaster> preSpawnSetupCallback;
-        public EquipmentIndex? inventoryEquipmentToCopy; public LoadoutStub loadout;
-        public class LoadoutStub { }
 
         public CharacterMaster Perform()
         {

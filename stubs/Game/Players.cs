@@ -102,7 +102,7 @@ namespace RoR2
             master.bodyPrefab = bodyPrefab; master.teamIndex = TeamIndex.Player; master.destroyOnBodyDeath = false; master.preventGameOver = true;
             pc.networkUser = this; masterObject = go; isParticipating = true;
             go.SetActive(true);
-            if (NetworkServer.active && !NetworkServer.SpawnWithClientAuthority(go, gameObject)) NetworkServer.Spawn(go);
+            StandInNet.Spawn(go, gameObject);
             var body = master.SpawnBody(footPosition, Quaternion.identity);
             if (body) body.transform.position = footPosition + Vector3.up * body.radius;
             Run.RaisePlayerCreated(pc);
@@ -144,7 +144,7 @@ namespace RoR2
         /// <summary>Host part: signs a local user in with a profile (created when none is given).</summary>
         public static LocalUser StandInSignIn(UserProfile profile = null, string name = "Player")
         {
-            var user = new LocalUser { id = s_Users.Count + 1, userProfile = profile ?? UserProfile.StandInCreate(name) };
+            var user = new LocalUser { id = s_Users.Count + 1, userProfile = profile ?? UserProfile.StandInCreate(name), inputPlayer = new Rewired.Player(s_Users.Count, name) };
             s_Users.Add(user); onUserSignIn?.Invoke(user); onLocalUsersUpdated?.Invoke();
             return user;
         }

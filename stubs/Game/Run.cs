@@ -118,6 +118,10 @@ namespace RoR2
             var go = new GameObject("Stage");
             var stage = go.AddComponent<Stage>();
             stage.sceneDef = scene ? scene : SceneCatalog.GetSceneDefForCurrentScene();
+            // The stage scene's own director and spawn tables (the game's monster table), gone with the stage.
+            var director = new GameObject("Director"); director.transform.SetParent(go.transform, false); director.AddComponent<DirectorCore>();
+            var info = new GameObject("SceneInfo"); info.transform.SetParent(go.transform, false);
+            info.AddComponent<ClassicStageInfo>().monsterCategories = StandInGameAssets.Load<DirectorCardCategorySelection>("dccsStandInMonsters");
             StandInNet.Spawn(go);
             return stage;
         }
