@@ -50,7 +50,16 @@ namespace RoR2
         public event Action onMasterChanged;
 
         public string userName = ""; public bool isParticipating; public GameObject masterObject; public byte rewiredPlayerId;
-        public LocalUser localUser; public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
+        LocalUser m_LocalUser;
+        /// <summary>The local player behind this user, as the running peer sees it: the host knows its own; a remote client
+        /// (inside <c>NetworkServer.StandInRunAs</c>) knows the users of its connection through the local users pointing at them.</summary>
+        public LocalUser localUser
+        {
+            get => m_LocalUser ?? (NetworkServer.s_Context != null && connectionToClient != null && connectionToClient == NetworkServer.s_Context.StandInServerConnection
+                ? LocalUserManager.readOnlyLocalUsersList.FirstOrDefault(l => l.currentNetworkUser == this) : null);
+            set => m_LocalUser = value;
+        }
+        public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
         SurvivorDef survivorPreference;
         public NetworkPlayerName GetNetworkPlayerName() => new NetworkPlayerName { nameOverride = userName };
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
