@@ -72,6 +72,7 @@ namespace RoR2
         public static Run StandInBegin(ulong seed = 0)
         {
             if (instance) Destroy(instance.gameObject);
+            TeamManager.instance.StandInClear();
             var go = new GameObject("Run");
             var run = go.GetComponent<Run>() ?? go.AddComponent<Run>();
             run.SetSeed(seed != 0 ? seed : (ulong)DateTime.UtcNow.Ticks);

@@ -96,6 +96,8 @@ namespace RoR2
             while (experience[(int)team] >= total && level < 99) { level++; need *= 1.55; total += need; }
             if (level > levels[(int)team]) SetTeamLevel(team, level);
         }
+        /// <summary>A new run starts every team at level 1 with no experience.</summary>
+        internal void StandInClear() { for (int i = 0; i < levels.Length; i++) { levels[i] = 1u; experience[i] = 0UL; } }
         public static bool IsTeamEnemy(TeamIndex a, TeamIndex b) => a != b || a == TeamIndex.None;
     }
 
