@@ -140,6 +140,8 @@ internal bool Blocks(AbilityId ability)=>Valid&&accepted&&restricted&&ability==s
 internal void Observe(ContractSignal e)
 {
  if(!Valid)return;
+ // Mission 50's shrine encounter ends with the seal still in force, as mission 87's kill does in BeforeKill.
+ if(id==50&&accepted&&restricted&&e.Kind==ContractSignalKind.Encounter)e.Flags|=ContractFlags.RestrictionIntact;
  if(id==98&&!accepted&&e.Kind==ContractSignalKind.Drone&&e.Actor==ContractEvents.Owner(owner))
  {
   escort=CharacterMaster.readOnlyInstancesList.FirstOrDefault(m=>ContractEvents.Id(m)==e.Target);

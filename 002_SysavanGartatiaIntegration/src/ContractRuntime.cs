@@ -167,7 +167,7 @@ internal sealed class ContractRuntime
 
     ContractFlags TargetFlags(CharacterBody b)
     {
-        return ContractFlags.Enemy | (b.isElite ? ContractFlags.Elite : 0) | (b.isChampion ? ContractFlags.Elite : 0);
+        return ContractFlags.Enemy | (b.isElite ? ContractFlags.Elite : 0);
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ internal sealed class ContractRuntime
         }
         if (ownerSource && signal.Source == "Dark")
             foreach (var projected in ContractProvenance.Contributions(source, victim.healthComponent, total)) Emit(p, projected);
-        signal.Flags |= TargetFlags(victim) | (ownerSource ? ContractFlags.Owner : ContractFlags.Ally);
+        signal.Flags |= TargetFlags(victim) | (ownerSource ? ContractFlags.Owner : ContractFlags.Ally) | (p.Shade.Contains(source) ? ContractFlags.Shade : 0);
         var record = History(victim);
         if (source.master && drones.ContainsKey(ContractEvents.Id(source.master)))
             record.DroneAssists.Add(ContractEvents.Id(source.master));
@@ -698,6 +698,7 @@ internal sealed class ContractRuntime
             HasCleansingPool = categories.Contains("Offering"),
             HasVoidCradle = categories.Contains("VoidCradle"),
             TeleporterIdle = TeleporterInteraction.instance && TeleporterInteraction.instance.isIdle,
+            ActiveEncounter = trials.Values.Any(t => t.World?.Valid == true),
             HasScrappableItem = b.inventory && b.inventory.itemAcquisitionOrder.Count > 0
                 && categories.Contains("Scrapper"),
             DroneCount = categories.Count(c => c == "Drone")
