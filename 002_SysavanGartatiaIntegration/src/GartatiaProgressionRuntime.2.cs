@@ -456,12 +456,12 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         // 0.15 s of a cast attempt is dropped, and the reverse also holds.
         if (Time.unscaledTime - p.LastRequest < .15f) return;
         p.LastRequest = Time.unscaledTime;
-        // The familiar commands below each need the other two familiars to be non-dormant. Ability
-        // 0 targets Shade, 2 targets Gordon and 1 targets Colin.
+        // The familiar commands below each need the other two familiars to be out of their ritual.
+        // Ability 0 targets Shade, 2 targets Gordon and 1 targets Colin.
         if (request.Kind == 9) GuardianWard.Transfer(p);
-        else if (request.Kind == 1 && request.Ability == 0 && p.Gordon.Bond.Mode != FamiliarMode.Internal && p.Colin.Bond.Mode != FamiliarMode.Internal && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Shade.Command(p, (FamiliarCommand)request.Command);
-        else if (request.Kind == 1 && request.Ability == 2 && p.Shade.Bond.Mode != FamiliarMode.Internal && p.Colin.Bond.Mode != FamiliarMode.Internal && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Gordon.Command(p, (FamiliarCommand)request.Command);
-        else if (request.Kind == 1 && request.Ability == 1 && Enum.IsDefined(typeof(FamiliarCommand), request.Command) && p.Shade.Bond.Mode != FamiliarMode.Internal && p.Gordon.Bond.Mode != FamiliarMode.Internal) p.Colin.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 0 && p.Gordon.Bond.Mode != FamiliarMode.Ritual && p.Colin.Bond.Mode != FamiliarMode.Ritual && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Shade.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 2 && p.Shade.Bond.Mode != FamiliarMode.Ritual && p.Colin.Bond.Mode != FamiliarMode.Ritual && Enum.IsDefined(typeof(FamiliarCommand), request.Command)) p.Gordon.Command(p, (FamiliarCommand)request.Command);
+        else if (request.Kind == 1 && request.Ability == 1 && Enum.IsDefined(typeof(FamiliarCommand), request.Command) && p.Shade.Bond.Mode != FamiliarMode.Ritual && p.Gordon.Bond.Mode != FamiliarMode.Ritual) p.Colin.Command(p, (FamiliarCommand)request.Command);
         else if (request.Kind == 2) { if (p.Shade.Teleport(p, request.Target)) p.Contracts.Teleported(p, request.Target); else p.Notice = "Path of Shadows: select a clear, living Shade waypoint"; }
         else if (request.Kind == 3 && Players.TryGetValue(request.ContractOwner, out var owner)) owner.Contracts.Accept(p.Master, request.Target);
         // The publish runs after any request that passed the throttle, even one that was rejected.

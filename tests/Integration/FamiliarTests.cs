@@ -259,3 +259,23 @@ public class GordonWorldTests
         Assert.Equal(1f, Assert.Single(p.Gordon.Actors).GetBody().healthComponent.combinedHealthFraction, 2);
     }
 }
+
+public class FamiliarCommandGateTests
+{
+    [Fact]
+    public void AnotherFamiliarsRitualHoldsCommands_AndAStageChangeLocksNone()
+    {
+        var body = Familiars.Start("Gold");
+        Familiars.Send(body, FamiliarKind.Gordon, FamiliarCommand.Summon);
+        Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
+        Assert.Equal(FamiliarMode.Unsummoned, Familiars.Bond(body, FamiliarKind.Colin).Mode);
+        GartatiaHost.Seconds(21);
+        Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
+        GartatiaHost.Seconds(21);
+        Assert.Equal(FamiliarMode.Internal, Familiars.Bond(body, FamiliarKind.Colin).Mode);
+        Run.instance.AdvanceStage();
+        GartatiaHost.Frames(40);
+        Familiars.Send(body, FamiliarKind.Gordon, FamiliarCommand.Manifest);
+        Assert.Equal(FamiliarMode.Manifested, Familiars.Bond(body, FamiliarKind.Gordon).Mode);
+    }
+}
