@@ -87,7 +87,7 @@ public sealed class TakaMeleeState : BaseSkillState
     public override void OnExit()
     {
         window?.Cancel();
-        if (index >= 4 && view) view.ReleaseAirAttack();
+        if (index >= 4 && view && !plunged) view.ReleaseAirAttack();
         base.OnExit();
     }
 }

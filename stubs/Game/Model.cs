@@ -48,6 +48,7 @@ namespace RoR2
         private float healFlashValue;
         public Color currentHealFlashColor { get; private set; }
         public readonly List<Material> currentOverlays = new List<Material>();
+        readonly List<Material> shownOverlays = new List<Material>();
         float lastHealth = -1f;
 
         public SkinnedMeshRenderer mainSkinnedMeshRendererView => mainSkinnedMeshRenderer;
@@ -96,8 +97,16 @@ namespace RoR2
             if (v == VisibilityLevel.Cloaked && cloakedMaterial) currentOverlays.Add(cloakedMaterial);
             if (v == VisibilityLevel.Revealed && revealedMaterial) currentOverlays.Add(revealedMaterial);
             foreach (var o in temporaryOverlays) if (o?.materialInstance ?? o?.originalMaterial) currentOverlays.Add(o.materialInstance ? o.materialInstance : o.originalMaterial);
+            // The overlays are drawn as extra material slots after each renderer's own material; they are put on when they change.
+            bool changed = !currentOverlays.SequenceEqual(shownOverlays);
+            if (changed) { shownOverlays.Clear(); shownOverlays.AddRange(currentOverlays); }
             foreach (var info in baseRendererInfos)
-                if (info.renderer) info.renderer.enabled = v != VisibilityLevel.Invisible && !(info.hideOnDeath && health && !health.alive);
+            {
+                if (!info.renderer) continue;
+                info.renderer.enabled = v != VisibilityLevel.Invisible && !(info.hideOnDeath && health && !health.alive);
+                if (changed && !info.ignoreOverlays)
+                    info.renderer.sharedMaterials = new[] { info.defaultMaterial ? info.defaultMaterial : info.renderer.sharedMaterial }.Concat(currentOverlays).ToArray();
+            }
         }
     }
 
@@ -117,16 +126,28 @@ namespace RoR2
         public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins = Array.Empty<SkinDef>(); public UnlockableDef unlockableDef;
         public SkinDefParams skinDefParams; public AssetReferenceT<SkinDefParams> skinDefParamsAddress; public SkinDefParams optimizedSkinDefParams; public AssetReferenceT<SkinDefParams> optimizedSkinDefParamsAddress;
         public SkinIndex skinIndex = SkinIndex.None;
-        /// <summary>Puts the skin's materials, meshes and activations on the model (base skins first).</summary>
+        /// <summary>
+        /// Puts the skin's materials, meshes and activations on the model (base skins first). The skin names objects of its
+        /// rootObject; on a copy of that model (an instantiated body) they are the objects at the same paths.
+        /// </summary>
         public void Apply(GameObject modelObject)
         {
             foreach (var b in baseSkins ?? Array.Empty<SkinDef>()) if (b) b.Apply(modelObject);
             var p = optimizedSkinDefParams ? optimizedSkinDefParams : skinDefParams; if (!p || !modelObject) return;
             var model = modelObject.GetComponent<CharacterModel>();
-            if (model && p.rendererInfos != null && p.rendererInfos.Length > 0) model.baseRendererInfos = (CharacterModel.RendererInfo[])p.rendererInfos.Clone();
-            foreach (var info in p.rendererInfos ?? Array.Empty<CharacterModel.RendererInfo>()) if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
-            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>()) if (m.renderer is SkinnedMeshRenderer s) s.sharedMesh = m.mesh; else if (m.renderer && m.renderer.GetComponent<MeshFilter>()) m.renderer.GetComponent<MeshFilter>().sharedMesh = m.mesh;
-            foreach (var a in p.gameObjectActivations ?? Array.Empty<SkinDefParams.GameObjectActivation>()) if (a.gameObject) a.gameObject.SetActive(a.shouldActivate);
+            var infos = (p.rendererInfos ?? Array.Empty<CharacterModel.RendererInfo>()).Select(i => { i.renderer = On(i.renderer, modelObject); return i; }).ToArray();
+            if (model && infos.Length > 0) model.baseRendererInfos = infos;
+            foreach (var info in infos) if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>()) { var r = On(m.renderer, modelObject); if (r is SkinnedMeshRenderer s) s.sharedMesh = m.mesh; else if (r && r.GetComponent<MeshFilter>()) r.GetComponent<MeshFilter>().sharedMesh = m.mesh; }
+            foreach (var a in p.gameObjectActivations ?? Array.Empty<SkinDefParams.GameObjectActivation>()) { var g = a.gameObject ? On(a.gameObject.transform, modelObject) : null; if (g) g.gameObject.SetActive(a.shouldActivate); }
+        }
+        T On<T>(T part, GameObject modelObject) where T : Component
+        {
+            if (!part || !rootObject || rootObject == modelObject) return part;
+            var path = new List<string>();
+            for (var t = part.transform; t != rootObject.transform; t = t.parent) { if (!t) return part; path.Insert(0, t.name); }
+            var at = modelObject.transform.Find(string.Join("/", path));
+            return at ? at.GetComponent(part.GetType()) as T : null;
         }
     }
     public enum SkinIndex { None = -1 }

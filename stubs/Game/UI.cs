@@ -171,8 +171,10 @@ namespace RoR2.UI
         public MPButton readyButton; public TextMeshProUGUI survivorDescription; public TextMeshProUGUI survivorName; public MPEventSystem eventSystem;
         private LocalUser localUser;
         public SurvivorDef currentSurvivorDef { get; private set; }
+        /// <summary>Picks a survivor from the list; a locked one (its unlockable not in this user's profile) can't be picked.</summary>
         public void SelectSurvivor(SurvivorDef survivor)
         {
+            if (survivor && survivor.unlockableDef && localUser?.userProfile?.HasUnlockable(survivor.unlockableDef) != true) return;
             currentSurvivorDef = survivor;
             if (localUser?.currentNetworkUser) localUser.currentNetworkUser.SetSurvivorPreferenceClient(survivor);
             if (survivorDescription) survivorDescription.text = survivor ? Language.GetString(survivor.descriptionToken) : "";

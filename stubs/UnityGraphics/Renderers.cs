@@ -17,10 +17,11 @@ namespace UnityEngine
     public enum LineAlignment { View = 0, TransformZ = 1 }
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
-    // The graphics device: the stand-in draws nothing, so it reports the null device, as a headless player does.
+    // The graphics device: the stand-in is a windowed player that draws nothing, so it reports a device; only in batch mode
+    // (Application.isBatchMode) does it report the null device, as a headless player does.
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType => Application.isBatchMode ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
     }
 
     public class Renderer : Component
