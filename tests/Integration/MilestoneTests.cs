@@ -74,11 +74,11 @@ public class MilestoneTests
             var bosses = Enemies();
             Assert.Equal(3, bosses.Length);
             Assert.All(bosses, b => Assert.True(b.isChampion));
-            body.healthComponent.TakeDamage(new DamageInfo { attacker = bosses[0].gameObject, damage = body.healthComponent.fullCombinedHealth * .3f, position = body.corePosition });
-            GartatiaHost.Frames(2);
+            var health = body.healthComponent;
+            void HitTo(float fraction) { health.TakeDamage(new DamageInfo { attacker = bosses[0].gameObject, damage = health.combinedHealth - fraction * health.fullHealth, damageType = DamageType.BypassArmor | DamageType.BypassBlock, position = body.corePosition }); GartatiaHost.Frames(2); }
+            HitTo(.55f);
             Assert.Equal(TrialKind.Endurance, player.Milestones.Active);
-            body.healthComponent.TakeDamage(new DamageInfo { attacker = bosses[0].gameObject, damage = body.healthComponent.fullCombinedHealth * .3f, position = body.corePosition });
-            GartatiaHost.Frames(2);
+            HitTo(.4f);
             Assert.Equal(TrialStatus.Failed, player.Milestones.Status(TrialKind.Endurance));
             Assert.Equal("Elite Endurance failed: health fell below 50%.", player.Notice);
             Assert.Empty(Enemies());
