@@ -8,16 +8,17 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get => inFixedTimeStep ? fixedTime : s_Time; internal set => s_Time = value; }
-        internal static float s_Time;
+        // The clocks are kept in double, as the engine keeps them, so frame time and fixed time do not drift apart over a long run.
+        public static float time { get => inFixedTimeStep ? fixedTime : (float)s_Time; internal set => s_Time = value; }
+        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_FixedUnscaledTime;
         public static float deltaTime => inFixedTimeStep ? fixedDeltaTime : s_DeltaTime;
         internal static float s_DeltaTime;
-        public static float unscaledTime { get; internal set; }
+        public static float unscaledTime { get => (float)s_UnscaledTime; internal set => s_UnscaledTime = value; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
+        public static float fixedTime { get => (float)s_FixedTime; internal set => s_FixedTime = value; }
+        public static float fixedUnscaledTime { get => (float)s_FixedUnscaledTime; internal set => s_FixedUnscaledTime = value; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
@@ -136,7 +137,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
-            Time.unscaledTime += dt;
+            Time.s_UnscaledTime += dt;
             Time.s_DeltaTime = Mathf.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
             Time.s_Time += Time.s_DeltaTime;
 
@@ -153,8 +154,8 @@ namespace UnityEngine
             while (s_FixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 s_FixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
-                Time.fixedUnscaledTime += Time.fixedDeltaTime;
+                Time.s_FixedTime += Time.fixedDeltaTime;
+                Time.s_FixedUnscaledTime += Time.fixedDeltaTime;
                 Time.inFixedTimeStep = true;
                 try
                 {

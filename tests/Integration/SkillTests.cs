@@ -214,7 +214,7 @@ public class ShadeAndInterfaceSkillTests
             GartatiaHost.Seconds(wait);
             body.inputBank.aimDirection = shade.corePosition - body.inputBank.aimOrigin;
             GartatiaHost.Runtime.RequestTeleport(body.master, shade.master.netId.Value);
-            Assert.True(notice == p.Notice, $"DBG {wait} {p.Notice} body {body.footPosition} shade {shade.footPosition} alive {shade.healthComponent.alive} mode {p.Shade.Bond.Mode} rem {p.Shade.Bond.Remaining} tier {p.Progress.Snapshot().Tier(Essence.Dark)} vessel {p.Shade.Bond.VesselRank} actors {p.Shade.Actors.Count} has {p.Shade.Actors.Any(a => a && a.netId.Value == shade.master.netId.Value)} last {p.LastRequest} un {Time.unscaledTime} t {Time.time} ready {p.ReadyAt[(int)AbilityId.PathOfShadows]} weapon {Skills.Weapon(body).state} loco {Skills.Locomotion(body).state} phoenix {p.Gear.InPhoenix} walls {string.Join(",", Object.FindObjectsOfType<Collider>().Where(c => c.gameObject.layer == LayerIndex.world.intVal && c.gameObject.activeInHierarchy).Select(c => c.name + c.bounds))}");
+            Assert.Equal(notice, p.Notice);
         }
         Assert.Empty(StandInHost.Exceptions);
     }
