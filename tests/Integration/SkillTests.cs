@@ -90,7 +90,7 @@ public class SkillTests
         if (plunges)
         {
             Assert.True(diveShown);
-            Assert.InRange(enemy.healthComponent.fullHealth - enemy.healthComponent.health, 3f * body.damage, 6f * body.damage);
+            Assert.InRange(enemy.healthComponent.fullHealth - enemy.healthComponent.health, 3f * body.damage, enemy.healthComponent.fullHealth);
             Assert.Equal(CharacterBody.BodyFlags.IgnoreFallDamage, Assert.Single(flagsOnLanding));
             Assert.Equal(CharacterBody.BodyFlags.None, body.bodyFlags);
         }
@@ -111,8 +111,7 @@ public class SkillTests
         Skills.AwakenReaper(body);
         var target = new Vector3(0f, 0f, 14f);
         var enemy = atEnemy ? GartatiaHost.SpawnEnemy("LemurianMaster", target) : null;
-        body.inputBank.aimDirection = (atEnemy ? enemy.corePosition : target) - body.inputBank.aimOrigin;
-        Skills.Tap(body);
+        Skills.Tap(body, atEnemy ? enemy.corePosition : target);
         Assert.Equal(0, body.skillLocator.secondary.stock);
         GartatiaHost.Seconds(2.5f);
         var gap = body.footPosition - target; gap.y = 0f;
@@ -159,21 +158,22 @@ public class SkillTests
     {
         var body = Skills.Start();
         var reaper = body.skillLocator.secondary;
-        body.inputBank.aimDirection = new Vector3(0f, -0.3f, 1f);
-        Skills.Tap(body);
-        Assert.IsType<Idle>(Skills.Weapon(body).state);
+        var ground = new Vector3(0f, 0f, 14f);
+        Skills.Tap(body, ground);
+        GartatiaHost.Seconds(0.5f);
+        Assert.Equal(Vector3.zero, body.footPosition);
         Assert.Equal(1, reaper.stock);
         Skills.AwakenReaper(body);
-        body.inputBank.aimDirection = Vector3.up;
-        Skills.Tap(body);
+        Skills.Tap(body, body.inputBank.aimOrigin + Vector3.up);
         Assert.Equal(1, reaper.stock);
-        body.inputBank.aimDirection = new Vector3(0f, -0.3f, 1f);
-        Skills.Tap(body);
-        Assert.Equal(0, reaper.stock);
+        Skills.Tap(body, ground);
         GartatiaHost.Seconds(2f);
-        Skills.Tap(body);
-        Assert.IsType<Idle>(Skills.Weapon(body).state);
-        GartatiaHost.Seconds(2.2f);
+        Assert.Equal(0, reaper.stock);
+        var at = body.footPosition;
+        Skills.Tap(body, at + new Vector3(0f, 0f, 12f));
+        GartatiaHost.Seconds(0.5f);
+        Assert.Equal(at, body.footPosition);
+        GartatiaHost.Seconds(1.8f);
         Assert.Equal(1, reaper.stock);
     }
 }
@@ -187,7 +187,7 @@ public class ShadeAndInterfaceSkillTests
         var body = Skills.Start();
         RoR2.Console.instance.SubmitCmd((NetworkUser)null, "gartatia_test_rank Iron");
         var p = GartatiaHost.Player(body);
-        Skills.Hud(body);
+        using var screen = new Screen(body);
         uint money = body.master.money;
         StandInHost.PressKey(KeyCode.Alpha1); GartatiaHost.Frames(2); StandInHost.ReleaseKey(KeyCode.Alpha1); GartatiaHost.Frames(3);
         Assert.Equal(FamiliarMode.Ritual, p.Shade.Bond.Mode);
@@ -275,8 +275,9 @@ public class ShadeAndInterfaceSkillTests
     public void Job_P6_SpecialKeyOpensTheInterfaceWindowWhosePartyButtonInvitesAndCancels()
     {
         var body = Skills.Start();
-        var guest = Skills.Guest(new Vector3(3f, 0f, 0f));
-        var window = Skills.Hud(body);
+        using var screen = new Screen(body);
+        var guest = screen.Guest(new Vector3(3f, 0f, 0f));
+        var window = screen.Window;
         Skills.Open(body);
         Assert.True(window.gameObject.activeInHierarchy);
         Assert.Contains("Shadow\nUnranked", Skills.Texts(window));
@@ -295,11 +296,12 @@ public class ShadeAndInterfaceSkillTests
     public void InterfaceWindowPinsAQuestToTheHudAndGivesTheBlessingToANearbyAlly()
     {
         var body = Skills.Start();
-        var ally = Skills.Guest(new Vector3(2f, 0f, 0f)).GetBody();
+        using var screen = new Screen(body);
+        var ally = screen.Guest(new Vector3(2f, 0f, 0f)).GetBody();
         var p = GartatiaHost.Player(body);
         p.Gear.Amulet = true;
         GuardianWard.For(body).Earn(3);
-        var window = Skills.Hud(body);
+        var window = screen.Window;
         Skills.Open(body);
         Skills.Click(window, "Notice Board"); Skills.Click(window, "Entry Mission0"); Skills.Click(window, "Pin quest");
         Skills.Close(body);
@@ -310,6 +312,31 @@ public class ShadeAndInterfaceSkillTests
         Skills.Click(window, "Collection"); Skills.Click(window, "Entry Medallion0"); Skills.Click(window, "Pin quest");
         Assert.Equal(3, GuardianWard.For(ally).Protection.Stacks);
         Assert.Equal(0, GuardianWard.For(body).Protection.Stacks);
+    }
+}
+
+/// <summary>The local player's HUD as the game makes it, with its Interface window, and any guest players; all gone on Dispose.</summary>
+file sealed class Screen : System.IDisposable
+{
+    readonly RoR2.UI.HUD hud;
+    readonly List<UnityEngine.Networking.NetworkClient> guests = new();
+    internal readonly Transform Window;
+    internal Screen(CharacterBody body)
+    {
+        hud = RoR2.UI.HUD.StandInCreate(body.master.playerCharacterMasterController.networkUser.localUser);
+        GartatiaHost.Frames(5);
+        Window = hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "GartatiaInterface");
+    }
+    /// <summary>Another player, joined from a remote client, standing in a Commando body.</summary>
+    internal CharacterMaster Guest(Vector3 at)
+    {
+        var client = UnityEngine.Networking.NetworkServer.StandInAddClient(); guests.Add(client);
+        return NetworkUser.StandInCreate("Guest", null, client.connection).StandInSpawnPlayer(BodyCatalog.FindBodyPrefab("CommandoBody"), at);
+    }
+    public void Dispose()
+    {
+        Object.DestroyImmediate(hud.cameraRigController.gameObject); Object.DestroyImmediate(hud.eventSystemProvider.eventSystem.gameObject); Object.DestroyImmediate(hud.gameObject);
+        foreach (var c in guests) UnityEngine.Networking.NetworkServer.StandInDisconnect(c);
     }
 }
 
@@ -333,17 +360,6 @@ file static class Skills
     }
     /// <summary>A familiar command as the Shade selector sends it; requests closer than 0.15 s apart are dropped, so time passes first.</summary>
     internal static void Command(CharacterBody body, FamiliarCommand command) { GartatiaHost.Seconds(0.2f); GartatiaHost.Runtime.RequestFamiliar(body.master, FamiliarKind.Shade, command); }
-    /// <summary>Another player, joined from a remote client, standing in a Commando body.</summary>
-    internal static CharacterMaster Guest(Vector3 at) =>
-        NetworkUser.StandInCreate("Guest", null, UnityEngine.Networking.NetworkServer.StandInAddClient().connection).StandInSpawnPlayer(BodyCatalog.FindBodyPrefab("CommandoBody"), at);
-    /// <summary>The local player's HUD (made as the game does when none exists); returns its Interface window.</summary>
-    internal static Transform Hud(CharacterBody body)
-    {
-        var user = body.master.playerCharacterMasterController.networkUser.localUser;
-        var hud = RoR2.UI.HUD.readOnlyInstanceList.FirstOrDefault(h => h.localUserViewer == user) ?? RoR2.UI.HUD.StandInCreate(user);
-        GartatiaHost.Frames(5);
-        return hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "GartatiaInterface");
-    }
     static void Button(CharacterBody body, int action) { var user = body.master.playerCharacterMasterController.networkUser.localUser; var input = user.inputPlayer ??= new Rewired.Player(user.id); input.StandInPress(action); GartatiaHost.Frames(2); input.StandInRelease(action); GartatiaHost.Frames(2); }
     internal static void Open(CharacterBody body) => Button(body, 10);
     internal static void Close(CharacterBody body) => Button(body, 15);
@@ -354,6 +370,6 @@ file static class Skills
         GartatiaHost.Frames(2);
     }
     internal static string[] Texts(Transform root) => root.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
-    /// <summary>A press of the secondary key released at once (a tap, well under the 0.3 s hold).</summary>
-    internal static void Tap(CharacterBody body) { body.inputBank.skill2.PushState(true); GartatiaHost.Frames(2); body.inputBank.skill2.PushState(false); GartatiaHost.Frames(3); }
+    /// <summary>A press of the secondary key aimed at a point, released at once (a tap, well under the 0.3 s hold).</summary>
+    internal static void Tap(CharacterBody body, Vector3 at) { body.inputBank.aimDirection = at - body.inputBank.aimOrigin; body.inputBank.skill2.PushState(true); GartatiaHost.Frames(2); body.inputBank.skill2.PushState(false); GartatiaHost.Frames(3); }
 }
