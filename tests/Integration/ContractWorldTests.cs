@@ -62,7 +62,7 @@ public class ContractWorldTests : System.IDisposable
         GartatiaHost.Frames(3);
         Assert.Equal("The Cursed Bounty: " + mission.Reward.Label, p.Notice);
         Paid(body, mission.Reward, money);
-        Assert.DoesNotContain(beacon, p.Contracts.Beacons);
+        Assert.DoesNotContain(p.Contracts.Beacons, b => b.Mission == (uint)mission.Id);
     }
 
     /// <summary>"Shrine Champion": the seal refuses its skill, and beating a bought Combat shrine under it wins.</summary>
@@ -148,7 +148,8 @@ public class ContractWorldTests : System.IDisposable
         enemy.healthComponent.TakeDamage(new DamageInfo { damage = 100000, position = enemy.corePosition });
         GartatiaHost.Frames(3);
         Assert.DoesNotContain(mission, p.Board.Slots);
-        Assert.Empty(p.Contracts.Beacons);
+        // The 3 s refresh may fill the freed slot with new contracts and beacons of their own.
+        Assert.DoesNotContain(p.Contracts.Beacons, b => b.Mission == (uint)mission.Id);
         Assert.DoesNotContain("The Hunt Begins", p.Notice ?? "");
     }
 

@@ -92,7 +92,7 @@ public class DiagnosticsTests
     [Theory]
     [InlineData(false, "sustained-ground-speed")]
     [InlineData(true, null)]
-    public void GateLogsASustainedGroundOverrunButNotATraversal(bool traversal, string reason)
+    public void GateLogsASustainedGroundOverrunButNotATraversal(bool traversal, string? reason)
     {
         var gate = new MovementSampleGate();
         Assert.Equal("initial", gate.Observe(0f, 7f, 7f, false, true, false));

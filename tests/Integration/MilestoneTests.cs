@@ -136,9 +136,11 @@ file sealed class Journal : IDisposable
 {
     readonly LocalUser user;
     readonly HUD hud;
+    readonly Rewired.Player previous;
     internal Journal(CharacterBody body)
     {
         user = body.master.playerCharacterMasterController.networkUser.localUser;
+        previous = user.inputPlayer;
         user.inputPlayer = new Rewired.Player(user.id); user.inputPlayer.controllers.StandInAdd(Rewired.ControllerType.Keyboard);
         hud = HUD.StandInCreate(user);
         GartatiaHost.Frames(5);
@@ -153,5 +155,5 @@ file sealed class Journal : IDisposable
             GartatiaHost.Frames(2);
         }
     }
-    public void Dispose() { UnityEngine.Object.DestroyImmediate(hud.gameObject); user.inputPlayer = null; }
+    public void Dispose() { UnityEngine.Object.DestroyImmediate(hud.gameObject); user.inputPlayer = previous; }
 }
