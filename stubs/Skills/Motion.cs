@@ -110,7 +110,13 @@ namespace RoR2
                 }
                 lastGroundedTime = Time.fixedTime;
             }
-            else isGrounded = false;
+            else
+            {
+                isGrounded = false;
+                // Even while let go of the ground, a falling body stands on the floor rather than sinking through it.
+                if (ungrounding && !isFlying && velocity.y <= 0f && Physics.Raycast(origin, Vector3.down, out hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                { pos.y = hit.point.y + footOffset; velocity.y = 0f; }
+            }
             transform.position = pos;
         }
     }
