@@ -9,7 +9,7 @@ internal sealed class ColinSigil:IDisposable
     GameObject? root;Material? ink;
     internal void Update(CharacterBody body,ProgressionPacket packet)
     {
-        // Hidden rather than destroyed outside Hemorrhage, so the strokes are built only once.
+        // Hidden rather than destroyed outside the Ritual, so the strokes are built only once.
         if(packet.ColinMode!=Gartatia.Core.FamiliarMode.Ritual){if(root)root!.SetActive(false);return;}
         if(!root){root=new GameObject("Colin blood ritual");ink=BeamSurface.Create(root!,"Blood sigil ink");Ring(48,1,1.7F);Ring(5,2,1.5F);Ring(48,1,1.35F);}
         root!.SetActive(true);root.transform.position=packet.ColinOrigin+Vector3.up*.05F;

@@ -596,7 +596,7 @@ internal sealed class ContractRuntime
                 Count = UnityEngine.Time.time - lastCombatAt <= 5 ? travel.Count : 0,
                 Value = p.Shade.Actors.Count(a => a && ContractEvents.Live(a.GetBody())),
                 Delta = dt, Health = travel.Health });
-        // Advance fires on the frame any familiar moves from Awakened to Ascendant. The previous
+        // Advance fires on the frame any familiar moves from Ritual to Internal. The previous
         // modes must be saved after this check.
         if ((previousColinMode == FamiliarMode.Ritual && p.Colin.Bond.Mode == FamiliarMode.Internal)
             || (previousShadeMode == FamiliarMode.Ritual && p.Shade.Bond.Mode == FamiliarMode.Internal)

@@ -26,7 +26,7 @@ namespace Sysavan.Gartatia.Integration
         /// <summary>
         /// The server reads live player state. Clients trust a replicated packet only if it is
         /// tagged with the current run's netId, so data from an earlier run is ignored. This needs
-        /// Blink, and returns true even when there is no Sharp tier, with rank None.
+        /// Cloak of Night, and returns true even when there is no Dark tier, with rank Unranked.
         /// </summary>
         internal static bool Unlocked(CharacterBody b, out Rank rank)
         {

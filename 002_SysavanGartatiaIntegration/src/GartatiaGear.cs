@@ -118,7 +118,7 @@ namespace Sysavan.Gartatia.Integration
                 EssenceSnapshot s = p.Progress.Snapshot();
                 Rank f = s.Tier(Essence.Dark) ?? Rank.Unranked, g = s.CompleteRank ?? Rank.Unranked;
                 int rank = (int)g;
-                // Gives Sharp tier + 1 hands stacks, clamped to 0..8, only with Nova: tier 2 gives
+                // Gives Dark tier + 1 hands stacks, clamped to 0..8, only with Hand of the Reaper: tier 2 gives
                 // 3 extra strikes.
                 Set(b, Hands, s.Has(AbilityId.HandOfTheReaper) ? Math.Min(8, Math.Max(0, (int)f + 1)) : 0);
                 Set(b, Sword, Math.Max(0, rank - 1 + 1));

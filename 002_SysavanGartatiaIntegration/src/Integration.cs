@@ -191,7 +191,7 @@ namespace Sysavan.Gartatia.Integration
                     if (entry.Penance > 0 && victim.alive)
                     {
                         float before = victim.combinedHealth + victim.barrier;
-                        // Per stack, 0.08 of the source's damage per second plus 0.02 per Legacy
+                        // Per stack, 0.08 of the source's damage per second plus 0.02 per Sin
                         // tier step, halved for the half-second pulse. With no tier the bonus is
                         // 0, and at tier 2 the rate is 0.14.
                         SinEffects.Deal(entry.Source, victim, entry.Source.damage * (.08f + .02f * (((int?)entry.Owner.Progress.Snapshot().Tier(Essence.Sin) ?? -1) + 1)) * entry.Penance * .5f, true);
