@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -94,11 +93,11 @@ namespace UnityEngine
             public float rotation { get => m_Rotation; set { m_Rotation = value; hasRotation = true; } }
         }
 
-        [Serializable] internal sealed class MainData { public float duration = 5f, simulationSpeed = 1f, gravityModifierMultiplier; public bool loop = true, playOnAwake = true, prewarm; public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local; public int maxParticles = 1000; public Transform customSimulationSpace; }
-        [Serializable] internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance; }
+        [Serializable] internal sealed class MainData { public float duration = 5f, gravityModifierMultiplier; public bool loop = true, playOnAwake = true, prewarm; public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000; }
+        [Serializable] internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
         [Serializable] internal sealed class ShapeData { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, angle = 25f, arc = 360f; public Vector3 position, rotation, scale = Vector3.one; }
-        [Serializable] internal sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; public Vector2 range = new Vector2(0, 1); }
-        [Serializable] internal sealed class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1)), startFrame; }
+        [Serializable] internal sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; }
+        [Serializable] internal sealed class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1)); }
 
         public struct MainModule
         {
@@ -115,9 +114,6 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
-            public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
-            public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = Math.Max(0, value); }
         }
         public struct EmissionModule
@@ -125,7 +121,6 @@ namespace UnityEngine
             internal EmissionData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
         }
         public struct ShapeModule
         {
@@ -150,7 +145,6 @@ namespace UnityEngine
             internal ColorData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxGradient color { get => d.color; set => d.color = value; }
-            public Vector2 range { get => d.range; set => d.range = value; }
         }
         public struct TextureSheetAnimationModule
         {
@@ -158,9 +152,7 @@ namespace UnityEngine
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public int numTilesX { get => d.numTilesX; set => d.numTilesX = Math.Max(1, value); }
             public int numTilesY { get => d.numTilesY; set => d.numTilesY = Math.Max(1, value); }
-            public int cycleCount { get => d.cycleCount; set => d.cycleCount = value; }
             public MinMaxCurve frameOverTime { get => d.frameOverTime; set => d.frameOverTime = value; }
-            public MinMaxCurve startFrame { get => d.startFrame; set => d.startFrame = value; }
         }
 
         MainData m_Main = new MainData();

@@ -195,30 +195,12 @@ namespace UnityEngine
         internal override Matrix4x4 BoundsSpace => useWorldSpace ? Matrix4x4.identity : transform.localToWorldMatrix;
     }
 
-    // A trail keeps the points added to it; it does not sample its transform (nothing is simulated).
+    // A trail draws nothing here: it keeps whether it emits and its colours.
     public sealed class TrailRenderer : Renderer
     {
-        readonly List<Vector3> m_Positions = new List<Vector3>();
-        public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 1f));
-        public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get => widthCurve.Evaluate(0f); set => widthCurve = new AnimationCurve(new Keyframe(0f, value), new Keyframe(1f, endWidth)); }
-        public float endWidth { get { var k = widthCurve.keys; return k.Length == 0 ? 0f : k[k.Length - 1].value; } set { var s = startWidth; widthCurve = new AnimationCurve(new Keyframe(0f, s), new Keyframe(1f, value)); } }
         public Gradient colorGradient { get; set; } = new Gradient();
-        public Color startColor { get => colorGradient.Evaluate(0f); set => colorGradient = Gradient.TwoColors(value, endColor); }
-        public Color endColor { get => colorGradient.Evaluate(1f); set => colorGradient = Gradient.TwoColors(startColor, value); }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
-        public int positionCount => m_Positions.Count;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public void Clear() => m_Positions.Clear();
-        internal override Bounds LocalBoundsForWorld { get { if (m_Positions.Count == 0) return new Bounds(transform.position, Vector3.zero); var b = new Bounds(m_Positions[0], Vector3.zero); foreach (var p in m_Positions) b.Encapsulate(p); return b; } }
-        internal override Matrix4x4 BoundsSpace => Matrix4x4.identity;
+        public void Clear() { }
     }
 
     public sealed class SpriteRenderer : Renderer

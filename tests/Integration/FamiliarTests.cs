@@ -28,6 +28,13 @@ file static class Familiars
         GartatiaHost.Frames(10);
     }
 
+    /// <summary>The familiar's Summon command and its 20 s blood ritual, played out.</summary>
+    internal static void Summon(CharacterBody body, FamiliarKind kind)
+    {
+        Send(body, kind, FamiliarCommand.Summon);
+        GartatiaHost.Seconds(21);
+    }
+
     internal static FamiliarBond Bond(CharacterBody body, FamiliarKind kind) =>
         kind == FamiliarKind.Colin ? GartatiaHost.Player(body).Colin.Bond : GartatiaHost.Player(body).Gordon.Bond;
 
@@ -140,8 +147,7 @@ public class ColinWorldTests
     {
         var body = Familiars.Start("Iron");
         var p = GartatiaHost.Player(body);
-        Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
-        GartatiaHost.Seconds(21);
+        Familiars.Summon(body, FamiliarKind.Colin);
         Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Swarm);
         GartatiaHost.Seconds(3);
         var mites = Familiars.Colin(body);
@@ -171,8 +177,7 @@ public class ColinWorldTests
     {
         var body = Familiars.Start("Bronze");
         var p = GartatiaHost.Player(body);
-        Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
-        GartatiaHost.Seconds(21);
+        Familiars.Summon(body, FamiliarKind.Colin);
         Assert.Equal(FamiliarBond.ColinCapacity(Rank.Bronze), p.Colin.Bond.Remaining);
         Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.BloodClone);
         Assert.Equal("Blood Clone requires Silver Blood", p.Notice);
@@ -237,8 +242,7 @@ public class GordonWorldTests
     {
         var body = Familiars.Start("Iron");
         var p = GartatiaHost.Player(body);
-        Familiars.Send(body, FamiliarKind.Gordon, FamiliarCommand.Summon);
-        GartatiaHost.Seconds(21);
+        Familiars.Summon(body, FamiliarKind.Gordon);
         Familiars.Send(body, FamiliarKind.Gordon, FamiliarCommand.Manifest);
         GartatiaHost.Seconds(2);
         var gordon = p.Gordon.Actors[0].GetBody();
