@@ -26,10 +26,7 @@ namespace RoR2
         public static event Action onStandInCatalogsInit;
         public static bool loadFinished { get; private set; }
         public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus((ulong)DateTime.UtcNow.Ticks);
-        public static bool isModded = true;
         public static bool isInSinglePlayer => NetworkServer.active && LocalUserManager.readOnlyLocalUsersList.Count == 1 && NetworkUser.readOnlyInstancesList.All(u => !u || u.localUser != null);
-        public static bool isInMultiPlayer => NetworkServer.active && !isInSinglePlayer || !NetworkServer.active && NetworkClient.active;
-        public static bool isInLocalMultiPlayer => LocalUserManager.readOnlyLocalUsersList.Count > 1;
 
         public static void StandInLoad()
         {
@@ -62,7 +59,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
-        public LayerMask collisionMask => mask;
         public LayerIndex(string name) { intVal = LayerMask.NameToLayer(name); }
         public static readonly LayerIndex defaultLayer = new LayerIndex("Default"), transparentFX = new LayerIndex("TransparentFX"), ignoreRaycast = new LayerIndex("Ignore Raycast"),
             water = new LayerIndex("Water"), ui = new LayerIndex("UI"), ragdoll = new LayerIndex("Ragdoll"), projectile = new LayerIndex("Projectile"), debris = new LayerIndex("Debris"),
@@ -71,8 +67,6 @@ namespace RoR2
             playerOnly = new LayerIndex("PlayerOnly"), triggerZone = new LayerIndex("TriggerZone");
         public static class CommonMasks
         {
-            public static readonly LayerMask bullet = world.mask | entityPrecise.mask | defaultLayer.mask;
-            public static readonly LayerMask characterBodiesOrDefault = entity.mask | defaultLayer.mask;
             public static readonly LayerMask interactable = world.mask | defaultLayer.mask | pickups.mask | LayerIndex.interactable.mask;
             public static readonly LayerMask interactableNoWorld = pickups.mask | LayerIndex.interactable.mask;
             public static readonly LayerMask laser = world.mask | entityPrecise.mask;
@@ -103,7 +97,6 @@ namespace RoR2
     {
         public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) || !gameObject ? 0u : ++s_SoundId;
         public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
         static uint s_SoundId;
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
         {
@@ -121,24 +114,10 @@ namespace RoR2
             var user = body.master && body.master.playerCharacterMasterController ? body.master.playerCharacterMasterController.networkUser : null;
             return user ? user.userName : body.GetDisplayName();
         }
-        public static string GetBestMasterName(CharacterMaster master)
-        {
-            if (!master) return "???";
-            var user = master.playerCharacterMasterController ? master.playerCharacterMasterController.networkUser : null;
-            if (user) return user.userName;
-            var prefab = master.bodyPrefab ? master.bodyPrefab.GetComponent<CharacterBody>() : null;
-            return prefab ? prefab.GetDisplayName() : master.name;
-        }
         /// <summary>This peer controls the object: it holds client authority over it, or it is the server and no client does.</summary>
         public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject && HasEffectiveAuthority(gameObject.GetComponent<NetworkIdentity>());
         public static bool HasEffectiveAuthority(NetworkIdentity identity) => identity && (identity.hasAuthority || identity.isServer && identity.clientAuthorityOwner == null);
         public static Vector3 GetCorePosition(GameObject target) { var b = target ? target.GetComponent<CharacterBody>() : null; return b ? b.corePosition : target ? target.transform.position : Vector3.zero; }
         public static Vector3 GetCorePosition(CharacterBody body) => body ? body.corePosition : Vector3.zero;
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplification) => (1f - 100f / (100f + amplification)) * 100f;
-        public static float OnHitProcDamage(float damageThatProccedIt, float damageStat, float damageCoefficient) => damageThatProccedIt * damageCoefficient;
-        public static bool IsPrefab(GameObject gameObject) => gameObject && !gameObject.scene.IsValid();
-        public static string EscapeRichTextForTextMeshPro(string text) => text?.Replace("<", "<noparse><</noparse>");
-        public static void ShuffleList<T>(List<T> list, Xoroshiro128Plus rng) { for (int i = list.Count - 1; i > 0; i--) { int j = rng.RangeInt(0, i + 1); (list[i], list[j]) = (list[j], list[i]); } }
     }
 }

@@ -82,14 +82,12 @@ namespace RoR2
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 footPosition => transform.position + Vector3.down * radius;
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
-        public float bestFitRadius => radius;
 
         // Buffs: a count per BuffIndex, and timers for timed stacks.
         int[] buffs = Array.Empty<int>();
         public readonly List<BuffIndex> activeBuffsList = new List<BuffIndex>();
         public class TimedBuff { public BuffIndex buffIndex; public float timer; public float totalDuration; }
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
-        public IReadOnlyList<TimedBuff> timedBuffsList => timedBuffs;
 
         public int GetBuffCount(BuffIndex index) => index >= 0 && (int)index < buffs.Length ? buffs[(int)index] : 0;
         public int GetBuffCount(BuffDef def) => def ? GetBuffCount(def.buffIndex) : 0;
@@ -179,13 +177,6 @@ namespace RoR2
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
-        public string GetUserName()
-        {
-            var user = master && master.playerCharacterMasterController ? master.playerCharacterMasterController.networkUser : null;
-            return user ? user.userName : GetDisplayName();
-        }
-        public string GetColoredUserName() => GetUserName();
 
         public void OnSkillActivated(GenericSkill skill)
         {
@@ -205,10 +196,7 @@ namespace RoR2
             onBodyInventoryChangedGlobal?.Invoke(this);
         }
 
-        public void SetAimTimer(float duration) { aimTimer = duration; }
         public float aimTimer;
-        public void AddSpreadBloom(float value) { spreadBloom = Mathf.Clamp01(spreadBloom + value); }
-        public float spreadBloom;
 
         void Awake()
         {

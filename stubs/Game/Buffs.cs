@@ -26,7 +26,6 @@ namespace RoR2
     public static class BuffCatalog
     {
         static BuffDef[] s_Defs = Array.Empty<BuffDef>();
-        public static BuffDef[] buffDefs => s_Defs;
         public static int buffCount => s_Defs.Length;
         public static BuffIndex[] eliteBuffIndices { get; private set; } = Array.Empty<BuffIndex>();
         public static BuffIndex[] debuffBuffIndices { get; private set; } = Array.Empty<BuffIndex>();
@@ -44,8 +43,6 @@ namespace RoR2
     public static class EliteCatalog
     {
         static EliteDef[] s_Defs = Array.Empty<EliteDef>();
-        public static EliteDef[] eliteDefs => s_Defs;
-        public static EliteDef GetEliteDef(EliteIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
         internal static void Init(IEnumerable<EliteDef> defs) { s_Defs = defs.Where(d => d).Distinct().ToArray(); for (int i = 0; i < s_Defs.Length; i++) s_Defs[i].eliteIndex = (EliteIndex)i; }
     }
 }

@@ -14,22 +14,13 @@ namespace RoR2
         public string cachedName; public GameObject bodyPrefab; public GameObject displayPrefab; public UnlockableDef unlockableDef;
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken; public Color primaryColor; public float desiredSortPosition; public bool hidden;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
-        public bool CheckRequiredExpansionEnabled() => true;
-        public bool CheckUserHasRequiredEntitlement(LocalUser user) => true;
     }
 
     public static class SurvivorCatalog
     {
         static SurvivorDef[] s_Defs = Array.Empty<SurvivorDef>();
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => s_Defs;
-        public static IEnumerable<SurvivorDef> orderedSurvivorDefs => s_Defs.OrderBy(s => s.desiredSortPosition);
-        public static int survivorCount => s_Defs.Length;
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
         public static SurvivorDef FindSurvivorDef(string cachedName) => s_Defs.FirstOrDefault(s => s.cachedName == cachedName);
-        public static SurvivorIndex FindSurvivorIndex(string cachedName) { var s = FindSurvivorDef(cachedName); return s ? s.survivorIndex : SurvivorIndex.None; }
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => body ? s_Defs.FirstOrDefault(s => s.bodyPrefab == body) : null;
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex index) { var p = BodyCatalog.GetBodyPrefab(index); var s = FindSurvivorDefFromBody(p); return s ? s.survivorIndex : SurvivorIndex.None; }
-        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex index) { var s = GetSurvivorDef(index); return s ? BodyCatalog.FindBodyIndex(s.bodyPrefab) : BodyIndex.None; }
         internal static void Init(IEnumerable<SurvivorDef> defs)
         {
             s_Defs = defs.Where(d => d).Distinct().ToArray();
@@ -41,14 +32,8 @@ namespace RoR2
     public static class BodyCatalog
     {
         static GameObject[] s_Prefabs = Array.Empty<GameObject>();
-        public static int bodyCount => s_Prefabs.Length;
-        public static IEnumerable<GameObject> allBodyPrefabs => s_Prefabs;
-        public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents => s_Prefabs.Select(p => p.GetComponent<CharacterBody>());
         public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < s_Prefabs.Length ? s_Prefabs[(int)index] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.GetComponent<CharacterBody>() : null; }
-        public static string GetBodyName(BodyIndex index) { var p = GetBodyPrefab(index); return p ? p.name : null; }
         public static BodyIndex FindBodyIndex(string bodyName) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && s_Prefabs[i].name == bodyName) return (BodyIndex)i; return BodyIndex.None; }
-        public static BodyIndex FindBodyIndexCaseInsensitive(string bodyName) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && string.Equals(s_Prefabs[i].name, bodyName, StringComparison.OrdinalIgnoreCase)) return (BodyIndex)i; return BodyIndex.None; }
         /// <summary>The index of a body prefab; for a body made from a prefab, the index its prefab has.</summary>
         public static BodyIndex FindBodyIndex(GameObject body)
         {
@@ -60,7 +45,6 @@ namespace RoR2
         public static BodyIndex FindBodyIndex(Component component) => component ? FindBodyIndex(component.gameObject) : BodyIndex.None;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
         public static GameObject FindBodyPrefab(CharacterBody body) => body ? GetBodyPrefab(body.bodyIndex) : null;
-        public static string GetBodyDisplayName(BodyIndex index) { var b = GetBodyPrefabBodyComponent(index); return b ? b.GetDisplayName() : ""; }
         internal static void Init(IEnumerable<GameObject> prefabs)
         {
             s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterBody>()).Distinct().ToArray();
@@ -87,14 +71,10 @@ namespace RoR2
             public override string ToString() => i.ToString();
         }
         static GameObject[] s_Prefabs = Array.Empty<GameObject>();
-        public static int masterCount => s_Prefabs.Length;
-        public static IEnumerable<CharacterMaster> allMasters => s_Prefabs.Select(p => p.GetComponent<CharacterMaster>());
-        public static IEnumerable<CharacterMaster> allAiMasters => allMasters.Where(m => !m.GetComponent<PlayerCharacterMasterController>());
         public static GameObject GetMasterPrefab(MasterIndex index) => index.isValid && (int)index < s_Prefabs.Length ? s_Prefabs[(int)index] : null;
         public static MasterIndex FindMasterIndex(string name) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && s_Prefabs[i].name == name) return new MasterIndex(i); return MasterIndex.none; }
         public static MasterIndex FindMasterIndex(GameObject prefab) { if (!prefab) return MasterIndex.none; for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] == prefab) return new MasterIndex(i); return MasterIndex.none; }
         public static GameObject FindMasterPrefab(string name) => GetMasterPrefab(FindMasterIndex(name));
-        public static MasterIndex FindAiMasterIndexForBody(BodyIndex body) { var p = BodyCatalog.GetBodyPrefab(body); for (int i = 0; i < s_Prefabs.Length; i++) { var m = s_Prefabs[i].GetComponent<CharacterMaster>(); if (p && m.bodyPrefab == p && !m.GetComponent<PlayerCharacterMasterController>()) return new MasterIndex(i); } return MasterIndex.none; }
         internal static void Init(IEnumerable<GameObject> prefabs)
         {
             s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterMaster>()).Distinct().ToArray();
@@ -114,8 +94,6 @@ namespace RoR2
     {
         static UnlockableDef[] s_Defs = Array.Empty<UnlockableDef>();
         static readonly Dictionary<string, UnlockableDef> s_ByName = new Dictionary<string, UnlockableDef>();
-        public static int unlockableCount => s_Defs.Length;
-        public static IEnumerable<UnlockableDef> allUnlockableDefs => s_Defs;
         public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
         public static UnlockableDef GetUnlockableDef(string name) => name != null && s_ByName.TryGetValue(name, out var d) ? d : null;
         internal static void Init(IEnumerable<UnlockableDef> defs)
@@ -131,12 +109,8 @@ namespace RoR2
         public class Node
         {
             public readonly string name; public readonly bool isFolder; public Node parent; public readonly List<Node> children = new List<Node>();
-            public Func<bool> shouldShowUnviewed;
             public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; parent?.children.Add(this); }
             public string fullName => parent == null ? "/" + name : parent.fullName + (parent.isFolder ? "/" : "") + name;
         }
-        static readonly Dictionary<string, Node> s_Nodes = new Dictionary<string, Node>();
-        public static void AddNodeToRoot(Node node) { s_Nodes[node.fullName] = node; }
-        public static Node FindNode(string fullName) => s_Nodes.TryGetValue(fullName, out var n) ? n : null;
     }
 }

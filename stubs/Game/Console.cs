@@ -51,23 +51,8 @@ namespace RoR2
         public List<string> userArgs; public NetworkUser sender; public string commandName;
         public int Count => userArgs?.Count ?? 0;
         public string this[int i] => userArgs[i];
-        public GameObject senderMasterObject => sender ? sender.masterObject : null;
-        public CharacterMaster senderMaster => sender ? sender.master : null;
-        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
         public void CheckArgumentCount(int count) { if (Count < count) throw new ArgumentException($"Command requires {count} argument(s); {Count} given."); }
         public string GetArgString(int index) { CheckArgumentCount(index + 1); return userArgs[index]; }
-        public int GetArgInt(int index) => int.TryParse(GetArgString(index), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not an integer.");
-        public ulong GetArgULong(int index) => ulong.TryParse(GetArgString(index), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not an unsigned integer.");
-        public float GetArgFloat(int index) => float.TryParse(GetArgString(index), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"Argument {index} is not a number.");
-        public bool GetArgBool(int index)
-        {
-            var s = GetArgString(index);
-            if (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase)) return true;
-            if (s == "0" || s.Equals("false", StringComparison.OrdinalIgnoreCase)) return false;
-            throw new ArgumentException($"Argument {index} is not a boolean.");
-        }
-        public int? TryGetArgInt(int index) => index < Count && int.TryParse(userArgs[index], out var v) ? v : (int?)null;
-        public string TryGetArgString(int index) => index < Count ? userArgs[index] : null;
     }
 
     /// <summary>
@@ -85,7 +70,6 @@ namespace RoR2
         readonly HashSet<Assembly> scanned = new HashSet<Assembly>();
         public readonly List<string> log = new List<string>();
 
-        public IReadOnlyDictionary<string, ConCommand> concommandCatalog { get { Scan(); return commands; } }
 
         void Scan()
         {

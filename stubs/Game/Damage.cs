@@ -26,9 +26,6 @@ namespace RoR2
         public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source) { damageType = type; damageTypeExtended = extended; damageSource = source; }
         public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
-        public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary);
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
-        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
         public static DamageTypeCombo operator &(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType & b.damageType, a.damageTypeExtended & b.damageTypeExtended, a.damageSource & b.damageSource);
@@ -53,9 +50,7 @@ namespace RoR2
     {
         public ulong mask;
         public void AddProc(ProcType proc) => mask |= 1UL << (int)proc;
-        public void RemoveProc(ProcType proc) => mask &= ~(1UL << (int)proc);
         public bool HasProc(ProcType proc) => (mask & (1UL << (int)proc)) != 0;
-        public bool HasAnyProc() => mask != 0;
         public bool Equals(ProcChainMask o) => mask == o.mask;
         public override bool Equals(object o) => o is ProcChainMask m && Equals(m);
         public override int GetHashCode() => mask.GetHashCode();
@@ -117,9 +112,7 @@ namespace RoR2
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;
         public static event Action<DamageDealtMessage> onClientDamageNotified;
-        public static event Action<DamageReport, float> onServerCharacterExecuted;
         public static event Action<CharacterBody> onCharacterLevelUp;
-        public static event Action<TeamIndex> onTeamLevelUp;
         public static event Action<Interactor, IInteractable, GameObject> OnInteractionsGlobal;
 
         internal static void ServerDamageDealt(DamageReport report)

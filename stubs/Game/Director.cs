@@ -70,7 +70,6 @@ namespace RoR2
         public readonly List<GameObject> spawnedObjects = new List<GameObject>();
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
-        public static DirectorCore StandInEnsure() { if (!instance) new GameObject("DirectorCore").AddComponent<DirectorCore>(); return instance; }
 
         public GameObject TrySpawnObject(DirectorSpawnRequest request)
         {
@@ -114,8 +113,6 @@ namespace RoR2
     public class DirectorCard
     {
         public SpawnCard spawnCard; public int selectionWeight = 1; public int minimumStageCompletions; public bool preventOverhead; public UnlockableDef requiredUnlockableDef; public UnlockableDef forbiddenUnlockableDef;
-        public enum MonsterSpawnDistance { Standard, Close, Far }
-        public MonsterSpawnDistance spawnDistance;
         public SpawnCard GetSpawnCard() => spawnCard;
         public bool IsAvailable() => spawnCard && (!Run.instance || Run.instance.stageClearCount >= minimumStageCompletions);
         public int cost => spawnCard ? spawnCard.directorCreditCost : 0;

@@ -63,10 +63,8 @@ namespace RoR2
         public GameObject victimObject;
         public CharacterBody victimBody => victimObject ? victimObject.GetComponent<CharacterBody>() : null;
         public HealthComponent victimHealthComponent => victimObject ? victimObject.GetComponent<HealthComponent>() : null;
-        public TeamIndex victimTeam => victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
         private List<DotStack> dotStackList = new List<DotStack>();
         private readonly float[] dotTimers = new float[(int)DotIndex.Count];
-        public IReadOnlyList<DotStack> dotStacks => dotStackList;
 
         public static DotController FindDotController(GameObject victimObject)
         {
@@ -77,11 +75,6 @@ namespace RoR2
         }
         public static bool HasDotActive(GameObject victimObject, DotIndex index) { var c = FindDotController(victimObject); return c && c.HasDotActive(index); }
         public bool HasDotActive(DotIndex index) => dotStackList.Any(s => s.dotIndex == index);
-        public static void RemoveAllDots(GameObject victimObject)
-        {
-            var c = FindDotController(victimObject); if (!c) return;
-            for (int i = c.dotStackList.Count - 1; i >= 0; i--) c.RemoveDotStackAtServer(i);
-        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, ProcChainMask procChainMask, DotIndex dotIndex, float duration = 8f, float damageMultiplier = 1f, uint? maxStacksFromAttacker = null)

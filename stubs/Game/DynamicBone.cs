@@ -19,6 +19,5 @@ public class DynamicBone : MonoBehaviour
     public float m_Damping = .1f, m_Elasticity = .1f, m_Stiffness = .1f, m_Inert, m_Radius, m_EndLength;
     public Vector3 m_EndOffset = Vector3.zero, m_Gravity = Vector3.zero, m_Force = Vector3.zero;
     public List<DynamicBoneCollider> m_Colliders = new List<DynamicBoneCollider>();
-    public List<Transform> m_Exclusions = new List<Transform>();
     public FreezeAxis m_FreezeAxis = FreezeAxis.None; public bool m_DistantDisable; public Transform m_ReferenceObject; public float m_DistanceToObject = 20f;
 }

@@ -28,10 +28,8 @@ namespace RoR2
         public float fullBarrier => body ? body.maxBarrier : 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
-        public float missingCombinedHealth => fullCombinedHealth - (health + shield);
         public float combinedHealthFraction => fullCombinedHealth > 0f ? (health + shield) / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
-        public bool isHealthLow => fullHealth > 0f && health / fullHealth <= .25f;
         public float timeSinceLastHit => lastHitTime < 0f ? float.PositiveInfinity : Time.fixedTime - lastHitTime;
 
         public float Networkhealth { get => health; [MethodImpl(MethodImplOptions.NoInlining)] set => health = value; }
@@ -104,8 +102,6 @@ namespace RoR2
             if (!NetworkServer.active || !alive || !(value > 0f)) return;
             Networkbarrier = Math.Min(barrier + value, Math.Max(barrier, fullBarrier));
         }
-        public void AddBarrierAuthority(float value) => AddBarrier(value);
-        public void RechargeShieldFull() { if (shield < fullShield) Networkshield = fullShield; }
 
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
         {
@@ -137,8 +133,6 @@ namespace RoR2
             filled = true; isDeathHandled = false;
             Networkhealth = fullHealth; Networkshield = fullShield;
         }
-        /// <summary>Brings a dead body back (the master's respawn uses a new body; tests may revive one in place).</summary>
-        public void Revive() { filled = false; FillUp(); }
 
         void FixedUpdate()
         {

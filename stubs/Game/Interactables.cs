@@ -151,7 +151,6 @@ namespace RoR2
             index = (CostTypeIndex)i, costStringFormatToken = "COST_" + ((CostTypeIndex)i).ToString().ToUpperInvariant() + "_FORMAT",
             itemTier = (CostTypeIndex)i switch { CostTypeIndex.WhiteItem => ItemTier.Tier1, CostTypeIndex.GreenItem => ItemTier.Tier2, CostTypeIndex.RedItem => ItemTier.Tier3, CostTypeIndex.BossItem => ItemTier.Boss, _ => ItemTier.NoTier },
         }).ToArray();
-        public static int costTypeCount => s_Defs.Length;
         public static CostTypeDef GetCostTypeDef(CostTypeIndex index) => index >= 0 && index < CostTypeIndex.Count ? s_Defs[(int)index] : null;
     }
 
@@ -177,7 +176,6 @@ namespace RoR2
         public CostTypeDef costTypeDef => CostTypeCatalog.GetCostTypeDef(costType);
 
         public void SetAvailable(bool newAvailable) => Networkavailable = newAvailable;
-        public void SetAvailableTrue() => SetAvailable(true);
         public bool CanBeAffordedByInteractor(Interactor activator) => costTypeDef?.IsAffordable(cost, activator) ?? true;
         public string GetDisplayName() => Language.GetString(displayNameToken);
         public string GetContextString(Interactor activator) => Language.GetString(contextToken);
@@ -278,9 +276,7 @@ namespace RoR2
         void Awake() { var p = GetComponent<PurchaseInteraction>(); if (p) p.onPurchase.AddListener(_ => { if (!hasBeenPurchased) { SetHasBeenPurchased(true); DropPickup(false); } }); }
         void Start() { if (NetworkServer.active && !pickup.isValid) GenerateNewPickupServer(); }
         public UniquePickup CurrentPickup() => pickup;
-        public PickupIndex CurrentPickupIndex() => pickup.pickupIndex;
         public void SetPickup(UniquePickup newPickup, bool newHidden = false) { pickup = newPickup; hidden = newHidden; }
-        public void SetPickupIndex(PickupIndex index, bool newHidden = false) => SetPickup(new UniquePickup(index), newHidden);
         public void SetHasBeenPurchased(bool value) => hasBeenPurchased = value;
         public void GenerateNewPickupServer()
         {
@@ -301,20 +297,6 @@ namespace RoR2
     public class ScrapperController : NetworkBehaviour
     {
         public static event Action<ItemTier, Interactor> onItemScrapped;
-        public int maxItemsToScrapAtATime = 10;
-        public static ItemDef ScrapFor(ItemTier tier) => tier switch { ItemTier.Tier1 => RoR2Content.Items.ScrapWhite, ItemTier.Tier2 => RoR2Content.Items.ScrapGreen, ItemTier.Tier3 => RoR2Content.Items.ScrapRed, ItemTier.Boss => RoR2Content.Items.ScrapYellow, _ => null };
-        /// <summary>Takes up to count stacks of the item from the interactor's inventory and drops that much scrap.</summary>
-        public void BeginScrapping(Interactor interactor, ItemIndex itemIndex, int count = 1)
-        {
-            if (!NetworkServer.active || !interactor) return;
-            var body = interactor.GetComponent<CharacterBody>(); var inv = body ? body.inventory : null; var def = ItemCatalog.GetItemDef(itemIndex);
-            var scrap = def ? ScrapFor(def.tier) : null;
-            if (!inv || !scrap || !def.canRemove) return;
-            int take = Math.Min(Math.Min(count, maxItemsToScrapAtATime), inv.GetItemCountPermanent(itemIndex)); if (take <= 0) return;
-            inv.RemoveItemPermanent(itemIndex, take);
-            for (int i = 0; i < take; i++) PickupDropletController.CreatePickupDroplet(new UniquePickup(PickupCatalog.FindPickupIndex(scrap.itemIndex)), transform.position + Vector3.up * 1.5f, Vector3.up * 10f);
-            onItemScrapped?.Invoke(def.tier, interactor);
-        }
     }
 
     /// <summary>A drone or turret to buy: summons its master for the buyer.</summary>
@@ -339,7 +321,6 @@ namespace RoR2
     {
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         public TeamIndex teamIndex { get => _teamIndex; set => _teamIndex = value; }
-        public TeamIndex teamIndexInternal { get => _teamIndex; set => _teamIndex = value; }
     }
 
     /// <summary>Heals its team's bodies within its radius every interval.</summary>
@@ -497,7 +478,6 @@ namespace RoR2
     public class HoldoutZoneController : NetworkBehaviour
     {
         public float baseRadius = 60f; public float baseChargeDuration = 90f; public float charge; public bool isAnyoneCharging { get; private set; }
-        public float currentRadius => baseRadius;
         public event Action<HoldoutZoneController> onCharged;
         void FixedUpdate()
         {
@@ -520,11 +500,8 @@ namespace RoR2
         public static event Action<TeleporterInteraction> onTeleporterFinishGlobal;
         public ActivationState activationState = ActivationState.Idle; public int shrineBonusStacks; public bool locked;
         public bool isIdle => activationState == ActivationState.Idle;
-        public bool isCharging => activationState == ActivationState.Charging || activationState == ActivationState.IdleToCharging;
-        public bool isCharged => activationState >= ActivationState.Charged;
         public bool isFinished => activationState == ActivationState.Finished;
         public HoldoutZoneController holdoutZoneController => GetComponent<HoldoutZoneController>();
-        public float chargeFraction => holdoutZoneController ? holdoutZoneController.charge : 0f;
         public void AddShrineStack() => shrineBonusStacks++;
         public string GetContextString(Interactor activator) => Language.GetString(isIdle ? "TELEPORTER_BEGIN_CONTEXT" : "TELEPORTER_END_CONTEXT");
         public Interactability GetInteractability(Interactor activator) => locked ? Interactability.ConditionsNotMet : isIdle || activationState == ActivationState.Charged ? Interactability.Available : Interactability.Disabled;
@@ -559,7 +536,6 @@ namespace RoR2
     {
         public enum HighlightColor { interactive, teleporter, pickup, custom, unavailable }
         static readonly List<Highlight> s_List = new List<Highlight>();
-        public static readonly ReadOnlyCollection<Highlight> readonlyHighlightList = new ReadOnlyCollection<Highlight>(s_List);
         public Renderer targetRenderer; public float strength = 1f; public HighlightColor highlightColor; public Color CustomColor = Color.white; public bool isOn;
         public Color GetColor() => highlightColor switch { HighlightColor.interactive => new Color(1f, .8f, .2f), HighlightColor.teleporter => new Color(1f, .2f, .2f), HighlightColor.pickup => Color.white, HighlightColor.unavailable => Color.gray, _ => CustomColor };
         void OnEnable() => s_List.Add(this);
@@ -572,17 +548,10 @@ namespace RoR2
         public struct PingInfo
         {
             public bool active; public Vector3 origin; public Vector3 normal; public NetworkIdentity targetNetworkIdentity;
-            public GameObject targetGameObject => targetNetworkIdentity ? targetNetworkIdentity.gameObject : null;
         }
         public PingInfo currentPing; public GameObject pingIndicator;
         public static event Action<PingerController, PingInfo> onPingSet;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetCurrentPing(PingInfo newPingInfo) { currentPing = newPingInfo; onPingSet?.Invoke(this, newPingInfo); }
-        /// <summary>Pings an object (or a point when target is null), as the player's ping input would.</summary>
-        public void StandInPing(GameObject target, Vector3 point)
-        {
-            var identity = target ? target.GetComponent<NetworkIdentity>() : null;
-            SetCurrentPing(new PingInfo { active = true, origin = target ? target.transform.position : point, normal = Vector3.up, targetNetworkIdentity = identity });
-        }
     }
 }

@@ -24,7 +24,6 @@ namespace RoR2
         public bool hidden; public bool canRemove = true; public ItemTag[] tags = Array.Empty<ItemTag>(); public UnlockableDef unlockableDef;
         public ItemTier tier { get => _itemTierDef ? _itemTierDef.tier : deprecatedTier; set { deprecatedTier = value; _itemTierDef = null; } }
         public bool ContainsTag(ItemTag tag) => tags != null && tags.Contains(tag);
-        public bool DoesNotContainTag(ItemTag tag) => !ContainsTag(tag);
     }
 
     public class EquipmentDef : ScriptableObject
@@ -38,13 +37,7 @@ namespace RoR2
     {
         static ItemDef[] s_Defs = Array.Empty<ItemDef>();
         public static ItemDef[] allItemDefs => s_Defs;
-        public static int itemCount => s_Defs.Length;
-        public static IEnumerable<ItemIndex> allItems => Enumerable.Range(0, s_Defs.Length).Select(i => (ItemIndex)i);
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
-        public static ItemIndex FindItemIndex(string name) { for (int i = 0; i < s_Defs.Length; i++) if (s_Defs[i] && s_Defs[i].name == name) return (ItemIndex)i; return ItemIndex.None; }
-        public static IEnumerable<ItemIndex> tier1ItemList => ByTier(ItemTier.Tier1);
-        public static IEnumerable<ItemIndex> tier2ItemList => ByTier(ItemTier.Tier2);
-        public static IEnumerable<ItemIndex> tier3ItemList => ByTier(ItemTier.Tier3);
         internal static IEnumerable<ItemIndex> ByTier(ItemTier tier) => s_Defs.Where(d => d && d.tier == tier && !d.hidden).Select(d => d.itemIndex);
         internal static void Init(IEnumerable<ItemDef> defs) { s_Defs = defs.Where(d => d).Distinct().ToArray(); for (int i = 0; i < s_Defs.Length; i++) s_Defs[i].itemIndex = (ItemIndex)i; }
     }
@@ -53,9 +46,7 @@ namespace RoR2
     {
         static EquipmentDef[] s_Defs = Array.Empty<EquipmentDef>();
         public static EquipmentDef[] equipmentDefs => s_Defs;
-        public static int equipmentCount => s_Defs.Length;
         public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
-        public static EquipmentIndex FindEquipmentIndex(string name) { for (int i = 0; i < s_Defs.Length; i++) if (s_Defs[i] && s_Defs[i].name == name) return (EquipmentIndex)i; return EquipmentIndex.None; }
         internal static void Init(IEnumerable<EquipmentDef> defs) { s_Defs = defs.Where(d => d).Distinct().ToArray(); for (int i = 0; i < s_Defs.Length; i++) s_Defs[i].equipmentIndex = (EquipmentIndex)i; }
     }
 
@@ -106,7 +97,6 @@ namespace RoR2
         public int GetItemCountEffective(ItemDef def) => def ? GetItemCountEffective(def.itemIndex) : 0;
         public int GetItemCount(ItemIndex index) => GetItemCountEffective(index);
         public int GetItemCount(ItemDef def) => GetItemCountEffective(def);
-        public int GetTotalItemCountOfTier(ItemTier tier) => itemAcquisitionOrder.Where(i => ItemCatalog.GetItemDef(i)?.tier == tier).Sum(GetItemCountEffective);
         public void CopyItemsFrom(Inventory other)
         {
             if (!other) return;
@@ -118,9 +108,7 @@ namespace RoR2
         }
         public void CopyEquipmentFrom(Inventory other) { if (other) SetEquipmentIndex(other.equipment); }
         public EquipmentIndex currentEquipmentIndex => equipment;
-        public EquipmentIndex GetEquipmentIndex() => equipment;
         public void SetEquipmentIndex(EquipmentIndex index) { if (equipment == index) return; equipment = index; Changed(); }
-        public void ResetItem(ItemIndex index) { permanent.Remove(index); channeled.Remove(index); itemAcquisitionOrder.Remove(index); Changed(); }
     }
 
     public struct PickupIndex : IEquatable<PickupIndex>
@@ -151,8 +139,6 @@ namespace RoR2
     {
         static PickupDef[] s_Defs = Array.Empty<PickupDef>();
         public static int pickupCount => s_Defs.Length;
-        public static IEnumerable<PickupDef> allPickups => s_Defs;
-        public static IEnumerable<PickupIndex> allPickupIndices => s_Defs.Select(d => d.pickupIndex);
         public static PickupDef GetPickupDef(PickupIndex index) => index.value >= 0 && index.value < s_Defs.Length ? s_Defs[index.value] : null;
         public static PickupIndex FindPickupIndex(ItemIndex item) { foreach (var d in s_Defs) if (item != ItemIndex.None && d.itemIndex == item) return d.pickupIndex; return PickupIndex.none; }
         public static PickupIndex FindPickupIndex(EquipmentIndex equipment) { foreach (var d in s_Defs) if (equipment != EquipmentIndex.None && d.equipmentIndex == equipment) return d.pickupIndex; return PickupIndex.none; }
@@ -192,7 +178,6 @@ namespace RoR2
         public static event Action<CharacterBody, UniquePickup> onPickupConsumed;
         public UniquePickup pickup; public ChestBehavior chestGeneratedFrom; public bool Recycled; public bool Duplicated; public bool consumed;
         public PickupIndex pickupIndex { get => pickup.pickupIndex; set => pickup = new UniquePickup(value); }
-        public PickupIndex NetworkpickupIndex { get => pickupIndex; set => pickupIndex = value; }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static GenericPickupController CreatePickup(in CreatePickupInfo createPickupInfo)
@@ -280,7 +265,6 @@ namespace RoR2
         readonly Dictionary<ItemIndex, DisplayRuleGroup> items = new Dictionary<ItemIndex, DisplayRuleGroup>();
         readonly Dictionary<EquipmentIndex, DisplayRuleGroup> equipment = new Dictionary<EquipmentIndex, DisplayRuleGroup>();
         public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex index) => items.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
-        public DisplayRuleGroup GetEquipmentDisplayRuleGroup(EquipmentIndex index) => equipment.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
         public void SetDisplayRuleGroup(ItemIndex index, DisplayRuleGroup group) => items[index] = group;
         public void SetDisplayRuleGroup(EquipmentIndex index, DisplayRuleGroup group) => equipment[index] = group;
     }

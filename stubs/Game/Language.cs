@@ -16,7 +16,6 @@ namespace RoR2
     public class Language
     {
         public static event Action<List<string>> collectLanguageRootFolders;
-        public static event Action onCurrentLanguageChanged;
         static readonly Dictionary<string, Language> s_Languages = new Dictionary<string, Language>(StringComparer.OrdinalIgnoreCase);
         static bool s_Loaded;
         static string s_Current = "en";
@@ -28,10 +27,6 @@ namespace RoR2
 
         public static Language english => Find("en", true);
         public static Language currentLanguage { get { EnsureLoaded(); return Find(s_Current, true); } }
-        public static string currentLanguageName => s_Current;
-        public static IEnumerable<Language> GetAllLanguages() { EnsureLoaded(); return s_Languages.Values; }
-        public static Language FindLanguageByName(string name) { EnsureLoaded(); return Find(name, false); }
-        public static void SetCurrentLanguage(string name) { s_Current = string.IsNullOrEmpty(name) ? "en" : name; onCurrentLanguageChanged?.Invoke(); }
         static Language Find(string name, bool create)
         {
             if (s_Languages.TryGetValue(name, out var l)) return l;
@@ -41,12 +36,6 @@ namespace RoR2
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
         public static string GetString(string token, string language) { EnsureLoaded(); return (Find(language, false) ?? english).GetLocalizedStringByToken(token); }
-        public static string GetStringFormatted(string token, params object[] args)
-        {
-            var s = GetString(token);
-            try { return string.Format(s, args); } catch (FormatException) { return s; }
-        }
-        public static bool IsTokenInvalid(string token) => string.IsNullOrEmpty(token) || !currentLanguage.TokenIsRegistered(token) && !english.TokenIsRegistered(token);
 
         public string GetLocalizedStringByToken(string token)
         {
@@ -56,8 +45,6 @@ namespace RoR2
             return token;
         }
         public bool TokenIsRegistered(string token) => token != null && (manual.ContainsKey(token) || strings.ContainsKey(token));
-        /// <summary>A token set in code (LanguageAPI); it outlives reloads of the files.</summary>
-        public void SetStringByToken(string token, string value) { if (!string.IsNullOrEmpty(token)) manual[token] = value ?? ""; }
 
         static void EnsureLoaded() { if (!s_Loaded) StandInReload(); }
         /// <summary>Collects the root folders again and reads every token file in them.</summary>

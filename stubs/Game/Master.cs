@@ -23,7 +23,6 @@ namespace RoR2
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Monster;
         public TeamIndex teamIndex { get => _teamIndex; set { _teamIndex = value; var b = GetBody(); if (b && b.teamComponent) b.teamComponent.teamIndex = value; } }
         public uint money { get; set; }
-        public uint Networkmoney { get => money; set => money = value; }
         public GameObject bodyInstanceObject; public bool lostBodyToDeath; public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
         public Vector3 deathFootPosition; public bool hasBody => GetBody();
 
@@ -34,7 +33,6 @@ namespace RoR2
         public bool IsDeadAndOutOfLivesServer() => lostBodyToDeath && !GetBody();
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
 
         public void GiveMoney(uint amount, bool ignoreMultipliers = false) { money += amount; }
 
@@ -65,8 +63,6 @@ namespace RoR2
             if (body) body.transform.position = footPosition + Vector3.up * body.radius;
             return body;
         }
-        public void TrueKill() { var b = GetBody(); if (b && b.healthComponent) b.healthComponent.Suicide(); else lostBodyToDeath = true; }
-        public void DestroyBody() { if (bodyInstanceObject) { Destroy(bodyInstanceObject); bodyInstanceObject = null; } }
 
         internal void OnBodyStart(CharacterBody body) { onBodyStart?.Invoke(body); }
         internal void OnBodyDeath(CharacterBody body)
@@ -99,7 +95,6 @@ namespace RoR2
     public class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public NetworkInstanceId ownerMasterId => ownerMaster ? ownerMaster.netId : NetworkInstanceId.Invalid;
         public static event Action<MinionOwnership> onMinionOwnerChangedGlobal;
         public void SetOwner(CharacterMaster newOwner) { ownerMaster = newOwner; onMinionOwnerChangedGlobal?.Invoke(this); }
     }
@@ -143,6 +138,5 @@ namespace RoR2
             var motor = body.characterMotor;
             if (motor && motor.Motor) motor.Motor.SetPosition(target);
         }
-        public static void TeleportGameObject(GameObject go, Vector3 position) { if (go) go.transform.position = position; }
     }
 }

@@ -18,8 +18,6 @@ namespace RoR2
         public TemporaryOverlayInstance() { }
         public TemporaryOverlayInstance(GameObject assignedGameObject) { this.assignedGameObject = assignedGameObject; }
         public bool isFinished => stopwatch >= duration;
-        public void AddToCharacterModel(CharacterModel characterModel) { inspectorCharacterModel = characterModel; if (characterModel && characterModel.temporaryOverlays != null && !characterModel.temporaryOverlays.Contains(this)) characterModel.temporaryOverlays.Add(this); }
-        public void RemoveFromCharacterModel() { if (inspectorCharacterModel && inspectorCharacterModel.temporaryOverlays != null) inspectorCharacterModel.temporaryOverlays.Remove(this); inspectorCharacterModel = null; }
     }
 
     /// <summary>
@@ -61,7 +59,6 @@ namespace RoR2
                 return VisibilityLevel.Visible;
             }
         }
-        public bool IsVisible() => visibility >= VisibilityLevel.Revealed;
 
         void Awake()
         {
@@ -171,7 +168,6 @@ namespace RoR2
         public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -135f, yawRangeMax = 135f, pitchGiveupRange = 30f, yawGiveupRange = 10f, giveupDuration = 3f;
         public float raisedApproachSpeed = 720f, loweredApproachSpeed = 360f, smoothTime = .1f; public bool fullYaw; public bool enableAimWeight;
         public float pitch { get; private set; } public float yaw { get; private set; }
-        public void AimImmediate() { }
     }
 
     /// <summary>A worm's body segments and impact behaviour; the values are kept, nothing moves.</summary>

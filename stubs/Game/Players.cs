@@ -42,7 +42,6 @@ namespace RoR2
     {
         static readonly List<NetworkUser> s_All = new List<NetworkUser>(), s_Local = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(s_All);
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = new ReadOnlyCollection<NetworkUser>(s_Local);
         public static event Action<NetworkUser> onNetworkUserDiscovered;
         public static event Action<NetworkUser> onNetworkUserLost;
         public static event Action<NetworkUser> onPostNetworkUserStart;
@@ -63,9 +62,7 @@ namespace RoR2
         SurvivorDef survivorPreference;
         public NetworkPlayerName GetNetworkPlayerName() => new NetworkPlayerName { nameOverride = userName };
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        public PlayerCharacterMasterController masterController => masterObject ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
         public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
-        public bool isLocalUser => localUser != null;
         public SurvivorDef GetSurvivorPreference() => survivorPreference;
         public void SetSurvivorPreferenceClient(SurvivorDef survivor) => survivorPreference = survivor;
         public bool HasUnlockable(UnlockableDef def) => def && (unlockables.Contains(def) || localUser?.userProfile != null && localUser.userProfile.HasUnlockable(def));
@@ -132,10 +129,7 @@ namespace RoR2
         public MPEventSystem eventSystem; public CameraRigController cameraRigController; public bool isUIFocusedOverride;
         public event Action onBodyChanged; public event Action onMasterChanged; public event Action<NetworkUser> onNetworkUserFound; public event Action<NetworkUser> onNetworkUserLost;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
-        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
         public bool isUIFocused => isUIFocusedOverride || eventSystem && eventSystem.isCursorVisible;
         internal void OnMasterChanged() { onMasterChanged?.Invoke(); onBodyChanged?.Invoke(); }
     }
@@ -147,9 +141,7 @@ namespace RoR2
         public static event Action<LocalUser> onUserSignIn;
         public static event Action<LocalUser> onUserSignOut;
         public static event Action onLocalUsersUpdated;
-        public static bool isAnyUserSignedIn => s_Users.Count > 0;
         public static LocalUser GetFirstLocalUser() => s_Users.FirstOrDefault();
-        public static LocalUser FindLocalUser(int id) => s_Users.FirstOrDefault(u => u.id == id);
         /// <summary>Host part: signs a local user in with a profile (created when none is given).</summary>
         public static LocalUser StandInSignIn(UserProfile profile = null, string name = "Player")
         {
@@ -173,7 +165,6 @@ namespace RoR2
         public int saveCount { get; private set; }
         public static event Action<UserProfile, UnlockableDef> onUnlockableGranted;
         public IEnumerable<UnlockableDef> unlockables => unlockableNames.Select(UnlockableCatalog.GetUnlockableDef).Where(d => d);
-        public IReadOnlyList<string> unlockableNameList => unlockableNames;
         public bool HasUnlockable(UnlockableDef def) => def && HasUnlockable(def.cachedName);
         public bool HasUnlockable(string name) => !string.IsNullOrEmpty(name) && unlockableNames.Contains(name);
         public void GrantUnlockable(UnlockableDef def)
@@ -202,21 +193,6 @@ namespace RoR2
     }
 
     public abstract class ChatMessageBase : MessageBase { public abstract string ConstructChatString(); }
-    public class SimpleChatMessage : ChatMessageBase
-    {
-        public string baseToken; public string[] paramTokens;
-        public override string ConstructChatString() { var s = Language.GetString(baseToken); if (paramTokens != null && paramTokens.Length > 0) try { s = string.Format(s, paramTokens.Select(t => (object)Language.GetString(t)).ToArray()); } catch (FormatException) { } return s; }
-    }
-    public class UserChatMessage : ChatMessageBase
-    {
-        public GameObject sender; public string text;
-        public override string ConstructChatString() { var u = sender ? sender.GetComponent<NetworkUser>() : null; return (u ? u.userName : "?") + ": " + text; }
-    }
-    public class SubjectChatMessage : ChatMessageBase
-    {
-        public GameObject subjectAsNetworkUser; public CharacterBody subjectAsCharacterBody; public string baseToken;
-        public override string ConstructChatString() => Language.GetString(baseToken);
-    }
 
     /// <summary>The chat log: every message as its final string, in order.</summary>
     public static class Chat

@@ -23,15 +23,9 @@ namespace RoR2
         }
         static ulong Rotl(ulong v, int k) => (v << k) | (v >> (64 - k));
         public ulong nextUlong { get { ulong a = s0, b = s1, r = a + b; b ^= a; s0 = Rotl(a, 24) ^ b ^ (b << 16); s1 = Rotl(b, 37); return r; } }
-        public long nextLong => (long)nextUlong;
-        public uint nextUint => (uint)(nextUlong >> 32);
-        public int nextInt => (int)nextUint;
-        public bool nextBool => (nextUlong >> 63) != 0;
         public float nextNormalizedFloat => (nextUlong >> 40) * (1f / (1u << 24));
-        public double nextNormalizedDouble => (nextUlong >> 11) * (1.0 / (1UL << 53));
         public float RangeFloat(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * nextNormalizedFloat;
         public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));
-        public long RangeLong(long minInclusive, long maxExclusive) => maxExclusive <= minInclusive ? minInclusive : minInclusive + (long)(nextUlong % (ulong)(maxExclusive - minInclusive));
         public T NextElementUniform<T>(IList<T> list) => list[RangeInt(0, list.Count)];
         public T NextElementUniform<T>(T[] array) => array[RangeInt(0, array.Length)];
     }
@@ -47,7 +41,6 @@ namespace RoR2
         public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal;
         public static event Action<Run> onRunDestroyGlobal;
-        public static event Action<Run> onServerRunSetRuleBookGlobal;
         public static event Action<Run, PlayerCharacterMasterController> onPlayerFirstCreatedServer;
         public static event Action<Run> onRunAmbientLevelUp;
 
@@ -56,17 +49,12 @@ namespace RoR2
         public Xoroshiro128Plus runRNG, nextStageRng, stageRngGenerator, stageRng, bossRewardRng, treasureRng, spawnRng, randomSurvivorOnRespawnRng;
         public float fixedTime; public float time => fixedTime;
         public float difficultyCoefficient { get; private set; } = 1f;
-        public float compensatedDifficultyCoefficient => difficultyCoefficient;
         public float ambientLevel { get; private set; } = 1f;
-        public int ambientLevelFloor => (int)ambientLevel;
         public bool isRunStopwatchPaused { get; set; }
         float runStopwatch; DateTime startTimeUtc = DateTime.UtcNow;
         public List<PickupIndex> availableTier1DropList = new List<PickupIndex>(), availableTier2DropList = new List<PickupIndex>(), availableTier3DropList = new List<PickupIndex>(),
             availableBossDropList = new List<PickupIndex>(), availableLunarItemDropList = new List<PickupIndex>(), availableEquipmentDropList = new List<PickupIndex>();
         public SceneDef[] startingScenes = Array.Empty<SceneDef>(); public SceneDef nextStageScene;
-        public int participatingPlayerCount => NetworkUser.readOnlyInstancesList.Count(u => u && u.isParticipating);
-        public int livingPlayerCount => PlayerCharacterMasterController.instances.Count(p => p && p.master && p.master.GetBody() && p.master.GetBody().healthComponent && p.master.GetBody().healthComponent.alive);
-        public bool isGameOverServer { get; private set; }
 
         /// <summary>Host part: starts a run with this seed (0 picks one).</summary>
         public static Run StandInBegin(ulong seed = 0)
@@ -91,7 +79,6 @@ namespace RoR2
             treasureRng = new Xoroshiro128Plus(stageRng.nextUlong); spawnRng = new Xoroshiro128Plus(stageRng.nextUlong); randomSurvivorOnRespawnRng = new Xoroshiro128Plus(stageRng.nextUlong);
         }
         public float GetRunStopwatch() => runStopwatch;
-        public void SetRunStopwatch(float t) => runStopwatch = t;
         public DateTime GetStartTimeUtc() => startTimeUtc;
         public int GetDifficultyScaledCost(int baseCost) => (int)(baseCost * Mathf.Pow(difficultyCoefficient, 1.25f));
         public int GetDifficultyScaledCost(int baseCost, float difficulty) => (int)(baseCost * Mathf.Pow(difficulty, 1.25f));
@@ -128,7 +115,6 @@ namespace RoR2
         }
         /// <summary>Counts the stage as cleared and begins the next one.</summary>
         public Stage AdvanceStage(SceneDef nextScene = null) { stageClearCount++; RecalculateDifficultyCoefficent(); return BeginStage(nextScene ?? nextStageScene); }
-        public void BeginGameOver() { isGameOverServer = true; isRunStopwatchPaused = true; }
 
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
@@ -161,10 +147,8 @@ namespace RoR2
         public static Stage instance { get; private set; }
         public static event Action<Stage> onStageStartGlobal;
         public static event Action<Stage> onServerStageBegin;
-        public static event Action<Stage> onServerStageComplete;
         public SceneDef sceneDef; public float entryTime; public bool completed;
         public float entryStopwatchValue;
-        public void CompleteServer() { if (completed) return; completed = true; onServerStageComplete?.Invoke(this); }
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
         void Start()
@@ -182,7 +166,6 @@ namespace RoR2
     {
         public SceneIndex sceneDefIndex = SceneIndex.Invalid; public string baseSceneNameOverride; public SceneType sceneType = SceneType.Stage; public int stageOrder = 1;
         public string nameToken, subtitleNameToken, loreToken; public bool isOfflineScene; public bool shouldIncludeInLogbook = true; public Texture previewTexture;
-        public SceneDef[] destinations = Array.Empty<SceneDef>();
         public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
         [SerializeField] string _cachedName;
         public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
@@ -192,12 +175,7 @@ namespace RoR2
     public static class SceneCatalog
     {
         static readonly List<SceneDef> s_Defs = new List<SceneDef>();
-        public static IEnumerable<SceneDef> allSceneDefs => s_Defs;
-        public static int sceneDefCount => s_Defs.Count;
-        public static SceneDef mostRecentSceneDef => GetSceneDefForCurrentScene();
-        public static SceneDef GetSceneDef(SceneIndex index) => index >= 0 && (int)index < s_Defs.Count ? s_Defs[(int)index] : null;
         public static SceneDef GetSceneDefFromSceneName(string name) => s_Defs.FirstOrDefault(d => d.cachedName == name || d.baseSceneName == name);
-        public static SceneIndex FindSceneIndex(string name) { var d = GetSceneDefFromSceneName(name); return d ? d.sceneDefIndex : SceneIndex.Invalid; }
         public static SceneDef GetSceneDefForCurrentScene() => GetSceneDefFromSceneName(SceneManager.GetActiveScene().name);
         public static SceneDef StandInRegister(string name, SceneType type, int stageOrder = 1)
         {

@@ -19,10 +19,8 @@ namespace RoR2
         public static TeamMask none => default;
         public static TeamMask all { get { var m = default(TeamMask); for (var t = TeamIndex.Neutral; t < TeamIndex.Count; t++) m.AddTeam(t); return m; } }
         public static TeamMask allButNeutral { get { var m = all; m.RemoveTeam(TeamIndex.Neutral); return m; } }
-        public static TeamMask AllExcept(TeamIndex team) { var m = all; m.RemoveTeam(team); return m; }
         /// <summary>Every team but the given one and Neutral.</summary>
         public static TeamMask GetEnemyTeams(TeamIndex team) { var m = allButNeutral; m.RemoveTeam(team); return m; }
-        public static TeamMask GetUnprotectedTeams(TeamIndex team) => GetEnemyTeams(team);
         public bool Equals(TeamMask o) => a == o.a;
         public override bool Equals(object o) => o is TeamMask m && Equals(m);
         public override int GetHashCode() => a;
@@ -33,7 +31,6 @@ namespace RoR2
     public static class TeamCatalog
     {
         static readonly TeamDef[] s_Defs = Enumerable.Range(0, (int)TeamIndex.Count).Select(i => new TeamDef { nameToken = "TEAM_" + ((TeamIndex)i).ToString().ToUpperInvariant() + "_NAME" }).ToArray();
-        public static TeamDef GetTeamDef(TeamIndex team) => team >= 0 && team < TeamIndex.Count ? s_Defs[(int)team] : null;
         public static int memberLimit => 40;
     }
 
@@ -45,7 +42,6 @@ namespace RoR2
         static readonly ReadOnlyCollection<TeamComponent> s_Empty = new ReadOnlyCollection<TeamComponent>(new List<TeamComponent>());
         public static event Action<TeamComponent, TeamIndex> onJoinTeamGlobal;
         public static event Action<TeamComponent, TeamIndex> onLeaveTeamGlobal;
-        public bool hideAllyCardDisplay;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         bool listed;
         public TeamIndex teamIndex
@@ -61,7 +57,6 @@ namespace RoR2
         }
         public CharacterBody body => GetComponent<CharacterBody>();
         public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex team) => team >= 0 && team < TeamIndex.Count ? s_ReadOnly[(int)team] : s_Empty;
-        public static TeamIndex GetObjectTeam(GameObject go) { var t = go ? go.GetComponent<TeamComponent>() : null; return t ? t.teamIndex : TeamIndex.None; }
         void Join() { if (listed || _teamIndex < 0 || _teamIndex >= TeamIndex.Count) return; s_Members[(int)_teamIndex].Add(this); listed = true; onJoinTeamGlobal?.Invoke(this, _teamIndex); }
         void Leave() { if (!listed) return; s_Members[(int)_teamIndex].Remove(this); listed = false; }
         void OnEnable() { listed = false; Join(); }
@@ -80,7 +75,6 @@ namespace RoR2
         readonly uint[] levels = Enumerable.Repeat(1u, (int)TeamIndex.Count).ToArray();
         readonly ulong[] experience = new ulong[(int)TeamIndex.Count];
         public uint GetTeamLevel(TeamIndex team) => team >= 0 && team < TeamIndex.Count ? levels[(int)team] : 1u;
-        public ulong GetTeamExperience(TeamIndex team) => team >= 0 && team < TeamIndex.Count ? experience[(int)team] : 0UL;
         public void SetTeamLevel(TeamIndex team, uint level)
         {
             if (team < 0 || team >= TeamIndex.Count || levels[(int)team] == level) return;
@@ -98,7 +92,6 @@ namespace RoR2
         }
         /// <summary>A new run starts every team at level 1 with no experience.</summary>
         internal void StandInClear() { for (int i = 0; i < levels.Length; i++) { levels[i] = 1u; experience[i] = 0UL; } }
-        public static bool IsTeamEnemy(TeamIndex a, TeamIndex b) => a != b || a == TeamIndex.None;
     }
 
     public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }

@@ -18,7 +18,6 @@ namespace RoR2
         static readonly List<CameraRigController> s_Instances = new List<CameraRigController>();
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = new ReadOnlyCollection<CameraRigController>(s_Instances);
         public Camera sceneCam; public Camera uiCam; public Rect viewport = new Rect(0f, 0f, 1f, 1f); public LocalUser localUserViewer; public GameObject target; public HUD hud;
-        public CharacterBody targetBody => target ? target.GetComponent<CharacterBody>() : null;
         void OnEnable() => s_Instances.Add(this);
         void OnDisable() => s_Instances.Remove(this);
     }
@@ -108,7 +107,6 @@ namespace RoR2.UI
         public CameraRigController cameraRigController; public MPEventSystemProvider eventSystemProvider; public LocalUser localUserViewer;
         CharacterMaster _targetMaster;
         public CharacterMaster targetMaster { get => _targetMaster; set { if (_targetMaster == value) return; _targetMaster = value; onHudTargetChangedGlobal?.Invoke(this); } }
-        public GameObject targetBodyObject => targetMaster ? targetMaster.GetBodyObject() : null;
 
         public static bool IsScoreboardActive(LocalUser localUser) => s_Instances.Any(h => h && h.localUserViewer == localUser && h.scoreboardPanel && h.scoreboardPanel.activeSelf);
 
@@ -204,7 +202,6 @@ namespace RoR2.UI
         private RectTransform rowContainer;
         private RowAllocator rowAllocator = new RowAllocator();
         private DisplayData currentDisplayData;
-        public void SetDisplayData(DisplayData data) { currentDisplayData = data; }
         public static LoadoutPanelController StandInCreate(Transform parent, UserProfile profile, BodyIndex body)
         {
             var go = new GameObject("LoadoutPanel", typeof(RectTransform));

@@ -80,7 +80,6 @@ namespace UnityEngine.AddressableAssets
         static bool s_Primed;
 
         public static void StandInRegister(string key, Object asset) { if (key != null) s_Assets[key] = asset; }
-        public static void StandInUnregister(string key) { if (key != null) s_Assets.Remove(key); }
 
         sealed class Location : IResourceLocation
         {
@@ -141,7 +140,6 @@ namespace UnityEngine.AddressableAssets
         [SerializeField] protected internal string m_AssetGUID = "";
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
-        public string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID;
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
         public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);

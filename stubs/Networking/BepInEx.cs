@@ -81,16 +81,8 @@ namespace BepInEx
     {
         static string s_Root;
         public static void StandInSetRoot(string folder) { s_Root = folder == null ? null : Path.GetFullPath(folder); }
-        public static string GameRootPath => AppContext.BaseDirectory;
-        public static string ExecutablePath => Path.Combine(AppContext.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
-        public static string ManagedPath => AppContext.BaseDirectory;
         public static string BepInExRootPath => s_Root ?? Path.Combine(AppContext.BaseDirectory, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
     }
 
     /// <summary>
@@ -103,7 +95,6 @@ namespace BepInEx
         internal static string s_NextLocation;
         static GameObject s_Manager;
         public static readonly Dictionary<string, PluginInfo> Plugins = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject => s_Manager;
         public static T Load<T>(string location = null) where T : BaseUnityPlugin
         {
             if (!s_Manager) { s_Manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(s_Manager); }
@@ -144,12 +135,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, args);
             Logger.Write(args);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() => Logger.Sources.Remove(this);
     }
 

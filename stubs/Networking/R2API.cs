@@ -101,7 +101,6 @@ namespace R2API
             id.m_AssetId = NetworkHash128.Of(prefab.name);
             if (!StandInNetworkPrefabs.Contains(prefab)) StandInNetworkPrefabs.Add(prefab);
         }
-        public static bool IsPrefabHashed(GameObject prefabToCheck) => StandInNetworkPrefabs.Contains(prefabToCheck);
     }
 
     /// <summary>

@@ -63,7 +63,6 @@ namespace UnityEngine.Networking
     }
 
     public static class Channels { public const int DefaultReliable = 0; public const int DefaultUnreliable = 1; }
-    public enum QosType { Unreliable, UnreliableFragmented, UnreliableSequenced, Reliable, ReliableFragmented, ReliableSequenced, StateUpdate, ReliableStateUpdate, AllCostDelivery }
 
     /// <summary>Writes little-endian bytes into a growing buffer (strings: ushort byte count + UTF-8; ids and objects: their netId).</summary>
     public class NetworkWriter
@@ -75,7 +74,6 @@ namespace UnityEngine.Networking
         public short Position => (short)m_Pos;
         public int Length => m_Len;
         public void SeekZero() { m_Pos = 0; m_Len = 0; }
-        public byte[] AsArray() => m_Buffer;
         public byte[] ToArray() { var a = new byte[m_Len]; Array.Copy(m_Buffer, a, m_Len); return a; }
 
         void Put(byte b)
@@ -108,12 +106,6 @@ namespace UnityEngine.Networking
         }
         public void Write(byte[] buffer, int count) { for (int i = 0; i < count; i++) Put(buffer[i]); }
         public void Write(byte[] buffer, int offset, int count) { for (int i = 0; i < count; i++) Put(buffer[offset + i]); }
-        public void WriteBytesAndSize(byte[] buffer, int count)
-        {
-            if (buffer == null || count == 0) { Write((ushort)0); return; }
-            Write((ushort)count); Write(buffer, count);
-        }
-        public void WriteBytesFull(byte[] buffer) { if (buffer == null) { Write((ushort)0); return; } WriteBytesAndSize(buffer, buffer.Length); }
         public void Write(Vector2 v) { Write(v.x); Write(v.y); }
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
         public void Write(Vector4 v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
@@ -136,22 +128,7 @@ namespace UnityEngine.Networking
             else if (value <= 16777215) { Put(250); Put(value, 3); }
             else { Put(251); Put(value, 4); }
         }
-        public void WritePackedUInt64(ulong value)
-        {
-            if (value <= uint.MaxValue) { WritePackedUInt32((uint)value); return; }
-            int bytes = 5; while (bytes < 8 && value >> (8 * bytes) != 0) bytes++;
-            Put((byte)(247 + bytes)); Put(value, bytes);
-        }
 
-        /// <summary>Starts a framed message: a ushort size (filled by FinishMessage) and the ushort type.</summary>
-        public void StartMessage(short msgType) { SeekZero(); m_MsgStart = 0; Write((ushort)0); Write(msgType); }
-        public void FinishMessage()
-        {
-            if (m_MsgStart < 0) return;
-            int end = m_Pos, size = end - m_MsgStart - 4;
-            m_Buffer[m_MsgStart] = (byte)size; m_Buffer[m_MsgStart + 1] = (byte)(size >> 8);
-            m_MsgStart = -1;
-        }
     }
 
     public class NetworkReader
@@ -174,17 +151,12 @@ namespace UnityEngine.Networking
         ulong Get(int bytes) { ulong v = 0; for (int i = 0; i < bytes; i++) v |= (ulong)Get() << (8 * i); return v; }
 
         public byte ReadByte() => Get();
-        public sbyte ReadSByte() => (sbyte)Get();
         public bool ReadBoolean() => Get() != 0;
-        public char ReadChar() => (char)Get(2);
-        public short ReadInt16() => (short)Get(2);
         public ushort ReadUInt16() => (ushort)Get(2);
         public int ReadInt32() => (int)Get(4);
         public uint ReadUInt32() => (uint)Get(4);
-        public long ReadInt64() => (long)Get(8);
         public ulong ReadUInt64() => Get(8);
         public float ReadSingle() => BitConverter.Int32BitsToSingle((int)Get(4));
-        public double ReadDouble() => BitConverter.Int64BitsToDouble((long)Get(8));
         public string ReadString()
         {
             int n = ReadUInt16();
@@ -196,18 +168,9 @@ namespace UnityEngine.Networking
             if (count < 0 || m_Pos + count > m_Len) throw new IndexOutOfRangeException("NetworkReader:ReadBytes out of range: (" + count + ") " + this);
             var a = new byte[count]; Array.Copy(m_Buffer, m_Pos, a, 0, count); m_Pos += count; return a;
         }
-        public byte[] ReadBytesAndSize() { int n = ReadUInt16(); return n == 0 ? new byte[0] : ReadBytes(n); }
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(Get(), Get(), Get(), Get());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public NetworkHash128 ReadNetworkHash128() => new NetworkHash128 { lo = ReadUInt64(), hi = ReadUInt64() };
         public GameObject ReadGameObject() { var id = ReadNetworkId(); return id.IsEmpty() ? null : ClientScene.FindLocalObject(id); }
-        public NetworkIdentity ReadNetworkIdentity() { var go = ReadGameObject(); return go ? go.GetComponent<NetworkIdentity>() : null; }
-        public Transform ReadTransform() { var go = ReadGameObject(); return go ? go.transform : null; }
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { var m = new TMsg(); m.Deserialize(this); return m; }
         public uint ReadPackedUInt32()
         {
@@ -223,22 +186,11 @@ namespace UnityEngine.Networking
             if (a0 == 251) return a1 | (uint)a2 << 8 | (uint)a3 << 16 | (uint)a4 << 24;
             throw new IndexOutOfRangeException("ReadPackedUInt32() failure: " + a0);
         }
-        public ulong ReadPackedUInt64()
-        {
-            byte a0 = m_Pos < m_Len ? m_Buffer[m_Pos] : (byte)0;
-            if (a0 < 252) return ReadPackedUInt32();
-            Get();
-            return Get(a0 - 247);
-        }
         public override string ToString() => "NetBuf sz:" + m_Len + " pos:" + m_Pos;
     }
 
     // The attributes that mark networked members; the stand-in reads none of them.
     [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVarAttribute : Attribute { public string hook; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientCallbackAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { public int channel; }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { public int channel; }
     [AttributeUsage(AttributeTargets.Method)] public sealed class TargetRpcAttribute : Attribute { public int channel; }

@@ -28,7 +28,6 @@ namespace UnityEngine.Networking
 
         public static bool active => s_Active && s_Context == null;
         public static bool localClientActive => active && s_LocalConnections.Count > 0;
-        public static bool dontListen { get; set; }
         public static ReadOnlyCollection<NetworkConnection> connections => s_Connections.AsReadOnly();
         public static ReadOnlyCollection<NetworkConnection> localConnections => s_LocalConnections.AsReadOnly();
         public static Dictionary<short, NetworkMessageDelegate> handlers => s_Handlers;
@@ -40,33 +39,7 @@ namespace UnityEngine.Networking
             s_Handlers[msgType] = handler;
         }
         public static void UnregisterHandler(short msgType) => s_Handlers.Remove(msgType);
-        public static void ClearHandlers() => s_Handlers.Clear();
 
-        public static bool SendToAll(short msgType, MessageBase msg) => SendByChannelToAll(msgType, msg, Channels.DefaultReliable);
-        public static bool SendByChannelToAll(short msgType, MessageBase msg, int channelId)
-        {
-            bool ok = true;
-            foreach (var c in s_Connections.ToArray()) ok &= c.SendByChannel(msgType, msg, channelId);
-            return ok;
-        }
-        public static bool SendUnreliableToAll(short msgType, MessageBase msg) => SendByChannelToAll(msgType, msg, Channels.DefaultUnreliable);
-        public static bool SendToReady(GameObject contextObj, short msgType, MessageBase msg)
-        {
-            bool ok = true;
-            foreach (var c in s_Connections.ToArray()) if (c.isReady) ok &= c.Send(msgType, msg);
-            return ok;
-        }
-        public static void SendToClient(int connectionId, short msgType, MessageBase msg)
-        {
-            var c = s_Connections.FirstOrDefault(x => x.connectionId == connectionId);
-            if (c != null) c.Send(msgType, msg); else Debug.LogError("Failed to send message to connection ID '" + connectionId + ", not found in connection list");
-        }
-        public static void SendToClientOfPlayer(GameObject player, short msgType, MessageBase msg)
-        {
-            var id = player ? player.GetComponent<NetworkIdentity>() : null;
-            if (id != null && id.connectionToClient != null) id.connectionToClient.Send(msgType, msg);
-            else Debug.LogError("Failed to send message to player object '" + (player ? player.name : "null") + ", not found in connection list");
-        }
 
         /// <summary>Gives the object (it needs a NetworkIdentity) a netId and lists it; its behaviours get OnStartServer (and OnStartClient on a host).</summary>
         public static void Spawn(GameObject obj) => SpawnObject(obj, null);
@@ -115,7 +88,6 @@ namespace UnityEngine.Networking
             Object.Destroy(obj);
             if (id != null) id.Unlist();
         }
-        public static void UnSpawn(GameObject obj) { var id = obj ? obj.GetComponent<NetworkIdentity>() : null; if (id != null) id.Unlist(); }
         public static GameObject FindLocalObject(NetworkInstanceId netId) =>
             s_Objects.TryGetValue(netId, out var id) && id ? id.gameObject : null;
 
@@ -178,7 +150,6 @@ namespace UnityEngine.Networking
             s_Active = false; s_Context = null;
             s_Connections.Clear(); s_LocalConnections.Clear(); s_HostClients.Clear(); s_Handlers.Clear(); s_Objects.Clear();
         }
-        public static void Shutdown() => StandInShutdown();
         public static void Reset() => StandInShutdown();
 
         internal static List<NetworkClient> ClientsInContext => s_Context != null ? s_Context.m_Self : s_Active ? s_HostClients : s_NoClients;
@@ -217,8 +188,6 @@ namespace UnityEngine.Networking
         public bool isConnected => connection != null && connection.isConnected;
         /// <summary>Stand-in: the server's end of this client's link (what the server sees as message.conn / connectionToClient).</summary>
         public NetworkConnection StandInServerConnection => connection?.m_Peer;
-        public string serverIp => m_Local ? "localhost" : "127.0.0.1";
-        public int serverPort => 7777;
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler)
         {
             if (handler == null) { Debug.LogError("RegisterHandler id:" + msgType + " handler is null"); return; }
@@ -270,7 +239,6 @@ namespace UnityEngine.Networking
     {
         public static NetworkConnection readyConnection => NetworkServer.ClientInContext?.connection;
         public static bool ready => readyConnection != null && readyConnection.isReady;
-        public static List<PlayerController> localPlayers => readyConnection?.playerControllers ?? new List<PlayerController>();
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
@@ -286,8 +254,6 @@ namespace UnityEngine.Networking
         [SerializeField] internal NetworkHash128 m_AssetId;
 
         public NetworkInstanceId netId => m_NetId;
-        public NetworkHash128 assetId => m_AssetId;
-        public bool serverOnly { get => m_ServerOnly; set => m_ServerOnly = value; }
         public bool localPlayerAuthority { get => m_LocalPlayerAuthority; set => m_LocalPlayerAuthority = value; }
         public short playerControllerId => m_PlayerControllerId;
         public NetworkConnection connectionToClient => m_ConnectionToClient;
@@ -307,18 +273,6 @@ namespace UnityEngine.Networking
                 if (m_LocalPlayerAuthority && m_ConnectionToClient != null) return m_ConnectionToClient == Viewer;
                 return isServer;
             }
-        }
-        public bool AssignClientAuthority(NetworkConnection conn)
-        {
-            if (!isServer || conn == null || m_Owner != null || m_LocalPlayerAuthority) return false;
-            m_Owner = conn; conn.clientOwnedObjects.Add(m_NetId);
-            return true;
-        }
-        public bool RemoveClientAuthority(NetworkConnection conn)
-        {
-            if (!isServer || conn == null || m_Owner != conn) return false;
-            conn.clientOwnedObjects.Remove(m_NetId); m_Owner = null;
-            return true;
         }
         internal void Unlist()
         {
@@ -351,7 +305,6 @@ namespace UnityEngine.Networking
         public short playerControllerId { get { var i = Identity; return i != null ? i.playerControllerId : (short)-1; } }
         public uint syncVarDirtyBits => m_SyncVarDirtyBits;
         public void SetDirtyBit(uint dirtyBit) => m_SyncVarDirtyBits |= dirtyBit;
-        public void ClearAllDirtyBits() => m_SyncVarDirtyBits = 0;
         protected void SetSyncVar<T>(T value, ref T fieldValue, uint dirtyBit)
         {
             if (!EqualityComparer<T>.Default.Equals(value, fieldValue)) { SetDirtyBit(dirtyBit); fieldValue = value; }
@@ -362,25 +315,7 @@ namespace UnityEngine.Networking
         public virtual void OnStartClient() { }
         public virtual void OnStartLocalPlayer() { }
         public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
         public virtual void OnNetworkDestroy() { }
-        public virtual int GetNetworkChannel() => Channels.DefaultReliable;
-        public virtual float GetNetworkSendInterval() => 0.1f;
 
-        /// <summary>
-        /// Stand-in for state replication (one world here, so there is no replica to update on its own): writes this behaviour's
-        /// state with OnSerialize and, if anything was written, reads it into <paramref name="target"/> with OnDeserialize;
-        /// clears the dirty bits. Returns the bytes written (empty when OnSerialize sent nothing).
-        /// </summary>
-        public byte[] StandInReplicateTo(NetworkBehaviour target, bool initialState)
-        {
-            var w = new NetworkWriter();
-            bool wrote = OnSerialize(w, initialState);
-            ClearAllDirtyBits();
-            if (!wrote) return new byte[0];
-            var bytes = w.ToArray();
-            if (target != null) target.OnDeserialize(new NetworkReader(bytes), initialState);
-            return bytes;
-        }
     }
 }

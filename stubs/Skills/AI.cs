@@ -14,18 +14,14 @@ namespace RoR2.CharacterAI
         public enum ButtonPressType { Hold, Abstain, TapContinuous }
         public string customName = "";
         public SkillSlot skillSlot = SkillSlot.None;
-        public Skills.SkillDef requiredSkill;
         public bool requireSkillReady, requireEquipmentReady, selectionRequiresTargetLoS, selectionRequiresOnGround, selectionRequiresAimTarget;
         public bool activationRequiresTargetLoS, activationRequiresAimTargetLoS, activationRequiresAimConfirmation, ignoreNodeGraph, shouldSprint, shouldFireEquipment, resetCurrentEnemyOnNextDriverSelection, noRepeat;
         public float minUserHealthFraction = float.NegativeInfinity, maxUserHealthFraction = float.PositiveInfinity, minTargetHealthFraction = float.NegativeInfinity, maxTargetHealthFraction = float.PositiveInfinity;
         public float minDistance, maxDistance = float.PositiveInfinity, moveInputScale = 1f, driverUpdateTimerOverride = -1f;
-        public int maxTimesSelected = -1;
         public TargetType moveTargetType;
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public AimType aimType = AimType.AtMoveTarget;
         public ButtonPressType buttonPressType;
-        public AISkillDriver nextHighPriorityOverride;
-        public int timesSelected { get; internal set; }
     }
 
     /// <summary>
@@ -45,7 +41,6 @@ namespace RoR2.CharacterAI
             public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
             public HurtBox bestHurtBox { get; set; }
             public bool unset { get; private set; } = true;
-            public bool hasLoS { get; set; }
             public Vector3? lastKnownBullseyePosition { get; set; }
             public void Reset() => gameObject = null;
             public bool GetBullseyePosition(out Vector3 position)
@@ -62,14 +57,10 @@ namespace RoR2.CharacterAI
         public float enemyAttention;
         public Target currentEnemy, leader, customTarget, buddy;
         public AISkillDriver[] skillDrivers = Array.Empty<AISkillDriver>();
-        public AISkillDriver skillDriverEvaluation { get; private set; }
         public Vector3? goalPosition { get; private set; }
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
-        public Transform bodyTransform => body ? body.transform : null;
-        public InputBankTest bodyInputBank => body ? body.inputBank : null;
-        public CharacterMotor bodyCharacterMotor => body ? body.characterMotor : null;
 
         // A copy made by Instantiate gets its own targets and its own drivers.
         void Awake()

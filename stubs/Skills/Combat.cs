@@ -35,8 +35,6 @@ namespace RoR2
         public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
         static readonly List<HurtBox> s_Enabled = new List<HurtBox>();
         static readonly List<HurtBox> s_Bullseyes = new List<HurtBox>();
-        public static readonly ReadOnlyCollection<HurtBox> readOnlyHurtBoxesList = new ReadOnlyCollection<HurtBox>(s_Enabled);
-        public static readonly ReadOnlyCollection<HurtBox> readOnlyBullseyesList = new ReadOnlyCollection<HurtBox>(s_Bullseyes);
 
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
@@ -83,7 +81,6 @@ namespace RoR2
             int i = hurtBoxIndexPlusOne - 1;
             return group && group.hurtBoxes != null && i < group.hurtBoxes.Length ? group.hurtBoxes[i] : null;
         }
-        public GameObject ResolveGameObject() { if (hurtBoxIndexPlusOne == 0) return rootObject; var h = ResolveHurtBox(); return h ? h.gameObject : null; }
         public void Write(NetworkWriter writer) { writer.Write(rootObject); writer.Write(hurtBoxIndexPlusOne); }
         public void Read(NetworkReader reader) { rootObject = reader.ReadGameObject(); hurtBoxIndexPlusOne = reader.ReadByte(); }
         public bool Equals(HurtBoxReference other) => rootObject == other.rootObject && hurtBoxIndexPlusOne == other.hurtBoxIndexPlusOne;
@@ -168,7 +165,6 @@ namespace RoR2
             }
             return hits.Count > 0;
         }
-        public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
     }
 
     /// <summary>A sphere of damage: every enemy body with a hurt box within the radius is hit once, scaled by the falloff.</summary>
@@ -258,7 +254,6 @@ namespace RoR2
             else if (sortMode == SortMode.DistanceAndAngle) candidates = candidates.OrderBy(c => c.distance * c.angle).ToList();
         }
         public void FilterOutGameObject(GameObject gameObject) => candidates.RemoveAll(c => c.hurt.healthComponent && c.hurt.healthComponent.gameObject == gameObject);
-        public void FilterCandidatesByHealthFraction(float min = 0f, float max = 1f) => candidates.RemoveAll(c => c.hurt.healthComponent.combinedHealthFraction < min || c.hurt.healthComponent.combinedHealthFraction > max);
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.hurt).ToArray();
         public void GetResults(List<HurtBox> dest) { dest.AddRange(candidates.Select(c => c.hurt)); }
     }
@@ -275,11 +270,8 @@ namespace RoR2
         public GameObject rootObject;
         public short modelChildIndex = -1;
         public HurtBoxReference hurtBoxReference;
-        public void SetNetworkedObjectReference(GameObject networkedObject) => rootObject = networkedObject;
-        public GameObject ResolveNetworkedObjectReference() => rootObject;
         public void SetHurtBoxReference(HurtBox hurtBox) => hurtBoxReference = HurtBoxReference.FromHurtBox(hurtBox);
         public void SetHurtBoxReference(GameObject gameObject) => hurtBoxReference = HurtBoxReference.FromRootObject(gameObject);
-        public GameObject ResolveHurtBoxReference() => hurtBoxReference.ResolveGameObject();
         public EffectData Clone() => (EffectData)MemberwiseClone();
         public void Reset() { origin = start = Vector3.zero; rotation = Quaternion.identity; scale = 1f; genericFloat = 0f; color = new Color32(255, 255, 255, 255); genericBool = false; genericUInt = 0; rootObject = null; modelChildIndex = -1; hurtBoxReference = default; }
     }
@@ -289,7 +281,6 @@ namespace RoR2
     {
         public EffectData effectData;
         public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale, disregardZScale;
-        public string soundName;
     }
 
     /// <summary>Spawns effects: a copy of the prefab at the data's origin, holding the data. Counts what it spawned.</summary>
@@ -309,17 +300,7 @@ namespace RoR2
                 if (component.applyScale) copy.transform.localScale = Vector3.one * effectData.scale;
             }
         }
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) =>
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit) =>
             SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal.sqrMagnitude > 0f ? Quaternion.LookRotation(normal) : Quaternion.identity }, transmit);
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var model = obj.GetComponent<ModelLocator>();
-            var child = model && model.modelTransform ? model.modelTransform.GetComponent<ChildLocator>() : null;
-            var at = child ? child.FindChild(muzzleName) : null;
-            SimpleEffect(effectPrefab, at ? at.position : obj.transform.position, at ? at.rotation : obj.transform.rotation, transmit);
-        }
     }
 }

@@ -54,7 +54,6 @@ namespace EntityStates
         protected RigidbodyMotor rigidbodyMotor => Get<RigidbodyMotor>();
         protected Rigidbody rigidbody => Get<Rigidbody>();
         protected ModelLocator modelLocator => Get<ModelLocator>();
-        protected NetworkIdentity networkIdentity => Get<NetworkIdentity>();
         T Get<T>() where T : Component { var go = gameObject; return go ? go.GetComponent<T>() : null; }
         protected T GetComponent<T>() where T : Component => Get<T>();
 
@@ -70,9 +69,7 @@ namespace EntityStates
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
 
         protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
-        protected Transform GetModelBaseTransform() => modelLocator ? modelLocator.modelBaseTransform : null;
         protected Animator GetModelAnimator() { var m = GetModelTransform(); return m ? m.GetComponent<Animator>() : null; }
-        protected ChildLocator GetModelChildLocator() { var m = GetModelTransform(); return m ? m.GetComponent<ChildLocator>() : null; }
         protected Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : transform ? new Ray(transform.position, transform.forward) : default;
         protected TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : TeamIndex.Neutral;
         protected void StartAimMode(float duration = 2f, bool snap = false) => StartAimMode(GetAimRay(), duration, snap);
@@ -111,7 +108,6 @@ namespace EntityStates
             if (b) { attackSpeedStat = b.attackSpeed; damageStat = b.damage; critStat = b.crit; moveSpeedStat = b.moveSpeed; }
         }
         protected bool RollCrit() => characterBody && Util.CheckRoll(critStat, characterBody.master);
-        protected void SmallHop(CharacterMotor motor, float smallHopVelocity) { if (motor) { motor.Motor.ForceUnground(); var v = motor.velocity; v.y = smallHopVelocity; motor.velocity = v; } }
     }
 
     public interface ISkillState { GenericSkill activatorSkillSlot { get; set; } }
@@ -120,18 +116,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        public bool IsKeyDownAuthority()
-        {
-            if (!isAuthority || !inputBank || !activatorSkillSlot || !skillLocator) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     /// <summary>Does nothing until replaced.</summary>
@@ -211,13 +195,6 @@ namespace EntityStates
         public class FireLaser : BaseState { public static GameObject tracerEffectPrefab; }
     }
 
-    /// <summary>The body's arrival by teleporter: it waits a moment, then hands over to the main state.</summary>
-    public class SpawnTeleporterState : BaseState
-    {
-        public static float duration = 4f;
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
-    }
 }
 
 namespace RoR2
@@ -267,7 +244,6 @@ namespace RoR2
             SetNextState(newNextState); return true;
         }
         public bool HasPendingState() => nextState != null;
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
             if (!gameObject) return null;
@@ -280,7 +256,6 @@ namespace RoR2
     public static class EntityStateCatalog
     {
         static readonly List<Type> s_Types = new List<Type>();
-        public static IReadOnlyList<Type> stateTypes => s_Types;
         /// <summary>Fills the catalog when the game loads: the stand-in's own states and the registered ones.</summary>
         internal static void Init(IEnumerable<Type> registered)
         {
@@ -289,7 +264,6 @@ namespace RoR2
             foreach (var t in own.Concat(registered ?? Enumerable.Empty<Type>()))
                 if (t != null && !t.IsAbstract && typeof(EntityState).IsAssignableFrom(t) && !s_Types.Contains(t)) s_Types.Add(t);
         }
-        public static int GetStateIndex(Type stateType) => s_Types.IndexOf(stateType);
         public static Type GetStateType(int index) => index >= 0 && index < s_Types.Count ? s_Types[index] : null;
         public static EntityState InstantiateState(int index) { var t = GetStateType(index); return t == null ? null : (EntityState)Activator.CreateInstance(t); }
         public static EntityState InstantiateState(ref SerializableEntityStateType type) => type.Instantiate();

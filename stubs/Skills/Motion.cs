@@ -18,14 +18,10 @@ namespace KinematicCharacterController
     /// <summary>The low-level mover under a character motor: placing the body and letting go of the ground.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        public ICharacterController CharacterController;
         public CapsuleCollider Capsule;
         /// <summary>Until this fixed time the motor does not snap to the ground.</summary>
         public float ungroundUntil { get; private set; }
-        public Vector3 TransientPosition => transform.position;
-        public Vector3 CharacterForward => transform.forward;
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true) { transform.position = position; transform.rotation = rotation; }
         public void ForceUnground(float time = 0.1f)
         {
@@ -64,13 +60,6 @@ namespace RoR2
 
         void Awake() { if (!GetComponent<KinematicCharacterMotor>()) gameObject.AddComponent<KinematicCharacterMotor>(); }
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            if (mass <= 0f) return;
-            velocity += force / mass;
-            if (force.y > 0f && Motor) Motor.ForceUnground();
-            this.disableAirControlUntilCollision |= disableAirControlUntilCollision;
-        }
 
         void FixedUpdate()
         {
@@ -126,7 +115,6 @@ namespace RoR2
     {
         public Vector3 moveVector;
         public Rigidbody rigid;
-        public bool canTakeImpactDamage;
         void FixedUpdate()
         {
             var r = rigid ? rigid : GetComponent<Rigidbody>();
@@ -147,13 +135,11 @@ namespace RoR2
         float m_Yaw;
         Vector3 m_TargetVector = Vector3.forward;
         public float yaw { get => m_Yaw; set { m_Yaw = value; Apply(); } }
-        public Vector3 targetVector => m_TargetVector;
         public Vector3 forward
         {
             get => Quaternion.Euler(0f, m_Yaw, 0f) * Vector3.forward;
             set { value.y = 0f; if (value.sqrMagnitude < 1e-6f) return; m_TargetVector = value.normalized; yaw = Mathf.Atan2(value.x, value.z) * Mathf.Rad2Deg; }
         }
-        public Vector3 animatorForward => overrideAnimatorForwardTransform ? overrideAnimatorForwardTransform.forward : forward;
         void Start() { if (targetTransform) { var f = targetTransform.forward; f.y = 0f; if (f.sqrMagnitude > 1e-6f) { m_Yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg; m_TargetVector = f.normalized; } } }
         void Update()
         {
@@ -168,8 +154,6 @@ namespace RoR2
     /// <summary>Turns the model's root motion into body movement; here it only holds what it was given.</summary>
     public class RootMotionAccumulator : MonoBehaviour
     {
-        public Vector3 accumulatedRootMotion;
-        public Vector3 ExtractRootMotion() { var v = accumulatedRootMotion; accumulatedRootMotion = Vector3.zero; return v; }
     }
 
     /// <summary>
@@ -183,7 +167,6 @@ namespace RoR2
             public bool down, wasDown, hasPressBeenClaimed;
             internal int pushedFrame;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; pushedFrame = Time.frameCount; }
             internal void Age() { if (pushedFrame < Time.frameCount && wasDown != down) { wasDown = down; } }
         }
@@ -193,9 +176,7 @@ namespace RoR2
         public Vector3 aimOrigin { get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; } }
         public Vector3 moveVector, rawMoveUp, rawMoveRight;
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
-        public int emoteRequest = -1;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || jump.down || sprint.down || interact.down || activateEquipment.down || ping.down;
         void LateUpdate()
         {
             skill1.Age(); skill2.Age(); skill3.Age(); skill4.Age(); jump.Age(); sprint.Age(); interact.Age(); activateEquipment.Age(); ping.Age();
@@ -207,7 +188,6 @@ namespace RoR2
     {
         public Transform modelTransform, modelBaseTransform;
         public bool autoUpdateModelTransform = true, dontDetatchFromParent, noCorpse, dontReleaseModelOnDeath, preserveModel, normalizeToFloor;
-        public string modelChildName;
     }
 
     /// <summary>Named children of a model.</summary>
@@ -220,9 +200,6 @@ namespace RoR2
         public int FindChildIndex(Transform childTransform) => Array.FindIndex(transformPairs, p => p.transform == childTransform);
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t ? t.gameObject : null; }
-        public T FindChildComponent<T>(string childName) where T : Component { var t = FindChild(childName); return t ? t.GetComponent<T>() : null; }
-        public string FindChildName(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
         /// <summary>Adds or replaces a named child (how a model's author fills the list).</summary>
         public void StandInAdd(string childName, Transform child)
         {

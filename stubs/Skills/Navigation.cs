@@ -16,8 +16,6 @@ namespace RoR2.Navigation
     public class MapNodeGroup : MonoBehaviour
     {
         public enum GraphType { Ground, Air, Rail }
-        public GraphType graphType;
-        public NodeGraph nodeGraph;
     }
 
     /// <summary>
@@ -69,8 +67,6 @@ namespace RoR2.Navigation
             return first;
         }
         public void Clear() { nodes.Clear(); links.Clear(); }
-        public int GetNodeCount() => nodes.Count;
-        public void SetNodeEnabled(NodeIndex node, bool enabled) { if (Has(node)) { var n = nodes[node.nodeIndex]; n.enabled = enabled; nodes[node.nodeIndex] = n; } }
 
         bool Has(NodeIndex i) => i.nodeIndex >= 0 && i.nodeIndex < nodes.Count;
         bool Has(LinkIndex i) => i.linkIndex >= 0 && i.linkIndex < links.Count;
@@ -93,17 +89,6 @@ namespace RoR2.Navigation
             }
             return new NodeIndex(best);
         }
-        public List<NodeIndex> FindNodesInRange(Vector3 position, float minRange, float maxRange, HullMask hullMask)
-        {
-            var result = new List<NodeIndex>();
-            for (int i = 0; i < nodes.Count; i++)
-            {
-                float d = Vector3.Distance(nodes[i].position, position);
-                if (d >= minRange && d <= maxRange && Usable(i, hullMask)) result.Add(new NodeIndex(i));
-            }
-            return result;
-        }
-        public List<NodeIndex> GetActiveNodesForHullMask(HullMask hullMask) => Enumerable.Range(0, nodes.Count).Where(i => Usable(i, hullMask)).Select(i => new NodeIndex(i)).ToList();
         /// <summary>The enabled links leaving a node.</summary>
         public List<LinkIndex> GetActiveNodeLinks(NodeIndex nodeIndex)
         {

@@ -11,8 +11,6 @@ namespace RoR2.Orbs
         public HurtBox target;
         public float duration;
         internal float arrivalTime;
-        public float timeUntilArrival => arrivalTime - Time.fixedTime;
-        public float distanceToTarget => target ? Vector3.Distance(target.transform.position, origin) : 0f;
         public virtual void Begin() { }
         public virtual void OnArrival() { }
     }
@@ -26,14 +24,6 @@ namespace RoR2.Orbs
         {
             get { if (!s_Instance) { var go = new GameObject("OrbManager"); DontDestroyOnLoad(go); s_Instance = go.AddComponent<OrbManager>(); } return s_Instance; }
         }
-        public int travellingCount => travelling.Count;
-        public void AddOrb(Orb orb)
-        {
-            if (orb == null) return;
-            orb.Begin();
-            orb.arrivalTime = Time.fixedTime + orb.duration;
-            travelling.Add(orb);
-        }
         void FixedUpdate()
         {
             foreach (var orb in travelling.ToArray())
@@ -44,23 +34,7 @@ namespace RoR2.Orbs
 
 namespace RoR2.Projectile
 {
-    /// <summary>On a projectile prefab: who fired it.</summary>
-    public class ProjectileController : MonoBehaviour
-    {
-        public GameObject owner, ghostPrefab;
-        public ProcChainMask procChainMask;
-        public float procCoefficient = 1f;
-        public TeamIndex teamIndex = TeamIndex.None;
-    }
 
-    /// <summary>On a projectile prefab: the damage it carries.</summary>
-    public class ProjectileDamage : MonoBehaviour
-    {
-        public float damage, force;
-        public bool crit;
-        public DamageColorIndex damageColorIndex;
-        public DamageTypeCombo damageType;
-    }
 
     public struct FireProjectileInfo
     {
@@ -80,21 +54,6 @@ namespace RoR2.Projectile
         public static ProjectileManager instance
         {
             get { if (!s_Instance) { var go = new GameObject("ProjectileManager"); DontDestroyOnLoad(go); s_Instance = go.AddComponent<ProjectileManager>(); } return s_Instance; }
-        }
-        public GameObject FireProjectile(FireProjectileInfo info)
-        {
-            if (!info.projectilePrefab) return null;
-            var copy = Instantiate(info.projectilePrefab, info.position, info.rotation);
-            var controller = copy.GetComponent<ProjectileController>();
-            if (controller)
-            {
-                controller.owner = info.owner; controller.procChainMask = info.procChainMask;
-                var team = info.owner ? info.owner.GetComponent<TeamComponent>() : null;
-                if (team) controller.teamIndex = team.teamIndex;
-            }
-            var damage = copy.GetComponent<ProjectileDamage>();
-            if (damage) { damage.damage = info.damage; damage.force = info.force; damage.crit = info.crit; damage.damageColorIndex = info.damageColorIndex; }
-            return copy;
         }
     }
 }

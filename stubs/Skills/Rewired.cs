@@ -43,8 +43,6 @@ namespace Rewired
             public Controller lastActive;
             public readonly MapHelper maps = new MapHelper();
             public bool hasKeyboard => all.Any(c => c.type == ControllerType.Keyboard);
-            public bool hasMouse => all.Any(c => c.type == ControllerType.Mouse);
-            public int joystickCount => all.Count(c => c.type == ControllerType.Joystick);
             public Controller GetLastActiveController() => lastActive ?? all.FirstOrDefault();
             /// <summary>Adds a controller; it becomes the last active one.</summary>
             public Controller StandInAdd(ControllerType type) { var c = new Controller(type); all.Add(c); lastActive = c; return c; }
@@ -54,12 +52,6 @@ namespace Rewired
                 public readonly List<ActionElementMap> buttonMaps = new List<ActionElementMap>();
                 public ActionElementMap GetFirstButtonMapWithAction(ControllerType controllerType, int actionId, bool skipDisabledMaps) =>
                     buttonMaps.FirstOrDefault(m => m.controllerType == controllerType && m.actionId == actionId && (!skipDisabledMaps || m.enabled));
-                /// <summary>Binds an action to a named element of a controller type.</summary>
-                public ActionElementMap StandInBind(ControllerType controllerType, int actionId, string elementName)
-                {
-                    var m = new ActionElementMap { controllerType = controllerType, actionId = actionId, elementIdentifierName = elementName };
-                    buttonMaps.Add(m); return m;
-                }
             }
         }
     }

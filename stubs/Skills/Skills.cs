@@ -15,7 +15,6 @@ namespace RoR2.Skills
         public class BaseSkillInstanceData { }
 
         public string skillName = "", skillNameToken = "", skillDescriptionToken = "";
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
         public string activationStateMachineName = "Weapon";
         public SerializableEntityStateType activationState;
@@ -72,7 +71,6 @@ namespace RoR2.Skills
         public uint defaultVariantIndex;
         public int catalogIndex { get; internal set; } = -1;
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-        public int GetVariantIndex(SkillDef skillDef) => variants == null ? -1 : Array.FindIndex(variants, v => v.skillDef == skillDef);
     }
 
     /// <summary>The skill definitions and families the content system registered, by index.</summary>
@@ -80,13 +78,6 @@ namespace RoR2.Skills
     {
         static readonly List<SkillDef> s_Defs = new List<SkillDef>();
         static readonly List<SkillFamily> s_Families = new List<SkillFamily>();
-        public static IEnumerable<SkillDef> allSkillDefs => s_Defs;
-        public static IEnumerable<SkillFamily> allSkillFamilies => s_Families;
-        public static int skillCount => s_Defs.Count;
-        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < s_Defs.Count ? s_Defs[skillDefIndex] : null;
-        public static SkillFamily GetSkillFamily(int index) => index >= 0 && index < s_Families.Count ? s_Families[index] : null;
-        public static int FindSkillIndexByName(string skillName) => s_Defs.FindIndex(d => d && d.skillName == skillName);
-        public static string GetSkillName(int skillDefIndex) => GetSkillDef(skillDefIndex)?.skillName;
         /// <summary>Fills the catalog when the game loads: these definitions, these families, and every variant's definition.</summary>
         internal static void Init(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> families)
         {
@@ -113,7 +104,6 @@ namespace RoR2
 
         [SerializeField] SkillFamily _skillFamily;
         public string skillName = "";
-        public bool hideInCharacterSelect;
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef baseSkill { get; private set; }
         public SkillDef skillDef { get; private set; }
@@ -146,17 +136,6 @@ namespace RoR2
         void FixedUpdate() { if (skillDef) skillDef.OnFixedUpdate(this, Time.fixedDeltaTime); }
 
         public void SetBaseSkill(SkillDef newSkillDef) { baseSkill = newSkillDef; Refresh(); }
-        public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
-        {
-            if (skillOverrides.Any(o => o.source == source && o.skillDef == skillDef && o.priority == priority)) return;
-            skillOverrides.Add(new SkillOverride { source = source, skillDef = skillDef, priority = priority }); Refresh();
-        }
-        public void UnsetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
-        {
-            int i = skillOverrides.FindIndex(o => o.source == source && o.skillDef == skillDef && o.priority == priority);
-            if (i >= 0) { skillOverrides.RemoveAt(i); Refresh(); }
-        }
-        public bool HasSkillOverrideOfPriority(SkillOverridePriority priority) => skillOverrides.Any(o => o.priority == priority);
         void Refresh()
         {
             var chosen = skillOverrides.Count > 0 ? skillOverrides.OrderByDescending(o => o.priority).First().skillDef : baseSkill;
@@ -170,7 +149,6 @@ namespace RoR2
             else if (skillDef.dontAllowPastMaxStocks) stock = Mathf.Min(stock, maxStock);
         }
 
-        public void RecalculateValues() { RecalculateMaxStock(); if (skillDef && skillDef.dontAllowPastMaxStocks) stock = Mathf.Min(stock, maxStock); }
         public void RecalculateMaxStock() => maxStock = skillDef ? skillDef.GetMaxStock(this) + bonusStockFromBody : 0;
         public void RunRecharge(float dt)
         {
@@ -181,8 +159,6 @@ namespace RoR2
         }
         void RestockSteplike() => stock = Mathf.Min(maxStock, stock + rechargeStock);
         public void AddOneStock() { stock++; }
-        public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
         public void Reset() { rechargeStopwatch = 0f; stock = Mathf.Max(stock, maxStock); }
 
         public bool IsReady() => skillDef && skillDef.IsReady(this);
@@ -205,25 +181,9 @@ namespace RoR2
         public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
         public GenericSkill GetSkill(SkillSlot skillSlot) => skillSlot switch
         {
             SkillSlot.Primary => primary, SkillSlot.Secondary => secondary, SkillSlot.Utility => utility, SkillSlot.Special => special, _ => null,
         };
-        public SkillSlot FindSkillSlot(GenericSkill skillComponent)
-        {
-            if (!skillComponent) return SkillSlot.None;
-            if (skillComponent == primary) return SkillSlot.Primary;
-            if (skillComponent == secondary) return SkillSlot.Secondary;
-            if (skillComponent == utility) return SkillSlot.Utility;
-            if (skillComponent == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
-        public GenericSkill FindSkillByDef(SkillDef skillDef) => allSkills.FirstOrDefault(s => s.skillDef == skillDef);
-        public GenericSkill GetSkillAtIndex(int index) { var all = allSkills; return index >= 0 && index < all.Length ? all[index] : null; }
-        public int GetSkillSlotIndex(GenericSkill skillSlot) => Array.IndexOf(allSkills, skillSlot);
-        public void ResetSkills() { foreach (var s in allSkills) s.Reset(); }
     }
 }

@@ -33,17 +33,8 @@ namespace UnityEngine
         public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
         public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
         static bool TryKey(string name, out KeyCode k) => Enum.TryParse(name?.Replace(" ", ""), true, out k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;
-        public static bool mousePresent => true;
-        public static string inputString => "";
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
 
         internal static void Press(KeyCode k) { if (s_Held.Add(k)) s_Down.Add(k); }
@@ -70,8 +61,6 @@ namespace UnityEngine
                 return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
             }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(value); return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a)); } }
         public static Quaternion rotation => rotationUniform;
         public static Quaternion rotationUniform => Quaternion.AngleAxis(Range(0f, 360f), onUnitSphere);
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
@@ -90,32 +79,19 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static void SetFloat(string key, float value) => s_Values[key] = value;
         public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static void SetString(string key, string value) => s_Values[key] = value;
         public static string GetString(string key, string defaultValue = "") => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void DeleteKey(string key) => s_Values.Remove(key);
-        public static void DeleteAll() => s_Values.Clear();
         public static void Save() { }
     }
 
     public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
     public static class Screen
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
     }
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static class Resources
@@ -129,6 +105,5 @@ namespace UnityEngine
             s_Assets.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && kv.Value is T && Object.Alive(kv.Value)).Select(kv => (T)kv.Value).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_Live.OfType<T>().Where(Object.Alive).ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_Live.Where(o => type.IsInstanceOfType(o) && Object.Alive(o)).ToArray();
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

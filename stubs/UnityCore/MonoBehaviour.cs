@@ -13,7 +13,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
         internal readonly List<(string method, float at, float repeat)> m_Invokes = new List<(string, float, float)>();
 
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -31,7 +30,6 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); m_Coroutines.Clear(); }
 
         public void Invoke(string methodName, float time) => m_Invokes.Add((methodName, Time.time + Math.Max(0f, time), -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_Invokes.Add((methodName, Time.time + Math.Max(0f, time), repeatRate));
         public void CancelInvoke() => m_Invokes.Clear();
         public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(i => i.method == methodName);
         public bool IsInvoking() => m_Invokes.Count > 0;

@@ -7,9 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct LayerMask
     {
@@ -26,14 +23,7 @@ namespace UnityEngine
             s_Names[13] = "Pickups"; s_Names[14] = "Entity"; s_Names[15] = "Interactable"; s_Names[16] = "FakeActor"; s_Names[17] = "EntityPrecise";
             s_Names[18] = "NoCollision"; s_Names[19] = "PlayerOnly"; s_Names[20] = "TriggerZone";
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { var l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
         public override string ToString() => m_Mask.ToString();
     }
 
@@ -43,20 +33,13 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider ? m_Collider.GetInstanceID() : 0;
         public Transform transform => m_Collider ? m_Collider.transform : null;
         public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
     }
@@ -67,7 +50,6 @@ namespace UnityEngine
         public Collider() { s_All.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
@@ -89,7 +71,6 @@ namespace UnityEngine
             if (WorldSphere(out var c, out var r)) { var d = position - c; return d.magnitude <= r ? position : c + d.normalized * r; }
             return WorldBounds().ClosestPoint(position);
         }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => WorldBounds().ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.CastOne(this, ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
     }
     public class BoxCollider : Collider
@@ -128,23 +109,12 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool m_Sleeping;
-        public void MovePosition(Vector3 position) { transform.position = position; }
-        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -159,22 +129,6 @@ namespace UnityEngine
                 _ => force,
             };
         }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - explosionPosition;
-            if (d.magnitude > explosionRadius) return;
-            var dir = (d + Vector3.up * upwardsModifier).normalized;
-            AddForce(dir * explosionForce * (1f - d.magnitude / Math.Max(explosionRadius, 1e-6f)), mode);
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? torque : torque * Time.fixedDeltaTime; }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(angularVelocity * Mathf.Deg2Rad, worldPoint - worldCenterOfMass);
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => m_Sleeping = false;
-        public bool IsSleeping() => m_Sleeping;
-        public void SetDensity(float density) { }
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() { }
 
         // Integrates one fixed step: gravity, drag and movement; the ground stops the fall.
         internal void Step(float dt)
@@ -192,22 +146,15 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
         public static bool autoSimulation { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
         static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
         static GameObject s_Ground;
 
         public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) s_Ignored.Add((a, b)); else { s_Ignored.Remove((a, b)); s_Ignored.Remove((b, a)); } }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => s_Ignored.Contains((a, b)) || s_Ignored.Contains((b, a));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
         public static void Simulate(float step) => Step(step);
         internal static void Step(float dt)
         {
@@ -302,8 +249,6 @@ namespace UnityEngine
             => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction), results);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -318,14 +263,10 @@ namespace UnityEngine
             => Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
 
         // Overlaps: spheres exactly, other colliders by their world bounds.
@@ -359,29 +300,16 @@ namespace UnityEngine
             => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => Touches(c, point0, point1, radius)).ToArray();
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var q = BoxQuery(center, halfExtents, orientation.w == 0f && orientation.x == 0f && orientation.y == 0f && orientation.z == 0f ? Quaternion.identity : orientation);
             return Candidates(layerMask, queryTriggerInteraction).Where(c => BoxTouches(c, q)).ToArray();
         }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
-        public static bool ComputePenetration(Collider a, Vector3 positionA, Quaternion rotationA, Collider b, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            var ba = a.WorldBounds(); var bb = b.WorldBounds();
-            direction = Vector3.zero; distance = 0f;
-            if (!ba.Intersects(bb)) return false;
-            var d = ba.center - bb.center; direction = d.sqrMagnitude > 0f ? d.normalized : Vector3.up;
-            distance = Math.Max(0f, (ba.extents + bb.extents).magnitude - d.magnitude);
-            return true;
-        }
     }
 }

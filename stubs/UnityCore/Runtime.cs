@@ -16,17 +16,11 @@ namespace UnityEngine
         public static float unscaledTime { get => (float)s_UnscaledTime; internal set => s_UnscaledTime = value; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime { get => (float)s_FixedTime; internal set => s_FixedTime = value; }
         public static float fixedUnscaledTime { get => (float)s_FixedUnscaledTime; internal set => s_FixedUnscaledTime = value; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time - s_LevelLoadTime;
         internal static float s_LevelLoadTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep { get; internal set; }
         internal static void Reset()
@@ -40,8 +34,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
@@ -57,13 +49,8 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
@@ -73,25 +60,16 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
-        public static event Action onBeforeRender;
         internal static void RaiseLog(string text, string stack, LogType type)
         {
             logMessageReceived?.Invoke(text, stack, type);
             logMessageReceivedThreaded?.Invoke(text, stack, type);
         }
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isBatchMode => StandInHost.BatchMode;
         public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0";
-        public static string unityVersion => "2021.3";
-        public static string productName => "StandInHost";
-        public static string companyName => "StandIn";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         static string s_DataRoot;
         static string DataRoot
         {
@@ -101,15 +79,8 @@ namespace UnityEngine
                 return s_DataRoot;
             }
         }
-        public static string persistentDataPath { get { var p = Path.Combine(DataRoot, "persistent"); Directory.CreateDirectory(p); return p; } }
-        public static string temporaryCachePath { get { var p = Path.Combine(DataRoot, "cache"); Directory.CreateDirectory(p); return p; } }
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static void Quit() { quitting?.Invoke(); }
-        public static void OpenURL(string url) { }
     }
 
-    public enum SystemLanguage { English = 10, Unknown = 43 }
 
     // The frame loop of the stand-in: tests and the example drive the engine through it.
     public static class StandInHost
@@ -128,8 +99,6 @@ namespace UnityEngine
         public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
         public static void Scroll(Vector2 delta) => Input.s_Scroll += delta;
         public static void SetAxis(string axisName, float value) => Input.SetAxis(axisName, value);
-        // Resources.Load answers what the host part registered under a path.
-        public static void RegisterResource(string path, Object asset) => Resources.s_Assets[path] = asset;
         static float s_FixedAccumulator;
 
         public static void RunFrames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) RunFrame(dt); }

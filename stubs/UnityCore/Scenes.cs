@@ -14,10 +14,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name { get => m_Name; set => m_Name = value; }
         public string path => m_Name == null ? "" : "Assets/Scenes/" + m_Name + ".unity";
-        public int buildIndex => -1;
-        public bool isLoaded => m_Handle != 0;
         public bool IsValid() => m_Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { var self = this; return Object.s_Live.OfType<GameObject>().Where(g => Object.Alive(g) && g.transform.parent == null && g.scene == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -34,11 +31,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, Scene> activeSceneChanged;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => s_Active;
-        public static bool SetActiveScene(Scene scene) { if (scene == s_Active || !scene.IsValid()) return false; var old = s_Active; s_Active = scene; activeSceneChanged?.Invoke(old, scene); return true; }
-        public static Scene GetSceneByName(string name) => s_Active.name == name ? s_Active : default;
-        public static Scene GetSceneAt(int index) => s_Active;
 
         // Replaces the active scene at once: the old scene's objects (all but those kept by DontDestroyOnLoad) are destroyed.
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -68,7 +61,6 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        public void RemoveAllListeners() => Clear();
         protected abstract void Clear();
     }
     [Serializable]
@@ -78,7 +70,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => m_Calls.Add(call);
         public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
-        public int GetPersistentEventCount() => 0;
         protected override void Clear() => m_Calls.Clear();
     }
     [Serializable]

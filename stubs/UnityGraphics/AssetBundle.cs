@@ -92,7 +92,6 @@ namespace UnityEngine
         static string AssetPath(Node n) => n.text.Substring(n.text.IndexOf(':') + 1).Trim();
         InvalidDataException Bad(Node n, string what) => new InvalidDataException($"Asset bundle listing {Path.GetFileName(m_File)}, line {n.line}: {what}");
 
-        public string[] GetAllAssetNames() => m_Assets.Select(a => AssetPath(a).ToLowerInvariant()).ToArray();
         public bool Contains(string name) => Find(name) != null;
         Node Find(string name)
         {
@@ -112,16 +111,6 @@ namespace UnityEngine
         }
         public T[] LoadAllAssets<T>() where T : Object => m_Assets.Where(a => typeof(T).IsAssignableFrom(AssetKind(a))).Select(a => (T)Build(a)).ToArray();
         public Object[] LoadAllAssets() => m_Assets.Select(Build).ToArray();
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (var o in m_Built.Values.Concat(m_Avatars.Values)) if (o) Destroy(o);
-                if (m_Holder) Destroy(m_Holder);
-            }
-            s_Loaded.Remove(this);
-            Destroy(this);
-        }
 
         Object Build(Node asset)
         {

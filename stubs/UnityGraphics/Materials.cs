@@ -48,7 +48,6 @@ namespace UnityEngine
             if (name == null) return 0;
             lock (s_Ids) { if (!s_Ids.TryGetValue(name, out var id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
         }
-        internal static string NameOf(int id) { lock (s_Ids) return s_Ids.FirstOrDefault(p => p.Value == id).Key; }
         public int renderQueue { get; private set; }
         public int passCount => 1;
         internal bool Declares(int id) => m_Defaults.ContainsKey(id);
@@ -132,8 +131,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
         public void SetTextureScale(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
         Vector4 GetST(string name) { var id = Shader.PropertyToID(name + "_ST"); return HasProperty(id) ? Value(id, new Vector4(1, 1, 0, 0)) : new Vector4(1, 1, 0, 0); }
-        public string[] GetTexturePropertyNames() => (m_Shader ? m_Shader.m_PropertyNames.Where(p => m_Shader.m_Defaults[Shader.PropertyToID(p)] == null || p.EndsWith("Tex") || p.EndsWith("Map")) : Enumerable.Empty<string>())
-            .Concat(m_Sheet.m_Values.Where(p => p.Value is TextureSlot).Select(p => Shader.NameOf(p.Key))).Distinct().ToArray();
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
@@ -224,7 +221,7 @@ namespace UnityEngine
         public override int mipmapCount => m_Mips.Length;
         public override bool isReadable => m_Readable;
 
-        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
+        static Texture2D s_White, s_Black;
         static Texture2D Solid(ref Texture2D cache, string n, Color c)
         {
             if (cache) return cache;
@@ -289,12 +286,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel) => SetPixels(colors?.Select(c => (Color)c).ToArray(), miplevel);
-        public void LoadRawTextureData(byte[] data)
-        {
-            Readable(); var px = new Color[m_Width * m_Height];
-            for (int i = 0; i < px.Length && i * 4 + 3 < data.Length; i++) px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-            m_Mips[0] = px;
-        }
         // Apply uploads nothing; it rebuilds the mip levels from level 0 (2x2 box filter) when asked, and can drop the CPU copy.
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);

@@ -202,7 +202,6 @@ namespace UnityEngine
             m_SubMeshes = new List<SubMesh> { new SubMesh() }; m_BlendShapes.Clear(); m_Bounds = default; m_Layout = null;
         }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         static Bounds BoundsOf(IEnumerable<Vector3> points)
         {
@@ -212,19 +211,6 @@ namespace UnityEngine
         }
         public void RecalculateBounds() => m_Bounds = BoundsOf(m_Vertices);
         public void RecalculateBounds(MeshUpdateFlags flags) => RecalculateBounds();
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (var s in m_SubMeshes.Where(s => s.topology == MeshTopology.Triangles))
-                for (int t = 0; t + 2 < s.indices.Length; t += 3)
-                {
-                    int a = s.indices[t] + s.baseVertex, b = s.indices[t + 1] + s.baseVertex, c = s.indices[t + 2] + s.baseVertex;
-                    var face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    n[a] += face; n[b] += face; n[c] += face;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n; m_Layout = null;
-        }
         // Tangents from the first UV channel and the normals, per triangle, orthogonalised per vertex.
         public void RecalculateTangents()
         {
@@ -263,13 +249,6 @@ namespace UnityEngine
             else if (shape.weights.Count > 0 && frameWeight <= shape.weights[shape.weights.Count - 1]) throw new ArgumentException("Mesh.AddBlendShapeFrame: frame weights must increase.");
             shape.weights.Add(frameWeight); shape.vertices.Add((Vector3[])deltaVertices.Clone());
             shape.normals.Add((Vector3[])deltaNormals?.Clone()); shape.tangents.Add((Vector3[])deltaTangents?.Clone());
-        }
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            var s = m_BlendShapes[shapeIndex];
-            s.vertices[frameIndex].CopyTo(deltaVertices, 0);
-            if (deltaNormals != null) (s.normals[frameIndex] ?? new Vector3[vertexCount]).CopyTo(deltaNormals, 0);
-            if (deltaTangents != null) (s.tangents[frameIndex] ?? new Vector3[vertexCount]).CopyTo(deltaTangents, 0);
         }
         // The summed delta of one shape at a weight (0..100 style, as the renderer passes it), interpolated between frames.
         internal Vector3 BlendDelta(int shape, int vertex, float weight)

@@ -174,10 +174,6 @@ namespace UnityEngine
         // playOnAwake: the system starts playing when its object wakes (AddComponent on an active object, activation).
         void Awake() { if (m_Main.playOnAwake) Play(false); }
         public bool isPlaying => m_Playing && !m_Paused && (m_Main.loop || m_Particles.Count > 0 || Time.time - m_StartTime < m_Main.duration);
-        public bool isEmitting => m_Emitting && isPlaying;
-        public bool isStopped => !m_Playing && m_Particles.Count == 0;
-        public bool isPaused => m_Paused;
-        public int particleCount => m_Particles.Count;
         public float time { get => m_Playing ? Time.time - m_StartTime : 0f; set => m_StartTime = Time.time - value; }
         public uint randomSeed { get; set; }
 

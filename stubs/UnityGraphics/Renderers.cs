@@ -15,7 +15,6 @@ namespace UnityEngine
 {
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
 
     // The graphics device: the stand-in is a windowed player that draws nothing, so it reports a device; only in batch mode
     // (Application.isBatchMode) does it report the null device, as a headless player does.
@@ -189,7 +188,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public bool generateLightingData { get; set; }
         internal override Bounds LocalBoundsForWorld { get { if (m_Positions.Length == 0) return default; var b = new Bounds(m_Positions[0], Vector3.zero); foreach (var p in m_Positions) b.Encapsulate(p); return b; } }
         internal override Matrix4x4 BoundsSpace => useWorldSpace ? Matrix4x4.identity : transform.localToWorldMatrix;

@@ -225,7 +225,6 @@ namespace UnityEngine
         public bool logWarnings { get; set; } = true;
         public bool isInitialized => m_Controller && gameObject && gameObject.activeInHierarchy;
         public bool isHuman => avatar && avatar.isHuman;
-        public int layerCount => m_Layers.Count;
         public AnimatorControllerParameter[] parameters => m_Controller ? m_Controller.m_Parameters.ToArray() : Array.Empty<AnimatorControllerParameter>();
 
         public void Rebind()
@@ -278,9 +277,6 @@ namespace UnityEngine
 
         // Layers and states.
         public int GetLayerIndex(string layerName) => m_Layers.FindIndex(l => l.name == layerName);
-        public string GetLayerName(int layerIndex) => m_Layers[layerIndex].name;
-        public float GetLayerWeight(int layerIndex) => m_Layers[layerIndex].weight;
-        public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex >= 0 && layerIndex < m_Layers.Count) m_Layers[layerIndex].weight = weight; }
         static int Full(Layer l, string state) => StringToHash(l.name + "." + state);
         string Resolve(Layer l, int hash) => l.states.FirstOrDefault(s => StringToHash(s) == hash || Full(l, s) == hash);
         public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && layerIndex < m_Layers.Count && Resolve(m_Layers[layerIndex], stateID) != null;
@@ -371,7 +367,6 @@ namespace UnityEngine
         public float time { get => m_Playing ? (Time.time - m_Start) * Math.Abs(pitch) % (clip ? clip.length : 1f) : 0f; set => m_Start = Time.time - value / Math.Max(1e-6f, Math.Abs(pitch)); }
         bool Running(AudioClip c, float start) => c && (Time.time - start) * Math.Abs(pitch) < c.length;
         public bool isPlaying => !m_Paused && ((m_Playing && clip && (loop || Running(clip, m_Start))) || m_OneShots.Any(s => Running(s.clip, s.start)));
-        public AudioClip StandInLastOneShot => m_OneShots.Count > 0 ? m_OneShots[m_OneShots.Count - 1].clip : null;
         void OnEnable() { if (playOnAwake && clip && !m_Playing) Play(); }
         void OnDisable() => Stop();
         public void Play() { m_Playing = true; m_Paused = false; m_Start = Time.time; }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
         // The anchor reference point used when localPosition was last written: anchoredPosition is localPosition minus it.
@@ -58,17 +57,6 @@ namespace UnityEngine
                 var size = Vector2.Scale(ParentRectValue.size, m_AnchorMax - m_AnchorMin) + m_SizeDelta;
                 return new Rect(-Vector2.Scale(m_Pivot, size), size);
             }
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis; var sd = m_SizeDelta; sd[i] = size - ParentRectValue.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]); sizeDelta = sd;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0; bool end = edge == Edge.Top || edge == Edge.Right;
-            var min = m_AnchorMin; var max = m_AnchorMax; min[axis] = max[axis] = end ? 1f : 0f; anchorMin = min; anchorMax = max;
-            var sd = m_SizeDelta; sd[axis] = size; sizeDelta = sd;
-            var a = anchoredPosition; a[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis]; anchoredPosition = a;
         }
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -140,12 +128,9 @@ namespace UnityEngine
     {
         Mesh m_Mesh; Color m_Color = Color.white; readonly List<Material> m_Materials = new List<Material>(); Texture m_Texture;
         public void SetMesh(Mesh mesh) => m_Mesh = mesh;
-        public Mesh GetMesh() => m_Mesh;
         public void Clear() { m_Mesh = null; m_Materials.Clear(); m_Texture = null; }
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Color.a = alpha;
-        public float GetAlpha() => m_Color.a;
         public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); if (m_Materials.Count > value) m_Materials.RemoveRange(value, m_Materials.Count - value); } }
         public void SetMaterial(Material material, int index) { if (m_Materials.Count <= index) materialCount = index + 1; m_Materials[index] = material; }
         public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
@@ -285,33 +270,14 @@ namespace UnityEngine.EventSystems
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
-        public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException($"Invalid type: {data?.GetType()} passed to event expecting {typeof(T)}");
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
         static IEnumerable<T> Handlers<T>(GameObject go) => go ? go.GetComponents<Component>().Where(c => !(c is Behaviour b) || b.isActiveAndEnabled).OfType<T>() : Enumerable.Empty<T>();
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Any();
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
             var handlers = Handlers<T>(target).ToList();
             foreach (var h in handlers) { try { functor(h, eventData); } catch (Exception e) { Debug.LogException(e); } }
             return handlers.Count > 0;
-        }
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t; t = t.parent) if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            return null;
-        }
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            var target = GetEventHandler<T>(root);
-            if (target) Execute(target, eventData, callbackFunction);
-            return target;
         }
     }
 }
