@@ -96,14 +96,6 @@ namespace UnityEngine
 
     public static class Resources
     {
-        internal static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
-        public static Object Load(string path, Type systemTypeInstance) =>
-            s_Assets.TryGetValue(path, out var o) && Object.Alive(o) && systemTypeInstance.IsInstanceOfType(o) ? o : null;
-        public static T[] LoadAll<T>(string path) where T : Object =>
-            s_Assets.Where(kv => kv.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && kv.Value is T && Object.Alive(kv.Value)).Select(kv => (T)kv.Value).ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_Live.OfType<T>().Where(Object.Alive).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_Live.Where(o => type.IsInstanceOfType(o) && Object.Alive(o)).ToArray();
     }
 }
