@@ -25,7 +25,6 @@ namespace RoR2
         /// <summary>Stand-in: raised by StandInLoad after R's catalogs are filled and before onLoad.</summary>
         public static event Action onStandInCatalogsInit;
         public static bool loadFinished { get; private set; }
-        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus((ulong)DateTime.UtcNow.Ticks);
         public static bool isInSinglePlayer => NetworkServer.active && LocalUserManager.readOnlyLocalUsersList.Count == 1 && NetworkUser.readOnlyInstancesList.All(u => !u || u.localUser != null);
 
         public static void StandInLoad()
@@ -60,16 +59,14 @@ namespace RoR2
         public int intVal;
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
         public LayerIndex(string name) { intVal = LayerMask.NameToLayer(name); }
-        public static readonly LayerIndex defaultLayer = new LayerIndex("Default"), transparentFX = new LayerIndex("TransparentFX"), ignoreRaycast = new LayerIndex("Ignore Raycast"),
-            water = new LayerIndex("Water"), ui = new LayerIndex("UI"), ragdoll = new LayerIndex("Ragdoll"), projectile = new LayerIndex("Projectile"), debris = new LayerIndex("Debris"),
-            world = new LayerIndex("World"), collideWithCharacterHullOnly = new LayerIndex("CollideWithCharacterHullOnly"), pickups = new LayerIndex("Pickups"), entity = new LayerIndex("Entity"),
-            interactable = new LayerIndex("Interactable"), fakeActor = new LayerIndex("FakeActor"), entityPrecise = new LayerIndex("EntityPrecise"), noCollision = new LayerIndex("NoCollision"),
-            playerOnly = new LayerIndex("PlayerOnly"), triggerZone = new LayerIndex("TriggerZone");
+        public static readonly LayerIndex defaultLayer = new LayerIndex("Default"),
+            projectile = new LayerIndex("Projectile"),
+            world = new LayerIndex("World"), pickups = new LayerIndex("Pickups"),
+            interactable = new LayerIndex("Interactable"), entityPrecise = new LayerIndex("EntityPrecise");
         public static class CommonMasks
         {
             public static readonly LayerMask interactable = world.mask | defaultLayer.mask | pickups.mask | LayerIndex.interactable.mask;
             public static readonly LayerMask interactableNoWorld = pickups.mask | LayerIndex.interactable.mask;
-            public static readonly LayerMask laser = world.mask | entityPrecise.mask;
         }
     }
 
@@ -89,15 +86,10 @@ namespace RoR2
     public static class LegacyResourcesAPI
     {
         public static T Load<T>(string path) where T : UnityEngine.Object => StandInGameAssets.Load<T>(path);
-        public static UnityEngine.Object Load(string path) => StandInGameAssets.Load<UnityEngine.Object>(path);
-        public static T[] LoadAll<T>(string path) where T : UnityEngine.Object => StandInGameAssets.LoadAll<T>(path);
     }
 
     public static class Util
     {
-        public static uint PlaySound(string soundString, GameObject gameObject) => string.IsNullOrEmpty(soundString) || !gameObject ? 0u : ++s_SoundId;
-        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue) => PlaySound(soundString, gameObject);
-        static uint s_SoundId;
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
         {
             if (percentChance <= 0f) return false;
@@ -117,7 +109,5 @@ namespace RoR2
         /// <summary>This peer controls the object: it holds client authority over it, or it is the server and no client does.</summary>
         public static bool HasEffectiveAuthority(GameObject gameObject) => gameObject && HasEffectiveAuthority(gameObject.GetComponent<NetworkIdentity>());
         public static bool HasEffectiveAuthority(NetworkIdentity identity) => identity && (identity.hasAuthority || identity.isServer && identity.clientAuthorityOwner == null);
-        public static Vector3 GetCorePosition(GameObject target) { var b = target ? target.GetComponent<CharacterBody>() : null; return b ? b.corePosition : target ? target.transform.position : Vector3.zero; }
-        public static Vector3 GetCorePosition(CharacterBody body) => body ? body.corePosition : Vector3.zero;
     }
 }

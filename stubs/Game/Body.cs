@@ -33,14 +33,14 @@ namespace RoR2
         public event Action<CharacterBody> onRecalculateStats;
 
         // What the prefab declares.
-        public string baseNameToken = ""; public string subtitleNameToken = ""; public string customKillTotalStatName;
-        public BodyFlags bodyFlags; public bool isChampion; public bool rootMotionInMainState; public bool hideCrosshair; public bool autoCalculateLevelStats;
+        public string baseNameToken = ""; public string subtitleNameToken = "";
+        public BodyFlags bodyFlags; public bool isChampion; public bool rootMotionInMainState;
         public Color bodyColor = Color.clear; public Texture portraitIcon; public GameObject preferredPodPrefab; public SerializableEntityStateType preferredInitialStateType;
-        public GameObject defaultCrosshairPrefab; public Transform coreTransform; public Transform aimOriginTransform; public HullClassification hullClassification;
+        public Transform coreTransform; public Transform aimOriginTransform; public HullClassification hullClassification;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = .2f, baseMaxShield, levelMaxShield;
         public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
         public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor;
-        public int baseJumpCount = 1; public float sprintingSpeedMultiplier = 1.45f; public float radius = 1f; public float spreadBloomDecayTime = .45f;
+        public int baseJumpCount = 1; public float sprintingSpeedMultiplier = 1.45f; public float radius = 1f;
         public GameObject masterObject; public BodyIndex bodyIndex = BodyIndex.None;
 
         // What RecalculateStats computes.
@@ -51,15 +51,13 @@ namespace RoR2
         public float cursePenalty { get; set; } = 1f; public bool statsDirty { get; private set; } = true;
 
         // State.
-        public bool isSprinting; public bool outOfCombat => outOfCombatStopwatch >= 5f; public bool outOfDanger => outOfDangerStopwatch >= 7f;
+        public bool isSprinting; public bool outOfDanger => outOfDangerStopwatch >= 7f;
         public float outOfCombatStopwatch = 100f, outOfDangerStopwatch = 100f;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
         public bool isElite => activeBuffsList.Any(b => BuffCatalog.GetBuffDef(b)?.isElite == true);
-        public bool isFlying => characterMotor == null;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
-        public int multiKillCount; public float lastHitTime;
 
         // Components (same object, or found through the master and model).
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
@@ -72,11 +70,8 @@ namespace RoR2
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
-        public RigidbodyMotor rigidbodyMotor => GetComponent<RigidbodyMotor>();
-        public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public HurtBoxGroup hurtBoxGroup => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
         public HurtBox mainHurtBox => hurtBoxGroup ? hurtBoxGroup.mainHurtBox : null;
-        public CharacterModel characterModel => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
 
         // Positions: the body's transform is its centre; the feet are one radius below.
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
@@ -97,10 +92,6 @@ namespace RoR2
         public void AddBuff(BuffDef def) { if (def) AddBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index) { if (index != BuffIndex.None && HasBuff(index)) SetBuffCount(index, GetBuffCount(index) - 1); }
         public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
-        public void RemoveOldestTimedBuff(BuffIndex index) { var t = timedBuffs.Where(x => x.buffIndex == index).OrderBy(x => x.timer).FirstOrDefault(); if (t != null) { timedBuffs.Remove(t); RemoveBuff(index); } }
-        public void RemoveOldestTimedBuff(BuffDef def) { if (def) RemoveOldestTimedBuff(def.buffIndex); }
-        public void ClearTimedBuffs(BuffIndex index) { foreach (var t in timedBuffs.Where(x => x.buffIndex == index).ToArray()) { timedBuffs.Remove(t); RemoveBuff(index); } }
-        public void ClearTimedBuffs(BuffDef def) { if (def) ClearTimedBuffs(def.buffIndex); }
 
         /// <summary>Every buff change goes through here.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -118,17 +109,6 @@ namespace RoR2
         }
 
         public void AddTimedBuff(BuffDef def, float duration) { if (def) AddTimedBuff(def.buffIndex, duration); }
-        public void AddTimedBuff(BuffDef def, float duration, int maxStacks)
-        {
-            if (!def) return;
-            if (def.canStack && GetBuffCount(def) >= maxStacks && maxStacks > 0)
-            {
-                var oldest = timedBuffs.Where(x => x.buffIndex == def.buffIndex).OrderBy(x => x.timer).FirstOrDefault();
-                if (oldest != null) { oldest.timer = duration; oldest.totalDuration = duration; }
-                return;
-            }
-            AddTimedBuff(def.buffIndex, duration);
-        }
         public void AddTimedBuff(BuffIndex index, float duration)
         {
             var def = BuffCatalog.GetBuffDef(index); if (!def) return;

@@ -11,7 +11,7 @@ namespace RoR2
 
     public class BuffDef : ScriptableObject
     {
-        public Color buffColor = Color.white; public bool canStack; public bool isDebuff; public bool isCooldown; public bool isHidden; public bool ignoreGrowthNectar;
+        public Color buffColor = Color.white; public bool canStack; public bool isDebuff; public bool isHidden;
         public Sprite iconSprite; public EliteDef eliteDef; public BuffIndex buffIndex = BuffIndex.None;
         public bool isElite => eliteDef != null;
     }

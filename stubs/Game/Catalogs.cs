@@ -12,7 +12,7 @@ namespace RoR2
     public class SurvivorDef : ScriptableObject
     {
         public string cachedName; public GameObject bodyPrefab; public GameObject displayPrefab; public UnlockableDef unlockableDef;
-        public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken; public Color primaryColor; public float desiredSortPosition; public bool hidden;
+        public string displayNameToken, descriptionToken, outroFlavorToken; public Color primaryColor; public float desiredSortPosition;
         public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
@@ -42,9 +42,7 @@ namespace RoR2
             var cb = body.GetComponent<CharacterBody>();
             return cb ? cb.bodyIndex : BodyIndex.None;
         }
-        public static BodyIndex FindBodyIndex(Component component) => component ? FindBodyIndex(component.gameObject) : BodyIndex.None;
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
-        public static GameObject FindBodyPrefab(CharacterBody body) => body ? GetBodyPrefab(body.bodyIndex) : null;
         internal static void Init(IEnumerable<GameObject> prefabs)
         {
             s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterBody>()).Distinct().ToArray();
@@ -86,15 +84,13 @@ namespace RoR2
     {
         public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
         [SerializeField] string _cachedName;
-        public string nameToken; public bool hidden; public Sprite achievementIcon; public int sortScore; public UnlockableIndex index = UnlockableIndex.None;
-        public Func<string> getHowToUnlockString = () => ""; public Func<string> getUnlockedString = () => "";
+        public string nameToken; public bool hidden; public UnlockableIndex index = UnlockableIndex.None;
     }
 
     public static class UnlockableCatalog
     {
         static UnlockableDef[] s_Defs = Array.Empty<UnlockableDef>();
         static readonly Dictionary<string, UnlockableDef> s_ByName = new Dictionary<string, UnlockableDef>();
-        public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => index >= 0 && (int)index < s_Defs.Length ? s_Defs[(int)index] : null;
         public static UnlockableDef GetUnlockableDef(string name) => name != null && s_ByName.TryGetValue(name, out var d) ? d : null;
         internal static void Init(IEnumerable<UnlockableDef> defs)
         {
@@ -110,7 +106,6 @@ namespace RoR2
         {
             public readonly string name; public readonly bool isFolder; public Node parent; public readonly List<Node> children = new List<Node>();
             public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; parent?.children.Add(this); }
-            public string fullName => parent == null ? "/" + name : parent.fullName + (parent.isFolder ? "/" : "") + name;
         }
     }
 }

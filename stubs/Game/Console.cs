@@ -50,7 +50,6 @@ namespace RoR2
     {
         public List<string> userArgs; public NetworkUser sender; public string commandName;
         public int Count => userArgs?.Count ?? 0;
-        public string this[int i] => userArgs[i];
         public void CheckArgumentCount(int count) { if (Count < count) throw new ArgumentException($"Command requires {count} argument(s); {Count} given."); }
         public string GetArgString(int index) { CheckArgumentCount(index + 1); return userArgs[index]; }
     }

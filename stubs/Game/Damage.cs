@@ -24,7 +24,6 @@ namespace RoR2
     {
         public DamageType damageType; public DamageTypeExtended damageTypeExtended; public DamageSource damageSource;
         public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source) { damageType = type; damageTypeExtended = extended; damageSource = source; }
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) => new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
@@ -62,7 +61,7 @@ namespace RoR2
         public float damage; public bool crit; public GameObject inflictor; public GameObject attacker; public Vector3 position; public Vector3 force;
         public bool rejected; public float procCoefficient = 1f; public DamageTypeCombo damageType; public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None; public ProcChainMask procChainMask; public bool canRejectForce = true;
-        public bool delayedDamageSecondHalf; public bool firstHitOfDelayedDamageSecondHalf; public HurtBox inflictedHurtbox;
+        public HurtBox inflictedHurtbox;
         public void ModifyDamageInfo(HurtBox.DamageModifier modifier) { if (modifier == HurtBox.DamageModifier.Weak) damageType |= DamageType.WeakPointHit; }
     }
 
@@ -74,7 +73,6 @@ namespace RoR2
         public readonly TeamIndex attackerTeamIndex = TeamIndex.None; public readonly TeamIndex victimTeamIndex = TeamIndex.None;
         public readonly BodyIndex attackerBodyIndex = BodyIndex.None; public readonly BodyIndex victimBodyIndex = BodyIndex.None;
         public readonly float damageDealt; public readonly float combinedHealthBeforeDamage; public readonly bool isFallDamage; public readonly DotController.DotIndex dotType;
-        public bool victimIsElite => victimBody && victimBody.isElite; public bool victimIsBoss => victimMaster && victimMaster.isBoss; public bool victimIsChampion => victimBody && victimBody.isChampion;
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
             this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt; this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;

@@ -12,8 +12,7 @@ namespace RoR2
     {
         public struct SpawnResult { public GameObject spawnedInstance; public SpawnCard spawnCard; public DirectorSpawnRequest spawnRequest; public Vector3 position; public Quaternion rotation; public bool success; }
         public GameObject prefab; public bool sendOverNetwork = true; public HullClassification hullSize = HullClassification.Human; public MapNodeGroup.GraphType nodeGraphType = MapNodeGroup.GraphType.Ground;
-        public int directorCreditCost = 10; public bool occupyPosition; public EliteRules eliteRules;
-        public enum EliteRules { Default, ArtifactOnly, Lunar }
+        public int directorCreditCost = 10;
         /// <summary>Instantiates the prefab at the position (a character card makes a master with its body).</summary>
         public virtual SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest request)
         {
@@ -45,20 +44,19 @@ namespace RoR2
         }
     }
 
-    public class InteractableSpawnCard : SpawnCard { public bool orientToFloor = true; public bool slightlyRandomizeOrientation; public bool skipSpawnWhenSacrificeArtifactEnabled; }
 
     public class DirectorPlacementRule
     {
         public enum PlacementMode { Direct, Approximate, ApproximateSimple, NearestNode, Random, RandomNormalized }
         public PlacementMode placementMode = PlacementMode.Direct; public Transform spawnOnTarget; public Vector3? position; public float minDistance; public float maxDistance;
-        public bool preventOverhead; public bool IgnoreSwarmsArtifact;
+        public bool IgnoreSwarmsArtifact;
         public Vector3 targetPosition => spawnOnTarget ? spawnOnTarget.position : position ?? Vector3.zero;
     }
 
     public class DirectorSpawnRequest
     {
         public SpawnCard spawnCard; public DirectorPlacementRule placementRule; public Xoroshiro128Plus rng; public GameObject summonerBodyObject;
-        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public bool forbiddenAsBoss; public Action<SpawnCard.SpawnResult> onSpawnedServer;
+        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public Action<SpawnCard.SpawnResult> onSpawnedServer;
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng) { this.spawnCard = spawnCard; this.placementRule = placementRule; this.rng = rng; }
     }
 
@@ -112,7 +110,7 @@ namespace RoR2
 
     public class DirectorCard
     {
-        public SpawnCard spawnCard; public int selectionWeight = 1; public int minimumStageCompletions; public bool preventOverhead; public UnlockableDef requiredUnlockableDef; public UnlockableDef forbiddenUnlockableDef;
+        public SpawnCard spawnCard; public int minimumStageCompletions;
         public SpawnCard GetSpawnCard() => spawnCard;
         public bool IsAvailable() => spawnCard && (!Run.instance || Run.instance.stageClearCount >= minimumStageCompletions);
         public int cost => spawnCard ? spawnCard.directorCreditCost : 0;
@@ -130,8 +128,8 @@ namespace RoR2
     public class DccsPool : ScriptableObject
     {
         [Serializable] public class PoolEntry { public DirectorCardCategorySelection dccs; public float weight = 1f; }
-        [Serializable] public class ConditionalPoolEntry : PoolEntry { public ScriptableObject[] requiredExpansions = Array.Empty<ScriptableObject>(); }
-        [Serializable] public class Category { public string name; public float categoryWeight = 1f; public PoolEntry[] alwaysIncluded = Array.Empty<PoolEntry>(); public ConditionalPoolEntry[] includedIfConditionsMet = Array.Empty<ConditionalPoolEntry>(); public PoolEntry[] includedIfNoConditionsMet = Array.Empty<PoolEntry>(); }
+        [Serializable] public class ConditionalPoolEntry : PoolEntry { }
+        [Serializable] public class Category { public string name; public PoolEntry[] alwaysIncluded = Array.Empty<PoolEntry>(); public ConditionalPoolEntry[] includedIfConditionsMet = Array.Empty<ConditionalPoolEntry>(); public PoolEntry[] includedIfNoConditionsMet = Array.Empty<PoolEntry>(); }
         public Category[] poolCategories = Array.Empty<Category>();
     }
 
@@ -140,19 +138,9 @@ namespace RoR2
     {
         public static ClassicStageInfo instance { get; private set; }
         public DirectorCardCategorySelection monsterCategories; public DirectorCardCategorySelection modifiableMonsterCategories; public DccsPool monsterDccsPool;
-        public DirectorCardCategorySelection interactableCategories; public DccsPool interactableDccsPool; public int sceneDirectorInteractibleCredits = 200; public int sceneDirectorMonsterCredits = 20;
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
     }
 
-    /// <summary>The combat director: it keeps its credit and decides nothing here.</summary>
-    public class CombatDirector : MonoBehaviour
-    {
-        public static readonly List<CombatDirector> instancesList = new List<CombatDirector>();
-        public float monsterCredit; public DirectorCardCategorySelection monsterCards; public TeamIndex teamIndex = TeamIndex.Monster; public bool isHalcyonShrineSpawn;
-        void OnEnable() => instancesList.Add(this);
-        void OnDisable() => instancesList.Remove(this);
-    }
 
-    public class SceneDirector : MonoBehaviour { public int interactableCredit; public int monsterCredit; }
 }

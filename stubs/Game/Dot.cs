@@ -9,9 +9,9 @@ namespace RoR2
 {
     public struct InflictDotInfo
     {
-        public GameObject victimObject; public GameObject attackerObject; public NetworkInstanceId? hitHurtBoxId; public HurtBox hitHurtBox;
+        public GameObject victimObject; public GameObject attackerObject; public HurtBox hitHurtBox;
         public DotController.DotIndex dotIndex; public float duration; public float damageMultiplier; public float? totalDamage;
-        public DotController.DotIndex? preUpgradeDotIndex; public uint? maxStacksFromAttacker; public ProcChainMask procChainMask;
+        public uint? maxStacksFromAttacker; public ProcChainMask procChainMask;
     }
 
     /// <summary>The damage-over-time stacks on one victim; it sits on the victim's object and ticks in FixedUpdate (server).</summary>
@@ -22,7 +22,6 @@ namespace RoR2
         public class DotDef
         {
             public float interval; public float damageCoefficient; public DamageColorIndex damageColorIndex; public BuffDef associatedBuff;
-            public BuffDef terminalTimedBuff; public float terminalTimedBuffDuration; public bool resetTimerOnAdd;
         }
 
         public class DotStack

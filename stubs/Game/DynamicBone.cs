@@ -5,19 +5,16 @@ using UnityEngine;
 public class DynamicBoneColliderBase : MonoBehaviour
 {
     public enum Direction { X, Y, Z }
-    public enum Bound { Outside, Inside }
-    public Direction m_Direction = Direction.Y; public Vector3 m_Center = Vector3.zero; public Bound m_Bound = Bound.Outside;
+    public Direction m_Direction = Direction.Y; public Vector3 m_Center = Vector3.zero;
 }
 
 public class DynamicBoneCollider : DynamicBoneColliderBase { public float m_Radius = .5f; public float m_Height; }
 
 public class DynamicBone : MonoBehaviour
 {
-    public enum UpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum FreezeAxis { None, X, Y, Z }
-    public Transform m_Root; public float m_UpdateRate = 60f; public UpdateMode m_UpdateMode = UpdateMode.Normal;
+    public Transform m_Root; public float m_UpdateRate = 60f;
     public float m_Damping = .1f, m_Elasticity = .1f, m_Stiffness = .1f, m_Inert, m_Radius, m_EndLength;
-    public Vector3 m_EndOffset = Vector3.zero, m_Gravity = Vector3.zero, m_Force = Vector3.zero;
+    public Vector3 m_Gravity = Vector3.zero;
     public List<DynamicBoneCollider> m_Colliders = new List<DynamicBoneCollider>();
-    public FreezeAxis m_FreezeAxis = FreezeAxis.None; public bool m_DistantDisable; public Transform m_ReferenceObject; public float m_DistanceToObject = 20f;
 }

@@ -6,7 +6,7 @@ namespace RoR2
     /// <summary>A tracer effect: on start it runs from the effect data's start to its origin, placing its line there. Nothing is drawn.</summary>
     public class Tracer : MonoBehaviour
     {
-        public Transform startTransform; public GameObject beamObject; public Transform headTransform, tailTransform; public float length = 20f, speed = 1000f; public float beamDensity = 10f;
+        public float length = 20f, speed = 1000f;
         public Vector3 startPos { get; private set; } public Vector3 endPos { get; private set; }
         void Start()
         {
@@ -20,8 +20,6 @@ namespace RoR2
     /// <summary>How important an effect is when the game thins effects out; kept as set.</summary>
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
         public enum VFXIntensity { Low, Medium, High }
-        public VFXPriority vfxPriority = VFXPriority.Medium; public VFXIntensity vfxIntensity = VFXIntensity.Low; public Light[] optionalLights = new Light[0]; public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
     }
 }

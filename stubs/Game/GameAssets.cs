@@ -44,8 +44,6 @@ namespace RoR2
             int dot = name.LastIndexOf('.'); if (dot > 0) name = name.Substring(0, dot);
             return s_Assets.TryGetValue(name, out var asset) ? asset as T : null;
         }
-        public static T[] LoadAll<T>(string folder) where T : UnityEngine.Object { Ensure(); return s_Assets.Values.OfType<T>().Distinct().ToArray(); }
-        public static bool Has(string key) => Load<UnityEngine.Object>(key);
 
         static void Ensure()
         {

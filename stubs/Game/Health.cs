@@ -13,8 +13,8 @@ namespace RoR2
     /// </summary>
     public class HealthComponent : NetworkBehaviour
     {
-        public float health; public float shield; public float barrier; public float magnetiCharge;
-        public bool godMode; public bool dontShowHealthbar; public bool isInFrozenState; public float globalDeathEventChanceCoefficient = 1f;
+        public float health; public float shield; public float barrier;
+        public bool godMode;
         public GameObject lastHitAttacker { get; private set; }
         public float lastHitTime { get; private set; } = -1f;
         public DamageTypeCombo killingDamageType { get; private set; }

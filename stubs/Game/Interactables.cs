@@ -93,8 +93,7 @@ namespace RoR2
         {
             public List<ItemIndex> itemsTaken = new List<ItemIndex>(); public List<TakenItemStack> itemStacksTaken = new List<TakenItemStack>(); public List<EquipmentIndex> equipmentTaken = new List<EquipmentIndex>();
         }
-        public CostTypeIndex index; public ItemTier itemTier = ItemTier.NoTier; public string costStringFormatToken = ""; public Color32 colorIndex;
-        public bool saturateWorldStyledCostString = true; public bool darkenWorldStyledCostString = true;
+        public CostTypeIndex index; public ItemTier itemTier = ItemTier.NoTier; public string costStringFormatToken = "";
 
         public bool IsAffordable(int cost, Interactor activator)
         {
@@ -165,7 +164,7 @@ namespace RoR2
 
         public string displayNameToken = ""; public string contextToken = ""; public CostTypeIndex costType; public int cost; public bool available = true;
         public bool automaticallyScaleCostWithDifficulty; public bool requireUnlockable; public UnlockableDef requiredUnlockable; public bool ignoreSpherecastForInteractability;
-        public bool isShrine; public bool isGoldShrine; public bool setUnavailableOnTeleporterActivated; public GameObject lockGameObject;
+        public bool isShrine; public bool setUnavailableOnTeleporterActivated; public GameObject lockGameObject;
         public PurchaseEvent onPurchase = new PurchaseEvent();
         public int purchaseCount { get; private set; }
 
@@ -177,7 +176,6 @@ namespace RoR2
 
         public void SetAvailable(bool newAvailable) => Networkavailable = newAvailable;
         public bool CanBeAffordedByInteractor(Interactor activator) => costTypeDef?.IsAffordable(cost, activator) ?? true;
-        public string GetDisplayName() => Language.GetString(displayNameToken);
         public string GetContextString(Interactor activator) => Language.GetString(contextToken);
         public Interactability GetInteractability(Interactor activator)
         {
@@ -249,7 +247,7 @@ namespace RoR2
     /// <summary>A barrel: opening it gives money and experience once.</summary>
     public class BarrelInteraction : NetworkBehaviour, IInteractable
     {
-        public int goldReward = 8; public uint expReward = 2; public string displayNameToken = "BARREL1_NAME", contextToken = "BARREL1_CONTEXT";
+        public int goldReward = 8; public uint expReward = 2; public string contextToken = "BARREL1_CONTEXT";
         private bool opened;
         public bool Networkopened { get => opened; set => opened = value; }
         public string GetContextString(Interactor activator) => Language.GetString(contextToken);
@@ -302,7 +300,7 @@ namespace RoR2
     /// <summary>A drone or turret to buy: summons its master for the buyer.</summary>
     public class SummonMasterBehavior : NetworkBehaviour
     {
-        public GameObject masterPrefab; public bool destroyAfterSummoning = true; public bool callOnEquipmentSpentOnPurchase;
+        public GameObject masterPrefab; public bool destroyAfterSummoning = true;
         void Awake() { var p = GetComponent<PurchaseInteraction>(); if (p) p.onPurchase.AddListener(OpenSummon); }
         public void OpenSummon(Interactor activator) { if (NetworkServer.active) OpenSummonReturnMaster(activator); }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -326,7 +324,7 @@ namespace RoR2
     /// <summary>Heals its team's bodies within its radius every interval.</summary>
     public class HealingWard : NetworkBehaviour
     {
-        public float radius = 10f; public float interval = 1f; public float healFraction; public float healPoints; public bool floorWard; public Transform rangeIndicator;
+        public float radius = 10f; public float interval = 1f; public float healFraction; public float healPoints;
         public TeamIndex teamIndex => GetComponent<TeamFilter>() ? GetComponent<TeamFilter>().teamIndex : TeamIndex.Player;
         public float Networkradius { get => radius; set => radius = value; }
         float timer;
@@ -399,7 +397,6 @@ namespace RoR2
     public class ShrineCombatBehavior : ShrineBehavior
     {
         public static event Action<ShrineCombatBehavior> onDefeatedServerGlobal;
-        public float baseMonsterCredit = 100f; public float monsterCredit => baseMonsterCredit * (Run.instance ? Run.instance.difficultyCoefficient : 1f);
         public readonly List<CharacterMaster> combatSquad = new List<CharacterMaster>();
         bool waveActive;
         protected override void OnPurchased(Interactor activator) => AddShrineStack(activator);
@@ -462,7 +459,7 @@ namespace RoR2
     /// <summary>Gives the killer's team money and experience when the body dies.</summary>
     public class DeathRewards : MonoBehaviour
     {
-        public uint goldReward; public uint expReward; public PickupDropTable bossDropTable;
+        public uint goldReward; public uint expReward;
         void OnEnable() { GlobalEventManager.onCharacterDeathGlobal += OnDeath; }
         void OnDisable() { GlobalEventManager.onCharacterDeathGlobal -= OnDeath; }
         void OnDeath(DamageReport report)
@@ -472,7 +469,6 @@ namespace RoR2
             if (report.attackerTeamIndex != TeamIndex.None) TeamManager.instance.GiveTeamExperience(report.attackerTeamIndex, expReward);
         }
     }
-    public class PickupDropTable : ScriptableObject { }
 
     /// <summary>Charges while a living player stands inside; done at charge 1.</summary>
     public class HoldoutZoneController : NetworkBehaviour
@@ -500,7 +496,6 @@ namespace RoR2
         public static event Action<TeleporterInteraction> onTeleporterFinishGlobal;
         public ActivationState activationState = ActivationState.Idle; public int shrineBonusStacks; public bool locked;
         public bool isIdle => activationState == ActivationState.Idle;
-        public bool isFinished => activationState == ActivationState.Finished;
         public HoldoutZoneController holdoutZoneController => GetComponent<HoldoutZoneController>();
         public void AddShrineStack() => shrineBonusStacks++;
         public string GetContextString(Interactor activator) => Language.GetString(isIdle ? "TELEPORTER_BEGIN_CONTEXT" : "TELEPORTER_END_CONTEXT");
@@ -537,7 +532,6 @@ namespace RoR2
         public enum HighlightColor { interactive, teleporter, pickup, custom, unavailable }
         static readonly List<Highlight> s_List = new List<Highlight>();
         public Renderer targetRenderer; public float strength = 1f; public HighlightColor highlightColor; public Color CustomColor = Color.white; public bool isOn;
-        public Color GetColor() => highlightColor switch { HighlightColor.interactive => new Color(1f, .8f, .2f), HighlightColor.teleporter => new Color(1f, .2f, .2f), HighlightColor.pickup => Color.white, HighlightColor.unavailable => Color.gray, _ => CustomColor };
         void OnEnable() => s_List.Add(this);
         void OnDisable() => s_List.Remove(this);
     }
@@ -547,9 +541,9 @@ namespace RoR2
     {
         public struct PingInfo
         {
-            public bool active; public Vector3 origin; public Vector3 normal; public NetworkIdentity targetNetworkIdentity;
+            public bool active; public Vector3 normal; public NetworkIdentity targetNetworkIdentity;
         }
-        public PingInfo currentPing; public GameObject pingIndicator;
+        public PingInfo currentPing;
         public static event Action<PingerController, PingInfo> onPingSet;
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetCurrentPing(PingInfo newPingInfo) { currentPing = newPingInfo; onPingSet?.Invoke(this, newPingInfo); }

@@ -14,23 +14,22 @@ namespace RoR2
 
     public class ItemTierDef : ScriptableObject
     {
-        public ItemTier tier; public bool isDroppable = true; public bool canScrap = true; public bool canRestack = true;
+        public ItemTier tier;
     }
 
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None; public ItemTier deprecatedTier = ItemTier.NoTier; public ItemTierDef _itemTierDef;
-        public string nameToken, pickupToken, descriptionToken, loreToken; public Sprite pickupIconSprite; public GameObject pickupModelPrefab;
-        public bool hidden; public bool canRemove = true; public ItemTag[] tags = Array.Empty<ItemTag>(); public UnlockableDef unlockableDef;
+        public string nameToken; public Sprite pickupIconSprite;
+        public bool hidden; public bool canRemove = true; public ItemTag[] tags = Array.Empty<ItemTag>();
         public ItemTier tier { get => _itemTierDef ? _itemTierDef.tier : deprecatedTier; set { deprecatedTier = value; _itemTierDef = null; } }
         public bool ContainsTag(ItemTag tag) => tags != null && tags.Contains(tag);
     }
 
     public class EquipmentDef : ScriptableObject
     {
-        public EquipmentIndex equipmentIndex = EquipmentIndex.None; public string nameToken, pickupToken, descriptionToken, loreToken; public Sprite pickupIconSprite;
-        public float cooldown = 30f; public bool canDrop = true; public bool isLunar; public bool isBoss; public bool enigmaCompatible; public BuffDef passiveBuffDef; public Color32 colorIndex;
-        public GameObject pickupModelPrefab; public UnlockableDef unlockableDef;
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None; public string nameToken; public Sprite pickupIconSprite;
+        public float cooldown = 30f; public bool canDrop = true; public bool isLunar; public bool isBoss; public BuffDef passiveBuffDef;
     }
 
     public static class ItemCatalog
@@ -82,21 +81,13 @@ namespace RoR2
         public void GiveItemPermanent(ItemIndex index, int count = 1) => Change(permanent, index, count);
         public void GiveItemPermanent(ItemDef def, int count = 1) { if (def) GiveItemPermanent(def.itemIndex, count); }
         public void GiveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, count);
-        public void GiveItemChanneled(ItemDef def, int count = 1) { if (def) GiveItemChanneled(def.itemIndex, count); }
         public void RemoveItem(ItemIndex index, int count = 1) => Change(permanent, index, -Math.Min(count, Get(permanent, index)));
-        public void RemoveItem(ItemDef def, int count = 1) { if (def) RemoveItem(def.itemIndex, count); }
         public void RemoveItemPermanent(ItemIndex index, int count = 1) => RemoveItem(index, count);
-        public void RemoveItemPermanent(ItemDef def, int count = 1) => RemoveItem(def, count);
         public void RemoveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, -Math.Min(count, Get(channeled, index)));
-        public void RemoveItemChanneled(ItemDef def, int count = 1) { if (def) RemoveItemChanneled(def.itemIndex, count); }
         public int GetItemCountPermanent(ItemIndex index) => Get(permanent, index);
-        public int GetItemCountPermanent(ItemDef def) => def ? GetItemCountPermanent(def.itemIndex) : 0;
         public int GetItemCountChanneled(ItemIndex index) => Get(channeled, index);
-        public int GetItemCountChanneled(ItemDef def) => def ? GetItemCountChanneled(def.itemIndex) : 0;
         public int GetItemCountEffective(ItemIndex index) => Get(permanent, index) + Get(channeled, index);
         public int GetItemCountEffective(ItemDef def) => def ? GetItemCountEffective(def.itemIndex) : 0;
-        public int GetItemCount(ItemIndex index) => GetItemCountEffective(index);
-        public int GetItemCount(ItemDef def) => GetItemCountEffective(def);
         public void CopyItemsFrom(Inventory other)
         {
             if (!other) return;
@@ -118,8 +109,6 @@ namespace RoR2
         public static readonly PickupIndex none = new PickupIndex(-1);
         public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
         public PickupDef pickupDef => PickupCatalog.GetPickupDef(this);
-        public ItemIndex itemIndex => pickupDef?.itemIndex ?? ItemIndex.None;
-        public EquipmentIndex equipmentIndex => pickupDef?.equipmentIndex ?? EquipmentIndex.None;
         public bool Equals(PickupIndex o) => value == o.value;
         public override bool Equals(object o) => o is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -130,9 +119,9 @@ namespace RoR2
 
     public class PickupDef
     {
-        public PickupIndex pickupIndex = PickupIndex.none; public string internalName; public string nameToken; public Color baseColor = Color.white; public Color darkColor = Color.gray;
+        public PickupIndex pickupIndex = PickupIndex.none; public string internalName; public string nameToken;
         public ItemIndex itemIndex = ItemIndex.None; public EquipmentIndex equipmentIndex = EquipmentIndex.None; public ItemTier itemTier = ItemTier.NoTier; public Sprite iconSprite;
-        public bool isLunar; public bool isBoss; public int coinValue;
+        public bool isLunar; public bool isBoss;
     }
 
     public static class PickupCatalog
@@ -142,7 +131,6 @@ namespace RoR2
         public static PickupDef GetPickupDef(PickupIndex index) => index.value >= 0 && index.value < s_Defs.Length ? s_Defs[index.value] : null;
         public static PickupIndex FindPickupIndex(ItemIndex item) { foreach (var d in s_Defs) if (item != ItemIndex.None && d.itemIndex == item) return d.pickupIndex; return PickupIndex.none; }
         public static PickupIndex FindPickupIndex(EquipmentIndex equipment) { foreach (var d in s_Defs) if (equipment != EquipmentIndex.None && d.equipmentIndex == equipment) return d.pickupIndex; return PickupIndex.none; }
-        public static PickupIndex FindPickupIndex(string internalName) { foreach (var d in s_Defs) if (d.internalName == internalName) return d.pickupIndex; return PickupIndex.none; }
         internal static void Init()
         {
             var list = new List<PickupDef>();
@@ -171,13 +159,11 @@ namespace RoR2
     {
         public struct CreatePickupInfo
         {
-            public Vector3 position; public Quaternion rotation; public UniquePickup pickup; public ChestBehavior chest; public bool duplicated; public bool recycled; public GameObject prefabOverride;
-            public PickupIndex pickupIndex { get => pickup.pickupIndex; set => pickup = new UniquePickup(value); }
+            public Vector3 position; public Quaternion rotation; public UniquePickup pickup; public ChestBehavior chest; public bool duplicated; public bool recycled;
         }
         public static readonly List<GenericPickupController> instancesList = new List<GenericPickupController>();
         public static event Action<CharacterBody, UniquePickup> onPickupConsumed;
         public UniquePickup pickup; public ChestBehavior chestGeneratedFrom; public bool Recycled; public bool Duplicated; public bool consumed;
-        public PickupIndex pickupIndex { get => pickup.pickupIndex; set => pickup = new UniquePickup(value); }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static GenericPickupController CreatePickup(in CreatePickupInfo createPickupInfo)
@@ -231,12 +217,9 @@ namespace RoR2
     public class PickupDropletController : NetworkBehaviour
     {
         public GenericPickupController.CreatePickupInfo createPickupInfo; public Vector3 velocity; public bool alive = true;
-        public UniquePickup pickup { get => createPickupInfo.pickup; set => createPickupInfo.pickup = value; }
-        public PickupIndex pickupIndex { get => createPickupInfo.pickupIndex; set => createPickupInfo.pickupIndex = value; }
 
         public static GameObject CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity, bool isDuplicated = false, bool isRecycled = false)
             => CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, rotation = Quaternion.identity, duplicated = isDuplicated, recycled = isRecycled }, position, velocity);
-        public static GameObject CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity) => CreatePickupDroplet(new UniquePickup(pickupIndex), position, velocity);
         public static GameObject CreatePickupDroplet(GenericPickupController.CreatePickupInfo info, Vector3 position, Vector3 velocity)
         {
             var go = new GameObject("PickupDroplet");
@@ -263,17 +246,13 @@ namespace RoR2
     public class ItemDisplayRuleSet : ScriptableObject
     {
         readonly Dictionary<ItemIndex, DisplayRuleGroup> items = new Dictionary<ItemIndex, DisplayRuleGroup>();
-        readonly Dictionary<EquipmentIndex, DisplayRuleGroup> equipment = new Dictionary<EquipmentIndex, DisplayRuleGroup>();
         public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex index) => items.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
-        public void SetDisplayRuleGroup(ItemIndex index, DisplayRuleGroup group) => items[index] = group;
-        public void SetDisplayRuleGroup(EquipmentIndex index, DisplayRuleGroup group) => equipment[index] = group;
     }
-    public struct DisplayRuleGroup { public ItemDisplayRule[] rules; public static readonly DisplayRuleGroup empty = new DisplayRuleGroup { rules = Array.Empty<ItemDisplayRule>() }; public bool isEmpty => rules == null || rules.Length == 0; }
+    public struct DisplayRuleGroup { public ItemDisplayRule[] rules; public static readonly DisplayRuleGroup empty = new DisplayRuleGroup { rules = Array.Empty<ItemDisplayRule>() }; }
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
-    public enum LimbFlags { None = 0, LeftArm = 1, RightArm = 2, LeftLeg = 4, RightLeg = 8 }
     public struct ItemDisplayRule
     {
         public ItemDisplayRuleType ruleType; public GameObject followerPrefab; public UnityEngine.AddressableAssets.AssetReferenceGameObject followerPrefabAddress; public string childName;
-        public Vector3 localPos; public Vector3 localAngles; public Vector3 localScale; public LimbFlags limbMask;
+        public Vector3 localAngles; public Vector3 localScale;
     }
 }

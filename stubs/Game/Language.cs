@@ -35,7 +35,6 @@ namespace RoR2
         }
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
-        public static string GetString(string token, string language) { EnsureLoaded(); return (Find(language, false) ?? english).GetLocalizedStringByToken(token); }
 
         public string GetLocalizedStringByToken(string token)
         {

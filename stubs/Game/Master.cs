@@ -24,12 +24,11 @@ namespace RoR2
         public TeamIndex teamIndex { get => _teamIndex; set { _teamIndex = value; var b = GetBody(); if (b && b.teamComponent) b.teamComponent.teamIndex = value; } }
         public uint money { get; set; }
         public GameObject bodyInstanceObject; public bool lostBodyToDeath; public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
-        public Vector3 deathFootPosition; public bool hasBody => GetBody();
+        public Vector3 deathFootPosition;
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public bool IsDeadAndOutOfLivesServer() => lostBodyToDeath && !GetBody();
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;

@@ -13,11 +13,10 @@ namespace RoR2
     /// <summary>A material shown over a character model for a while; the model holds the list.</summary>
     public class TemporaryOverlayInstance
     {
-        public GameObject assignedGameObject; public float duration = 1f, stopwatch; public bool animateShaderAlpha, destroyComponentOnEnd, destroyObjectOnEnd;
-        public AnimationCurve alphaCurve; public Material originalMaterial, materialInstance; public CharacterModel inspectorCharacterModel;
+        public GameObject assignedGameObject; public float duration = 1f, stopwatch; public bool destroyComponentOnEnd;
+        public Material originalMaterial, materialInstance;
         public TemporaryOverlayInstance() { }
         public TemporaryOverlayInstance(GameObject assignedGameObject) { this.assignedGameObject = assignedGameObject; }
-        public bool isFinished => stopwatch >= duration;
     }
 
     /// <summary>
@@ -30,7 +29,7 @@ namespace RoR2
         public struct RendererInfo
         {
             public Renderer renderer; public Material defaultMaterial; public AssetReferenceT<Material> defaultMaterialAddress; public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays; public bool hideOnDeath; public bool ignoresMaterialOverrides;
+            public bool ignoreOverlays; public bool hideOnDeath;
         }
         [Serializable] public struct LightInfo { public Light light; public Color defaultColor; }
 
@@ -39,7 +38,7 @@ namespace RoR2
             shieldBoosterOverlay = Overlay("matShieldBoosterOverlay"), voidShieldBoosterOverlay = Overlay("matVoidShieldBoosterOverlay"), cloakedMaterial = Overlay("matCloaked"), revealedMaterial = Overlay("matRevealed");
         static Material Overlay(string name) => new Material(Shader.Find("Standard")) { name = name };
 
-        public CharacterBody body; public ItemDisplayRuleSet itemDisplayRuleSet; public bool autoPopulateLightInfos = true; public int invisibilityCount; public bool isDoppelganger; public bool isGhost;
+        public CharacterBody body; public ItemDisplayRuleSet itemDisplayRuleSet; public bool autoPopulateLightInfos = true; public int invisibilityCount;
         public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>(); public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
         public List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();
         private SkinnedMeshRenderer mainSkinnedMeshRenderer;
@@ -111,8 +110,8 @@ namespace RoR2
     {
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab; public GameObject projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>(); public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>(); public ProjectileGhostReplacement[] projectileGhostReplacements = Array.Empty<ProjectileGhostReplacement>();
         public MinionSkinReplacement[] minionSkinReplacements = Array.Empty<MinionSkinReplacement>(); public CharacterModel.LightInfo[] lightReplacements = Array.Empty<CharacterModel.LightInfo>();
@@ -120,9 +119,8 @@ namespace RoR2
 
     public class SkinDef : ScriptableObject
     {
-        public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins = Array.Empty<SkinDef>(); public UnlockableDef unlockableDef;
+        public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins = Array.Empty<SkinDef>();
         public SkinDefParams skinDefParams; public AssetReferenceT<SkinDefParams> skinDefParamsAddress; public SkinDefParams optimizedSkinDefParams; public AssetReferenceT<SkinDefParams> optimizedSkinDefParamsAddress;
-        public SkinIndex skinIndex = SkinIndex.None;
         /// <summary>
         /// Puts the skin's materials, meshes and activations on the model (base skins first). The skin names objects of its
         /// rootObject; on a copy of that model (an instantiated body) they are the objects at the same paths.
@@ -147,12 +145,10 @@ namespace RoR2
             return at ? at.GetComponent(part.GetType()) as T : null;
         }
     }
-    public enum SkinIndex { None = -1 }
 
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>(); public int currentSkinIndex = -1;
-        public CharacterModel characterModel => GetComponent<CharacterModel>();
         public void ApplySkin(int skinIndex)
         {
             if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
@@ -166,16 +162,13 @@ namespace RoR2
     {
         public InputBankTest inputBank; public CharacterDirection directionComponent;
         public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -135f, yawRangeMax = 135f, pitchGiveupRange = 30f, yawGiveupRange = 10f, giveupDuration = 3f;
-        public float raisedApproachSpeed = 720f, loweredApproachSpeed = 360f, smoothTime = .1f; public bool fullYaw; public bool enableAimWeight;
-        public float pitch { get; private set; } public float yaw { get; private set; }
     }
 
     /// <summary>A worm's body segments and impact behaviour; the values are kept, nothing moves.</summary>
     public class WormBodyPositions2 : MonoBehaviour
     {
         public float[] segmentLengths = { 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f };
-        public float spawnDepth = 30f, undergroundTestYOffset = 4f, jawOpenDistance = 10f, jawClosedDistance = 5f, blastAttackRadius = 10f, blastAttackDamageCoefficient = 1f;
+        public float spawnDepth = 30f, undergroundTestYOffset = 4f, jawOpenDistance = 10f, jawClosedDistance = 5f, blastAttackRadius = 10f;
         public bool shouldFireMeatballsOnEnter = true, shouldFireMeatballsOnExit = true, shouldFireMeatballsOnImpact, shouldFireBlastAttackOnImpact = true;
-        public Transform[] bones = Array.Empty<Transform>();
     }
 }

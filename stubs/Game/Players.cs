@@ -21,16 +21,13 @@ namespace RoR2
         public NetworkUser networkUser { get => networkUserObject ? networkUserObject.GetComponent<NetworkUser>() : null; set => networkUserObject = value ? value.gameObject : null; }
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
-        public bool isConnected => networkUser;
-        public bool preventGameOver => master && master.preventGameOver;
-        public string GetDisplayName() => networkUser ? networkUser.userName : "";
         void OnEnable() { if (!s_Instances.Contains(this)) { s_Instances.Add(this); onPlayerAdded?.Invoke(this); } }
         void OnDisable() { if (s_Instances.Remove(this)) onPlayerRemoved?.Invoke(this); }
     }
 
     public struct NetworkPlayerName
     {
-        public ulong steamId; public string nameOverride;
+        public string nameOverride;
         public string GetResolvedName() => nameOverride ?? "";
     }
 
@@ -48,7 +45,7 @@ namespace RoR2
         public static event Action<NetworkUser> onNetworkUserUnlockablesUpdated;
         public event Action onMasterChanged;
 
-        public string userName = ""; public bool isParticipating; public GameObject masterObject; public byte rewiredPlayerId;
+        public string userName = ""; public bool isParticipating; public GameObject masterObject;
         LocalUser m_LocalUser;
         /// <summary>The local player behind this user, as the running peer sees it: the host knows its own; a remote client
         /// (inside <c>NetworkServer.StandInRunAs</c>) knows the users of its connection through the local users pointing at them.</summary>
@@ -127,7 +124,7 @@ namespace RoR2
     {
         public int id; public UserProfile userProfile; public NetworkUser currentNetworkUser; public Rewired.Player inputPlayer;
         public MPEventSystem eventSystem; public CameraRigController cameraRigController; public bool isUIFocusedOverride;
-        public event Action onBodyChanged; public event Action onMasterChanged; public event Action<NetworkUser> onNetworkUserFound; public event Action<NetworkUser> onNetworkUserLost;
+        public event Action onBodyChanged; public event Action onMasterChanged;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         public bool isUIFocused => isUIFocusedOverride || eventSystem && eventSystem.isCursorVisible;
@@ -183,16 +180,8 @@ namespace RoR2
             if (!string.IsNullOrEmpty(StandInSaveDirectory)) { Directory.CreateDirectory(StandInSaveDirectory); File.WriteAllLines(Path.Combine(StandInSaveDirectory, fileName + ".txt"), unlockableNames); }
         }
         public static UserProfile StandInCreate(string name) => new UserProfile { name = name, fileName = name };
-        public static UserProfile StandInLoad(string fileName)
-        {
-            var profile = StandInCreate(fileName);
-            var path = string.IsNullOrEmpty(StandInSaveDirectory) ? null : Path.Combine(StandInSaveDirectory, fileName + ".txt");
-            if (path != null && File.Exists(path)) profile.unlockableNames.AddRange(File.ReadAllLines(path).Where(l => l.Length > 0));
-            return profile;
-        }
     }
 
-    public abstract class ChatMessageBase : MessageBase { public abstract string ConstructChatString(); }
 
     /// <summary>The chat log: every message as its final string, in order.</summary>
     public static class Chat
@@ -201,9 +190,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<string> readOnlyLog = new ReadOnlyCollection<string>(s_Log);
         public static event Action onChatChanged;
         public static void AddMessage(string message) { s_Log.Add(message ?? ""); onChatChanged?.Invoke(); }
-        public static void AddMessage(ChatMessageBase message) { if (message != null) AddMessage(message.ConstructChatString()); }
-        public static void SendBroadcastChat(ChatMessageBase message) => AddMessage(message);
-        public static void SendBroadcastChat(ChatMessageBase message, int channelIndex) => AddMessage(message);
         public static void Clear() { s_Log.Clear(); onChatChanged?.Invoke(); }
     }
 }

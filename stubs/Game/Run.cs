@@ -27,7 +27,6 @@ namespace RoR2
         public float RangeFloat(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * nextNormalizedFloat;
         public int RangeInt(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));
         public T NextElementUniform<T>(IList<T> list) => list[RangeInt(0, list.Count)];
-        public T NextElementUniform<T>(T[] array) => array[RangeInt(0, array.Length)];
     }
 
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Count }
@@ -44,8 +43,8 @@ namespace RoR2
         public static event Action<Run, PlayerCharacterMasterController> onPlayerFirstCreatedServer;
         public static event Action<Run> onRunAmbientLevelUp;
 
-        public ulong seed; public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal; public string nameToken = "GAMEMODE_CLASSIC_RUN_NAME";
-        public int stageClearCount; public int loopClearCount => stageClearCount / 5;
+        public ulong seed; public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public int stageClearCount;
         public Xoroshiro128Plus runRNG, nextStageRng, stageRngGenerator, stageRng, bossRewardRng, treasureRng, spawnRng, randomSurvivorOnRespawnRng;
         public float fixedTime; public float time => fixedTime;
         public float difficultyCoefficient { get; private set; } = 1f;
@@ -54,7 +53,7 @@ namespace RoR2
         float runStopwatch; DateTime startTimeUtc = DateTime.UtcNow;
         public List<PickupIndex> availableTier1DropList = new List<PickupIndex>(), availableTier2DropList = new List<PickupIndex>(), availableTier3DropList = new List<PickupIndex>(),
             availableBossDropList = new List<PickupIndex>(), availableLunarItemDropList = new List<PickupIndex>(), availableEquipmentDropList = new List<PickupIndex>();
-        public SceneDef[] startingScenes = Array.Empty<SceneDef>(); public SceneDef nextStageScene;
+        public SceneDef nextStageScene;
 
         /// <summary>Host part: starts a run with this seed (0 picks one).</summary>
         public static Run StandInBegin(ulong seed = 0)
@@ -81,7 +80,6 @@ namespace RoR2
         public float GetRunStopwatch() => runStopwatch;
         public DateTime GetStartTimeUtc() => startTimeUtc;
         public int GetDifficultyScaledCost(int baseCost) => (int)(baseCost * Mathf.Pow(difficultyCoefficient, 1.25f));
-        public int GetDifficultyScaledCost(int baseCost, float difficulty) => (int)(baseCost * Mathf.Pow(difficulty, 1.25f));
         public void RecalculateDifficultyCoefficent()
         {
             float minutes = runStopwatch / 60f;
@@ -165,7 +163,7 @@ namespace RoR2
     public class SceneDef : ScriptableObject
     {
         public SceneIndex sceneDefIndex = SceneIndex.Invalid; public string baseSceneNameOverride; public SceneType sceneType = SceneType.Stage; public int stageOrder = 1;
-        public string nameToken, subtitleNameToken, loreToken; public bool isOfflineScene; public bool shouldIncludeInLogbook = true; public Texture previewTexture;
+        public string nameToken;
         public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
         [SerializeField] string _cachedName;
         public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
@@ -197,8 +195,7 @@ namespace RoR2
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance { get; private set; }
-        public NodeGraph groundNodes; public NodeGraph airNodes; public NodeGraph railNodes; public bool approximateMapBoundMesh;
-        public SceneDef sceneDef => SceneCatalog.GetSceneDefForCurrentScene();
+        public NodeGraph groundNodes; public NodeGraph airNodes; public NodeGraph railNodes;
         public NodeGraph GetNodeGraph(MapNodeGroup.GraphType type) => type == MapNodeGroup.GraphType.Ground ? groundNodes : type == MapNodeGroup.GraphType.Air ? airNodes : railNodes;
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }

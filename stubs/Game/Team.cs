@@ -26,7 +26,7 @@ namespace RoR2
         public override int GetHashCode() => a;
     }
 
-    public class TeamDef { public string nameToken; public int softCharacterLimit = 40; public bool friendlyFireScaling; }
+    public class TeamDef { public string nameToken; }
 
     public static class TeamCatalog
     {

@@ -16,8 +16,7 @@ namespace RoR2
     public class CameraRigController : MonoBehaviour
     {
         static readonly List<CameraRigController> s_Instances = new List<CameraRigController>();
-        public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = new ReadOnlyCollection<CameraRigController>(s_Instances);
-        public Camera sceneCam; public Camera uiCam; public Rect viewport = new Rect(0f, 0f, 1f, 1f); public LocalUser localUserViewer; public GameObject target; public HUD hud;
+        public Camera sceneCam; public Rect viewport = new Rect(0f, 0f, 1f, 1f); public LocalUser localUserViewer; public GameObject target; public HUD hud;
         void OnEnable() => s_Instances.Add(this);
         void OnDisable() => s_Instances.Remove(this);
     }
@@ -35,13 +34,13 @@ namespace RoR2.UI
     /// <summary>A local user's UI event system: what is selected and how many screens want the cursor.</summary>
     public class MPEventSystem : EventSystem
     {
-        public LocalUser localUser; public int cursorOpenerCount; public int cursorOpenerForGamepadCount; public bool isHovering;
+        public LocalUser localUser; public int cursorOpenerCount;
         public bool isCursorVisible => cursorOpenerCount > 0;
     }
 
     public class MPEventSystemProvider : MonoBehaviour
     {
-        public MPEventSystem fallBackEventSystem; public bool fallBackToMainEventSystem = true;
+        public MPEventSystem fallBackEventSystem;
         public MPEventSystem eventSystem => fallBackEventSystem;
     }
 
@@ -65,12 +64,12 @@ namespace RoR2.UI
         void OnDisable() { if (opened) opened.cursorOpenerCount = Math.Max(0, opened.cursorOpenerCount - 1); opened = null; }
     }
 
-    public class MPButton : Button { public bool allowAllEventSystems; public bool disableGamepadClick; }
+    public class MPButton : Button { }
 
     public class SkillIcon : MonoBehaviour
     {
         public SkillSlot targetSkillSlot; public GenericSkill targetSkill; public PlayerCharacterMasterController playerCharacterMasterController;
-        public Image iconImage; public TextMeshProUGUI cooldownText; public TextMeshProUGUI stockText; public GameObject cooldownRemapPanel;
+        public Image iconImage; public TextMeshProUGUI cooldownText;
         void Update()
         {
             var body = playerCharacterMasterController ? playerCharacterMasterController.body : null;
@@ -80,7 +79,7 @@ namespace RoR2.UI
         }
     }
 
-    public class EquipmentIcon : MonoBehaviour { public Image iconImage; public Inventory targetInventory; public EquipmentSlot targetEquipmentSlot; public TextMeshProUGUI cooldownText; }
+    public class EquipmentIcon : MonoBehaviour { public Image iconImage; public Inventory targetInventory; public EquipmentSlot targetEquipmentSlot; }
 
     public class HealthBar : MonoBehaviour { public HealthComponent source; public CharacterBody viewerBody; }
 

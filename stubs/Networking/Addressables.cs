@@ -24,12 +24,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal StandInOperation m_Op;
         internal AsyncOperationHandle(StandInOperation op) { m_Op = op; }
         public bool IsValid() => m_Op != null && !m_Op.Released;
-        public bool IsDone => m_Op != null;
-        public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
-        public object Result => m_Op?.Result;
-        public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => m_Op != null ? 1f : 0f;
-        public object WaitForCompletion() => Result;
     }
 
     public struct AsyncOperationHandle<TObject>
@@ -37,15 +31,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal StandInOperation m_Op;
         internal AsyncOperationHandle(StandInOperation op) { m_Op = op; }
         public bool IsValid() => m_Op != null && !m_Op.Released;
-        public bool IsDone => m_Op != null;
-        public AsyncOperationStatus Status => m_Op?.Status ?? AsyncOperationStatus.None;
         public TObject Result => m_Op?.Result is TObject t ? t : default;
-        public Exception OperationException => m_Op?.Error;
-        public float PercentComplete => m_Op != null ? 1f : 0f;
         /// <summary>The load is already done: returns the result (default when the key was not found).</summary>
         public TObject WaitForCompletion() => Result;
-        /// <summary>Subscribing to a finished load calls the handler at once, as Unity does.</summary>
-        public event Action<AsyncOperationHandle<TObject>> Completed { add { value?.Invoke(this); } remove { } }
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.m_Op);
     }
 }
@@ -142,7 +130,6 @@ namespace UnityEngine.AddressableAssets
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
         public virtual object RuntimeKey => m_AssetGUID;
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
         public override string ToString() => "[" + m_AssetGUID + "]";
     }
     [Serializable] public class AssetReferenceT<TObject> : AssetReference where TObject : Object { public AssetReferenceT() { } public AssetReferenceT(string guid) : base(guid) { } }

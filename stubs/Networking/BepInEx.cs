@@ -33,8 +33,6 @@ namespace BepInEx
         public Version MinimumVersion { get; protected set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute { public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; } public string ProcessName { get; protected set; } }
 
     public class PluginInfo
     {

@@ -31,7 +31,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -139,17 +138,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public int Count => m_Entries.Count;
-        public ICollection<ConfigDefinition> Keys => m_Order.ToArray();
-        public ConfigEntryBase this[ConfigDefinition key] => m_Entries[key];
-        public ConfigEntryBase this[string section, string key] => m_Entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => m_Entries.ContainsKey(key);
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = m_Entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);

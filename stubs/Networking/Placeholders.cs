@@ -11,13 +11,13 @@ namespace RoR2.ContentManagement
 namespace RoR2.Networking
 {
     /// <summary>The game's network manager; the stand-in's network is UnityEngine.Networking.NetworkServer's loopback.</summary>
-    public class NetworkManagerSystem : MonoBehaviour { public static NetworkManagerSystem singleton { get; private set; } }
+    public class NetworkManagerSystem : MonoBehaviour { }
 }
 
 namespace RoR2.ExpansionManagement
 {
     /// <summary>A game expansion (no expansion content exists here).</summary>
-    public class ExpansionDef : ScriptableObject { public string nameToken = ""; }
+    public class ExpansionDef : ScriptableObject { }
 }
 
 namespace Unity.Profiling

@@ -117,7 +117,7 @@ namespace R2API
             public float baseHealthAdd, healthMultAdd, baseShieldAdd, shieldMultAdd, baseRegenAdd, regenMultAdd;
             public float baseMoveSpeedAdd, moveSpeedMultAdd, moveSpeedReductionMultAdd, baseJumpPowerAdd, jumpPowerMultAdd;
             public float baseDamageAdd, damageMultAdd, baseAttackSpeedAdd, attackSpeedMultAdd, attackSpeedReductionMultAdd;
-            public float critAdd, critDamageMultAdd, armorAdd, cooldownMultAdd, cooldownReductionAdd, barrierDecayMultAdd;
+            public float critAdd, critDamageMultAdd, armorAdd;
             public float levelHealthAdd, levelShieldAdd, levelRegenAdd, levelMoveSpeedAdd, levelDamageAdd, levelAttackSpeedAdd, levelCritAdd, levelArmorAdd;
             public int moveSpeedRootCount;
         }

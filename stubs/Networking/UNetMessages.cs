@@ -24,13 +24,6 @@ namespace UnityEngine.Networking
     public struct NetworkHash128 : IEquatable<NetworkHash128>
     {
         public ulong lo, hi;
-        public void Reset() { lo = hi = 0; }
-        public bool IsValid() => (lo | hi) != 0;
-        public static NetworkHash128 Parse(string text)
-        {
-            text = (text ?? "").PadRight(32, '0');
-            return new NetworkHash128 { lo = Convert.ToUInt64(text.Substring(0, 16), 16), hi = Convert.ToUInt64(text.Substring(16, 16), 16) };
-        }
         internal static NetworkHash128 Of(string name)
         {
             // FNV-1a over the name, twice with different seeds: a stable id for a named prefab.
@@ -59,10 +52,9 @@ namespace UnityEngine.Networking
         public NetworkReader reader;
         public int channelId;
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { var m = new TMsg(); m.Deserialize(reader); return m; }
-        public void ReadMessage<TMsg>(TMsg msg) where TMsg : MessageBase => msg.Deserialize(reader);
     }
 
-    public static class Channels { public const int DefaultReliable = 0; public const int DefaultUnreliable = 1; }
+    public static class Channels { public const int DefaultReliable = 0; }
 
     /// <summary>Writes little-endian bytes into a growing buffer (strings: ushort byte count + UTF-8; ids and objects: their netId).</summary>
     public class NetworkWriter
@@ -71,9 +63,6 @@ namespace UnityEngine.Networking
         int m_Pos, m_Len, m_MsgStart = -1;
         public NetworkWriter() { m_Buffer = new byte[64]; }
         public NetworkWriter(byte[] buffer) { m_Buffer = buffer ?? new byte[64]; }
-        public short Position => (short)m_Pos;
-        public int Length => m_Len;
-        public void SeekZero() { m_Pos = 0; m_Len = 0; }
         public byte[] ToArray() { var a = new byte[m_Len]; Array.Copy(m_Buffer, a, m_Len); return a; }
 
         void Put(byte b)
@@ -85,17 +74,12 @@ namespace UnityEngine.Networking
         void Put(ulong v, int bytes) { for (int i = 0; i < bytes; i++) Put((byte)(v >> (8 * i))); }
 
         public void Write(byte value) => Put(value);
-        public void Write(sbyte value) => Put((byte)value);
         public void Write(bool value) => Put(value ? (byte)1 : (byte)0);
-        public void Write(char value) => Put(value, 2);
-        public void Write(short value) => Put((ulong)(ushort)value, 2);
         public void Write(ushort value) => Put(value, 2);
         public void Write(int value) => Put((ulong)(uint)value, 4);
         public void Write(uint value) => Put(value, 4);
-        public void Write(long value) => Put((ulong)value, 8);
         public void Write(ulong value) => Put(value, 8);
         public void Write(float value) => Put((uint)BitConverter.SingleToInt32Bits(value), 4);
-        public void Write(double value) => Put((ulong)BitConverter.DoubleToInt64Bits(value), 8);
         public void Write(string value)
         {
             if (value == null) { Write((ushort)0); return; }
@@ -104,20 +88,9 @@ namespace UnityEngine.Networking
             Write((ushort)bytes.Length);
             foreach (var b in bytes) Put(b);
         }
-        public void Write(byte[] buffer, int count) { for (int i = 0; i < count; i++) Put(buffer[i]); }
-        public void Write(byte[] buffer, int offset, int count) { for (int i = 0; i < count; i++) Put(buffer[offset + i]); }
-        public void Write(Vector2 v) { Write(v.x); Write(v.y); }
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-        public void Write(Vector4 v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
-        public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
-        public void Write(Color c) { Write(c.r); Write(c.g); Write(c.b); Write(c.a); }
-        public void Write(Color32 c) { Put(c.r); Put(c.g); Put(c.b); Put(c.a); }
-        public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
-        public void Write(NetworkHash128 value) { Write(value.lo); Write(value.hi); }
         public void Write(NetworkIdentity value) => WritePackedUInt32(value ? value.netId.Value : 0u);
         public void Write(GameObject value) { var id = value ? value.GetComponent<NetworkIdentity>() : null; Write(id); }
-        public void Write(Transform value) => Write(value ? value.gameObject : null);
-        public void Write(MessageBase msg) => msg.Serialize(this);
 
         /// <summary>The engine's packed form: 1 byte up to 240, then 2, 3, 4 or 5 bytes.</summary>
         public void WritePackedUInt32(uint value)
@@ -141,7 +114,6 @@ namespace UnityEngine.Networking
         public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
         public uint Position => (uint)m_Pos;
         public int Length => m_Len;
-        public void SeekZero() => m_Pos = 0;
 
         byte Get()
         {
@@ -171,7 +143,6 @@ namespace UnityEngine.Networking
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject() { var id = ReadNetworkId(); return id.IsEmpty() ? null : ClientScene.FindLocalObject(id); }
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() { var m = new TMsg(); m.Deserialize(this); return m; }
         public uint ReadPackedUInt32()
         {
             byte a0 = Get();
@@ -189,11 +160,4 @@ namespace UnityEngine.Networking
         public override string ToString() => "NetBuf sz:" + m_Len + " pos:" + m_Pos;
     }
 
-    // The attributes that mark networked members; the stand-in reads none of them.
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVarAttribute : Attribute { public string hook; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class TargetRpcAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Event)] public sealed class SyncEventAttribute : Attribute { public int channel; }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class NetworkSettingsAttribute : Attribute { public int channel; public float sendInterval = 0.1f; }
 }

@@ -28,7 +28,6 @@ namespace UnityEngine.Networking
 
         public static bool active => s_Active && s_Context == null;
         public static bool localClientActive => active && s_LocalConnections.Count > 0;
-        public static ReadOnlyCollection<NetworkConnection> connections => s_Connections.AsReadOnly();
         public static ReadOnlyCollection<NetworkConnection> localConnections => s_LocalConnections.AsReadOnly();
         public static Dictionary<short, NetworkMessageDelegate> handlers => s_Handlers;
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => s_Objects;
@@ -43,7 +42,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Gives the object (it needs a NetworkIdentity) a netId and lists it; its behaviours get OnStartServer (and OnStartClient on a host).</summary>
         public static void Spawn(GameObject obj) => SpawnObject(obj, null);
-        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn) => SpawnObject(obj, conn);
         public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
         {
             var p = player ? player.GetComponent<NetworkIdentity>() : null;
@@ -143,14 +141,6 @@ namespace UnityEngine.Networking
             s_Context = client == null || client.m_Local ? null : client;
             try { action(); } finally { s_Context = before; }
         }
-        /// <summary>Stops the server and every client, forgets handlers and the object list (objects are not destroyed).</summary>
-        public static void StandInShutdown()
-        {
-            foreach (var c in s_Connections.ToArray()) StandInDisconnect(c.m_Client);
-            s_Active = false; s_Context = null;
-            s_Connections.Clear(); s_LocalConnections.Clear(); s_HostClients.Clear(); s_Handlers.Clear(); s_Objects.Clear();
-        }
-        public static void Reset() => StandInShutdown();
 
         internal static List<NetworkClient> ClientsInContext => s_Context != null ? s_Context.m_Self : s_Active ? s_HostClients : s_NoClients;
         internal static NetworkClient ClientInContext => ClientsInContext.FirstOrDefault(c => c.isConnected);
@@ -195,13 +185,11 @@ namespace UnityEngine.Networking
         }
         public void UnregisterHandler(short msgType) => m_Handlers.Remove(msgType);
         public bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
-        public bool SendUnreliable(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultUnreliable);
         public bool SendByChannel(short msgType, MessageBase msg, int channelId)
         {
             if (!isConnected) { Debug.LogError("NetworkClient Send when not connected to a server"); return false; }
             return connection.SendByChannel(msgType, msg, channelId);
         }
-        public void Disconnect() => NetworkServer.StandInDisconnect(this);
         public override string ToString() => "NetworkClient(" + (connection?.m_Peer?.connectionId.ToString() ?? "-") + (m_Local ? ", local" : "") + ")";
     }
 
@@ -219,9 +207,7 @@ namespace UnityEngine.Networking
         internal NetworkConnection m_Peer;
         internal bool m_ToServer;
         public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
-        public virtual bool SendUnreliable(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultUnreliable);
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) => NetworkServer.Deliver(this, msgType, msg, channelId);
-        public void Disconnect() { if (m_Client != null) NetworkServer.StandInDisconnect(m_Client); }
         public override string ToString() => $"hostId: {hostId} connectionId: {connectionId} isReady: {isReady}";
     }
 
@@ -249,19 +235,15 @@ namespace UnityEngine.Networking
         internal NetworkInstanceId m_NetId;
         internal NetworkConnection m_ConnectionToClient, m_Owner;
         internal short m_PlayerControllerId = -1;
-        [SerializeField] bool m_ServerOnly;
         [SerializeField] bool m_LocalPlayerAuthority;
         [SerializeField] internal NetworkHash128 m_AssetId;
 
         public NetworkInstanceId netId => m_NetId;
-        public bool localPlayerAuthority { get => m_LocalPlayerAuthority; set => m_LocalPlayerAuthority = value; }
         public short playerControllerId => m_PlayerControllerId;
         public NetworkConnection connectionToClient => m_ConnectionToClient;
         public NetworkConnection clientAuthorityOwner => m_Owner;
-        public NetworkConnection connectionToServer => isClient ? NetworkServer.ClientInContext?.connection : null;
         internal bool isSpawned => m_NetId.Value != 0 && NetworkServer.objects.TryGetValue(m_NetId, out var o) && ReferenceEquals(o, this);
         public bool isServer => NetworkServer.active && isSpawned;
-        public bool isClient => !m_ServerOnly && isSpawned && NetworkServer.ClientInContext != null;
         // The server side of the connection leading to the client whose view is current.
         static NetworkConnection Viewer => NetworkServer.ClientInContext?.connection?.m_Peer;
         public bool isLocalPlayer => m_PlayerControllerId >= 0 && m_ConnectionToClient != null && m_ConnectionToClient == Viewer;
@@ -295,20 +277,10 @@ namespace UnityEngine.Networking
         uint m_SyncVarDirtyBits;
         NetworkIdentity Identity => GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId { get { var i = Identity; return i != null ? i.netId : NetworkInstanceId.Zero; } }
-        public bool isServer { get { var i = Identity; return i != null && i.isServer; } }
-        public bool isClient { get { var i = Identity; return i != null && i.isClient; } }
-        public bool isLocalPlayer { get { var i = Identity; return i != null && i.isLocalPlayer; } }
-        public bool hasAuthority { get { var i = Identity; return i != null && i.hasAuthority; } }
-        public bool localPlayerAuthority { get { var i = Identity; return i != null && i.localPlayerAuthority; } }
         public NetworkConnection connectionToClient => Identity?.connectionToClient;
-        public NetworkConnection connectionToServer => Identity?.connectionToServer;
         public short playerControllerId { get { var i = Identity; return i != null ? i.playerControllerId : (short)-1; } }
         public uint syncVarDirtyBits => m_SyncVarDirtyBits;
         public void SetDirtyBit(uint dirtyBit) => m_SyncVarDirtyBits |= dirtyBit;
-        protected void SetSyncVar<T>(T value, ref T fieldValue, uint dirtyBit)
-        {
-            if (!EqualityComparer<T>.Default.Equals(value, fieldValue)) { SetDirtyBit(dirtyBit); fieldValue = value; }
-        }
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }

@@ -14,10 +14,9 @@ namespace RoR2.CharacterAI
         public enum ButtonPressType { Hold, Abstain, TapContinuous }
         public string customName = "";
         public SkillSlot skillSlot = SkillSlot.None;
-        public bool requireSkillReady, requireEquipmentReady, selectionRequiresTargetLoS, selectionRequiresOnGround, selectionRequiresAimTarget;
-        public bool activationRequiresTargetLoS, activationRequiresAimTargetLoS, activationRequiresAimConfirmation, ignoreNodeGraph, shouldSprint, shouldFireEquipment, resetCurrentEnemyOnNextDriverSelection, noRepeat;
-        public float minUserHealthFraction = float.NegativeInfinity, maxUserHealthFraction = float.PositiveInfinity, minTargetHealthFraction = float.NegativeInfinity, maxTargetHealthFraction = float.PositiveInfinity;
-        public float minDistance, maxDistance = float.PositiveInfinity, moveInputScale = 1f, driverUpdateTimerOverride = -1f;
+        public bool requireSkillReady, selectionRequiresTargetLoS;
+        public bool activationRequiresTargetLoS, shouldSprint;
+        public float minDistance, maxDistance = float.PositiveInfinity, moveInputScale = 1f;
         public TargetType moveTargetType;
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public AimType aimType = AimType.AtMoveTarget;
@@ -41,23 +40,13 @@ namespace RoR2.CharacterAI
             public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
             public HurtBox bestHurtBox { get; set; }
             public bool unset { get; private set; } = true;
-            public Vector3? lastKnownBullseyePosition { get; set; }
-            public void Reset() => gameObject = null;
-            public bool GetBullseyePosition(out Vector3 position)
-            {
-                var body = characterBody;
-                if (bestHurtBox) position = bestHurtBox.transform.position; else if (body) position = body.corePosition; else if (gameObject) position = gameObject.transform.position;
-                else { position = Vector3.zero; return false; }
-                lastKnownBullseyePosition = position; return true;
-            }
         }
 
-        public bool fullVision, neverRetaliateFriendlies, copyLeaderTarget, scanState, isHealer;
-        public float enemyAttentionDuration = 5f, aimVectorDampTime = 0.2f, aimVectorMaxSpeed = 6f;
+        public bool fullVision, copyLeaderTarget;
+        public float enemyAttentionDuration = 5f;
         public float enemyAttention;
         public Target currentEnemy, leader, customTarget, buddy;
         public AISkillDriver[] skillDrivers = Array.Empty<AISkillDriver>();
-        public Vector3? goalPosition { get; private set; }
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
@@ -70,8 +59,6 @@ namespace RoR2.CharacterAI
         }
 
         public void ReplaceSkillDrivers(AISkillDriver[] newSkillDrivers) => skillDrivers = newSkillDrivers ?? Array.Empty<AISkillDriver>();
-        public void SetGoalPosition(Vector3? newGoalPosition) => goalPosition = newGoalPosition;
-        public void SetGoalPosition(Target goalTarget) { if (goalTarget != null && goalTarget.GetBullseyePosition(out var p)) goalPosition = p; else goalPosition = null; }
 
         /// <summary>With no live current enemy, takes the nearest enemy bullseye (any distance with full vision, else within 100, in sight).</summary>
         public void ForceAcquireNearestEnemyIfNoCurrentEnemy()

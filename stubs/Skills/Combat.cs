@@ -43,7 +43,6 @@ namespace RoR2
         public short indexInGroup = -1;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
-        public Vector3 center { get { var c = collider; return c ? c.bounds.center : transform.position; } }
         /// <summary>The point of this hurt box nearest to a position (its collider's surface, or its position).</summary>
         public Vector3 ClosestPoint(Vector3 position) { var c = collider; return c ? c.ClosestPoint(position) : transform.position; }
 
@@ -71,7 +70,6 @@ namespace RoR2
             rootObject = hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : null,
             hurtBoxIndexPlusOne = (byte)(hurtBox.indexInGroup + 1),
         };
-        public static HurtBoxReference FromRootObject(GameObject root) => new HurtBoxReference { rootObject = root };
         public HurtBox ResolveHurtBox()
         {
             if (!rootObject || hurtBoxIndexPlusOne == 0) return null;
@@ -263,24 +261,17 @@ namespace RoR2
     {
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
-        public float scale = 1f, genericFloat;
+        public float scale = 1f;
         public Color32 color = new Color32(255, 255, 255, 255);
         public bool genericBool;
-        public uint genericUInt;
-        public GameObject rootObject;
-        public short modelChildIndex = -1;
-        public HurtBoxReference hurtBoxReference;
-        public void SetHurtBoxReference(HurtBox hurtBox) => hurtBoxReference = HurtBoxReference.FromHurtBox(hurtBox);
-        public void SetHurtBoxReference(GameObject gameObject) => hurtBoxReference = HurtBoxReference.FromRootObject(gameObject);
         public EffectData Clone() => (EffectData)MemberwiseClone();
-        public void Reset() { origin = start = Vector3.zero; rotation = Quaternion.identity; scale = 1f; genericFloat = 0f; color = new Color32(255, 255, 255, 255); genericBool = false; genericUInt = 0; rootObject = null; modelChildIndex = -1; hurtBoxReference = default; }
     }
 
     /// <summary>On an effect prefab: the data the effect was spawned with.</summary>
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale, disregardZScale;
+        public bool applyScale;
     }
 
     /// <summary>Spawns effects: a copy of the prefab at the data's origin, holding the data. Counts what it spawned.</summary>

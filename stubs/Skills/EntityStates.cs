@@ -17,7 +17,6 @@ namespace EntityStates
         [SerializeField] string _typeName;
         public SerializableEntityStateType(Type stateType) { _typeName = null; this.stateType = stateType; }
         public SerializableEntityStateType(string typeName) { _typeName = typeName; }
-        public string typeName { get => _typeName; private set => _typeName = value; }
         public Type stateType
         {
             get
@@ -43,7 +42,6 @@ namespace EntityStates
         public GameObject gameObject => outer ? outer.gameObject : null;
         public Transform transform => outer ? outer.transform : null;
         public bool isAuthority => outer && Util.HasEffectiveAuthority(outer.gameObject);
-        public bool isLocalPlayer => characterBody && characterBody.isPlayerControlled && isAuthority;
         protected CharacterBody characterBody => Get<CharacterBody>();
         protected HealthComponent healthComponent => Get<HealthComponent>();
         protected TeamComponent teamComponent => Get<TeamComponent>();
@@ -52,10 +50,8 @@ namespace EntityStates
         protected CharacterMotor characterMotor => Get<CharacterMotor>();
         protected CharacterDirection characterDirection => Get<CharacterDirection>();
         protected RigidbodyMotor rigidbodyMotor => Get<RigidbodyMotor>();
-        protected Rigidbody rigidbody => Get<Rigidbody>();
         protected ModelLocator modelLocator => Get<ModelLocator>();
         T Get<T>() where T : Component { var go = gameObject; return go ? go.GetComponent<T>() : null; }
-        protected T GetComponent<T>() where T : Component => Get<T>();
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -82,8 +78,6 @@ namespace EntityStates
         public float aimModeUntil { get; private set; }
 
         // Animation playback is not rebuilt: the animator is told the state, the crossfade and the rate parameter.
-        protected void PlayAnimation(string layerName, string animationStateName) => PlayOn(GetModelAnimator(), layerName, animationStateName, 0f, null, 0f);
-        protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration) => PlayOn(GetModelAnimator(), layerName, animationStateName, 0f, playbackRateParam, duration);
         protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) => PlayOn(GetModelAnimator(), layerName, animationStateName, crossfadeDuration, null, 0f);
         protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) => PlayOn(GetModelAnimator(), layerName, animationStateName, crossfadeDuration, playbackRateParam, duration);
         static void PlayOn(Animator animator, string layerName, string stateName, float crossfade, string rateParam, float duration)
@@ -252,22 +246,6 @@ namespace RoR2
         }
     }
 
-    /// <summary>The registered entity state types (those handed to the content system), each with its index.</summary>
-    public static class EntityStateCatalog
-    {
-        static readonly List<Type> s_Types = new List<Type>();
-        /// <summary>Fills the catalog when the game loads: the stand-in's own states and the registered ones.</summary>
-        internal static void Init(IEnumerable<Type> registered)
-        {
-            s_Types.Clear();
-            var own = typeof(EntityState).Assembly.GetTypes().Where(t => typeof(EntityState).IsAssignableFrom(t)).OrderBy(t => t.FullName, StringComparer.Ordinal);
-            foreach (var t in own.Concat(registered ?? Enumerable.Empty<Type>()))
-                if (t != null && !t.IsAbstract && typeof(EntityState).IsAssignableFrom(t) && !s_Types.Contains(t)) s_Types.Add(t);
-        }
-        public static Type GetStateType(int index) => index >= 0 && index < s_Types.Count ? s_Types[index] : null;
-        public static EntityState InstantiateState(int index) { var t = GetStateType(index); return t == null ? null : (EntityState)Activator.CreateInstance(t); }
-        public static EntityState InstantiateState(ref SerializableEntityStateType type) => type.Instantiate();
-    }
 
     /// <summary>When the body's health reaches zero, puts its death state into its death machine and idles the others.</summary>
     public class CharacterDeathBehavior : MonoBehaviour

@@ -7,22 +7,13 @@ using UnityEngine.Networking;
 
 namespace KinematicCharacterController
 {
-    public interface ICharacterController
-    {
-        void UpdateRotation(ref Quaternion currentRotation, float deltaTime);
-        void UpdateVelocity(ref Vector3 currentVelocity, float deltaTime);
-        void BeforeCharacterUpdate(float deltaTime);
-        void AfterCharacterUpdate(float deltaTime);
-    }
 
     /// <summary>The low-level mover under a character motor: placing the body and letting go of the ground.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        public CapsuleCollider Capsule;
         /// <summary>Until this fixed time the motor does not snap to the ground.</summary>
         public float ungroundUntil { get; private set; }
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true) { transform.position = position; transform.rotation = rotation; }
         public void ForceUnground(float time = 0.1f)
         {
             ungroundUntil = Mathf.Max(ungroundUntil, Time.fixedTime + time);
@@ -49,7 +40,7 @@ namespace RoR2
         public Vector3 velocity, moveDirection, rootMotion;
         public bool isGrounded { get; set; }
         public int jumpCount;
-        public float airControl = 0.25f, mass = 100f;
+        public float airControl = 0.25f;
         public bool useGravity = true, isFlying, disableAirControlUntilCollision;
         public float lastGroundedTime { get; private set; }
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
@@ -174,7 +165,7 @@ namespace RoR2
         Vector3 m_AimDirection = Vector3.forward;
         public Vector3 aimDirection { get => m_AimDirection; set => m_AimDirection = value.sqrMagnitude > 0f ? value.normalized : m_AimDirection; }
         public Vector3 aimOrigin { get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; } }
-        public Vector3 moveVector, rawMoveUp, rawMoveRight;
+        public Vector3 moveVector;
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
         void LateUpdate()
@@ -187,7 +178,6 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool autoUpdateModelTransform = true, dontDetatchFromParent, noCorpse, dontReleaseModelOnDeath, preserveModel, normalizeToFloor;
     }
 
     /// <summary>Named children of a model.</summary>
@@ -195,9 +185,7 @@ namespace RoR2
     {
         [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
-        public int Count => transformPairs.Length;
         public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
-        public int FindChildIndex(Transform childTransform) => Array.FindIndex(transformPairs, p => p.transform == childTransform);
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
         /// <summary>Adds or replaces a named child (how a model's author fills the list).</summary>

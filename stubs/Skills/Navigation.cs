@@ -41,7 +41,6 @@ namespace RoR2.Navigation
         {
             public int linkIndex;
             public static readonly LinkIndex invalid = new LinkIndex { linkIndex = -1 };
-            public bool isValid => linkIndex >= 0;
             public bool Equals(LinkIndex other) => linkIndex == other.linkIndex;
             public override bool Equals(object obj) => obj is LinkIndex o && Equals(o);
             public override int GetHashCode() => linkIndex;

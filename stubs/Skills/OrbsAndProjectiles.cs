@@ -7,11 +7,8 @@ namespace RoR2.Orbs
     /// <summary>Something that travels from an origin to a target hurt box and acts when it arrives.</summary>
     public abstract class Orb
     {
-        public Vector3 origin;
         public HurtBox target;
-        public float duration;
         internal float arrivalTime;
-        public virtual void Begin() { }
         public virtual void OnArrival() { }
     }
 
@@ -38,13 +35,9 @@ namespace RoR2.Projectile
 
     public struct FireProjectileInfo
     {
-        public GameObject projectilePrefab, owner, target;
+        public GameObject target;
         public Vector3 position;
-        public Quaternion rotation;
-        public float damage, force;
-        public bool crit;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
+        public float damage;
     }
 
     /// <summary>Fires a projectile: a copy of the prefab at the given place, told its owner and damage.</summary>

@@ -32,7 +32,6 @@ namespace Rewired
         // Buttons by action id: a press is "down" for the frame it is made in and the next frame (like the engine's keys).
         readonly Dictionary<int, int> pressedAt = new Dictionary<int, int>();
         readonly HashSet<int> held = new HashSet<int>();
-        public bool GetButton(int actionId) => held.Contains(actionId);
         public bool GetButtonDown(int actionId) => held.Contains(actionId) && pressedAt.TryGetValue(actionId, out var f) && UnityEngine.Time.frameCount <= f + 1;
         public void StandInPress(int actionId) { if (held.Add(actionId)) pressedAt[actionId] = UnityEngine.Time.frameCount; }
         public void StandInRelease(int actionId) => held.Remove(actionId);

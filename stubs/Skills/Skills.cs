@@ -21,16 +21,12 @@ namespace RoR2.Skills
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool attackSpeedBuffsRestockSpeed; public float attackSpeedBuffsRestockSpeed_Multiplier = 1f;
         public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd, isCooldownBlockedUntilManuallyReset;
-        public bool cancelSprintingOnActivation = true, forceSprintDuringState, canceledFromSprinting, isCombatSkill = true, mustKeyPress, hideStockCount, autoHandleLuminousShot = true;
-        public int skillIndex { get; internal set; } = -1;
+        public bool cancelSprintingOnActivation = true, canceledFromSprinting, isCombatSkill = true, mustKeyPress;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
         public virtual void OnUnassigned(GenericSkill skillSlot) { }
         public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) => icon;
-        public virtual string GetCurrentNameToken(GenericSkill skillSlot) => skillNameToken;
-        public virtual string GetCurrentDescriptionToken(GenericSkill skillSlot) => skillDescriptionToken;
         public virtual int GetMaxStock(GenericSkill skillSlot) => baseMaxStock;
         public virtual float GetRechargeInterval(GenericSkill skillSlot) => baseRechargeInterval;
         public virtual int GetRechargeStock(GenericSkill skillSlot) => rechargeStock;
@@ -66,27 +62,12 @@ namespace RoR2.Skills
     public class SkillFamily : ScriptableObject
     {
         [Serializable]
-        public struct Variant { public SkillDef skillDef; public UnlockableDef unlockableDef; public string unlockableName; public ViewablesCatalog.Node viewableNode; }
+        public struct Variant { public SkillDef skillDef; public ViewablesCatalog.Node viewableNode; }
         public Variant[] variants = Array.Empty<Variant>();
         public uint defaultVariantIndex;
-        public int catalogIndex { get; internal set; } = -1;
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
 
-    /// <summary>The skill definitions and families the content system registered, by index.</summary>
-    public static class SkillCatalog
-    {
-        static readonly List<SkillDef> s_Defs = new List<SkillDef>();
-        static readonly List<SkillFamily> s_Families = new List<SkillFamily>();
-        /// <summary>Fills the catalog when the game loads: these definitions, these families, and every variant's definition.</summary>
-        internal static void Init(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> families)
-        {
-            s_Defs.Clear(); s_Families.Clear();
-            foreach (var f in families.Where(f => f).Distinct()) { f.catalogIndex = s_Families.Count; s_Families.Add(f); }
-            var all = defs.Concat(s_Families.SelectMany(f => (f.variants ?? Array.Empty<SkillFamily.Variant>()).Select(v => v.skillDef)));
-            foreach (var d in all.Where(d => d).Distinct()) { d.skillIndex = s_Defs.Count; s_Defs.Add(d); }
-        }
-    }
 }
 
 namespace RoR2
@@ -121,8 +102,6 @@ namespace RoR2
         public int rechargeStock => skillDef ? skillDef.GetRechargeStock(this) : 1;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public string skillNameToken => skillDef ? skillDef.GetCurrentNameToken(this) : "";
-        public string skillDescriptionToken => skillDef ? skillDef.GetCurrentDescriptionToken(this) : "";
         public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
@@ -159,9 +138,7 @@ namespace RoR2
         }
         void RestockSteplike() => stock = Mathf.Min(maxStock, stock + rechargeStock);
         public void AddOneStock() { stock++; }
-        public void Reset() { rechargeStopwatch = 0f; stock = Mathf.Max(stock, maxStock); }
 
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
         public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
         /// <summary>Executes the skill when it can execute; the way every key press and AI order reaches a skill.</summary>
@@ -178,7 +155,7 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         [Serializable]
-        public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
+        public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
         public GenericSkill GetSkill(SkillSlot skillSlot) => skillSlot switch

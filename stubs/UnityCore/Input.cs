@@ -23,53 +23,23 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
-        internal static Vector3 s_MousePosition;
         internal static Vector2 s_Scroll;
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
-        static bool TryKey(string name, out KeyCode k) => Enum.TryParse(name?.Replace(" ", ""), true, out k);
         public static Vector2 mouseScrollDelta => s_Scroll;
-        public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
 
         internal static void Press(KeyCode k) { if (s_Held.Add(k)) s_Down.Add(k); }
         internal static void Release(KeyCode k) { if (s_Held.Remove(k)) s_Up.Add(k); }
-        internal static void SetAxis(string name, float value) => s_Axes[name] = value;
         internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_Scroll = Vector2.zero; }
-        internal static void ResetState() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); s_MousePosition = Vector3.zero; }
     }
 
     public static class Random
     {
         static System.Random s_Random = new System.Random(0);
-        static int s_Seed;
-        public static void InitState(int seed) { s_Seed = seed; s_Random = new System.Random(seed); }
-        [Obsolete] public static int seed { get => s_Seed; set => InitState(value); }
         public static float value => (float)(s_Random.Next(0, 16777217) / 16777216.0);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Random.Next(minInclusive, maxExclusive);
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
-                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
-            }
-        }
-        public static Quaternion rotation => rotationUniform;
-        public static Quaternion rotationUniform => Quaternion.AngleAxis(Range(0f, 360f), onUnitSphere);
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin = 0f, float saturationMax = 1f, float valueMin = 0f, float valueMax = 1f, float alphaMin = 1f, float alphaMax = 1f)
-        {
-            var c = Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax), true);
-            c.a = Range(alphaMin, alphaMax);
-            return c;
-        }
     }
 
     public static class PlayerPrefs
@@ -77,13 +47,10 @@ namespace UnityEngine
         static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
         public static void SetInt(string key, int value) => s_Values[key] = value;
         public static int GetInt(string key, int defaultValue = 0) => s_Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static void SetFloat(string key, float value) => s_Values[key] = value;
-        public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => s_Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void Save() { }
     }
 
-    public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } }
+    public struct Resolution { public int width { get; set; } public int height { get; set; } }
     public static class Screen
     {
         public static int width { get; internal set; } = 1920;

@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public struct LayerMask
     {
@@ -35,7 +34,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider => m_Collider;
         public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public class PhysicMaterial : Object
@@ -52,7 +50,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Rigidbody attachedRigidbody => gameObject ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
         public Bounds bounds => WorldBounds();
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
         internal virtual bool WorldSphere(out Vector3 center, out float radius) { center = default; radius = 0f; return false; }
@@ -107,28 +104,12 @@ namespace UnityEngine
         Vector3 m_Velocity;
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool freezeRotation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool m_Sleeping;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return;
-            m_Sleeping = false;
-            m_Velocity += mode switch
-            {
-                ForceMode.Force => force / mass * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
-        }
 
         // Integrates one fixed step: gravity, drag and movement; the ground stops the fall.
         internal void Step(float dt)
@@ -155,7 +136,6 @@ namespace UnityEngine
         static GameObject s_Ground;
 
         public static void SyncTransforms() { }
-        public static void Simulate(float step) => Step(step);
         internal static void Step(float dt)
         {
             Rigidbody.s_All.RemoveAll(x => x.m_Destroyed);
@@ -255,16 +235,6 @@ namespace UnityEngine
             => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }

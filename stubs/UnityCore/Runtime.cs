@@ -17,17 +17,10 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get => (float)s_FixedTime; internal set => s_FixedTime = value; }
-        public static float fixedUnscaledTime { get => (float)s_FixedUnscaledTime; internal set => s_FixedUnscaledTime = value; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        internal static float s_LevelLoadTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep { get; internal set; }
-        internal static void Reset()
-        {
-            s_Time = unscaledTime = fixedTime = fixedUnscaledTime = s_DeltaTime = unscaledDeltaTime = s_LevelLoadTime = 0f;
-            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0; inFixedTimeStep = false;
-        }
     }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
@@ -44,16 +37,10 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
 
     public static class Application
     {
@@ -65,11 +52,7 @@ namespace UnityEngine
             logMessageReceived?.Invoke(text, stack, type);
             logMessageReceivedThreaded?.Invoke(text, stack, type);
         }
-        public static bool isPlaying => true;
         public static bool isBatchMode => StandInHost.BatchMode;
-        public static bool isFocused => true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
         static string s_DataRoot;
         static string DataRoot
         {
@@ -96,9 +79,6 @@ namespace UnityEngine
         // Input: a pressed key is held until released; GetKeyDown/GetKeyUp are true during the next frame only.
         public static void PressKey(KeyCode key) => Input.Press(key);
         public static void ReleaseKey(KeyCode key) => Input.Release(key);
-        public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
-        public static void Scroll(Vector2 delta) => Input.s_Scroll += delta;
-        public static void SetAxis(string axisName, float value) => Input.SetAxis(axisName, value);
         static float s_FixedAccumulator;
 
         public static void RunFrames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) RunFrame(dt); }
@@ -157,28 +137,10 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every GameObject (with its components); keepPersistent spares those kept by DontDestroyOnLoad
-        // (prefab holders, runtime singletons); includeAssets also destroys every other live object (materials, meshes,
-        // ScriptableObjects). Resets Time, Input, Random's seed, scheduled destroys and the list of exceptions.
-        public static void Reset(bool keepPersistent = false, bool includeAssets = false)
-        {
-            foreach (var o in Object.s_Live.ToArray())
-                if (o is GameObject g && Object.Alive(g) && g.m_Transform.m_Parent == null && !(keepPersistent && g.m_DontDestroyOnLoad)) Object.DestroyImmediate(g);
-            if (includeAssets) foreach (var o in Object.s_Live.ToArray()) if (Object.Alive(o) && !(o is Component) && !(o is GameObject)) Object.DestroyImmediate(o);
-            Time.Reset();
-            Input.ResetState();
-            Random.InitState(0);
-            s_FixedAccumulator = 0f;
-            Object.s_Scheduled.Clear();
-            Exceptions.Clear();
-        }
     }
 }
 
 namespace UnityEngine
 {
-    public class UnityException : SystemException { public UnityException() { } public UnityException(string message) : base(message) { } public UnityException(string message, Exception inner) : base(message, inner) { } }
     public class MissingReferenceException : SystemException { public MissingReferenceException() { } public MissingReferenceException(string message) : base(message) { } public MissingReferenceException(string message, Exception inner) : base(message, inner) { } }
-    public class MissingComponentException : SystemException { public MissingComponentException() { } public MissingComponentException(string message) : base(message) { } }
-    public class UnassignedReferenceException : SystemException { public UnassignedReferenceException() { } public UnassignedReferenceException(string message) : base(message) { } }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -14,8 +13,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name { get => m_Name; set => m_Name = value; }
         public string path => m_Name == null ? "" : "Assets/Scenes/" + m_Name + ".unity";
-        public bool IsValid() => m_Handle != 0;
-        public GameObject[] GetRootGameObjects() { var self = this; return Object.s_Live.OfType<GameObject>().Where(g => Object.Alive(g) && g.transform.parent == null && g.scene == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
@@ -27,28 +24,8 @@ namespace UnityEngine.SceneManagement
     {
         static int s_NextHandle = 1;
         static Scene s_Active = new Scene(s_NextHandle++, "StandInScene");
-        internal static readonly Scene s_DontDestroyScene = new Scene(-1, "DontDestroyOnLoad");
-        public static event Action<Scene, Scene> activeSceneChanged;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
         public static Scene GetActiveScene() => s_Active;
 
-        // Replaces the active scene at once: the old scene's objects (all but those kept by DontDestroyOnLoad) are destroyed.
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var old = s_Active;
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var g in old.GetRootGameObjects()) Object.DestroyImmediate(g);
-                sceneUnloaded?.Invoke(old);
-            }
-            var scene = new Scene(s_NextHandle++, sceneName);
-            s_Active = scene;
-            Time.s_LevelLoadTime = Time.time;
-            activeSceneChanged?.Invoke(old, scene);
-            sceneLoaded?.Invoke(scene, mode);
-        }
     }
 }
 
@@ -56,8 +33,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract class UnityEventBase
     {
@@ -68,7 +43,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
         protected override void Clear() => m_Calls.Clear();
     }
@@ -77,17 +51,7 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (var c in m_Calls.ToArray()) c(arg0); }
-        protected override void Clear() => m_Calls.Clear();
-    }
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> m_Calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => m_Calls.Remove(call);
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in m_Calls.ToArray()) c(arg0, arg1); }
         protected override void Clear() => m_Calls.Clear();
     }
 }

@@ -48,7 +48,6 @@ namespace UnityEngine
         AssetBundle() { }
 
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
             string full;
@@ -92,7 +91,6 @@ namespace UnityEngine
         static string AssetPath(Node n) => n.text.Substring(n.text.IndexOf(':') + 1).Trim();
         InvalidDataException Bad(Node n, string what) => new InvalidDataException($"Asset bundle listing {Path.GetFileName(m_File)}, line {n.line}: {what}");
 
-        public bool Contains(string name) => Find(name) != null;
         Node Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -101,7 +99,6 @@ namespace UnityEngine
         }
 
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public Object LoadAsset(string name, Type type)
         {
             if (!this) throw new InvalidOperationException("The AssetBundle has been unloaded.");
@@ -109,8 +106,6 @@ namespace UnityEngine
             var node = Find(name);
             return node == null || !type.IsAssignableFrom(AssetKind(node)) ? null : Build(node);
         }
-        public T[] LoadAllAssets<T>() where T : Object => m_Assets.Where(a => typeof(T).IsAssignableFrom(AssetKind(a))).Select(a => (T)Build(a)).ToArray();
-        public Object[] LoadAllAssets() => m_Assets.Select(Build).ToArray();
 
         Object Build(Node asset)
         {

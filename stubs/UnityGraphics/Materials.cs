@@ -18,8 +18,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>(StringComparer.Ordinal);
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>(StringComparer.Ordinal);
-        static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
-        static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
         // The properties of the engine's and the text package's built-in shaders, with their defaults.
         static readonly Dictionary<string, (int queue, (string name, object value)[] props)> s_BuiltIn = new Dictionary<string, (int, (string, object)[])>
         {
@@ -49,14 +47,8 @@ namespace UnityEngine
             lock (s_Ids) { if (!s_Ids.TryGetValue(name, out var id)) s_Ids[name] = id = s_Ids.Count + 1; return id; }
         }
         public int renderQueue { get; private set; }
-        public int passCount => 1;
         internal bool Declares(int id) => m_Defaults.ContainsKey(id);
 
-        public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int id, float value) => s_Globals[id] = value;
-        public static void EnableKeyword(string keyword) => s_GlobalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => s_GlobalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_GlobalKeywords.Contains(keyword);
     }
 
     // The values a material or a property block holds; colours are kept as Vector4, as the engine keeps them.
@@ -95,7 +87,6 @@ namespace UnityEngine
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => m_Shader ? m_Shader.passCount : 0;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
@@ -105,39 +96,23 @@ namespace UnityEngine
         T Value<T>(int id, T fallback) => m_Sheet.Has(id) ? m_Sheet.Get(id, fallback) : m_Shader && m_Shader.m_Defaults.TryGetValue(id, out var d) && d is T t ? t : fallback;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Sheet.Put(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Value(nameID, 0f);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Sheet.Put(nameID, (Vector4)value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Value(nameID, Vector4.zero);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Sheet.Put(nameID, value);
-        public Vector4 GetVector(string name) => GetColor(name);
-        public Vector4 GetVector(int nameID) => GetColor(nameID);
-        public void SetMatrix(string name, Matrix4x4 value) => m_Sheet.Put(Shader.PropertyToID(name), value);
-        public Matrix4x4 GetMatrix(string name) => Value(Shader.PropertyToID(name), Matrix4x4.identity);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Sheet.Put(nameID, new TextureSlot(value));
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) { var slot = Value<TextureSlot>(nameID, null); var t = slot?.texture; return t ? t : null; }
-        public bool HasTexture(string name) => HasProperty(name);
         public void SetTextureOffset(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
         public void SetTextureScale(string name, Vector2 value) { var st = GetST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
         Vector4 GetST(string name) { var id = Shader.PropertyToID(name + "_ST"); return HasProperty(id) ? Value(id, new Vector4(1, 1, 0, 0)) : new Vector4(1, 1, 0, 0); }
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) m_Tags.Remove(tag); else m_Tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_Sheet.m_Values = new Dictionary<int, object>(mat.m_Sheet.m_Values);
@@ -154,27 +129,7 @@ namespace UnityEngine
         public bool isEmpty => m_Sheet.m_Values.Count == 0;
         public void Clear() => m_Sheet.m_Values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var p in other.m_Sheet.m_Values) m_Sheet.m_Values[p.Key] = p.Value; }
-        public void SetFloat(string name, float value) => m_Sheet.Put(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => m_Sheet.Put(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetColor(string name, Color value) => m_Sheet.Put(Shader.PropertyToID(name), (Vector4)value);
-        public void SetColor(int nameID, Color value) => m_Sheet.Put(nameID, (Vector4)value);
-        public void SetVector(string name, Vector4 value) => m_Sheet.Put(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Sheet.Put(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => m_Sheet.Put(Shader.PropertyToID(name), value);
-        public void SetTexture(string name, Texture value) => m_Sheet.Put(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => m_Sheet.Put(nameID, value);
-        public float GetFloat(string name) => m_Sheet.Get(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int nameID) => m_Sheet.Get(nameID, 0f);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public Color GetColor(string name) => m_Sheet.Get(Shader.PropertyToID(name), Vector4.zero);
-        public Color GetColor(int nameID) => m_Sheet.Get(nameID, Vector4.zero);
-        public Vector4 GetVector(string name) => m_Sheet.Get(Shader.PropertyToID(name), Vector4.zero);
-        public Matrix4x4 GetMatrix(string name) => m_Sheet.Get(Shader.PropertyToID(name), Matrix4x4.identity);
-        public Texture GetTexture(string name) => m_Sheet.Get<Texture>(Shader.PropertyToID(name), null);
-        public bool HasProperty(string name) => m_Sheet.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Sheet.Has(nameID);
-        public bool HasTexture(string name) => m_Sheet.m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Texture;
     }
 
     public class Texture : Object
@@ -240,21 +195,6 @@ namespace UnityEngine
             if (format == TextureFormat.RGB24) c.a = 1f;
             return c;
         }
-        public Color GetPixel(int x, int y) => GetPixel(x, y, 0);
-        public Color GetPixel(int x, int y, int mipLevel)
-        {
-            Readable(); var (w, h) = MipSize(mipLevel);
-            x = wrapModeU == TextureWrapMode.Clamp ? Mathf.Clamp(x, 0, w - 1) : ((x % w) + w) % w;
-            y = wrapModeV == TextureWrapMode.Clamp ? Mathf.Clamp(y, 0, h - 1) : ((y % h) + h) % h;
-            return m_Mips[mipLevel][y * w + x];
-        }
-        public Color GetPixelBilinear(float u, float v) => GetPixelBilinear(u, v, 0);
-        public Color GetPixelBilinear(float u, float v, int mipLevel)
-        {
-            var (w, h) = MipSize(mipLevel);
-            float x = u * w - 0.5f, y = v * h - 0.5f; int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y); float fx = x - x0, fy = y - y0;
-            return Color.Lerp(Color.Lerp(GetPixel(x0, y0, mipLevel), GetPixel(x0 + 1, y0, mipLevel), fx), Color.Lerp(GetPixel(x0, y0 + 1, mipLevel), GetPixel(x0 + 1, y0 + 1, mipLevel), fx), fy);
-        }
         public void SetPixel(int x, int y, Color color) => SetPixel(x, y, color, 0);
         public void SetPixel(int x, int y, Color color, int mipLevel)
         {
@@ -262,14 +202,7 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= w || y >= h) return;
             m_Mips[mipLevel][y * w + x] = Store(color);
         }
-        public Color[] GetPixels() => GetPixels(0);
         public Color[] GetPixels(int miplevel) { Readable(); return (Color[])m_Mips[miplevel].Clone(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel = 0)
-        {
-            Readable(); var (w, _) = MipSize(miplevel); var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Mips[miplevel][(y + j) * w + x + i];
-            return r;
-        }
         public Color32[] GetPixels32() => GetPixels32(0);
         public Color32[] GetPixels32(int miplevel) => GetPixels(miplevel).Select(c => (Color32)c).ToArray();
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
@@ -311,8 +244,6 @@ namespace UnityEngine
         {
             Readable(); this.format = format; m_HasMips = hasMipMap; Allocate(width, height, new Color(0, 0, 0, 0)); return true;
         }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
         internal void Fill(int w, int h, Color[] pixels) { Allocate(w, h, Color.clear); m_Mips[0] = pixels.Select(Store).ToArray(); Apply(true, false); }
         internal void MarkUnreadable() => m_Readable = false;
     }
@@ -335,18 +266,15 @@ namespace UnityEngine
         Vector2 m_Pivot;
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot => new Vector2(m_Pivot.x * rect.width, m_Pivot.y * rect.height);
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
         public SpriteMeshType meshType { get; private set; }
-        public bool packed => false;
         public Bounds bounds { get { var size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f); return new Bounds(new Vector3((0.5f - m_Pivot.x) * size.x, (0.5f - m_Pivot.y) * size.y, 0f), size); } }
     }
 
     // Image decoding: PNG (8- and 16-bit, grey, grey+alpha, RGB, RGBA and palette, not interlaced) is read for real.
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null) throw new ArgumentNullException(nameof(tex));

@@ -59,9 +59,7 @@ namespace UnityEngine
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => m_Data != null;
         public void GetData(Array data) => Buffer.BlockCopy(m_Data, 0, data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
-        public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_Data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
         public void Dispose() => m_Data = null;
         public void Release() => Dispose();
     }
@@ -103,7 +101,6 @@ namespace UnityEngine
         public Color[] colors { get => Readable((Color[])m_Colors.Clone()); set { if (Fits(value, "colors")) m_Colors = Copy(value); } }
         public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value?.Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => GetUV2(0); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUVs(1, value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set { if (Fits(value, "boneWeights")) m_BoneWeights = Copy(value); } }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? Array.Empty<Matrix4x4>()).Clone(); }
         public int[] triangles
@@ -139,34 +136,18 @@ namespace UnityEngine
         }
         static T[] Fit<T>(T[] a, int n) => a.Length == n ? a : Array.Empty<T>();
         public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices?.ToArray());
-        public void SetVertices(List<Vector3> inVertices, int start, int length) => SetVertices(inVertices.GetRange(start, length).ToArray());
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 2);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 2);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 3);
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs?.Select(u => (Vector4)u).ToArray(), 3);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs?.ToArray(), 4);
         void SetUV(int channel, Vector4[] uvs, int dimension) { if (Fits(uvs, "uv")) { m_UVs[channel] = Copy(uvs); m_UVDims[channel] = dimension; } }
-        public void GetUVs(int channel, List<Vector2> list) { list.Clear(); list.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector3> list) { list.Clear(); list.AddRange(Readable(m_UVs[channel]).Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> list) { list.Clear(); list.AddRange(Readable(m_UVs[channel])); }
 
         // Submeshes: each keeps its own index list; the index buffer is their concatenation.
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             string error = null;
@@ -182,7 +163,6 @@ namespace UnityEngine
         }
         public int[] GetTriangles(int submesh) => GetIndices(submesh);
         public int[] GetIndices(int submesh) { var s = m_SubMeshes[submesh]; return Readable(s.indices.Select(i => i + s.baseVertex).ToArray()); }
-        public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(GetTriangles(submesh)); }
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
         public uint GetIndexStart(int submesh) => (uint)m_SubMeshes.Take(submesh).Sum(s => s.indices.Length);
         public SubMeshDescriptor GetSubMesh(int index)
@@ -210,7 +190,6 @@ namespace UnityEngine
             return b;
         }
         public void RecalculateBounds() => m_Bounds = BoundsOf(m_Vertices);
-        public void RecalculateBounds(MeshUpdateFlags flags) => RecalculateBounds();
         // Tangents from the first UV channel and the normals, per triangle, orthogonalised per vertex.
         public void RecalculateTangents()
         {
@@ -294,7 +273,6 @@ namespace UnityEngine
             foreach (var a in attributes) Attribute(a.attribute, vertexCount, true);
             m_Layout = (VertexAttributeDescriptor[])attributes.Clone();
         }
-        public void SetVertexBufferParams(int vertexCount, List<VertexAttributeDescriptor> attributes) => SetVertexBufferParams(vertexCount, attributes.ToArray());
         public void SetVertexBufferData(Array data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
             int stride = GetVertexBufferStride(stream);
@@ -316,8 +294,6 @@ namespace UnityEngine
             m_Layout = layout;
             if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
         }
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
         public GraphicsBuffer GetVertexBuffer(int index)
         {
             int stride = GetVertexBufferStride(index);

@@ -21,10 +21,8 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -32,7 +30,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor) => mode switch
             {
                 ParticleSystemCurveMode.Constant => constantMax,
@@ -49,14 +46,12 @@ namespace UnityEngine
             public Color color { get => colorMax; set => colorMax = value; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
             public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
-            public Color Evaluate(float time) => Evaluate(time, 1f);
             public Color Evaluate(float time, float lerpFactor) => mode switch
             {
                 ParticleSystemGradientMode.Color => colorMax,
@@ -73,12 +68,10 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float rotation { get; set; }
-            public float angularVelocity { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
             public float startLifetime { get; set; }
             public float remainingLifetime { get; set; }
-            public uint randomSeed { get; set; }
         }
 
         public struct EmitParams
@@ -93,25 +86,20 @@ namespace UnityEngine
             public float rotation { get => m_Rotation; set { m_Rotation = value; hasRotation = true; } }
         }
 
-        [Serializable] internal sealed class MainData { public float duration = 5f, gravityModifierMultiplier; public bool loop = true, playOnAwake = true, prewarm; public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000; }
+        [Serializable] internal sealed class MainData { public bool loop = true, playOnAwake = true; public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation; public MinMaxGradient startColor = Color.white; public ParticleSystemSimulationSpace simulationSpace; public int maxParticles = 1000; }
         [Serializable] internal sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
-        [Serializable] internal sealed class ShapeData { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, angle = 25f, arc = 360f; public Vector3 position, rotation, scale = Vector3.one; }
+        [Serializable] internal sealed class ShapeData { public bool enabled = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f; public Vector3 position; }
         [Serializable] internal sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; }
         [Serializable] internal sealed class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 1)); }
 
         public struct MainModule
         {
             internal MainData d;
-            public float duration { get => d.duration; set => d.duration = value; }
             public bool loop { get => d.loop; set => d.loop = value; }
-            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
-            public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = Math.Max(0, value); }
@@ -128,11 +116,7 @@ namespace UnityEngine
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
             public float radius { get => d.radius; set => d.radius = value; }
-            public float angle { get => d.angle; set => d.angle = value; }
-            public float arc { get => d.arc; set => d.arc = value; }
             public Vector3 position { get => d.position; set => d.position = value; }
-            public Vector3 rotation { get => d.rotation; set => d.rotation = value; }
-            public Vector3 scale { get => d.scale; set => d.scale = value; }
         }
         public struct ColorOverLifetimeModule
         {
@@ -161,7 +145,7 @@ namespace UnityEngine
         ColorData m_ColorOverLifetime = new ColorData(), m_ColorBySpeed = new ColorData();
         SheetData m_Sheet = new SheetData();
         List<Particle> m_Particles = new List<Particle>();
-        bool m_Playing, m_Paused, m_Emitting;
+        bool m_Playing, m_Emitting;
         float m_StartTime;
 
         public MainModule main => new MainModule { d = m_Main };
@@ -173,30 +157,23 @@ namespace UnityEngine
 
         // playOnAwake: the system starts playing when its object wakes (AddComponent on an active object, activation).
         void Awake() { if (m_Main.playOnAwake) Play(false); }
-        public bool isPlaying => m_Playing && !m_Paused && (m_Main.loop || m_Particles.Count > 0 || Time.time - m_StartTime < m_Main.duration);
         public float time { get => m_Playing ? Time.time - m_StartTime : 0f; set => m_StartTime = Time.time - value; }
-        public uint randomSeed { get; set; }
 
         IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var s in Tree(withChildren)) { if (!s.m_Playing) s.m_StartTime = Time.time; s.m_Playing = s.m_Emitting = true; s.m_Paused = false; } }
+        public void Play(bool withChildren) { foreach (var s in Tree(withChildren)) { if (!s.m_Playing) s.m_StartTime = Time.time; s.m_Playing = s.m_Emitting = true; } }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var s in Tree(withChildren))
             {
-                s.m_Playing = false; s.m_Emitting = false; s.m_Paused = false;
+                s.m_Playing = false; s.m_Emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.m_Particles.Clear();
             }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var s in Tree(withChildren)) s.m_Paused = true; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var s in Tree(withChildren)) s.m_Particles.Clear(); }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => Tree(withChildren).Any(s => s.isPlaying || s.m_Particles.Count > 0);
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { }
 
         // Emitted particles take the main module's start values (random picks between two constants) at the system's
         // position (world simulation) or origin (local), up to maxParticles.
@@ -221,19 +198,10 @@ namespace UnityEngine
             if (!e.hasVelocity) p.velocity = (m_Main.simulationSpace == ParticleSystemSimulationSpace.World ? transform.forward : Vector3.forward) * Pick(m_Main.startSpeed);
             m_Particles.Add(p);
         }
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
         public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
         public void SetParticles(Particle[] particles, int size, int offset)
         {
             m_Particles = particles.Skip(offset).Take(Math.Min(size, m_Main.maxParticles)).ToList();
-        }
-        public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
-        public int GetParticles(Particle[] particles, int size, int offset)
-        {
-            int n = Math.Min(Math.Min(size, particles.Length - offset), m_Particles.Count);
-            for (int i = 0; i < n; i++) particles[offset + i] = m_Particles[i];
-            return n;
         }
     }
 
@@ -242,8 +210,6 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
         public Mesh mesh { get; set; }
-        public ParticleSystemRenderSpace alignment { get; set; }
         public ParticleSystemRenderer() { sharedMaterial = Material.DefaultLit; }
     }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
 }

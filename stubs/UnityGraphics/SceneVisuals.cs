@@ -25,14 +25,12 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect { get => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height); set => rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height); }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
         public float aspect { get => m_Aspect ?? (pixelHeight > 0 ? pixelWidth / (float)pixelHeight : 1f); set => m_Aspect = value; }
         float? m_Aspect;
-        public Vector3 velocity => Vector3.zero;
 
         // Pinhole projection: view space is the camera's local space (z forward); screen y grows upward.
         float HalfHeight(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -69,7 +67,6 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float range { get; set; } = 10f;
-        public int cullingMask { get; set; } = -1;
     }
 
     // Curves: keys sorted by time; Evaluate interpolates linearly between keys and holds the end values.
@@ -95,7 +92,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); } }
         public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
         public float Evaluate(float time)
         {
             if (m_Keys.Count == 0) return 0f;
@@ -108,19 +104,11 @@ namespace UnityEngine
                 }
             return m_Keys[m_Keys.Count - 1].value;
         }
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            if (m_Keys.Any(k => k.time == key.time)) return -1;
-            m_Keys.Add(key); m_Keys = m_Keys.OrderBy(k => k.time).ToList();
-            return m_Keys.IndexOf(key);
-        }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -172,8 +160,6 @@ namespace UnityEngine
 
     public sealed class Avatar : Object
     {
-        public bool isValid { get; internal set; } = true;
-        public bool isHuman { get; internal set; }
     }
 
 
@@ -189,23 +175,16 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_FullPath, m_Short; internal float m_Time, m_Length, m_Speed; internal bool m_Loop;
+        internal int m_FullPath, m_Short; internal float m_Time, m_Length, m_Speed;
         public int fullPathHash => m_FullPath;
-        public int nameHash => m_FullPath;
-        public float normalizedTime => m_Time;
         public float length => m_Length;
         public float speed => m_Speed;
-        public bool loop => m_Loop;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_FullPath || h == m_Short; }
     }
     public struct AnimatorTransitionInfo
     {
         internal int m_FullPath; internal float m_Time, m_Duration;
-        public int fullPathHash => m_FullPath;
-        public int nameHash => m_FullPath;
         public float normalizedTime => m_Time;
-        public float duration => m_Duration;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_FullPath;
     }
 
     // Parameters and per-layer states are kept; Play switches at once, CrossFade switches after its duration of game time.
@@ -224,8 +203,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public bool logWarnings { get; set; } = true;
         public bool isInitialized => m_Controller && gameObject && gameObject.activeInHierarchy;
-        public bool isHuman => avatar && avatar.isHuman;
-        public AnimatorControllerParameter[] parameters => m_Controller ? m_Controller.m_Parameters.ToArray() : Array.Empty<AnimatorControllerParameter>();
 
         public void Rebind()
         {
@@ -257,23 +234,9 @@ namespace UnityEngine
         void Put(int id, object value, string name) { if (name != null) m_Names[id] = name; if (Known(id)) m_Values[id] = value; else if (logWarnings) Debug.LogWarning($"Parameter '{name ?? id.ToString()}' does not exist."); }
         T Get<T>(int id) => m_Values.TryGetValue(id, out var v) && v is T t ? t : default;
         public void SetFloat(string name, float value) => Put(StringToHash(name), value, name);
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
         public void SetFloat(int id, float value) => Put(id, value, null);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
-        public float GetFloat(string name) => Get<float>(StringToHash(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public void SetBool(string name, bool value) => Put(StringToHash(name), value, name);
         public void SetBool(int id, bool value) => Put(id, value, null);
-        public bool GetBool(string name) => Get<bool>(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
-        public void SetInteger(string name, int value) => Put(StringToHash(name), value, name);
-        public void SetInteger(int id, int value) => Put(id, value, null);
-        public int GetInteger(string name) => Get<int>(StringToHash(name));
-        public int GetInteger(int id) => Get<int>(id);
-        public void SetTrigger(string name) => Put(StringToHash(name), true, name);
-        public void SetTrigger(int id) => Put(id, true, null);
-        public void ResetTrigger(string name) => Put(StringToHash(name), false, name);
-        public void ResetTrigger(int id) => Put(id, false, null);
 
         // Layers and states.
         public int GetLayerIndex(string layerName) => m_Layers.FindIndex(l => l.name == layerName);
@@ -295,12 +258,6 @@ namespace UnityEngine
                 if (layer < 0) return;
             }
         }
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Switch(stateNameHash, layer, normalizedTime, 0f);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) => Play(stateName, layer, 0f);
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity) => Play(stateNameHash, layer, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Switch(StringToHash(stateName), layer, 0f, normalizedTransitionDuration);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Switch(stateHashName, layer, 0f, normalizedTransitionDuration);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Switch(StringToHash(stateName), layer, 0f, fixedTransitionDuration);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Switch(stateHashName, layer, 0f, fixedTransitionDuration);
         AnimatorStateInfo Info(Layer l, string state) => state == null ? default : new AnimatorStateInfo { m_FullPath = Full(l, state), m_Short = StringToHash(state), m_Time = l.at, m_Length = 1f, m_Speed = speed };
@@ -341,46 +298,27 @@ namespace UnityEngine
             int at = offsetSamples * channels; if (at < 0 || at > m_Data.Length) return false;
             Array.Copy(data, 0, m_Data, at, Math.Min(data.Length, m_Data.Length - at)); return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels; if (at < 0 || at > m_Data.Length) return false;
-            Array.Copy(m_Data, at, data, 0, Math.Min(data.Length, m_Data.Length - at)); return true;
-        }
     }
 
     // Play state is kept: a source plays from Play until its clip's length of game time has passed (unless looping).
     public sealed class AudioSource : Behaviour
     {
-        float m_Start = float.NegativeInfinity; bool m_Playing, m_Paused;
+        float m_Start = float.NegativeInfinity; bool m_Playing;
         readonly List<(AudioClip clip, float start, float volume)> m_OneShots = new List<(AudioClip, float, float)>();
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public float time { get => m_Playing ? (Time.time - m_Start) * Math.Abs(pitch) % (clip ? clip.length : 1f) : 0f; set => m_Start = Time.time - value / Math.Max(1e-6f, Math.Abs(pitch)); }
         bool Running(AudioClip c, float start) => c && (Time.time - start) * Math.Abs(pitch) < c.length;
-        public bool isPlaying => !m_Paused && ((m_Playing && clip && (loop || Running(clip, m_Start))) || m_OneShots.Any(s => Running(s.clip, s.start)));
         void OnEnable() { if (playOnAwake && clip && !m_Playing) Play(); }
         void OnDisable() => Stop();
-        public void Play() { m_Playing = true; m_Paused = false; m_Start = Time.time; }
-        public void Play(ulong delay) => Play();
+        public void Play() { m_Playing = true; m_Start = Time.time; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (!clip) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; } m_OneShots.RemoveAll(s => !Running(s.clip, s.start)); m_OneShots.Add((clip, Time.time, volumeScale)); }
-        public void Stop() { m_Playing = false; m_Paused = false; m_OneShots.Clear(); }
-        public void Pause() => m_Paused = true;
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            var go = new GameObject("One shot audio"); go.transform.position = position;
-            var s = go.AddComponent<AudioSource>(); s.clip = clip; s.volume = volume; s.spatialBlend = 1f; s.Play();
-            Object.Destroy(go, clip ? clip.length : 0f);
-        }
+        public void Stop() { m_Playing = false; m_OneShots.Clear(); }
     }
 }

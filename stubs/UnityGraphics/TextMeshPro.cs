@@ -28,7 +28,7 @@ namespace TMPro
         public VertexGradient(Color color0, Color color1, Color color2, Color color3) { topLeft = color0; topRight = color1; bottomLeft = color2; bottomRight = color3; }
     }
 
-    public class TMP_Asset : ScriptableObject { public int hashCode; public Material material; }
+    public class TMP_Asset : ScriptableObject { public Material material; }
     public class TMP_FontAsset : TMP_Asset
     {
         // A font asset with its distance-field material, as the package creates them.
@@ -43,21 +43,20 @@ namespace TMPro
     {
         static TMP_FontAsset s_Default;
         public static TMP_FontAsset defaultFontAsset => s_Default ? s_Default : s_Default = TMP_FontAsset.StandInCreate("LiberationSans SDF");
-        public static bool enableWordWrapping => true;
     }
 
     public struct Extents { public Vector2 min, max; public Extents(Vector2 min, Vector2 max) { this.min = min; this.max = max; } }
     public struct TMP_CharacterInfo
     {
-        public char character; public int index, stringLength, lineNumber, pageNumber, vertexIndex, materialReferenceIndex;
-        public bool isVisible; public float pointSize, ascender, descender, baseLine, xAdvance, scale, aspectRatio;
+        public char character; public int index, stringLength, lineNumber, vertexIndex, materialReferenceIndex;
+        public bool isVisible; public float pointSize, ascender, descender, baseLine, xAdvance, scale;
         public Vector3 bottomLeft, topLeft, topRight, bottomRight, origin;
         public Color32 color; public FontStyles style;
     }
     public struct TMP_LineInfo
     {
-        public int characterCount, visibleCharacterCount, spaceCount, wordCount, firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
-        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width, marginLeft, marginRight;
+        public int characterCount, visibleCharacterCount, spaceCount, firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
+        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width;
         public TextAlignmentOptions alignment; public Extents lineExtents;
     }
     public struct TMP_MeshInfo
@@ -68,7 +67,7 @@ namespace TMPro
     [Serializable] public class TMP_TextInfo
     {
         public TMP_Text textComponent;
-        public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount, materialCount;
+        public int characterCount, spaceCount, wordCount, lineCount, pageCount, materialCount;
         public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
         public TMP_LineInfo[] lineInfo = Array.Empty<TMP_LineInfo>();
         public TMP_MeshInfo[] meshInfo = Array.Empty<TMP_MeshInfo>();
@@ -86,8 +85,6 @@ namespace TMPro
         public event Action<TMP_TextInfo> OnPreRenderText;
 
         public string text { get => m_Text; set { if (m_Text == (value ?? "")) return; m_Text = value ?? ""; havePropertiesChanged = true; } }
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public TMP_FontAsset font { get => m_Font; set { if (m_Font == value) return; m_Font = value; m_FontMaterial = value ? value.material : null; havePropertiesChanged = true; } }
         public virtual Material fontSharedMaterial { get => m_FontMaterial; set { m_FontMaterial = value; havePropertiesChanged = true; } }
         public override Material material { get => fontSharedMaterial; set => fontSharedMaterial = value; }
@@ -111,7 +108,6 @@ namespace TMPro
         public bool havePropertiesChanged { get; set; } = true;
         public TMP_TextInfo textInfo => m_Info ??= new TMP_TextInfo(this);
         public Mesh mesh => m_Mesh;
-        public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
 
         // Glyph proportions: each character advances 0.55 of the size and a line is 1.2 sizes high (ascender 0.8, descender -0.25).
@@ -141,8 +137,6 @@ namespace TMPro
             return lines;
         }
         public Vector2 GetPreferredValues() => GetPreferredValues(m_Text, rectTransform && m_Wrap ? rectTransform.rect.width : 0f, 0f);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_Text, width, height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             text ??= ""; if (text.Length == 0) return Vector2.zero;
@@ -151,7 +145,6 @@ namespace TMPro
         }
 
         // Lays the text out into the text info and the generated mesh, then raises OnPreRenderText, as the package does.
-        public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {
             if (!ignoreActiveState && !isActiveAndEnabled) return;
@@ -217,7 +210,6 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         protected override float UnitsPerPoint => 0.1f;
-        public int sortingOrder { get => renderer ? renderer.sortingOrder : 0; set { if (renderer) renderer.sortingOrder = value; } }
         public Renderer renderer => GetComponent<MeshRenderer>();
         public MeshFilter meshFilter => GetComponent<MeshFilter>();
         public override Material fontSharedMaterial { get => base.fontSharedMaterial; set { base.fontSharedMaterial = value; if (renderer) renderer.sharedMaterial = value; } }
@@ -228,9 +220,5 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public string text { get; set; } = "";
-        public bool isFocused => m_Selected;
-        public TMP_Text textComponent { get; set; }
-        public int characterLimit { get; set; }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
         // The anchor reference point used when localPosition was last written: anchoredPosition is localPosition minus it.
         Vector2 m_Reference;
@@ -89,9 +88,6 @@ namespace UnityEngine
         public RenderMode renderMode { get => m_Mode; set { m_Mode = value; Drive(); } }
         public Camera worldCamera { get => m_Camera; set { m_Camera = value; Drive(); } }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
         public float scaleFactor
         {
@@ -99,7 +95,6 @@ namespace UnityEngine
             set => m_Scale = value;
         }
         float m_Scale = 1f;
-        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
         void OnEnable() => Drive();
 
         // A root screen-space canvas spans the screen: overlay in pixel space, camera mode on a plane in front of its camera.
@@ -126,23 +121,13 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        Mesh m_Mesh; Color m_Color = Color.white; readonly List<Material> m_Materials = new List<Material>(); Texture m_Texture;
+        Mesh m_Mesh; readonly List<Material> m_Materials = new List<Material>();
         public void SetMesh(Mesh mesh) => m_Mesh = mesh;
-        public void Clear() { m_Mesh = null; m_Materials.Clear(); m_Texture = null; }
-        public void SetColor(Color color) => m_Color = color;
-        public Color GetColor() => m_Color;
-        public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); if (m_Materials.Count > value) m_Materials.RemoveRange(value, m_Materials.Count - value); } }
-        public void SetMaterial(Material material, int index) { if (m_Materials.Count <= index) materialCount = index + 1; m_Materials[index] = material; }
-        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
-        public void SetTexture(Texture texture) => m_Texture = texture;
-        public bool cull { get; set; }
+        public void Clear() { m_Mesh = null; m_Materials.Clear(); }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
     }
 
@@ -165,9 +150,6 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(world);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p) && rect.rect.Contains(p);
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
     }
 
     // Frame callbacks of the renderer: the host part calls Render() when a test needs them.
@@ -201,9 +183,7 @@ namespace UnityEngine.EventSystems
     public abstract class AbstractEventData
     {
         protected bool m_Used;
-        public virtual bool used => m_Used;
         public virtual void Use() => m_Used = true;
-        public virtual void Reset() => m_Used = false;
     }
     public class BaseEventData : AbstractEventData
     {
@@ -212,10 +192,7 @@ namespace UnityEngine.EventSystems
     }
     public struct RaycastResult
     {
-        public GameObject gameObject { get; set; }
-        public BaseRaycaster module;
-        public float distance, index;
-        public bool isValid => module != null && gameObject != null;
+        public float index;
         public void Clear() => this = default;
     }
     public class PointerEventData : BaseEventData
@@ -223,9 +200,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -241,8 +216,6 @@ namespace UnityEngine.EventSystems
         bool m_Selecting;
         public static EventSystem current { get => s_Systems.FirstOrDefault(s => s && s.isActiveAndEnabled); set { if (value) { s_Systems.Remove(value); s_Systems.Insert(0, value); } } }
         public GameObject currentSelectedGameObject => m_Selected ? m_Selected : null;
-        public bool alreadySelecting => m_Selecting;
-        public bool isFocused => true;
         protected virtual void OnEnable() { if (!s_Systems.Contains(this)) s_Systems.Add(this); }
         protected virtual void OnDisable() => s_Systems.Remove(this);
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
@@ -260,10 +233,6 @@ namespace UnityEngine.EventSystems
             }
             finally { m_Selecting = false; }
         }
-        // No pointer raycasts happen in the stand-in, so the pointer is over no UI object and raycasts find nothing.
-        public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
     }
 
     // Sends an event to the handlers on an object, the way the input module would after a raycast.
@@ -296,13 +265,10 @@ namespace UnityEngine.UI
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public RectTransform rectTransform => transform as RectTransform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public int depth => -1;
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
-        public virtual void Rebuild() { }
     }
     public abstract class MaskableGraphic : Graphic
     {
@@ -330,7 +296,6 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         protected bool m_Hovered, m_Pressed, m_Selected;
         // A selectable under a CanvasGroup that is not interactable cannot be used, as in the engine.
         public virtual bool IsInteractable() => interactable && !GetComponentsInParent<CanvasGroup>().Any(g => !g.interactable);
@@ -340,7 +305,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) m_Pressed = false; }
         public virtual void OnSelect(BaseEventData eventData) => m_Selected = true;
         public virtual void OnDeselect(BaseEventData eventData) => m_Selected = false;
-        public virtual void Select() { var es = EventSystem.current; if (es && !es.alreadySelecting) es.SetSelectedGameObject(gameObject); }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -354,16 +318,12 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public string text { get; set; } = "";
-        public bool isFocused => m_Selected;
-        public int characterLimit { get; set; }
     }
 
     public class LayoutElement : UIBehaviour
     {
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
     }
@@ -381,7 +341,6 @@ namespace UnityEngine.UI
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
         public ScaleMode uiScaleMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
