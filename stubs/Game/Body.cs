@@ -209,5 +209,4 @@ namespace RoR2
         }
         void OnDestroy() { instancesList.Remove(this); onBodyDestroyGlobal?.Invoke(this); var m = master; if (m) m.OnBodyDestroyed(this); }
     }
-
 }

@@ -69,7 +69,6 @@ namespace RoR2
         readonly HashSet<Assembly> scanned = new HashSet<Assembly>();
         public readonly List<string> log = new List<string>();
 
-
         void Scan()
         {
             var fresh = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !scanned.Contains(a)).ToArray();

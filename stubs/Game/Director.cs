@@ -44,7 +44,6 @@ namespace RoR2
         }
     }
 
-
     public class DirectorPlacementRule
     {
         public enum PlacementMode { Direct, Approximate, ApproximateSimple, NearestNode, Random, RandomNormalized }
@@ -141,6 +140,4 @@ namespace RoR2
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
     }
-
-
 }

@@ -182,7 +182,6 @@ namespace RoR2
         public static UserProfile StandInCreate(string name) => new UserProfile { name = name, fileName = name };
     }
 
-
     /// <summary>The chat log: every message as its final string, in order.</summary>
     public static class Chat
     {

@@ -33,7 +33,6 @@ namespace BepInEx
         public Version MinimumVersion { get; protected set; }
     }
 
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }

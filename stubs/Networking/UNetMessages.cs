@@ -101,7 +101,6 @@ namespace UnityEngine.Networking
             else if (value <= 16777215) { Put(250); Put(value, 3); }
             else { Put(251); Put(value, 4); }
         }
-
     }
 
     public class NetworkReader
@@ -159,5 +158,4 @@ namespace UnityEngine.Networking
         }
         public override string ToString() => "NetBuf sz:" + m_Len + " pos:" + m_Pos;
     }
-
 }

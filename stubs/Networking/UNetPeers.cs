@@ -13,7 +13,7 @@ namespace UnityEngine.Networking
     /// <c>NetworkServer.StandInAddClient()</c> connects one more "remote" client (connection 1, 2, ...) and returns it;
     /// <c>NetworkServer.StandInRunAs(client, action)</c> runs code as that remote client's own process would see it
     /// (<c>NetworkServer.active</c> false, <c>NetworkClient.allClients</c> = that client); messages sent to the server are handled
-    /// as the host, those sent to a remote client as that client; <c>NetworkServer.StandInShutdown()</c> stops everything.
+    /// as the host, those sent to a remote client as that client.
     /// Objects are shared by all peers (one world): <c>Spawn</c> gives an object its netId and both server and clients find it.
     /// </summary>
     public static class NetworkServer
@@ -38,7 +38,6 @@ namespace UnityEngine.Networking
             s_Handlers[msgType] = handler;
         }
         public static void UnregisterHandler(short msgType) => s_Handlers.Remove(msgType);
-
 
         /// <summary>Gives the object (it needs a NetworkIdentity) a netId and lists it; its behaviours get OnStartServer (and OnStartClient on a host).</summary>
         public static void Spawn(GameObject obj) => SpawnObject(obj, null);
@@ -288,6 +287,5 @@ namespace UnityEngine.Networking
         public virtual void OnStartLocalPlayer() { }
         public virtual void OnStartAuthority() { }
         public virtual void OnNetworkDestroy() { }
-
     }
 }

@@ -188,7 +188,6 @@ namespace EntityStates
         /// <summary>A monster's laser attack; only its tracer effect (none in the stand-in) is read.</summary>
         public class FireLaser : BaseState { public static GameObject tracerEffectPrefab; }
     }
-
 }
 
 namespace RoR2
@@ -245,7 +244,6 @@ namespace RoR2
             return null;
         }
     }
-
 
     /// <summary>When the body's health reaches zero, puts its death state into its death machine and idles the others.</summary>
     public class CharacterDeathBehavior : MonoBehaviour

@@ -7,7 +7,6 @@ using UnityEngine.Networking;
 
 namespace KinematicCharacterController
 {
-
     /// <summary>The low-level mover under a character motor: placing the body and letting go of the ground.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
@@ -50,7 +49,6 @@ namespace RoR2
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 
         void Awake() { if (!GetComponent<KinematicCharacterMotor>()) gameObject.AddComponent<KinematicCharacterMotor>(); }
-
 
         void FixedUpdate()
         {

@@ -31,8 +31,6 @@ namespace RoR2.Orbs
 
 namespace RoR2.Projectile
 {
-
-
     public struct FireProjectileInfo
     {
         public GameObject target;

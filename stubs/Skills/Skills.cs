@@ -67,7 +67,6 @@ namespace RoR2.Skills
         public uint defaultVariantIndex;
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
-
 }
 
 namespace RoR2

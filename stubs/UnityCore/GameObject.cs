@@ -135,7 +135,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive) => SelfAndAncestors(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-
         public static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;

@@ -25,8 +25,6 @@ namespace UnityEngine
         }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); m_Coroutines.Clear(); }
 
-
-
         internal void RunInvokes()
         {
             for (int i = 0; i < m_Invokes.Count; i++)
@@ -111,7 +109,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
         internal static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
 
-        // The engine's own messages take no argument; SendMessage and Invoke may also find a method with one.
+        // The engine's own messages take no argument; Invoke may also find a method with one.
         static readonly HashSet<string> s_NoArgument = new HashSet<string> { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDisable", "OnDestroy" };
         internal static MethodInfo Find(Type type, string name)
         {

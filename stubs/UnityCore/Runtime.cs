@@ -41,7 +41,6 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
     }
 
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -63,7 +62,6 @@ namespace UnityEngine
             }
         }
     }
-
 
     // The frame loop of the stand-in: tests and the example drive the engine through it.
     public static class StandInHost
@@ -136,7 +134,6 @@ namespace UnityEngine
                 if (!c.Step(phase)) b.m_Coroutines.Remove(c);
             }
         }
-
     }
 }
 

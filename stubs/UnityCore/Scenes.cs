@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-
     public struct Scene : IEquatable<Scene>
     {
         internal int m_Handle; internal string m_Name;
@@ -25,7 +24,6 @@ namespace UnityEngine.SceneManagement
         static int s_NextHandle = 1;
         static Scene s_Active = new Scene(s_NextHandle++, "StandInScene");
         public static Scene GetActiveScene() => s_Active;
-
     }
 }
 

@@ -115,7 +115,6 @@ namespace UnityEngine
         public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
     }
 
-
     public struct Vector4 : IEquatable<Vector4>
     {
         public float x, y, z, w;

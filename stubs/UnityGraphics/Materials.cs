@@ -48,7 +48,6 @@ namespace UnityEngine
         }
         public int renderQueue { get; private set; }
         internal bool Declares(int id) => m_Defaults.ContainsKey(id);
-
     }
 
     // The values a material or a property block holds; colours are kept as Vector4, as the engine keeps them.
@@ -247,7 +246,6 @@ namespace UnityEngine
         internal void Fill(int w, int h, Color[] pixels) { Allocate(w, h, Color.clear); m_Mips[0] = pixels.Select(Store).ToArray(); Apply(true, false); }
         internal void MarkUnreadable() => m_Readable = false;
     }
-
 
     public sealed class Sprite : Object
     {

@@ -162,7 +162,6 @@ namespace UnityEngine
     {
     }
 
-
     // What an animator controller declares: its layers (each with its states) and parameters. Filled by the asset bundle
     // placeholder or by the host part; the stand-in does not play animation.
     public class RuntimeAnimatorController : Object
@@ -187,7 +186,7 @@ namespace UnityEngine
         public float normalizedTime => m_Time;
     }
 
-    // Parameters and per-layer states are kept; Play switches at once, CrossFade switches after its duration of game time.
+    // Parameters and per-layer states are kept; Play switches at once, CrossFadeInFixedTime switches after its duration of game time.
     public sealed class Animator : Behaviour
     {
         [Serializable] sealed class Layer { public string name; public List<string> states = new List<string>(); public float weight; public string current, next, previous; public float at, fadeStart, fadeLength; }
@@ -271,7 +270,6 @@ namespace UnityEngine
         }
         public void Update(float deltaTime) { foreach (var l in m_Layers) Settle(l); }
     }
-
 
     // Samples are kept interleaved as floats; nothing is played.
     public sealed class AudioClip : Object

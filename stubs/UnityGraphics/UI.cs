@@ -289,7 +289,6 @@ namespace UnityEngine.UI
         public override void SetNativeSize() { var s = overrideSprite; if (s && rectTransform) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = s.rect.size / pixelsPerUnitMultiplier; } }
     }
 
-
     public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
