@@ -234,7 +234,6 @@ namespace UnityEngine.Networking
         internal NetworkInstanceId m_NetId;
         internal NetworkConnection m_ConnectionToClient, m_Owner;
         internal short m_PlayerControllerId = -1;
-        [SerializeField] bool m_LocalPlayerAuthority;
         [SerializeField] internal NetworkHash128 m_AssetId;
 
         public NetworkInstanceId netId => m_NetId;
@@ -251,7 +250,6 @@ namespace UnityEngine.Networking
             get
             {
                 if (m_Owner != null) return m_Owner == Viewer;
-                if (m_LocalPlayerAuthority && m_ConnectionToClient != null) return m_ConnectionToClient == Viewer;
                 return isServer;
             }
         }

@@ -109,12 +109,11 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool freezeRotation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        bool m_Sleeping;
 
         // Integrates one fixed step: gravity, drag and movement; the ground stops the fall.
         internal void Step(float dt)
         {
-            if (isKinematic || m_Sleeping || !gameObject.activeInHierarchy) return;
+            if (isKinematic || !gameObject.activeInHierarchy) return;
             if (useGravity) m_Velocity += Physics.gravity * dt;
             if (drag > 0f) m_Velocity *= Math.Max(0f, 1f - drag * dt);
             var p = transform.position + m_Velocity * dt;
