@@ -8,8 +8,8 @@ using UnityEngine;
 
 /// <summary>
 /// A familiar's summoning chant: the token text holds one line per row, the verses first and the
-/// closing line last. The verses share the 20 s ritual evenly; the closing line follows the ritual
-/// for 3 s, then nothing is shown until the next ritual.
+/// closing line last. The verses share the 20 s ritual evenly; the closing line follows a completed
+/// ritual (its elapsed time at the full 20 s) for 3 s, then nothing is shown until the next ritual.
 /// </summary>
 internal sealed class SummonChant
 {
@@ -36,6 +36,7 @@ internal sealed class SummonChant
             return verses[Mathf.Clamp((int)(elapsed / RitualSeconds * verses.Length), 0, verses.Length - 1)];
         }
         if (!chanting) return "";
+        if (closedAt < 0f && elapsed < RitualSeconds) { Clear(); return ""; }
         if (closedAt < 0f) closedAt = time;
         if (time - closedAt < ClosingSeconds) return closing;
         Clear();

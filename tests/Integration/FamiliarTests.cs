@@ -4,6 +4,7 @@ using RoR2.CharacterAI;
 using RoR2.UI;
 using Sysavan.Gartatia.Core;
 using Sysavan.Gartatia.Integration;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
@@ -41,8 +42,15 @@ file static class Familiars
     internal static CharacterBody[] Colin(CharacterBody body) =>
         CharacterBody.readOnlyInstancesList.Where(b => b && GartatiaHost.Player(body).Colin.Contains(b)).ToArray();
 
-    /// <summary>The local player's HUD, which draws the ritual views from the published snapshot.</summary>
-    internal static HUD Hud() => HUD.StandInCreate(LocalUserManager.readOnlyLocalUsersList[0]);
+    /// <summary>The local player's HUD, which draws the ritual views from the published snapshot, with its camera behind the character.</summary>
+    internal static HUD Hud()
+    {
+        var hud = HUD.StandInCreate(LocalUserManager.readOnlyLocalUsersList[0]);
+        hud.cameraRigController.sceneCam.transform.position = new Vector3(0, 2, -6);
+        return hud;
+    }
+
+    internal static string[] Texts(HUD hud) => hud.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
 
     internal static bool Shown(string name) => Object.FindObjectsOfType<Transform>().Any(t => t.name == name && t.gameObject.activeInHierarchy);
 
@@ -116,6 +124,12 @@ public class ColinWorldTests
         try
         {
             Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
+            GartatiaHost.Seconds(3);
+            TeleportHelper.TeleportBody(body, body.footPosition + Vector3.right * 2f);
+            GartatiaHost.Seconds(.5f);
+            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned"));
+            Assert.Contains(Familiars.Texts(hud), t => t.StartsWith("Colin ritual interrupted"));
+            Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
             Assert.Equal(FamiliarMode.Ritual, p.Colin.Bond.Mode);
             Assert.Equal(money - FamiliarBond.Price(Rank.Gold), body.master.money);
             GartatiaHost.Seconds(10);
@@ -123,6 +137,9 @@ public class ColinWorldTests
             Assert.True(Familiars.Shown("Colin blood ritual"));
             GartatiaHost.Seconds(11);
             Assert.False(Familiars.Shown("Colin blood ritual"));
+            Assert.Contains("Colin summoned\nColin, come forth.", Familiars.Texts(hud));
+            GartatiaHost.Seconds(3);
+            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned"));
         }
         finally { Object.DestroyImmediate(hud.gameObject); }
         Assert.Equal(FamiliarMode.Internal, p.Colin.Bond.Mode);
@@ -232,6 +249,8 @@ public class GordonWorldTests
         GartatiaHost.Seconds(2);
         var gordon = Assert.Single(p.Gordon.Actors).GetBody();
         Assert.InRange(Vector3.Distance(gordon.corePosition, body.corePosition), 2f, 5f);
+        Assert.True(Familiars.Shown("GordonParticleShroud"));
+        Assert.All(gordon.modelLocator.modelTransform.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
         Assert.Equal(0, body.GetBuffCount(GordonContent.Orbs));
         Assert.Equal(12, gordon.GetBuffCount(GordonContent.Orbs));
         Assert.Equal(faults, Familiars.Faults());
