@@ -51,7 +51,9 @@ namespace RoR2
         public float cursePenalty { get; set; } = 1f; public bool statsDirty { get; private set; } = true;
 
         // State.
-        public bool isSprinting; public bool outOfDanger => outOfDangerStopwatch >= 7f;
+        // A sprint change marks the stats dirty: RecalculateStats applies the sprint multiplier.
+        public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; MarkAllStatsDirty(); } } }
+        bool sprinting; public bool outOfDanger => outOfDangerStopwatch >= 7f;
         public float outOfCombatStopwatch = 100f, outOfDangerStopwatch = 100f;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
@@ -168,15 +170,20 @@ namespace RoR2
         internal void OnTakeDamage() { outOfCombatStopwatch = 0f; outOfDangerStopwatch = 0f; }
         internal void OnInventoryChanged()
         {
-            var inv = inventory;
-            if (inv) foreach (var eq in EquipmentCatalog.equipmentDefs)
-                    if (eq.passiveBuffDef && eq.passiveBuffDef.buffIndex != BuffIndex.None) SetBuffCount(eq.passiveBuffDef.buffIndex, inv.currentEquipmentIndex == eq.equipmentIndex ? 1 : 0);
+            // An equipment's passive buff is added when the equipment is gained and removed when it is lost.
+            var inv = inventory; var now = inv ? inv.currentEquipmentIndex : EquipmentIndex.None;
+            if (now != heldEquipment)
+            {
+                RemoveBuff(EquipmentCatalog.GetEquipmentDef(heldEquipment)?.passiveBuffDef); heldEquipment = now;
+                AddBuff(EquipmentCatalog.GetEquipmentDef(now)?.passiveBuffDef);
+            }
             MarkAllStatsDirty();
             onInventoryChanged?.Invoke();
             onBodyInventoryChangedGlobal?.Invoke(this);
         }
 
         public float aimTimer;
+        EquipmentIndex heldEquipment = EquipmentIndex.None;
 
         void Awake()
         {

@@ -46,6 +46,7 @@ namespace RoR2
         public Color currentHealFlashColor { get; private set; }
         public readonly List<Material> currentOverlays = new List<Material>();
         readonly List<Material> shownOverlays = new List<Material>();
+        VisibilityLevel? shownVisibility; bool shownAlive;
         float lastHealth = -1f;
 
         public SkinnedMeshRenderer mainSkinnedMeshRendererView => mainSkinnedMeshRenderer;
@@ -96,10 +97,13 @@ namespace RoR2
             // The overlays are drawn as extra material slots after each renderer's own material; they are put on when they change.
             bool changed = !currentOverlays.SequenceEqual(shownOverlays);
             if (changed) { shownOverlays.Clear(); shownOverlays.AddRange(currentOverlays); }
+            // Renderers are switched only when the visibility or death that they follow changes.
+            bool alive = !(health && !health.alive), shown = v != shownVisibility || alive != shownAlive;
+            shownVisibility = v; shownAlive = alive;
             foreach (var info in baseRendererInfos)
             {
                 if (!info.renderer) continue;
-                info.renderer.enabled = v != VisibilityLevel.Invisible && !(info.hideOnDeath && health && !health.alive);
+                if (shown) info.renderer.enabled = v != VisibilityLevel.Invisible && !(info.hideOnDeath && !alive);
                 if (changed && !info.ignoreOverlays)
                     info.renderer.sharedMaterials = new[] { info.defaultMaterial ? info.defaultMaterial : info.renderer.sharedMaterial }.Concat(currentOverlays).ToArray();
             }

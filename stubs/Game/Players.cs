@@ -151,7 +151,7 @@ namespace RoR2
 
     /// <summary>
     /// A player's saved profile. Unlockables are kept by name. A save writes "&lt;fileName&gt;.txt" (one unlockable name per line)
-    /// into <c>StandInSaveDirectory</c> when the host part sets one; <c>StandInLoad</c> reads it back.
+    /// into <c>StandInSaveDirectory</c> when the host part sets one.
     /// </summary>
     public class UserProfile
     {

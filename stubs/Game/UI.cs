@@ -132,7 +132,7 @@ namespace RoR2.UI
             if (localUser != null) localUser.eventSystem = events;
             var provider = root.AddComponent<MPEventSystemProvider>(); provider.fallBackEventSystem = events;
             var camera = new GameObject("CameraRig").AddComponent<CameraRigController>();
-            camera.sceneCam = new GameObject("Scene Camera").AddComponent<Camera>(); camera.sceneCam.transform.SetParent(camera.transform, false);
+            camera.sceneCam = new GameObject("Scene Camera").AddComponent<Camera>(); camera.sceneCam.gameObject.tag = "MainCamera"; camera.sceneCam.transform.SetParent(camera.transform, false);
             camera.localUserViewer = localUser;
             if (localUser != null) localUser.cameraRigController = camera;
             GameObject Child(string name, Transform parent) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(parent, false); return go; }

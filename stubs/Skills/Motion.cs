@@ -44,7 +44,7 @@ namespace RoR2
         public float lastGroundedTime { get; private set; }
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
         CharacterBody body => GetComponent<CharacterBody>();
-        public float walkSpeed => body ? body.moveSpeed * (body.isSprinting ? body.sprintingSpeedMultiplier : 1f) : 7f;
+        public float walkSpeed => body ? body.moveSpeed : 7f;
         public float acceleration => body ? body.acceleration : 80f;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 

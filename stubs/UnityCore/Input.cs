@@ -19,18 +19,18 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
     }
 
-    // Driven by the host part through StandInHost.PressKey/ReleaseKey (the wheel stays still); Down and Up last one frame.
+    // Driven by the host part through StandInHost.PressKey/ReleaseKey and ScrollWheel; Down, Up and a wheel step last one frame.
     public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static Vector2 mouseScrollDelta => Vector2.zero;
+        public static Vector2 mouseScrollDelta { get; internal set; }
 
         internal static void Press(KeyCode k) { if (s_Held.Add(k)) s_Down.Add(k); }
         internal static void Release(KeyCode k) { if (s_Held.Remove(k)) s_Up.Add(k); }
-        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); }
+        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); mouseScrollDelta = Vector2.zero; }
     }
 
     public static class Random

@@ -77,6 +77,8 @@ namespace UnityEngine
         // Input: a pressed key is held until released; GetKeyDown/GetKeyUp are true during the next frame only.
         public static void PressKey(KeyCode key) => Input.Press(key);
         public static void ReleaseKey(KeyCode key) => Input.Release(key);
+        // A wheel step (positive is up) seen by the next frame.
+        public static void ScrollWheel(float step) => Input.mouseScrollDelta = new Vector2(0f, step);
         static float s_FixedAccumulator;
 
         public static void RunFrames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) RunFrame(dt); }

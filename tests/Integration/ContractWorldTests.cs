@@ -63,6 +63,17 @@ public class ContractWorldTests : System.IDisposable
         Assert.Equal("The Cursed Bounty: " + mission.Reward.Label, p.Notice);
         Paid(body, mission.Reward, money);
         Assert.DoesNotContain(p.Contracts.Beacons, b => b.Mission == (uint)mission.Id);
+        // "The Sealed Blade" finds no elite nearby, so it spawns its target and makes it elite; the target stays elite.
+        mission = Offer(p, 87);
+        body.characterMotor.Motor.SetPosition(p.Contracts.Beacons.Single(b => b.Mission == (uint)mission.Id).Position + Vector3.up);
+        GartatiaHost.Frames(2);
+        Interact();
+        GartatiaHost.Seconds(1);
+        var target = CharacterBody.readOnlyInstancesList.Single(b => ContractEvents.Actor(b) == p.Contracts.Beacons.Single(x => x.Mission == (uint)mission.Id).Target);
+        Assert.True(target.isElite);
+        Hit(target, body, 100000);
+        GartatiaHost.Frames(3);
+        Assert.Equal("The Sealed Blade: " + mission.Reward.Label, p.Notice);
     }
 
     /// <summary>"Shrine Champion": the seal refuses its skill, and beating a bought Combat shrine under it wins.</summary>

@@ -24,7 +24,7 @@ public class HudTests
             HudView.Hold(KeyCode.Z, 20, () => StandInHost.PressKey(KeyCode.RightBracket));
             Assert.Equal("Haemorrhage", HudView.Box(hud, 0)[1]);
             Assert.Equal(0f, player.ReadyAt[(int)AbilityId.Haemorrhage]);
-            HudView.Hold(KeyCode.Z, 1, () => StandInHost.PressKey(KeyCode.LeftBracket));
+            HudView.Hold(KeyCode.Z, 1, () => StandInHost.ScrollWheel(1f));
             HudView.Hold(KeyCode.Z, 1);
             Assert.Equal("12s", HudView.Box(hud, 0)[2]);
             Assert.Contains(HudView.Shown(hud), t => t.StartsWith("Blood Harvest: 1 corpses"));
