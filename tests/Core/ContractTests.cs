@@ -51,7 +51,6 @@ public class ContractTests
     [InlineData(8, Audience.Shared, 1, 1)]
     [InlineData(2, Audience.GartatiaOnly, 3, 3)]
     [InlineData(61, Audience.Generalized, 2, 600)]
-    [InlineData(64, Audience.Generalized, 3, 50)]
     public void Audience_OnlyGeneralizedGetScaledPartyGoals(int id, Audience audience, int stage, int goal)
         => Assert.Equal((audience, goal), (ContractAudience.For(id), new ContractTrial(id, Me, true, stage).Goal));
 

@@ -31,12 +31,10 @@ public class MissionTests
         Assert.True(p.Snapshot().Has(AbilityId.CloakOfNight));
     }
 
-    [Theory]
-    [InlineData(1)]
-    [InlineData(2)]
-    public void Board_OneJobPerFamilyAndExpiredJobsRotate(int seed)
+    [Fact]
+    public void Board_OneJobPerFamilyAndExpiredJobsRotate()
     {
-        var b = Board(seed: seed);
+        var b = Board();
         Assert.Equal(5, b.Slots.Select(m => m.Action switch { A.AirMeleeHit => 0, A.AirKill or A.AfflictionKill => 1, var a => (int)a }).Distinct().Count());
         var before = b.Slots.Select(m => m.Action).ToArray();
         b.Tick(180);

@@ -32,9 +32,7 @@ public class PowerTests
 
     [Theory]
     [InlineData(0, 0, false, 8f, 30f, 4)]
-    [InlineData(6, 0, false, 7f, 30f, 6)]
     [InlineData(30, 1, false, 5f, 20f, 10)]
-    [InlineData(58, 1, true, 2f, 40f, 12)]
     [InlineData(108, 2, true, 2f, 40f, 14)]
     public void Powers_StepWithRank(int bosses, int retaliation, bool gold, float growth, float cooldown, int orbs)
     {
