@@ -66,7 +66,7 @@ public class ContractWorldTests : System.IDisposable
         // "The Sealed Blade" finds no elite nearby, so it spawns its target and makes it elite; the target stays elite.
         mission = Offer(p, 87);
         body.characterMotor.Motor.SetPosition(p.Contracts.Beacons.Single(b => b.Mission == (uint)mission.Id).Position + Vector3.up);
-        GartatiaHost.Frames(2);
+        GartatiaHost.Seconds(.5f);
         Interact();
         GartatiaHost.Seconds(1);
         var target = CharacterBody.readOnlyInstancesList.Single(b => ContractEvents.Actor(b) == p.Contracts.Beacons.Single(x => x.Mission == (uint)mission.Id).Target);

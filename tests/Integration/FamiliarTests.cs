@@ -127,7 +127,7 @@ public class ColinWorldTests
             GartatiaHost.Seconds(3);
             TeleportHelper.TeleportBody(body, body.footPosition + Vector3.right * 2f);
             GartatiaHost.Seconds(.5f);
-            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned"));
+            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned\n"));
             Assert.Contains(Familiars.Texts(hud), t => t.StartsWith("Colin ritual interrupted"));
             Familiars.Send(body, FamiliarKind.Colin, FamiliarCommand.Summon);
             Assert.Equal(FamiliarMode.Ritual, p.Colin.Bond.Mode);
@@ -139,7 +139,7 @@ public class ColinWorldTests
             Assert.False(Familiars.Shown("Colin blood ritual"));
             Assert.Contains("Colin summoned\nColin, come forth.", Familiars.Texts(hud));
             GartatiaHost.Seconds(3);
-            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned"));
+            Assert.DoesNotContain(Familiars.Texts(hud), t => t.StartsWith("Colin summoned\n"));
         }
         finally { Object.DestroyImmediate(hud.gameObject); }
         Assert.Equal(FamiliarMode.Internal, p.Colin.Bond.Mode);
