@@ -26,6 +26,7 @@ public class HudTests
             Assert.Equal(0f, player.ReadyAt[(int)AbilityId.Haemorrhage]);
             HudView.Hold(KeyCode.Z, 1, () => StandInHost.ScrollWheel(1f));
             HudView.Hold(KeyCode.Z, 1);
+            GartatiaHost.Seconds(.5f); // off the 12 s boundary, where a float sum at a late clock can round up
             Assert.Equal("12s", HudView.Box(hud, 0)[2]);
             Assert.Contains(HudView.Shown(hud), t => t.StartsWith("Blood Harvest: 1 corpses"));
             GartatiaHost.Seconds(4.5f);
