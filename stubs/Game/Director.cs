@@ -10,52 +10,43 @@ namespace RoR2
 {
     public class SpawnCard : ScriptableObject
     {
-        public struct SpawnResult { public GameObject spawnedInstance; public SpawnCard spawnCard; public DirectorSpawnRequest spawnRequest; public Vector3 position; public Quaternion rotation; public bool success; }
-        public GameObject prefab; public bool sendOverNetwork = true; public HullClassification hullSize = HullClassification.Human; public MapNodeGroup.GraphType nodeGraphType = MapNodeGroup.GraphType.Ground;
-        public int directorCreditCost = 10;
+        public struct SpawnResult { public GameObject spawnedInstance; public bool success; }
+        public GameObject prefab; public HullClassification hullSize = HullClassification.Human;
+        public int directorCreditCost;
         /// <summary>Instantiates the prefab at the position (a character card makes a master with its body).</summary>
         public virtual SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest request)
         {
             var go = Instantiate(prefab, position, rotation);
-            if (sendOverNetwork && go.GetComponent<NetworkIdentity>() && NetworkServer.active) NetworkServer.Spawn(go);
-            return new SpawnResult { spawnedInstance = go, spawnCard = this, spawnRequest = request, position = position, rotation = rotation, success = true };
+            if (go.GetComponent<NetworkIdentity>() && NetworkServer.active) NetworkServer.Spawn(go);
+            return new SpawnResult { spawnedInstance = go, success = true };
         }
     }
 
     public class CharacterSpawnCard : SpawnCard
     {
-        public bool noElites; public bool forbiddenAsBoss; public ItemCountPair[] itemsToGrant = Array.Empty<ItemCountPair>(); public EquipmentDef[] equipmentToGrant = Array.Empty<EquipmentDef>();
-        [Serializable] public struct ItemCountPair { public ItemDef itemDef; public int count; }
+        public bool noElites; public bool forbiddenAsBoss;
         public override SpawnResult DoSpawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest request)
         {
-            var summoner = request?.summonerBodyObject;
             var master = new MasterSummon
             {
-                masterPrefab = prefab, position = position, rotation = rotation, summonerBodyObject = summoner, ignoreTeamMemberLimit = request != null && request.ignoreTeamMemberLimit,
+                masterPrefab = prefab, position = position, rotation = rotation, summonerBodyObject = request?.summonerBodyObject,
                 teamIndexOverride = request?.teamIndexOverride ?? TeamIndex.Monster,
-                preSpawnSetupCallback = m =>
-                {
-                    var inv = m.inventory; if (!inv) return;
-                    foreach (var pair in itemsToGrant ?? Array.Empty<ItemCountPair>()) if (pair.itemDef) inv.GiveItemPermanent(pair.itemDef, pair.count);
-                    if (equipmentToGrant != null && equipmentToGrant.Length > 0 && equipmentToGrant[0]) inv.SetEquipmentIndex(equipmentToGrant[0].equipmentIndex);
-                },
             }.Perform();
-            return new SpawnResult { spawnedInstance = master ? master.gameObject : null, spawnCard = this, spawnRequest = request, position = position, rotation = rotation, success = master };
+            return new SpawnResult { spawnedInstance = master ? master.gameObject : null, success = master };
         }
     }
 
     public class DirectorPlacementRule
     {
         public enum PlacementMode { Direct, Approximate, ApproximateSimple, NearestNode, Random, RandomNormalized }
-        public PlacementMode placementMode = PlacementMode.Direct; public Transform spawnOnTarget; public Vector3? position; public float minDistance; public float maxDistance;
+        public PlacementMode placementMode = PlacementMode.Direct; public Vector3? position; public float minDistance; public float maxDistance;
         public bool IgnoreSwarmsArtifact;
-        public Vector3 targetPosition => spawnOnTarget ? spawnOnTarget.position : position ?? Vector3.zero;
     }
 
     public class DirectorSpawnRequest
     {
         public SpawnCard spawnCard; public DirectorPlacementRule placementRule; public Xoroshiro128Plus rng; public GameObject summonerBodyObject;
-        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public Action<SpawnCard.SpawnResult> onSpawnedServer;
+        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit;
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng) { this.spawnCard = spawnCard; this.placementRule = placementRule; this.rng = rng; }
     }
 
@@ -71,23 +62,19 @@ namespace RoR2
         public GameObject TrySpawnObject(DirectorSpawnRequest request)
         {
             if (!NetworkServer.active || request?.spawnCard == null || !request.spawnCard.prefab) return null;
-            var rule = request.placementRule ?? new DirectorPlacementRule();
-            var rng = request.rng ?? (Run.instance ? Run.instance.spawnRng : new Xoroshiro128Plus(0UL));
-            if (!TryPlace(rule, request.spawnCard, rng, out var position)) return null;
-            var rotation = Quaternion.Euler(0f, rng.RangeFloat(0f, 360f), 0f);
-            var result = request.spawnCard.DoSpawn(position, rotation, request);
+            if (!TryPlace(request.placementRule, request.spawnCard, request.rng, out var position)) return null;
+            var result = request.spawnCard.DoSpawn(position, Quaternion.identity, request);
             if (!result.success || !result.spawnedInstance) return null;
             spawnedObjects.Add(result.spawnedInstance);
-            request.onSpawnedServer?.Invoke(result);
             return result.spawnedInstance;
         }
 
         static bool TryPlace(DirectorPlacementRule rule, SpawnCard card, Xoroshiro128Plus rng, out Vector3 position)
         {
-            var target = rule.targetPosition;
+            var target = rule.position ?? Vector3.zero;
             if (rule.placementMode == DirectorPlacementRule.PlacementMode.Direct) { position = target; return true; }
-            var graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(card.nodeGraphType) : null;
-            float min = Math.Max(0f, rule.minDistance), max = Math.Max(min, rule.maxDistance > 0f ? rule.maxDistance : min + 10f);
+            var graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
+            float min = Math.Max(0f, rule.minDistance), max = Math.Max(min, rule.maxDistance);
             for (int attempt = 0; attempt < 16; attempt++)
             {
                 float angle = rng.RangeFloat(0f, 360f) * Mathf.Deg2Rad, distance = rng.RangeFloat(min, max);
@@ -109,26 +96,25 @@ namespace RoR2
 
     public class DirectorCard
     {
-        public SpawnCard spawnCard; public int minimumStageCompletions;
+        public SpawnCard spawnCard;
         public SpawnCard GetSpawnCard() => spawnCard;
-        public bool IsAvailable() => spawnCard && (!Run.instance || Run.instance.stageClearCount >= minimumStageCompletions);
-        public int cost => spawnCard ? spawnCard.directorCreditCost : 0;
+        public bool IsAvailable() => spawnCard;
     }
 
     public class DirectorCardCategorySelection : ScriptableObject
     {
-        [Serializable] public struct Category { public string name; public DirectorCard[] cards; public float selectionWeight; }
+        [Serializable] public struct Category { public string name; public DirectorCard[] cards; }
         public Category[] categories = Array.Empty<Category>();
-        public int AddCategory(string name, float selectionWeight) { categories = categories.Append(new Category { name = name, cards = Array.Empty<DirectorCard>(), selectionWeight = selectionWeight }).ToArray(); return categories.Length - 1; }
+        /// <summary>The selection weight is not used here (the director picks nothing).</summary>
+        public int AddCategory(string name, float selectionWeight) { categories = categories.Append(new Category { name = name, cards = Array.Empty<DirectorCard>() }).ToArray(); return categories.Length - 1; }
         public int AddCard(int categoryIndex, DirectorCard card) { if (categoryIndex < 0 || categoryIndex >= categories.Length) return -1; categories[categoryIndex].cards = (categories[categoryIndex].cards ?? Array.Empty<DirectorCard>()).Append(card).ToArray(); return categories[categoryIndex].cards.Length - 1; }
-        public void Clear() => categories = Array.Empty<Category>();
     }
 
     public class DccsPool : ScriptableObject
     {
-        [Serializable] public class PoolEntry { public DirectorCardCategorySelection dccs; public float weight = 1f; }
+        [Serializable] public class PoolEntry { public DirectorCardCategorySelection dccs; }
         [Serializable] public class ConditionalPoolEntry : PoolEntry { }
-        [Serializable] public class Category { public string name; public PoolEntry[] alwaysIncluded = Array.Empty<PoolEntry>(); public ConditionalPoolEntry[] includedIfConditionsMet = Array.Empty<ConditionalPoolEntry>(); public PoolEntry[] includedIfNoConditionsMet = Array.Empty<PoolEntry>(); }
+        [Serializable] public class Category { public PoolEntry[] alwaysIncluded = Array.Empty<PoolEntry>(); public ConditionalPoolEntry[] includedIfConditionsMet = Array.Empty<ConditionalPoolEntry>(); public PoolEntry[] includedIfNoConditionsMet = Array.Empty<PoolEntry>(); }
         public Category[] poolCategories = Array.Empty<Category>();
     }
 

@@ -1,5 +1,4 @@
 // A stand-in for the host, not the host: masters (the persistent side of a character: body prefab, inventory, money, team) and summoning. Only the members the plug-in calls.
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -12,24 +11,16 @@ namespace RoR2
     {
         static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
         public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = new ReadOnlyCollection<CharacterMaster>(instancesList);
-        public static event Action<CharacterMaster> onStartGlobal;
-        public static event Action<CharacterMaster> onCharacterMasterDiscovered;
-        public static event Action<CharacterMaster> onCharacterMasterLost;
-        public event Action<CharacterBody> onBodyStart;
-        public event Action<CharacterBody> onBodyDeath;
-        public event Action<CharacterBody> onBodyDestroyed;
 
-        public GameObject bodyPrefab; public bool spawnOnStart; public bool destroyOnBodyDeath = true; public bool isBoss; public bool preventGameOver = true;
+        public GameObject bodyPrefab; public bool destroyOnBodyDeath = true; public bool isBoss; public bool preventGameOver = true;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Monster;
         public TeamIndex teamIndex { get => _teamIndex; set { _teamIndex = value; var b = GetBody(); if (b && b.teamComponent) b.teamComponent.teamIndex = value; } }
         public uint money { get; set; }
-        public GameObject bodyInstanceObject; public bool lostBodyToDeath; public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
-        public Vector3 deathFootPosition;
+        public GameObject bodyInstanceObject; public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public bool IsDeadAndOutOfLivesServer() => lostBodyToDeath && !GetBody();
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
@@ -45,7 +36,7 @@ namespace RoR2
             if (!body) { Destroy(go); return null; }
             body.masterObject = gameObject;
             var team = go.GetComponent<TeamComponent>(); if (team) team.teamIndex = teamIndex;
-            bodyInstanceObject = go; lostBodyToDeath = false;
+            bodyInstanceObject = go;
             if (!go.activeSelf) go.SetActive(true);
             // A player's body is under that player's client authority, as its master is.
             var user = playerCharacterMasterController ? playerCharacterMasterController.networkUser : null;
@@ -63,30 +54,20 @@ namespace RoR2
             return body;
         }
 
-        internal void OnBodyStart(CharacterBody body) { onBodyStart?.Invoke(body); }
+        /// <summary>Nothing listens for a body's start or end here.</summary>
+        internal void OnBodyStart(CharacterBody body) { }
         internal void OnBodyDeath(CharacterBody body)
         {
             if (body.gameObject != bodyInstanceObject) return;
-            lostBodyToDeath = true; deathFootPosition = body.footPosition;
-            onBodyDeath?.Invoke(body);
             // A master with no more use for its body goes shortly after it (players' masters stay).
             if (NetworkServer.active && destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
-        internal void OnBodyDestroyed(CharacterBody body)
-        {
-            if (body.gameObject != bodyInstanceObject && bodyInstanceObject) return;
-            onBodyDestroyed?.Invoke(body);
-        }
+        internal void OnBodyDestroyed(CharacterBody body) { }
         internal void OnInventoryChanged() { var b = GetBody(); if (b) b.OnInventoryChanged(); }
 
         void Awake() { if (!GetComponent<Inventory>()) gameObject.AddComponent<Inventory>(); }
-        void OnEnable() { if (!instancesList.Contains(this)) { instancesList.Add(this); onCharacterMasterDiscovered?.Invoke(this); } }
-        void OnDisable() { if (instancesList.Remove(this)) onCharacterMasterLost?.Invoke(this); }
-        void Start()
-        {
-            if (NetworkServer.active && spawnOnStart && !bodyInstanceObject) SpawnBody(transform.position, transform.rotation);
-            onStartGlobal?.Invoke(this);
-        }
+        void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
+        void OnDisable() { instancesList.Remove(this); }
         void OnDestroy() { instancesList.Remove(this); }
     }
 
@@ -94,22 +75,20 @@ namespace RoR2
     public class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public static event Action<MinionOwnership> onMinionOwnerChangedGlobal;
-        public void SetOwner(CharacterMaster newOwner) { ownerMaster = newOwner; onMinionOwnerChangedGlobal?.Invoke(this); }
+        public void SetOwner(CharacterMaster newOwner) => ownerMaster = newOwner;
     }
 
     /// <summary>Creates a master from a prefab at a place, owned by a summoner, with its body.</summary>
     public class MasterSummon
     {
         public GameObject masterPrefab; public Vector3 position; public Quaternion rotation = Quaternion.identity; public GameObject summonerBodyObject;
-        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public bool? useAmbientLevel; public Inventory inventoryToCopy; public Action<CharacterMaster> preSpawnSetupCallback;
+        public TeamIndex? teamIndexOverride; public bool ignoreTeamMemberLimit; public bool? useAmbientLevel; public Inventory inventoryToCopy;
 
         public CharacterMaster Perform()
         {
             if (!NetworkServer.active || !masterPrefab) return null;
             var summonerBody = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
             var team = teamIndexOverride ?? (summonerBody && summonerBody.teamComponent ? summonerBody.teamComponent.teamIndex : TeamIndex.Neutral);
-            if (!ignoreTeamMemberLimit && TeamComponent.GetTeamMembers(team).Count >= TeamCatalog.memberLimit) return null;
             var go = UnityEngine.Object.Instantiate(masterPrefab, position, rotation);
             var master = go.GetComponent<CharacterMaster>();
             if (!master) { UnityEngine.Object.Destroy(go); return null; }
@@ -120,7 +99,6 @@ namespace RoR2
                 own.SetOwner(summonerBody.master);
             }
             if (inventoryToCopy && master.inventory) { master.inventory.CopyItemsFrom(inventoryToCopy); master.inventory.CopyEquipmentFrom(inventoryToCopy); }
-            preSpawnSetupCallback?.Invoke(master);
             StandInNet.Spawn(go);
             master.SpawnBody(position, rotation);
             return master;

@@ -1,4 +1,4 @@
-// A stand-in for the host, not the host: the run (seed, rngs, stage count, time, difficulty, drop lists), stages and scenes. Only the members the plug-in calls.
+// A stand-in for the host, not the host: the run (seed, rngs, stage count, time, drop lists), stages and scenes. Only the members the plug-in calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +14,6 @@ namespace RoR2
     {
         ulong s0, s1;
         public Xoroshiro128Plus(ulong seed) { ResetSeed(seed); }
-        public Xoroshiro128Plus(Xoroshiro128Plus other) { s0 = other.s0; s1 = other.s1; }
         public void ResetSeed(ulong seed)
         {
             ulong x = seed;
@@ -29,37 +28,25 @@ namespace RoR2
         public T NextElementUniform<T>(IList<T> list) => list[RangeInt(0, list.Count)];
     }
 
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Count }
-
     /// <summary>
     /// One run. Create it on a GameObject (host part: <c>Run.StandInBegin(seed)</c>); it sets <c>instance</c>, builds its rngs and drop
-    /// lists, raises onRunStartGlobal at Start, begins the first Stage, and counts time while not paused.
+    /// lists, begins the first Stage at Start, and counts time while not paused.
     /// </summary>
     public class Run : NetworkBehaviour
     {
         public static Run instance { get; private set; }
-        public static event Action<Run> onRunStartGlobal;
-        public static event Action<Run> onRunDestroyGlobal;
-        public static event Action<Run, PlayerCharacterMasterController> onPlayerFirstCreatedServer;
-        public static event Action<Run> onRunAmbientLevelUp;
 
-        public ulong seed; public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public ulong seed;
         public int stageClearCount;
-        public Xoroshiro128Plus runRNG, nextStageRng, stageRngGenerator, stageRng, bossRewardRng, treasureRng, spawnRng, randomSurvivorOnRespawnRng;
-        public float fixedTime; public float time => fixedTime;
-        public float difficultyCoefficient { get; private set; } = 1f;
-        public float ambientLevel { get; private set; } = 1f;
+        public Xoroshiro128Plus stageRngGenerator, treasureRng, spawnRng;
         public bool isRunStopwatchPaused { get; set; }
         float runStopwatch; DateTime startTimeUtc = DateTime.UtcNow;
-        public List<PickupIndex> availableTier1DropList = new List<PickupIndex>(), availableTier2DropList = new List<PickupIndex>(), availableTier3DropList = new List<PickupIndex>(),
-            availableBossDropList = new List<PickupIndex>(), availableLunarItemDropList = new List<PickupIndex>(), availableEquipmentDropList = new List<PickupIndex>();
-        public SceneDef nextStageScene;
+        public List<PickupIndex> availableTier1DropList = new List<PickupIndex>(), availableTier2DropList = new List<PickupIndex>(), availableTier3DropList = new List<PickupIndex>();
 
         /// <summary>Host part: starts a run with this seed (0 picks one).</summary>
         public static Run StandInBegin(ulong seed = 0)
         {
             if (instance) Destroy(instance.gameObject);
-            TeamManager.instance.StandInClear();
             var go = new GameObject("Run");
             var run = go.GetComponent<Run>() ?? go.AddComponent<Run>();
             run.SetSeed(seed != 0 ? seed : (ulong)DateTime.UtcNow.Ticks);
@@ -68,42 +55,30 @@ namespace RoR2
         }
         public void SetSeed(ulong value)
         {
-            seed = value; runRNG = new Xoroshiro128Plus(seed);
-            nextStageRng = new Xoroshiro128Plus(runRNG.nextUlong); stageRngGenerator = new Xoroshiro128Plus(runRNG.nextUlong);
+            seed = value; stageRngGenerator = new Xoroshiro128Plus(seed);
             GenerateStageRNG();
         }
         public void GenerateStageRNG()
         {
-            stageRng = new Xoroshiro128Plus(stageRngGenerator.nextUlong); bossRewardRng = new Xoroshiro128Plus(stageRng.nextUlong);
-            treasureRng = new Xoroshiro128Plus(stageRng.nextUlong); spawnRng = new Xoroshiro128Plus(stageRng.nextUlong); randomSurvivorOnRespawnRng = new Xoroshiro128Plus(stageRng.nextUlong);
+            var stageRng = new Xoroshiro128Plus(stageRngGenerator.nextUlong);
+            treasureRng = new Xoroshiro128Plus(stageRng.nextUlong); spawnRng = new Xoroshiro128Plus(stageRng.nextUlong);
         }
         public float GetRunStopwatch() => runStopwatch;
         public DateTime GetStartTimeUtc() => startTimeUtc;
-        public int GetDifficultyScaledCost(int baseCost) => (int)(baseCost * Mathf.Pow(difficultyCoefficient, 1.25f));
-        public void RecalculateDifficultyCoefficent()
-        {
-            float minutes = runStopwatch / 60f;
-            float scale = selectedDifficulty == DifficultyIndex.Easy ? 1f : selectedDifficulty == DifficultyIndex.Hard ? 3f : 2f;
-            difficultyCoefficient = (1f + .0506f * scale * minutes) * Mathf.Pow(1.15f, stageClearCount);
-            float level = Mathf.Min(99f, 1f + (difficultyCoefficient - 1f) / .33f);
-            bool up = (int)level > (int)ambientLevel; ambientLevel = level;
-            if (up) { TeamManager.instance.SetTeamLevel(TeamIndex.Monster, (uint)level); onRunAmbientLevelUp?.Invoke(this); }
-        }
+        /// <summary>The difficulty does not grow here, so a cost stays as it is.</summary>
+        public int GetDifficultyScaledCost(int baseCost) => baseCost;
         public void BuildDropTable()
         {
             List<PickupIndex> Tier(ItemTier t) => ItemCatalog.ByTier(t).Select(PickupCatalog.FindPickupIndex).Where(p => p.isValid).ToList();
             availableTier1DropList = Tier(ItemTier.Tier1); availableTier2DropList = Tier(ItemTier.Tier2); availableTier3DropList = Tier(ItemTier.Tier3);
-            availableBossDropList = Tier(ItemTier.Boss); availableLunarItemDropList = Tier(ItemTier.Lunar);
-            availableEquipmentDropList = EquipmentCatalog.equipmentDefs.Where(e => e.canDrop && !e.isLunar).Select(e => PickupCatalog.FindPickupIndex(e.equipmentIndex)).ToList();
         }
-        /// <summary>Starts a stage: a new Stage object for the given (or current) scene, with fresh stage rngs.</summary>
-        public Stage BeginStage(SceneDef scene = null)
+        /// <summary>Starts a stage: a new Stage object, with fresh stage rngs.</summary>
+        public Stage BeginStage()
         {
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             GenerateStageRNG();
             var go = new GameObject("Stage");
             var stage = go.AddComponent<Stage>();
-            stage.sceneDef = scene ? scene : SceneCatalog.GetSceneDefForCurrentScene();
             // The stage scene's own director and spawn tables (the game's monster table), gone with the stage.
             var director = new GameObject("Director"); director.transform.SetParent(go.transform, false); director.AddComponent<DirectorCore>();
             var info = new GameObject("SceneInfo"); info.transform.SetParent(go.transform, false);
@@ -112,82 +87,56 @@ namespace RoR2
             return stage;
         }
         /// <summary>Counts the stage as cleared and begins the next one.</summary>
-        public Stage AdvanceStage(SceneDef nextScene = null) { stageClearCount++; RecalculateDifficultyCoefficent(); return BeginStage(nextScene ?? nextStageScene); }
+        public Stage AdvanceStage() { stageClearCount++; return BeginStage(); }
 
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
         void Start()
         {
-            if (seed == 0) SetSeed((ulong)DateTime.UtcNow.Ticks);
             startTimeUtc = DateTime.UtcNow;
             BuildDropTable();
             foreach (var user in NetworkUser.readOnlyInstancesList) if (user) user.isParticipating = true;
-            onRunStartGlobal?.Invoke(this);
             if (!Stage.instance) BeginStage();
         }
-        void FixedUpdate()
-        {
-            fixedTime += Time.fixedDeltaTime;
-            if (!isRunStopwatchPaused) runStopwatch += Time.fixedDeltaTime;
-            RecalculateDifficultyCoefficent();
-        }
+        void FixedUpdate() { if (!isRunStopwatchPaused) runStopwatch += Time.fixedDeltaTime; }
         void OnDestroy()
         {
             if (Stage.instance) Destroy(Stage.instance.gameObject);
-            onRunDestroyGlobal?.Invoke(this);
             if (instance == this) instance = null;
         }
-        internal static void RaisePlayerCreated(PlayerCharacterMasterController pc) { if (instance) onPlayerFirstCreatedServer?.Invoke(instance, pc); }
+        /// <summary>Nothing listens for a player's first master here.</summary>
+        internal static void RaisePlayerCreated(PlayerCharacterMasterController pc) { }
     }
 
     public class Stage : NetworkBehaviour
     {
         public static Stage instance { get; private set; }
-        public static event Action<Stage> onStageStartGlobal;
-        public static event Action<Stage> onServerStageBegin;
-        public SceneDef sceneDef; public float entryTime; public bool completed;
-        public float entryStopwatchValue;
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
-        void Start()
-        {
-            entryTime = Run.instance ? Run.instance.fixedTime : 0f; entryStopwatchValue = Run.instance ? Run.instance.GetRunStopwatch() : 0f;
-            if (NetworkServer.active) onServerStageBegin?.Invoke(this);
-            onStageStartGlobal?.Invoke(this);
-        }
     }
 
     public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, UntitledSceneType }
-    public enum SceneIndex { Invalid = -1 }
 
     public class SceneDef : ScriptableObject
     {
-        public SceneIndex sceneDefIndex = SceneIndex.Invalid; public string baseSceneNameOverride; public SceneType sceneType = SceneType.Stage; public int stageOrder = 1;
-        public string nameToken;
-        public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
-        [SerializeField] string _cachedName;
-        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
+        public SceneType sceneType = SceneType.Stage;
     }
 
-    /// <summary>Scenes by name. The game's own stage list is small here; the host part may add more (StandInRegister).</summary>
+    /// <summary>Scenes by name: the active scene is a stage; the host part may add more (StandInRegister).</summary>
     public static class SceneCatalog
     {
         static readonly List<SceneDef> s_Defs = new List<SceneDef>();
-        public static SceneDef GetSceneDefFromSceneName(string name) => s_Defs.FirstOrDefault(d => d.cachedName == name || d.baseSceneName == name);
+        public static SceneDef GetSceneDefFromSceneName(string name) => s_Defs.FirstOrDefault(d => d.name == name);
         public static SceneDef GetSceneDefForCurrentScene() => GetSceneDefFromSceneName(SceneManager.GetActiveScene().name);
-        public static SceneDef StandInRegister(string name, SceneType type, int stageOrder = 1)
+        public static SceneDef StandInRegister(string name, SceneType type)
         {
             var d = GetSceneDefFromSceneName(name); if (d) return d;
-            d = ScriptableObject.CreateInstance<SceneDef>(); d.name = name; d.cachedName = name; d.sceneType = type; d.stageOrder = stageOrder; d.nameToken = "MAP_" + name.ToUpperInvariant() + "_TITLE";
-            d.sceneDefIndex = (SceneIndex)s_Defs.Count; s_Defs.Add(d); return d;
+            d = ScriptableObject.CreateInstance<SceneDef>(); d.name = name; d.sceneType = type;
+            s_Defs.Add(d); return d;
         }
         internal static void Init()
         {
-            StandInRegister("title", SceneType.Menu, 0); StandInRegister("lobby", SceneType.Menu, 0);
-            StandInRegister("golemplains", SceneType.Stage, 1); StandInRegister("blackbeach", SceneType.Stage, 1); StandInRegister("goolake", SceneType.Stage, 2);
-            StandInRegister("frozenwall", SceneType.Stage, 3); StandInRegister("dampcavesimple", SceneType.Stage, 4); StandInRegister("skymeadow", SceneType.Stage, 5);
-            StandInRegister("bazaar", SceneType.Intermission, 0); StandInRegister("moon2", SceneType.Stage, 6);
-            var active = SceneManager.GetActiveScene().name; if (!string.IsNullOrEmpty(active)) StandInRegister(active, SceneType.Stage, 1);
+            var active = SceneManager.GetActiveScene().name; if (!string.IsNullOrEmpty(active)) StandInRegister(active, SceneType.Stage);
         }
     }
 
@@ -195,8 +144,7 @@ namespace RoR2
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance { get; private set; }
-        public NodeGraph groundNodes; public NodeGraph airNodes; public NodeGraph railNodes;
-        public NodeGraph GetNodeGraph(MapNodeGroup.GraphType type) => type == MapNodeGroup.GraphType.Ground ? groundNodes : type == MapNodeGroup.GraphType.Air ? airNodes : railNodes;
+        public NodeGraph groundNodes;
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
     }
