@@ -12,7 +12,7 @@ using RoR2.Skills;
 namespace RoR2
 {
     /// <summary>
-    /// The game's own bodies, masters, survivors, spawn cards and effects, built once on first use as inactive prefabs.
+    /// The game's own bodies, masters, spawn cards and effects (no survivors: nothing looks them up), built once on first use as inactive prefabs.
     /// <c>Load&lt;T&gt;(key)</c> answers a legacy resource path ("Prefabs/CharacterBodies/CommandoBody") or an address
     /// ("RoR2/Base/Golem/GolemMaster.prefab"): the last path part without its extension names the asset.
     /// </summary>
@@ -20,21 +20,18 @@ namespace RoR2
     {
         static Dictionary<string, UnityEngine.Object> s_Assets;
         static readonly List<GameObject> s_Bodies = new List<GameObject>(), s_Masters = new List<GameObject>();
-        static readonly List<SurvivorDef> s_Survivors = new List<SurvivorDef>();
         static Transform s_Holder;
 
-        // The addresses the game's assets have ("RoR2/<pack>/<folder>/<name>.<ext>"), registered with Addressables on first use.
+        // The addresses the plug-in loads some of the game's assets by ("RoR2/<pack>/<folder>/<name>.<ext>"), registered with Addressables on first use.
         static readonly Dictionary<string, string> s_Folders = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["Commando"] = "Base/Commando", ["CommandoMonster"] = "Base/Commando", ["Huntress"] = "Base/Huntress", ["HuntressMonster"] = "Base/Huntress", ["Wisp"] = "Base/Wisp",
-            ["Beetle"] = "Base/Beetle", ["VoidInfestor"] = "DLC1/EliteVoid", ["Golem"] = "Base/Golem", ["TracerGolem"] = "Base/Golem", ["Lemurian"] = "Base/Lemurian",
-            ["BeetleQueen2"] = "Base/Beetle", ["BeetleQueen"] = "Base/Beetle", ["ClayBoss"] = "Base/ClayBoss", ["MagmaWorm"] = "Base/MagmaWorm",
+            ["VoidInfestorBody"] = "DLC1/EliteVoid", ["GolemMaster"] = "Base/Golem", ["TracerGolem"] = "Base/Golem", ["cscMagmaWorm"] = "Base/MagmaWorm",
         };
         static StandInGameAssets() { Ensure(); }
 
         public static IEnumerable<GameObject> Bodies { get { Ensure(); return s_Bodies; } }
         public static IEnumerable<GameObject> Masters { get { Ensure(); return s_Masters; } }
-        public static IEnumerable<SurvivorDef> Survivors { get { Ensure(); return s_Survivors; } }
+        public static IEnumerable<SurvivorDef> Survivors => Array.Empty<SurvivorDef>();
 
         public static T Load<T>(string key) where T : UnityEngine.Object
         {
@@ -52,66 +49,49 @@ namespace RoR2
             var holder = new GameObject("Game prefabs"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder); holder.hideFlags = HideFlags.HideAndDontSave;
             s_Holder = holder.transform;
 
-            var commando = Body("CommandoBody", "COMMANDO_BODY_NAME", 110f, 33f, 12f, 2.4f, 7f, .5f, survivor: true, extraMachines: new[] { "Slide" });
-            commando.GetComponent<CharacterBody>().subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
-            var huntress = Body("HuntressBody", "HUNTRESS_BODY_NAME", 90f, 27f, 12f, 2.4f, 7f, .5f, survivor: true);
-            var wisp = Body("WispBody", "WISP_BODY_NAME", 35f, 10.5f, 3.5f, .7f, 7f, .5f, flyer: true);
-            var beetle = Body("BeetleBody", "BEETLE_BODY_NAME", 80f, 24f, 12f, 2.4f, 6f, .6f);
-            var infestor = Body("VoidInfestorBody", "VOIDINFESTOR_BODY_NAME", 30f, 9f, 8f, 1.6f, 9f, .3f);
-            var golem = Body("GolemBody", "GOLEM_BODY_NAME", 480f, 144f, 20f, 4f, 6f, 1.2f, hull: HullClassification.Golem);
-            var lemurian = Body("LemurianBody", "LEMURIAN_BODY_NAME", 80f, 24f, 11f, 2.2f, 6f, .6f);
-            var queen = Body("BeetleQueen2Body", "BEETLEQUEEN_BODY_NAME", 2100f, 630f, 25f, 5f, 6f, 4f, champion: true, hull: HullClassification.BeetleQueen);
-            var clay = Body("ClayBossBody", "CLAYBOSS_BODY_NAME", 2100f, 630f, 20f, 4f, 6f, 3f, champion: true, hull: HullClassification.Golem);
-            var worm = Body("MagmaWormBody", "MAGMAWORM_BODY_NAME", 2400f, 720f, 10f, 2f, 20f, 2f, champion: true, hull: HullClassification.BeetleQueen);
+            var commando = Body("CommandoBody");
+            Body("HuntressBody");
+            Body("WispBody", flyer: true);
+            var beetle = Body("BeetleBody");
+            Body("VoidInfestorBody");
+            var golem = Body("GolemBody");
+            var lemurian = Body("LemurianBody");
+            var queen = Body("BeetleQueen2Body", champion: true);
+            var clay = Body("ClayBossBody", champion: true);
+            var worm = Body("MagmaWormBody");
             worm.AddComponent<WormBodyPositions2>();
-            foreach (var b in new[] { wisp, beetle, infestor, golem, lemurian, queen, clay, worm })
-            {
-                var cb = b.GetComponent<CharacterBody>(); var r = b.AddComponent<DeathRewards>();
-                r.goldReward = (uint)Mathf.Max(1f, cb.baseMaxHealth / 10f); r.expReward = r.goldReward;
-            }
 
             Master("CommandoMonsterMaster", commando, ai: true);
-            Master("HuntressMonsterMaster", huntress, ai: true);
-            var wispMaster = Master("WispMaster", wisp, ai: true);
             var beetleMaster = Master("BeetleMaster", beetle, ai: true);
-            Master("VoidInfestorMaster", infestor, ai: true);
-            var golemMaster = Master("GolemMaster", golem, ai: true);
+            Master("GolemMaster", golem, ai: true);
             var lemurianMaster = Master("LemurianMaster", lemurian, ai: true);
             var queenMaster = Master("BeetleQueenMaster", queen, ai: true);
             var clayMaster = Master("ClayBossMaster", clay, ai: true);
             var wormMaster = Master("MagmaWormMaster", worm, ai: true);
 
-            Card("cscWisp", wispMaster, 10, HullClassification.Human, false);
-            Card("cscBeetle", beetleMaster, 8, HullClassification.Human, false);
-            Card("cscGolem", golemMaster, 40, HullClassification.Golem, false);
-            Card("cscLemurian", lemurianMaster, 11, HullClassification.Human, false);
-            Card("cscBeetleQueen", queenMaster, 600, HullClassification.BeetleQueen, false);
-            Card("cscClayBoss", clayMaster, 600, HullClassification.Golem, false);
-            Card("cscMagmaWorm", wormMaster, 800, HullClassification.BeetleQueen, false);
+            Card("cscBeetle", beetleMaster);
+            Card("cscLemurian", lemurianMaster);
+            Card("cscBeetleQueen", queenMaster);
+            Card("cscClayBoss", clayMaster);
+            Card("cscMagmaWorm", wormMaster);
             // A stage's monster table (the stage start hands it to its ClassicStageInfo).
             var dccs = ScriptableObject.CreateInstance<DirectorCardCategorySelection>(); dccs.name = "dccsStandInMonsters";
-            foreach (var (category, weight, cards) in new[] { ("Basic Monsters", 3f, new[] { "cscBeetle", "cscLemurian", "cscWisp" }), ("Minibosses", 2f, new[] { "cscGolem" }), ("Champions", 2f, new[] { "cscBeetleQueen", "cscClayBoss", "cscMagmaWorm" }) })
-            { int i = dccs.AddCategory(category, weight); foreach (var card in cards) dccs.AddCard(i, new DirectorCard { spawnCard = (SpawnCard)s_Assets[card] }); }
+            foreach (var (category, cards) in new[] { ("Monsters", new[] { "cscBeetle", "cscLemurian" }), ("Champions", new[] { "cscBeetleQueen", "cscClayBoss" }) })
+            { int i = dccs.AddCategory(category, 1f); foreach (var card in cards) dccs.AddCard(i, new DirectorCard { spawnCard = (SpawnCard)s_Assets[card] }); }
             Add(dccs);
 
-            Survivor("Commando", commando, "COMMANDO_BODY_NAME", 10f);
-            Survivor("Huntress", huntress, "HUNTRESS_BODY_NAME", 20f);
-
             var tracer = Prefab("TracerGolem");
-            tracer.AddComponent<EffectComponent>(); tracer.AddComponent<Tracer>(); tracer.AddComponent<VFXAttributes>();
+            tracer.AddComponent<EffectComponent>(); tracer.AddComponent<Tracer>();
             var line = new GameObject("TracerHead"); line.transform.SetParent(tracer.transform, false);
-            var lr = line.AddComponent<LineRenderer>(); lr.sharedMaterial = new Material(Shader.Find("Standard")) { name = "matGolemTracer" };
+            line.AddComponent<LineRenderer>();
             Add(tracer);
         }
 
         static void Add(UnityEngine.Object asset)
         {
             s_Assets[asset.name] = asset;
-            var n = asset.name;
-            var stem = n.StartsWith("csc", StringComparison.Ordinal) ? n.Substring(3) : n;
-            foreach (var suffix in new[] { "Body", "Master", "Display" }) if (stem.EndsWith(suffix, StringComparison.Ordinal)) { stem = stem.Substring(0, stem.Length - suffix.Length); break; }
-            var folder = s_Folders.TryGetValue(stem, out var f) ? f : "Base/" + stem;
-            UnityEngine.AddressableAssets.Addressables.StandInRegister("RoR2/" + folder + "/" + n + (asset is GameObject ? ".prefab" : ".asset"), asset);
+            if (s_Folders.TryGetValue(asset.name, out var folder))
+                UnityEngine.AddressableAssets.Addressables.StandInRegister("RoR2/" + folder + "/" + asset.name + (asset is GameObject ? ".prefab" : ".asset"), asset);
         }
         static GameObject Prefab(string name) { var go = new GameObject(name); go.transform.SetParent(s_Holder, false); return go; }
         static GameObject Child(string name, Transform parent, int layer = 0) { var go = new GameObject(name) { layer = layer }; go.transform.SetParent(parent, false); return go; }
@@ -119,18 +99,17 @@ namespace RoR2
 
         /// <summary>
         /// A body: health, team, input, direction, motor (or a flyer's rigidbody motor), four skill slots, the "Body" and "Weapon"
-        /// state machines (plus extras), death behaviour, interactor, equipment slot, and a model under "ModelBase" with its
+        /// state machines, death behaviour, interactor, equipment slot, and a model under "ModelBase" with its
         /// CharacterModel, ChildLocator (MainHurtbox, Head, Chest, MuzzleLeft, MuzzleRight, HandL, HandR), hurt boxes, renderer and skin.
         /// </summary>
-        static GameObject Body(string name, string token, float hp, float levelHp, float damage, float levelDamage, float speed, float radius,
-            bool survivor = false, bool flyer = false, bool champion = false, HullClassification hull = HullClassification.Human, string[] extraMachines = null)
+        static GameObject Body(string name, bool flyer = false, bool champion = false)
         {
+            const float radius = .5f;
             var go = Prefab(name);
             go.layer = LayerIndex.defaultLayer.intVal;
             go.AddComponent<NetworkIdentity>();
             var body = go.AddComponent<CharacterBody>();
-            body.baseNameToken = token; body.baseMaxHealth = hp; body.levelMaxHealth = levelHp; body.baseDamage = damage; body.levelDamage = levelDamage;
-            body.baseMoveSpeed = speed; body.radius = radius; body.isChampion = champion; body.hullClassification = hull; body.baseRegen = survivor ? 2.5f : 0f; body.levelRegen = survivor ? .5f : 0f;
+            body.radius = radius; body.isChampion = champion; if (champion) body.baseMaxHealth = 1000f;
             body.preferredInitialStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             go.AddComponent<HealthComponent>();
             go.AddComponent<TeamComponent>();
@@ -144,10 +123,10 @@ namespace RoR2
             GenericSkill Slot(string slot)
             {
                 var skill = go.AddComponent<GenericSkill>(); skill.skillName = name.Replace("Body", "") + slot;
-                var def = ScriptableObject.CreateInstance<SkillDef>(); def.name = def.skillName = skill.skillName; def.skillNameToken = token.Replace("_NAME", "_" + slot.ToUpperInvariant() + "_NAME");
+                var def = ScriptableObject.CreateInstance<SkillDef>(); def.name = def.skillName = skill.skillName;
                 def.activationState = new SerializableEntityStateType(typeof(Idle)); def.activationStateMachineName = "Weapon";
                 var family = ScriptableObject.CreateInstance<SkillFamily>(); family.name = skill.skillName + "Family";
-                family.variants = new[] { new SkillFamily.Variant { skillDef = def, viewableNode = new ViewablesCatalog.Node(def.skillName, false) } };
+                family.variants = new[] { new SkillFamily.Variant { skillDef = def } };
                 s_FamilyField?.SetValue(skill, family);
                 return skill;
             }
@@ -161,9 +140,7 @@ namespace RoR2
                 return m;
             }
             var bodyMachine = Machine("Body", typeof(GenericCharacterMain));
-            var machines = new List<EntityStateMachine> { Machine("Weapon", typeof(Idle)) };
-            foreach (var extra in extraMachines ?? Array.Empty<string>()) machines.Add(Machine(extra, typeof(Idle)));
-            var death = go.AddComponent<CharacterDeathBehavior>(); death.deathStateMachine = bodyMachine; death.idleStateMachine = machines.ToArray();
+            var death = go.AddComponent<CharacterDeathBehavior>(); death.deathStateMachine = bodyMachine; death.idleStateMachine = new[] { Machine("Weapon", typeof(Idle)) };
             go.AddComponent<Interactor>().maxInteractionDistance = 3f;
             go.AddComponent<EquipmentSlot>();
 
@@ -189,7 +166,7 @@ namespace RoR2
             var characterModel = model.AddComponent<CharacterModel>();
             characterModel.body = body;
             characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = material } };
-            var skin = ScriptableObject.CreateInstance<SkinDef>(); skin.name = "skin" + name.Replace("Body", "") + "Default"; skin.rootObject = model; skin.nameToken = "SKIN_DEFAULT";
+            var skin = ScriptableObject.CreateInstance<SkinDef>(); skin.name = "skin" + name.Replace("Body", "") + "Default"; skin.rootObject = model;
             var skinParams = ScriptableObject.CreateInstance<SkinDefParams>(); skinParams.name = skin.name + "_Params";
             skinParams.rendererInfos = (CharacterModel.RendererInfo[])characterModel.baseRendererInfos.Clone();
             skin.skinDefParams = skinParams; skin.optimizedSkinDefParams = skinParams;
@@ -219,20 +196,11 @@ namespace RoR2
             return go;
         }
 
-        static void Card(string name, GameObject masterPrefab, int cost, HullClassification hull, bool noElites)
+        static void Card(string name, GameObject masterPrefab)
         {
             var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.name = name; card.prefab = masterPrefab; card.directorCreditCost = cost; card.hullSize = hull; card.noElites = noElites;
+            card.name = name; card.prefab = masterPrefab;
             Add(card);
-        }
-
-        static void Survivor(string name, GameObject bodyPrefab, string token, float sort)
-        {
-            var display = Prefab(name + "Display");
-            var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-            survivor.name = name; survivor.cachedName = name; survivor.bodyPrefab = bodyPrefab; survivor.displayPrefab = display; survivor.displayNameToken = token;
-            survivor.descriptionToken = token.Replace("_NAME", "_DESCRIPTION"); survivor.desiredSortPosition = sort;
-            Add(survivor); Add(display); s_Survivors.Add(survivor);
         }
     }
 }

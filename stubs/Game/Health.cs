@@ -15,11 +15,8 @@ namespace RoR2
     {
         public float health; public float shield; public float barrier;
         public bool godMode;
-        public GameObject lastHitAttacker { get; private set; }
         public float lastHitTime { get; private set; } = -1f;
-        public DamageTypeCombo killingDamageType { get; private set; }
         public bool isDeathHandled { get; private set; }
-        public static event Action<HealthComponent, float, ProcChainMask> onCharacterHealServer;
         float regenAccumulator; bool filled;
 
         public CharacterBody body => GetComponent<CharacterBody>();
@@ -52,14 +49,14 @@ namespace RoR2
             { damageInfo.rejected = true; return; }
             var attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             float amount = damageInfo.damage;
-            if (damageInfo.crit) amount *= attackerBody ? attackerBody.critMultiplier : 2f;
+            if (damageInfo.crit && attackerBody) amount *= attackerBody.critMultiplier;
             if (b && (damageInfo.damageType.damageType & DamageType.BypassArmor) == 0)
             {
                 float armor = b.armor;
                 amount *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
             if (!(amount > 0f)) amount = 0f;
-            float combinedBefore = combinedHealth, remaining = amount;
+            float remaining = amount;
             if (barrier > 0f && remaining > 0f) { float take = Math.Min(barrier, remaining); Networkbarrier = barrier - take; remaining -= take; }
             if (shield > 0f && remaining > 0f) { float take = Math.Min(shield, remaining); Networkshield = shield - take; remaining -= take; }
             if (remaining > 0f)
@@ -68,15 +65,14 @@ namespace RoR2
                 if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0) next = Math.Max(next, Math.Min(1f, health));
                 Networkhealth = next;
             }
-            if ((damageInfo.damageType.damageType & DamageType.VoidDeath) != 0 && !(b && (b.bodyFlags & CharacterBody.BodyFlags.ImmuneToVoidDeath) != 0)) Networkhealth = 0f;
-            lastHitAttacker = damageInfo.attacker; lastHitTime = Time.fixedTime;
+            lastHitTime = Time.fixedTime;
             if (b) b.OnTakeDamage();
             if (attackerBody) attackerBody.OnDamageDealt();
-            var report = new DamageReport(damageInfo, this, amount, combinedBefore);
+            var report = new DamageReport(damageInfo, this, amount);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive && !isDeathHandled)
             {
-                isDeathHandled = true; killingDamageType = damageInfo.damageType;
+                isDeathHandled = true;
                 GlobalEventManager.ServerCharacterDeath(report);
                 var m = b ? b.master : null;
                 if (m) m.OnBodyDeath(b);
@@ -90,11 +86,8 @@ namespace RoR2
             if (!NetworkServer.active || !alive || !(amount > 0f)) return 0f;
             float before = health;
             Networkhealth = Math.Min(health + amount, Math.Max(health, fullHealth));
-            float healed = Math.Max(0f, health - before);
-            if (nonRegen && healed > 0f) onCharacterHealServer?.Invoke(this, healed, procChainMask);
-            return healed;
+            return Math.Max(0f, health - before);
         }
-        public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask, true);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddBarrier(float value)
@@ -106,11 +99,10 @@ namespace RoR2
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
         {
             if (!NetworkServer.active || !alive) return;
-            godMode = false;
             TakeDamage(new DamageInfo
             {
                 attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth * 10f + 1f, position = transform.position, procCoefficient = 0f,
-                damageType = damageType | (DamageType.BypassArmor | DamageType.BypassBlock | DamageType.BypassOneShotProtection),
+                damageType = damageType | (DamageType.BypassArmor | DamageType.BypassBlock),
             });
             if (alive) { Networkbarrier = 0f; Networkshield = 0f; Networkhealth = 0f; }
         }
@@ -138,19 +130,11 @@ namespace RoR2
         {
             if (!NetworkServer.active || !alive) return;
             var b = body; if (!b) return;
-            float dt = Time.fixedDeltaTime;
-            if (barrier > 0f) Networkbarrier = Math.Max(0f, barrier - b.barrierDecayRate * dt);
             if (b.regen > 0f && health < fullHealth)
             {
-                regenAccumulator += b.regen * dt;
+                regenAccumulator += b.regen * Time.fixedDeltaTime;
                 if (regenAccumulator >= 1f) { float heal = (float)Math.Floor(regenAccumulator); regenAccumulator -= heal; Heal(heal, default, false); }
             }
-            else if (b.regen < 0f)
-            {
-                regenAccumulator += b.regen * dt;
-                if (regenAccumulator <= -1f) { float loss = (float)Math.Ceiling(-regenAccumulator); regenAccumulator += loss; Networkhealth = Math.Max(1f, health - loss); }
-            }
-            if (b.outOfDanger && shield < fullShield) Networkshield = Math.Min(fullShield, shield + fullShield * .5f * dt);
         }
     }
 }

@@ -9,27 +9,22 @@ namespace RoR2
 {
     public enum ItemIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, AssignedAtRuntime }
-    public enum ItemTag { Any, Damage, Healing, Utility, OnKillEffect, EquipmentRelated, SprintRelated, WorldUnique, AIBlacklist, Scrap, CannotCopy, BrotherBlacklist, CannotSteal, CannotDuplicate, HoldoutZoneRelated, InteractableRelated, ObliterationRelated, OnStageBeginEffect, Count }
-
-    public class ItemTierDef : ScriptableObject
-    {
-        public ItemTier tier;
-    }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+    public enum ItemTag { Scrap }
 
     public class ItemDef : ScriptableObject
     {
-        public ItemIndex itemIndex = ItemIndex.None; public ItemTier deprecatedTier = ItemTier.NoTier; public ItemTierDef _itemTierDef;
-        public string nameToken; public Sprite pickupIconSprite;
+        public ItemIndex itemIndex = ItemIndex.None; public ItemTier deprecatedTier = ItemTier.NoTier;
+        public string nameToken;
         public bool hidden; public bool canRemove = true; public ItemTag[] tags = Array.Empty<ItemTag>();
-        public ItemTier tier { get => _itemTierDef ? _itemTierDef.tier : deprecatedTier; set { deprecatedTier = value; _itemTierDef = null; } }
+        public ItemTier tier => deprecatedTier;
         public bool ContainsTag(ItemTag tag) => tags != null && tags.Contains(tag);
     }
 
     public class EquipmentDef : ScriptableObject
     {
-        public EquipmentIndex equipmentIndex = EquipmentIndex.None; public string nameToken; public Sprite pickupIconSprite;
-        public float cooldown = 30f; public bool canDrop = true; public bool isLunar; public bool isBoss; public BuffDef passiveBuffDef;
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None; public string nameToken;
+        public float cooldown; public bool canDrop = true; public bool isLunar; public BuffDef passiveBuffDef;
     }
 
     public static class ItemCatalog
@@ -56,10 +51,6 @@ namespace RoR2
         readonly Dictionary<ItemIndex, int> channeled = new Dictionary<ItemIndex, int>();
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
         EquipmentIndex equipment = EquipmentIndex.None;
-        public event Action onInventoryChanged;
-        public event Action<ItemIndex> onItemAddedClient;
-        public static event Action<Inventory> onInventoryChangedGlobal;
-        public static event Action<Inventory, ItemIndex, int> onServerItemGiven;
 
         static int Get(Dictionary<ItemIndex, int> d, ItemIndex i) => d.TryGetValue(i, out var n) ? n : 0;
         void Change(Dictionary<ItemIndex, int> d, ItemIndex index, int delta)
@@ -71,18 +62,16 @@ namespace RoR2
             int after = GetItemCountEffective(index);
             if (before == 0 && after > 0 && !itemAcquisitionOrder.Contains(index)) itemAcquisitionOrder.Add(index);
             if (after == 0) itemAcquisitionOrder.Remove(index);
-            if (after > before) { onServerItemGiven?.Invoke(this, index, after - before); onItemAddedClient?.Invoke(index); }
             Changed();
         }
-        void Changed() { onInventoryChanged?.Invoke(); onInventoryChangedGlobal?.Invoke(this); var m = GetComponent<CharacterMaster>(); if (m) m.OnInventoryChanged(); }
+        void Changed() { var m = GetComponent<CharacterMaster>(); if (m) m.OnInventoryChanged(); }
 
         public void GiveItem(ItemIndex index, int count = 1) => Change(permanent, index, count);
         public void GiveItem(ItemDef def, int count = 1) { if (def) GiveItem(def.itemIndex, count); }
         public void GiveItemPermanent(ItemIndex index, int count = 1) => Change(permanent, index, count);
         public void GiveItemPermanent(ItemDef def, int count = 1) { if (def) GiveItemPermanent(def.itemIndex, count); }
         public void GiveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, count);
-        public void RemoveItem(ItemIndex index, int count = 1) => Change(permanent, index, -Math.Min(count, Get(permanent, index)));
-        public void RemoveItemPermanent(ItemIndex index, int count = 1) => RemoveItem(index, count);
+        public void RemoveItemPermanent(ItemIndex index, int count = 1) => Change(permanent, index, -Math.Min(count, Get(permanent, index)));
         public void RemoveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, -Math.Min(count, Get(channeled, index)));
         public int GetItemCountPermanent(ItemIndex index) => Get(permanent, index);
         public int GetItemCountChanneled(ItemIndex index) => Get(channeled, index);
@@ -120,8 +109,7 @@ namespace RoR2
     public class PickupDef
     {
         public PickupIndex pickupIndex = PickupIndex.none; public string internalName; public string nameToken;
-        public ItemIndex itemIndex = ItemIndex.None; public EquipmentIndex equipmentIndex = EquipmentIndex.None; public ItemTier itemTier = ItemTier.NoTier; public Sprite iconSprite;
-        public bool isLunar; public bool isBoss;
+        public ItemIndex itemIndex = ItemIndex.None; public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
     public static class PickupCatalog
@@ -135,33 +123,32 @@ namespace RoR2
         {
             var list = new List<PickupDef>();
             foreach (var item in ItemCatalog.allItemDefs)
-                list.Add(new PickupDef { pickupIndex = new PickupIndex(list.Count), internalName = "ItemIndex." + item.name, nameToken = item.nameToken, itemIndex = item.itemIndex, itemTier = item.tier, iconSprite = item.pickupIconSprite, isLunar = item.tier == ItemTier.Lunar, isBoss = item.tier == ItemTier.Boss });
+                list.Add(new PickupDef { pickupIndex = new PickupIndex(list.Count), internalName = "ItemIndex." + item.name, nameToken = item.nameToken, itemIndex = item.itemIndex });
             foreach (var eq in EquipmentCatalog.equipmentDefs)
-                list.Add(new PickupDef { pickupIndex = new PickupIndex(list.Count), internalName = "EquipmentIndex." + eq.name, nameToken = eq.nameToken, equipmentIndex = eq.equipmentIndex, iconSprite = eq.pickupIconSprite, isLunar = eq.isLunar, isBoss = eq.isBoss });
+                list.Add(new PickupDef { pickupIndex = new PickupIndex(list.Count), internalName = "EquipmentIndex." + eq.name, nameToken = eq.nameToken, equipmentIndex = eq.equipmentIndex });
             s_Defs = list.ToArray();
         }
     }
 
-    /// <summary>A pickup plus the per-instance values that travel with it.</summary>
+    /// <summary>A pickup as it travels from a drop to the one who takes it.</summary>
     public struct UniquePickup : IEquatable<UniquePickup>
     {
-        public PickupIndex pickupIndex; public int decayValue; public ulong upgradeValue;
-        public UniquePickup(PickupIndex pickupIndex) { this.pickupIndex = pickupIndex; decayValue = 0; upgradeValue = 0; }
+        public PickupIndex pickupIndex;
+        public UniquePickup(PickupIndex pickupIndex) { this.pickupIndex = pickupIndex; }
         public static readonly UniquePickup none = new UniquePickup(PickupIndex.none);
         public bool isValid => pickupIndex.isValid;
-        public bool Equals(UniquePickup o) => pickupIndex == o.pickupIndex && decayValue == o.decayValue && upgradeValue == o.upgradeValue;
+        public bool Equals(UniquePickup o) => pickupIndex == o.pickupIndex;
         public override bool Equals(object o) => o is UniquePickup u && Equals(u);
-        public override int GetHashCode() => HashCode.Combine(pickupIndex, decayValue, upgradeValue);
+        public override int GetHashCode() => pickupIndex.GetHashCode();
     }
 
-    /// <summary>A pickup lying in the world; a body that touches or interacts with it is granted its item or equipment.</summary>
+    /// <summary>A pickup lying in the world; a body that interacts with it is granted its item or equipment.</summary>
     public class GenericPickupController : NetworkBehaviour, IInteractable
     {
         public struct CreatePickupInfo
         {
             public Vector3 position; public Quaternion rotation; public UniquePickup pickup; public ChestBehavior chest; public bool duplicated; public bool recycled;
         }
-        public static readonly List<GenericPickupController> instancesList = new List<GenericPickupController>();
         public static event Action<CharacterBody, UniquePickup> onPickupConsumed;
         public UniquePickup pickup; public ChestBehavior chestGeneratedFrom; public bool Recycled; public bool Duplicated; public bool consumed;
 
@@ -196,27 +183,18 @@ namespace RoR2
             onPickupConsumed?.Invoke(body, pickup);
             Destroy(gameObject);
         }
-        void OnTriggerStay(Collider other)
-        {
-            if (!NetworkServer.active || !other) return;
-            var body = other.GetComponent<CharacterBody>();
-            var def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
-            if (body && def != null && def.itemIndex != ItemIndex.None) AttemptGrant(body);
-        }
         public string GetContextString(Interactor activator) => Language.GetString(PickupCatalog.GetPickupDef(pickup.pickupIndex)?.nameToken ?? "");
         public Interactability GetInteractability(Interactor activator) => consumed ? Interactability.Disabled : Interactability.Available;
         public void OnInteractionBegin(Interactor activator) { if (activator) AttemptGrant(activator.GetComponent<CharacterBody>()); }
         public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => false;
         public bool ShouldShowOnScanner() => true;
         public bool ShouldProximityHighlight() => true;
-        void OnEnable() => instancesList.Add(this);
-        void OnDisable() => instancesList.Remove(this);
     }
 
     /// <summary>A pickup in flight. It lands at the next physics step and becomes a GenericPickupController there.</summary>
     public class PickupDropletController : NetworkBehaviour
     {
-        public GenericPickupController.CreatePickupInfo createPickupInfo; public Vector3 velocity; public bool alive = true;
+        public GenericPickupController.CreatePickupInfo createPickupInfo; public bool alive = true;
 
         public static GameObject CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity, bool isDuplicated = false, bool isRecycled = false)
             => CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, rotation = Quaternion.identity, duplicated = isDuplicated, recycled = isRecycled }, position, velocity);
@@ -225,13 +203,12 @@ namespace RoR2
             var go = new GameObject("PickupDroplet");
             go.transform.position = position;
             var droplet = go.AddComponent<PickupDropletController>();
-            droplet.createPickupInfo = info; droplet.velocity = velocity;
+            droplet.createPickupInfo = info;
             StandInNet.Spawn(go);
             return go;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        void OnEnable() { enabledCount++; }
-        internal int enabledCount;
+        void OnEnable() { }
         void FixedUpdate() { if (NetworkServer.active && alive) CreatePickup(); }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void CreatePickup()
@@ -245,11 +222,10 @@ namespace RoR2
 
     public class ItemDisplayRuleSet : ScriptableObject
     {
-        readonly Dictionary<ItemIndex, DisplayRuleGroup> items = new Dictionary<ItemIndex, DisplayRuleGroup>();
-        public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex index) => items.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
+        public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex index) => DisplayRuleGroup.empty;
     }
     public struct DisplayRuleGroup { public ItemDisplayRule[] rules; public static readonly DisplayRuleGroup empty = new DisplayRuleGroup { rules = Array.Empty<ItemDisplayRule>() }; }
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
+    public enum ItemDisplayRuleType { ParentedPrefab }
     public struct ItemDisplayRule
     {
         public ItemDisplayRuleType ruleType; public GameObject followerPrefab; public UnityEngine.AddressableAssets.AssetReferenceGameObject followerPrefabAddress; public string childName;
