@@ -95,8 +95,6 @@ namespace RoR2
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;
-        public static event Action<CharacterBody> onCharacterLevelUp;
-        public static event Action<Interactor, IInteractable, GameObject> OnInteractionsGlobal;
 
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void ServerCharacterDeath(DamageReport report)
@@ -104,8 +102,6 @@ namespace RoR2
             onCharacterDeathGlobal?.Invoke(report);
             onCharacterDeathServer?.Invoke(report);
         }
-        internal static void RaiseInteraction(Interactor interactor, IInteractable interactable, GameObject target) => OnInteractionsGlobal?.Invoke(interactor, interactable, target);
-        internal static void RaiseLevelUp(CharacterBody body) => onCharacterLevelUp?.Invoke(body);
 
         /// <summary>On-hit effects of the attacker's items on a victim: the one item the stand-in knows slows the victim.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -304,18 +304,8 @@ namespace RoR2
         protected override void OnPurchased(Interactor activator) { if (NetworkServer.active) AfterPurchase(); }
     }
 
-    /// <summary>Gives the killer the body's gold when it dies.</summary>
-    public class DeathRewards : MonoBehaviour
-    {
-        public uint goldReward; public uint expReward;
-        void OnEnable() { GlobalEventManager.onCharacterDeathGlobal += OnDeath; }
-        void OnDisable() { GlobalEventManager.onCharacterDeathGlobal -= OnDeath; }
-        void OnDeath(DamageReport report)
-        {
-            if (!NetworkServer.active || report?.victim == null || report.victim.gameObject != gameObject) return;
-            if (report.attackerMaster) report.attackerMaster.GiveMoney(goldReward);
-        }
-    }
+    /// <summary>A body's death rewards: the plug-in removes them from its alternate forms; no stand-in body carries any.</summary>
+    public class DeathRewards : MonoBehaviour { }
 
     /// <summary>Charged once a living player stands inside.</summary>
     public class HoldoutZoneController : NetworkBehaviour

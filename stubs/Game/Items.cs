@@ -16,9 +16,8 @@ namespace RoR2
     {
         public ItemIndex itemIndex = ItemIndex.None; public ItemTier deprecatedTier = ItemTier.NoTier;
         public string nameToken;
-        public bool hidden; public bool canRemove = true; public ItemTag[] tags = Array.Empty<ItemTag>();
+        public bool hidden; public ItemTag[] tags = Array.Empty<ItemTag>();
         public ItemTier tier => deprecatedTier;
-        public bool ContainsTag(ItemTag tag) => tags != null && tags.Contains(tag);
     }
 
     public class EquipmentDef : ScriptableObject
@@ -71,7 +70,6 @@ namespace RoR2
         public void GiveItemPermanent(ItemIndex index, int count = 1) => Change(permanent, index, count);
         public void GiveItemPermanent(ItemDef def, int count = 1) { if (def) GiveItemPermanent(def.itemIndex, count); }
         public void GiveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, count);
-        public void RemoveItemPermanent(ItemIndex index, int count = 1) => Change(permanent, index, -Math.Min(count, Get(permanent, index)));
         public void RemoveItemChanneled(ItemIndex index, int count = 1) => Change(channeled, index, -Math.Min(count, Get(channeled, index)));
         public int GetItemCountPermanent(ItemIndex index) => Get(permanent, index);
         public int GetItemCountChanneled(ItemIndex index) => Get(channeled, index);
