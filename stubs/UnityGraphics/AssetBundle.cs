@@ -17,7 +17,7 @@
 //   - Inside a controller:
 //       layer <name>                              a layer (index = order; the first state listed is its default state), holding
 //         state <name>                            its states;
-//       parameter <Bool|Float|Int|Trigger> <name> and the controller's parameters.
+//       parameter <Bool|Float|Int|Trigger> <name> and the controller's parameters (not kept: an animator keeps any parameter set).
 //
 // LoadFromFile gives null (with an error logged) for a missing file.
 // LoadAsset matches asset paths case-insensitively and the asset's type; each asset is built once. A prefab is built with
@@ -88,13 +88,11 @@ namespace UnityEngine
             foreach (var n in asset.children)
             {
                 var words = n.text.Split(new[] { ' ' }, 2);
-                if (words[0] == "layer" && words.Length == 2)
+                if (words[0] == "layer")
                 {
                     var states = n.children.Select(s => s.text.Substring(6).Trim()).ToArray();
                     c.StandInAddLayer(words[1].Trim(), states);
                 }
-                else if (words[0] == "parameter" && words[1].Split(new[] { ' ' }, 2) is var p)
-                    c.StandInAddParameter(p[1].Trim(), Enum.Parse<AnimatorControllerParameterType>(p[0]));
             }
             return c;
         }

@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class RectTransform : Transform
     {
@@ -82,30 +82,23 @@ namespace UnityEngine
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
         public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
-        RenderMode m_Mode; Camera m_Camera; float m_Plane = 100f;
-        public RenderMode renderMode { get => m_Mode; set { m_Mode = value; Drive(); } }
-        public Camera worldCamera { get => m_Camera; set { m_Camera = value; Drive(); } }
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public bool isRootCanvas => !(transform.parent && transform.parent.GetComponentInParent<Canvas>(true));
         void OnEnable() => Drive();
 
-        // A root screen-space canvas spans the screen: overlay in pixel space, camera mode on a plane in front of its camera.
+        // A root canvas (an overlay: no other mode is set) spans the screen in pixel space.
         internal static void DriveRoot(RectTransform rt) { var c = rt.GetComponent<Canvas>(); if (c && c.isActiveAndEnabled) c.Drive(); }
         bool m_Driving;
         void Drive()
         {
-            if (m_Driving || m_Mode == RenderMode.WorldSpace || !(transform is RectTransform rt) || !isRootCanvas) return;
+            if (m_Driving || !(transform is RectTransform rt) || !isRootCanvas) return;
             m_Driving = true;
             try
             {
                 var scaler = GetComponent<UI.CanvasScaler>(); float s = scaler ? scaler.Computed() : 1f; var size = new Vector2(Screen.width / s, Screen.height / s);
-                if (m_Mode == RenderMode.ScreenSpaceCamera && m_Camera)
-                {
-                    var cam = m_Camera.transform; float worldHeight = m_Camera.orthographic ? m_Camera.orthographicSize * 2f : 2f * m_Plane * Mathf.Tan(m_Camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
-                    float k = worldHeight / size.y;
-                    rt.Drive(size, cam.position + cam.forward * m_Plane, new Vector3(k, k, k), cam.rotation);
-                }
-                else rt.Drive(size, new Vector3(Screen.width / 2f, Screen.height / 2f, 0f), new Vector3(s, s, s), Quaternion.identity);
+                rt.Drive(size, new Vector3(Screen.width / 2f, Screen.height / 2f, 0f), new Vector3(s, s, s), Quaternion.identity);
             }
             finally { m_Driving = false; }
         }
@@ -119,11 +112,11 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        // A screen point meets the rectangle's plane: straight on for an overlay (camera null), along the camera's ray otherwise.
+        // A screen point meets the rectangle's plane straight on, as for an overlay (the only canvas mode set).
         public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
             worldPoint = Vector3.zero;
-            var ray = cam ? cam.ScreenPointToRay(screenPoint) : new Ray(new Vector3(screenPoint.x, screenPoint.y, -100000f), Vector3.forward);
+            var ray = new Ray(new Vector3(screenPoint.x, screenPoint.y, -100000f), Vector3.forward);
             var plane = new Plane(rect.rotation * Vector3.back, rect.position);
             if (!plane.Raycast(ray, out float enter)) return false;
             worldPoint = ray.GetPoint(enter);
@@ -144,7 +137,7 @@ namespace UnityEngine
         public static void Render()
         {
             Canvas.ForceUpdateCanvases();
-            foreach (var cam in Camera.allCameras.OrderBy(c => c.depth)) cam.Render();
+            foreach (var cam in Camera.allCameras) cam.Render();
         }
     }
 }
