@@ -12,7 +12,6 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_Destroying;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, typeof(Transform), true) { }
         public GameObject(string name, params Type[] components) : this(name)
         {
@@ -29,7 +28,7 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
+        public string tag { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => !m_Destroyed && !m_Destroying && m_ActiveSelf && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
@@ -55,7 +54,7 @@ namespace UnityEngine
                 return ReplaceTransform(componentType);
             }
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                foreach (var req in new[] { rc.m_Type0, rc.m_Type1 })
                     if (req != null && GetComponent(req) == null) AddComponent(req);
             if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
             { Debug.LogWarning($"Can't add component '{componentType.Name}' to {name} because such a component is already added."); return null; }
@@ -98,10 +97,7 @@ namespace UnityEngine
             foreach (var g in tree)
             {
                 foreach (var c in g.m_Components.ToArray())
-                {
-                    if (c is MonoBehaviour mb) mb.StopAllCoroutines();
                     Forget(c);
-                }
                 Forget(g);
             }
             if (m_Transform.m_Parent != null) m_Transform.m_Parent.m_Children.Remove(m_Transform);
@@ -135,33 +131,15 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive) => SelfAndAncestors(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            var parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-            foreach (var o in s_Live.ToArray())
-            {
-                if (!(o is GameObject g) || !Alive(g) || !g.activeInHierarchy || g.name != parts[0]) continue;
-                if (parts.Length == 1) { if (!name.StartsWith("/") || g.m_Transform.m_Parent == null) return g; continue; }
-                var t = g.m_Transform.Find(parts[1]);
-                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-            }
-            return null;
-        }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            switch (type)
-            {
-                case PrimitiveType.Sphere: g.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: g.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Plane: case PrimitiveType.Quad: break;
-                default: g.AddComponent<BoxCollider>(); break;
-            }
-            StandInHost.OnPrimitiveCreated?.Invoke(g, type);
+            g.AddComponent<BoxCollider>();
+            g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            g.AddComponent<MeshRenderer>().sharedMaterial = Material.DefaultLit;
             return g;
         }
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 }

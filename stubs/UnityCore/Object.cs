@@ -133,7 +133,6 @@ namespace UnityEngine
             if (wasActive) Lifecycle.Call(this, "OnDisable");
             if (m_Awoken) Lifecycle.Call(this, "OnDestroy");
             base.DestroyNow();
-            if (this is MonoBehaviour mb) mb.StopAllCoroutines();
             m_GameObject?.m_Components.Remove(this);
         }
     }

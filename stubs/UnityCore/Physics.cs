@@ -13,14 +13,11 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        // The stand-in's fixed layer table: the engine's built-in layers and the world layer the ground sits on.
+        // The stand-in's fixed layer table: the layers the game's layer index looks up, the world layer the ground sits on among them.
         static readonly string[] s_Names = new string[32];
         static LayerMask()
         {
-            s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
-            s_Names[8] = "Ragdoll"; s_Names[9] = "Projectile"; s_Names[10] = "Debris"; s_Names[11] = "World"; s_Names[12] = "CollideWithCharacterHullOnly";
-            s_Names[13] = "Pickups"; s_Names[14] = "Entity"; s_Names[15] = "Interactable"; s_Names[16] = "FakeActor"; s_Names[17] = "EntityPrecise";
-            s_Names[18] = "NoCollision"; s_Names[19] = "PlayerOnly"; s_Names[20] = "TriggerZone";
+            s_Names[0] = "Default"; s_Names[9] = "Projectile"; s_Names[11] = "World"; s_Names[13] = "Pickups"; s_Names[15] = "Interactable"; s_Names[17] = "EntityPrecise";
         }
         public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
         public override string ToString() => m_Mask.ToString();
@@ -33,13 +30,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
     }
 
     public class Collider : Component
@@ -48,11 +38,8 @@ namespace UnityEngine
         public Collider() { s_All.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Bounds bounds => WorldBounds();
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
-        internal virtual bool WorldSphere(out Vector3 center, out float radius) { center = default; radius = 0f; return false; }
         internal static Bounds BoxBounds(Transform t, Vector3 center, Vector3 size)
         {
             var m = t.localToWorldMatrix;
@@ -62,13 +49,7 @@ namespace UnityEngine
                 b.Encapsulate(m.MultiplyPoint3x4(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
             return b;
         }
-        internal static float MaxScale(Transform t) { var s = t.lossyScale; return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); }
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            if (WorldSphere(out var c, out var r)) { var d = position - c; return d.magnitude <= r ? position : c + d.normalized * r; }
-            return WorldBounds().ClosestPoint(position);
-        }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.CastOne(this, ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
+        public Vector3 ClosestPoint(Vector3 position) => WorldBounds().ClosestPoint(position);
     }
     public class BoxCollider : Collider
     {
@@ -76,25 +57,12 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds WorldBounds() => BoxBounds(transform, center, size);
     }
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override bool WorldSphere(out Vector3 c, out float r) { c = transform.TransformPoint(center); r = radius * MaxScale(transform); return true; }
-        internal override Bounds WorldBounds() { WorldSphere(out var c, out var r); return new Bounds(c, Vector3.one * (2f * r)); }
-    }
+    // An upright capsule.
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override Bounds WorldBounds()
-        {
-            var size = Vector3.one * (2f * radius);
-            size[direction] = Math.Max(height, 2f * radius);
-            return BoxBounds(transform, center, size);
-        }
+        public float radius { get; set; }
+        public float height { get; set; }
+        internal override Bounds WorldBounds() => BoxBounds(transform, Vector3.zero, new Vector3(2f * radius, Math.Max(height, 2f * radius), 2f * radius));
     }
 
     public class Rigidbody : Component
@@ -103,24 +71,18 @@ namespace UnityEngine
         public Rigidbody() { s_All.Add(this); }
         Vector3 m_Velocity;
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool freezeRotation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
-        // Integrates one fixed step: gravity, drag and movement; the ground stops the fall.
+        // Integrates one fixed step: gravity and movement; the ground stops the fall.
         internal void Step(float dt)
         {
             if (isKinematic || !gameObject.activeInHierarchy) return;
             if (useGravity) m_Velocity += Physics.gravity * dt;
-            if (drag > 0f) m_Velocity *= Math.Max(0f, 1f - drag * dt);
             var p = transform.position + m_Velocity * dt;
-            if (StandInHost.GroundEnabled && p.y < 0f && transform.position.y >= 0f) { p.y = 0f; if (m_Velocity.y < 0f) m_Velocity.y = 0f; }
+            if (p.y < 0f && transform.position.y >= 0f) { p.y = 0f; if (m_Velocity.y < 0f) m_Velocity.y = 0f; }
             transform.position = p;
-            if (!freezeRotation && angularVelocity.sqrMagnitude > 0f)
-                transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * Mathf.Rad2Deg * dt, angularVelocity) * transform.rotation;
         }
     }
 
@@ -129,9 +91,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSimulation { get; set; } = true;
-        static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
         static GameObject s_Ground;
 
         public static void SyncTransforms() { }
@@ -146,7 +105,6 @@ namespace UnityEngine
         {
             get
             {
-                if (!StandInHost.GroundEnabled) return null;
                 if (!s_Ground)
                 {
                     s_Ground = new GameObject("StandInGround") { layer = LayerMask.NameToLayer("World"), hideFlags = HideFlags.HideAndDontSave };
@@ -161,7 +119,7 @@ namespace UnityEngine
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             _ = Ground;
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             Collider.s_All.RemoveAll(x => x.m_Destroyed);
             foreach (var c in Collider.s_All.ToArray())
                 if (Object.Alive(c) && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
@@ -174,28 +132,14 @@ namespace UnityEngine
             hit = default;
             var dir = direction.normalized;
             if (dir.sqrMagnitude < 1e-12f) return false;
-            float t; Vector3 normal;
-            if (c.WorldSphere(out var center, out var r))
-            {
-                float R = r + radius; var oc = origin - center;
-                float b = Vector3.Dot(oc, dir), cc = oc.sqrMagnitude - R * R;
-                if (cc <= 0f) return false;
-                float disc = b * b - cc;
-                if (disc < 0f || b > 0f) return false;
-                t = -b - (float)Math.Sqrt(disc);
-                normal = (origin + dir * t - center).normalized;
-            }
-            else
-            {
-                var bounds = c.WorldBounds();
-                bounds.Expand(radius * 2f);
-                if (bounds.Contains(origin)) return false;
-                if (!bounds.IntersectRay(new Ray(origin, dir), out t)) return false;
-                var p = origin + dir * t - bounds.center; var e = bounds.extents;
-                int axis = 0; float best = -1f;
-                for (int i = 0; i < 3; i++) { float k = e[i] > 0f ? Math.Abs(p[i]) / e[i] : 1f; if (k > best) { best = k; axis = i; } }
-                normal = Vector3.zero; normal[axis] = Math.Sign(p[axis]) == 0 ? 1f : Math.Sign(p[axis]);
-            }
+            var bounds = c.WorldBounds();
+            bounds.Expand(radius * 2f);
+            if (bounds.Contains(origin)) return false;
+            if (!bounds.IntersectRay(new Ray(origin, dir), out float t)) return false;
+            var p = origin + dir * t - bounds.center; var e = bounds.extents;
+            int axis = 0; float best = -1f;
+            for (int i = 0; i < 3; i++) { float k = e[i] > 0f ? Math.Abs(p[i]) / e[i] : 1f; if (k > best) { best = k; axis = i; } }
+            var normal = Vector3.zero; normal[axis] = Math.Sign(p[axis]) == 0 ? 1f : Math.Sign(p[axis]);
             if (t > maxDistance) return false;
             hit = new RaycastHit { m_Collider = c, distance = t, normal = normal, point = origin + dir * t - normal * radius };
             return true;
@@ -216,34 +160,22 @@ namespace UnityEngine
         static bool First(List<RaycastHit> hits, out RaycastHit hit) { hit = hits.Count > 0 ? hits[0] : default; return hits.Count > 0; }
         static Vector3[] Segment(Vector3 a, Vector3 b) => Enumerable.Range(0, 5).Select(i => Vector3.Lerp(a, b, i / 4f)).ToArray();
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(new[] { origin }, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+            => Cast(new[] { ray.origin }, 0f, ray.direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+            => Raycast(start, end - start, out _, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(new[] { origin }, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(Cast(Segment(point1, point2), radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
 
-        // Overlaps: spheres exactly, other colliders by their world bounds.
-        static float SqrDistance(Collider c, Vector3 p)
-        {
-            if (c.WorldSphere(out var center, out var r)) { var d = Math.Max(0f, (p - center).magnitude - r); return d * d; }
-            return c.WorldBounds().SqrDistance(p);
-        }
+        // Overlaps: colliders by their world bounds.
+        static float SqrDistance(Collider c, Vector3 p) => c.WorldBounds().SqrDistance(p);
         static bool Touches(Collider c, Vector3 a, Vector3 b, float radius)
         {
             float lo = 0f, hi = 1f;
@@ -261,7 +193,7 @@ namespace UnityEngine
                 b.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
             return b;
         }
-        static bool BoxTouches(Collider c, Bounds q) => c.WorldSphere(out var center, out var r) ? q.SqrDistance(center) <= r * r : c.WorldBounds().Intersects(q);
+        static bool BoxTouches(Collider c, Bounds q) => c.WorldBounds().Intersects(q);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => SqrDistance(c, position) <= radius * radius).ToArray();

@@ -5,18 +5,12 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal int m_Handle; internal string m_Name;
         internal Scene(int handle, string name) { m_Handle = handle; m_Name = name; }
         public int handle => m_Handle;
         public string name { get => m_Name; set => m_Name = value; }
-        public string path => m_Name == null ? "" : "Assets/Scenes/" + m_Name + ".unity";
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
-        public bool Equals(Scene o) => m_Handle == o.m_Handle;
-        public override bool Equals(object o) => o is Scene s && Equals(s);
-        public override int GetHashCode() => m_Handle;
     }
 
     public static class SceneManager
@@ -32,24 +26,18 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public abstract class UnityEventBase
-    {
-        protected abstract void Clear();
-    }
     [Serializable]
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
-        protected override void Clear() => m_Calls.Clear();
     }
     [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
         public void Invoke(T0 arg0) { foreach (var c in m_Calls.ToArray()) c(arg0); }
-        protected override void Clear() => m_Calls.Clear();
     }
 }

@@ -16,11 +16,10 @@ namespace UnityEngine
     public enum SkinQuality { Bone4 = 4 }
     public enum LineAlignment { View = 0 }
 
-    // The graphics device: the stand-in is a windowed player that draws nothing, so it reports a device; only in batch mode
-    // (Application.isBatchMode) does it report the null device, as a headless player does.
+    // The graphics device: the stand-in is a windowed player that draws nothing, so it reports a device.
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => Application.isBatchMode ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
     }
 
     public class Renderer : Component
@@ -132,18 +131,5 @@ namespace UnityEngine
     public sealed class SpriteRenderer : Renderer
     {
         public SpriteRenderer() { sharedMaterial = Material.DefaultSprite; }
-    }
-
-    // Primitives made by GameObject.CreatePrimitive get the engine's mesh filter and renderer with the default material.
-    static class PrimitiveVisuals
-    {
-#pragma warning disable CA2255 // the stand-in wires its parts together when its assembly loads
-        [System.Runtime.CompilerServices.ModuleInitializer]
-#pragma warning restore CA2255
-        internal static void Install() => StandInHost.OnPrimitiveCreated += (g, type) =>
-        {
-            g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            g.AddComponent<MeshRenderer>().sharedMaterial = Material.DefaultLit;
-        };
     }
 }

@@ -9,23 +9,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
-        Left = 513, Center = 514, Right = 516, Justified = 520, Flush = 528, CenterGeoAligned = 544,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032, BottomFlush = 1040, BottomGeoAligned = 1056,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, BaselineJustified = 2056, BaselineFlush = 2064, BaselineGeoAligned = 2080,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104, MidlineFlush = 4112, MidlineGeoAligned = 4128,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
-        Converted = 65535,
-    }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, MidlineLeft = 4097 }
 
     public struct VertexGradient
     {
-        public Color topLeft, topRight, bottomLeft, bottomRight;
-        public VertexGradient(Color color) { topLeft = topRight = bottomLeft = bottomRight = color; }
-        public VertexGradient(Color color0, Color color1, Color color2, Color color3) { topLeft = color0; topRight = color1; bottomLeft = color2; bottomRight = color3; }
+        public VertexGradient(Color color0, Color color1, Color color2, Color color3) { }
     }
 
     public class TMP_Asset : ScriptableObject { public Material material; }
@@ -35,7 +23,7 @@ namespace TMPro
         public static TMP_FontAsset StandInCreate(string name)
         {
             var f = CreateInstance<TMP_FontAsset>(); f.name = name;
-            f.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = name + " Material" };
+            f.material = new Material(Shader.Find("TextMeshPro/Distance Field"));
             return f;
         }
     }
@@ -48,32 +36,24 @@ namespace TMPro
     public struct Extents { public Vector2 min, max; public Extents(Vector2 min, Vector2 max) { this.min = min; this.max = max; } }
     public struct TMP_CharacterInfo
     {
-        public char character; public int index, stringLength, lineNumber, vertexIndex, materialReferenceIndex;
-        public bool isVisible; public float pointSize, ascender, descender, baseLine, xAdvance, scale;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight, origin;
-        public Color32 color; public FontStyles style;
+        public int lineNumber, vertexIndex, materialReferenceIndex;
+        public bool isVisible;
     }
     public struct TMP_LineInfo
     {
-        public int characterCount, visibleCharacterCount, spaceCount, firstCharacterIndex, firstVisibleCharacterIndex, lastCharacterIndex, lastVisibleCharacterIndex;
-        public float length, lineHeight, ascender, baseline, descender, maxAdvance, width;
-        public TextAlignmentOptions alignment; public Extents lineExtents;
+        public float ascender, descender;
+        public Extents lineExtents;
     }
     public struct TMP_MeshInfo
     {
-        public Mesh mesh; public int vertexCount; public Material material;
-        public Vector3[] vertices, normals; public Vector4[] tangents; public Vector2[] uvs0, uvs2; public Color32[] colors32; public int[] triangles;
+        public Vector3[] vertices, normals; public Vector4[] tangents; public Vector2[] uvs0, uvs2;
     }
     [Serializable] public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
-        public int characterCount, spaceCount, wordCount, lineCount, pageCount, materialCount;
+        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
         public TMP_LineInfo[] lineInfo = Array.Empty<TMP_LineInfo>();
         public TMP_MeshInfo[] meshInfo = Array.Empty<TMP_MeshInfo>();
-        public TMP_TextInfo() { }
-        public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
-        public void Clear() { characterCount = spaceCount = wordCount = lineCount = 0; pageCount = 1; }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -91,31 +71,26 @@ namespace TMPro
         public override Color color { get => base.color; set { base.color = value; havePropertiesChanged = true; } }
         public float fontSize { get => m_Size; set { m_Size = value; havePropertiesChanged = true; } }
         float m_Size = 36f;
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get => m_Alignment; set { m_Alignment = value; havePropertiesChanged = true; } }
         TextAlignmentOptions m_Alignment = TextAlignmentOptions.TopLeft;
-        public bool richText { get; set; } = true;
+        public bool richText { get; set; }
         public bool enableWordWrapping { get => m_Wrap; set { m_Wrap = value; havePropertiesChanged = true; } }
         bool m_Wrap = true;
-        public VertexGradient colorGradient { get; set; } = new VertexGradient(Color.white);
+        public VertexGradient colorGradient { get; set; }
         public bool enableVertexGradient { get; set; }
-        public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public Vector4 margin { get; set; }
         public bool havePropertiesChanged { get; set; } = true;
-        public TMP_TextInfo textInfo => m_Info ??= new TMP_TextInfo(this);
+        public TMP_TextInfo textInfo => m_Info ??= new TMP_TextInfo();
         public Mesh mesh => m_Mesh;
         public float preferredHeight => GetPreferredValues().y;
 
         // Glyph proportions: each character advances 0.55 of the size and a line is 1.2 sizes high (ascender 0.8, descender -0.25).
         protected virtual float UnitsPerPoint => 1f;
         float Size => m_Size * UnitsPerPoint;
-        float Advance => Size * 0.55f + characterSpacing * 0.01f * Size;
-        float LineHeight => Size * 1.2f + lineSpacing * 0.01f * Size;
-        string Shown => (fontStyle & FontStyles.UpperCase) != 0 ? m_Text.ToUpperInvariant() : (fontStyle & FontStyles.LowerCase) != 0 ? m_Text.ToLowerInvariant() : m_Text;
+        float Advance => Size * 0.55f;
+        float LineHeight => Size * 1.2f;
 
         // Splits the text into lines: at newlines, and at spaces where a line would pass the width (word wrapping on).
         List<(int start, int length)> Lines(string value, float width)
@@ -141,55 +116,42 @@ namespace TMPro
         {
             text ??= ""; if (text.Length == 0) return Vector2.zero;
             var lines = Lines(text, float.IsInfinity(width) ? 0f : width);
-            return new Vector2(lines.Max(l => l.length) * Advance + margin.x + margin.z, lines.Count * LineHeight + margin.y + margin.w);
+            return new Vector2(lines.Max(l => l.length) * Advance, lines.Count * LineHeight);
         }
 
         // Lays the text out into the text info and the generated mesh, then raises OnPreRenderText, as the package does.
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing)
         {
             if (!ignoreActiveState && !isActiveAndEnabled) return;
-            var value = Shown; var rt = rectTransform; var box = rt ? rt.rect : new Rect(0, 0, 0, 0);
+            var value = m_Text; var rt = rectTransform; var box = rt ? rt.rect : new Rect(0, 0, 0, 0);
             var lines = Lines(value, box.width);
-            var info = textInfo; info.Clear(); info.textComponent = this;
+            var info = textInfo;
             info.characterInfo = new TMP_CharacterInfo[value.Length]; info.lineInfo = new TMP_LineInfo[lines.Count];
-            var verts = new List<Vector3>(); var uvs = new List<Vector2>(); var uv2 = new List<Vector2>(); var cols = new List<Color32>(); var tris = new List<int>();
+            var verts = new List<Vector3>(); var uvs = new List<Vector2>();
             int h = (int)m_Alignment & 0xFF, v = (int)m_Alignment & 0xFF00;
             float total = lines.Count * LineHeight;
             float top = v == 256 ? box.yMax : v == 1024 ? box.yMin + total : box.center.y + total / 2f;
-            Color32 tint = color;
             for (int l = 0; l < lines.Count; l++)
             {
                 var (start, length) = lines[l]; float width = length * Advance;
                 float left = (h & 2) != 0 ? box.center.x - width / 2f : (h & 4) != 0 ? box.xMax - width : box.xMin;
                 float baseLine = top - l * LineHeight - Size * 0.8f, asc = baseLine + Size * 0.8f, desc = baseLine - Size * 0.25f;
-                int visible = 0, firstVisible = -1, lastVisible = -1, spaces = 0;
                 for (int k = 0; k < length; k++)
                 {
-                    int i = start + k; char c = value[i]; bool shown = !char.IsWhiteSpace(c);
+                    int i = start + k; bool shown = !char.IsWhiteSpace(value[i]);
                     float x0 = left + k * Advance, x1 = x0 + Advance;
-                    var ci = new TMP_CharacterInfo { character = c, index = i, stringLength = 1, lineNumber = l, isVisible = shown, pointSize = m_Size, ascender = asc, descender = desc, baseLine = baseLine, xAdvance = x1, scale = 1f, color = tint, style = fontStyle, origin = new Vector3(x0, baseLine), bottomLeft = new Vector3(x0, desc), topLeft = new Vector3(x0, asc), topRight = new Vector3(x1, asc), bottomRight = new Vector3(x1, desc), vertexIndex = verts.Count };
-                    if (shown)
-                    {
-                        verts.Add(ci.bottomLeft); verts.Add(ci.topLeft); verts.Add(ci.topRight); verts.Add(ci.bottomRight);
-                        uvs.Add(new Vector2(0, 0)); uvs.Add(new Vector2(0, 1)); uvs.Add(new Vector2(1, 1)); uvs.Add(new Vector2(1, 0));
-                        for (int q = 0; q < 4; q++) { uv2.Add(new Vector2(0, 1)); cols.Add(tint); }
-                        int b = ci.vertexIndex; tris.AddRange(new[] { b, b + 1, b + 2, b + 2, b + 3, b });
-                        visible++; if (firstVisible < 0) firstVisible = i; lastVisible = i;
-                    }
-                    else spaces++;
-                    info.characterInfo[i] = ci;
+                    info.characterInfo[i] = new TMP_CharacterInfo { lineNumber = l, isVisible = shown, vertexIndex = verts.Count };
+                    if (!shown) continue;
+                    verts.Add(new Vector3(x0, desc)); verts.Add(new Vector3(x0, asc)); verts.Add(new Vector3(x1, asc)); verts.Add(new Vector3(x1, desc));
+                    uvs.Add(new Vector2(0, 0)); uvs.Add(new Vector2(0, 1)); uvs.Add(new Vector2(1, 1)); uvs.Add(new Vector2(1, 0));
                 }
-                info.lineInfo[l] = new TMP_LineInfo { characterCount = length, visibleCharacterCount = visible, spaceCount = spaces, firstCharacterIndex = start, lastCharacterIndex = start + Math.Max(0, length - 1), firstVisibleCharacterIndex = Math.Max(firstVisible, start), lastVisibleCharacterIndex = Math.Max(lastVisible, start), length = width, width = box.width, lineHeight = LineHeight, ascender = asc, baseline = baseLine, descender = desc, maxAdvance = Advance, alignment = m_Alignment, lineExtents = new Extents(new Vector2(left, desc), new Vector2(left + width, asc)) };
-                info.spaceCount += spaces;
+                info.lineInfo[l] = new TMP_LineInfo { ascender = asc, descender = desc, lineExtents = new Extents(new Vector2(left, desc), new Vector2(left + width, asc)) };
             }
             // Newlines between lines keep their own (invisible) entries.
-            for (int i = 0; i < value.Length; i++) if (value[i] == '\n') info.characterInfo[i] = new TMP_CharacterInfo { character = '\n', index = i, lineNumber = Math.Max(0, lines.FindLastIndex(x => x.start <= i)), vertexIndex = verts.Count };
-            info.characterCount = value.Length; info.lineCount = lines.Count; info.pageCount = 1; info.materialCount = 1;
-            info.wordCount = value.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            for (int i = 0; i < value.Length; i++) if (value[i] == '\n') info.characterInfo[i] = new TMP_CharacterInfo { lineNumber = Math.Max(0, lines.FindLastIndex(x => x.start <= i)), vertexIndex = verts.Count };
+            info.characterCount = value.Length;
             if (!m_Mesh) m_Mesh = new Mesh { name = "TextMeshPro Mesh" };
-            m_Mesh.Clear(); m_Mesh.SetVertices(verts); m_Mesh.SetUVs(0, uvs); m_Mesh.SetUVs(1, uv2); m_Mesh.SetColors(cols); m_Mesh.SetTriangles(tris, 0);
-            m_Mesh.SetNormals(Enumerable.Repeat(Vector3.back, verts.Count).ToList()); m_Mesh.SetTangents(Enumerable.Repeat(new Vector4(-1, 0, 0, 1), verts.Count).ToList());
-            info.meshInfo = new[] { new TMP_MeshInfo { mesh = m_Mesh, vertexCount = verts.Count, material = fontSharedMaterial, vertices = verts.ToArray(), normals = Enumerable.Repeat(Vector3.back, verts.Count).ToArray(), tangents = Enumerable.Repeat(new Vector4(-1, 0, 0, 1), verts.Count).ToArray(), uvs0 = uvs.ToArray(), uvs2 = uv2.ToArray(), colors32 = cols.ToArray(), triangles = tris.ToArray() } };
+            info.meshInfo = new[] { new TMP_MeshInfo { vertices = verts.ToArray(), normals = Enumerable.Repeat(Vector3.back, verts.Count).ToArray(), tangents = Enumerable.Repeat(new Vector4(-1, 0, 0, 1), verts.Count).ToArray(), uvs0 = uvs.ToArray(), uvs2 = Enumerable.Repeat(new Vector2(0, 1), verts.Count).ToArray() } };
             havePropertiesChanged = false;
             OnPreRenderText?.Invoke(info);
             UpdateGeometry(m_Mesh, 0);

@@ -16,21 +16,14 @@ namespace UnityEngine
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
         // The anchor reference point used when localPosition was last written: anchoredPosition is localPosition minus it.
         Vector2 m_Reference;
-        Vector3 m_Written;
         RectTransform() { }
 
         RectTransform ParentRect => parent as RectTransform;
         Rect ParentRectValue => ParentRect ? ParentRect.rect : new Rect(0, 0, 0, 0);
         Vector2 Reference() { var p = ParentRectValue; return p.min + Vector2.Scale(p.size, m_AnchorMin + Vector2.Scale(m_AnchorMax - m_AnchorMin, m_Pivot)); }
-        void Write(Vector2 xy) { var p = localPosition; p.x = xy.x; p.y = xy.y; localPosition = p; m_Written = p; }
+        void Write(Vector2 xy) { var p = localPosition; p.x = xy.x; p.y = xy.y; localPosition = p; }
         void Relayout() { var a = anchoredPosition; m_Reference = Reference(); Write(m_Reference + a); RelayoutChildren(); }
         void RelayoutChildren() { foreach (Transform child in this) if (child is RectTransform r) r.Relayout(); }
-        // Sent when the parent changes: a kept localPosition keeps the anchored values; a moved one (world position kept) is re-read.
-        void OnTransformParentChanged()
-        {
-            if (localPosition == m_Written) Relayout();
-            else { m_Reference = Reference(); m_Written = localPosition; RelayoutChildren(); }
-        }
 
         public Vector2 anchorMin { get => m_AnchorMin; set { var a = anchoredPosition; m_AnchorMin = value; Rebase(a); } }
         public Vector2 anchorMax { get => m_AnchorMax; set { var a = anchoredPosition; m_AnchorMax = value; Rebase(a); } }
@@ -71,7 +64,7 @@ namespace UnityEngine
         internal void Drive(Vector2 size, Vector3 position, Vector3 scale, Quaternion rotation)
         {
             m_AnchorMin = m_AnchorMax = Vector2.zero; m_Pivot = new Vector2(0.5f, 0.5f); bool changed = m_SizeDelta != size; m_SizeDelta = size;
-            m_Reference = Vector2.zero; localPosition = position; m_Written = position; localScale = scale; localRotation = rotation;
+            m_Reference = Vector2.zero; localPosition = position; localScale = scale; localRotation = rotation;
             if (changed) RelayoutChildren();
         }
     }
