@@ -8,14 +8,10 @@ using UnityEngine.ResourceManagement.ResourceLocations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     // The operation behind a handle; loads here finish at once.
     internal sealed class StandInOperation
     {
         internal object Result;
-        internal AsyncOperationStatus Status;
-        internal Exception Error;
         internal bool Released;
     }
 
@@ -42,25 +38,16 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 {
     public interface IResourceLocation
     {
-        string InternalId { get; }
         string PrimaryKey { get; }
-        Type ResourceType { get; }
     }
 }
 
 namespace UnityEngine.AddressableAssets
 {
-    public class InvalidKeyException : Exception
-    {
-        public object Key { get; }
-        public Type Type { get; }
-        public InvalidKeyException(object key, Type type) : base($"No Location found for Key={key}, Type={type}") { Key = key; Type = type; }
-    }
-
     /// <summary>
     /// Loads assets by address. Addresses are answered from a registry that the game's side fills with
     /// <c>Addressables.StandInRegister(key, asset)</c> (on first use, the game's asset holder <c>RoR2.StandInGameAssets</c>,
-    /// if present, is initialized so it can register). An unknown key gives a failed handle whose result is null.
+    /// if present, is initialized so it can register). An unknown key gives a handle whose result is null.
     /// </summary>
     public static class Addressables
     {
@@ -71,9 +58,7 @@ namespace UnityEngine.AddressableAssets
 
         sealed class Location : IResourceLocation
         {
-            public string InternalId { get; set; }
             public string PrimaryKey { get; set; }
-            public Type ResourceType { get; set; }
         }
 
         static void Prime()
@@ -98,26 +83,21 @@ namespace UnityEngine.AddressableAssets
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            var found = Find(key, typeof(TObject));
-            var op = found != null
-                ? new StandInOperation { Result = found, Status = AsyncOperationStatus.Succeeded }
-                : new StandInOperation { Status = AsyncOperationStatus.Failed, Error = new InvalidKeyException(KeyOf(key), typeof(TObject)) };
-            return new AsyncOperationHandle<TObject>(op);
+            return new AsyncOperationHandle<TObject>(new StandInOperation { Result = Find(key, typeof(TObject)) });
         }
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(IResourceLocation location) => LoadAssetAsync<TObject>((object)location);
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
         {
             var found = Find(key, type ?? typeof(Object));
             IList<IResourceLocation> list = found != null
-                ? new List<IResourceLocation> { new Location { InternalId = KeyOf(key), PrimaryKey = KeyOf(key), ResourceType = found.GetType() } }
+                ? new List<IResourceLocation> { new Location { PrimaryKey = KeyOf(key) } }
                 : new List<IResourceLocation>();
-            return new AsyncOperationHandle<IList<IResourceLocation>>(new StandInOperation { Result = list, Status = AsyncOperationStatus.Succeeded });
+            return new AsyncOperationHandle<IList<IResourceLocation>>(new StandInOperation { Result = list });
         }
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
         public static void Release(AsyncOperationHandle handle)
         {
-            if (!handle.IsValid()) { Debug.LogError("Addressables.Release was called on an invalid handle."); return; }
-            handle.m_Op.Released = true;
+            if (handle.m_Op != null) handle.m_Op.Released = true;
         }
     }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace RoR2.ContentManagement
 {
     /// <summary>A named content pack (the plug-in adds its content through R2API.ContentAddition instead).</summary>
-    public class ContentPack { public string identifier = ""; }
+    public class ContentPack { }
 }
 
 namespace RoR2.Networking

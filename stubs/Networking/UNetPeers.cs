@@ -27,7 +27,6 @@ namespace UnityEngine.Networking
         static readonly Dictionary<NetworkInstanceId, NetworkIdentity> s_Objects = new Dictionary<NetworkInstanceId, NetworkIdentity>();
 
         public static bool active => s_Active && s_Context == null;
-        public static bool localClientActive => active && s_LocalConnections.Count > 0;
         public static ReadOnlyCollection<NetworkConnection> localConnections => s_LocalConnections.AsReadOnly();
         public static Dictionary<short, NetworkMessageDelegate> handlers => s_Handlers;
         public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => s_Objects;
@@ -39,7 +38,7 @@ namespace UnityEngine.Networking
         }
         public static void UnregisterHandler(short msgType) => s_Handlers.Remove(msgType);
 
-        /// <summary>Gives the object (it needs a NetworkIdentity) a netId and lists it; its behaviours get OnStartServer (and OnStartClient on a host).</summary>
+        /// <summary>Gives the object (it needs a NetworkIdentity) a netId and lists it.</summary>
         public static void Spawn(GameObject obj) => SpawnObject(obj, null);
         public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
         {
@@ -55,10 +54,7 @@ namespace UnityEngine.Networking
             {
                 id.m_NetId = new NetworkInstanceId(++s_NextNetId);
                 s_Objects[id.m_NetId] = id;
-                if (owner != null) { id.m_Owner = owner; owner.clientOwnedObjects.Add(id.m_NetId); }
-                foreach (var b in obj.GetComponents<NetworkBehaviour>()) Call(b.OnStartServer);
-                if (localClientActive) foreach (var b in obj.GetComponents<NetworkBehaviour>()) Call(b.OnStartClient);
-                if (id.hasAuthority) foreach (var b in obj.GetComponents<NetworkBehaviour>()) Call(b.OnStartAuthority);
+                if (owner != null) id.m_Owner = owner;
             }
             return true;
         }
@@ -68,20 +64,17 @@ namespace UnityEngine.Networking
         {
             var id = player ? player.GetComponent<NetworkIdentity>() : null;
             if (conn == null || id == null) { Debug.LogError("AddPlayer: playerGameObject has no NetworkIdentity or the connection is null."); return false; }
-            if (conn.playerControllers.Any(p => p.playerControllerId == playerControllerId && p.IsValid)) { Debug.LogError("AddPlayer: player object already exists for playerControllerId of " + playerControllerId); return false; }
             id.m_ConnectionToClient = conn; id.m_PlayerControllerId = playerControllerId;
             conn.playerControllers.Add(new PlayerController(player, playerControllerId));
             if (!id.isSpawned) SpawnObject(player, null);
-            if (id.isLocalPlayer) foreach (var b in player.GetComponents<NetworkBehaviour>()) Call(b.OnStartLocalPlayer);
             return true;
         }
 
-        /// <summary>Unlists the object (OnNetworkDestroy on its behaviours) and destroys it.</summary>
+        /// <summary>Unlists the object and destroys it.</summary>
         public static void Destroy(GameObject obj)
         {
             if (!obj) return;
             var id = obj.GetComponent<NetworkIdentity>();
-            if (id != null && id.isSpawned) foreach (var b in obj.GetComponents<NetworkBehaviour>()) Call(b.OnNetworkDestroy);
             Object.Destroy(obj);
             if (id != null) id.Unlist();
         }
@@ -114,8 +107,8 @@ namespace UnityEngine.Networking
         {
             int id = s_NextConnectionId++;
             var client = new NetworkClient { m_Local = local };
-            var server = new NetworkConnection { connectionId = id, address = local ? "localClient" : "127.0.0.1:" + (7777 + id), isConnected = true, isReady = true, m_Client = client };
-            var toServer = new NetworkConnection { connectionId = 0, address = local ? "localServer" : "127.0.0.1:7777", isConnected = true, isReady = true, m_Client = client, m_ToServer = true, m_Peer = server };
+            var server = new NetworkConnection { connectionId = id, isConnected = true, isReady = true, m_Client = client };
+            var toServer = new NetworkConnection { connectionId = 0, isConnected = true, isReady = true, m_Client = client, m_ToServer = true, m_Peer = server };
             toServer.playerControllers = server.playerControllers;
             server.m_Peer = toServer;
             client.connection = toServer;
@@ -159,7 +152,7 @@ namespace UnityEngine.Networking
                 Debug.LogError("Unknown message ID " + msgType + " connId:" + conn.connectionId);
                 return true;
             }
-            var message = new NetworkMessage { msgType = msgType, conn = conn, reader = new NetworkReader(bytes), channelId = channelId };
+            var message = new NetworkMessage { conn = conn, reader = new NetworkReader(bytes) };
             StandInRunAs(context, () => Call(() => handler(message)));
             return true;
         }
@@ -189,42 +182,31 @@ namespace UnityEngine.Networking
             if (!isConnected) { Debug.LogError("NetworkClient Send when not connected to a server"); return false; }
             return connection.SendByChannel(msgType, msg, channelId);
         }
-        public override string ToString() => "NetworkClient(" + (connection?.m_Peer?.connectionId.ToString() ?? "-") + (m_Local ? ", local" : "") + ")";
     }
 
     /// <summary>One end of a link: on the server, the connection to a client; on a client, its connection to the server.</summary>
     public class NetworkConnection
     {
         public int connectionId = -1;
-        public string address;
         public bool isReady;
         public bool isConnected;
-        public int hostId = -1;
         public List<PlayerController> playerControllers = new List<PlayerController>();
-        public HashSet<NetworkInstanceId> clientOwnedObjects = new HashSet<NetworkInstanceId>();
         internal NetworkClient m_Client;
         internal NetworkConnection m_Peer;
         internal bool m_ToServer;
         public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) => NetworkServer.Deliver(this, msgType, msg, channelId);
-        public override string ToString() => $"hostId: {hostId} connectionId: {connectionId} isReady: {isReady}";
     }
 
     public class PlayerController
     {
         public short playerControllerId = -1;
-        public NetworkIdentity unetView;
         public GameObject gameObject;
-        public PlayerController() { }
-        public PlayerController(GameObject go, short playerControllerId) { gameObject = go; unetView = go ? go.GetComponent<NetworkIdentity>() : null; this.playerControllerId = playerControllerId; }
-        public bool IsValid => playerControllerId != -1;
+        public PlayerController(GameObject go, short playerControllerId) { gameObject = go; this.playerControllerId = playerControllerId; }
     }
 
     public static class ClientScene
     {
-        public static NetworkConnection readyConnection => NetworkServer.ClientInContext?.connection;
-        public static bool ready => readyConnection != null && readyConnection.isReady;
-        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 
@@ -234,17 +216,14 @@ namespace UnityEngine.Networking
         internal NetworkInstanceId m_NetId;
         internal NetworkConnection m_ConnectionToClient, m_Owner;
         internal short m_PlayerControllerId = -1;
-        [SerializeField] internal NetworkHash128 m_AssetId;
 
         public NetworkInstanceId netId => m_NetId;
-        public short playerControllerId => m_PlayerControllerId;
         public NetworkConnection connectionToClient => m_ConnectionToClient;
         public NetworkConnection clientAuthorityOwner => m_Owner;
         internal bool isSpawned => m_NetId.Value != 0 && NetworkServer.objects.TryGetValue(m_NetId, out var o) && ReferenceEquals(o, this);
         public bool isServer => NetworkServer.active && isSpawned;
         // The server side of the connection leading to the client whose view is current.
         static NetworkConnection Viewer => NetworkServer.ClientInContext?.connection?.m_Peer;
-        public bool isLocalPlayer => m_PlayerControllerId >= 0 && m_ConnectionToClient != null && m_ConnectionToClient == Viewer;
         public bool hasAuthority
         {
             get
@@ -256,8 +235,7 @@ namespace UnityEngine.Networking
         internal void Unlist()
         {
             if (isSpawned) NetworkServer.objects.Remove(m_NetId);
-            m_Owner?.clientOwnedObjects.Remove(m_NetId);
-            if (m_ConnectionToClient != null) m_ConnectionToClient.playerControllers.RemoveAll(p => p.gameObject == gameObject || p.unetView == this);
+            if (m_ConnectionToClient != null) m_ConnectionToClient.playerControllers.RemoveAll(p => p.gameObject == gameObject);
         }
         // A copy of a spawned object is not that object: it starts unspawned.
         void Awake()
@@ -275,15 +253,9 @@ namespace UnityEngine.Networking
         NetworkIdentity Identity => GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId { get { var i = Identity; return i != null ? i.netId : NetworkInstanceId.Zero; } }
         public NetworkConnection connectionToClient => Identity?.connectionToClient;
-        public short playerControllerId { get { var i = Identity; return i != null ? i.playerControllerId : (short)-1; } }
         public uint syncVarDirtyBits => m_SyncVarDirtyBits;
         public void SetDirtyBit(uint dirtyBit) => m_SyncVarDirtyBits |= dirtyBit;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
-        public virtual void OnStartServer() { }
-        public virtual void OnStartClient() { }
-        public virtual void OnStartLocalPlayer() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void OnNetworkDestroy() { }
     }
 }
