@@ -1,6 +1,6 @@
 // A stand-in for the host, not the host: the TextMesh Pro text components and their text info. Only the members the plug-in calls.
 // The text is stored; ForceMeshUpdate lays it out plainly (every glyph a quad of fixed proportions, lines split on newlines and,
-// with word wrapping, at the rect width) so the text info, the generated mesh and the preferred size follow the text's length.
+// with word wrapping, at the rect width) so the text info (its mesh data included) and the preferred size follow the text's length.
 using System;
 using System.Collections.Generic;
 using System.Linq;
