@@ -1,9 +1,6 @@
 // A stand-in for the host, not the host: the game's start-up (catalogs, load event), layer table, legacy resources and small utilities. Only the members the plug-in calls.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -11,27 +8,16 @@ namespace RoR2
 {
     /// <summary>
     /// The game application. The host part calls <c>RoR2Application.StandInLoad()</c> once the plug-ins have woken: it fills every
-    /// catalog from the game's own content and what ContentAddition received, reads the language files, raises
-    /// <c>onStandInCatalogsInit</c> (other stand-in areas hook their catalogs there), then raises <c>onLoad</c>.
+    /// catalog from the game's own content and what ContentAddition received, reads the language files, then raises <c>onLoad</c>.
     /// </summary>
     public class RoR2Application : MonoBehaviour
     {
-        public static RoR2Application instance { get; private set; }
         public static event Action onLoad;
-        public static event Action onStart;
-        public static event Action onUpdate;
-        public static event Action onFixedUpdate;
-        public static event Action onLateUpdate;
-        /// <summary>Stand-in: raised by StandInLoad after R's catalogs are filled and before onLoad.</summary>
-        public static event Action onStandInCatalogsInit;
-        public static bool loadFinished { get; private set; }
         public static bool isInSinglePlayer => NetworkServer.active && LocalUserManager.readOnlyLocalUsersList.Count == 1 && NetworkUser.readOnlyInstancesList.All(u => !u || u.localUser != null);
 
         public static void StandInLoad()
         {
-            if (!instance) { var go = new GameObject("RoR2Application"); DontDestroyOnLoad(go); go.AddComponent<RoR2Application>(); }
             BuffCatalog.Init(RoR2Content.Buffs.All.Concat(R2API.ContentAddition.StandInBuffDefs));
-            EliteCatalog.Init(RoR2Content.Elites.All);
             ItemCatalog.Init(RoR2Content.Items.All);
             EquipmentCatalog.Init(RoR2Content.Equipment.All);
             PickupCatalog.Init();
@@ -41,16 +27,8 @@ namespace RoR2
             UnlockableCatalog.Init(R2API.ContentAddition.StandInUnlockables.Concat(R2API.ContentAddition.StandInSurvivors.Select(s => s.unlockableDef)).Where(u => u));
             SceneCatalog.Init();
             Language.StandInReload();
-            onStandInCatalogsInit?.Invoke();
-            loadFinished = true;
             onLoad?.Invoke();
-            onStart?.Invoke();
         }
-
-        void Awake() { instance = this; }
-        void Update() => onUpdate?.Invoke();
-        void FixedUpdate() => onFixedUpdate?.Invoke();
-        void LateUpdate() => onLateUpdate?.Invoke();
     }
 
     /// <summary>The game's physics layers (names from the engine stand-in's layer table) and common masks.</summary>
@@ -90,14 +68,7 @@ namespace RoR2
 
     public static class Util
     {
-        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
-        {
-            if (percentChance <= 0f) return false;
-            int rolls = 1 + (int)Math.Abs(Math.Round(luck));
-            for (int i = 0; i < rolls; i++) { bool hit = UnityEngine.Random.Range(0f, 100f) < percentChance; if (luck >= 0f ? hit : !hit) return luck >= 0f; }
-            return luck < 0f;
-        }
-        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, 0f, master);
+        public static bool CheckRoll(float percentChance, CharacterMaster master) => percentChance > 0f && UnityEngine.Random.Range(0f, 100f) < percentChance;
         public static string GetBestBodyName(GameObject bodyObject)
         {
             if (!bodyObject) return "???";

@@ -6,7 +6,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using EntityStates;
-using RoR2.Skills;
 
 namespace RoR2
 {
@@ -17,44 +16,35 @@ namespace RoR2
         [Flags]
         public enum BodyFlags : uint
         {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, ImmuneToExecutes = 16, SprintAnyDirection = 32, ResistantToAOE = 64,
-            HasBackstabPassive = 128, HasBackstabImmunity = 256, OverheatImmune = 512, Void = 1024, ImmuneToVoidDeath = 2048, IgnoreItemUpdates = 4096, Devotion = 8192, IgnoreKnockback = 16384, UsesAmbientLevel = 32768,
+            None = 0, IgnoreFallDamage = 1, ImmuneToVoidDeath = 2048,
         }
 
         static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = new ReadOnlyCollection<CharacterBody>(instancesList);
-        public static event Action<CharacterBody> onBodyAwakeGlobal;
-        public static event Action<CharacterBody> onBodyStartGlobal;
-        public static event Action<CharacterBody> onBodyDestroyGlobal;
-        public static event Action<CharacterBody> onBodyInventoryChangedGlobal;
-        public event Action<GenericSkill> onSkillActivatedServer;
-        public event Action<GenericSkill> onSkillActivatedAuthority;
-        public event Action onInventoryChanged;
-        public event Action<CharacterBody> onRecalculateStats;
 
         // What the prefab declares.
         public string baseNameToken = ""; public string subtitleNameToken = "";
         public BodyFlags bodyFlags; public bool isChampion; public bool rootMotionInMainState;
         public Color bodyColor = Color.clear; public Texture portraitIcon; public GameObject preferredPodPrefab; public SerializableEntityStateType preferredInitialStateType;
-        public Transform coreTransform; public Transform aimOriginTransform; public HullClassification hullClassification;
-        public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseRegen = 1f, levelRegen = .2f, baseMaxShield, levelMaxShield;
-        public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
-        public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit, baseArmor, levelArmor;
+        public HullClassification hullClassification;
+        public float baseMaxHealth, levelMaxHealth, baseRegen, levelRegen;
+        public float baseMoveSpeed, levelMoveSpeed, baseJumpPower = 15f;
+        public float baseDamage, levelDamage, baseArmor;
         public int baseJumpCount = 1; public float sprintingSpeedMultiplier = 1.45f; public float radius = 1f;
         public GameObject masterObject; public BodyIndex bodyIndex = BodyIndex.None;
 
         // What RecalculateStats computes.
         public float level { get; set; } = 1f;
         public float maxHealth { get; set; } public float regen { get; set; } public float maxShield { get; set; } public float maxBarrier { get; set; } public float barrierDecayRate { get; set; }
-        public float moveSpeed { get; set; } public float acceleration { get; set; } public float jumpPower { get; set; } public int maxJumpCount { get; set; }
-        public float damage { get; set; } public float attackSpeed { get; set; } public float crit { get; set; } public float critMultiplier { get; set; } = 2f; public float armor { get; set; }
-        public float cursePenalty { get; set; } = 1f; public bool statsDirty { get; private set; } = true;
+        public float moveSpeed { get; set; } public float jumpPower { get; set; } public int maxJumpCount { get; set; }
+        public float damage { get; set; } public float attackSpeed { get; set; } = 1f; public float crit { get; set; } public float critMultiplier { get; set; } = 2f; public float armor { get; set; }
+        public bool statsDirty { get; private set; } = true;
 
         // State.
         // A sprint change marks the stats dirty: RecalculateStats applies the sprint multiplier.
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; MarkAllStatsDirty(); } } }
         bool sprinting; public bool outOfDanger => outOfDangerStopwatch >= 7f;
-        public float outOfCombatStopwatch = 100f, outOfDangerStopwatch = 100f;
+        public float outOfDangerStopwatch = 100f;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
         public bool isElite => activeBuffsList.Any(b => BuffCatalog.GetBuffDef(b)?.isElite == true);
@@ -75,15 +65,15 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
         public HurtBox mainHurtBox => hurtBoxGroup ? hurtBoxGroup.mainHurtBox : null;
 
-        // Positions: the body's transform is its centre; the feet are one radius below.
-        public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
+        // Positions: the body's transform is its centre and its aim origin; the feet are one radius below.
+        public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position + Vector3.down * radius;
-        public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
+        public Vector3 aimOrigin => corePosition;
 
         // Buffs: a count per BuffIndex, and timers for timed stacks.
         int[] buffs = Array.Empty<int>();
         public readonly List<BuffIndex> activeBuffsList = new List<BuffIndex>();
-        public class TimedBuff { public BuffIndex buffIndex; public float timer; public float totalDuration; }
+        public class TimedBuff { public BuffIndex buffIndex; public float timer; }
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
 
         public int GetBuffCount(BuffIndex index) => index >= 0 && (int)index < buffs.Length ? buffs[(int)index] : 0;
@@ -117,16 +107,16 @@ namespace RoR2
             if (!def.canStack && HasBuff(index))
             {
                 var t = timedBuffs.FirstOrDefault(x => x.buffIndex == index);
-                if (t != null) { t.timer = Math.Max(t.timer, duration); t.totalDuration = Math.Max(t.totalDuration, duration); }
+                if (t != null) t.timer = Math.Max(t.timer, duration);
                 return;
             }
             AddBuff(index);
-            timedBuffs.Add(new TimedBuff { buffIndex = index, timer = duration, totalDuration = duration });
+            timedBuffs.Add(new TimedBuff { buffIndex = index, timer = duration });
         }
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
-        /// <summary>Stats from the base values, the level, a few items, buffs, and the stat hook that R2API lets plug-ins add to.</summary>
+        /// <summary>Stats from the base values, the level, the health boost item, a slow, and the stat hook that R2API lets plug-ins add to.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {
@@ -135,39 +125,27 @@ namespace RoR2
             if (m) level = Math.Max(1f, TeamManager.instance.GetTeamLevel(m.teamIndex));
             float lv = level - 1f;
             var inv = inventory;
-            int boostHp = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostHp) : 0, boostDamage = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostDamage) : 0;
+            int boostHp = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostHp) : 0;
             var a = R2API.RecalculateStatsAPI.StandInRaise(this);
             float oldMaxHealth = maxHealth, oldMaxShield = maxShield;
-            maxHealth = (baseMaxHealth + levelMaxHealth * lv + a.baseHealthAdd + a.levelHealthAdd * lv) * (1f + .1f * boostHp + a.healthMultAdd) / Math.Max(1f, cursePenalty);
-            maxShield = (baseMaxShield + levelMaxShield * lv + a.baseShieldAdd + a.levelShieldAdd * lv) * (1f + a.shieldMultAdd);
-            regen = (baseRegen + levelRegen * lv + a.baseRegenAdd + a.levelRegenAdd * lv) * (1f + a.regenMultAdd);
-            float speed = (baseMoveSpeed + levelMoveSpeed * lv + a.baseMoveSpeedAdd + a.levelMoveSpeedAdd * lv) * (1f + a.moveSpeedMultAdd);
+            maxHealth = (baseMaxHealth + levelMaxHealth * lv) * (1f + .1f * boostHp);
+            regen = baseRegen + levelRegen * lv + a.baseRegenAdd;
+            float speed = (baseMoveSpeed + levelMoveSpeed * lv) * (1f + a.moveSpeedMultAdd);
             if (isSprinting) speed *= sprintingSpeedMultiplier;
-            float slow = a.moveSpeedReductionMultAdd + (HasBuff(RoR2Content.Buffs.Slow60) ? 1.5f : 0f) + (HasBuff(RoR2Content.Buffs.Cripple) ? .5f : 0f);
-            moveSpeed = speed / (1f + slow) * (a.moveSpeedRootCount > 0 ? 0f : 1f);
-            acceleration = baseAcceleration * (moveSpeed / Math.Max(.01f, baseMoveSpeed));
-            jumpPower = (baseJumpPower + levelJumpPower * lv + a.baseJumpPowerAdd) * (1f + a.jumpPowerMultAdd);
+            // A 60% slow leaves 40% of the speed.
+            moveSpeed = HasBuff(RoR2Content.Buffs.Slow60) ? speed * .4f : speed;
+            jumpPower = baseJumpPower;
             maxJumpCount = baseJumpCount;
-            damage = (baseDamage + levelDamage * lv + a.baseDamageAdd + a.levelDamageAdd * lv) * (1f + .1f * boostDamage + a.damageMultAdd);
-            attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv + a.baseAttackSpeedAdd + a.levelAttackSpeedAdd * lv) * (1f + a.attackSpeedMultAdd) / (1f + a.attackSpeedReductionMultAdd);
-            crit = baseCrit + levelCrit * lv + a.critAdd + a.levelCritAdd * lv;
-            critMultiplier = 2f + a.critDamageMultAdd;
-            armor = baseArmor + levelArmor * lv + a.armorAdd + a.levelArmorAdd * lv - (HasBuff(RoR2Content.Buffs.Cripple) ? 20f : 0f);
-            maxBarrier = maxHealth + maxShield; barrierDecayRate = maxBarrier / 30f;
+            damage = (baseDamage + levelDamage * lv) * (1f + a.damageMultAdd);
+            armor = baseArmor + a.armorAdd;
+            maxBarrier = maxHealth;
             var hc = healthComponent; if (hc) hc.OnStatsChanged(oldMaxHealth, oldMaxShield);
-            onRecalculateStats?.Invoke(this);
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
 
-        public void OnSkillActivated(GenericSkill skill)
-        {
-            if (skill && skill.isCombatSkill) outOfCombatStopwatch = 0f;
-            if (NetworkServer.active) onSkillActivatedServer?.Invoke(skill);
-            if (hasEffectiveAuthority) onSkillActivatedAuthority?.Invoke(skill);
-        }
-        internal void OnDamageDealt() { outOfCombatStopwatch = 0f; }
-        internal void OnTakeDamage() { outOfCombatStopwatch = 0f; outOfDangerStopwatch = 0f; }
+        internal void OnDamageDealt() { }
+        internal void OnTakeDamage() { outOfDangerStopwatch = 0f; }
         internal void OnInventoryChanged()
         {
             // An equipment's passive buff is added when the equipment is gained and removed when it is lost.
@@ -178,17 +156,13 @@ namespace RoR2
                 AddBuff(EquipmentCatalog.GetEquipmentDef(now)?.passiveBuffDef);
             }
             MarkAllStatsDirty();
-            onInventoryChanged?.Invoke();
-            onBodyInventoryChangedGlobal?.Invoke(this);
         }
 
-        public float aimTimer;
         EquipmentIndex heldEquipment = EquipmentIndex.None;
 
         void Awake()
         {
             if (bodyIndex == BodyIndex.None) bodyIndex = BodyCatalog.FindBodyIndex(gameObject);
-            onBodyAwakeGlobal?.Invoke(this);
         }
         void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
         void OnDisable() { instancesList.Remove(this); }
@@ -199,12 +173,11 @@ namespace RoR2
             OnInventoryChanged();
             if (statsDirty) RecalculateStats();
             var m = master; if (m) m.OnBodyStart(this);
-            onBodyStartGlobal?.Invoke(this);
         }
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            outOfCombatStopwatch += dt; outOfDangerStopwatch += dt; aimTimer = Math.Max(0f, aimTimer - dt);
+            outOfDangerStopwatch += dt;
             if (NetworkServer.active)
                 for (int i = timedBuffs.Count - 1; i >= 0; i--)
                 {
@@ -214,6 +187,6 @@ namespace RoR2
                 }
             if (statsDirty) RecalculateStats();
         }
-        void OnDestroy() { instancesList.Remove(this); onBodyDestroyGlobal?.Invoke(this); var m = master; if (m) m.OnBodyDestroyed(this); }
+        void OnDestroy() { instancesList.Remove(this); var m = master; if (m) m.OnBodyDestroyed(this); }
     }
 }

@@ -6,14 +6,10 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum SurvivorIndex { None = -1 }
-    public enum UnlockableIndex { None = -1 }
-
     public class SurvivorDef : ScriptableObject
     {
         public string cachedName; public GameObject bodyPrefab; public GameObject displayPrefab; public UnlockableDef unlockableDef;
         public string displayNameToken, descriptionToken, outroFlavorToken; public Color primaryColor; public float desiredSortPosition;
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
     public static class SurvivorCatalog
@@ -24,7 +20,7 @@ namespace RoR2
         internal static void Init(IEnumerable<SurvivorDef> defs)
         {
             s_Defs = defs.Where(d => d).Distinct().ToArray();
-            for (int i = 0; i < s_Defs.Length; i++) { s_Defs[i].survivorIndex = (SurvivorIndex)i; if (string.IsNullOrEmpty(s_Defs[i].cachedName)) s_Defs[i].cachedName = s_Defs[i].name; }
+            foreach (var d in s_Defs) if (string.IsNullOrEmpty(d.cachedName)) d.cachedName = d.name;
         }
     }
 
@@ -64,48 +60,37 @@ namespace RoR2
             public override int GetHashCode() => i;
             public static bool operator ==(MasterIndex a, MasterIndex b) => a.i == b.i;
             public static bool operator !=(MasterIndex a, MasterIndex b) => a.i != b.i;
-            public static explicit operator int(MasterIndex m) => m.i;
-            public static explicit operator MasterIndex(int v) => new MasterIndex(v);
-            public override string ToString() => i.ToString();
         }
         static GameObject[] s_Prefabs = Array.Empty<GameObject>();
-        public static GameObject GetMasterPrefab(MasterIndex index) => index.isValid && (int)index < s_Prefabs.Length ? s_Prefabs[(int)index] : null;
-        public static MasterIndex FindMasterIndex(string name) { for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] && s_Prefabs[i].name == name) return new MasterIndex(i); return MasterIndex.none; }
         public static MasterIndex FindMasterIndex(GameObject prefab) { if (!prefab) return MasterIndex.none; for (int i = 0; i < s_Prefabs.Length; i++) if (s_Prefabs[i] == prefab) return new MasterIndex(i); return MasterIndex.none; }
-        public static GameObject FindMasterPrefab(string name) => GetMasterPrefab(FindMasterIndex(name));
-        internal static void Init(IEnumerable<GameObject> prefabs)
-        {
-            s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterMaster>()).Distinct().ToArray();
-            for (int i = 0; i < s_Prefabs.Length; i++) s_Prefabs[i].GetComponent<CharacterMaster>().masterIndex = new MasterIndex(i);
-        }
+        public static GameObject FindMasterPrefab(string name) => s_Prefabs.FirstOrDefault(p => p && p.name == name);
+        internal static void Init(IEnumerable<GameObject> prefabs) => s_Prefabs = prefabs.Where(p => p && p.GetComponent<CharacterMaster>()).Distinct().ToArray();
     }
 
     public class UnlockableDef : ScriptableObject
     {
         public string cachedName { get => string.IsNullOrEmpty(_cachedName) ? name : _cachedName; set => _cachedName = value; }
         [SerializeField] string _cachedName;
-        public string nameToken; public bool hidden; public UnlockableIndex index = UnlockableIndex.None;
+        public string nameToken; public bool hidden;
     }
 
     public static class UnlockableCatalog
     {
-        static UnlockableDef[] s_Defs = Array.Empty<UnlockableDef>();
         static readonly Dictionary<string, UnlockableDef> s_ByName = new Dictionary<string, UnlockableDef>();
         public static UnlockableDef GetUnlockableDef(string name) => name != null && s_ByName.TryGetValue(name, out var d) ? d : null;
         internal static void Init(IEnumerable<UnlockableDef> defs)
         {
-            s_Defs = defs.Where(d => d).Distinct().ToArray(); s_ByName.Clear();
-            for (int i = 0; i < s_Defs.Length; i++) { s_Defs[i].index = (UnlockableIndex)i; s_ByName[s_Defs[i].cachedName] = s_Defs[i]; }
+            s_ByName.Clear();
+            foreach (var d in defs.Where(d => d)) s_ByName[d.cachedName] = d;
         }
     }
 
-    /// <summary>The logbook/loadout tree of viewable things; kept as plain nodes.</summary>
+    /// <summary>The logbook/loadout tree of viewable things; its nodes are only made.</summary>
     public static class ViewablesCatalog
     {
         public class Node
         {
-            public readonly string name; public readonly bool isFolder; public Node parent; public readonly List<Node> children = new List<Node>();
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; parent?.children.Add(this); }
+            public Node(string name, bool isFolder, Node parent = null) { }
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using UnityEngine;
 
 namespace HG.Reflection
 {
@@ -38,7 +37,7 @@ namespace HG.Reflection
 
 namespace RoR2
 {
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16, UserArchive = 32 }
+    [Flags] public enum ConVarFlags { None = 0 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class ConCommandAttribute : HG.Reflection.SearchableAttribute
@@ -48,7 +47,7 @@ namespace RoR2
 
     public struct ConCommandArgs
     {
-        public List<string> userArgs; public NetworkUser sender; public string commandName;
+        public List<string> userArgs;
         public int Count => userArgs?.Count ?? 0;
         public void CheckArgumentCount(int count) { if (Count < count) throw new ArgumentException($"Command requires {count} argument(s); {Count} given."); }
         public string GetArgString(int index) { CheckArgumentCount(index + 1); return userArgs[index]; }
@@ -61,11 +60,9 @@ namespace RoR2
     /// </summary>
     public class Console
     {
-        public class ConCommand { public string name; public ConVarFlags flags; public string helpText; public Action<ConCommandArgs> action; }
         static Console s_Instance;
         public static Console instance => s_Instance ??= new Console();
-        public static event Action<string> onLogReceived;
-        readonly Dictionary<string, ConCommand> commands = new Dictionary<string, ConCommand>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, Action<ConCommandArgs>> commands = new Dictionary<string, Action<ConCommandArgs>>(StringComparer.OrdinalIgnoreCase);
         readonly HashSet<Assembly> scanned = new HashSet<Assembly>();
         public readonly List<string> log = new List<string>();
 
@@ -79,11 +76,7 @@ namespace RoR2
                 if (!(attribute.target is MethodInfo method) || !method.IsStatic || !fresh.Contains(method.Module.Assembly)) continue;
                 var ps = method.GetParameters();
                 if (ps.Length != 1 || ps[0].ParameterType != typeof(ConCommandArgs) || string.IsNullOrEmpty(attribute.commandName)) continue;
-                commands[attribute.commandName] = new ConCommand
-                {
-                    name = attribute.commandName, flags = attribute.flags, helpText = attribute.helpText,
-                    action = args => method.Invoke(null, new object[] { args }),
-                };
+                commands[attribute.commandName] = args => method.Invoke(null, new object[] { args });
             }
         }
 
@@ -102,10 +95,10 @@ namespace RoR2
             Scan();
             Log("> " + concommandName + (userArgs.Count > 0 ? " " + string.Join(" ", userArgs) : ""));
             if (!commands.TryGetValue(concommandName, out var command)) { Log("Command \"" + concommandName + "\" not found."); return; }
-            try { command.action(new ConCommandArgs { sender = sender, commandName = concommandName, userArgs = userArgs }); }
+            try { command(new ConCommandArgs { userArgs = userArgs }); }
             catch (TargetInvocationException e) { Log("Command \"" + concommandName + "\" failed: " + e.InnerException?.Message); UnityEngine.Debug.LogError(e.InnerException); }
         }
-        public void Log(string text) { log.Add(text); onLogReceived?.Invoke(text); }
+        public void Log(string text) => log.Add(text);
 
         static List<List<string>> SplitCommands(string text)
         {

@@ -5,16 +5,15 @@ using UnityEngine;
 public class DynamicBoneColliderBase : MonoBehaviour
 {
     public enum Direction { X, Y, Z }
-    public Direction m_Direction = Direction.Y; public Vector3 m_Center = Vector3.zero;
+    public Direction m_Direction; public Vector3 m_Center;
 }
 
-public class DynamicBoneCollider : DynamicBoneColliderBase { public float m_Radius = .5f; public float m_Height; }
+public class DynamicBoneCollider : DynamicBoneColliderBase { public float m_Radius; public float m_Height; }
 
 public class DynamicBone : MonoBehaviour
 {
-    public enum FreezeAxis { None, X, Y, Z }
-    public Transform m_Root; public float m_UpdateRate = 60f;
-    public float m_Damping = .1f, m_Elasticity = .1f, m_Stiffness = .1f, m_Inert, m_Radius, m_EndLength;
-    public Vector3 m_Gravity = Vector3.zero;
-    public List<DynamicBoneCollider> m_Colliders = new List<DynamicBoneCollider>();
+    public Transform m_Root; public float m_UpdateRate;
+    public float m_Damping, m_Elasticity, m_Stiffness, m_Inert, m_Radius, m_EndLength;
+    public Vector3 m_Gravity;
+    public List<DynamicBoneCollider> m_Colliders;
 }

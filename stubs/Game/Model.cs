@@ -10,18 +10,12 @@ namespace RoR2
 {
     public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
 
-    /// <summary>A material shown over a character model for a while; the model holds the list.</summary>
-    public class TemporaryOverlayInstance
-    {
-        public GameObject assignedGameObject; public float duration = 1f, stopwatch; public bool destroyComponentOnEnd;
-        public Material originalMaterial, materialInstance;
-        public TemporaryOverlayInstance() { }
-        public TemporaryOverlayInstance(GameObject assignedGameObject) { this.assignedGameObject = assignedGameObject; }
-    }
+    /// <summary>A material shown over a character model for a while; the model holds the list (none in the stand-in).</summary>
+    public class TemporaryOverlayInstance { }
 
     /// <summary>
-    /// The model's renderers and how the body looks: visibility from the invisibility count and the cloak buff, overlays from the
-    /// body's state, and a heal flash that rises when health goes up and fades (the colour applied is kept in currentHealFlashColor).
+    /// The model's renderers and how the body looks: visibility from the invisibility count and the cloak buff, the cloak's
+    /// overlays, and a heal flash that rises when health goes up and fades (the colour applied is kept in currentHealFlashColor).
     /// </summary>
     public class CharacterModel : MonoBehaviour
     {
@@ -31,20 +25,20 @@ namespace RoR2
             public Renderer renderer; public Material defaultMaterial; public AssetReferenceT<Material> defaultMaterialAddress; public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays; public bool hideOnDeath;
         }
-        [Serializable] public struct LightInfo { public Light light; public Color defaultColor; }
+        [Serializable] public struct LightInfo { }
 
-        public static Color healFlashColor = new Color(.3f, 1f, .3f, 1f);
+        public static Color healFlashColor = Color.green;
         public static Material gummyCloneMaterial = Overlay("matGummyClone"), energyShieldMaterial = Overlay("matEnergyShield"), voidShieldMaterial = Overlay("matVoidShield"),
             shieldBoosterOverlay = Overlay("matShieldBoosterOverlay"), voidShieldBoosterOverlay = Overlay("matVoidShieldBoosterOverlay"), cloakedMaterial = Overlay("matCloaked"), revealedMaterial = Overlay("matRevealed");
         static Material Overlay(string name) => new Material(Shader.Find("Standard")) { name = name };
 
-        public CharacterBody body; public ItemDisplayRuleSet itemDisplayRuleSet; public bool autoPopulateLightInfos = true; public int invisibilityCount;
-        public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>(); public LightInfo[] baseLightInfos = Array.Empty<LightInfo>();
-        public List<TemporaryOverlayInstance> temporaryOverlays = new List<TemporaryOverlayInstance>();
+        public CharacterBody body; public ItemDisplayRuleSet itemDisplayRuleSet; public bool autoPopulateLightInfos; public int invisibilityCount;
+        public RendererInfo[] baseRendererInfos = Array.Empty<RendererInfo>();
+        public List<TemporaryOverlayInstance> temporaryOverlays;
         private SkinnedMeshRenderer mainSkinnedMeshRenderer;
         private float healFlashValue;
         public Color currentHealFlashColor { get; private set; }
-        public readonly List<Material> currentOverlays = new List<Material>();
+        readonly List<Material> currentOverlays = new List<Material>();
         readonly List<Material> shownOverlays = new List<Material>();
         VisibilityLevel? shownVisibility; bool shownAlive;
         float lastHealth = -1f;
@@ -63,8 +57,6 @@ namespace RoR2
         void Awake()
         {
             if (!mainSkinnedMeshRenderer) mainSkinnedMeshRenderer = baseRendererInfos.Select(i => i.renderer).OfType<SkinnedMeshRenderer>().FirstOrDefault();
-            if (autoPopulateLightInfos && (baseLightInfos == null || baseLightInfos.Length == 0))
-                baseLightInfos = GetComponentsInChildren<Light>(true).Select(l => new LightInfo { light = l, defaultColor = l.color }).ToArray();
         }
 
         void LateUpdate()
@@ -76,11 +68,10 @@ namespace RoR2
                 lastHealth = health.health;
             }
             healFlashValue = Math.Max(0f, healFlashValue - Time.deltaTime * 2f);
-            temporaryOverlays.RemoveAll(o => { if (o == null) return true; o.stopwatch += Time.deltaTime; return o.stopwatch >= o.duration && o.destroyComponentOnEnd; });
             UpdateMaterials();
         }
 
-        /// <summary>What each renderer would show this frame: the heal flash and the overlays for the body's state.</summary>
+        /// <summary>What each renderer would show this frame: the heal flash and the cloak's overlays.</summary>
         private void UpdateMaterials()
         {
             Color flash = healFlashColor;
@@ -89,11 +80,9 @@ namespace RoR2
             currentHealFlashColor = flash;
             currentOverlays.Clear();
             var health = body ? body.healthComponent : null;
-            if (health && health.shield > 0f && energyShieldMaterial) currentOverlays.Add(energyShieldMaterial);
             var v = visibility;
             if (v == VisibilityLevel.Cloaked && cloakedMaterial) currentOverlays.Add(cloakedMaterial);
             if (v == VisibilityLevel.Revealed && revealedMaterial) currentOverlays.Add(revealedMaterial);
-            foreach (var o in temporaryOverlays) if (o?.materialInstance ?? o?.originalMaterial) currentOverlays.Add(o.materialInstance ? o.materialInstance : o.originalMaterial);
             // The overlays are drawn as extra material slots after each renderer's own material; they are put on when they change.
             bool changed = !currentOverlays.SequenceEqual(shownOverlays);
             if (changed) { shownOverlays.Clear(); shownOverlays.AddRange(currentOverlays); }
@@ -113,7 +102,7 @@ namespace RoR2
     public class SkinDefParams : ScriptableObject
     {
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
+        [Serializable] public struct GameObjectActivation { }
         [Serializable] public struct ProjectileGhostReplacement { }
         [Serializable] public struct MinionSkinReplacement { }
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>(); public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
@@ -126,19 +115,17 @@ namespace RoR2
         public string nameToken; public Sprite icon; public GameObject rootObject; public SkinDef[] baseSkins = Array.Empty<SkinDef>();
         public SkinDefParams skinDefParams; public AssetReferenceT<SkinDefParams> skinDefParamsAddress; public SkinDefParams optimizedSkinDefParams; public AssetReferenceT<SkinDefParams> optimizedSkinDefParamsAddress;
         /// <summary>
-        /// Puts the skin's materials, meshes and activations on the model (base skins first). The skin names objects of its
+        /// Puts the skin's materials and meshes on the model. The skin names objects of its
         /// rootObject; on a copy of that model (an instantiated body) they are the objects at the same paths.
         /// </summary>
         public void Apply(GameObject modelObject)
         {
-            foreach (var b in baseSkins ?? Array.Empty<SkinDef>()) if (b) b.Apply(modelObject);
             var p = optimizedSkinDefParams ? optimizedSkinDefParams : skinDefParams; if (!p || !modelObject) return;
             var model = modelObject.GetComponent<CharacterModel>();
             var infos = (p.rendererInfos ?? Array.Empty<CharacterModel.RendererInfo>()).Select(i => { i.renderer = On(i.renderer, modelObject); return i; }).ToArray();
             if (model && infos.Length > 0) model.baseRendererInfos = infos;
             foreach (var info in infos) if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
-            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>()) { var r = On(m.renderer, modelObject); if (r is SkinnedMeshRenderer s) s.sharedMesh = m.mesh; else if (r && r.GetComponent<MeshFilter>()) r.GetComponent<MeshFilter>().sharedMesh = m.mesh; }
-            foreach (var a in p.gameObjectActivations ?? Array.Empty<SkinDefParams.GameObjectActivation>()) { var g = a.gameObject ? On(a.gameObject.transform, modelObject) : null; if (g) g.gameObject.SetActive(a.shouldActivate); }
+            foreach (var m in p.meshReplacements ?? Array.Empty<SkinDefParams.MeshReplacement>()) if (On(m.renderer, modelObject) is SkinnedMeshRenderer s) s.sharedMesh = m.mesh;
         }
         T On<T>(T part, GameObject modelObject) where T : Component
         {
@@ -165,14 +152,14 @@ namespace RoR2
     public class AimAnimator : MonoBehaviour
     {
         public InputBankTest inputBank; public CharacterDirection directionComponent;
-        public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -135f, yawRangeMax = 135f, pitchGiveupRange = 30f, yawGiveupRange = 10f, giveupDuration = 3f;
+        public float pitchRangeMin, pitchRangeMax, yawRangeMin, yawRangeMax, pitchGiveupRange, yawGiveupRange, giveupDuration;
     }
 
     /// <summary>A worm's body segments and impact behaviour; the values are kept, nothing moves.</summary>
     public class WormBodyPositions2 : MonoBehaviour
     {
-        public float[] segmentLengths = { 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f, 4f };
-        public float spawnDepth = 30f, undergroundTestYOffset = 4f, jawOpenDistance = 10f, jawClosedDistance = 5f, blastAttackRadius = 10f;
-        public bool shouldFireMeatballsOnEnter = true, shouldFireMeatballsOnExit = true, shouldFireMeatballsOnImpact, shouldFireBlastAttackOnImpact = true;
+        public float[] segmentLengths;
+        public float spawnDepth, undergroundTestYOffset, jawOpenDistance, jawClosedDistance, blastAttackRadius;
+        public bool shouldFireMeatballsOnEnter, shouldFireMeatballsOnExit, shouldFireMeatballsOnImpact, shouldFireBlastAttackOnImpact;
     }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -15,14 +14,12 @@ namespace RoR2
     {
         static readonly List<PlayerCharacterMasterController> s_Instances = new List<PlayerCharacterMasterController>();
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = new ReadOnlyCollection<PlayerCharacterMasterController>(s_Instances);
-        public static event Action<PlayerCharacterMasterController> onPlayerAdded;
-        public static event Action<PlayerCharacterMasterController> onPlayerRemoved;
         public GameObject networkUserObject;
         public NetworkUser networkUser { get => networkUserObject ? networkUserObject.GetComponent<NetworkUser>() : null; set => networkUserObject = value ? value.gameObject : null; }
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
-        void OnEnable() { if (!s_Instances.Contains(this)) { s_Instances.Add(this); onPlayerAdded?.Invoke(this); } }
-        void OnDisable() { if (s_Instances.Remove(this)) onPlayerRemoved?.Invoke(this); }
+        void OnEnable() { if (!s_Instances.Contains(this)) s_Instances.Add(this); }
+        void OnDisable() { s_Instances.Remove(this); }
     }
 
     public struct NetworkPlayerName
@@ -37,13 +34,9 @@ namespace RoR2
     /// </summary>
     public class NetworkUser : NetworkBehaviour
     {
-        static readonly List<NetworkUser> s_All = new List<NetworkUser>(), s_Local = new List<NetworkUser>();
+        static readonly List<NetworkUser> s_All = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = new ReadOnlyCollection<NetworkUser>(s_All);
-        public static event Action<NetworkUser> onNetworkUserDiscovered;
         public static event Action<NetworkUser> onNetworkUserLost;
-        public static event Action<NetworkUser> onPostNetworkUserStart;
-        public static event Action<NetworkUser> onNetworkUserUnlockablesUpdated;
-        public event Action onMasterChanged;
 
         public string userName = ""; public bool isParticipating; public GameObject masterObject;
         LocalUser m_LocalUser;
@@ -68,9 +61,8 @@ namespace RoR2
         {
             if (localUser?.userProfile == null) return;
             unlockables.Clear(); unlockables.AddRange(localUser.userProfile.unlockables);
-            onNetworkUserUnlockablesUpdated?.Invoke(this);
         }
-        public void ServerHandleUnlock(UnlockableDef def) { if (def && !unlockables.Contains(def)) { unlockables.Add(def); onNetworkUserUnlockablesUpdated?.Invoke(this); } }
+        public void ServerHandleUnlock(UnlockableDef def) { if (def && !unlockables.Contains(def)) unlockables.Add(def); }
 
         /// <summary>
         /// A player's network user: a local player's (given its LocalUser) is the host's own connection's player; a remote player's
@@ -102,84 +94,68 @@ namespace RoR2
             var master = go.AddComponent<CharacterMaster>();
             if (!go.GetComponent<Inventory>()) go.AddComponent<Inventory>();
             var pc = go.AddComponent<PlayerCharacterMasterController>();
-            master.bodyPrefab = bodyPrefab; master.teamIndex = TeamIndex.Player; master.destroyOnBodyDeath = false; master.preventGameOver = true;
+            master.bodyPrefab = bodyPrefab; master.teamIndex = TeamIndex.Player; master.destroyOnBodyDeath = false;
             pc.networkUser = this; masterObject = go; isParticipating = true;
             go.SetActive(true);
             StandInNet.Spawn(go, gameObject);
             var body = master.SpawnBody(footPosition, Quaternion.identity);
             if (body) body.transform.position = footPosition + Vector3.up * body.radius;
             Run.RaisePlayerCreated(pc);
-            onMasterChanged?.Invoke();
-            if (localUser != null) localUser.OnMasterChanged();
             return master;
         }
 
-        void OnEnable() { if (!s_All.Contains(this)) { s_All.Add(this); onNetworkUserDiscovered?.Invoke(this); } if (localUser != null && !s_Local.Contains(this)) s_Local.Add(this); }
-        void Start() { onPostNetworkUserStart?.Invoke(this); }
-        void OnDisable() { s_Local.Remove(this); if (s_All.Remove(this)) onNetworkUserLost?.Invoke(this); }
+        void OnEnable() { if (!s_All.Contains(this)) s_All.Add(this); }
+        void OnDisable() { if (s_All.Remove(this)) onNetworkUserLost?.Invoke(this); }
     }
 
     /// <summary>A player sitting at this machine: their profile, input, camera and current network user.</summary>
     public class LocalUser
     {
         public int id; public UserProfile userProfile; public NetworkUser currentNetworkUser; public Rewired.Player inputPlayer;
-        public MPEventSystem eventSystem; public CameraRigController cameraRigController; public bool isUIFocusedOverride;
-        public event Action onBodyChanged; public event Action onMasterChanged;
+        public MPEventSystem eventSystem; public CameraRigController cameraRigController;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public bool isUIFocused => isUIFocusedOverride || eventSystem && eventSystem.isCursorVisible;
-        internal void OnMasterChanged() { onMasterChanged?.Invoke(); onBodyChanged?.Invoke(); }
+        public bool isUIFocused => eventSystem && eventSystem.isCursorVisible;
     }
 
     public static class LocalUserManager
     {
         static readonly List<LocalUser> s_Users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = new ReadOnlyCollection<LocalUser>(s_Users);
-        public static event Action<LocalUser> onUserSignIn;
-        public static event Action<LocalUser> onUserSignOut;
-        public static event Action onLocalUsersUpdated;
         public static LocalUser GetFirstLocalUser() => s_Users.FirstOrDefault();
         /// <summary>Host part: signs a local user in with a profile (created when none is given).</summary>
         public static LocalUser StandInSignIn(UserProfile profile = null, string name = "Player")
         {
             var user = new LocalUser { id = s_Users.Count + 1, userProfile = profile ?? UserProfile.StandInCreate(name), inputPlayer = new Rewired.Player(s_Users.Count, name) };
-            s_Users.Add(user); onUserSignIn?.Invoke(user); onLocalUsersUpdated?.Invoke();
+            s_Users.Add(user);
             return user;
         }
-        public static void StandInSignOut(LocalUser user) { if (user != null && s_Users.Remove(user)) { onUserSignOut?.Invoke(user); onLocalUsersUpdated?.Invoke(); } }
+        public static void StandInSignOut(LocalUser user) => s_Users.Remove(user);
     }
 
-    /// <summary>
-    /// A player's saved profile. Unlockables are kept by name. A save writes "&lt;fileName&gt;.txt" (one unlockable name per line)
-    /// into <c>StandInSaveDirectory</c> when the host part sets one.
-    /// </summary>
+    /// <summary>A player's saved profile. Unlockables are kept by name; a save is counted.</summary>
     public class UserProfile
     {
-        public static string StandInSaveDirectory;
-        public string name = "Player"; public string fileName = "Player"; public bool canSave = true;
+        public string fileName = "Player"; public bool canSave = true;
         readonly List<string> unlockableNames = new List<string>();
         public bool saveRequested { get; private set; }
         public int saveCount { get; private set; }
-        public static event Action<UserProfile, UnlockableDef> onUnlockableGranted;
         public IEnumerable<UnlockableDef> unlockables => unlockableNames.Select(UnlockableCatalog.GetUnlockableDef).Where(d => d);
-        public bool HasUnlockable(UnlockableDef def) => def && HasUnlockable(def.cachedName);
-        public bool HasUnlockable(string name) => !string.IsNullOrEmpty(name) && unlockableNames.Contains(name);
+        public bool HasUnlockable(UnlockableDef def) => def && unlockableNames.Contains(def.cachedName);
         public void GrantUnlockable(UnlockableDef def)
         {
             if (!def || HasUnlockable(def)) return;
-            unlockableNames.Add(def.cachedName); RequestEventualSave(); onUnlockableGranted?.Invoke(this, def);
+            unlockableNames.Add(def.cachedName); RecordNeedsSave();
         }
-        public void RevokeUnlockable(UnlockableDef def) { if (def && unlockableNames.Remove(def.cachedName)) RequestEventualSave(); }
-        public void RequestEventualSave() => saveRequested = true;
+        public void RevokeUnlockable(UnlockableDef def) { if (def && unlockableNames.Remove(def.cachedName)) RecordNeedsSave(); }
         public void RecordNeedsSave() => saveRequested = true;
         public void SaveIfNecessary() { if (saveRequested) Save(); }
         public void Save()
         {
             if (!canSave) return;
             saveRequested = false; saveCount++;
-            if (!string.IsNullOrEmpty(StandInSaveDirectory)) { Directory.CreateDirectory(StandInSaveDirectory); File.WriteAllLines(Path.Combine(StandInSaveDirectory, fileName + ".txt"), unlockableNames); }
         }
-        public static UserProfile StandInCreate(string name) => new UserProfile { name = name, fileName = name };
+        public static UserProfile StandInCreate(string name) => new UserProfile { fileName = name };
     }
 
     /// <summary>The chat log: every message as its final string, in order.</summary>
@@ -187,8 +163,7 @@ namespace RoR2
     {
         static readonly List<string> s_Log = new List<string>();
         public static readonly ReadOnlyCollection<string> readOnlyLog = new ReadOnlyCollection<string>(s_Log);
-        public static event Action onChatChanged;
-        public static void AddMessage(string message) { s_Log.Add(message ?? ""); onChatChanged?.Invoke(); }
-        public static void Clear() { s_Log.Clear(); onChatChanged?.Invoke(); }
+        public static void AddMessage(string message) => s_Log.Add(message ?? "");
+        public static void Clear() => s_Log.Clear();
     }
 }

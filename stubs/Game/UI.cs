@@ -7,18 +7,13 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using RoR2.Skills;
-using RoR2.UI;
 
 namespace RoR2
 {
     /// <summary>A local user's camera: the scene camera and the part of the screen it draws to.</summary>
     public class CameraRigController : MonoBehaviour
     {
-        static readonly List<CameraRigController> s_Instances = new List<CameraRigController>();
-        public Camera sceneCam; public Rect viewport = new Rect(0f, 0f, 1f, 1f); public LocalUser localUserViewer; public GameObject target; public HUD hud;
-        void OnEnable() => s_Instances.Add(this);
-        void OnDisable() => s_Instances.Remove(this);
+        public Camera sceneCam; public Rect viewport = new Rect(0f, 0f, 1f, 1f);
     }
 }
 
@@ -68,29 +63,16 @@ namespace RoR2.UI
 
     public class SkillIcon : MonoBehaviour
     {
-        public SkillSlot targetSkillSlot; public GenericSkill targetSkill; public PlayerCharacterMasterController playerCharacterMasterController;
+        public SkillSlot targetSkillSlot;
         public Image iconImage; public TextMeshProUGUI cooldownText;
-        void Update()
-        {
-            var body = playerCharacterMasterController ? playerCharacterMasterController.body : null;
-            if (body && body.skillLocator) targetSkill = body.skillLocator.GetSkill(targetSkillSlot);
-            if (cooldownText) cooldownText.text = targetSkill && targetSkill.cooldownRemaining > 0f ? Mathf.CeilToInt(targetSkill.cooldownRemaining).ToString() : "";
-            if (iconImage && targetSkill && targetSkill.skillDef) iconImage.sprite = targetSkill.skillDef.icon;
-        }
     }
 
-    public class EquipmentIcon : MonoBehaviour { public Image iconImage; public Inventory targetInventory; public EquipmentSlot targetEquipmentSlot; }
+    public class EquipmentIcon : MonoBehaviour { public Image iconImage; }
 
-    public class HealthBar : MonoBehaviour { public HealthComponent source; public CharacterBody viewerBody; }
+    public class HealthBar : MonoBehaviour { }
 
-    /// <summary>Shows the chat log (kept as text).</summary>
-    public class ChatBox : MonoBehaviour
-    {
-        public TextMeshProUGUI messagesText;
-        void OnEnable() { Chat.onChatChanged += Refresh; Refresh(); }
-        void OnDisable() { Chat.onChatChanged -= Refresh; }
-        void Refresh() { if (messagesText) messagesText.text = string.Join("\n", Chat.readOnlyLog.Skip(Math.Max(0, Chat.readOnlyLog.Count - 30))); }
-    }
+    /// <summary>Where the chat log is shown.</summary>
+    public class ChatBox : MonoBehaviour { }
 
     /// <summary>
     /// A local user's in-game HUD. Host part: <c>HUD.StandInCreate(localUser)</c> builds one (canvas, main container, four skill icons,
@@ -100,27 +82,16 @@ namespace RoR2.UI
     {
         static readonly List<HUD> s_Instances = new List<HUD>();
         public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = new ReadOnlyCollection<HUD>(s_Instances);
-        public static event Action<HUD> onHudTargetChangedGlobal;
-        public GameObject mainContainer; public GameObject mainUIPanel; public GameObject scoreboardPanel; public Canvas canvas;
+        public GameObject mainContainer; public GameObject scoreboardPanel; public Canvas canvas;
         public SkillIcon[] skillIcons = Array.Empty<SkillIcon>(); public EquipmentIcon[] equipmentIcons = Array.Empty<EquipmentIcon>(); public HealthBar healthBar;
         public CameraRigController cameraRigController; public MPEventSystemProvider eventSystemProvider; public LocalUser localUserViewer;
-        CharacterMaster _targetMaster;
-        public CharacterMaster targetMaster { get => _targetMaster; set { if (_targetMaster == value) return; _targetMaster = value; onHudTargetChangedGlobal?.Invoke(this); } }
+        public CharacterMaster targetMaster { get; set; }
 
         public static bool IsScoreboardActive(LocalUser localUser) => s_Instances.Any(h => h && h.localUserViewer == localUser && h.scoreboardPanel && h.scoreboardPanel.activeSelf);
 
         void OnEnable() { if (!s_Instances.Contains(this)) s_Instances.Add(this); }
         void OnDisable() { s_Instances.Remove(this); }
-        void Update()
-        {
-            if (localUserViewer != null) targetMaster = localUserViewer.cachedMaster;
-            var pc = targetMaster ? targetMaster.playerCharacterMasterController : null;
-            foreach (var icon in skillIcons) if (icon) icon.playerCharacterMasterController = pc;
-            var body = targetMaster ? targetMaster.GetBody() : null;
-            if (healthBar) { healthBar.source = body ? body.healthComponent : null; healthBar.viewerBody = body; }
-            foreach (var e in equipmentIcons) if (e) { e.targetInventory = targetMaster ? targetMaster.inventory : null; e.targetEquipmentSlot = body ? body.equipmentSlot : null; }
-            if (cameraRigController) cameraRigController.target = body ? body.gameObject : null;
-        }
+        void Update() { if (localUserViewer != null) targetMaster = localUserViewer.cachedMaster; }
 
         public static HUD StandInCreate(LocalUser localUser)
         {
@@ -133,7 +104,6 @@ namespace RoR2.UI
             var provider = root.AddComponent<MPEventSystemProvider>(); provider.fallBackEventSystem = events;
             var camera = new GameObject("CameraRig").AddComponent<CameraRigController>();
             camera.sceneCam = new GameObject("Scene Camera").AddComponent<Camera>(); camera.sceneCam.gameObject.tag = "MainCamera"; camera.sceneCam.transform.SetParent(camera.transform, false);
-            camera.localUserViewer = localUser;
             if (localUser != null) localUser.cameraRigController = camera;
             GameObject Child(string name, Transform parent) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(parent, false); return go; }
             var main = Child("MainContainer", root.transform);
@@ -151,12 +121,11 @@ namespace RoR2.UI
             var eq = Child("EquipmentSlot", bottom.transform).AddComponent<EquipmentIcon>();
             eq.iconImage = Child("IconImage", eq.transform).AddComponent<Image>();
             var health = Child("HealthbarRoot", main.transform).AddComponent<HealthBar>();
-            var chat = Child("ChatBox", main.transform).AddComponent<ChatBox>();
-            chat.messagesText = Child("MessagesText", chat.transform).AddComponent<TextMeshProUGUI>(); chat.messagesText.font = font;
+            Child("ChatBox", main.transform).AddComponent<ChatBox>();
             var scoreboard = Child("ScoreboardPanel", main.transform); scoreboard.SetActive(false);
             var hud = root.AddComponent<HUD>();
-            hud.mainContainer = main; hud.mainUIPanel = main; hud.scoreboardPanel = scoreboard; hud.canvas = canvas; hud.skillIcons = icons.ToArray(); hud.equipmentIcons = new[] { eq };
-            hud.healthBar = health; hud.cameraRigController = camera; hud.eventSystemProvider = provider; hud.localUserViewer = localUser; camera.hud = hud;
+            hud.mainContainer = main; hud.scoreboardPanel = scoreboard; hud.canvas = canvas; hud.skillIcons = icons.ToArray(); hud.equipmentIcons = new[] { eq };
+            hud.healthBar = health; hud.cameraRigController = camera; hud.eventSystemProvider = provider; hud.localUserViewer = localUser;
             root.SetActive(true);
             return hud;
         }
@@ -165,17 +134,14 @@ namespace RoR2.UI
     /// <summary>The lobby's survivor screen for one local user.</summary>
     public class CharacterSelectController : MonoBehaviour
     {
-        public MPButton readyButton; public TextMeshProUGUI survivorDescription; public TextMeshProUGUI survivorName; public MPEventSystem eventSystem;
+        public MPButton readyButton; public TextMeshProUGUI survivorDescription; public MPEventSystem eventSystem;
         private LocalUser localUser;
-        public SurvivorDef currentSurvivorDef { get; private set; }
         /// <summary>Picks a survivor from the list; a locked one (its unlockable not in this user's profile) can't be picked.</summary>
         public void SelectSurvivor(SurvivorDef survivor)
         {
             if (survivor && survivor.unlockableDef && localUser?.userProfile?.HasUnlockable(survivor.unlockableDef) != true) return;
-            currentSurvivorDef = survivor;
             if (localUser?.currentNetworkUser) localUser.currentNetworkUser.SetSurvivorPreferenceClient(survivor);
             if (survivorDescription) survivorDescription.text = survivor ? Language.GetString(survivor.descriptionToken) : "";
-            if (survivorName) survivorName.text = survivor ? Language.GetString(survivor.displayNameToken) : "";
         }
         /// <summary>Host part: the lobby screen of a local user, with its ready button and texts.</summary>
         public static CharacterSelectController StandInCreate(LocalUser user)
@@ -187,7 +153,6 @@ namespace RoR2.UI
             GameObject Child(string name) { var g = new GameObject(name, typeof(RectTransform)); g.transform.SetParent(go.transform, false); return g; }
             c.readyButton = Child("ReadyButton").AddComponent<MPButton>();
             c.survivorDescription = Child("SurvivorDescription").AddComponent<TextMeshProUGUI>(); c.survivorDescription.font = StandInFont.Default;
-            c.survivorName = Child("SurvivorName").AddComponent<TextMeshProUGUI>(); c.survivorName.font = c.survivorDescription.font;
             go.SetActive(true);
             return c;
         }

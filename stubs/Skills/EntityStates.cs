@@ -1,6 +1,5 @@
 // A stand-in for the host, not the host: entity states and the machines that run them. Only the members the plug-in calls.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -8,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, Pain, Death }
 
     /// <summary>A state type by name, as prefabs and skill definitions store it.</summary>
     [Serializable]
@@ -36,7 +35,6 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float age { get; set; }
         public float fixedAge { get; set; }
 
         public GameObject gameObject => outer ? outer.gameObject : null;
@@ -49,19 +47,16 @@ namespace EntityStates
         protected InputBankTest inputBank => Get<InputBankTest>();
         protected CharacterMotor characterMotor => Get<CharacterMotor>();
         protected CharacterDirection characterDirection => Get<CharacterDirection>();
-        protected RigidbodyMotor rigidbodyMotor => Get<RigidbodyMotor>();
         protected ModelLocator modelLocator => Get<ModelLocator>();
         T Get<T>() where T : Component { var go = gameObject; return go ? go.GetComponent<T>() : null; }
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
-        public virtual void Update() { age += Time.deltaTime; }
+        public virtual void Update() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
-
-        public virtual void ModifyNextState(EntityState nextState) { }
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
 
         protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
@@ -72,10 +67,7 @@ namespace EntityStates
         protected void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false)
         {
             if (characterDirection) { var f = aimRay.direction; f.y = 0f; if (f.sqrMagnitude > 0f) characterDirection.forward = f.normalized; }
-            aimModeUntil = Mathf.Max(aimModeUntil, Time.fixedTime + duration);
         }
-        /// <summary>The fixed time until which the body faces its aim (StartAimMode).</summary>
-        public float aimModeUntil { get; private set; }
 
         // Animation playback is not rebuilt: the animator is told the state, the crossfade and the rate parameter.
         protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) => PlayOn(GetModelAnimator(), layerName, animationStateName, crossfadeDuration, null, 0f);
@@ -141,7 +133,6 @@ namespace EntityStates
             if (!isAuthority) return;
             if (characterMotor) characterMotor.moveDirection = moveVector;
             if (characterDirection) characterDirection.moveVector = moveVector;
-            if (rigidbodyMotor) rigidbodyMotor.moveVector = moveVector * (characterBody ? characterBody.moveSpeed : 1f);
             if (characterBody) characterBody.isSprinting = sprintInputReceived && moveVector.sqrMagnitude > 0f;
             if (jumpInputReceived && characterBody && characterMotor) ProcessJump();
             jumpInputReceived = false;
@@ -205,10 +196,9 @@ namespace RoR2
         public SerializableEntityStateType mainStateType = new SerializableEntityStateType(typeof(Idle));
         public EntityState state { get; private set; }
         public EntityState nextState { get; private set; }
-        public bool destroying { get; private set; }
 
         // A copy made by Instantiate starts afresh: the running state is not part of what is copied.
-        void Awake() { state = new Uninitialized { outer = this }; nextState = null; destroying = false; }
+        void Awake() { state = new Uninitialized { outer = this }; nextState = null; }
         void Start()
         {
             if (nextState != null) SetState(nextState);
@@ -216,7 +206,7 @@ namespace RoR2
         }
         void FixedUpdate() { if (nextState != null) SetState(nextState); state?.FixedUpdate(); }
         void Update() { state?.Update(); }
-        void OnDestroy() { destroying = true; if (state != null && !(state is Uninitialized)) { var s = state; state = null; s.OnExit(); } }
+        void OnDestroy() { if (state != null && !(state is Uninitialized)) { var s = state; state = null; s.OnExit(); } }
 
         public void SetState(EntityState newState)
         {
@@ -224,7 +214,7 @@ namespace RoR2
             nextState = null;
             newState.outer = this;
             var old = state;
-            if (old != null) { old.ModifyNextState(newState); old.OnExit(); }
+            if (old != null) old.OnExit();
             state = newState;
             newState.OnEnter();
         }

@@ -10,12 +10,9 @@ namespace KinematicCharacterController
     /// <summary>The low-level mover under a character motor: placing the body and letting go of the ground.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        /// <summary>Until this fixed time the motor does not snap to the ground.</summary>
-        public float ungroundUntil { get; private set; }
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
         public void ForceUnground(float time = 0.1f)
         {
-            ungroundUntil = Mathf.Max(ungroundUntil, Time.fixedTime + time);
             var motor = GetComponent<CharacterMotor>(); if (motor) motor.isGrounded = false;
         }
     }
@@ -28,25 +25,22 @@ namespace RoR2
     /// <summary>
     /// Moves the body every fixed step: it steers toward moveDirection at the body's speed, falls
     /// under gravity, adds rootMotion, and lands on world ground (the flat world's plane at y = 0,
-    /// or any world collider), raising the hit-ground events on landing. A disabled Motor holds it.
+    /// or any world collider), raising the server's hit-ground event on landing. A disabled Motor holds it.
     /// </summary>
     public class CharacterMotor : MonoBehaviour
     {
-        public struct HitGroundInfo { public Vector3 velocity; public Vector3 position; public bool isValidForEffect; public GameObject ownerBodyObject; }
+        public struct HitGroundInfo { }
         public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
-        public event HitGroundDelegate onHitGroundServer, onHitGroundAuthority;
+        public event HitGroundDelegate onHitGroundServer;
 
         public Vector3 velocity, moveDirection, rootMotion;
         public bool isGrounded { get; set; }
         public int jumpCount;
-        public float airControl = 0.25f;
-        public bool useGravity = true, isFlying, disableAirControlUntilCollision;
-        public float lastGroundedTime { get; private set; }
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
         CharacterBody body => GetComponent<CharacterBody>();
-        public float walkSpeed => body ? body.moveSpeed : 7f;
-        public float acceleration => body ? body.acceleration : 80f;
-        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
+        public float walkSpeed => body ? body.moveSpeed : 0f;
+        /// <summary>How fast the velocity turns toward the walk velocity, in units per second per second.</summary>
+        public float acceleration => 80f;
 
         void Awake() { if (!GetComponent<KinematicCharacterMotor>()) gameObject.AddComponent<KinematicCharacterMotor>(); }
 
@@ -56,45 +50,31 @@ namespace RoR2
             if (kcm && !kcm.enabled) return;
             float dt = Time.fixedDeltaTime;
             Vector3 target = moveDirection * walkSpeed;
-            float accel = acceleration * (isGrounded || isFlying ? 1f : disableAirControlUntilCollision ? 0f : airControl);
-            if (isFlying) velocity = Vector3.MoveTowards(velocity, target, accel * dt);
-            else
-            {
-                var h = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), new Vector3(target.x, 0f, target.z), accel * dt);
-                velocity.x = h.x; velocity.z = h.z;
-                if (useGravity && !isGrounded) velocity.y += Physics.gravity.y * dt;
-                if (isGrounded && velocity.y < 0f) velocity.y = 0f;
-            }
+            var h = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), new Vector3(target.x, 0f, target.z), acceleration * dt);
+            velocity.x = h.x; velocity.z = h.z;
+            if (!isGrounded) velocity.y += Physics.gravity.y * dt;
+            if (isGrounded && velocity.y < 0f) velocity.y = 0f;
             var start = transform.position;
             var pos = start + velocity * dt + rootMotion;
             rootMotion = Vector3.zero;
             var b = body;
             float footOffset = b ? start.y - b.footPosition.y : 0f;
-            bool ungrounding = (kcm && kcm.ungroundUntil > Time.fixedTime) || velocity.y > 0f || isFlying;
             float snap = isGrounded ? 0.3f : 0f;
             var origin = new Vector3(pos.x, Mathf.Max(start.y, pos.y) + 0.05f, pos.z);
             float reach = origin.y - (pos.y - footOffset) + snap;
-            if (!ungrounding && Physics.Raycast(origin, Vector3.down, out var hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (velocity.y <= 0f && Physics.Raycast(origin, Vector3.down, out var hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 pos.y = hit.point.y + footOffset;
                 if (!isGrounded)
                 {
-                    var info = new HitGroundInfo { velocity = velocity, position = hit.point, isValidForEffect = true, ownerBodyObject = gameObject };
-                    velocity.y = 0f; isGrounded = true; jumpCount = 0; disableAirControlUntilCollision = false;
-                    transform.position = pos; lastGroundedTime = Time.fixedTime;
+                    var info = new HitGroundInfo();
+                    velocity.y = 0f; isGrounded = true; jumpCount = 0;
+                    transform.position = pos;
                     if (NetworkServer.active) onHitGroundServer?.Invoke(ref info);
-                    if (hasEffectiveAuthority) onHitGroundAuthority?.Invoke(ref info);
                     return;
                 }
-                lastGroundedTime = Time.fixedTime;
             }
-            else
-            {
-                isGrounded = false;
-                // Even while let go of the ground, a falling body stands on the floor rather than sinking through it.
-                if (ungrounding && !isFlying && velocity.y <= 0f && Physics.Raycast(origin, Vector3.down, out hit, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                { pos.y = hit.point.y + footOffset; velocity.y = 0f; }
-            }
+            else isGrounded = false;
             transform.position = pos;
         }
     }
@@ -153,10 +133,10 @@ namespace RoR2
     {
         public struct ButtonState
         {
-            public bool down, wasDown, hasPressBeenClaimed;
+            public bool down, wasDown;
             internal int pushedFrame;
             public bool justPressed => down && !wasDown;
-            public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; pushedFrame = Time.frameCount; }
+            public void PushState(bool newState) { wasDown = down; down = newState; pushedFrame = Time.frameCount; }
             internal void Age() { if (pushedFrame < Time.frameCount && wasDown != down) { wasDown = down; } }
         }
 
@@ -164,11 +144,11 @@ namespace RoR2
         public Vector3 aimDirection { get => m_AimDirection; set => m_AimDirection = value.sqrMagnitude > 0f ? value.normalized : m_AimDirection; }
         public Vector3 aimOrigin { get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; } }
         public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
         void LateUpdate()
         {
-            skill1.Age(); skill2.Age(); skill3.Age(); skill4.Age(); jump.Age(); sprint.Age(); interact.Age(); activateEquipment.Age(); ping.Age();
+            skill1.Age(); skill2.Age(); skill3.Age(); skill4.Age(); jump.Age(); sprint.Age();
         }
     }
 

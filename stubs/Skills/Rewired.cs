@@ -4,31 +4,25 @@ using System.Linq;
 
 namespace Rewired
 {
-    public enum ControllerType { Keyboard, Mouse, Joystick, Custom }
+    public enum ControllerType { Keyboard, Mouse, Joystick }
 
     public class Controller
     {
         public ControllerType type;
-        public string name = "";
-        public Controller(ControllerType type) { this.type = type; name = type.ToString(); }
+        public Controller(ControllerType type) { this.type = type; }
     }
 
     /// <summary>One binding: an action on a controller element, named as the player sees it ("Q", "Mouse 1").</summary>
     public class ActionElementMap
     {
-        public int actionId;
         public string elementIdentifierName = "";
-        public bool enabled = true;
-        public ControllerType controllerType;
     }
 
-    /// <summary>An input player: its controllers, the last one used, and its button maps (filled by the host part).</summary>
+    /// <summary>An input player: its controllers, the last one used, and its button maps (none in the stand-in).</summary>
     public class Player
     {
-        public int id;
-        public string name = "";
         public readonly ControllerHelper controllers = new ControllerHelper();
-        public Player(int id = 0, string name = "Player") { this.id = id; this.name = name; }
+        public Player(int id = 0, string name = "Player") { }
         // Buttons by action id: a press is "down" for the frame it is made in and the next frame (like the engine's keys).
         readonly Dictionary<int, int> pressedAt = new Dictionary<int, int>();
         readonly HashSet<int> held = new HashSet<int>();
@@ -39,18 +33,16 @@ namespace Rewired
         public class ControllerHelper
         {
             public readonly List<Controller> all = new List<Controller>();
-            public Controller lastActive;
             public readonly MapHelper maps = new MapHelper();
             public bool hasKeyboard => all.Any(c => c.type == ControllerType.Keyboard);
-            public Controller GetLastActiveController() => lastActive ?? all.FirstOrDefault();
+            public Controller GetLastActiveController() => all.LastOrDefault();
             /// <summary>Adds a controller; it becomes the last active one.</summary>
-            public Controller StandInAdd(ControllerType type) { var c = new Controller(type); all.Add(c); lastActive = c; return c; }
+            public Controller StandInAdd(ControllerType type) { var c = new Controller(type); all.Add(c); return c; }
 
             public class MapHelper
             {
-                public readonly List<ActionElementMap> buttonMaps = new List<ActionElementMap>();
-                public ActionElementMap GetFirstButtonMapWithAction(ControllerType controllerType, int actionId, bool skipDisabledMaps) =>
-                    buttonMaps.FirstOrDefault(m => m.controllerType == controllerType && m.actionId == actionId && (!skipDisabledMaps || m.enabled));
+                /// <summary>The stand-in has no button maps, so no action has one.</summary>
+                public ActionElementMap GetFirstButtonMapWithAction(ControllerType controllerType, int actionId, bool skipDisabledMaps) => null;
             }
         }
     }
