@@ -86,7 +86,6 @@ namespace EntityStates
     public class BaseState : EntityState
     {
         protected float attackSpeedStat = 1f, damageStat, critStat, moveSpeedStat;
-        protected bool isGrounded => !characterMotor || characterMotor.isGrounded;
         public override void OnEnter()
         {
             base.OnEnter();
