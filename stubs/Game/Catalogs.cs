@@ -54,7 +54,6 @@ namespace RoR2
             readonly int i;
             public MasterIndex(int value) { i = value < 0 ? -1 : value; }
             public static readonly MasterIndex none = new MasterIndex(-1);
-            public bool isValid => i >= 0;
             public bool Equals(MasterIndex o) => i == o.i;
             public override bool Equals(object o) => o is MasterIndex m && Equals(m);
             public override int GetHashCode() => i;
