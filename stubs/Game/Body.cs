@@ -27,9 +27,9 @@ namespace RoR2
         public BodyFlags bodyFlags; public bool isChampion; public bool rootMotionInMainState;
         public Color bodyColor = Color.clear; public Texture portraitIcon; public GameObject preferredPodPrefab; public SerializableEntityStateType preferredInitialStateType;
         public HullClassification hullClassification;
-        public float baseMaxHealth, levelMaxHealth, baseRegen, levelRegen;
-        public float baseMoveSpeed, levelMoveSpeed, baseJumpPower = 15f;
-        public float baseDamage, levelDamage, baseArmor;
+        public float baseMaxHealth = 100f, levelMaxHealth, baseRegen = 1f, levelRegen;
+        public float baseMoveSpeed = 7f, levelMoveSpeed, baseJumpPower = 15f;
+        public float baseDamage = 12f, levelDamage, baseArmor;
         public int baseJumpCount = 1; public float sprintingSpeedMultiplier = 1.45f; public float radius = 1f;
         public GameObject masterObject; public BodyIndex bodyIndex = BodyIndex.None;
 
