@@ -23,7 +23,7 @@ namespace RoR2
             PickupCatalog.Init();
             BodyCatalog.Init(StandInGameAssets.Bodies.Concat(R2API.ContentAddition.StandInBodies));
             MasterCatalog.Init(StandInGameAssets.Masters.Concat(R2API.ContentAddition.StandInMasters));
-            SurvivorCatalog.Init(StandInGameAssets.Survivors.Concat(R2API.ContentAddition.StandInSurvivors));
+            SurvivorCatalog.Init(R2API.ContentAddition.StandInSurvivors);
             UnlockableCatalog.Init(R2API.ContentAddition.StandInUnlockables.Concat(R2API.ContentAddition.StandInSurvivors.Select(s => s.unlockableDef)).Where(u => u));
             SceneCatalog.Init();
             Language.StandInReload();

@@ -35,7 +35,7 @@ namespace RoR2
 
         // What RecalculateStats computes.
         public float level { get; set; } = 1f;
-        public float maxHealth { get; set; } public float regen { get; set; } public float maxShield { get; set; } public float maxBarrier { get; set; } public float barrierDecayRate { get; set; }
+        public float maxHealth { get; set; } public float regen { get; set; } public float maxShield { get; set; } public float maxBarrier { get; set; }
         public float moveSpeed { get; set; } public float jumpPower { get; set; } public int maxJumpCount { get; set; }
         public float damage { get; set; } public float attackSpeed { get; set; } = 1f; public float crit { get; set; } public float critMultiplier { get; set; } = 2f; public float armor { get; set; }
         public bool statsDirty { get; private set; } = true;
@@ -43,8 +43,7 @@ namespace RoR2
         // State.
         // A sprint change marks the stats dirty: RecalculateStats applies the sprint multiplier.
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; MarkAllStatsDirty(); } } }
-        bool sprinting; public bool outOfDanger => outOfDangerStopwatch >= 7f;
-        public float outOfDangerStopwatch = 100f;
+        bool sprinting;
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
         public bool isElite => activeBuffsList.Any(b => BuffCatalog.GetBuffDef(b)?.isElite == true);
@@ -144,8 +143,6 @@ namespace RoR2
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
 
-        internal void OnDamageDealt() { }
-        internal void OnTakeDamage() { outOfDangerStopwatch = 0f; }
         internal void OnInventoryChanged()
         {
             // An equipment's passive buff is added when the equipment is gained and removed when it is lost.
@@ -172,12 +169,10 @@ namespace RoR2
             var hc = healthComponent; if (hc) hc.FillUp();
             OnInventoryChanged();
             if (statsDirty) RecalculateStats();
-            var m = master; if (m) m.OnBodyStart(this);
         }
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            outOfDangerStopwatch += dt;
             if (NetworkServer.active)
                 for (int i = timedBuffs.Count - 1; i >= 0; i--)
                 {
@@ -187,6 +182,6 @@ namespace RoR2
                 }
             if (statsDirty) RecalculateStats();
         }
-        void OnDestroy() { instancesList.Remove(this); var m = master; if (m) m.OnBodyDestroyed(this); }
+        void OnDestroy() { instancesList.Remove(this); }
     }
 }

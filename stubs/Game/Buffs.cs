@@ -33,10 +33,4 @@ namespace RoR2
             for (int i = 0; i < s_Defs.Length; i++) s_Defs[i].buffIndex = (BuffIndex)i;
         }
     }
-
-    /// <summary>Nothing looks elites up; the game's load hands them over all the same.</summary>
-    public static class EliteCatalog
-    {
-        internal static void Init(IEnumerable<EliteDef> defs) { }
-    }
 }

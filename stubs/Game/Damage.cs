@@ -51,7 +51,6 @@ namespace RoR2
         public bool rejected; public float procCoefficient = 1f; public DamageTypeCombo damageType; public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None; public ProcChainMask procChainMask; public bool canRejectForce = true;
         public HurtBox inflictedHurtbox;
-        public void ModifyDamageInfo(HurtBox.DamageModifier modifier) { if (modifier == HurtBox.DamageModifier.Weak) damageType |= DamageType.WeakPointHit; }
     }
 
     /// <summary>What one damage instance did: who hit whom, and for how much.</summary>
@@ -113,8 +112,5 @@ namespace RoR2
             var inventory = attackerBody && attackerBody.master ? attackerBody.master.inventory : null;
             if (victimBody && inventory && inventory.GetItemCountEffective(RoR2Content.Items.SlowOnHit) > 0) victimBody.AddTimedBuff(RoR2Content.Buffs.Slow60, 1f);
         }
-
-        /// <summary>On-hit effects that do not need a body to be hit (none in the stand-in).</summary>
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 }

@@ -31,7 +31,6 @@ namespace RoR2
 
         public static IEnumerable<GameObject> Bodies { get { Ensure(); return s_Bodies; } }
         public static IEnumerable<GameObject> Masters { get { Ensure(); return s_Masters; } }
-        public static IEnumerable<SurvivorDef> Survivors => Array.Empty<SurvivorDef>();
 
         public static T Load<T>(string key) where T : UnityEngine.Object
         {

@@ -33,7 +33,7 @@ namespace RoR2
         public float Networkshield { get => shield; [MethodImpl(MethodImplOptions.NoInlining)] set => shield = value; }
         public float Networkbarrier { get => barrier; [MethodImpl(MethodImplOptions.NoInlining)] set => barrier = value; }
 
-        /// <summary>Damage from any source. As in the game, the attack that dealt it calls the on-hit effects (GlobalEventManager.OnHitEnemy / OnHitAll) afterwards.</summary>
+        /// <summary>Damage from any source. As in the game, the attack that dealt it calls the on-hit effects (GlobalEventManager.OnHitEnemy) afterwards.</summary>
         public void TakeDamage(DamageInfo damageInfo)
         {
             if (damageInfo == null) return;
@@ -66,8 +66,6 @@ namespace RoR2
                 Networkhealth = next;
             }
             lastHitTime = Time.fixedTime;
-            if (b) b.OnTakeDamage();
-            if (attackerBody) attackerBody.OnDamageDealt();
             var report = new DamageReport(damageInfo, this, amount);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive && !isDeathHandled)

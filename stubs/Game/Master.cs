@@ -12,11 +12,11 @@ namespace RoR2
         static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
         public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = new ReadOnlyCollection<CharacterMaster>(instancesList);
 
-        public GameObject bodyPrefab; public bool destroyOnBodyDeath = true; public bool isBoss; public bool preventGameOver = true;
+        public GameObject bodyPrefab; public bool destroyOnBodyDeath = true; public bool isBoss;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Monster;
         public TeamIndex teamIndex { get => _teamIndex; set { _teamIndex = value; var b = GetBody(); if (b && b.teamComponent) b.teamComponent.teamIndex = value; } }
         public uint money { get; set; }
-        public GameObject bodyInstanceObject; public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
+        public GameObject bodyInstanceObject;
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
@@ -54,15 +54,12 @@ namespace RoR2
             return body;
         }
 
-        /// <summary>Nothing listens for a body's start or end here.</summary>
-        internal void OnBodyStart(CharacterBody body) { }
         internal void OnBodyDeath(CharacterBody body)
         {
             if (body.gameObject != bodyInstanceObject) return;
             // A master with no more use for its body goes shortly after it (players' masters stay).
             if (NetworkServer.active && destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
-        internal void OnBodyDestroyed(CharacterBody body) { }
         internal void OnInventoryChanged() { var b = GetBody(); if (b) b.OnInventoryChanged(); }
 
         void Awake() { if (!GetComponent<Inventory>()) gameObject.AddComponent<Inventory>(); }

@@ -100,7 +100,6 @@ namespace RoR2
             StandInNet.Spawn(go, gameObject);
             var body = master.SpawnBody(footPosition, Quaternion.identity);
             if (body) body.transform.position = footPosition + Vector3.up * body.radius;
-            Run.RaisePlayerCreated(pc);
             return master;
         }
 

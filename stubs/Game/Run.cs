@@ -105,7 +105,6 @@ namespace RoR2
             if (instance == this) instance = null;
         }
         /// <summary>Nothing listens for a player's first master here.</summary>
-        internal static void RaisePlayerCreated(PlayerCharacterMasterController pc) { }
     }
 
     public class Stage : NetworkBehaviour

@@ -63,6 +63,5 @@ namespace RoR2
     public static class FriendlyFireManager
     {
         public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeam) => !victim || !victim.body || !victim.body.teamComponent || victim.body.teamComponent.teamIndex != attackerTeam;
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeam) => ShouldDirectHitProceed(victim, attackerTeam);
     }
 }
