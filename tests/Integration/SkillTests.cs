@@ -204,8 +204,10 @@ public class ShadeAndInterfaceSkillTests
         var spawned = shade.footPosition;
         GartatiaHost.Seconds(2f);
         Assert.NotEqual(spawned, shade.footPosition);
-        body.inputBank.aimDirection = shade.corePosition - body.inputBank.aimOrigin;
-        body.inputBank.skill3.PushState(true); GartatiaHost.Frames(3); body.inputBank.skill3.PushState(false);
+        // The Shade keeps roaming, so the player keeps the aim on it while the key is held.
+        body.inputBank.skill3.PushState(true);
+        for (int i = 0; i < 3; i++) { body.inputBank.aimDirection = shade.corePosition - body.inputBank.aimOrigin; GartatiaHost.Frames(1); }
+        body.inputBank.skill3.PushState(false);
         Assert.Equal("Path of Shadows", p.Notice);
         Assert.InRange((body.footPosition - shade.footPosition).magnitude, 1f, 2f);
         Assert.Equal(0, body.skillLocator.utility.stock);
