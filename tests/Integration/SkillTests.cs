@@ -90,7 +90,7 @@ public class SkillTests
         if (plunges)
         {
             Assert.True(diveShown);
-            Assert.InRange(enemy.healthComponent.fullHealth - enemy.healthComponent.health, 3f * body.damage, enemy.healthComponent.fullHealth);
+            Assert.InRange(enemy.healthComponent.fullHealth - enemy.healthComponent.health, 3f * body.damage, 6f * body.damage);
             Assert.Equal(CharacterBody.BodyFlags.IgnoreFallDamage, Assert.Single(flagsOnLanding));
             Assert.Equal(CharacterBody.BodyFlags.None, body.bodyFlags);
         }
