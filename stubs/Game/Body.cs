@@ -35,7 +35,7 @@ namespace RoR2
 
         // What RecalculateStats computes.
         public float level { get; set; } = 1f;
-        public float maxHealth { get; set; } public float regen { get; set; } public float maxShield { get; set; } public float maxBarrier { get; set; }
+        public float maxHealth { get; set; } public float regen { get; set; }
         public float moveSpeed { get; set; } public float jumpPower { get; set; } public int maxJumpCount { get; set; }
         public float damage { get; set; } public float attackSpeed { get; set; } = 1f; public float crit { get; set; } public float critMultiplier { get; set; } = 2f; public float armor { get; set; }
         public bool statsDirty { get; private set; } = true;
@@ -126,7 +126,7 @@ namespace RoR2
             var inv = inventory;
             int boostHp = inv ? inv.GetItemCountEffective(RoR2Content.Items.BoostHp) : 0;
             var a = R2API.RecalculateStatsAPI.StandInRaise(this);
-            float oldMaxHealth = maxHealth, oldMaxShield = maxShield;
+            float oldMaxHealth = maxHealth;
             maxHealth = (baseMaxHealth + levelMaxHealth * lv) * (1f + .1f * boostHp);
             regen = baseRegen + levelRegen * lv + a.baseRegenAdd;
             float speed = (baseMoveSpeed + levelMoveSpeed * lv) * (1f + a.moveSpeedMultAdd);
@@ -137,8 +137,7 @@ namespace RoR2
             maxJumpCount = baseJumpCount;
             damage = (baseDamage + levelDamage * lv) * (1f + a.damageMultAdd);
             armor = baseArmor + a.armorAdd;
-            maxBarrier = maxHealth;
-            var hc = healthComponent; if (hc) hc.OnStatsChanged(oldMaxHealth, oldMaxShield);
+            var hc = healthComponent; if (hc) hc.OnStatsChanged(oldMaxHealth);
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);

@@ -21,8 +21,9 @@ namespace RoR2
 
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth => body ? body.maxHealth : 0f;
-        public float fullShield => body ? body.maxShield : 0f;
-        public float fullBarrier => body ? body.maxBarrier : 0f;
+        // No stand-in body has a shield; barrier is capped at full health.
+        public float fullShield => 0f;
+        public float fullBarrier => fullHealth;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? (health + shield) / fullCombinedHealth : 0f;
@@ -58,7 +59,6 @@ namespace RoR2
             if (!(amount > 0f)) amount = 0f;
             float remaining = amount;
             if (barrier > 0f && remaining > 0f) { float take = Math.Min(barrier, remaining); Networkbarrier = barrier - take; remaining -= take; }
-            if (shield > 0f && remaining > 0f) { float take = Math.Min(shield, remaining); Networkshield = shield - take; remaining -= take; }
             if (remaining > 0f)
             {
                 float next = health - remaining;
@@ -106,14 +106,12 @@ namespace RoR2
         }
 
         /// <summary>Called by the body after its stats change: a higher maximum raises health by the difference; the values never exceed the maximum.</summary>
-        internal void OnStatsChanged(float oldMaxHealth, float oldMaxShield)
+        internal void OnStatsChanged(float oldMaxHealth)
         {
             if (!filled || !alive) return;
-            float fh = fullHealth, fs = fullShield;
+            float fh = fullHealth;
             if (fh > oldMaxHealth) Networkhealth = Math.Min(fh, health + (fh - oldMaxHealth));
             if (health > fh) Networkhealth = fh;
-            if (fs > oldMaxShield) Networkshield = Math.Min(fs, shield + (fs - oldMaxShield));
-            if (shield > fs) Networkshield = fs;
             if (barrier > fullBarrier) Networkbarrier = fullBarrier;
         }
         /// <summary>A new body starts full.</summary>
@@ -121,7 +119,7 @@ namespace RoR2
         {
             if (filled) return;
             filled = true; isDeathHandled = false;
-            Networkhealth = fullHealth; Networkshield = fullShield;
+            Networkhealth = fullHealth;
         }
 
         void FixedUpdate()
