@@ -102,7 +102,8 @@ namespace Sysavan.Gartatia.Core
                 if (!Finite(pose[i]))
                     return false;
             // A degenerate external transform returns without publishing.
-            if (Vector3.DistanceSquared(pose[5], pose[8]) < 0.0001f)
+            if (Vector3.DistanceSquared(pose[5], pose[8]) < 0.0001f ||
+                Vector3.DistanceSquared(pose[2], pose[3]) < 0.0001f)
                 return false;
             if (!Finite(torso.X) || !Finite(torso.Y) ||
                 !Finite(torso.Z) || !Finite(torso.W) ||

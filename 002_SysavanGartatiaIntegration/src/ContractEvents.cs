@@ -265,9 +265,10 @@ namespace Sysavan.Gartatia.Integration {
             GartatiaProgressionRuntime.Instance?.ActualHealth(__instance);
             var absorbed = Mathf.Max(0f, __state.Health - __instance.health);
             var barrierLost = Mathf.Max(0f, __state.Barrier - __instance.barrier);
-            // Example: health going from 100 to 70 with shield and barrier unchanged gives
+            // Combined health includes barrier, so total counts the barrier lost once. Example:
+            // health going from 100 to 70 with shield and barrier unchanged gives
             // absorbed 30, barrierLost 0, total 30 and Count 30. A total of 12.3 gives Count 13.
-            var total = Mathf.Max(0f, __state.Combined - __instance.combinedHealth) + barrierLost;
+            var total = Mathf.Max(0f, __state.Combined - __instance.combinedHealth);
             // NaN or infinite values are dropped before the cast to int for Count, and a zero loss
             // leaves nothing to report.
             if (!float.IsFinite(total) || !float.IsFinite(absorbed) || !float.IsFinite(barrierLost) || total <= 0f) return;

@@ -123,8 +123,9 @@ internal static class DoomEffects
             // earlier can be rewarded again by this cast.
             rewardedBodies.Remove(victim);
             var body = victim.body;
-            // Barrier is included so the reported damage covers barrier lost as well as health.
-            float before = victim.combinedHealth + victim.barrier;
+            // Combined health includes barrier, so the reported damage covers barrier lost as well
+            // as health.
+            float before = victim.combinedHealth;
             var target = DoomVictimEffects.Get(victim);
             var record = target.Own(owner, player);
             float multiplier;
@@ -166,7 +167,7 @@ internal static class DoomEffects
                 // After damage the victim may be destroyed or its body swapped. Such a target is
                 // dropped without counting a hit or a reward.
                 if (!victim || !body || victim.body != body || body.healthComponent != victim) continue;
-                stolen += MathF.Max(0, before - victim.combinedHealth - victim.barrier);
+                stolen += MathF.Max(0, before - victim.combinedHealth);
                 hit_count++;
                 if (id == AbilityId.Verdict && !victim.alive && !rewardedBodies.Contains(victim))
                 {

@@ -113,7 +113,8 @@ namespace Sysavan.Gartatia.Integration
                 {
                     int cut = Math.Min(remove, Count(e, field));
                     if (cut == 0) continue;
-                    remove -= cut;
+                    // A marker's shortfall of 1 clears every entry's timer.
+                    if (field < 4) remove -= cut;
                     if (field == 0) e.Vulnerable -= cut; else if (field == 1) e.Spirit -= cut;
                     else if (field == 2) e.Blood -= cut; else if (field == 3) e.Flesh -= cut;
                     else if (field == 4) e.PenitenceUntil = 0f; else e.SanctionUntil = 0f;

@@ -78,7 +78,7 @@ internal static class GartatiaHealFlash{
         var body=model.body;if(!GartatiaProgressionRuntime.IsGartatia(body))return false;
         var health=body.healthComponent;if(!health)return false;
         // Any shield or barrier hides the flash, as does either buff.
-        if(health.fullShield>0f||health.barrier>0f)return true;
+        if(health.shield>0f||health.barrier>0f)return true;
         return GartatiaGear.Blessing&&body.HasBuff(GartatiaGear.Blessing)||
             GartatiaGear.Bounty&&body.HasBuff(GartatiaGear.Bounty);
     }

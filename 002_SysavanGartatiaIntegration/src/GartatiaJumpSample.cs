@@ -26,12 +26,13 @@ internal sealed class GartatiaJumpSample
 
     /// <summary>
     /// Shared by all instances. The constructor sizes its arrays from the paths loaded at that
-    /// moment.
+    /// moment and keeps the targets loaded with them.
     /// </summary>
     private static string[] paths = Array.Empty<string>();
     private static Pose[] targets = Array.Empty<Pose>();
     private readonly Transform[] joints;
     private readonly Pose[] saved;
+    private readonly Pose[] goals;
     private bool applied;
 
     /// <summary>
@@ -78,6 +79,7 @@ internal sealed class GartatiaJumpSample
     {
         joints = new Transform[paths.Length];
         saved = new Pose[paths.Length];
+        goals = targets;
         for (int i = 0; i < paths.Length; i++)
             joints[i] = model.Find(paths[i]);
     }
@@ -97,7 +99,7 @@ internal sealed class GartatiaJumpSample
             // The pose is captured on every Apply, so Restore must run between two Apply calls or
             // the blended pose becomes the saved one.
             saved[i] = current;
-            var target = targets[i];
+            var target = goals[i];
             joint.localPosition = Vector3.Lerp(current.Position, target.Position, weight);
             joint.localRotation = Quaternion.Slerp(current.Rotation, target.Rotation, weight);
             joint.localScale = Vector3.Lerp(current.Scale, target.Scale, weight);

@@ -25,13 +25,14 @@ internal static class GartatiaModelAccess
             throw new ArgumentNullException(nameof(renderer));
         if (mainRenderer == null)
         {
-            mainRenderer = typeof(CharacterModel).GetField(
+            FieldInfo field = typeof(CharacterModel).GetField(
                 "mainSkinnedMeshRenderer",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             // The type check guarantees SetValue stores a SkinnedMeshRenderer into a field of
-            // exactly that type.
-            if (mainRenderer == null || mainRenderer.FieldType != typeof(SkinnedMeshRenderer))
+            // exactly that type; a rejected field is not cached.
+            if (field == null || field.FieldType != typeof(SkinnedMeshRenderer))
                 throw new MissingFieldException("CharacterModel.mainSkinnedMeshRenderer has an unsupported layout.");
+            mainRenderer = field;
         }
         mainRenderer.SetValue(model, renderer);
     }

@@ -351,16 +351,17 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
     private int Count(int group, EssenceSnapshot state)
     {
         return group < 3 ? choices[group].Count
-            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(Essence.Blood));
+            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(group == 3 ? Essence.Dark : group == 5 ? Essence.Doom : Essence.Blood));
     }
 
     private string ChoiceLabel(int group, int index, EssenceSnapshot state)
     {
         if (group < 3) return AbilityCatalog.Get(choices[group][index]).Name;
-        Rank? corruption = state.Tier(Essence.Blood);
-        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)group, corruption, index);
-        if (group == 4 && command == FamiliarCommand.Summon && corruption.HasValue)
-            return $"Summon · ${FamiliarBond.Price(corruption.Value)}";
+        // The familiar's own tier picks the command, as on release.
+        Rank? tier = state.Tier(group == 3 ? Essence.Dark : group == 5 ? Essence.Doom : Essence.Blood);
+        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)group, tier, index);
+        if (group == 4 && command == FamiliarCommand.Summon && tier.HasValue)
+            return $"Summon · ${FamiliarBond.Price(tier.Value)}";
         return SelectorCatalog.Label(command);
     }
 
@@ -439,7 +440,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         // Gordon cannot be summoned without its master prefab, so this overrides the mode text
         // built above.
         if (i == 5 && state.Has(mystic) && GordonContent.MasterPrefab == null) box.Detail.text = "Unavailable";
-        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)i, state.Tier(Essence.Blood), selectors[i].Selected);
+        FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)i, rank, selectors[i].Selected);
         box.Icon.sprite = GartatiaAbilityIcons.Familiar(mystic, command);
         box.Icon.color = Color.white;
     }

@@ -141,10 +141,12 @@ namespace Sysavan.Gartatia.Integration
             {
                 // The buffs published last time are compared with what the body still carries; a
                 // shortfall means something outside this class removed stacks, so the same number
-                // is taken from the entries, first entry first. For the Price and mark flags, any
-                // drop clears the timer of every entry.
+                // is taken from the entries, first entry first, and the published count follows the
+                // body so it is taken only once. For the Price and mark flags, any drop clears the
+                // timer of every entry.
                 int excess = Math.Max(0, published[field] - victim.body.GetBuffCount(Buff(field)));
                 if (excess == 0) continue;
+                published[field] -= excess;
                 foreach (Entry record in entries)
                     if (field >= 4) { if (field == 4) record.PriceUntil = 0; else record.MarkedUntil = 0; }
                     else

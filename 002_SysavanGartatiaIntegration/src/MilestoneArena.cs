@@ -221,7 +221,8 @@ namespace Sysavan.Gartatia.Integration
             if (disposed || retire) return;
             owner.Milestones.Fail();
             owner.Notice = reason;
-            GartatiaPlugin.Log("Milestone " + trial + " ended for master " + owner.Master.netId.Value + " on wave " + wave + ": " + reason);
+            // The master may already be gone, for example when its player left.
+            GartatiaPlugin.Log("Milestone " + trial + " ended for master " + (owner.Master ? owner.Master.netId.Value : 0u) + " on wave " + wave + ": " + reason);
             Dispose();
         }
         private static void Despawn(CharacterMaster master)

@@ -144,6 +144,10 @@ public sealed class ReaperTravelState : BaseSkillState
     public override void OnEnter()
     {
         base.OnEnter();
+        // The tether handed over by the entry state is taken first, so OnExit ends it even when
+        // travel ends at once.
+        TakaBodyView view = TakaBodyView.Find(this.characterBody);
+        this.tether = view ? view.GetComponent<ReaperTetherView>() : null;
         // With followEnemy set, a dead or no longer hostile enemy ends travel at once.
         if (!this.characterMotor || !this.healthComponent || !this.healthComponent.alive || !this.anchor.Reachable(this.characterBody, true))
         {
@@ -153,8 +157,6 @@ public sealed class ReaperTravelState : BaseSkillState
         this.valid = true;
         this.lastPosition = this.characterBody.corePosition;
         HurtBox hurt = this.anchor.HurtBox;
-        TakaBodyView view = TakaBodyView.Find(this.characterBody);
-        this.tether = view ? view.GetComponent<ReaperTetherView>() : null;
         if (this.tether)
         {
             this.tether.Begin(this.anchor.Point, hurt ? hurt.transform : null);

@@ -105,6 +105,41 @@ public class AppearanceTests
         });
     }
 
+    /// <summary>A jump stance built from one sample keeps blending toward that sample's poses after another sample loads.</summary>
+    [Fact]
+    public void JumpStanceKeepsTheSampleItWasBuiltFrom()
+    {
+        GartatiaHost.Load();
+        string Sample(params string[] joints)
+        {
+            var file = System.IO.Path.GetTempFileName();
+            using var writer = new System.IO.BinaryWriter(System.IO.File.Create(file));
+            writer.Write("JJP1"u8.ToArray()); writer.Write(joints.Length);
+            foreach (var joint in joints)
+            {
+                writer.Write((ushort)joint.Length); writer.Write(System.Text.Encoding.UTF8.GetBytes(joint));
+                foreach (var value in new[] { 0f, 2f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f }) writer.Write(value);
+            }
+            return file;
+        }
+        var model = new GameObject("Model").transform;
+        var hips = new GameObject("Hips").transform; hips.SetParent(model, false);
+        var chest = new GameObject("Chest").transform; chest.SetParent(model, false);
+        try
+        {
+            GartatiaJumpSample.Load(Sample("Hips", "Chest"));
+            var stance = new GartatiaJumpSample(model);
+            GartatiaJumpSample.Load(Sample("Hips"));
+            stance.Apply(1f);
+            Assert.Equal(new Vector3(0f, 2f, 0f), chest.localPosition);
+        }
+        finally
+        {
+            GartatiaJumpSample.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "TakaHiro", "FlightJump.pose"));
+            UnityEngine.Object.DestroyImmediate(model.gameObject);
+        }
+    }
+
     /// <summary>The transpiled heal flash: a heal flashes green, except on a Gartatia behind a barrier.</summary>
     [Theory]
     [InlineData(false)]

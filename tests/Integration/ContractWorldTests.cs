@@ -182,6 +182,23 @@ public class ContractWorldTests : System.IDisposable
         Assert.Equal("Two Against One: " + mission.Reward.Label, p.Notice);
     }
 
+    /// <summary>A hit through barrier reaches the contracts as the health and barrier it took, the barrier counted once.</summary>
+    [Fact]
+    public void DamageThroughBarrierReachesTheContractsCountedOnce()
+    {
+        var (body, _) = Stage(ranked: false);
+        var enemy = GartatiaHost.SpawnEnemy("BeetleMaster", body.corePosition + Vector3.forward * 3);
+        enemy.healthComponent.AddBarrier(20);
+        float before = enemy.healthComponent.health + enemy.healthComponent.barrier;
+        var harmony = new HarmonyLib.Harmony("gartatia.tests.damage");
+        harmony.Patch(HarmonyLib.AccessTools.Method(typeof(ContractRuntime), nameof(ContractRuntime.Damage)), new HarmonyLib.HarmonyMethod(typeof(ContractWorldTests), nameof(Reported)));
+        try { Hit(enemy, body, 30); }
+        finally { harmony.UnpatchAll(harmony.Id); }
+        Assert.Equal(before - enemy.healthComponent.health - enemy.healthComponent.barrier, reported, 2);
+    }
+    static float reported;
+    static void Reported(float total) => reported = total;
+
     /// <summary>A fresh run on a stage with a walkable ground graph; ranked gives every power (the plug-in's own preview command).</summary>
     static (CharacterBody, GartatiaProgressionRuntime.PlayerState) Stage(bool ranked)
     {

@@ -202,9 +202,13 @@ public class SinPowerTests
     public void SinStacks_PulseEveryHalfSecondAndPriceBurstsWhenSinIsRemoved()
     {
         var body = GartatiaHost.StartRun();
-        Powers.Grant(body, Essence.Sin, Rank.Gold);
+        var p = Powers.Grant(body, Essence.Sin, Rank.Gold);
         var golem = Powers.Spawn("GolemMaster", Powers.Ahead(body, 1.5f));
         Powers.Melee(body, golem, 2);
+        // A stack removed from outside is taken off once, however often the effects are fetched.
+        golem.SetBuffCount(SinEffects.Sin.buffIndex, 1);
+        SinVictimEffects.Get(golem.healthComponent).GrowExisting(p);
+        Assert.Equal(2, golem.GetBuffCount(SinEffects.Sin));
         var pulses = Powers.Dealt(body, 1).Where(Powers.Periodic).ToList();
         Assert.Equal(4, pulses.Count); // Wages and Penance, twice
         golem.SetBuffCount(SinEffects.Sin.buffIndex, 0);
@@ -281,7 +285,9 @@ public class DoomPowerTests
 
         var lemurian = Powers.Spawn("LemurianMaster", new Vector3(0, 0, -20));
         int drops = UnityEngine.Object.FindObjectsOfType<PickupDropletController>().Length;
-        Assert.Matches(@"^Verdict: 1 targets · \d+ damage · 1 items awarded$", Powers.Cast(body, AbilityId.Verdict, lemurian));
+        // The damage shown is the health and barrier the kill took.
+        lemurian.healthComponent.AddBarrier(20);
+        Assert.Equal($"Verdict: 1 targets · {lemurian.healthComponent.health + 20:F0} damage · 1 items awarded", Powers.Cast(body, AbilityId.Verdict, lemurian));
         Assert.False(lemurian.healthComponent.alive);
         Assert.Equal(drops + 1, UnityEngine.Object.FindObjectsOfType<PickupDropletController>().Length);
         Assert.Equal(120, p.ReadyAt[(int)AbilityId.Verdict] - Time.time, 0.5f);

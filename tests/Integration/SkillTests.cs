@@ -121,6 +121,25 @@ public class SkillTests
         Assert.Empty(StandInHost.Exceptions);
     }
 
+    /// <summary>A tap whose enemy dies as the pull takes over: the pull ends at once and takes the tether down with it.</summary>
+    [Fact]
+    public void ReaperTetherEndsWhenItsEnemyDiesAtTheHandoff()
+    {
+        var body = Skills.Start();
+        Skills.AwakenReaper(body);
+        var enemy = GartatiaHost.SpawnEnemy("LemurianMaster", new Vector3(0f, 0f, 14f));
+        body.inputBank.aimDirection = enemy.corePosition - body.inputBank.aimOrigin;
+        body.inputBank.skill2.PushState(true);
+        GartatiaHost.Frames(2);
+        Assert.Contains(body.modelLocator.modelTransform.GetComponentsInChildren<Transform>(), t => t.name == "GartatiaHandOfTheReaper");
+        body.inputBank.skill2.PushState(false);
+        while (!Skills.Weapon(body).HasPendingState()) GartatiaHost.Frames(1);
+        enemy.healthComponent.TakeDamage(new DamageInfo { damage = 100000, position = enemy.corePosition });
+        GartatiaHost.Frames(3);
+        Assert.IsType<Idle>(Skills.Weapon(body).state);
+        Assert.DoesNotContain(body.modelLocator.modelTransform.GetComponentsInChildren<Transform>(), t => t.name == "GartatiaHandOfTheReaper");
+    }
+
     [Fact]
     public void ReaperHoldGathersSmallEnemiesAndPinsThemForFiveSeconds()
     {
