@@ -351,14 +351,14 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
     private int Count(int group, EssenceSnapshot state)
     {
         return group < 3 ? choices[group].Count
-            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(group == 3 ? Essence.Dark : group == 5 ? Essence.Doom : Essence.Blood));
+            : SelectorCatalog.CommandCount((SelectorGroup)group, state.Tier(Driver(group)));
     }
 
     private string ChoiceLabel(int group, int index, EssenceSnapshot state)
     {
         if (group < 3) return AbilityCatalog.Get(choices[group][index]).Name;
         // The familiar's own tier picks the command, as on release.
-        Rank? tier = state.Tier(group == 3 ? Essence.Dark : group == 5 ? Essence.Doom : Essence.Blood);
+        Rank? tier = state.Tier(Driver(group));
         FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)group, tier, index);
         if (group == 4 && command == FamiliarCommand.Summon && tier.HasValue)
             return $"Summon · ${FamiliarBond.Price(tier.Value)}";
@@ -382,15 +382,19 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
         active = -1;
     }
 
+    /// <summary>
+    /// This maps each slot to the essence whose rank it shows: slots 0 and 4 use Corruption, 1
+    /// uses Artificing, 3 uses Mysticism, and 2 and 5 use Doom.
+    /// </summary>
+    private static Essence Driver(int slot) => slot switch { 0 or 4 => Essence.Blood, 3 => Essence.Dark, 1 => Essence.Sin, _ => Essence.Doom };
+
     private void Paint(int i, EssenceSnapshot state, ProgressionPacket packet)
     {
         Box box = boxes[i];
         KeyCode key = GartatiaPlugin.Instance.SelectorKeys[i].Value;
         // Number-row keys lose their "Alpha" prefix, so Alpha1 shows as "1".
         string code = key.ToString().Replace("Alpha", "");
-        // This maps each slot to the essence whose rank it shows: slots 0 and 4 use Corruption, 1
-        // uses Artificing, 3 uses Mysticism, and 2 and 5 use Doom.
-        Essence driver = i switch { 0 or 4 => Essence.Blood, 3 => Essence.Dark, 1 => Essence.Sin, _ => Essence.Doom };
+        Essence driver = Driver(i);
         Rank? rank = state.Tier(driver);
         bool expandedSlot = active == i && selectors[i].Open;
         box.Root.GetComponent<Image>().color = expandedSlot
