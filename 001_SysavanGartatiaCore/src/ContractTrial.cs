@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Gartatia.Shared;
 namespace Sysavan.Gartatia.Core;
 /// <summary>
 /// Scratch fields are reused with different meanings by each definition; a trial runs only one
@@ -178,7 +177,7 @@ case 88:if(TargetKill(e)&&e.Source==RequiredCategory)Win();break;
 case 89:if(TargetKill(e)&&Source(e,"Mirror"))Win();break;
 case 90:case 100:if(e.Kind==ContractSignalKind.Encounter&&Own(e)&&Bound(e)&&e.Has(ContractFlags.Successful)&&(Definition.Id!=100||e.Has(ContractFlags.AllSurvived)))Win();break;
 case 92:if(Kill(e)&&e.Has(ContractFlags.TargetingAlly))Add();break;case 93:if(Kill(e)&&e.Has(ContractFlags.NearbyAlly))Add();break;
-case 94:if(e.Kind==ContractSignalKind.Damage&&e.Has(ContractFlags.Ally|ContractFlags.Significant|ContractFlags.GenuineEnemyDamage))missed[e.Actor]=e.Time;if(Kill(e)&&missed.TryGetValue(e.Target,out var doubout)&&e.Time-doubout<=5)Win();break;
+case 94:if(e.Kind==ContractSignalKind.Damage&&e.Has(ContractFlags.Ally|ContractFlags.Significant|ContractFlags.GenuineEnemyDamage))missed[e.Actor]=e.Time;if(Kill(e)&&missed.TryGetValue(e.Target,out var struckAt)&&e.Time-struckAt<=5)Win();break;
 case 95:if(e.Kind==ContractSignalKind.Damage&&e.Has(ContractFlags.Enemy|ContractFlags.Player)&&e.Value>0)if(Own(e)||e.Has(ContractFlags.Ally)){if(lastContact.TryGetValue(e.Target,out var pair)&&e.Time-pair<=2&&lastActors.TryGetValue(e.Target,out var other)&&other!=e.Actor)Win();lastContact[e.Target]=e.Time;lastActors[e.Target]=e.Actor;}break;
 case 96:if(e.Kind==ContractSignalKind.Barrier&&Own(e)&&e.Has(ContractFlags.Ally)&&e.Value>0)Win();break;
 case 97:if(e.Kind==ContractSignalKind.HealthOffer&&Bound(e)&&e.Has(ContractFlags.Successful))if(Own(e)||e.Has(ContractFlags.Ally))if(e.Value>0)distinct.Add(e.Actor);if(e.Kind==ContractSignalKind.Encounter&&Own(e)&&Bound(e)&&distinct.Count>=2&&e.Has(ContractFlags.Successful|ContractFlags.AllSurvived))Win();break;
