@@ -112,8 +112,6 @@ case 32:if(e.Kind==ContractSignalKind.Interact&&Own(e)&&e.Category=="Chest"&&e.H
 case 33:if(e.Kind==ContractSignalKind.Item&&Own(e)&&e.Has(ContractFlags.FromContainer)&&categories.Add(e.Category))Add();break;
 case 34:if(e.Kind==ContractSignalKind.Visit&&Own(e)&&Bound(e)&&e.Distance>=100)Win();break;
 case 35:if(e.Kind==ContractSignalKind.Interact&&Own(e)&&e.Category=="Barrel"&&e.Has(ContractFlags.Successful)&&distinct.Add(e.Target))Add();break;
-// A gap of more than 1.5 s restarts the growth clock; progress is seconds of unbroken growth
-// toward 20.
 case 36:if(e.Kind==ContractSignalKind.Ping&&Own(e)&&e.Target!=0&&e.Category!=""&&categories.Add(e.Category))Add();break;
 case 37:if(e.Kind==ContractSignalKind.Visit&&Own(e)&&Bound(e))Win();break;
 case 39:case 85:if(e.Kind==ContractSignalKind.Fragment&&Own(e)&&Bound(e)&&e.Has(ContractFlags.Successful)&&distinct.Add(e.Target))Add();break;
@@ -151,6 +149,8 @@ case 65:if(e.Kind==ContractSignalKind.Interact&&Own(e)&&Source(e,"BloodHarvest")
 case 66:if(e.Kind==ContractSignalKind.Afflictions&&Own(e)&&e.Target!=0&&e.Value2>=15)Set(e.Value);break;
 case 67:if(e.Kind==ContractSignalKind.Damage&&Own(e)&&Source(e,"Punition")&&e.Has(ContractFlags.Elite))hits[e.Target]=hits.TryGetValue(e.Target,out var v)?v+e.Value:e.Value;if(Kill(e)&&e.Has(ContractFlags.Elite)&&hits.TryGetValue(e.Target,out var total)&&total>=RequiredAmount)Win();break;
 case 68:if(e.Kind==ContractSignalKind.Damage&&Own(e)&&Source(e,"Verdict")&&e.Has(ContractFlags.Elite)&&e.Count>0&&e.Value>0)Win();break;
+// A gap of more than 1.5 s restarts the growth clock; progress is seconds of unbroken growth
+// toward 20.
 case 69:if(e.Kind==ContractSignalKind.Afflictions&&Own(e)&&e.Target!=0&&Source(e,"DoomGrowth")&&e.Value2>=15){if(!lastContact.TryGetValue(e.Target,out var growthLast)||e.Time-growthLast>1.5f)hits[e.Target]=e.Time;lastContact[e.Target]=e.Time;Set(e.Time-hits[e.Target]);}break;
 case 70:string doomSource=e.Source=="Punition"||e.Source=="Verdict"?"Doom":e.Source;if(Kill(e))if((doomSource=="Blood"||doomSource=="Dark"||doomSource=="Sin"||doomSource=="Doom")&&categories.Add(doomSource))Add();break;
 case 71:if(Kill(e)&&e.Time-teleport<=5)Win();break;
