@@ -13,7 +13,7 @@ public sealed class CloakCollar {
     /// cloak's first 65 within 1e-5. Joint 4 is the head, and joints 5 and 8 are averaged for the
     /// shoulders.
     /// </summary>
-    public CloakCollar(Vector3[] collarRest,Vector3[] capeRest,Vector3[] bindPose){if(collarRest.Length!=352||capeRest.Length!=2470||bindPose.Length!=19)throw new System.ArgumentException("Collar seam layout mismatch.");for(int i=0;i<SeamColumns;i++)if(Vector3.Distance(collarRest[264+i],capeRest[i])>1e-5f)throw new System.ArgumentException("Collar and cloak do not share their attachment boundary.");rest=(Vector3[])collarRest.Clone();headRest=bindPose[4];shoulderRest=(bindPose[5]+bindPose[8])*.5f;}
+    public CloakCollar(Vector3[] collarRest,Vector3[] capeRest,Vector3[] bindPose){if(collarRest.Length!=352||capeRest.Length!=2470||bindPose.Length!=CloakMotion.JointCount)throw new System.ArgumentException("Collar seam layout mismatch.");for(int i=0;i<SeamColumns;i++)if(Vector3.Distance(collarRest[264+i],capeRest[i])>1e-5f)throw new System.ArgumentException("Collar and cloak do not share their attachment boundary.");rest=(Vector3[])collarRest.Clone();headRest=bindPose[4];shoulderRest=(bindPose[5]+bindPose[8])*.5f;}
     /// <summary>
     /// Rows blend at 0, 1/3, 2/3 and 1. Seam columns copy the cloth exactly so no gap opens.
     /// </summary>

@@ -28,7 +28,7 @@ namespace Sysavan.Gartatia.Core
         public void SetAttachmentBoundary(Vector3[] boundary)
         {
             // The first 65 samples are the outer face's top row and the next 65 the inner face's.
-            if (boundary.Length != 65 * 2)
+            if (boundary.Length != LevelCount * 2)
                 throw new ArgumentException(
                     "Expected 65 outer and 65 inner shoulder samples.");
             for (int i = 0; i < boundary.Length; ++i)
@@ -64,7 +64,7 @@ namespace Sysavan.Gartatia.Core
             // There are 65 × 2 × 19 = 2470 vertices: an outer and an inner face, each 19 rows by
             // 65 columns. ControlPoints must hold the 9 × 7 = 63 nodes, and each vertex has four
             // bone influences.
-            if (vertices.Length != 65 * 2 * JointCount ||
+            if (vertices.Length != LevelCount * 2 * JointCount ||
                 controlPoints.Length != nodes.Length ||
                 boneIndices.Length != vertices.Length * 4 ||
                 boneWeights.Length != boneIndices.Length)

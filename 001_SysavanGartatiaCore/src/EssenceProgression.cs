@@ -50,7 +50,7 @@ public sealed class EssenceSnapshot
     public EssenceSnapshot(Guid runId,ulong revision,int bosses,Essence owned,uint awakened)
     {
         if(runId==Guid.Empty||revision==0)throw new ArgumentException("Missing run/revision.");
-        if(bosses<0||(awakened&~0xFFFFFu)!=0)throw new ArgumentOutOfRangeException(nameof(bosses));
+        if(bosses<0||(awakened&~AbilityCatalog.AllMask)!=0)throw new ArgumentOutOfRangeException(nameof(bosses));
         ProgressionRules.Validate(owned);
         foreach(var d in AbilityCatalog.All)if(d.InitialGift&&(owned&d.Essence)!=0&&(awakened&AbilityCatalog.Bit(d.Id))==0)throw new ArgumentException("Owned essence lacks its initial gift.");
         RunId=runId;Revision=revision;BossKills=bosses;Owned=owned;Awakened=awakened;

@@ -123,8 +123,8 @@ public sealed class MantleStarField
             // Deep stars scroll at 0.31 of the travel speed for parallax, and vertical drift runs
             // at 0.37 of horizontal.
             double backgroundSpeed = deep ? .31 : 1;
-            float x = (float)(Fraction(seedX + travel * backgroundSpeed) * (float)Size);
-            float y = (float)(Fraction(seedY + travel * backgroundSpeed * .37) * (float)Size);
+            float x = Fraction(seedX + travel * backgroundSpeed) * Size;
+            float y = Fraction(seedY + travel * backgroundSpeed * .37) * Size;
             float radius = deep ? .65f : .95f;
             // Twinkle swings between 0.6 and 1.0; deep stars scale from 0.08 at depth 0 to 0.73 at
             // depth 1, and near stars stay at 0.78.

@@ -135,9 +135,9 @@ public sealed class MissionBoard
 
     public void SetContracts(IEnumerable<int> available)
     {
-        // Party boards skip contracts whose audience is 0. Every chosen ID is looked up before the
+        // Party boards skip GartatiaOnly contracts. Every chosen ID is looked up before the
         // board changes.
-        var chosen = new HashSet<int>(available.Where(id => !IsParty || ContractAudience.For(id) != 0)); foreach (var id in chosen) _ = ContractCatalog.Get(id);
+        var chosen = new HashSet<int>(available.Where(id => !IsParty || ContractAudience.For(id) != Audience.GartatiaOnly)); foreach (var id in chosen) _ = ContractCatalog.Get(id);
         // An unchanged set leaves the board untouched, so no jobs rotate.
         if (availableContracts.SetEquals(chosen)) return;
         availableContracts.Clear(); availableContracts.UnionWith(chosen);
@@ -261,9 +261,7 @@ public sealed class MissionBoard
 
     private Mission New(MissionAction a, MissionReward reward)
     {
-        // The Chest and Shrine goals here must match ChestGoal and ShrineGoal, which decide
-        // whether those actions are offered.
-        var goal = a switch { MissionAction.MeleeHit => MeleeGoal, MissionAction.Kill => KillGoal, MissionAction.CombatSeconds => 45, MissionAction.TravelMeters => 250, MissionAction.Chest => 3, MissionAction.Shrine => 2, MissionAction.FlawlessKill => 8, MissionAction.AirMeleeHit => 24, MissionAction.AfflictionKill => 8, MissionAction.EliteKill => 2, _ => 8 };
+        var goal = a switch { MissionAction.MeleeHit => MeleeGoal, MissionAction.Kill => KillGoal, MissionAction.CombatSeconds => 45, MissionAction.TravelMeters => 250, MissionAction.Chest => ChestGoal, MissionAction.Shrine => ShrineGoal, MissionAction.FlawlessKill => 8, MissionAction.AirMeleeHit => 24, MissionAction.AfflictionKill => 8, MissionAction.EliteKill => 2, _ => 8 };
         // Party goals grow by max(1, goal/5) per cleared stage. For example, Kill 20 at stage 3
         // becomes 20 + 2*4 = 28. Chest, shrine and elite goals are bounded by availability, so
         // they do not scale.
