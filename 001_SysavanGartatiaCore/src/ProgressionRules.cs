@@ -14,7 +14,7 @@ public static class ProgressionRules
         if ((value & ~AllEssences) != Essence.None) throw new ArgumentOutOfRangeException(nameof(value));
     }
     /// <summary>Validates a rank observation. Unranked is accepted only as observational input.</summary>
-    public static void Validate(Rank value) { if ((int)value < (int)Rank.Unranked || (int)value > (int)Rank.AstralNexus) throw new ArgumentOutOfRangeException(nameof(value)); }
+    public static void Validate(Rank value) { if (value < Rank.Unranked || value > Rank.AstralNexus) throw new ArgumentOutOfRangeException(nameof(value)); }
     /// <summary>Requires exactly one essence.</summary>
     public static void RequireSingleEssence(Essence value)
     {
