@@ -74,17 +74,17 @@ namespace Sysavan.Gartatia.Integration
             // Handlers are looked up by method name, so renaming one breaks its patch. A CanAct
             // prefix returning false skips the original, which blocks skills, equipment and
             // interactions while transformed.
-            var damage = new[] { Tuple.Create(typeof(HealthComponent), "set_Networkhealth", "Health"),
+            var prefixes = new[] { Tuple.Create(typeof(HealthComponent), "set_Networkhealth", "Health"),
                 Tuple.Create(typeof(HealthComponent), "set_Networkshield", "Shield"),
                 Tuple.Create(typeof(HealthComponent), "set_Networkbarrier", "Barrier"),
                 Tuple.Create(typeof(GenericSkill), "ExecuteIfReady", "CanAct"),
                 Tuple.Create(typeof(EquipmentSlot), "PerformEquipmentAction", "CanAct"),
                 Tuple.Create(typeof(Interactor), "PerformInteraction", "CanAct"),
                 Tuple.Create(typeof(PurchaseInteraction), "OnInteractionBegin", "Purchase") };
-            foreach (var x in damage)
+            foreach (var patch in prefixes)
             {
-                Type source = x.Item1 == typeof(PurchaseInteraction) ? typeof(GuardianShrine) : typeof(GartatiaGear);
-                hooks.Patch(AccessTools.Method(x.Item1, x.Item2), prefix: new HarmonyMethod(source, x.Item3));
+                Type source = patch.Item1 == typeof(PurchaseInteraction) ? typeof(GuardianShrine) : typeof(GartatiaGear);
+                hooks.Patch(AccessTools.Method(patch.Item1, patch.Item2), prefix: new HarmonyMethod(source, patch.Item3));
             }
             hooks.Patch(AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess"),
                 prefix: new HarmonyMethod(typeof(GartatiaGear), "BeginDamage"),
@@ -116,16 +116,16 @@ namespace Sysavan.Gartatia.Integration
                 if (current != b) { returnsAt = 0f; }
                 current = b; revision = p.Progress.Revision;
                 EssenceSnapshot s = p.Progress.Snapshot();
-                Rank f = s.Tier(Essence.Dark) ?? Rank.Unranked, g = s.CompleteRank ?? Rank.Unranked;
-                int rank = (int)g;
+                Rank darkTier = s.Tier(Essence.Dark) ?? Rank.Unranked, completeRank = s.CompleteRank ?? Rank.Unranked;
+                int rank = (int)completeRank;
                 // Gives Dark tier + 1 hands stacks, clamped to 0..8, only with Hand of the Reaper: tier 2 gives
                 // 3 extra strikes.
-                Set(b, Hands, s.Has(AbilityId.HandOfTheReaper) ? Math.Min(8, Math.Max(0, (int)f + 1)) : 0);
-                Set(b, Sword, Math.Max(0, rank - 1 + 1));
+                Set(b, Hands, s.Has(AbilityId.HandOfTheReaper) ? Math.Min(8, Math.Max(0, (int)darkTier + 1)) : 0);
+                Set(b, Sword, Math.Max(0, rank));
                 Set(b, Diamond, rank >= 4 ? 1 : 0);
                 Set(b, CloakForm, GartatiaProgressionRuntime.IsGartatia(b) && s.Has(AbilityId.CloakOfNight) ? 1 : 0);
-                DoomPower cost = default(DoomPower); Set(b, DoomBlade, GartatiaProgressionRuntime.IsGartatia(b) && DoomRules.TryAbility(s, AbilityId.BladeOfDoom, out cost) ? 1 : 0);
-                Set(b, Wings, (int)f >= 3 && s.Has(AbilityId.CloakOfNight) ? 1 : 0);
+                Set(b, DoomBlade, GartatiaProgressionRuntime.IsGartatia(b) && DoomRules.TryAbility(s, AbilityId.BladeOfDoom, out _) ? 1 : 0);
+                Set(b, Wings, (int)darkTier >= 3 && s.Has(AbilityId.CloakOfNight) ? 1 : 0);
                 // highest only rises, so each new best complete rank grants one revival charge.
                 // Charges do not stack.
                 if (rank > highest) { highest = rank; Charge = true; p.Notice = "Star Phoenix · one revival ready"; }
