@@ -83,7 +83,7 @@ namespace Sysavan.Gartatia.Integration
         {
             Prefab = R2API.PrefabAPI.CreateEmptyPrefab("SysavanGartatiaOtherworlderArrival", true);
             Prefab.layer = LayerIndex.defaultLayer.intVal;
-            var collared = Part(Prefab, "Prone", prone, skin);
+            var proneFigure = Part(Prefab, "Prone", prone, skin);
             var standingRoot = new GameObject("Clothed");
             standingRoot.transform.SetParent(Prefab.transform, false);
             for (int i = 0; i < standing.Length; i++)
@@ -91,10 +91,10 @@ namespace Sysavan.Gartatia.Integration
             // Only the prone figure shows at first.
             standingRoot.SetActive(false);
             var arrival = Prefab.AddComponent<GartatiaArrivalInteraction>();
-            arrival.Prone = collared;
+            arrival.Prone = proneFigure;
             arrival.Standing = standingRoot;
             arrival.Target = GartatiaArrivalTarget.Attach(Prefab,
-                collared.GetComponent<MeshRenderer>());
+                proneFigure.GetComponent<MeshRenderer>());
             var voice = Prefab.AddComponent<AudioSource>();
             voice.playOnAwake = false;
             voice.spatialBlend = 0.85f;
