@@ -84,8 +84,8 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
     void Update()
     {
         if (!NetworkServer.active || phase == ArrivalPhase.Inactive) return;
-        // If the helper leaves before Departing, the scene resets so someone else can start it.
-        // From Departing on, it finishes.
+        // If the helper leaves before Smoke, the scene resets so someone else can start it.
+        // From Smoke on, it finishes.
         if (!helper && phase < ArrivalPhase.Smoke)
         {
             helper = null; rewardPending = false; sequence = new(); Change(ArrivalPhase.Inactive); return;
@@ -109,7 +109,7 @@ public sealed class GartatiaArrivalInteraction : NetworkBehaviour, IInteractable
 
     void Present(ArrivalPhase next)
     {
-        // Once the phase reaches Departing, earlier phases are ignored, so a late sync or an early
+        // Once the phase reaches Smoke, earlier phases are ignored, so a late sync or an early
         // departure from ShowDepartureOnAward is never rolled back.
         if (phase == next || (phase >= ArrivalPhase.Smoke && next < phase)) return;
         phase = next;
@@ -176,7 +176,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
     /// <summary>
     /// Client side: the last status the server acknowledged for each local user.
     /// </summary>
-    readonly Dictionary<NetworkUser, UnlockKnowledge> sent = new();
+    readonly Dictionary<NetworkUser, UnlockKnowledge> acknowledged = new();
     readonly HashSet<NetworkClient> clients = new();
     ArrivalSpawnGate gate = new();
 
@@ -188,13 +188,13 @@ public sealed class GartatiaArrivalService : MonoBehaviour
     void Forget(NetworkUser user)
     {
         remote.Remove(user);
-        sent.Remove(user);
+        acknowledged.Remove(user);
         pending.Remove(user);
     }
 
     /// <summary>
     /// Local users are read from their own profile. Remote users come from the server's cache of
-    /// reported status. Anything unknown or unsavable is Blocked.
+    /// reported status. Anything unknown or unsavable is JustLearned.
     /// </summary>
     internal static UnlockKnowledge Status(NetworkUser user)
     {
@@ -239,7 +239,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
                 var status = Status(user);
                 // Keeps resending each second until the server echoes the same status back. Status
                 // 0 is never sent.
-                if (status != 0 && (!sent.TryGetValue(user, out var already) || already != status))
+                if (status != 0 && (!acknowledged.TryGetValue(user, out var already) || already != status))
                     client.Send(Report, new ArrivalMessage { User = user.netId.Value, Knowledge = (byte)status });
             }
         }
@@ -349,7 +349,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
         service.remote[user] = (UnlockKnowledge)packet.Knowledge;
         // Echoes the status back so the client stops resending it.
         message.conn.Send(Grant, new ArrivalMessage { User = packet.User, Knowledge = packet.Knowledge });
-        // Completed means the client saved the unlock, so the award no longer needs to be retried.
+        // RememberedUnlocked means the client saved the unlock, so the award no longer needs to be retried.
         if (packet.Knowledge == (byte)UnlockKnowledge.RememberedUnlocked) service.pending.Remove(user);
     }
 
@@ -367,11 +367,11 @@ public sealed class GartatiaArrivalService : MonoBehaviour
             if (Save(user)) pending.Remove(user);
             return;
         }
-        // Sends only while this service's Report handler is registered, so the client's Completed
+        // Sends only while this service's Report handler is registered, so the client's RememberedUnlocked
         // reply can be received.
         if (!NetworkServer.handlers.TryGetValue(Report, out var report) || report != ReceiveReport) return;
         // Knowledge is left at 0, which marks this Grant as an award. It is resent every second
-        // until the client reports Completed.
+        // until the client reports RememberedUnlocked.
         user.connectionToClient?.Send(Grant, new ArrivalMessage { User = user.netId.Value, Encounter = pending[user] });
     }
 
@@ -387,12 +387,12 @@ public sealed class GartatiaArrivalService : MonoBehaviour
             {
                 // Records the acknowledgement only if the local status still matches; otherwise
                 // the newer status is reported again.
-                if ((byte)Status(user) == packet.Knowledge) service.sent[user] = (UnlockKnowledge)packet.Knowledge;
+                if ((byte)Status(user) == packet.Knowledge) service.acknowledged[user] = (UnlockKnowledge)packet.Knowledge;
                 return;
             }
             var target = ClientScene.FindLocalObject(new NetworkInstanceId(packet.Encounter));
             if (target) target.GetComponent<GartatiaArrivalInteraction>()?.ShowDepartureOnAward();
-            // Reporting Completed makes the server drop this pending award.
+            // Reporting RememberedUnlocked makes the server drop this pending award.
             if (Save(user)) message.conn.Send(Report, new ArrivalMessage { User = user.netId.Value, Knowledge = (byte)UnlockKnowledge.RememberedUnlocked });
         }
     }
@@ -407,7 +407,7 @@ public sealed class GartatiaArrivalService : MonoBehaviour
                 () => GartatiaPlugin.RegisteredSurvivor);
             var result = ProfileUnlocks.GrantOtherworlder(store);
             user.SendServerUnlockables();
-            // The unlock message is shown only when the grant reports Completed.
+            // The unlock message is shown only when the grant reports Added.
             if (result == UnlockGrantResult.Added)
                 Chat.AddMessage("<color=#eccb80>Survivor unlocked: Gartatia Asano (Otherworlder)</color>");
             return true;
