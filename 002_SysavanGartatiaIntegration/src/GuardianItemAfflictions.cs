@@ -81,8 +81,7 @@ namespace Sysavan.Gartatia.Integration
             // Recount after the write so only stacks actually added earn. For example, 2 to 5
             // earns 3.
             if (__state < 0 || !current.Source || current.Target != __instance) return;
-            var current_ = __instance.GetBuffCount(__0);
-            var created = current_ - __state;
+            var created = __instance.GetBuffCount(__0) - __state;
             if (created > 0) GuardianWard.For(current.Source).Earn(created);
         }
     }
