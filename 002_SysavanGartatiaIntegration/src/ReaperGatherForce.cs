@@ -35,10 +35,10 @@ public sealed class ReaperGatherForce : MonoBehaviour
         // Size limits come from the main hurtbox collider: 8 tall, or 7 across on either
         // horizontal axis, is too big.
         if (footprint && (footprint.bounds.size.y >= 8f || footprint.bounds.size.x >= 7f || footprint.bounds.size.z >= 7f)) return false;
-        Rigidbody body_rigidbody = body.GetComponent<Rigidbody>();
+        Rigidbody bodyRigidbody = body.GetComponent<Rigidbody>();
         // Needs either a character motor or a non-kinematic rigidbody, because those are the only
         // two things the pull writes velocity to.
-        return body.characterMotor || (body_rigidbody && !body_rigidbody.isKinematic);
+        return body.characterMotor || (bodyRigidbody && !bodyRigidbody.isKinematic);
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class ReaperGatherForce : MonoBehaviour
             return;
         }
         Vector3 delta = goal - victim.corePosition;
-        float millimetres = delta.magnitude;
+        float distance = delta.magnitude;
         if (holding && Time.fixedTime >= holdUntil)
         {
             Release(ownerCast);
@@ -90,7 +90,7 @@ public sealed class ReaperGatherForce : MonoBehaviour
         {
             // When the 2 s pull window ends, the target is held in place if it moved at least 0.5
             // closer or is within 0.65 of the goal. Otherwise it is let go.
-            if (initialDistance - millimetres >= 0.5f || millimetres <= 0.65f)
+            if (initialDistance - distance >= 0.5f || distance <= 0.65f)
                 BeginHold(victim.corePosition, "pull ended after convergence");
             else
             {
@@ -100,14 +100,14 @@ public sealed class ReaperGatherForce : MonoBehaviour
             // The goal has just become the current position, so the distance is about zero and no
             // pull is applied this step.
             delta = goal - victim.corePosition;
-            millimetres = delta.magnitude;
+            distance = delta.magnitude;
         }
-        if (!holding && millimetres <= 0.65f) BeginHold(goal, "arrival");
+        if (!holding && distance <= 0.65f) BeginHold(goal, "arrival");
         const float MaximumPullSpeed = 22f;
         // The pull stops 0.5 short of the goal. The speed covers the rest of that gap in one step,
         // capped at 22. At a 0.02 s step, 0.6 away gives 0.1 / 0.02 = 5; 1.0 away gives 25, which
         // is capped to 22.
-        Vector3 pull = millimetres > 0.5f ? delta.normalized * Mathf.Min(MaximumPullSpeed, (millimetres - 0.5f) / Mathf.Max(0.001f, Time.fixedDeltaTime)) : Vector3.zero;
+        Vector3 pull = distance > 0.5f ? delta.normalized * Mathf.Min(MaximumPullSpeed, (distance - 0.5f) / Mathf.Max(0.001f, Time.fixedDeltaTime)) : Vector3.zero;
         // A sphere is swept one step ahead, plus 0.05, against world geometry only. If it hits,
         // this step's pull is cancelled.
         if (pull.sqrMagnitude > 0.01f && Physics.SphereCast(victim.corePosition, Mathf.Clamp(victim.radius, 0.2f, 0.65f),
@@ -116,7 +116,7 @@ public sealed class ReaperGatherForce : MonoBehaviour
             pull = Vector3.zero;
             // A blocked target close enough to the anchor is held where it stands. The allowed
             // distance is radius + 0.65, kept between 0.65 and 1.5.
-            if (!holding && (millimetres <= Mathf.Clamp(victim.radius + 0.65f, 0.65f, 1.5f))) BeginHold(victim.corePosition, "collision near anchor");
+            if (!holding && (distance <= Mathf.Clamp(victim.radius + 0.65f, 0.65f, 1.5f))) BeginHold(victim.corePosition, "collision near anchor");
         }
         if (victim.characterMotor)
         {
