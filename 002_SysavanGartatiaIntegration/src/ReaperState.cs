@@ -307,7 +307,7 @@ public sealed class ReaperGatherState : BaseSkillState
     internal const float MaximumDuration = 2f;
     internal ReaperAnchor anchor;
     private readonly System.Collections.Generic.HashSet<HealthComponent> marked = new System.Collections.Generic.HashSet<HealthComponent>();
-    private readonly System.Collections.Generic.Dictionary<HealthComponent, float> reached = new System.Collections.Generic.Dictionary<HealthComponent, float>();
+    private readonly System.Collections.Generic.Dictionary<HealthComponent, float> firstSeen = new System.Collections.Generic.Dictionary<HealthComponent, float>();
     private float elapsed;
     private bool valid;
     private long castId;
@@ -381,9 +381,9 @@ public sealed class ReaperGatherState : BaseSkillState
             }
             // A first sighting only records the time. Pulling starts once the target was first
             // seen at least 0.12 s ago.
-            if (!this.reached.TryGetValue(target.healthComponent, out float since))
+            if (!this.firstSeen.TryGetValue(target.healthComponent, out float since))
             {
-                this.reached.Add(target.healthComponent, this.elapsed);
+                this.firstSeen.Add(target.healthComponent, this.elapsed);
                 continue;
             }
             if (this.elapsed - since < 0.12f)
@@ -418,7 +418,7 @@ public sealed class ReaperGatherState : BaseSkillState
     {
         // Clearing drops the references to health components held by this cast.
         this.marked.Clear();
-        this.reached.Clear();
+        this.firstSeen.Clear();
         if (this.tether)
         {
             this.tether.End();
