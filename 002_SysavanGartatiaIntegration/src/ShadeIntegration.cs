@@ -41,8 +41,8 @@ namespace Sysavan.Gartatia.Integration
             if (!NetworkServer.active) return;
             var current = master ? master.GetBody() : null;
             if (body != current) { Stop(); body = current; hasGoal = false; planAt = 0f; }
-            var owned = owner ? owner.GetBody() : null;
-            if (!body || !body.healthComponent || !body.healthComponent.alive || !owned || !owned.healthComponent || !owned.healthComponent.alive || !body.inputBank || !body.characterMotor || body == owned)
+            var ownerBody = owner ? owner.GetBody() : null;
+            if (!body || !body.healthComponent || !body.healthComponent.alive || !ownerBody || !ownerBody.healthComponent || !ownerBody.healthComponent.alive || !body.inputBank || !body.characterMotor || body == ownerBody)
             { Stop(); hasGoal = false; return; }
             if (!body.characterMotor.isGrounded)
             { Stop(); hasGoal = false; planAt = Time.time + 0.15f; return; }
@@ -58,7 +58,7 @@ namespace Sysavan.Gartatia.Integration
             if (Time.time >= progressAt) { lastProgress = foot; progressAt = Time.time + 1f; }
             if (!hasGoal && Time.time >= planAt)
             {
-                hasGoal = ChooseGoal(foot, owned.footPosition, out goal);
+                hasGoal = ChooseGoal(foot, ownerBody.footPosition, out goal);
                 planAt = Time.time + 0.4f; probeAt = 0f;
                 // A fresh goal restarts the progress baseline, so it gets a full second before the
                 // stall check can drop it.
@@ -71,10 +71,9 @@ namespace Sysavan.Gartatia.Integration
             if (Time.time >= probeAt)
             {
                 probeAt = Time.time + 0.12f;
-                Vector3 ignored;
                 // Re-checks only the next 1.1 m every 0.12 s. A blocked path drops the goal and
                 // allows a replan after the same delay.
-                if (!TryRoute(foot, foot + direction * Mathf.Min(1.1f, separation.magnitude), out ignored))
+                if (!TryRoute(foot, foot + direction * Mathf.Min(1.1f, separation.magnitude), out _))
                 { Stop(); hasGoal = false; planAt = Time.time + 0.12f; return; }
             }
             body.isSprinting = false;
@@ -146,8 +145,8 @@ namespace Sysavan.Gartatia.Integration
                 var flat = from + full * ((float)step / steps); flat.y = last.y;
                 Vector3 point;
                 if (!Ground(flat, out point) || Mathf.Abs(point.y - last.y) > 0.65f) return false;
-                Vector3 a, b;
-                if (!Ground(flat + side, out a) || !Ground(flat - side, out b) || Mathf.Abs(a.y - point.y) > 0.4f || Mathf.Abs(b.y - point.y) > 0.4f) return false;
+                Vector3 left, right;
+                if (!Ground(flat + side, out left) || !Ground(flat - side, out right) || Mathf.Abs(left.y - point.y) > 0.4f || Mathf.Abs(right.y - point.y) > 0.4f) return false;
                 // Headroom capsule from 0.6 to 1.6 m above the ground point, radius 0.42.
                 if (Physics.CheckCapsule(point + Vector3.up * 0.6f, point + Vector3.up * 1.6f, 0.42f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
                 var span = point - last;
@@ -200,11 +199,11 @@ namespace Sysavan.Gartatia.Integration
         {
             if (!locator || !body || !body.healthComponent || !body.healthComponent.alive || !body.characterMotor)
             { sampled = false; return; }
-            var transform = locator.modelTransform;
-            if (model != transform || !animator)
+            var modelTransform = locator.modelTransform;
+            if (model != modelTransform || !animator)
             {
-                model = transform;
-                animator = transform ? transform.GetComponent<Animator>() : null;
+                model = modelTransform;
+                animator = modelTransform ? modelTransform.GetComponent<Animator>() : null;
                 sampled = false;
             }
             if (!animator || !animator.isActiveAndEnabled || !animator.isInitialized) { sampled = false; return; }
@@ -302,7 +301,7 @@ namespace Sysavan.Gartatia.Integration
             if (stage != Run.instance.stageClearCount)
             { stage = Run.instance.stageClearCount; if (Bond.Mode == FamiliarMode.Ritual) Cancel(owner, "Ritual interrupted by stage transition"); Despawn(true); Bond.Suspend(); }
             // A missing Dark tier becomes rank -1.
-            var level = owner.Progress.Snapshot().Tier(Essence.Dark); var grade = level ?? unchecked((Rank)(-1));
+            var grade = owner.Progress.Snapshot().Tier(Essence.Dark) ?? unchecked((Rank)(-1));
             if (Bond.Mode == FamiliarMode.Ritual)
             {
                 // The ritual holds only while the same body stays alive, grounded, and within 1.25
@@ -429,8 +428,8 @@ namespace Sysavan.Gartatia.Integration
                 var master = Resolve(id);
                 var body = master ? master.GetBody() : null; if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
                 var span = body.corePosition - aim.origin; if (span.sqrMagnitude > 3600f || span.sqrMagnitude < 1f) continue;
-                var angle = Vector3.Dot(aim.direction.normalized, span.normalized);
-                if (angle > score && !Physics.Linecast(aim.origin, body.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { best = id; score = angle; }
+                var alignment = Vector3.Dot(aim.direction.normalized, span.normalized);
+                if (alignment > score && !Physics.Linecast(aim.origin, body.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { best = id; score = alignment; }
             }
             return best;
         }
