@@ -46,7 +46,7 @@ static bool HasRegisteredBody(GameObject prefab){var m=prefab.GetComponent<Chara
 /// Unsubscribes first so the check runs once. The survivor must also resolve back from its own body
 /// prefab, not just exist.
 /// </summary>
-void VerifyCatalog(){RoR2.RoR2Application.onLoad-=VerifyCatalog;try{var s=SurvivorCatalog.FindSurvivorDef("SysavanGartatia");if(!s||!s.bodyPrefab||!s.displayPrefab)throw new InvalidOperationException("Gartatia survivor/body/lobby mapping missing.");var b=BodyCatalog.FindBodyIndex(s.bodyPrefab);if(b==BodyIndex.None||SurvivorCatalog.FindSurvivorDefFromBody(s.bodyPrefab)!=s)throw new InvalidOperationException("Gartatia body catalog mapping failed.");
+void VerifyCatalog(){RoR2.RoR2Application.onLoad-=VerifyCatalog;try{var survivor=SurvivorCatalog.FindSurvivorDef("SysavanGartatia");if(!survivor||!survivor.bodyPrefab||!survivor.displayPrefab)throw new InvalidOperationException("Gartatia survivor/body/lobby mapping missing.");var bodyIndex=BodyCatalog.FindBodyIndex(survivor.bodyPrefab);if(bodyIndex==BodyIndex.None||SurvivorCatalog.FindSurvivorDefFromBody(survivor.bodyPrefab)!=survivor)throw new InvalidOperationException("Gartatia body catalog mapping failed.");
 // Both checks require the master to be cataloged and its body prefab to be in BodyCatalog. A
 // missing Shade is only a warning, while a missing Gordon is logged as an error.
 if(!ShadeContent.MasterPrefab||MasterCatalog.FindMasterIndex(ShadeContent.MasterPrefab)==MasterCatalog.MasterIndex.none||!HasRegisteredBody(ShadeContent.MasterPrefab)){ShadeContent.MasterPrefab=null;Warning("Shade body/master unavailable; Gartatia remains playable.");}
@@ -56,12 +56,12 @@ if(!GordonContent.MasterPrefab||MasterCatalog.FindMasterIndex(GordonContent.Mast
 try{SinEffects.InstallHooks();Log("Gartatia 1.0.2 Sin/Doom hooks ready; Gordon available="+(GordonContent.MasterPrefab!=null)+".");}catch(Exception e){SinEffects.Deactivate();Error("Gartatia Sin integration unavailable: "+e);}
 // Set only after the survivor and body checks pass. Otherwise RegisteredSurvivor stays null and
 // RegisteredBody stays at -1.
-RegisteredSurvivor=s;RegisteredBody=b;
+RegisteredSurvivor=survivor;RegisteredBody=bodyIndex;
 try{GartatiaGear.Install();}catch(Exception e){GartatiaGear.Uninstall();Error("Gartatia endgame hooks unavailable: "+e);}
 // GartatiaHealFlash and the two runtime components are not individually guarded. A throw here reaches
 // the outer catch after the survivor and body were already recorded.
 try{ColinContent.Install();}catch(Exception e){ColinContent.Uninstall();Error("Colin hooks unavailable: "+e);}GartatiaHealFlash.Install();gameObject.AddComponent<GartatiaProgressionRuntime>();gameObject.AddComponent<GartatiaArrivalService>();
-Log("Gartatia 1.0.2 roster check PASS: body index="+(int)b+"; authored model and lobby registered. Live movement/material/attack checks still required.");}
+Log("Gartatia 1.0.2 roster check PASS: body index="+(int)bodyIndex+"; authored model and lobby registered. Live movement/material/attack checks still required.");}
 catch(Exception e){Error("Gartatia 1.0.2 roster check FAILED: "+e);}}
 /// <summary>
 /// The contains check stops repeated collection from adding the same folder twice.
@@ -95,7 +95,7 @@ var display=GartatiaMaterials.LoadBodyTemplate(oldParent.GetComponent<CharacterM
 body.baseNameToken="SYSAVAN_GARTATIA_NAME";body.subtitleNameToken="SYSAVAN_GARTATIA_SUBTITLE";body.baseMaxHealth=110;body.levelMaxHealth=33;body.baseDamage=12;body.levelDamage=2.4f;body.baseMoveSpeed=7;body.baseJumpCount=1;go.AddComponent<GartatiaMovementDiagnostics>();go.AddComponent<GartatiaCloakGlide>();body.rootMotionInMainState=false;body.bodyColor=new Color(.23f,.18f,.32f);body.portraitIcon=MakePortrait();body.preferredPodPrefab=null;
 var model=TakaAssets.Build(oldParent.parent,display,false);var direction=go.GetComponent<CharacterDirection>();direction.modelAnimator=model.GetComponent<Animator>();direction.targetTransform=locator.modelBaseTransform;direction.overrideAnimatorForwardTransform=null;direction.rootMotionAccumulator=null;direction.driveFromRootRotation=false;direction.turnSpeed=720;
 var cm=ConfigureModel(model,body);GartatiaModelAccess.SetMainRenderer(cm,model.transform.Find("SasukeBody").GetComponent<SkinnedMeshRenderer>());ConfigureHurtbox(go,model);
-var aak=model.AddComponent<RoR2.AimAnimator>();aak.directionComponent=direction;aak.inputBank=go.GetComponent<InputBankTest>();aak.pitchRangeMin=-60;aak.pitchRangeMax=60;aak.yawRangeMin=-80;aak.yawRangeMax=80;aak.pitchGiveupRange=30;aak.yawGiveupRange=10;aak.giveupDuration=3;
+var aimAnimator=model.AddComponent<RoR2.AimAnimator>();aimAnimator.directionComponent=direction;aimAnimator.inputBank=go.GetComponent<InputBankTest>();aimAnimator.pitchRangeMin=-60;aimAnimator.pitchRangeMax=60;aimAnimator.yawRangeMin=-80;aimAnimator.yawRangeMax=80;aimAnimator.pitchGiveupRange=30;aimAnimator.yawGiveupRange=10;aimAnimator.giveupDuration=3;
 // The Commando model is destroyed only after the locator points at the new model, which was built
 // as its sibling under the same parent.
 model.AddComponent<GartatiaStatusAppearance>();MakeSkin(model,cm);locator.modelTransform=model.transform;UnityEngine.Object.DestroyImmediate(oldParent.gameObject);go.AddComponent<WorldSummonChant>().head=model.GetComponentsInChildren<Transform>(true).FirstOrDefault(bone=>bone.name=="2ssy00t0 head");
@@ -112,7 +112,7 @@ primary.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.WayOfTheReaper);
         var shadow=Skill("PATH_OF_SHADOWS",typeof(PathOfShadowsState),true);shadow.baseRechargeInterval=5f;shadow.stockToConsume=1;shadow.mustKeyPress=true;shadow.interruptPriority=InterruptPriority.Skill;
         shadow.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.PathOfShadows);
 var bonds=Skill("INTERFACE",typeof(Idle),false);bonds.baseMaxStock=1;bonds.mustKeyPress=true;        bonds.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.Interface);
-var special=Skill("HAND_OF_REAPER",typeof(HandOfReaperState),true);special.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.HandOfTheReaper);special.baseRechargeInterval=4;special.stockToConsume=1;special.mustKeyPress=true;special.interruptPriority=InterruptPriority.Skill;
+var special=Skill("HAND_OF_REAPER",typeof(HandOfReaperState),true);special.icon=GartatiaAbilityIcons.Ability(Core.AbilityId.HandOfTheReaper);special.baseRechargeInterval=HandOfReaperState.Cooldown;special.stockToConsume=1;special.mustKeyPress=true;special.interruptPriority=InterruptPriority.Skill;
 var locatorSkills=go.GetComponent<SkillLocator>();locatorSkills.passiveSkill.enabled=true;locatorSkills.passiveSkill.skillNameToken="SYSAVAN_GARTATIA_PARTY";locatorSkills.passiveSkill.skillDescriptionToken="SYSAVAN_GARTATIA_PARTY_DESC";        locatorSkills.passiveSkill.icon=GartatiaAbilityIcons.Symbol(GartatiaSymbol.PartySystem);
 // Slot order is primary, secondary, utility, special, so the secondary slot gets Hand of the
 // Reaper, utility gets Path of Shadows and special gets Interface. The family is written into a
