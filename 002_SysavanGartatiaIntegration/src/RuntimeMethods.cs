@@ -109,7 +109,7 @@ internal static class GartatiaAbilityIcons
     /// <summary>
     /// 32 is Columns * Rows, and every tile index must be below it.
     /// </summary>
-    private static readonly Sprite[] tiles = new Sprite[32];
+    private static readonly Sprite[] tiles = new Sprite[Columns * Rows];
     internal static Sprite Ability(AbilityId ability) => Tile((byte)ability);
     internal static Sprite Symbol(GartatiaSymbol symbol) => Tile((int)symbol);
     internal static Sprite Sheet(AbilityId? ability) => ability.HasValue ? Ability(ability.Value) : Symbol(GartatiaSymbol.Locked);
