@@ -31,24 +31,24 @@ namespace Sysavan.Gartatia.Integration {
         }
 
         internal static void Attach(GameObject root, Dictionary<string, Transform> bones, Material template, bool lobby) {
-            GartatiaStartingForm itself = root.AddComponent<GartatiaStartingForm>();
-            itself.lobby = lobby;
+            GartatiaStartingForm form = root.AddComponent<GartatiaStartingForm>();
+            form.lobby = lobby;
             // Throws if the bone map has no "SasukeBody" entry.
-            itself.cloakedMain = bones["SasukeBody"].GetComponent<SkinnedMeshRenderer>();
-            itself.nebula = root.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+            form.cloakedMain = bones["SasukeBody"].GetComponent<SkinnedMeshRenderer>();
+            form.nebula = root.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Where(r => r.name != "SasukeGear" && r.name != "GartatiaDoomDagger" && r.name != "GartatiaDoomCrystal").ToArray();
-            itself.starter = new SkinnedMeshRenderer[names.Length];
+            form.starter = new SkinnedMeshRenderer[names.Length];
             for (int i = 0; i < names.Length; i++) {
                 GameObject part = new GameObject(names[i]) { layer = root.layer };
                 part.transform.SetParent(root.transform, false);
                 SkinnedMeshRenderer r = part.AddComponent<SkinnedMeshRenderer>();
                 meshes[i].Assign(r, bones);
                 r.sharedMaterial = GartatiaMaterials.OpaqueCopy(template, names[i], colors[i]);
-                itself.starter[i] = r;
+                form.starter[i] = r;
             }
             // Starts with the starter outfit shown.
-            itself.Show(false);
-            if (lobby) GartatiaArrivalFigure.SetMaterials(template, itself.starter.Select(r => r.sharedMaterial).ToArray());
+            form.Show(false);
+            if (lobby) GartatiaArrivalFigure.SetMaterials(template, form.starter.Select(r => r.sharedMaterial).ToArray());
         }
 
         /// <summary>
