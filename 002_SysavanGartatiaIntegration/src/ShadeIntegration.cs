@@ -347,10 +347,10 @@ namespace Sysavan.Gartatia.Integration
                 Actors.Add(actor); ShadeRoaming.Attach(actor, owner.Master, slot);
                 if (healthReserve.Count > 0)
                 {
-                    var percent = healthReserve[0]; healthReserve.RemoveAt(0);
+                    var fraction = healthReserve[0]; healthReserve.RemoveAt(0);
                     var actorBody = actor.GetBody();
-                    if (actorBody && actorBody.healthComponent) { actorBody.healthComponent.health = Mathf.Min(actorBody.healthComponent.health, actorBody.healthComponent.fullHealth * percent); }
-                    else pendingHealth[actor] = percent; // applied on a later tick once its body exists
+                    if (actorBody && actorBody.healthComponent) { actorBody.healthComponent.health = Mathf.Min(actorBody.healthComponent.health, actorBody.healthComponent.fullHealth * fraction); }
+                    else pendingHealth[actor] = fraction; // applied on a later tick once its body exists
                 }
             }
         }
@@ -377,10 +377,10 @@ namespace Sysavan.Gartatia.Integration
             foreach (var actor in array)
             {
                 if (!actor) continue;
-                var body = actor.GetBody(); float percent;
+                var body = actor.GetBody(); float fraction;
                 // A still-pending fraction wins over the live body, whose health may not have been
                 // lowered yet.
-                if (rememberHealth && pendingHealth.TryGetValue(actor, out percent)) healthReserve.Add(percent);
+                if (rememberHealth && pendingHealth.TryGetValue(actor, out fraction)) healthReserve.Add(fraction);
                 else if (body && body.healthComponent && rememberHealth) healthReserve.Add(Mathf.Clamp(body.healthComponent.health / Mathf.Max(1f, body.healthComponent.fullHealth), 0.01f, 1f));
                 if (body) NetworkServer.Destroy(body.gameObject); NetworkServer.Destroy(actor.gameObject);
             }
