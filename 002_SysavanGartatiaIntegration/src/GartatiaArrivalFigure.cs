@@ -109,9 +109,9 @@ namespace Sysavan.Gartatia.Integration
                 {
                     // A soft disc: alpha eases from 1 at the centre to 0 at the edge, and corners
                     // beyond radius 1 clamp to 0.
-                    var p = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f).magnitude;
+                    var distance = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f).magnitude;
                     pixels[y * 32 + x] = new Color(1f, 1f, 1f,
-                        Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(p)));
+                        Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(distance)));
                 }
             texture.SetPixels(pixels);
             // No mipmaps are made, and the CPU copy is dropped once uploaded.
