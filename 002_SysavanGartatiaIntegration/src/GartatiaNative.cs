@@ -25,12 +25,12 @@ public sealed class AwakenedReaperSkill:SkillDef{
     static bool HasPower(GenericSkill slot){
         if(!slot.characterBody||!slot.characterBody.master)return false;
         var runtime=GartatiaProgressionRuntime.Instance;if(!runtime||!Run.instance)return false;
-        uint network=slot.characterBody.master.netId.Value;
+        uint masterId=slot.characterBody.master.netId.Value;
         // The server reads player state directly. Clients use the replicated view, and only when
         // its run id matches the current run, so a view from an earlier run is ignored.
-        if(NetworkServer.active&&runtime.Players.TryGetValue(network,out var state))
+        if(NetworkServer.active&&runtime.Players.TryGetValue(masterId,out var state))
             return state.Progress.Snapshot().Has(AbilityId.HandOfTheReaper);
-        return runtime.Views.TryGetValue(network,out var view)&&
+        return runtime.Views.TryGetValue(masterId,out var view)&&
             view.RunNetwork==Run.instance.netId.Value&&view.Snapshot().Has(AbilityId.HandOfTheReaper);
     }
 }
