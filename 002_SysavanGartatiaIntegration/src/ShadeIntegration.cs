@@ -7,7 +7,6 @@ using RoR2;
 using RoR2.Projectile;
 using KinematicCharacterController;
 using Sysavan.Gartatia.Core;
-using Sysavan.Gartatia.Integration;
 
 namespace Sysavan.Gartatia.Integration
 {
