@@ -62,14 +62,14 @@ namespace Sysavan.Gartatia.Integration {
             CharacterBody body = model.body;
             // Lobby figures always show the starter outfit; any other body shows the cloaked look,
             // and Gartatia or the clone show it only while holding the cloak buff.
-            bool nebula = !lobby && body &&
+            bool useNebula = !lobby && body &&
                 (!(body.baseNameToken == "SYSAVAN_GARTATIA_NAME" || body.baseNameToken == "SYSAVAN_COLIN_CLONE") ||
                  (GartatiaGear.CloakForm && body.HasBuff(GartatiaGear.CloakForm)));
             // Renderers are touched only when the state flips.
-            if (nebula == shown) return;
-            Show(nebula);
-            GartatiaModelAccess.SetMainRenderer(model, nebula ? cloakedMain : starter[0]);
-            shown = nebula;
+            if (useNebula == shown) return;
+            Show(useNebula);
+            GartatiaModelAccess.SetMainRenderer(model, useNebula ? cloakedMain : starter[0]);
+            shown = useNebula;
         }
         private void Show(bool useNebula) {
             foreach (SkinnedMeshRenderer renderer in starter) renderer.forceRenderingOff = useNebula;
