@@ -83,7 +83,7 @@ namespace Sysavan.Gartatia.Integration
         {
             Prefab = R2API.PrefabAPI.CreateEmptyPrefab("SysavanGartatiaOtherworlderArrival", true);
             Prefab.layer = LayerIndex.defaultLayer.intVal;
-            var collared = Part(Prefab, "Prone", prone, skin);
+            var proneFigure = Part(Prefab, "Prone", prone, skin);
             var standingRoot = new GameObject("Clothed");
             standingRoot.transform.SetParent(Prefab.transform, false);
             for (int i = 0; i < standing.Length; i++)
@@ -91,10 +91,10 @@ namespace Sysavan.Gartatia.Integration
             // Only the prone figure shows at first.
             standingRoot.SetActive(false);
             var arrival = Prefab.AddComponent<GartatiaArrivalInteraction>();
-            arrival.Prone = collared;
+            arrival.Prone = proneFigure;
             arrival.Standing = standingRoot;
             arrival.Target = GartatiaArrivalTarget.Attach(Prefab,
-                collared.GetComponent<MeshRenderer>());
+                proneFigure.GetComponent<MeshRenderer>());
             var voice = Prefab.AddComponent<AudioSource>();
             voice.playOnAwake = false;
             voice.spatialBlend = 0.85f;
@@ -109,9 +109,9 @@ namespace Sysavan.Gartatia.Integration
                 {
                     // A soft disc: alpha eases from 1 at the centre to 0 at the edge, and corners
                     // beyond radius 1 clamp to 0.
-                    var p = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f).magnitude;
+                    var distance = new Vector2((x - 15.5f) / 15.5f, (y - 15.5f) / 15.5f).magnitude;
                     pixels[y * 32 + x] = new Color(1f, 1f, 1f,
-                        Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(p)));
+                        Mathf.SmoothStep(1f, 0f, Mathf.Clamp01(distance)));
                 }
             texture.SetPixels(pixels);
             // No mipmaps are made, and the CPU copy is dropped once uploaded.

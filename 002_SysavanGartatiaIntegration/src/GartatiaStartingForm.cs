@@ -31,24 +31,24 @@ namespace Sysavan.Gartatia.Integration {
         }
 
         internal static void Attach(GameObject root, Dictionary<string, Transform> bones, Material template, bool lobby) {
-            GartatiaStartingForm itself = root.AddComponent<GartatiaStartingForm>();
-            itself.lobby = lobby;
+            GartatiaStartingForm form = root.AddComponent<GartatiaStartingForm>();
+            form.lobby = lobby;
             // Throws if the bone map has no "SasukeBody" entry.
-            itself.cloakedMain = bones["SasukeBody"].GetComponent<SkinnedMeshRenderer>();
-            itself.nebula = root.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+            form.cloakedMain = bones["SasukeBody"].GetComponent<SkinnedMeshRenderer>();
+            form.nebula = root.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Where(r => r.name != "SasukeGear" && r.name != "GartatiaDoomDagger" && r.name != "GartatiaDoomCrystal").ToArray();
-            itself.starter = new SkinnedMeshRenderer[names.Length];
+            form.starter = new SkinnedMeshRenderer[names.Length];
             for (int i = 0; i < names.Length; i++) {
                 GameObject part = new GameObject(names[i]) { layer = root.layer };
                 part.transform.SetParent(root.transform, false);
                 SkinnedMeshRenderer r = part.AddComponent<SkinnedMeshRenderer>();
                 meshes[i].Assign(r, bones);
                 r.sharedMaterial = GartatiaMaterials.OpaqueCopy(template, names[i], colors[i]);
-                itself.starter[i] = r;
+                form.starter[i] = r;
             }
             // Starts with the starter outfit shown.
-            itself.Show(false);
-            if (lobby) GartatiaArrivalFigure.SetMaterials(template, itself.starter.Select(r => r.sharedMaterial).ToArray());
+            form.Show(false);
+            if (lobby) GartatiaArrivalFigure.SetMaterials(template, form.starter.Select(r => r.sharedMaterial).ToArray());
         }
 
         /// <summary>
@@ -62,14 +62,14 @@ namespace Sysavan.Gartatia.Integration {
             CharacterBody body = model.body;
             // Lobby figures always show the starter outfit; any other body shows the cloaked look,
             // and Gartatia or the clone show it only while holding the cloak buff.
-            bool nebula = !lobby && body &&
+            bool useNebula = !lobby && body &&
                 (!(body.baseNameToken == "SYSAVAN_GARTATIA_NAME" || body.baseNameToken == "SYSAVAN_COLIN_CLONE") ||
                  (GartatiaGear.CloakForm && body.HasBuff(GartatiaGear.CloakForm)));
             // Renderers are touched only when the state flips.
-            if (nebula == shown) return;
-            Show(nebula);
-            GartatiaModelAccess.SetMainRenderer(model, nebula ? cloakedMain : starter[0]);
-            shown = nebula;
+            if (useNebula == shown) return;
+            Show(useNebula);
+            GartatiaModelAccess.SetMainRenderer(model, useNebula ? cloakedMain : starter[0]);
+            shown = useNebula;
         }
         private void Show(bool useNebula) {
             foreach (SkinnedMeshRenderer renderer in starter) renderer.forceRenderingOff = useNebula;
