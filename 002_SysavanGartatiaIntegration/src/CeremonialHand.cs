@@ -112,14 +112,14 @@ internal static class CeremonialHand
             copy.SetParent(posed, false);
             copy.localRotation = pose;
             copy.localScale = size;
-            // Hier copies the chain of transforms from a renderer up to the display root, reusing
+            // CopyChain copies the transforms from a renderer up to the display root, reusing
             // nodes already copied, so every copy keeps its local pose under the posed copy.
             var copyOf = new Dictionary<Transform, Transform> { [display.transform] = copy };
-            Transform Hier(Transform source)
+            Transform CopyChain(Transform source)
             {
                 if (copyOf.TryGetValue(source, out var c)) return c;
                 c = new GameObject(source.name).transform;
-                c.SetParent(Hier(source.parent), false);
+                c.SetParent(CopyChain(source.parent), false);
                 c.localPosition = source.localPosition;
                 c.localRotation = source.localRotation;
                 c.localScale = source.localScale;
@@ -149,7 +149,7 @@ internal static class CeremonialHand
                     source = filter.sharedMesh;
                 else continue;
                 if (!source || source.vertexCount == 0) continue;
-                var target = Hier(renderer.transform);
+                var target = CopyChain(renderer.transform);
                 // root has no parent and sits at the origin, and posed has no fit applied yet, so
                 // these matrices give root-space points. posed is fitted only after measuring;
                 // fitting it earlier would apply the fit twice.
@@ -160,7 +160,7 @@ internal static class CeremonialHand
                 visible.Add((renderer, source, target, vertices));
             }
             CeremonialGripFit fit = new CeremonialGripFit(raw);
-            CloakGripPartition equivalence = new CloakGripPartition(
+            CloakGripPartition partition = new CloakGripPartition(
                 raw.ConvertAll(v => fit.Rotation * (v - fit.ForearmBase) * fit.Scale));
             var web = new CloakFabricMesh();
             var forearm = new List<Vector3>();
@@ -171,30 +171,30 @@ internal static class CeremonialHand
                 var source = part.Mesh;
                 var renderer = part.Renderer;
                 var target = part.Target;
-                var raw2 = System.Array.ConvertAll(part.Points, v => fit.Rotation * (v - fit.ForearmBase) * fit.Scale);
+                var fitted = System.Array.ConvertAll(part.Points, v => fit.Rotation * (v - fit.ForearmBase) * fit.Scale);
                 var triangles = CloakWeaponMesh.ReadTriangles(source);
                 // One list of kept indices per submesh, so CopyFaces can keep the submesh and
                 // material slots aligned.
                 var bladeGroups = new List<int>[triangles.Length];
-                var bladeTriangles = new List<int>();
+                var clothTriangles = new List<int>();
                 int partBladeCount = 0;
                 for (int group = 0; group < triangles.Length; group++)
                 {
                     bladeGroups[group] = new List<int>();
-                    equivalence.Split(raw2, triangles[group], bladeTriangles, bladeGroups[group]);
+                    partition.Split(fitted, triangles[group], clothTriangles, bladeGroups[group]);
                     partBladeCount += bladeGroups[group].Count;
-                    foreach (var index in bladeGroups[group]) blade.Add(raw2[index]);
+                    foreach (var index in bladeGroups[group]) blade.Add(fitted[index]);
                 }
                 // A reflected target turns its imported winding inside out, so
                 // flip the retained surface's index order without accepting it
                 // as native blade geometry.
                 if (target.localToWorldMatrix.determinant < 0f)
-                    for (int i = 0; i < bladeTriangles.Count; i += 3)
-                        (bladeTriangles[i + 1], bladeTriangles[i + 2])
-                            = (bladeTriangles[i + 2], bladeTriangles[i + 1]);
-                foreach (var index in bladeTriangles) forearm.Add(raw2[index]);
-                web.Add(raw2, bladeTriangles, false);
-                forearmFaces += bladeTriangles.Count / 3;
+                    for (int i = 0; i < clothTriangles.Count; i += 3)
+                        (clothTriangles[i + 1], clothTriangles[i + 2])
+                            = (clothTriangles[i + 2], clothTriangles[i + 1]);
+                foreach (var index in clothTriangles) forearm.Add(fitted[index]);
+                web.Add(fitted, clothTriangles, false);
+                forearmFaces += clothTriangles.Count / 3;
                 bladeFaces += partBladeCount / 3;
                 // A part with no faces in bladeGroups gets no renderer of its own; its surface
                 // only reaches the cloth web.
@@ -202,7 +202,7 @@ internal static class CeremonialHand
                 var mesh = source;
                 // When nothing went to the cloth web, the mesh is used unchanged instead of
                 // copied.
-                if (bladeTriangles.Count > 0)
+                if (clothTriangles.Count > 0)
                 {
                     mesh = CloakWeaponMesh.CopyFaces(source, bladeGroups);
                     copies.Add(mesh);
