@@ -106,7 +106,7 @@ internal static class CeremonialHand
         var copies = new List<Mesh>();
         try
         {
-            var posed = new GameObject("Equipped pose").transform;
+            var posed = new GameObject(CloakDoomWeapon.NativeNode).transform;
             posed.SetParent(root.transform, false);
             var copy = new GameObject(display.name).transform;
             copy.SetParent(posed, false);
@@ -137,7 +137,7 @@ internal static class CeremonialHand
                 if (!live) continue;
                 Mesh source;
                 if (renderer is SkinnedMeshRenderer skinned
-                    && (bool)skinned.sharedMesh)
+                    && skinned.sharedMesh)
                 {
                     // Bake the skinned mesh so the copy keeps the pose it is drawn in.
                     source = new Mesh { name = skinned.sharedMesh.name + " (equipped pose)" };
@@ -237,7 +237,7 @@ internal static class CeremonialHand
             posed.localPosition = -(fit.Rotation * fit.ForearmBase) * fit.Scale;
             // The socket pose is derived from the blade and cloth points in the fitted frame.
             CloakDoomFit doomFit = new CloakDoomFit(blade, forearm);
-            var sword = new GameObject("Blade of Doom socket").transform;
+            var sword = new GameObject(CloakDoomWeapon.DoomNode).transform;
             sword.SetParent(root.transform, false);
             sword.localPosition = doomFit.Origin;
             sword.localRotation = doomFit.Rotation;
