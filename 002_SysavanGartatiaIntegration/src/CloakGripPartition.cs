@@ -59,9 +59,9 @@ internal sealed class CloakGripPartition
         {
             // Positions rounded to 1e-5 units weld corners split at seams, so faces across a seam
             // join one piece.
-            var key = ((int)Math.Round((double)(point.x * 100000f)),
-                       (int)Math.Round((double)(point.y * 100000f)),
-                       (int)Math.Round((double)(point.z * 100000f)));
+            var key = ((int)Math.Round(point.x * 100000f),
+                       (int)Math.Round(point.y * 100000f),
+                       (int)Math.Round(point.z * 100000f));
             if (!weld.TryGetValue(key, out int found))
             {
                 weld[key] = found = weld.Count;
