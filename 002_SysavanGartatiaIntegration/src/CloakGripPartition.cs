@@ -125,10 +125,10 @@ internal sealed class CloakGripPartition
             }
         }
 
-        for (int cut = 0; cut < triangles; cut++)
+        for (int triangle = 0; triangle < triangles; triangle++)
         {
-            int root = Root(cut);
-            int a = indices[3 * cut], b = indices[3 * cut + 1], c = indices[3 * cut + 2];
+            int root = Root(triangle);
+            int a = indices[3 * triangle], b = indices[3 * triangle + 1], c = indices[3 * triangle + 2];
             var centroid = (points[a] + points[b] + points[c]) * (1f / 3f);
             // A piece that both holds the wrist band and reaches out is split per triangle by the
             // hand region; otherwise the whole piece goes one way.
