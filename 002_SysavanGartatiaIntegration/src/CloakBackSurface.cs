@@ -200,7 +200,7 @@ internal sealed class CloakBackSurface
         var point = vertices[index];
         // The local function reads point when called, so the lifted position from below is the one
         // skinned.
-        Vector3 offset(int bone)
+        Vector3 byBone(int bone)
         {
             return bones[bone].TransformPoint(binds[bone].MultiplyPoint3x4(point));
         }
@@ -213,18 +213,18 @@ internal sealed class CloakBackSurface
         BoneWeight weight = weights[index];
         // Linear blend skinning: each bone maps the rest point through its bind pose into world
         // space. The weighted results are summed.
-        Vector3 result = weight.weight0 * offset(weight.boneIndex0);
+        Vector3 result = weight.weight0 * byBone(weight.boneIndex0);
         if (weight.weight1 > 0f)
         {
-            result += weight.weight1 * offset(weight.boneIndex1);
+            result += weight.weight1 * byBone(weight.boneIndex1);
         }
         if (weight.weight2 > 0f)
         {
-            result += weight.weight2 * offset(weight.boneIndex2);
+            result += weight.weight2 * byBone(weight.boneIndex2);
         }
         if (weight.weight3 > 0f)
         {
-            result += weight.weight3 * offset(weight.boneIndex3);
+            result += weight.weight3 * byBone(weight.boneIndex3);
         }
         return result;
     }
@@ -277,11 +277,11 @@ internal sealed class CloakBackSurface
         const float drift = 0.42f;
         var tip = (upward - drift * grip).normalized;
         // Up along the tip direction, facing across the side and outward from the torso.
-        var across2 = 0.57f + 0.3f * lift;
+        var outward = 0.57f + 0.3f * lift;
         // Forward is a cross product with tip, so it is perpendicular to tip and the rotation's up
         // is exactly tip.
         var rotation = Quaternion.LookRotation(
-            Vector3.Cross(Vector3.ProjectOnPlane(across * (torso * Vector3.right) + across2 * outer, tip).normalized, tip), tip);
+            Vector3.Cross(Vector3.ProjectOnPlane(across * (torso * Vector3.right) + outward * outer, tip).normalized, tip), tip);
         return new CloakArmPose(target, handle, rotation);
     }
 
