@@ -85,11 +85,11 @@ internal readonly struct CloakDoomFit
         }
         Palm = measured ? grip + 0.5f * (lower + upper) : grip;
 
-        var normal = (Palm - tail).normalized;
-        var screenUp = Vector3.ProjectOnPlane(Vector3.forward, normal).normalized;
+        var up = (Palm - tail).normalized;
+        var forward = Vector3.ProjectOnPlane(Vector3.forward, up).normalized;
         // The rotation's up runs from the tail to the palm, and its forward is world forward
         // flattened against that direction.
-        Rotation = Quaternion.LookRotation(screenUp, normal);
+        Rotation = Quaternion.LookRotation(forward, up);
 
         // Relative to a 0.5-long span. A span of 0.8 gives 1.6.
         Scale = length / 0.5f;
