@@ -166,15 +166,15 @@ public sealed class CloakCuts : MonoBehaviour
             float reached = 1f - (1f - progress) * (1f - progress);
             // The stroke spans -1.63 to -0.24 at the start and 1.5 to 1.63 at the end. Halfway
             // through it spans -0.85 to 1.16.
-            var start = Mathf.Lerp(-0.24f, 1.63f, reached);
-            var cut = Mathf.Lerp(-1.63f, 1.5f, progress * progress);
+            var leading = Mathf.Lerp(-0.24f, 1.63f, reached);
+            var trailing = Mathf.Lerp(-1.63f, 1.5f, progress * progress);
             var fade = 1f - progress * progress;
             sequence.Edge.startColor = sequence.Edge.endColor = new Color(violet.r, violet.g, violet.b, fade);
             sequence.Core.startColor = sequence.Core.endColor = new Color(highlight.r, highlight.g, highlight.b, fade);
             for (int i = 0; i < Samples; i++)
             {
                 float t = i / (float)(Samples - 1);
-                float s = Mathf.Lerp(cut, start, t);
+                float s = Mathf.Lerp(trailing, leading, t);
                 // 2.6896 is 1.64 squared, so the bow is 0.074 at the centre and reaches zero just
                 // past the stroke's ends at ±1.63.
                 float lift = 0.074f * (1f - s * s / 2.6896f);
