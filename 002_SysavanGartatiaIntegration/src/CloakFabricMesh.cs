@@ -18,17 +18,17 @@ internal sealed class CloakFabricMesh
         var origin = sleeve ? sleeveOffset : new Vector2(0.2222222f, 0.2676435f);
         var abs = new Vector3(Mathf.Abs(face.x), Mathf.Abs(face.y), Mathf.Abs(face.z));
         // Ties prefer projection along y, then along x.
-        Vector2 skin = abs.y >= abs.x && abs.y >= abs.z
+        Vector2 planar = abs.y >= abs.x && abs.y >= abs.z
             ? new Vector2(p.x, p.z)
             : abs.x >= abs.z ? new Vector2(p.z, p.y) : new Vector2(p.x, p.y);
         // For p = (0.5, 0, 0.2) on an upward face, the UV is the origin plus (0.11, 0.044).
-        return origin + 0.22f * skin;
+        return origin + 0.22f * planar;
     }
 
     internal void Add(Vector3[] vertices, IList<int> triangles, bool sleeve)
     {
         // Sleeve faces are projected with their length along y compressed.
-        Vector3 physical(int index)
+        Vector3 forProjection(int index)
         {
             var p = vertices[index];
             if (!sleeve)
@@ -56,9 +56,9 @@ internal sealed class CloakFabricMesh
         // UVs. The smoothed normal is still shared.
         for (int i = 0; i < triangles.Count; i += 3)
         {
-            var a = physical(triangles[i]);
-            var b = physical(triangles[i + 1]);
-            var c = physical(triangles[i + 2]);
+            var a = forProjection(triangles[i]);
+            var b = forProjection(triangles[i + 1]);
+            var c = forProjection(triangles[i + 2]);
             // For sleeves this uses the compressed positions, so compression can change which axis
             // dominates.
             var face = Vector3.Cross(b - a, c - a);
@@ -67,7 +67,7 @@ internal sealed class CloakFabricMesh
                 int index = triangles[i + j];
                 positions.Add(vertices[index]);
                 normals.Add(area[index].normalized);
-                uv.Add(Project(physical(index), face, sleeve));
+                uv.Add(Project(forProjection(index), face, sleeve));
             }
         }
     }
