@@ -73,38 +73,38 @@ namespace Sysavan.Gartatia.Integration
             // Throws when the mesh has no bone of this name.
             int bone = Array.FindIndex(renderer.bones, t => t.name == "2ssy00t0 r upperarm");
             if (bone < 0) throw new InvalidOperationException("Starter shirt upper arm missing");
-            var v = mesh.vertices; var weights = mesh.boneWeights; var map = new int[v.Length];
+            var vertices = mesh.vertices; var weights = mesh.boneWeights; var map = new int[vertices.Length];
             var local = new List<Vector3>(); var indices = new List<int>();
             // Turns the sleeve's source axis to local up, so height along the arm is the y
             // coordinate.
             var align = Quaternion.FromToRotation(new Vector3(.1873f, -.1875f, .0051f).normalized, Vector3.up);
-            var b = new Bounds();
+            var bounds = new Bounds();
             for (var i = 0; i < map.Length; i++) {
                 map[i] = -1;
                 // Keeps only vertices bound almost entirely to the one bone. Every other vertex
                 // maps to -1.
                 if (weights[i].boneIndex0 != bone || weights[i].weight0 < .999f) continue;
-                map[i] = local.Count; var p = align * v[i]; if (local.Count == 0) b = new Bounds(p, Vector3.zero); else b.Encapsulate(p); local.Add(p);
+                map[i] = local.Count; var p = align * vertices[i]; if (local.Count == 0) bounds = new Bounds(p, Vector3.zero); else bounds.Encapsulate(p); local.Add(p);
             }
             var tris = mesh.triangles;
             for (var i = 0; i < tris.Length; i += 3) {
-                var a = map[tris[i]]; var c = map[tris[i + 1]]; var d = map[tris[i + 2]];
+                var a = map[tris[i]]; var b = map[tris[i + 1]]; var c = map[tris[i + 2]];
                 // A triangle is kept only when all three of its corners were kept.
-                if (a >= 0 && c >= 0 && d >= 0) { indices.Add(a); indices.Add(c); indices.Add(d); }
+                if (a >= 0 && b >= 0 && c >= 0) { indices.Add(a); indices.Add(b); indices.Add(c); }
             }
-            // Also guards the division by b.size.y below.
-            if (indices.Count == 0 || b.size.y < .001f) throw new InvalidOperationException("Starter shirt upper arm geometry missing");
+            // Also guards the division by bounds.size.y below.
+            if (indices.Count == 0 || bounds.size.y < .001f) throw new InvalidOperationException("Starter shirt upper arm geometry missing");
             // Sinon's sleeve overlaps his broad clavicle, which presents the shirt
             // hem detached from the shoulder. A local shoulder-to-elbow taper keeps
             // the retained starter silhouette continuous with the armguard.
             for (var i = 0; i < local.Count; i++)
             {
                 var p = local[i];
-                var along = (p.y - b.min.y) / b.size.y;
+                var along = (p.y - bounds.min.y) / bounds.size.y;
                 var scale = Mathf.Lerp(.72f, .33f, along);
                 // y is replaced by a 0..1 fraction and the section tapers from 0.72 to 0.33.
                 // Halfway up, along = 0.5 gives a scale of 0.525.
-                local[i] = new Vector3((p.x - b.center.x) * scale, along, (p.z - b.center.z) * scale);
+                local[i] = new Vector3((p.x - bounds.center.x) * scale, along, (p.z - bounds.center.z) * scale);
             }
             var sleeve = new CloakFabricMesh();
             sleeve.Add(local.ToArray(), indices, true);
