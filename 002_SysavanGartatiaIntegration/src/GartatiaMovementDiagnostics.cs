@@ -47,13 +47,13 @@ public sealed class GartatiaMovementDiagnostics : MonoBehaviour
         // The vertical part is ignored: velocity (3, -9, 4) gives 5.
         float horizontal = Mathf.Sqrt(velocity.x * velocity.x + velocity.z * velocity.z);
         peakHorizontal = Mathf.Max(peakHorizontal, horizontal);
-        bool grabChanged = false;
+        bool traversal = false;
         foreach (var machine in machines)
         {
             // True whenever any machine is in one of these states, not only on entering one.
             if (machine && (machine.state is ReaperTravelState || machine.state is DoomPlungeState
                 || machine.state is DoomPlungeLandState))
-                grabChanged = true;
+                traversal = true;
         }
         string reason = gate.Observe(
             now,
@@ -61,7 +61,7 @@ public sealed class GartatiaMovementDiagnostics : MonoBehaviour
             horizontal,
             body.isSprinting,
             motor.isGrounded,
-            grabChanged);
+            traversal);
         // A null reason from the gate means nothing is logged for this sample.
         if (reason == null)
             return;
