@@ -47,7 +47,7 @@ namespace Sysavan.Gartatia.Integration
             // velocity can glide.
             if (!Run.instance || Run.instance.isRunStopwatchPaused || !b || !b.isPlayerControlled || !b.healthComponent || !b.healthComponent.alive || !b.characterMotor || b.characterMotor.isGrounded || !b.inputBank || !ReaperAnchor.Finite(b.characterMotor.velocity) || b.characterMotor.velocity.y >= 0f) { return false; }
             // These states drive their own descent.
-            foreach (var owner in states) { if (owner && (owner.state is DoomPlungeState || owner.state is DoomPlungeLandState || owner.state is HandOfReaperState || owner.state is ReaperTravelState || owner.state is ReaperGatherState)) { return false; } }
+            foreach (var machine in states) { if (machine && (machine.state is DoomPlungeState || machine.state is DoomPlungeLandState || machine.state is HandOfReaperState || machine.state is ReaperTravelState || machine.state is ReaperGatherState)) { return false; } }
             return true;
         }
         internal static bool Eligible(CharacterBody b, EntityStateMachine[] states) => CanControlFall(b, states) && b.inputBank.jump.down;
