@@ -135,7 +135,7 @@ internal static class TakaAssets
             if (!lobbyController) throw new InvalidDataException("Taka lobby controller missing.");
             animator.runtimeAnimatorController = lobbyController;
             // The display model keeps no colliders.
-            foreach (Collider data in clone.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(data);
+            foreach (Collider collider in clone.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(collider);
         }
         else if (!animator.runtimeAnimatorController || !animator.avatar)
         {
