@@ -206,17 +206,17 @@ internal sealed class AuthoredSkin
                 skin.names[i] = new string(input.ReadChars(length));
             }
             Matrix4x4[] bind = new Matrix4x4[bones];
-            for (int b = 0; b < bones; b++)
+            for (int bone = 0; bone < bones; bone++)
                 for (int row = 0; row < 4; row++)
                     for (int column = 0; column < 4; column++)
-                        bind[b][row, column] = input.ReadSingle();
-            Vector3[] p = new Vector3[vertices], n = new Vector3[vertices];
+                        bind[bone][row, column] = input.ReadSingle();
+            Vector3[] positions = new Vector3[vertices], normals = new Vector3[vertices];
             Vector2[] uv = new Vector2[vertices];
             BoneWeight[] weights = new BoneWeight[vertices];
             for (int v = 0; v < vertices; v++)
             {
-                p[v] = new Vector3(input.ReadSingle(), input.ReadSingle(), input.ReadSingle());
-                n[v] = new Vector3(input.ReadSingle(), input.ReadSingle(), input.ReadSingle());
+                positions[v] = new Vector3(input.ReadSingle(), input.ReadSingle(), input.ReadSingle());
+                normals[v] = new Vector3(input.ReadSingle(), input.ReadSingle(), input.ReadSingle());
                 uv[v] = new Vector2(input.ReadSingle(), input.ReadSingle());
                 int[] indices = { input.ReadInt32(), input.ReadInt32(), input.ReadInt32(), input.ReadInt32() };
                 float[] values = { input.ReadSingle(), input.ReadSingle(), input.ReadSingle(), input.ReadSingle() };
@@ -227,11 +227,11 @@ internal sealed class AuthoredSkin
                 weights[v] = new BoneWeight { boneIndex0 = indices[0], boneIndex1 = indices[1], boneIndex2 = indices[2], boneIndex3 = indices[3], weight0 = values[0], weight1 = values[1], weight2 = values[2], weight3 = values[3] };
             }
             // Three indices per triangle, so 100 triangles read 300 integers.
-            int[] t = new int[triangles * 3];
-            for (int i = 0; i < t.Length; i++)
+            int[] corners = new int[triangles * 3];
+            for (int i = 0; i < corners.Length; i++)
             {
-                t[i] = input.ReadInt32();
-                if (t[i] < 0 || t[i] >= vertices) throw new InvalidDataException("Invalid mesh triangle.");
+                corners[i] = input.ReadInt32();
+                if (corners[i] < 0 || corners[i] >= vertices) throw new InvalidDataException("Invalid mesh triangle.");
             }
             // The file must be read to its exact end; any extra bytes reject the mesh.
             if (input.BaseStream.Position != input.BaseStream.Length) throw new InvalidDataException("Trailing mesh data.");
@@ -240,12 +240,12 @@ internal sealed class AuthoredSkin
             skin.Mesh = new Mesh
             {
                 name = name,
-                vertices = p,
-                normals = n,
+                vertices = positions,
+                normals = normals,
                 uv = uv,
                 boneWeights = weights,
                 bindposes = bind,
-                triangles = t
+                triangles = corners
             };
             skin.Mesh.RecalculateBounds();
             // Tangents are derived from the normals and UVs set above.
