@@ -36,7 +36,7 @@ namespace Sysavan.Gartatia.Integration
             Array.Resize(ref weights, total);
             Array.Resize(ref triangles, oldTriangles + faces * 3);
             var bindPoses = cloak.bindposes;
-            Vector3[] shapeA = new Vector3[total], shapeB = new Vector3[total];
+            Vector3[] halfFrame = new Vector3[total], fullFrame = new Vector3[total];
             var sourceLift = new Vector3[source];
             for (int index = 0; index < lifts; index++)
             {
@@ -47,9 +47,9 @@ namespace Sysavan.Gartatia.Integration
                 if ((uint)vertex >= source || !(delta.sqrMagnitude < 0.16f))
                     throw new InvalidDataException("Invalid cloth lift.");
                 sourceLift[vertex] = delta;
-                shapeB[vertex] = delta;
+                fullFrame[vertex] = delta;
                 // Original vertices move half their lift at weight 50.
-                shapeA[vertex] = delta * .5f;
+                halfFrame[vertex] = delta * .5f;
             }
             for (int index = source; index < total; index++)
             {
@@ -59,8 +59,8 @@ namespace Sysavan.Gartatia.Integration
                 // A new vertex starts on its seam vertex, so at rest it collapses there. The file
                 // stores the full-spread point as a position but the half frame as a delta.
                 vertices[index] = vertices[seam];
-                shapeB[index] = ReadPoint(file) - vertices[index];
-                shapeA[index] = ReadPoint(file);
+                fullFrame[index] = ReadPoint(file) - vertices[index];
+                halfFrame[index] = ReadPoint(file);
                 normals[index] = ReadPoint(file);
                 uv[index] = new Vector2(file.ReadSingle(), file.ReadSingle());
                 weights[index] = new BoneWeight
@@ -83,7 +83,7 @@ namespace Sysavan.Gartatia.Integration
                     (uint)weight.boneIndex3 >= bindPoses.Length ||
                     !(Mathf.Abs(1 - weight.weight0 - weight.weight1 -
                               weight.weight2 - weight.weight3) < 0.001f) ||
-                    !(shapeB[index].sqrMagnitude < 25) || !(shapeA[index].sqrMagnitude < 25) ||
+                    !(fullFrame[index].sqrMagnitude < 25) || !(halfFrame[index].sqrMagnitude < 25) ||
                     !(normals[index].sqrMagnitude < 1.01f))
                     throw new InvalidDataException("Invalid cloak fold vertex.");
             }
@@ -103,12 +103,12 @@ namespace Sysavan.Gartatia.Integration
             // order matters.
             Vector3[] spread = (Vector3[])vertices.Clone();
             for (int i = 0; i < total; i++)
-                spread[i] += shapeB[i];
+                spread[i] += fullFrame[i];
             var mesh = new Mesh { name = "Gartatia_CloakOfNight_Spread", vertices = spread, normals = normals, uv = uv, bindposes = bindPoses, boneWeights = weights, triangles = triangles };
             mesh.RecalculateTangents();
             mesh.vertices = vertices;
-            mesh.AddBlendShapeFrame("Unfurl", 50, shapeA, default, default);
-            mesh.AddBlendShapeFrame("Unfurl", 100, shapeB, default, default);
+            mesh.AddBlendShapeFrame("Unfurl", 50, halfFrame, default, default);
+            mesh.AddBlendShapeFrame("Unfurl", 100, fullFrame, default, default);
             // These are fixed bounds, centred at (0, 1, -0.35) with half-extents 2.5, 2 and 2, to
             // cover the unfurled cloak.
             mesh.bounds = new Bounds(new Vector3(0, 1, -.35f), new Vector3(5, 4, 4));
