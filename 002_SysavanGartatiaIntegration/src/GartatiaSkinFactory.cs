@@ -24,18 +24,18 @@ namespace Sysavan.Gartatia.Integration {
             def.nameToken = "SYSAVAN_GARTATIA_NAME";
             def.rootObject = model;
             def.baseSkins = Array.Empty<SkinDef>();
-            SkinDefParams p = ScriptableObject.CreateInstance<SkinDefParams>();
-            p.name = def.name + "_Params";
+            SkinDefParams skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
+            skinParams.name = def.name + "_Params";
             // Cloned so later edits to baseRendererInfos do not change the skin's renderer list.
-            p.rendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
-            p.meshReplacements = model.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+            skinParams.rendererInfos = (CharacterModel.RendererInfo[])infos.Clone();
+            skinParams.meshReplacements = model.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Select(r => new SkinDefParams.MeshReplacement { renderer = r, mesh = r.sharedMesh }).ToArray();
-            p.gameObjectActivations = Array.Empty<SkinDefParams.GameObjectActivation>();
-            p.projectileGhostReplacements = Array.Empty<SkinDefParams.ProjectileGhostReplacement>();
-            p.minionSkinReplacements = Array.Empty<SkinDefParams.MinionSkinReplacement>();
-            p.lightReplacements = Array.Empty<CharacterModel.LightInfo>();
+            skinParams.gameObjectActivations = Array.Empty<SkinDefParams.GameObjectActivation>();
+            skinParams.projectileGhostReplacements = Array.Empty<SkinDefParams.ProjectileGhostReplacement>();
+            skinParams.minionSkinReplacements = Array.Empty<SkinDefParams.MinionSkinReplacement>();
+            skinParams.lightReplacements = Array.Empty<CharacterModel.LightInfo>();
             // One params object serves as both the plain and the optimized params.
-            def.skinDefParams = p; def.optimizedSkinDefParams = p;
+            def.skinDefParams = skinParams; def.optimizedSkinDefParams = skinParams;
             ModelSkinController controller = model.GetComponent<ModelSkinController>();
             if (!controller) controller = model.AddComponent<ModelSkinController>();
             // Replaces any existing skins, so this is the controller's only skin.
