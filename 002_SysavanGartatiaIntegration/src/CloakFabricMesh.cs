@@ -14,8 +14,7 @@ internal sealed class CloakFabricMesh
     // Projects along the face's dominant axis and offsets into the atlas region.
     internal static Vector2 Project(Vector3 p, Vector3 face, bool sleeve)
     {
-        var sleeveOffset = new Vector2(0.6107448f, 0.2368742f);
-        var origin = sleeve ? sleeveOffset : new Vector2(0.2222222f, 0.2676435f);
+        var origin = sleeve ? new Vector2(0.6107448f, 0.2368742f) : new Vector2(0.2222222f, 0.2676435f);
         var abs = new Vector3(Mathf.Abs(face.x), Mathf.Abs(face.y), Mathf.Abs(face.z));
         // Ties prefer projection along y, then along x.
         Vector2 planar = abs.y >= abs.x && abs.y >= abs.z
