@@ -59,9 +59,9 @@ internal sealed class CloakGripPartition
         {
             // Positions rounded to 1e-5 units weld corners split at seams, so faces across a seam
             // join one piece.
-            var key = ((int)Math.Round((double)(point.x * 100000f)),
-                       (int)Math.Round((double)(point.y * 100000f)),
-                       (int)Math.Round((double)(point.z * 100000f)));
+            var key = ((int)Math.Round(point.x * 100000f),
+                       (int)Math.Round(point.y * 100000f),
+                       (int)Math.Round(point.z * 100000f));
             if (!weld.TryGetValue(key, out int found))
             {
                 weld[key] = found = weld.Count;
@@ -125,10 +125,10 @@ internal sealed class CloakGripPartition
             }
         }
 
-        for (int cut = 0; cut < triangles; cut++)
+        for (int triangle = 0; triangle < triangles; triangle++)
         {
-            int root = Root(cut);
-            int a = indices[3 * cut], b = indices[3 * cut + 1], c = indices[3 * cut + 2];
+            int root = Root(triangle);
+            int a = indices[3 * triangle], b = indices[3 * triangle + 1], c = indices[3 * triangle + 2];
             var centroid = (points[a] + points[b] + points[c]) * (1f / 3f);
             // A piece that both holds the wrist band and reaches out is split per triangle by the
             // hand region; otherwise the whole piece goes one way.
