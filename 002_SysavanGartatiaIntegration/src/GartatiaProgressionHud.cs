@@ -335,8 +335,8 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             if (group < 3 && choices[group].Count > 0) remembered[group] = choices[group][selector.Selected];
             active = -1;
             if (!chosen.HasValue) return;
-            // Familiar commands are looked up by tier: Shade by Mysticism, Colin by Corruption,
-            // Gordon by Doom.
+            // Familiar commands are looked up by tier: Shade by Dark, Colin by Blood, Gordon by
+            // Doom.
             if (group < 3) service.Request(master, choices[group][chosen.Value]);
             else if (group == 3) service.RequestFamiliar(master, FamiliarKind.Shade,
                 SelectorCatalog.CommandAt(SelectorGroup.Shade, state.Tier(Essence.Dark), chosen.Value));
@@ -383,8 +383,8 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
     }
 
     /// <summary>
-    /// This maps each slot to the essence whose rank it shows: slots 0 and 4 use Corruption, 1
-    /// uses Artificing, 3 uses Mysticism, and 2 and 5 use Doom.
+    /// This maps each slot to the essence whose rank it shows: slots 0 and 4 use Blood, 1 uses
+    /// Sin, 3 uses Dark, and 2 and 5 use Doom.
     /// </summary>
     private static Essence Driver(int slot) => slot switch { 0 or 4 => Essence.Blood, 3 => Essence.Dark, 1 => Essence.Sin, _ => Essence.Doom };
 

@@ -141,7 +141,7 @@ internal sealed class ProgressionPacket : MessageBase {
         if(Beacons.Length>16 || Beacons.Any(b=>b.Owner==0||b.Mission==0||!ReaperAnchor.Finite(b.Position)||!float.IsFinite(b.Radius)||b.Radius<0.1f||b.Radius>500f||b.Label.Length>120))
             throw new FormatException("Contract marker");
         if(Master==0||RunNetwork==0||Serial==0||Run.Length!=32||Notice.Length>512) throw new FormatException("Snapshot header");
-        // With no shrine rank the tier is -1, so every tier-gated Colin mode fails below.
+        // With no Blood rank the tier is -1, so every tier-gated Colin mode fails below.
         var tier=Snapshot().Tier(Essence.Blood)??(Rank)(-1);
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ColinMode)||ColinMode==FamiliarMode.Manifested
             ||ColinRemaining<0||ColinRemaining>FamiliarBond.ColinCapacity(tier)||ColinDeployed<0
