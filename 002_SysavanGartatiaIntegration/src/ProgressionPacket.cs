@@ -85,7 +85,7 @@ internal sealed class ProgressionPacket : MessageBase {
     /// Whole seconds left of a 20 s window, rounded up. For example, elapsed 17.2 gives ceil(2.8) =
     /// 3, and elapsed 25 gives 0.
     /// </summary>
-    internal int ColinSecondsLeft => (int)Math.Ceiling(Math.Max(0d, 20d - ColinElapsed));
+    internal int ColinSecondsLeft => (int)Math.Ceiling(Math.Max(0d, FamiliarBond.RitualSeconds - ColinElapsed));
     /// <summary>
     /// Run must be a 32-digit "N" Guid string; otherwise ParseExact throws FormatException.
     /// </summary>
@@ -142,7 +142,7 @@ internal sealed class ProgressionPacket : MessageBase {
             throw new FormatException("Contract marker");
         if(Master==0||RunNetwork==0||Serial==0||Run.Length!=32||Notice.Length>512) throw new FormatException("Snapshot header");
         // With no Blood rank the tier is -1, so every tier-gated Colin mode fails below.
-        var tier=Snapshot().Tier(Essence.Blood)??(Rank)(-1);
+        var tier=Snapshot().Tier(Essence.Blood)??Rank.Unranked;
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ColinMode)||ColinMode==FamiliarMode.Manifested
             ||ColinRemaining<0||ColinRemaining>FamiliarBond.ColinCapacity(tier)||ColinDeployed<0
             ||ColinDeployed>ColinRemaining
@@ -150,17 +150,17 @@ internal sealed class ProgressionPacket : MessageBase {
             ||(ColinMode==FamiliarMode.WormThatWalks&&(int)tier<1)
             ||(ColinMode==FamiliarMode.ApocalypseBeast&&(int)tier<3)
             ||((FamiliarBond.IsColinMerged(ColinMode)?ColinDeployed>1:ColinMode!=FamiliarMode.Swarm&&ColinDeployed!=0)
-            ||!float.IsFinite(ColinElapsed)||ColinElapsed<0f||ColinElapsed>20
+            ||!float.IsFinite(ColinElapsed)||ColinElapsed<0f||ColinElapsed>FamiliarBond.RitualSeconds
             ||!ReaperAnchor.Finite(ColinOrigin)))throw new FormatException("Colin snapshot");
         if(Blessings<0) throw new FormatException("Guardian snapshot");
         if(!System.Enum.IsDefined(typeof(FamiliarMode),GordonMode)||FamiliarBond.IsColinMerged(GordonMode)
             ||GordonRemaining<0||GordonRemaining>42||GordonRank<-2||GordonRank>(int)Rank.AstralNexus
             ||!ReaperAnchor.Finite(GordonOrigin)
-            ||!float.IsFinite(GordonElapsed)||GordonElapsed<0f||GordonElapsed>20)throw new FormatException("Gordon snapshot");
+            ||!float.IsFinite(GordonElapsed)||GordonElapsed<0f||GordonElapsed>FamiliarBond.RitualSeconds)throw new FormatException("Gordon snapshot");
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ShadeMode)||FamiliarBond.IsColinMerged(ShadeMode)
             ||ShadeRemaining<0||ShadeRemaining>42||ShadeRank<-2||ShadeRank>(int)Rank.AstralNexus
             ||!ReaperAnchor.Finite(RitualOrigin)||float.IsNaN(RitualElapsed)||RitualElapsed<0f
-            ||RitualElapsed>20||ShadeActors.Length>4||ShadeActors.Any(id=>id==0)
+            ||RitualElapsed>FamiliarBond.RitualSeconds||ShadeActors.Length>4||ShadeActors.Any(id=>id==0)
             ||ShadeActors.Distinct().Count()!=ShadeActors.Length)throw new FormatException("Familiar snapshot");
         foreach(var m in Missions) if(m.Length>512) throw new FormatException("Mission length");
         foreach(var c in Cooldowns) if(float.IsNaN(c)||float.IsInfinity(c)||c<0||c>10000) throw new FormatException("Cooldown");
