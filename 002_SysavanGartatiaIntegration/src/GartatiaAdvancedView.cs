@@ -118,10 +118,10 @@ namespace Sysavan.Gartatia.Integration
                 {
                     // Alpha falls off as 1 - r², so the centre pixel (7,7) gets about 0.99 and the
                     // corner (0,0) gets 1 - 1 - 1 = -1, clamped to 0.
-                    var ny = (x - 7.5f) / 7.5f;
-                    var nz = (y - 7.5f) / 7.5f;
+                    var nx = (x - 7.5f) / 7.5f;
+                    var ny = (y - 7.5f) / 7.5f;
                     pixels[y * 16 + x] = new Color(1f, 1f, 1f,
-                        Mathf.Clamp01(1f - ny * ny - nz * nz));
+                        Mathf.Clamp01(1f - nx * nx - ny * ny));
                 }
             glow.SetPixels(pixels);
             glow.Apply();
@@ -155,11 +155,11 @@ namespace Sysavan.Gartatia.Integration
                 {
                     // If the start time is zero, nothing changes this frame and the surface is
                     // built on a later call.
-                    var startMs = (ulong)RoR2.Run.instance.GetStartTimeUtc().Ticks;
-                    if (startMs == 0) return;
+                    var startTicks = (ulong)RoR2.Run.instance.GetStartTimeUtc().Ticks;
+                    if (startTicks == 0) return;
                     // The seed depends only on the run start time and the master's net id, so it
                     // stays fixed for this master for the whole run.
-                    var seed = (int)(startMs ^ ((startMs >> 32) ^ body.master.netId.Value * 2654435761U));
+                    var seed = (int)(startTicks ^ ((startTicks >> 32) ^ body.master.netId.Value * 2654435761U));
                     surface = new CloakBackSurface(cloth, seed, ShadowWingFold.Rest);
                     if (!surface.Available) GartatiaPlugin.Warning("Gartatia cloak has no eligible back faces.");
                 }
@@ -209,19 +209,19 @@ namespace Sysavan.Gartatia.Integration
             Part(root, new Vector3(0f, 0.27f, 0.48f), Vector3.one * 0.34f, violet);
             Part(root, new Vector3(0f, 0.25f, 0.68f), new Vector3(0.12f, 0.10f, 0.33f),
                 new Color(0.93f, 0.70f, 0.96f));
-            for (int side = 0; side < 5; side++)
+            for (int feather = 0; feather < 5; feather++)
             {
                 // Feathers step outward 0.18 each; the fifth has reach 0.72, sits 1.10 out and is
                 // 0.654 long.
-                float reach = side * 0.18f;
+                float reach = feather * 0.18f;
                 foreach (int sign in new[] {-1, 1})
                     Part(root, new Vector3(sign * (0.38f + reach), 0.13f + reach * 0.35f, -reach * 0.55f),
-                        new Vector3(0.38f, 0.10f, 1.05f - reach * 0.55f), side % 2 == 0 ? dark : violet,
+                        new Vector3(0.38f, 0.10f, 1.05f - reach * 0.55f), feather % 2 == 0 ? dark : violet,
                         sign * 20f);
                 // Five tail feathers span x -0.16..0.16; the middle one is longest (1.05) and the
                 // outer ones are 0.85.
-                Part(root, new Vector3((side - 2) * 0.08f, 0f, -0.66f),
-                    new Vector3(0.12f, 0.11f, 1.05f - Math.Abs(side - 2) * 0.10f), violet);
+                Part(root, new Vector3((feather - 2) * 0.08f, 0f, -0.66f),
+                    new Vector3(0.12f, 0.11f, 1.05f - Math.Abs(feather - 2) * 0.10f), violet);
             }
             return root;
         }
@@ -292,7 +292,7 @@ namespace Sysavan.Gartatia.Integration
             bool visible = model.visibility == VisibilityLevel.Visible ||
                 (conceal && model.invisibilityCount == 1 &&
                  !body.HasBuff(RoR2.RoR2Content.Buffs.Cloak));
-            int hands = body.GetBuffCount(GartatiaGear.Hands);
+            int handCount = body.GetBuffCount(GartatiaGear.Hands);
             if (conceal || !body.healthComponent.alive)
             {
                 deployed = false;
@@ -324,7 +324,7 @@ namespace Sysavan.Gartatia.Integration
                 body.GetBuffCount(GartatiaGear.Blessing) * 0.01f * body.healthComponent.fullCombinedHealth;
             // The phoenix keeps the anchor active while transformed even with nothing else to
             // show.
-            if (!visible || (!conceal && hands == 0 && wingOpenness <= 0f && shield <= 0f))
+            if (!visible || (!conceal && handCount == 0 && wingOpenness <= 0f && shield <= 0f))
             {
                 if (anchor)
                     anchor.gameObject.SetActive(false);
@@ -346,7 +346,7 @@ namespace Sysavan.Gartatia.Integration
                 bird.localPosition = Vector3.up * (0.55f +
                     0.12f * Mathf.Sin(Time.time * 5f));
             }
-            ShowHands(conceal ? 0 : hands);
+            ShowHands(conceal ? 0 : handCount);
             if (shield > 0f && Time.time >= nextMote)
             {
                 // The interval shrinks from 0.27 s with no shield to 0.06 s at full health.
