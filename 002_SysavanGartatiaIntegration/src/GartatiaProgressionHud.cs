@@ -65,11 +65,11 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             return true;
         }
 
-        MPEventSystem scoped = hud.localUserViewer.eventSystem;
-        if (hud.localUserViewer.isUIFocused || (scoped != null && scoped.cursorOpenerCount > 0)) return true;
+        MPEventSystem eventSystem = hud.localUserViewer.eventSystem;
+        if (hud.localUserViewer.isUIFocused || (eventSystem != null && eventSystem.cursorOpenerCount > 0)) return true;
         // A selected input field means the player is typing in a text box, so slot keys are
         // treated as text and not as commands.
-        GameObject selected = scoped != null ? scoped.currentSelectedGameObject : default;
+        GameObject selected = eventSystem != null ? eventSystem.currentSelectedGameObject : default;
         return selected != null &&
             (selected.GetComponent<TMP_InputField>() || selected.GetComponent<InputField>());
     }
@@ -421,19 +421,19 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             box.Name.text = AbilityCatalog.Get(ability).Name;
             box.Icon.sprite = GartatiaAbilityIcons.Ability(ability);
             box.Icon.color = Color.white;
-            bool mysticValue = ability is AbilityId.BloodHarvest or AbilityId.Haemorrhage or AbilityId.FeastOfBlood || SinEffects.IsActive(ability) || DoomEffects.IsActive(ability);
+            bool castable = ability is AbilityId.BloodHarvest or AbilityId.Haemorrhage or AbilityId.FeastOfBlood || SinEffects.IsActive(ability) || DoomEffects.IsActive(ability);
             box.Detail.text = (SinEffects.IsActive(ability) || DoomEffects.IsActive(ability)) && !SinEffects.Ready
                 ? "Unavailable"
-                : mysticValue ? cooldown > 0f ? Mathf.CeilToInt(cooldown) + "s" : rank.HasValue ? BossRanks.Name(rank.Value) : "Locked"
+                : castable ? cooldown > 0f ? Mathf.CeilToInt(cooldown) + "s" : rank.HasValue ? BossRanks.Name(rank.Value) : "Locked"
                 : BossRanks.Name(rank.Value) + " · Pending";
             return;
         }
 
         string title = i == 4 ? "Colin" : i == 3 ? "Shade" : "Gordon";
-        AbilityId mystic = i == 4 ? AbilityId.Colin : i == 3 ? AbilityId.Shade : AbilityId.Gordon;
+        AbilityId familiar = i == 4 ? AbilityId.Colin : i == 3 ? AbilityId.Shade : AbilityId.Gordon;
         box.Key.text = code + " " + title;
         box.Name.text = ChoiceLabel(i, selectors[i].Selected, state);
-        box.Detail.text = state.Has(mystic)
+        box.Detail.text = state.Has(familiar)
             ? i == 5 ? packet.GordonMode == FamiliarMode.Ritual
                 ? Mathf.CeilToInt(20f - packet.GordonElapsed) + "s ritual"
                 : packet.GordonMode + " · " + packet.GordonRemaining
@@ -443,9 +443,9 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
                 : ColinDetail(packet) : "Locked";
         // Gordon cannot be summoned without its master prefab, so this overrides the mode text
         // built above.
-        if (i == 5 && state.Has(mystic) && GordonContent.MasterPrefab == null) box.Detail.text = "Unavailable";
+        if (i == 5 && state.Has(familiar) && GordonContent.MasterPrefab == null) box.Detail.text = "Unavailable";
         FamiliarCommand command = SelectorCatalog.CommandAt((SelectorGroup)i, rank, selectors[i].Selected);
-        box.Icon.sprite = GartatiaAbilityIcons.Familiar(mystic, command);
+        box.Icon.sprite = GartatiaAbilityIcons.Familiar(familiar, command);
         box.Icon.color = Color.white;
     }
 
@@ -545,19 +545,19 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
 
     private void Place()
     {
-        SkillIcon ability = hud.skillIcons?.FirstOrDefault(s => s && s.targetSkillSlot == RoR2.SkillSlot.Utility);
+        SkillIcon utility = hud.skillIcons?.FirstOrDefault(s => s && s.targetSkillSlot == RoR2.SkillSlot.Utility);
         SkillIcon special = hud.skillIcons?.FirstOrDefault(s => s && s.targetSkillSlot == RoR2.SkillSlot.Special);
         EquipmentIcon equipment = hud.equipmentIcons?.FirstOrDefault(e => e);
         HudSlotLayout.Bounds?[] anchors = new RectTransform[]
         {
-            ability && ability.iconImage ? ability.iconImage.rectTransform : null,
+            utility && utility.iconImage ? utility.iconImage.rectTransform : null,
             special && special.iconImage ? special.iconImage.rectTransform : null,
             equipment && equipment.iconImage ? equipment.iconImage.rectTransform : null
         }.Select(Measure).ToArray();
-        SkillIcon ultimate = ability && ability.iconImage
-            ? ability
+        SkillIcon sourceIcon = utility && utility.iconImage
+            ? utility
             : hud.skillIcons?.FirstOrDefault(s => s && s.iconImage);
-        HudSlotLayout.Bounds? source = Measure(ultimate && ultimate.iconImage ? ultimate.iconImage.rectTransform : null);
+        HudSlotLayout.Bounds? source = Measure(sourceIcon && sourceIcon.iconImage ? sourceIcon.iconImage.rectTransform : null);
         // Slot rectangles come from the utility icon, or any skill icon if it is missing, with a
         // 6-unit gap. Without a source icon, all six slots are hidden.
         HudSlotLayout.Bounds?[] slots = source.HasValue ? HudSlotLayout.Create(source.Value, anchors, 6f) : new HudSlotLayout.Bounds?[6];
@@ -606,15 +606,15 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
     {
         if (!hud.cameraRigController || !hud.cameraRigController.sceneCam) return;
         // The anchor point is 1.8 units above the body's core position.
-        Vector3 local = hud.cameraRigController.sceneCam.WorldToScreenPoint(body.corePosition + Vector3.up * 1.8f);
+        Vector3 screen = hud.cameraRigController.sceneCam.WorldToScreenPoint(body.corePosition + Vector3.up * 1.8f);
         // A depth of zero or less means the point is behind the camera, so its screen position is
         // meaningless and the notice is hidden.
-        if (local.z <= 0f) { notice.gameObject.SetActive(false); return; }
+        if (screen.z <= 0f) { notice.gameObject.SetActive(false); return; }
         notice.gameObject.SetActive(true);
         // A screen-space overlay canvas needs a null camera for the point conversion. Other render
         // modes use the canvas camera.
         Camera camera = hud.canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : hud.canvas.worldCamera;
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(root, new Vector2(local.x, local.y), camera, out Vector2 point))
+        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(root, new Vector2(screen.x, screen.y), camera, out Vector2 point))
         {
             RectTransform rect = notice.rectTransform;
             rect.anchorMax = rect.anchorMin = new Vector2(.5f, .5f); rect.pivot = new Vector2(.5f, 0);
