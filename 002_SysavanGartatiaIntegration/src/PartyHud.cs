@@ -61,7 +61,7 @@ internal sealed class PartyHud : IDisposable
                                     view.InvitationFor(id)!=ticket){
                                     return;
                                 }
-                                service.Action(master,leaderId,accept?(byte)(int)ProgressionAction.AcceptInvite:(byte)(int)ProgressionAction.DeclineInvite,ticket,0,false);
+                                service.Action(master,leaderId,accept?(byte)ProgressionAction.AcceptInvite:(byte)ProgressionAction.DeclineInvite,ticket,0,false);
                             });
                         recipient=master;inviteRun=run;invitedBy=leaderId;invitationTicket=ticket;
                     }
@@ -69,7 +69,7 @@ internal sealed class PartyHud : IDisposable
             }
             invitation?.Tick();
             ProgressionPacket party=leaders.FirstOrDefault(p=>p.Membership.Contains(id));
-            if(party==null||!service.Views.TryGetValue(id,out ProgressionPacket view2)||view2.Leader!=party.Master||view2.Run!=party.Run)
+            if(party==null||!service.Views.TryGetValue(id,out ProgressionPacket ownView)||ownView.Leader!=party.Master||ownView.Run!=party.Run)
             {
                 if(panel)panel.gameObject.SetActive(false);
                 return;
@@ -107,7 +107,7 @@ internal sealed class PartyHud : IDisposable
             // The clamp keeps the whole panel inside root; with a pivot of zero, this position is
             // its bottom-left corner.
             panel.anchoredPosition=new Vector2(Mathf.Clamp(left,0,rect.width-width),Mathf.Clamp(bottom,0,rect.height-height));
-            tracker.text=string.Join("\n\n",view2.Missions.Take(3));
+            tracker.text=string.Join("\n\n",ownView.Missions.Take(3));
         }
 
         private void CloseInvite()
