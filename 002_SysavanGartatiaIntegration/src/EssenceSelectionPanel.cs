@@ -58,7 +58,7 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 		if (!rows || !rows.gameObject.activeInHierarchy) { Hide(); return; }
 		// The row container was replaced, so the old button is destroyed and built again under the
 		// current rows.
-		if (button && button!.parent != rows) { Hide(); Destroy(button.gameObject); button = null; }
+		if (button && button.parent != rows) { Hide(); Destroy(button.gameObject); button = null; }
 		if (!button)
 		{
 			// The button text needs the description's font, so wait until that font exists.
@@ -70,7 +70,7 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 			Text(button, "Essence Selection", .02f, .04f, .98f, .96f, 26f); Click(button, Open);
 			button.SetAsFirstSibling();
 		}
-		if (!button!.gameObject.activeSelf) button.gameObject.SetActive(true);
+		if (!button.gameObject.activeSelf) button.gameObject.SetActive(true);
 		if (popup && user.inputPlayer?.GetButtonDown(15) == true) Close();
 	}
 
@@ -96,9 +96,9 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 		button.onClick.AddListener(() => action());
 	}
 
-	private TextMeshProUGUI Text(Transform parent, string value, float x, float y, float x2, float y2, float size)
+	private TextMeshProUGUI Text(Transform parent, string value, float x, float y, float right, float top, float size)
 	{
-		var text = GartatiaProgressionHud.Text(parent, font, x, y, x2, y2, size);
+		var text = GartatiaProgressionHud.Text(parent, font, x, y, right, top, size);
 		text.text = value;
 		// Rich text is off, so names and symbols show literally.
 		text.richText = false;
@@ -128,14 +128,14 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 		// A preference of 0 gives the mask of tiers the earned progress allows as a start.
 		var allowedMask = order.Starting(earned, 0);
 		popup = new GameObject("Gartatia Essence Selection dialog", typeof(RectTransform), typeof(Canvas)).GetComponent<RectTransform>();
-		popup.gameObject.layer = button!.gameObject.layer;
+		popup.gameObject.layer = button.gameObject.layer;
 		var canvas = popup.GetComponent<Canvas>(); canvas.renderMode = RenderMode.ScreenSpaceOverlay; canvas.sortingOrder = 100;
 		// Layout is scaled from 1920x1080 and weighs width and height equally.
 		var scaler = popup.gameObject.AddComponent<CanvasScaler>(); scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize; scaler.referenceResolution = new(1920, 1080); scaler.matchWidthOrHeight = .5f;
 		popup.gameObject.AddComponent<GraphicRaycaster>();
 		// The backdrop covers only this user's camera viewport. It falls back to the full screen
 		// when there is no camera rig or the viewport has no area.
-		var viewport = user.cameraRigController ? user.cameraRigController!.viewport : new Rect(0, 0, 1, 1);
+		var viewport = user.cameraRigController ? user.cameraRigController.viewport : new Rect(0, 0, 1, 1);
 		if (viewport.width <= 0 || viewport.height <= 0) viewport = new(0, 0, 1, 1);
 		var backdrop = Box(popup, "Backdrop", viewport.xMin, viewport.yMin, viewport.xMax, viewport.yMax, new(0, 0, 0, .78f));
 		var panel = Box(backdrop, "Essences", .19f, .15f, .81f, .86f, surface);
@@ -183,7 +183,7 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 	private void Close()
 	{
 		// Destroy is deferred, so the dialog is deactivated first to vanish this frame.
-		if (popup) { popup!.gameObject.SetActive(false); Destroy(popup.gameObject); popup = null; }
+		if (popup) { popup.gameObject.SetActive(false); Destroy(popup.gameObject); popup = null; }
 	}
 
 	private static bool DisplaysGartatia(LoadoutPanelController panel, LocalUser user)
@@ -195,9 +195,9 @@ public sealed class EssenceSelectionPanel : MonoBehaviour
 			ContractEvents.Read<BodyIndex?>(display, "bodyIndex") == GartatiaPlugin.RegisteredBody;
 	}
 
-	private bool CanEdit(LocalUser user) => button && button!.gameObject.activeInHierarchy && screen.readyButton &&
+	private bool CanEdit(LocalUser user) => button && button.gameObject.activeInHierarchy && screen.readyButton &&
 		screen.readyButton.gameObject.activeInHierarchy && DisplaysGartatia(loadout, user) && LobbyProfiles.IsSelected(user.currentNetworkUser);
-	private void Hide() { Close(); if (button && button!.gameObject.activeSelf) button.gameObject.SetActive(false); }
+	private void Hide() { Close(); if (button && button.gameObject.activeSelf) button.gameObject.SetActive(false); }
 	private void OnDisable() => Hide();
 	private void OnDestroy() { Close(); if (button) Destroy(button.gameObject); }
 }
