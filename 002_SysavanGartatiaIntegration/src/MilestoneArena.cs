@@ -80,7 +80,7 @@ namespace Sysavan.Gartatia.Integration
                 // the budget.
                 s.Attempts++;
                 s.RetryAt = Time.time + RetryDelay;
-                lastCard = card ? ((UnityEngine.Object)card).name : "missing card";
+                lastCard = card ? card.name : "missing card";
                 if (!card) { refused++; continue; }
                 var placement = new DirectorPlacementRule {
                     placementMode = DirectorPlacementRule.PlacementMode.Approximate,
