@@ -421,8 +421,8 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
             // All other kinds are only honoured for tracked players sending from their own
             // connection.
             if (!Players.TryGetValue(request.Master, out var p) || !p.Master) return;
-            var c = p.Master.playerCharacterMasterController;
-            if (!c || !c.networkUser || c.networkUser.connectionToClient != message.conn || request.Run != runId.ToString("N")) return;
+            var controller = p.Master.playerCharacterMasterController;
+            if (!controller || !controller.networkUser || controller.networkUser.connectionToClient != message.conn || request.Run != runId.ToString("N")) return;
             Dispatch(p, request);
         }
         catch (Exception exception) { GartatiaPlugin.Warning("Rejected malformed progression request: " + exception.Message); }

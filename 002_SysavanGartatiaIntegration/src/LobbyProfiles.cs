@@ -163,7 +163,7 @@ namespace Sysavan.Gartatia.Integration
         {
             // Handlers are removed only if they are still this class's delegates.
             if (NetworkServer.handlers.TryGetValue(SetTier, out NetworkMessageDelegate receive) && receive == Receive) NetworkServer.UnregisterHandler(SetTier);
-            foreach (NetworkClient client in clients) if (client.handlers.TryGetValue(HostOrder, out NetworkMessageDelegate order) && order == ReceiveOrder) client.UnregisterHandler(HostOrder);
+            foreach (NetworkClient client in clients) if (client.handlers.TryGetValue(HostOrder, out NetworkMessageDelegate handler) && handler == ReceiveOrder) client.UnregisterHandler(HostOrder);
             clients.Clear(); choices.Clear(); remoteOrder = null;
         }
     }
