@@ -15,7 +15,7 @@ namespace Sysavan.Gartatia.Integration {
             if (!master || !GartatiaProgressionRuntime.IsGartatia(master.GetBody()) ||
                 !GartatiaProgressionRuntime.Instance.Players.TryGetValue(master.netId.Value, out GartatiaProgressionRuntime.PlayerState state)) return;
             if (!System.Enum.TryParse(args.GetArgString(0), true, out Rank target) ||
-                (int)target < 0 || (int)target > 7) {
+                target < Rank.Iron || target > Rank.AstralNexus) {
                 state.Notice = "Choose Iron through AstralNexus"; return;
             }
 

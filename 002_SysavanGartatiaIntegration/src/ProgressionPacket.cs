@@ -146,9 +146,9 @@ internal sealed class ProgressionPacket : MessageBase {
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ColinMode)||ColinMode==FamiliarMode.Manifested
             ||ColinRemaining<0||ColinRemaining>FamiliarBond.ColinCapacity(tier)||ColinDeployed<0
             ||ColinDeployed>ColinRemaining
-            ||(ColinMode==FamiliarMode.BloodClone&&(int)tier<2)
-            ||(ColinMode==FamiliarMode.WormThatWalks&&(int)tier<1)
-            ||(ColinMode==FamiliarMode.ApocalypseBeast&&(int)tier<3)
+            ||(ColinMode==FamiliarMode.BloodClone&&tier<Rank.Silver)
+            ||(ColinMode==FamiliarMode.WormThatWalks&&tier<Rank.Bronze)
+            ||(ColinMode==FamiliarMode.ApocalypseBeast&&tier<Rank.Gold)
             ||((FamiliarBond.IsColinMerged(ColinMode)?ColinDeployed>1:ColinMode!=FamiliarMode.Swarm&&ColinDeployed!=0)
             ||!float.IsFinite(ColinElapsed)||ColinElapsed<0f||ColinElapsed>FamiliarBond.RitualSeconds
             ||!ReaperAnchor.Finite(ColinOrigin)))throw new FormatException("Colin snapshot");
