@@ -492,8 +492,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (!master) return;
         if (NetworkServer.active) { if (Players.TryGetValue(contractOwner, out var host)) ContractEvents.Protect(() => host.Contracts.Accept(master, mission), "RequestContract"); return; }
         if (!Views.TryGetValue(contractOwner, out var packet)) return;
-        var request = new ProgressionRequest { Kind = 3, Master = master.netId.Value, Run = packet.Run, ContractOwner = contractOwner, Target = mission };
-        SendToHost(request);
+        SendToHost(new ProgressionRequest { Kind = 3, Master = master.netId.Value, Run = packet.Run, ContractOwner = contractOwner, Target = mission });
     }
     private void TryActivate(PlayerState player, byte ability)
     {

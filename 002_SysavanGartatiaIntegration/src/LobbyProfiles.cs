@@ -234,8 +234,7 @@ namespace Sysavan.Gartatia.Integration
             if (scene != catalogScene)
             {
                 catalogScene = scene;
-                var found = Resources.FindObjectsOfTypeAll<DirectorCardCategorySelection>();
-                foreach (var selection in found) Read(selection, false);
+                foreach (var selection in Resources.FindObjectsOfTypeAll<DirectorCardCategorySelection>()) Read(selection, false);
             }
             if (!stage) return;
             DirectorCardCategorySelection current = stage.modifiableMonsterCategories ? stage.modifiableMonsterCategories : stage.monsterCategories;
