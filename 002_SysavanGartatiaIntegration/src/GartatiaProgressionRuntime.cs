@@ -217,7 +217,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (!deaths.Add(report.victim)) return;
         // direct is false only when the victim has a master whose current body is a different
         // body.
-        CharacterBody player = victim.master ? victim.master.GetBody() : null; bool direct = !player || ReferenceEquals(player, victim);
+        CharacterBody currentBody = victim.master ? victim.master.GetBody() : null; bool direct = !currentBody || ReferenceEquals(currentBody, victim);
         if (direct)
         {
             CancelInvitationsOnDeath(victim.master);
