@@ -55,14 +55,14 @@ namespace Sysavan.Gartatia.Integration {
         }
 
         internal static void Publish(ContractSignal signal) {
-            var j = GartatiaProgressionRuntime.Instance;
-            if (Faulted || !NetworkServer.active || !Run.instance || !j) return;
+            var runtime = GartatiaProgressionRuntime.Instance;
+            if (Faulted || !NetworkServer.active || !Run.instance || !runtime) return;
             // Id and Time are set once, so every recipient sees the same id for this event.
             signal.Id = Next();
             signal.Time = Time.time;
             // ToArray snapshots the list, so a recipient may change QuestPlayers while observing.
             // Each recipient is guarded separately, so one failure does not stop the rest.
-            foreach (var p in j.QuestPlayers.ToArray()) {
+            foreach (var p in runtime.QuestPlayers.ToArray()) {
                 try {
                     if (!p.Master) continue;
                     // The same signal instance goes to every recipient with CreditOwner rewritten
@@ -263,19 +263,19 @@ namespace Sysavan.Gartatia.Integration {
         static void DamageAfter(HealthComponent __instance, DamageInfo __0, DamageSnapshot __state) => Protect(() => {
             if (!NetworkServer.active || __state == null || __0 == null || __0.rejected || !__instance || !__instance.body) return;
             GartatiaProgressionRuntime.Instance?.ActualHealth(__instance);
-            var absorbed = Mathf.Max(0f, __state.Health - __instance.health);
+            var healthLost = Mathf.Max(0f, __state.Health - __instance.health);
             var barrierLost = Mathf.Max(0f, __state.Barrier - __instance.barrier);
             // Combined health includes barrier, so total counts the barrier lost once. Example:
             // health going from 100 to 70 with shield and barrier unchanged gives
-            // absorbed 30, barrierLost 0, total 30 and Count 30. A total of 12.3 gives Count 13.
+            // healthLost 30, barrierLost 0, total 30 and Count 30. A total of 12.3 gives Count 13.
             var total = Mathf.Max(0f, __state.Combined - __instance.combinedHealth);
             // NaN or infinite values are dropped before the cast to int for Count, and a zero loss
             // leaves nothing to report.
-            if (!float.IsFinite(total) || !float.IsFinite(absorbed) || !float.IsFinite(barrierLost) || total <= 0f) return;
+            if (!float.IsFinite(total) || !float.IsFinite(healthLost) || !float.IsFinite(barrierLost) || total <= 0f) return;
             var attacker = __state.Attacker; var victim = __instance.body;
             var signal = new ContractSignal {
                 Kind = ContractSignalKind.Damage, Actor = Actor(attacker), Target = Actor(victim),
-                Value = absorbed, Value2 = barrierLost, Source = __state.Source, Flags = __state.Family,
+                Value = healthLost, Value2 = barrierLost, Source = __state.Source, Flags = __state.Family,
                 Position = Point(victim.corePosition), Count = (int)Math.Ceiling(total)
             };
             // A scope actor overrides the attack id; 0 means no scope set one.
@@ -284,14 +284,14 @@ namespace Sysavan.Gartatia.Integration {
                 signal.Flags |= ContractFlags.Affliction;
             if (attacker && GartatiaProgressionRuntime.Hostile(attacker, victim))
                 signal.Flags |= ContractFlags.GenuineEnemyDamage;
-            // Example: with fullHealth 300, a hit removing 30 or more health is Heavy.
-            if (absorbed >= __instance.fullHealth * 0.1f) signal.Flags |= ContractFlags.Significant;
+            // Example: with fullHealth 300, a hit removing 30 or more health is Significant.
+            if (healthLost >= __instance.fullHealth * 0.1f) signal.Flags |= ContractFlags.Significant;
             if (attacker) ContractDefense.AllyArmor(attacker, victim, __0, total);
             var barrier = ContractDefense.Absorbed(__instance, __state.Barrier, barrierLost);
             foreach (var p in GartatiaProgressionRuntime.Instance?.QuestPlayers.ToArray() ?? Array.Empty<GartatiaProgressionRuntime.PlayerState>()) {
                 try {
                     if (!p.Master) continue;
-                    p.Contracts.Damage(p, attacker, victim, __0, signal, absorbed, barrierLost, total);
+                    p.Contracts.Damage(p, attacker, victim, __0, signal, healthLost, barrierLost, total);
                     if (barrier > 0) {
                         var body = p.Master.GetBody();
                         // Barrier absorption is credited only to the player whose own body or one
@@ -459,7 +459,7 @@ namespace Sysavan.Gartatia.Integration {
         }
         static void InstallSources() {
             // The non-short-circuiting & makes all four hooks get attempted even if one fails.
-            // SaleSource is claimed only when all of them are in place, because the chain from
+            // ItemEffects is claimed only when all of them are in place, because the chain from
             // shop to droplet to pickup needs every link.
             if (Hook(typeof(ShopTerminalBehavior), "DropPickup", nameof(ShopBefore), null, new[] { typeof(bool) }, nameof(SourceFinally))
                 & Hook(typeof(PickupDropletController), "OnEnable", null, nameof(DropletEnabled))
