@@ -79,7 +79,7 @@ internal sealed class ContractRuntime
         // Only the server acts, only on signals credited to this player, and only while this
         // player's body is live.
         if (!NetworkServer.active || !p.Master || signal.CreditOwner != ContractEvents.Owner(p) || !ContractEvents.Live(p.Master.GetBody())) return;
-        // OwnerAction is always recomputed from Actor, so a caller cannot set or clear it.
+        // The Owner flag is always recomputed from Actor, so a caller cannot set or clear it.
         if (signal.Actor != ContractEvents.Owner(p)) signal.Flags &= ~ContractFlags.Owner;
         else signal.Flags |= ContractFlags.Owner;
         if (signal.Kind == ContractSignalKind.Drone && signal.Actor == ContractEvents.Owner(p))
@@ -172,7 +172,7 @@ internal sealed class ContractRuntime
 
     /// <summary>
     /// Targets are keyed by actor id. LastHeal takes the owner's last heal time at first contact;
-    /// Killed compares against it to decide NoHeal.
+    /// Killed compares against it to decide NoHealing.
     /// </summary>
     TargetHistory History(CharacterBody victim)
     {
@@ -275,7 +275,7 @@ internal sealed class ContractRuntime
         // example, 1200 / 40 = 30.
         signal.Value2 = victim.healthComponent.fullHealth / Mathf.Max(1f, owner.damage);
         Emit(p, signal);
-        // A natural hit is sent twice, first as Damage and then as Sword, with the same flags.
+        // A natural hit is sent twice, first as Damage and then as SwordHit, with the same flags.
         // Emit gives each send its own id.
         if (natural)
         {
@@ -324,26 +324,26 @@ internal sealed class ContractRuntime
         if (attacker.master && attacker.master.playerCharacterMasterController)
             flags |= ContractFlags.Player;
         if (natural && comboStep == 3) flags |= ContractFlags.Finisher;
-        var sword = ContractEvents.Origin == "SwordOnHit";
+        var swordOnHit = ContractEvents.Origin == "SwordOnHit";
         // SwordOnly on a kill needs the owner to land the killing blow with an unbroken history.
         // The blow must be natural or SwordOnHit, or be a DoT or item damage after at least one
         // melee hit landed.
         if (ownerKill && record.SwordOnly
-            && (natural || sword || record.MeleeLanded && (dot || ContractEvents.ItemDamage(damage) != "")))
+            && (natural || swordOnHit || record.MeleeLanded && (dot || ContractEvents.ItemDamage(damage) != "")))
             flags |= ContractFlags.SwordOnly;
-        // NoHeal means no owner heal was seen since first contact with this target. Equal times
+        // NoHealing means no owner heal was seen since first contact with this target. Equal times
         // still count as no heal.
         if (observedHeal <= record.LastHeal) flags |= ContractFlags.NoHealing;
         if (owner.characterMotor && !owner.characterMotor.isGrounded) flags |= ContractFlags.Airborne;
         var cloakedKill = GartatiaCloakGlide.Observed(owner);
         if (cloakedKill) flags |= ContractFlags.Glide;
-        // Partner is set when another living player is within 15 units of the owner.
+        // NearbyAlly is set when another living player is within 15 units of the owner.
         if (PlayerCharacterMasterController.instances.Any(pc => pc && pc.master && pc.master != p.Master
             && ContractEvents.Live(pc.master.GetBody()) && Vector3.Distance(pc.master.GetBody().corePosition, owner.corePosition) < 15)) flags |= ContractFlags.NearbyAlly;
         var victimAI = victim.master ? victim.master.GetComponent<RoR2.CharacterAI.BaseAI>() : null;
         var enemy = victimAI ? victimAI.currentEnemy?.gameObject : null;
         var target = enemy ? enemy.GetComponent<CharacterBody>() : null;
-        // EnemyPairing is set when the victim's AI was targeting a member of the owner's team
+        // TargetingAlly is set when the victim's AI was targeting a member of the owner's team
         // other than the owner.
         if (target && target != owner && target.teamComponent && target.teamComponent.teamIndex == owner.teamComponent.teamIndex)
             flags |= ContractFlags.TargetingAlly;
@@ -354,11 +354,11 @@ internal sealed class ContractRuntime
             flags &= ~ContractFlags.Owner;
             flags |= ContractEvents.SourceFamily;
         }
-        var lethalItem = ContractEvents.ItemDamage(damage);
+        var lethalSource = ContractEvents.ItemDamage(damage);
         // The lethal source is resolved in this order: item damage, then the event origin, then
         // "Sword" for a natural hit, then the last recorded source.
-        if (lethalItem == "") lethalItem = ContractEvents.Origin ?? (natural ? "Sword" : record.LastSource);
-        if (lethalItem == "Dark")
+        if (lethalSource == "") lethalSource = ContractEvents.Origin ?? (natural ? "Sword" : record.LastSource);
+        if (lethalSource == "Dark")
             foreach (var projected in ContractProvenance.Contributions(attacker, victim.healthComponent, Mathf.Max(0, report.damageDealt)))
                 Emit(p, projected);
         Emit(p, new ContractSignal
@@ -366,17 +366,17 @@ internal sealed class ContractRuntime
             Kind = ContractSignalKind.Damage, Actor = ContractEvents.SourceActor != 0
                 ? ContractEvents.SourceActor : ContractEvents.Actor(attacker),
             Target = victimId, Value = Mathf.Max(0, report.damageDealt), Flags = flags,
-            Source = lethalItem, Count = AfflictionCount(p, victim)
+            Source = lethalSource, Count = AfflictionCount(p, victim)
         });
         if (attacker.master && drones.ContainsKey(ContractEvents.Id(attacker.master)))
             record.DroneAssists.Add(ContractEvents.Id(attacker.master));
         // Encounters may rewrite the flags and the lethal source here. The Damage signal above was
         // already sent with the values before that rewrite.
-        foreach (var active in trials.Values) active.World?.BeforeKill(victim, ref flags, ref lethalItem);
+        foreach (var active in trials.Values) active.World?.BeforeKill(victim, ref flags, ref lethalSource);
         Emit(p, new ContractSignal
         {
             Kind = ContractSignalKind.Kill, Actor = ContractEvents.Actor(attacker), Target = victimId,
-            Flags = flags, Source = lethalItem, Category = Ranged(victim) ? "Ranged" : "Melee",
+            Flags = flags, Source = lethalSource, Category = Ranged(victim) ? "Ranged" : "Melee",
             Health = owner.healthComponent.health / Mathf.Max(1f, owner.healthComponent.fullHealth),
             Height = cloakedKill ? GartatiaCloakGlide.HeightAboveGround(owner) : fallen
         });
@@ -596,7 +596,7 @@ internal sealed class ContractRuntime
                 Count = UnityEngine.Time.time - lastCombatAt <= 5 ? travel.Count : 0,
                 Value = p.Shade.Actors.Count(a => a && ContractEvents.Live(a.GetBody())),
                 Delta = dt, Health = travel.Health });
-        // Advance fires on the frame any familiar moves from Ritual to Internal. The previous
+        // Ritual is signalled on the frame any familiar moves from Ritual to Internal. The previous
         // modes must be saved after this check.
         if ((previousColinMode == FamiliarMode.Ritual && p.Colin.Bond.Mode == FamiliarMode.Internal)
             || (previousShadeMode == FamiliarMode.Ritual && p.Shade.Bond.Mode == FamiliarMode.Internal)
@@ -674,9 +674,9 @@ internal sealed class ContractRuntime
         var snapshot = p.Progress.Snapshot();
         var purchases = StagePurchases.Active().Where(x => x && x.available).ToArray();
         var categories = purchases.Select(StagePurchases.Category).ToArray();
-        // allies holds the live bodies hostile to the owner. It feeds EnemyCount, EliteCount and
+        // enemies holds the live bodies hostile to the owner. It feeds EnemyCount, EliteCount and
         // DurableEnemies.
-        var allies = CharacterBody.readOnlyInstancesList.Where(t => ContractEvents.Live(t) && GartatiaProgressionRuntime.Hostile(b, t)).ToArray();
+        var enemies = CharacterBody.readOnlyInstancesList.Where(t => ContractEvents.Live(t) && GartatiaProgressionRuntime.Hostile(b, t)).ToArray();
         var availability = new ContractAvailability {
             Capabilities = ContractEvents.Hooks | ContractCapability.Movement | ContractCapability.Encounters
                 | ContractCapability.Navigation,
@@ -685,8 +685,8 @@ internal sealed class ContractRuntime
             Rank = p.Board.IsParty ? (Rank)Math.Min(7, Run.instance.stageClearCount - 1)
                 : snapshot.Tier(Essence.Dark) ?? Rank.Unranked,
             PlayerCount = PlayerCharacterMasterController.instances.Count(pc => pc && pc.master && ContractEvents.Live(pc.master.GetBody())),
-            EnemyCount = allies.Length,
-            EliteCount = allies.Count(t => t.isElite),
+            EnemyCount = enemies.Length,
+            EliteCount = enemies.Count(t => t.isElite),
             ChestCount = categories.Count(c => c == "Chest"),
             BarrelCount = UnityEngine.Object.FindObjectsOfType<BarrelInteraction>().Count(x => x && !ContractEvents.Read<bool>(x, "opened")),
             ContainerCategories = purchases.Where(x => x.GetComponent<ChestBehavior>()).Select(x => x.name).Distinct().Count(),
@@ -708,7 +708,7 @@ internal sealed class ContractRuntime
         if (snapshot.Has(AbilityId.PathOfShadows)) availability.Capabilities |= ContractCapability.Teleport;
         if (!snapshot.Has(AbilityId.InexorableDoom)) availability.Capabilities &= ~ContractCapability.DoomGrowth;
         if (snapshot.Has(AbilityId.CloakOfNight)) availability.Capabilities |= ContractCapability.Glide;
-        if (snapshot.Has(AbilityId.Shade) && ownerShadeAvailable(p)) availability.Capabilities |= ContractCapability.Shade | ContractCapability.ShadeDamage;
+        if (snapshot.Has(AbilityId.Shade) && OwnerShadeAvailable(p)) availability.Capabilities |= ContractCapability.Shade | ContractCapability.ShadeDamage;
         if (snapshot.Has(AbilityId.Hegemony) && SinEffects.Ready) availability.Capabilities |= ContractCapability.AllyDefense;
         if (snapshot.Has(AbilityId.Punition)) availability.Capabilities |= ContractCapability.Punition;
         if (snapshot.Has(AbilityId.Verdict)) availability.Capabilities |= ContractCapability.Verdict;
@@ -720,7 +720,7 @@ internal sealed class ContractRuntime
             && p.Colin.Bond.Usable(snapshot.Tier(Essence.Blood) ?? Rank.Unranked))
             availability.Capabilities |= ContractCapability.Colin;
         // A durable enemy has full health of at least 15 × the owner's damage.
-        availability.DurableEnemies = allies.Count(t => t.healthComponent.fullHealth >= b.damage * 15f);
+        availability.DurableEnemies = enemies.Count(t => t.healthComponent.fullHealth >= b.damage * 15f);
         // The base of 1 plus 2, 2 and 3 gives at most 8.
         availability.AvailableAfflictions = 1 + (snapshot.Has(AbilityId.LeechBite) ? 2 : 0)
             + (snapshot.Has(AbilityId.Punish) ? 2 : 0) + (snapshot.Has(AbilityId.BladeOfDoom) ? 3 : 0);
@@ -790,7 +790,7 @@ internal sealed class ContractRuntime
         ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Interact,
             Source = "BloodHarvest", Count = count, Flags = ContractFlags.Successful });
     }
-    static bool ownerShadeAvailable(GartatiaProgressionRuntime.PlayerState p) => p.Shade.Bond.Remaining > 0
+    static bool OwnerShadeAvailable(GartatiaProgressionRuntime.PlayerState p) => p.Shade.Bond.Remaining > 0
         && p.Shade.Bond.Usable(p.Progress.Snapshot().Tier(Essence.Dark) ?? Rank.Unranked);
     internal bool Blocks(AbilityId ability) => trials.Values.Any(t => t.World?.Blocks(ability) == true);
     internal bool Accept(CharacterMaster p, ulong mission)
@@ -868,11 +868,11 @@ internal sealed class ContractRuntime
                     // only the copies this grant added go on loan; for example, 1 before and 3
                     // after gives 2. It is measured in finally, so a give that throws part-way
                     // still leases whatever arrived.
-                    var granted = Math.Min(2, inventory.GetItemCountChanneled(index) - before);
+                    var added = Math.Min(2, inventory.GetItemCountChanneled(index) - before);
                     // If ReleaseAll ran while the give was in progress, the generation has moved
                     // on, so the lease is released at once instead of outliving the body it was
                     // meant for.
-                    if (granted > 0) { var lease = new Lease { Inventory = inventory, Item = index, Count = granted }; if (leaseGeneration == generation) leases.Add(lease); else Release(lease); }
+                    if (added > 0) { var lease = new Lease { Inventory = inventory, Item = index, Count = added }; if (leaseGeneration == generation) leases.Add(lease); else Release(lease); }
                 }
             }
         }
