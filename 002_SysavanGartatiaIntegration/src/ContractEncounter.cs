@@ -26,11 +26,11 @@ bool startedWaves,restricted;AbilityId sealedAbility;int stage;int id=>mission.D
 ContractEncounter(GartatiaProgressionRuntime.PlayerState p,Mission m,ContractTrial t){owner=p;mission=m;trial=t;stage=Run.instance.stageClearCount;start=body.footPosition;}
 internal static ContractEncounter Create(GartatiaProgressionRuntime.PlayerState p,Mission m,ContractTrial trial){
  if(!ContractCatalog.Get(m.DefinitionId).Encounter&&m.DefinitionId!=47&&m.DefinitionId!=98&&m.DefinitionId!=77)return null;
- var a=new ContractEncounter(p,m,trial);
+ var encounter=new ContractEncounter(p,m,trial);
  // Placement failures are thrown from Prepare. They are turned into a warning and a null encounter
  // after cleanup.
- try{a.Prepare();return a;}
- catch(Exception e){a.Dispose();GartatiaPlugin.Warning("Contract "+m.DefinitionId+" placement unavailable: "+e.Message);return null;}
+ try{encounter.Prepare();return encounter;}
+ catch(Exception e){encounter.Dispose();GartatiaPlugin.Warning("Contract "+m.DefinitionId+" placement unavailable: "+e.Message);return null;}
 }
 void Prepare(){
  if(id==77){center=start;target=FindEnemy(false);if(!target)throw new InvalidOperationException("No target for Colin");trial.BoundTarget=ContractEvents.Actor(target);Mark(target.corePosition,"Colin’s target",trial.BoundTarget);return;}
@@ -87,7 +87,7 @@ internal bool Accept(CharacterMaster actor)
   // For example, 200 full health gives a cost of 70, so health must be above 71. Each actor can
   // offer only once.
   var h=actor.GetBody().healthComponent;var cost=h.fullHealth*.35f;if(h.health<=cost+1||!offered.Add(actor.netId.Value))return false;
-  h.Networkhealth-=cost;participants.Add(actor);var e=new ContractSignal{Kind=ContractSignalKind.HealthOffer,Actor=actor.netId.Value,Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Successful|(actor==owner.Master?ContractFlags.Owner:ContractFlags.Ally)};Send(e);
+  h.Networkhealth-=cost;participants.Add(actor);Send(new ContractSignal{Kind=ContractSignalKind.HealthOffer,Actor=actor.netId.Value,Target=trial.BoundTarget,Value=.35f,Flags=ContractFlags.Successful|(actor==owner.Master?ContractFlags.Owner:ContractFlags.Ally)});
   // Mission 97 needs two distinct offerers. The first offer reports true but leaves the encounter
   // unaccepted.
   if(id==97&&participants.Count<2)return true;
@@ -102,8 +102,7 @@ internal bool Accept(CharacterMaster actor)
   var shade=owner.Shade.Actors.FirstOrDefault(a=>a&&ContractEvents.Live(a.GetBody()));
   // With no living Shade, acceptance is undone and the prompt is shown again.
   if(!shade){accepted=false;Beacons[0].Accept=true;return false;}
-  var mod=ContractActor.Attach(shade.GetBody(),owner.Master,center,false,false,0,0);
-  modifiers.Add(mod);return true;
+  modifiers.Add(ContractActor.Attach(shade.GetBody(),owner.Master,center,false,false,0,0));return true;
  }
  if(id==50||id==87)Seal();
  if(id==81||id==83||id==84||id==86||id==87||id==88||id==89||id==99)
@@ -129,11 +128,11 @@ internal bool Accept(CharacterMaster actor)
  if(id==82||id==90||id==97||id==98||id==100){startedWaves=true;SpawnWave();}
  return true;
 }
-void Seal(){var choices=new[]{AbilityId.Haemorrhage,AbilityId.Verdict,AbilityId.Punition,AbilityId.Castigate}.Where(id=>owner.Progress.Snapshot().Has(id)).ToArray();
+void Seal(){var choices=new[]{AbilityId.Haemorrhage,AbilityId.Verdict,AbilityId.Punition,AbilityId.Castigate}.Where(ability=>owner.Progress.Snapshot().Has(ability)).ToArray();
  if(choices.Length==0){failed=true;return;}sealedAbility=choices[UnityEngine.Random.Range(0,choices.Length)];restricted=true;Beacons[0].Label="Sealed: "+AbilityCatalog.Get(sealedAbility).Name;}
 internal void ParticipantDied(CharacterMaster master){if(participants.Contains(master))Fail();}
 /// <summary>
-/// For mission 50, Survive signals count only after acceptance while the seal is active.
+/// For mission 50, Encounter signals count only after acceptance while the seal is active.
 /// </summary>
 internal bool Allows(ContractSignal signal)=>id!=50||signal.Kind!=ContractSignalKind.Encounter||accepted&&restricted;
 internal bool Blocks(AbilityId ability)=>Valid&&accepted&&restricted&&ability==sealedAbility;
