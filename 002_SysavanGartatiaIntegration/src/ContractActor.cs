@@ -28,22 +28,22 @@ namespace Sysavan.Gartatia.Integration {
         // the command overrides the AI: fleeing kites, mirror traces the boss
         internal static ContractActor Attach(CharacterBody body, CharacterMaster owner, Vector3 destination,
             bool flee, bool mirror, float speed, float damage) {
-            var a = body.gameObject.AddComponent<ContractActor>();
-            a.Body = body; a.owner = owner; a.destination = destination; a.fleeing = flee; a.mirror = mirror;
-            a.Speed = speed; a.Damage = damage;
+            var actor = body.gameObject.AddComponent<ContractActor>();
+            actor.Body = body; actor.owner = owner; actor.destination = destination; actor.fleeing = flee; actor.mirror = mirror;
+            actor.Speed = speed; actor.Damage = damage;
             body.MarkAllStatsDirty();   // without this the stat coefficients only land
                                         // when something else happens to dirty the body
             if (flee || mirror || body.baseNameToken == "SYSAVAN_SHADE_NAME") {
                 // the body's own AI and the pylon shade do the thinking — disable and restore
-                a.ai = body.master ? body.master.GetComponents<BaseAI>() : Array.Empty<BaseAI>();
+                actor.ai = body.master ? body.master.GetComponents<BaseAI>() : Array.Empty<BaseAI>();
                 // Snapshot taken in the same order as ai; OnDestroy restores each flag by index,
                 // so the two arrays must stay parallel.
-                a.enabledAI = a.ai.Select(x => x.enabled).ToArray();
-                foreach (BaseAI b in a.ai) b.enabled = false;
-                a.shade = body.master ? body.master.GetComponent<ShadeRoaming>() : null;
-                if (a.shade) { a.shadeEnabled = a.shade.enabled; a.shade.enabled = false; }
+                actor.enabledAI = actor.ai.Select(x => x.enabled).ToArray();
+                foreach (BaseAI b in actor.ai) b.enabled = false;
+                actor.shade = body.master ? body.master.GetComponent<ShadeRoaming>() : null;
+                if (actor.shade) { actor.shadeEnabled = actor.shade.enabled; actor.shade.enabled = false; }
             }
-            return a;
+            return actor;
         }
 
         private void FixedUpdate() {
