@@ -20,18 +20,18 @@ public sealed class ColinMitePose : MonoBehaviour
         // Retried every frame until a renderer gets recolored, since the model may not be loaded
         // yet.
         if(!colored)colored=Recolor();
-        bool b=body.HasBuff(ColinContent.Latched);
+        bool latched=body.HasBuff(ColinContent.Latched);
         // Acts only when the latch state flips, so runSpeed is captured once per latch and not
         // overwritten with the frozen 0.
-        if(b==frozen)return;
+        if(latched==frozen)return;
         if(!animator){
             var m=body.modelLocator?body.modelLocator.modelTransform:null;
             if(!m)return;
             animator=m.GetComponentInChildren<Animator>(); if(!animator)return;
         }
-        if(b){runSpeed=animator.speed;animator.speed=0;}
+        if(latched){runSpeed=animator.speed;animator.speed=0;}
         else animator.speed=runSpeed;
-        frozen=b;
+        frozen=latched;
     }
 
     bool Recolor()

@@ -18,7 +18,7 @@ internal static class ColinPlacement
         switch(mode){case Core.FamiliarMode.BloodClone:radius=.46F;height=1.8F;break;case Core.FamiliarMode.WormThatWalks:radius=.65F;height=2.4F;break;case Core.FamiliarMode.ApocalypseBeast:radius=1F;height=2.8F;break;}
         // Golden-angle steps offset by slot keep familiars apart, and Floor(Time.time) turns the
         // pattern each second so retries try new spots. Rings are 2.4, 4.2, then 1.25 m, plus 2 m
-        // for Titan.
+        // for the Apocalypse Beast.
         for(int n=0;n<12;n++){float angle=2.399963F*(slot+n)+.62F*Mathf.Floor(Time.time),distance=n<4?2.4F:n<8?4.2F:1.25F;
             if(mode==Core.FamiliarMode.ApocalypseBeast)distance+=2F;
             // Ground must lie within 2.5 m of the owner's feet and be no steeper than about 52

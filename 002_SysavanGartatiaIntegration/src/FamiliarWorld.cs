@@ -59,10 +59,10 @@ namespace Sysavan.Gartatia.Integration
         {
             if (!body) return false;
             if (byBody.ContainsKey(body)) return true;
-            CharacterMaster owner = body.master;
+            CharacterMaster master = body.master;
             // A master can swap bodies. The fallback matches only the master's current body, never
             // a stale one.
-            return owner && byMaster.ContainsKey(owner) && owner.GetBody() == body;
+            return master && byMaster.ContainsKey(master) && master.GetBody() == body;
         }
 
         private void Forget(Vessel vessel)
@@ -362,8 +362,8 @@ namespace Sysavan.Gartatia.Integration
             Vessel v;
             if (!byBody.TryGetValue(victim, out v))
             {
-                CharacterMaster owner = victim.master;
-                if (!owner || !byMaster.TryGetValue(owner, out v) || owner.GetBody() != victim) return;
+                CharacterMaster master = victim.master;
+                if (!master || !byMaster.TryGetValue(master, out v) || master.GetBody() != victim) return;
             }
             // Only placed vessels were counted, and the count never drops below zero.
             vessels.Remove(v); Forget(v); if (v.Placed) Deployed = Math.Max(0, Deployed - 1);

@@ -41,11 +41,11 @@ namespace Sysavan.Gartatia.Integration
 
         internal static void AllyArmor(CharacterBody source, CharacterBody target, DamageInfo damage, float postArmor)
         {
-            bool HegemonyAura = SinEffects.Ready && postArmor > 0f &&
+            bool hegemonyAura = SinEffects.Ready && postArmor > 0f &&
                                 (damage.damageType.damageType & DamageType.BypassArmor) == 0 &&
                                 SinEffects.AuraAlly &&
                                 target.HasBuff(SinEffects.AuraAlly);
-            if (!HegemonyAura) return;
+            if (!hegemonyAura) return;
             GartatiaProgressionRuntime current = Instance;
             if (!current) return;
             float debt = target.GetBuffCount(SinEffects.AuraAlly) * .25f;
