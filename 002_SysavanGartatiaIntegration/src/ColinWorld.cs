@@ -129,11 +129,11 @@ namespace Sysavan.Gartatia.Integration
             FamiliarMode before = Bond.Mode;
             if (!Bond.Command(command, rank))
             {
-                owner.Notice = command == FamiliarCommand.BloodClone && (int)rank < (int)Rank.Silver
+                owner.Notice = command == FamiliarCommand.BloodClone && rank < Rank.Silver
                     ? "Blood Clone requires Silver Blood"
-                    : command == FamiliarCommand.WormThatWalks && (int)rank < (int)Rank.Bronze
+                    : command == FamiliarCommand.WormThatWalks && rank < Rank.Bronze
                         ? "The Worm That Walks requires Bronze Blood"
-                    : command == FamiliarCommand.ApocalypseBeast && (int)rank < (int)Rank.Gold
+                    : command == FamiliarCommand.ApocalypseBeast && rank < Rank.Gold
                         ? "Apocalypse Beast requires Gold Blood"
                         : "Summon Colin at your current Blood rank";
                 return false;
