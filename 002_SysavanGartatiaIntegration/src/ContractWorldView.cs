@@ -46,12 +46,12 @@ internal sealed class ContractWorldView : IDisposable
             var b = packet.Beacons[i]; m.Root.transform.position = b.Position;
             // A first-order signal is useful without terrain access. A direct request
             // upgrades it once to the surface under the actual authored radius.
-            bool wants = b.Mission == uint.MaxValue;
+            bool terrain = b.Mission == uint.MaxValue;
             // Flat rings are recomputed every frame. A terrain ring is raycast again only when its
             // center or radius changes.
-            if (!wants || !m.TerrainRing || m.Center != b.Position || m.Radius != b.Radius)
+            if (!terrain || !m.TerrainRing || m.Center != b.Position || m.Radius != b.Radius)
             {
-                m.Ring.startWidth = m.Ring.endWidth = wants ? .35f : .08f;
+                m.Ring.startWidth = m.Ring.endWidth = terrain ? .35f : .08f;
                 for (int j = 0; j < 49; j++)
                 {
                     // Dividing by 48 over 49 points puts the last point on the first and closes
@@ -60,11 +60,11 @@ internal sealed class ContractWorldView : IDisposable
                     var p = b.Position + new Vector3(Mathf.Cos(a) * b.Radius, .15f, Mathf.Sin(a) * b.Radius);
                     // The ray starts 14 above the ring and is 35 long, so it finds ground from 14
                     // above to 21 below. On a miss the point keeps its 0.15 lift.
-                    if (wants && Physics.Raycast(p + Vector3.up * 14, Vector3.down, out var hit, 35, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                    if (terrain && Physics.Raycast(p + Vector3.up * 14, Vector3.down, out var hit, 35, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                         p.y = hit.point.y + .22f;
                     m.Ring.SetPosition(j, p);
                 }
-                m.TerrainRing = wants; m.Center = b.Position; m.Radius = b.Radius;
+                m.TerrainRing = terrain; m.Center = b.Position; m.Radius = b.Radius;
             }
             m.Text.transform.position = b.Position + Vector3.up * 3f;
             var cam = Camera.main; if (cam) m.Text.transform.rotation = cam.transform.rotation;
