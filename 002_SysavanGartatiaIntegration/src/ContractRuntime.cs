@@ -560,12 +560,12 @@ internal sealed class ContractRuntime
         if (scanClock >= 0.25f)
         {
             scanClock = 0;
-            var clustered = 0;
+            var afflicted = 0;
             foreach (var target in CharacterBody.readOnlyInstancesList
                 .Where(t => ContractEvents.Live(t) && GartatiaProgressionRuntime.Hostile(owner, t)).ToArray())
             {
                 var count = AfflictionCount(p, target);
-                if (count > 0) clustered++;
+                if (count > 0) afflicted++;
                 var doom = target.healthComponent.GetComponent<DoomVictimEffects>()?.Find(p);
                 if (count > 0)
                     ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Afflictions,
@@ -578,7 +578,7 @@ internal sealed class ContractRuntime
             }
             // SimultaneousTargets is sent on every scan, even when the count is 0.
             ContractEvents.Owned(p, new ContractSignal { Kind = ContractSignalKind.Afflictions,
-                Category = "SimultaneousTargets", Count = clustered });
+                Category = "SimultaneousTargets", Count = afflicted });
         }
         completedDeaths.RemoveWhere(b => ContractEvents.Live(b));
         // Held bodies are counted only while a contract 74 trial is incomplete.
