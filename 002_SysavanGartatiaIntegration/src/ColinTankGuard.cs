@@ -17,7 +17,7 @@ public sealed class ColinTankGuard:MonoBehaviour
     CharacterBody body=null!; CharacterBody? owner; float nextScan;
 
     internal static void Bind(CharacterBody body,CharacterBody owner)
-    {var g=body.GetComponent<ColinTankGuard>();if(!g)g=body.gameObject.AddComponent<ColinTankGuard>();g.body=body;g.owner=owner;}
+    {var guard=body.GetComponent<ColinTankGuard>();if(!guard)guard=body.gameObject.AddComponent<ColinTankGuard>();guard.body=body;guard.owner=owner;}
 
     internal void FixedUpdate()
     {
