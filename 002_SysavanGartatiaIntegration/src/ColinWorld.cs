@@ -157,7 +157,7 @@ namespace Sysavan.Gartatia.Integration
             {
                 // When there is no Blood tier, rank is -1. The rank is recomputed only when
                 // progress revision changes.
-                rank = owner.Progress.Snapshot().Tier(Essence.Blood) ?? (Rank)(-1);
+                rank = owner.Progress.Snapshot().Tier(Essence.Blood) ?? Rank.Unranked;
                 revision = owner.Progress.Revision;
             }
             // A new stage or an invalid summoner refunds any ritual and folds every vessel back
@@ -222,8 +222,8 @@ namespace Sysavan.Gartatia.Integration
                 useAmbientLevel = false,
                 inventoryToCopy = null
             };
-            CharacterMaster cohort = summon.Perform();
-            if (!cohort) { PlacementFailed(owner); return; }
+            CharacterMaster summoned = summon.Perform();
+            if (!summoned) { PlacementFailed(owner); return; }
             int mass = merged ? resting.Count : 1;
             float fraction = 0f;
             // A merged vessel starts at the average stored health. Resting values 1 and 0.5 give a
@@ -231,13 +231,13 @@ namespace Sysavan.Gartatia.Integration
             for (int i = 0; i < mass; i++) fraction += resting.Dequeue();
             Vessel vessel = new Vessel
             {
-                Master = cohort,
+                Master = summoned,
                 Owner = body,
                 Mass = mass,
                 Fraction = fraction / mass,
                 Deadline = Time.time + 5f
             };
-            vessels.Add(vessel); byMaster.Add(cohort, vessel); ObserveBody(vessel);
+            vessels.Add(vessel); byMaster.Add(summoned, vessel); ObserveBody(vessel);
             if (vessel.Placed) Deployed++;
             reportedPlacement = false;
         }
