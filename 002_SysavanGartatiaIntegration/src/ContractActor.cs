@@ -9,7 +9,7 @@ using RoR2.CharacterAI;
 using RoR2.Navigation;
 
 namespace Sysavan.Gartatia.Integration {
-    // fleeing (kite the owner) or being recalled (shade walks back home).
+    // Steers a contract body that is fleeing (kite the owner) or being recalled (shade walks back home).
     public sealed class ContractActor : MonoBehaviour {
         internal CharacterBody Body;
         private CharacterMaster owner;
