@@ -59,10 +59,10 @@ namespace Sysavan.Gartatia.Integration
         {
             if (!body) return false;
             if (byBody.ContainsKey(body)) return true;
-            CharacterMaster owner = body.master;
+            CharacterMaster master = body.master;
             // A master can swap bodies. The fallback matches only the master's current body, never
             // a stale one.
-            return owner && byMaster.ContainsKey(owner) && owner.GetBody() == body;
+            return master && byMaster.ContainsKey(master) && master.GetBody() == body;
         }
 
         private void Forget(Vessel vessel)
@@ -129,11 +129,11 @@ namespace Sysavan.Gartatia.Integration
             FamiliarMode before = Bond.Mode;
             if (!Bond.Command(command, rank))
             {
-                owner.Notice = command == FamiliarCommand.BloodClone && (int)rank < (int)Rank.Silver
+                owner.Notice = command == FamiliarCommand.BloodClone && rank < Rank.Silver
                     ? "Blood Clone requires Silver Blood"
-                    : command == FamiliarCommand.WormThatWalks && (int)rank < (int)Rank.Bronze
+                    : command == FamiliarCommand.WormThatWalks && rank < Rank.Bronze
                         ? "The Worm That Walks requires Bronze Blood"
-                    : command == FamiliarCommand.ApocalypseBeast && (int)rank < (int)Rank.Gold
+                    : command == FamiliarCommand.ApocalypseBeast && rank < Rank.Gold
                         ? "Apocalypse Beast requires Gold Blood"
                         : "Summon Colin at your current Blood rank";
                 return false;
@@ -157,7 +157,7 @@ namespace Sysavan.Gartatia.Integration
             {
                 // When there is no Blood tier, rank is -1. The rank is recomputed only when
                 // progress revision changes.
-                rank = owner.Progress.Snapshot().Tier(Essence.Blood) ?? (Rank)(-1);
+                rank = owner.Progress.Snapshot().Tier(Essence.Blood) ?? Rank.Unranked;
                 revision = owner.Progress.Revision;
             }
             // A new stage or an invalid summoner refunds any ritual and folds every vessel back
@@ -222,8 +222,8 @@ namespace Sysavan.Gartatia.Integration
                 useAmbientLevel = false,
                 inventoryToCopy = null
             };
-            CharacterMaster cohort = summon.Perform();
-            if (!cohort) { PlacementFailed(owner); return; }
+            CharacterMaster summoned = summon.Perform();
+            if (!summoned) { PlacementFailed(owner); return; }
             int mass = merged ? resting.Count : 1;
             float fraction = 0f;
             // A merged vessel starts at the average stored health. Resting values 1 and 0.5 give a
@@ -231,13 +231,13 @@ namespace Sysavan.Gartatia.Integration
             for (int i = 0; i < mass; i++) fraction += resting.Dequeue();
             Vessel vessel = new Vessel
             {
-                Master = cohort,
+                Master = summoned,
                 Owner = body,
                 Mass = mass,
                 Fraction = fraction / mass,
                 Deadline = Time.time + 5f
             };
-            vessels.Add(vessel); byMaster.Add(cohort, vessel); ObserveBody(vessel);
+            vessels.Add(vessel); byMaster.Add(summoned, vessel); ObserveBody(vessel);
             if (vessel.Placed) Deployed++;
             reportedPlacement = false;
         }
@@ -362,8 +362,8 @@ namespace Sysavan.Gartatia.Integration
             Vessel v;
             if (!byBody.TryGetValue(victim, out v))
             {
-                CharacterMaster owner = victim.master;
-                if (!owner || !byMaster.TryGetValue(owner, out v) || owner.GetBody() != victim) return;
+                CharacterMaster master = victim.master;
+                if (!master || !byMaster.TryGetValue(master, out v) || master.GetBody() != victim) return;
             }
             // Only placed vessels were counted, and the count never drops below zero.
             vessels.Remove(v); Forget(v); if (v.Placed) Deployed = Math.Max(0, Deployed - 1);
