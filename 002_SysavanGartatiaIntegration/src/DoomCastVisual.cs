@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using AssetLocation = UnityEngine.ResourceManagement.ResourceLocations.IResourceLocation;
 
 namespace Sysavan.Gartatia.Integration;
 
@@ -55,7 +54,7 @@ public sealed class DoomCastVisual : MonoBehaviour
                 var list = locations.WaitForCompletion();
                 if (list is { Count: > 0 })
                 {
-                    var handle = Addressables.LoadAssetAsync<GameObject>(list[0] as AssetLocation);
+                    var handle = Addressables.LoadAssetAsync<GameObject>(list[0]);
                     // The handle is kept so Release can free the asset. The location list is
                     // released in finally either way.
                     tracerAsset = handle; cached = handle.WaitForCompletion();
@@ -132,7 +131,7 @@ public sealed class DoomCastVisual : MonoBehaviour
             var go = new GameObject("Ribbon" + i); go.transform.SetParent(root.transform, false);
             var l = go.AddComponent<LineRenderer>(); l.sharedMaterial = mat; l.useWorldSpace = false; l.generateLightingData = true;
             l.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; l.receiveShadows = false;
-            l.positionCount = beam ? 25 : 25; l.numCapVertices = 2; l.numCornerVertices = 2;
+            l.positionCount = 25; l.numCapVertices = 2; l.numCornerVertices = 2;
         }
         var clone = PrefabAPI.InstantiateClone(root,
             beam ? rayName! : rainbow ? "SysavanGartatiaVerdict" : "SysavanGartatiaPunition", false);
@@ -151,7 +150,7 @@ public sealed class DoomCastVisual : MonoBehaviour
             EffectManager.SpawnEffect(rainbow ? verdict : punition,
                 new() { origin = point, start = source, scale = 1 }, true);
         }
-        catch (Exception endpointFailure) { Report(endpointFailure); }
+        catch (Exception e) { Report(e); }
     }
     internal static void EmitRay(Vector3 source, Vector3 point, bool blue = false)
     {
@@ -161,7 +160,7 @@ public sealed class DoomCastVisual : MonoBehaviour
             EffectManager.SpawnEffect(blue ? blueRay : orangeRay,
                 new() { origin = point, start = source, scale = 1, genericBool = blue }, true);
         }
-        catch (Exception endpointFailure) { Report(endpointFailure); }
+        catch (Exception e) { Report(e); }
     }
     /// <summary>
     /// Only the first failure is logged, so repeated casts do not flood the log.
