@@ -76,15 +76,15 @@ internal static class DoomEffects
             // The total is taken before stacking so only stacks actually added are credited. A
             // count already at 64 stays 64 and adds 0.
             int before = entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price;
-            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable, 1, 64);
+            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable, 1, SinRules.MaxStacks);
             if (sting.Rank >= Rank.Bronze)
             {
-                entry.Spirit = SinRules.ClampStacks(entry.Spirit, 1, 64);
-                entry.Blood = SinRules.ClampStacks(entry.Blood, 1, 64);
-                entry.Flesh = SinRules.ClampStacks(entry.Flesh, 1, 64);
+                entry.Spirit = SinRules.ClampStacks(entry.Spirit, 1, SinRules.MaxStacks);
+                entry.Blood = SinRules.ClampStacks(entry.Blood, 1, SinRules.MaxStacks);
+                entry.Flesh = SinRules.ClampStacks(entry.Flesh, 1, SinRules.MaxStacks);
             }
             if (sting.Rank >= Rank.Silver)
-                entry.Price = SinRules.ClampStacks(entry.Price, 1, 64);
+                entry.Price = SinRules.ClampStacks(entry.Price, 1, SinRules.MaxStacks);
             GartatiaProgressionRuntime.Instance?.Applied(player,
                 entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price - before);
         }
@@ -214,7 +214,7 @@ internal static class DoomEffects
     /// <summary>
     /// Half a point per Vulnerable stack, capped at 64 stacks, for at most 32.
     /// </summary>
-    internal static float ArmorPenalty(CharacterBody body) => Math.Min(64, body.GetBuffCount(Vulnerable)) * .5f;
+    internal static float ArmorPenalty(CharacterBody body) => Math.Min(SinRules.MaxStacks, body.GetBuffCount(Vulnerable)) * .5f;
 
     internal static void Reset() { DoomVictimEffects.ClearAll(); rewardedBodies.Clear(); nextTrack = 0; }
     static readonly HashSet<HealthComponent> rewardedBodies = [];

@@ -170,10 +170,10 @@ namespace Sysavan.Gartatia.Integration
             // Snapshot the owner's stacks, including Necrotic, so gained is the net increase from
             // the clamps.
             int own = e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0);
-            if (e.Vulnerable > 0) e.Vulnerable = SinRules.ClampStacks(e.Vulnerable, 1, 64);
-            if (e.Spirit > 0) e.Spirit = SinRules.ClampStacks(e.Spirit, 1, 64);
-            if (e.Blood > 0) e.Blood = SinRules.ClampStacks(e.Blood, 1, 64);
-            if (e.Flesh > 0) e.Flesh = SinRules.ClampStacks(e.Flesh, 1, 64);
+            if (e.Vulnerable > 0) e.Vulnerable = SinRules.ClampStacks(e.Vulnerable, 1, SinRules.MaxStacks);
+            if (e.Spirit > 0) e.Spirit = SinRules.ClampStacks(e.Spirit, 1, SinRules.MaxStacks);
+            if (e.Blood > 0) e.Blood = SinRules.ClampStacks(e.Blood, 1, SinRules.MaxStacks);
+            if (e.Flesh > 0) e.Flesh = SinRules.ClampStacks(e.Flesh, 1, SinRules.MaxStacks);
             int gained = e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0) - own;
             GartatiaProgressionRuntime.Instance?.Applied(e.Source, gained);
             var wages = victim.GetComponent<SinVictimEffects>(); if (wages) wages.GrowExisting(e.Owner);
@@ -236,7 +236,7 @@ namespace Sysavan.Gartatia.Integration
             var attacker = source.healthComponent ? source.healthComponent.GetComponent<DoomVictimEffects>() : null;
             if (attacker) foreach (var e in attacker.entries) if (e.Source == target.body && attacker.Valid(e)) price = Math.Max(price, e.Price);
             // Capped at 64, so at most 1.96; a Price of 10 gives 1.15.
-            return 1f + Math.Min(64, price) * .015f;
+            return 1f + Math.Min(SinRules.MaxStacks, price) * .015f;
         }
         void Clear() { entries.Clear(); Publish(); }
         internal static void ClearAll()

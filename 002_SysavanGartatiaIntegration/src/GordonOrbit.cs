@@ -127,9 +127,9 @@ namespace Sysavan.Gartatia.Integration {
                 SinVictimEffects host = SinVictimEffects.Get(to);
                 SinVictimEffects.Entry copy = host.Own(owner, source);
                 int previous = copy.Sin + copy.Wages;
-                if (sin.Sin > 0) copy.Sin = SinRules.ClampStacks(copy.Sin, 1, 64);
+                if (sin.Sin > 0) copy.Sin = SinRules.ClampStacks(copy.Sin, 1, SinRules.MaxStacks);
                 if (sin.Wages > 0) copy.Wages = SinRules.ClampStacks(copy.Wages, 1,
-                    64);
+                    SinRules.MaxStacks);
                 host.Publish();
                 // Reports only the net change in this owner's stacks, so a target already at the
                 // limit adds nothing.
@@ -141,13 +141,13 @@ namespace Sysavan.Gartatia.Integration {
                 DoomVictimEffects.Entry copy = host.Own(owner, source);
                 int previous = copy.Vulnerable + copy.Spirit + copy.Blood + copy.Flesh;
                 if (doom.Vulnerable > 0) copy.Vulnerable = SinRules.ClampStacks(
-                    copy.Vulnerable, 1, 64);
+                    copy.Vulnerable, 1, SinRules.MaxStacks);
                 if (doom.Spirit > 0) copy.Spirit = SinRules.ClampStacks(
-                    copy.Spirit, 1, 64);
+                    copy.Spirit, 1, SinRules.MaxStacks);
                 if (doom.Blood > 0) copy.Blood = SinRules.ClampStacks(
-                    copy.Blood, 1, 64);
+                    copy.Blood, 1, SinRules.MaxStacks);
                 if (doom.Flesh > 0) copy.Flesh = SinRules.ClampStacks(
-                    copy.Flesh, 1, 64);
+                    copy.Flesh, 1, SinRules.MaxStacks);
                 host.Publish();
                 GartatiaProgressionRuntime.Instance?.Applied(source, copy.Vulnerable + copy.Spirit +
                     copy.Blood + copy.Flesh - previous);

@@ -62,7 +62,7 @@ namespace Sysavan.Gartatia.Integration
             if (!SinEffects.Eligible(source, victim)) return;
             Entry record = Own(owner, source);
             int before = record.Penance;
-            record.Penance = SinRules.ClampStacks(record.Penance, count, 64); Publish();
+            record.Penance = SinRules.ClampStacks(record.Penance, count, SinRules.MaxStacks); Publish();
             GartatiaProgressionRuntime.Instance?.Applied(source, record.Penance - before);
         }
         internal void GrowExisting(GartatiaProgressionRuntime.PlayerState owner)
@@ -71,10 +71,10 @@ namespace Sysavan.Gartatia.Integration
             // applied.
             Reconcile(); Entry record = Find(owner); if (record == null) return;
             int before = record.Sin + record.Wages + record.Penance + record.Legacy;
-            if (record.Sin > 0) record.Sin = SinRules.ClampStacks(record.Sin, 1, 64);
-            if (record.Wages > 0) record.Wages = SinRules.ClampStacks(record.Wages, 1, 64);
-            if (record.Penance > 0) record.Penance = SinRules.ClampStacks(record.Penance, 1, 64);
-            if (record.Legacy > 0) record.Legacy = SinRules.ClampStacks(record.Legacy, 1, 64);
+            if (record.Sin > 0) record.Sin = SinRules.ClampStacks(record.Sin, 1, SinRules.MaxStacks);
+            if (record.Wages > 0) record.Wages = SinRules.ClampStacks(record.Wages, 1, SinRules.MaxStacks);
+            if (record.Penance > 0) record.Penance = SinRules.ClampStacks(record.Penance, 1, SinRules.MaxStacks);
+            if (record.Legacy > 0) record.Legacy = SinRules.ClampStacks(record.Legacy, 1, SinRules.MaxStacks);
             Publish();
             GartatiaProgressionRuntime.Instance?.Applied(record.Source, record.Sin + record.Wages + record.Penance + record.Legacy - before);
         }
@@ -83,7 +83,7 @@ namespace Sysavan.Gartatia.Integration
             if (!SinEffects.Eligible(source, victim) || SinEffects.TryResistAffliction(victim)) return;
             Entry record = Own(owner, source);
             int before = record.Sin;
-            record.Sin = SinRules.ClampStacks(record.Sin, count, 64);
+            record.Sin = SinRules.ClampStacks(record.Sin, count, SinRules.MaxStacks);
             Publish();
             GartatiaProgressionRuntime.Instance?.Applied(source, record.Sin - before);
         }
