@@ -63,11 +63,10 @@ internal static class DoomEffects
         if (!Ready || !NetworkServer.active || !owner.Master) return;
         var player = owner.Master.GetBody();
         if (!SinEffects.Eligible(player, victim)) return;
-        DoomPower power;
         // Either ability is enough to claim the victim and publish. Stacks below are added only on
         // melee hits with TheSting that the victim does not resist.
         if (!DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.InexorableDoom, out _) &&
-            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out power)) return;
+            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out _)) return;
         var target = DoomVictimEffects.Get(victim);
         var entry = target.Own(owner, player);
         if (melee && DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out var sting) &&
@@ -115,7 +114,7 @@ internal static class DoomEffects
                     Vector3.Distance(center, candidate.corePosition) <= radius &&
                     !Physics.Linecast(center, candidate.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     targets.Add(candidate.healthComponent);
-        int killed = 0; float stolen = 0; int hit_count = 0;
+        int awarded = 0; float dealt = 0; int hits = 0;
         foreach (var victim in targets)
         {
             if (!SinEffects.Eligible(player, victim)) continue;
@@ -167,21 +166,21 @@ internal static class DoomEffects
                 // After damage the victim may be destroyed or its body swapped. Such a target is
                 // dropped without counting a hit or a reward.
                 if (!victim || !body || victim.body != body || body.healthComponent != victim) continue;
-                stolen += MathF.Max(0, before - victim.combinedHealth);
-                hit_count++;
+                dealt += MathF.Max(0, before - victim.combinedHealth);
+                hits++;
                 if (id == AbilityId.Verdict && !victim.alive && !rewardedBodies.Contains(victim))
                 {
                     rewardedBodies.Add(victim);
                     GartatiaProgressionRuntime.Instance?.Advance(owner, TrialKind.Verdict, 1);
-                    if (Reward(body.corePosition)) killed++;
+                    if (Reward(body.corePosition)) awarded++;
                 }
             }
         }
         // No confirmed hit means no cooldown is returned and the cast reports failure.
-        if (hit_count == 0) { outcome = id == AbilityId.Verdict ? "Verdict: no confirmed hit" : "Punition: no confirmed hit on an afflicted target"; return false; }
+        if (hits == 0) { outcome = id == AbilityId.Verdict ? "Verdict: no confirmed hit" : "Punition: no confirmed hit on an afflicted target"; return false; }
         cooldown = id == AbilityId.Verdict ? power.VerdictCooldown : power.PunitionCooldown;
-        outcome = (id == AbilityId.Verdict ? "Verdict" : "Punition") + ": " + hit_count + " targets · " +
-            stolen.ToString("F0") + " damage" + (killed > 0 ? " · " + killed + " items awarded" : "");
+        outcome = (id == AbilityId.Verdict ? "Verdict" : "Punition") + ": " + hits + " targets · " +
+            dealt.ToString("F0") + " damage" + (awarded > 0 ? " · " + awarded + " items awarded" : "");
         return true;
     }
 
@@ -300,8 +299,7 @@ internal static class DoomEffects
             // elbow solve always has a bent-arm answer. For example, bones of .3 and .25 put the
             // wrist .5005 from the shoulder.
             var solvedWrist = shoulder + direction * (upperLength + foreLength) * .91f;
-            var point = DoomPlunge.Elbow(Numeric(shoulder), Numeric(solvedWrist), Numeric(elbow), Numeric(transform.right), upperLength, foreLength);
-            var solved = ToUnity(point);
+            var solved = ToUnity(DoomPlunge.Elbow(Numeric(shoulder), Numeric(solvedWrist), Numeric(elbow), Numeric(transform.right), upperLength, foreLength));
             Quaternion target = Quaternion.FromToRotation(elbow - shoulder, solved - shoulder) * upper.rotation;
             upper.rotation = Quaternion.Slerp(upper.rotation, target, blend);
             target = Quaternion.FromToRotation(hand.position - fore.position, solvedWrist - fore.position) * fore.rotation;
@@ -366,9 +364,9 @@ public sealed class DoomPlungeState : BaseSkillState
         if (!valid) return;
         elapsed += Time.fixedDeltaTime;
         if (!healthComponent || !healthComponent.alive) { if (isAuthority) outer.SetNextStateToMain(); return; }
-        plunge.SetBlend(Mathf.SmoothStep(0, 1, elapsed / .18f));
+        plunge.SetBlend(Mathf.SmoothStep(0, 1, elapsed / DoomPlunge.Windup));
         // The wind-up lasts .18 seconds. Landing before then returns to main with no blast.
-        if (!descending && elapsed >= .18f)
+        if (!descending && elapsed >= DoomPlunge.Windup)
         {
             descending = true;
             PlayCrossfade("FullBody, Override", "DiveFall", .04f);
@@ -390,7 +388,7 @@ public sealed class DoomPlungeState : BaseSkillState
             stalled = travelled < .008f ? stalled + Time.fixedDeltaTime : 0;
             lastPosition = characterBody.corePosition;
             if (stalled > .16f) { outer.SetNextStateToMain(); return; }
-            characterMotor.velocity = direction * 32;
+            characterMotor.velocity = direction * DoomPlunge.Speed;
         }
     }
     public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
@@ -444,8 +442,8 @@ public sealed class DoomPlungeLandState : BaseSkillState
     {
         base.FixedUpdate();
         elapsed += Time.fixedDeltaTime;
-        if (plunge) plunge.SetBlend(1 - Mathf.SmoothStep(0, 1, elapsed / .3f));
-        if (isAuthority && elapsed >= .3f) outer.SetNextStateToMain();
+        if (plunge) plunge.SetBlend(1 - Mathf.SmoothStep(0, 1, elapsed / DoomPlunge.Recovery));
+        if (isAuthority && elapsed >= DoomPlunge.Recovery) outer.SetNextStateToMain();
     }
     /// <summary>
     /// During the first .12 seconds only skill-level or higher interrupts apply.
