@@ -87,10 +87,10 @@ namespace Sysavan.Gartatia.Integration
             {
                 if (!body) { priceSources.Remove(body); continue; }
                 int total = 0;
-                foreach (var e in active)
+                foreach (var effects in active)
                 {
-                    if (!e || !e.victim || !e.victim.alive) continue;
-                    foreach (var entry in e.entries) if (entry.Source == body && e.Valid(entry)) total += entry.Price;
+                    if (!effects || !effects.victim || !effects.victim.alive) continue;
+                    foreach (var entry in effects.entries) if (entry.Source == body && effects.Valid(entry)) total += entry.Price;
                 }
                 SinEffects.Set(body, DoomEffects.Price, total);
                 if (total == 0) priceSources.Remove(body);
@@ -177,10 +177,10 @@ namespace Sysavan.Gartatia.Integration
             int gained = e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0) - own;
             GartatiaProgressionRuntime.Instance?.Applied(e.Source, gained);
             var wages = victim.GetComponent<SinVictimEffects>(); if (wages) wages.GrowExisting(e.Owner);
-            int own2 = victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0;
+            int necrotic = victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0;
             // Necrotic is added only when this source already has stacks below 256 and the buff is
             // present. This stack is added after gained is reported.
-            if (own2 > 0 && own2 < 256 && victim.body.HasBuff(ReaperContent.Necrotic)) NecroticAffliction.ApplyOne(victim, e.Source);
+            if (necrotic > 0 && necrotic < 256 && victim.body.HasBuff(ReaperContent.Necrotic)) NecroticAffliction.ApplyOne(victim, e.Source);
             if (e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0) > own) e.LastGrowthTime = Time.time;
         }
         void FixedUpdate() { Tick(); }
