@@ -60,16 +60,16 @@ internal static class SinEffects {
   internal static void OnHit(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target,bool retaliation=false,bool melee=false){
     if(!Ready||!NetworkServer.active||!owner.Master)return;var source=owner.Master.GetBody();if(!Eligible(source,target))return;
     try{
-      if(retaliation){if(Power(owner,AbilityId.Hegemony,out var h)&&h.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,h.RetaliationSinStacks);return;}
-      if(!melee||!Power(owner,AbilityId.Punish,out var n))return;
+      if(retaliation){if(Power(owner,AbilityId.Hegemony,out var hegemony)&&hegemony.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,hegemony.RetaliationSinStacks);return;}
+      if(!melee||!Power(owner,AbilityId.Punish,out var punish))return;
       // previousTotal lets Applied report only the net stacks this hit added.
-      var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(n,own.Sin,own.Penance,true);
+      var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(punish,own.Sin,own.Penance,true);
       for(int i=0;i<plan.Necrotic;i++)NecroticAffliction.ApplyOne(target,source);
       // Sin and Wages can be resisted by the target; Penance is applied regardless.
       if(plan.Sin>0||plan.Wages>0){if(!TryResistAffliction(target)){own.Sin=SinRules.ClampStacks(own.Sin,plan.Sin);own.Wages=SinRules.ClampStacks(own.Wages,plan.Wages);}}
       own.Penance=SinRules.ClampStacks(own.Penance,plan.Penance);
       // Applied counts only a fresh application. Refreshing an active Price still extends it.
-      if(plan.RefreshPrice){if(own.PriceUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.PriceUntil=Time.time+n.PriceDuration;}
+      if(plan.RefreshPrice){if(own.PriceUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.PriceUntil=Time.time+punish.PriceDuration;}
       if(plan.PenancePause>0)own.PenancePauseUntil=Time.time+plan.PenancePause;
       entry.Publish();GartatiaProgressionRuntime.Instance?.Applied(source,own.Sin+own.Wages+own.Penance-previousTotal);if(plan.DirectCoefficient>0)Deal(source,target,source.damage*plan.DirectCoefficient,false);
     }catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin on-hit",e);}
@@ -80,7 +80,7 @@ internal static class SinEffects {
     if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || (int)report.damageInfo.dotIndex != -1 || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
     // When several players qualify, the one with the highest Hegemony step wins. The Sin goes on
     // the attacker, not the victim.
-    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var h) && h.RetaliationSinStacks != 0) { var b=p.Master.GetBody(); if (Live(b) && Allied(b,report.victimBody) && GartatiaProgressionRuntime.Hostile(b,report.attackerBody) && Vector3.Distance(b.corePosition,report.victimBody.corePosition) <= AuraRadius(b,h) && (owner==null||h.Step>best.Step)) {owner=p;best=h;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
+    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var hegemony) && hegemony.RetaliationSinStacks != 0) { var b=p.Master.GetBody(); if (Live(b) && Allied(b,report.victimBody) && GartatiaProgressionRuntime.Hostile(b,report.attackerBody) && Vector3.Distance(b.corePosition,report.victimBody.corePosition) <= AuraRadius(b,hegemony) && (owner==null||hegemony.Step>best.Step)) {owner=p;best=hegemony;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
     catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin retaliation",e);}
   }
   internal static bool Activate(GartatiaProgressionRuntime.PlayerState owner,AbilityId ability,out string outcome,out float cooldown){
@@ -125,7 +125,7 @@ internal static class SinEffects {
     // get a positive count. Bodies already in auraBodies are rewritten even at zero, which clears
     // their stacks after they leave every aura. Resistance stacks are the highest Hegemony step
     // plus one.
-    foreach(var body in CharacterBody.readOnlyInstancesList){if(!Live(body))continue;float ally=0,enemy=0;int resistance=0;foreach(var p2 in players){if(!p2.Master||!Power(p2,AbilityId.Hegemony,out var h))continue;var source=p2.Master.GetBody();if(!Live(source)||Vector3.Distance(source.corePosition,body.corePosition)>AuraRadius(source,h))continue;if(Allied(source,body)){ally=SinRules.MergeAuraArmor(ally,SinRules.AuraArmor(h,true,0),true);resistance=Math.Max(resistance,h.Step+1);}else if(GartatiaProgressionRuntime.Hostile(source,body))enemy=SinRules.MergeAuraArmor(enemy,SinRules.AuraArmor(h,false,body.healthComponent.GetComponent<SinVictimEffects>()?.Find(p2)?.Sin ?? 0),false);}if(ally>0||enemy<0||auraBodies.Contains(body)){Set(body,AuraAlly,(int)Math.Round(ally*4));Set(body,AuraEnemy,(int)Math.Round(-enemy*4));Set(body,AuraResistance,resistance);auraBodies.Add(body);}}
+    foreach(var body in CharacterBody.readOnlyInstancesList){if(!Live(body))continue;float ally=0,enemy=0;int resistance=0;foreach(var owner in players){if(!owner.Master||!Power(owner,AbilityId.Hegemony,out var hegemony))continue;var source=owner.Master.GetBody();if(!Live(source)||Vector3.Distance(source.corePosition,body.corePosition)>AuraRadius(source,hegemony))continue;if(Allied(source,body)){ally=SinRules.MergeAuraArmor(ally,SinRules.AuraArmor(hegemony,true,0),true);resistance=Math.Max(resistance,hegemony.Step+1);}else if(GartatiaProgressionRuntime.Hostile(source,body))enemy=SinRules.MergeAuraArmor(enemy,SinRules.AuraArmor(hegemony,false,body.healthComponent.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin ?? 0),false);}if(ally>0||enemy<0||auraBodies.Contains(body)){Set(body,AuraAlly,(int)Math.Round(ally*4));Set(body,AuraEnemy,(int)Math.Round(-enemy*4));Set(body,AuraResistance,resistance);auraBodies.Add(body);}}
     // Drops bodies Unity has destroyed so the set does not keep dead references.
     auraBodies.RemoveWhere(b=>!b);
   }
@@ -143,7 +143,7 @@ internal static class SinEffects {
   /// max health per Integrity stack, so 10 stacks on 1000 health add 25. Both count at most 10
   /// Integrity stacks. Non-finite results are dropped instead of being added.
   /// </summary>
-  static void Stats(CharacterBody body,RecalculateStatsAPI.StatHookEventArgs args){if(!Ready||!body)return;try{float a=-DoomEffects.ArmorPenalty(body)+(body.GetBuffCount(AuraAlly)-body.GetBuffCount(AuraEnemy))*.25f+Math.Min(10,body.GetBuffCount(Integrity))*2,r=Math.Min(10,body.GetBuffCount(Integrity))*body.maxHealth*.0025f;if(float.IsFinite(a)&&float.IsFinite(r)){args.armorAdd+=a;args.baseRegenAdd+=r;}}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin stat adjustment",e);}}
+  static void Stats(CharacterBody body,RecalculateStatsAPI.StatHookEventArgs args){if(!Ready||!body)return;try{float armor=-DoomEffects.ArmorPenalty(body)+(body.GetBuffCount(AuraAlly)-body.GetBuffCount(AuraEnemy))*.25f+Math.Min(10,body.GetBuffCount(Integrity))*2,regen=Math.Min(10,body.GetBuffCount(Integrity))*body.maxHealth*.0025f;if(float.IsFinite(armor)&&float.IsFinite(regen)){args.armorAdd+=armor;args.baseRegenAdd+=regen;}}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin stat adjustment",e);}}
   internal static int Cleanse(GartatiaProgressionRuntime.PlayerState caster,CharacterBody target,SinPower power,bool feast){
     var source=caster.Master.GetBody();bool hostile=!Allied(source,target);int cleansed=0;
     // Allies can be cleansed freely; hostile targets must pass Eligible.
@@ -161,7 +161,7 @@ internal static class SinEffects {
   /// If the current count already meets or exceeds the cap, n is zero or negative and nothing is
   /// added. The Integrity cap of 10 matches the 10-stack limit in Stats.
   /// </summary>
-  static void Boons(CharacterBody target,int resistant,int integrity,SinPower power){int n=Math.Min(power.ResistantCap-target.GetBuffCount(Resistant),resistant);for(int i=0;i<n;i++)target.AddTimedBuff(Resistant,power.ResistantDuration);n=Math.Min(10-target.GetBuffCount(Integrity),integrity);for(int i=0;i<n;i++)target.AddTimedBuff(Integrity,power.IntegrityDuration);}
+  static void Boons(CharacterBody target,int resistant,int integrity,SinPower power){int count=Math.Min(power.ResistantCap-target.GetBuffCount(Resistant),resistant);for(int i=0;i<count;i++)target.AddTimedBuff(Resistant,power.ResistantDuration);count=Math.Min(10-target.GetBuffCount(Integrity),integrity);for(int i=0;i<count;i++)target.AddTimedBuff(Integrity,power.IntegrityDuration);}
   static void Recovery(CharacterBody target,SinPower power,int count){var plan=SinRules.PlanSinEater(power,count);Boons(target,plan.Resistant,plan.Integrity,power);}
   internal static void EssenceRecovery(GartatiaProgressionRuntime.PlayerState owner,float attempted,float restored){
     // Only healing that was attempted but neither restored nor needed becomes barrier. Example:
@@ -173,12 +173,12 @@ internal static class SinEffects {
   /// The healing amount is rescaled before the game applies it. A non-finite or negative result
   /// leaves it unchanged.
   /// </summary>
-  static void HealPrefix(HealthComponent __instance,ref float __0){if(!Ready||!NetworkServer.active||!__instance||!float.IsFinite(__0)||__0<=0)return;try{float h=__0*DoomEffects.HealingMultiplier(__instance);if(float.IsFinite(h)&&h>=0)__0=h;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("healing adjustment",e);}}
+  static void HealPrefix(HealthComponent __instance,ref float __0){if(!Ready||!NetworkServer.active||!__instance||!float.IsFinite(__0)||__0<=0)return;try{float healing=__0*DoomEffects.HealingMultiplier(__instance);if(float.IsFinite(healing)&&healing>=0)__0=healing;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("healing adjustment",e);}}
   /// <summary>
   /// Returning false skips InflictDot, so a resisted Poison or Blight is never applied. Other DoT
   /// types, and any failure here, let the original run.
   /// </summary>
-  static bool DotPrefix(ref InflictDotInfo __0){if(!Ready||!NetworkServer.active||!__0.victimObject||(__0.dotIndex!=DotController.DotIndex.Poison&&__0.dotIndex!=DotController.DotIndex.Blight))return true;try{var h=__0.victimObject.GetComponent<HealthComponent>();return !h||!TryResistAffliction(h);}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin poison resistance",e);return true;}}
+  static bool DotPrefix(ref InflictDotInfo __0){if(!Ready||!NetworkServer.active||!__0.victimObject||(__0.dotIndex!=DotController.DotIndex.Poison&&__0.dotIndex!=DotController.DotIndex.Blight))return true;try{var health=__0.victimObject.GetComponent<HealthComponent>();return !health||!TryResistAffliction(health);}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin poison resistance",e);return true;}}
   internal static bool TryResistAffliction(HealthComponent health){
     // Aura stacks a give (0.1 + 0.025·(a−1))·0.5, so 3 stacks give 0.075. Only the higher of this
     // and the owner's own Sin Eater chance is kept. Each Resistant stack adds 2%, counting at most
@@ -207,7 +207,7 @@ internal static class SinEffects {
     // TakeDamage throws.
     if(!Eligible(source,target)||!float.IsFinite(damage)||damage<=0)return false;var info=new DamageInfo{attacker=source.gameObject,inflictor=source.gameObject,damage=damage,procCoefficient=0,crit=false,position=target.body.corePosition,dotIndex=DotController.DotIndex.None,damageType=dot?DamageType.DoT:DamageType.Generic};generated.Add(info);try{target.TakeDamage(info);return !info.rejected;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Gartatia damage to one target",e);return false;}finally{generated.Remove(info);}
   }
-  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.FeastOfAbsolution,out var c)&&target?SinRules.LegacyDamageMultiplier(c,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
-  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Punish,out var n)&&target?SinRules.NecroticDamageMultiplier(n,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
+  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.FeastOfAbsolution,out var feast)&&target?SinRules.LegacyDamageMultiplier(feast,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
+  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Punish,out var punish)&&target?SinRules.NecroticDamageMultiplier(punish,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
 }
 }
