@@ -73,12 +73,12 @@ namespace Sysavan.Gartatia.Integration
                         remove.Add(body);
                         continue;
                     }
-                    bool server = body.HasBuff(castigateMark);
+                    bool marked = body.HasBuff(castigateMark);
                     // The fade moves by deltaTime / 0.15, so a full fade takes 0.15 s. Since
                     // deltaTime is clamped to 0.1 s, one hitch frame moves it at most two thirds
                     // of the way.
-                    mark.Fade = Mathf.MoveTowards(mark.Fade, server ? 1f : 0f, deltaTime / FadeDuration);
-                    if (mark.Fade <= 0f && !server)
+                    mark.Fade = Mathf.MoveTowards(mark.Fade, marked ? 1f : 0f, deltaTime / FadeDuration);
+                    if (mark.Fade <= 0f && !marked)
                     {
                         remove.Add(body);
                         continue;
@@ -121,10 +121,10 @@ namespace Sysavan.Gartatia.Integration
                     continue;
                 }
                 Vector3 toTarget = body.corePosition - viewer.corePosition;
-                float distance = toTarget.sqrMagnitude;
+                float sqrDistance = toTarget.sqrMagnitude;
                 // Squared distance is compared with 120², so only targets within 120 units are
                 // kept.
-                if (!Finite(distance) || distance > 120f * 120f)
+                if (!Finite(sqrDistance) || sqrDistance > 120f * 120f)
                 {
                     continue;
                 }
@@ -133,8 +133,8 @@ namespace Sysavan.Gartatia.Integration
                 // dot above 0.96 is roughly a 16 degree cone. Example: a target 100 away and in
                 // front scores 10000 - 20000 = -10000, which beats a target 5 away but off-aim at
                 // 25.
-                bool inFront = distance > 0.01f && Vector3.Dot(aim.normalized, toTarget.normalized) > 0.96f;
-                candidates.Add(new Candidate(body, distance - (inFront ? 20000f : 0f)));
+                bool inFront = sqrDistance > 0.01f && Vector3.Dot(aim.normalized, toTarget.normalized) > 0.96f;
+                candidates.Add(new Candidate(body, sqrDistance - (inFront ? 20000f : 0f)));
             }
             candidates.Sort(delegate(Candidate a, Candidate b) { return a.Score.CompareTo(b.Score); });
             // Selection is recomputed on every scan. Only marks that already exist are flagged
