@@ -17,14 +17,14 @@ namespace Sysavan.Gartatia.Integration
             // Everything is cleared first, so any failed check leaves all handles null and the
             // other methods return 0.
             index = stacks = null; remove = null;
-            FieldInfo field = controllerType.GetField("dotStackList", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            FieldInfo listField = controllerType.GetField("dotStackList", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             // The list must be generic so its element type can be read for the dotIndex field.
-            if (field == null || !typeof(IList).IsAssignableFrom(field.FieldType) || !field.FieldType.IsGenericType) return false;
-            FieldInfo field2 = field.FieldType.GetGenericArguments()[0].GetField("dotIndex", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (listField == null || !typeof(IList).IsAssignableFrom(listField.FieldType) || !listField.FieldType.IsGenericType) return false;
+            FieldInfo indexField = listField.FieldType.GetGenericArguments()[0].GetField("dotIndex", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             MethodInfo method = controllerType.GetMethod("RemoveDotStackAtServer", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(int) }, null);
-            if (field2 == null || field2.FieldType != typeof(DotController.DotIndex)
+            if (indexField == null || indexField.FieldType != typeof(DotController.DotIndex)
                 || method == null || method.ReturnType != typeof(void)) return false;
-            stacks = field; index = field2; remove = method;
+            stacks = listField; index = indexField; remove = method;
             return true;
         }
 
