@@ -35,7 +35,7 @@ public sealed class GordonBodyView:MonoBehaviour{
 		// Two 128×128 tiles sit side by side: a soft dot on the left and dust on the right.
 		brush=new Texture2D(BrushSize*2,BrushSize,TextureFormat.RGBA32,false);brush.wrapMode=TextureWrapMode.Clamp;var pixels=new Color32[BrushSize*BrushSize*2];
 		// Pixel centers map to −0.992..0.992, so x=0 gives −0.992. The dot's alpha is (1−r²)².
-		for(var y=0;y<BrushSize;y++)for(var x=0;x<BrushSize;x++){var i=(y*BrushSize*2)+x;var nx=((2*x+1f)/128f)-1;var ny=((2*y+1f)/128f)-1;var d=Mathf.Clamp01(1-nx*nx-ny*ny);pixels[i]=new Color(1,1,1,d*d);pixels[i+BrushSize]=new Color(1,1,1,DustOpacity(nx,ny));}brush.SetPixels32(pixels);brush.Apply(false,true);
+		for(var y=0;y<BrushSize;y++)for(var x=0;x<BrushSize;x++){var i=(y*BrushSize*2)+x;var nx=((2*x+1f)/BrushSize)-1;var ny=((2*y+1f)/BrushSize)-1;var d=Mathf.Clamp01(1-nx*nx-ny*ny);pixels[i]=new Color(1,1,1,d*d);pixels[i+BrushSize]=new Color(1,1,1,DustOpacity(nx,ny));}brush.SetPixels32(pixels);brush.Apply(false,true);
 		mist=BeamSurface.Create(root,"Gordon soft particles");mist.mainTexture=brush;SeedCloud();shroud=Cloud("Shadow and nebula",particles.Length);return true;
 	}
 	/// <summary>
@@ -43,7 +43,7 @@ public sealed class GordonBodyView:MonoBehaviour{
 	/// neighbours.
 	/// </summary>
 	private static float DustNoise(float x,float y){var cx=Mathf.FloorToInt(x);var cy=Mathf.FloorToInt(y);var fx=x-cx;var fy=y-cy;fx=fx*fx*(3-2*fx);fy=fy*fy*(3-2*fy);var a=cx+131*cy;var ab=Mathf.Lerp(Noise(a,233),Noise(a+1,233),fx);var cd=Mathf.Lerp(Noise(a+131,233),Noise(a+132,233),fx);return Mathf.Lerp(ab,cd,fy);}
-	private static float DustOpacity(float x,float y){var mask=Mathf.Clamp01(1-x*x-y*y);if(mask==0)return 0;var ux=x*2.6f+1.9f*DustNoise(2*x+9,2.5f*y);var uy=y*3.5f+2.1f*DustNoise(2*x,2.3f*y+7);var warp=.58f*DustNoise(ux,uy)+.27f*DustNoise(2.3f*ux,2.3f*uy)+.15f*DustNoise(5.1f*ux,5.1f*uy);var web=1-Mathf.Abs(2*DustNoise(2.5f*ux+warp,2.5f*uy)-1);var body=Mathf.Clamp01((warp-.27f)*2.15f);return mask*mask*body*(.29f+.71f*web*web*web);}
+	private static float DustOpacity(float x,float y){var mask=Mathf.Clamp01(1-x*x-y*y);if(mask==0)return 0;var ux=x*2.6f+1.9f*DustNoise(2*x+9,2.5f*y);var uy=y*3.5f+2.1f*DustNoise(2*x,2.3f*y+7);var warp=.58f*DustNoise(ux,uy)+.27f*DustNoise(2.3f*ux,2.3f*uy)+.15f*DustNoise(5.1f*ux,5.1f*uy);var web=1-Mathf.Abs(2*DustNoise(2.5f*ux+warp,2.5f*uy)-1);var density=Mathf.Clamp01((warp-.27f)*2.15f);return mask*mask*density*(.29f+.71f*web*web*web);}
 	/// <summary>
 	/// The curve maps age to tile. Remaining life 300 of 400 is age 0.25, which gives the dot tile.
 	/// Remaining life 100 is age 0.75, which gives the dust tile.
@@ -76,7 +76,7 @@ public sealed class GordonBodyView:MonoBehaviour{
 		var ax=2.85f+1.25f*Mathf.Sin(.72f*time);var bx=-2.6f-1.22f*Mathf.Sin(.86f*time+.85f);var cx=1.58f+.72f*Mathf.Sin(.94f*time+1.9f);
 		// The last 24 particles keep Set's remaining life of 300 and draw the dot tile. The others
 		// draw dust.
-		for(var i=0;i<EyeCount;i++){var source=sharedGas[i];var x=source.x;var y=source.y;Swirl(ref x,ref y,-.2f,.16f,.73f,ax);Swirl(ref x,ref y,.26f,-.18f,.65f,bx);Swirl(ref x,ref y,-.26f,-.25f,.49f,cx);var middle=1-source.radius*source.radius;var twist=.19f*time+.52f*middle*Mathf.Sin(.65f*time+2*source.radius);var c=Mathf.Cos(twist);var s=Mathf.Sin(twist);var z=.2f*source.z+.038f*middle*Mathf.Sin(6*x-4*y+.48f*time);var p=new Vector3(.465f*(x*c-y*s),EyeCenterY+.465f*(x*s+y*c),z);var color=source.color;color.a=source.opacity*(.9f+.1f*Mathf.Sin(1.45f*time+source.flicker));ref var out_=ref particles[CloakCount+i];Set(ref out_,p,source.size,color);out_.rotation=source.rotation+21*Mathf.Sin(time*.73f+source.flicker);if(i<4076)out_.remainingLifetime=100;}
+		for(var i=0;i<EyeCount;i++){var source=sharedGas[i];var x=source.x;var y=source.y;Swirl(ref x,ref y,-.2f,.16f,.73f,ax);Swirl(ref x,ref y,.26f,-.18f,.65f,bx);Swirl(ref x,ref y,-.26f,-.25f,.49f,cx);var middle=1-source.radius*source.radius;var twist=.19f*time+.52f*middle*Mathf.Sin(.65f*time+2*source.radius);var c=Mathf.Cos(twist);var s=Mathf.Sin(twist);var z=.2f*source.z+.038f*middle*Mathf.Sin(6*x-4*y+.48f*time);var p=new Vector3(.465f*(x*c-y*s),EyeCenterY+.465f*(x*s+y*c),z);var color=source.color;color.a=source.opacity*(.9f+.1f*Mathf.Sin(1.45f*time+source.flicker));ref var particle=ref particles[CloakCount+i];Set(ref particle,p,source.size,color);particle.rotation=source.rotation+21*Mathf.Sin(time*.73f+source.flicker);if(i<4076)particle.remainingLifetime=100;}
 		shroud!.SetParticles(particles,particles.Length);
 	}
 	/// <summary>
