@@ -189,7 +189,7 @@ namespace Sysavan.Gartatia.Integration
                 foreach (Entry entry in new List<Entry>(entries))
                 {
                     if (!victim.alive) break;
-                    if (entry.Wages > 0 && SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Punish, out SinPower price)) SinEffects.Deal(entry.Source, victim, entry.Source.damage * price.WagesTickCoefficient * entry.Wages * .5f * SinRules.NecroticDamageMultiplier(price, entry.Sin, true), true);
+                    if (entry.Wages > 0 && SinRules.TryAbility(entry.Owner.Progress.Snapshot(), AbilityId.Punish, out SinPower punish)) SinEffects.Deal(entry.Source, victim, entry.Source.damage * punish.WagesTickCoefficient * entry.Wages * .5f * SinRules.NecroticDamageMultiplier(punish, entry.Sin, true), true);
                     if (entry.Penance > 0 && victim.alive)
                     {
                         float before = victim.combinedHealth + victim.barrier;
@@ -395,10 +395,10 @@ namespace Sysavan.Gartatia.Integration
                 // example tick 381 gives loop 129, pingpong 123, continuous 61.5, a half-and-half
                 // blend of frames 61 and 62.
                 int loop = tick % ((Frames - 1) * 4), pingpong = loop <= (Frames - 1) * 2 ? loop : (Frames - 1) * 4 - loop;
-                float continuous = pingpong / 2f; int low = (int)continuous, high = Mathf.Min(low + 1, Frames - 1), a = low * Side * Side * 3, b = high * Side * Side * 3; bool blend = continuous > low;
+                float continuous = pingpong / 2f; int low = (int)continuous, high = Mathf.Min(low + 1, Frames - 1), lowStart = low * Side * Side * 3, highStart = high * Side * Side * 3; bool blend = continuous > low;
                 for (int k = 0; k < colors.Count; ++k)
                 {
-                    int left = a + samples[k], right = b + samples[k];
+                    int left = lowStart + samples[k], right = highStart + samples[k];
                     colors[k] = blend ? new Color32((byte)((dust[left] + dust[right]) / 2), (byte)((dust[left + 1] + dust[right + 1]) / 2), (byte)((dust[left + 2] + dust[right + 2]) / 2), 255) : new Color32(dust[left], dust[left + 1], dust[left + 2], 255);
                 }
                 mesh.SetColors(colors);
