@@ -68,21 +68,21 @@ namespace Sysavan.Gartatia.Integration {
                 if (!host || !source || !host.healthComponent || !host.healthComponent.alive) break;
                 // Orbs cycle through the targets: 5 orbs and 2 targets hit 0,1,0,1,0.
                 CharacterBody target = targets[i % targets.Length];
-                HealthComponent key = target ? target.healthComponent : null;
-                if (!SinEffects.Eligible(source, key)) continue;
+                HealthComponent health = target ? target.healthComponent : null;
+                if (!SinEffects.Eligible(source, health)) continue;
                 Vector3 origin = GordonOrbView.Position(host.corePosition, i, orbs, GordonOrbView.OrbitTime);
                 // Health plus barrier is sampled before the ray, so OnHit runs only when the hit
                 // actually lowered it.
-                float before = key.combinedHealth + key.barrier;
+                float before = health.combinedHealth + health.barrier;
                 DoomCastVisual.EmitRay(origin, target.corePosition,
                     (i & 1) != 0);
                 // The coefficient is 0.7 plus 0.08 per step: step 5 gives 1.1× the owner's damage.
-                if (SinEffects.Deal(source, key, source.damage * (0.7f + 0.08f * power.Step), false)) {
+                if (SinEffects.Deal(source, health, source.damage * (0.7f + 0.08f * power.Step), false)) {
                     // The target is checked again after Deal, because it may have died or changed
                     // its health component.
-                    if (target && key && target.healthComponent == key &&
-                            SinEffects.Eligible(source, key) && key.combinedHealth + key.barrier < before)
-                        PowerEffects.OnHit(owner, key, false);
+                    if (target && health && target.healthComponent == health &&
+                            SinEffects.Eligible(source, health) && health.combinedHealth + health.barrier < before)
+                        PowerEffects.OnHit(owner, health, false);
                 }
             }
             // From Retribution rank: every 6 s, or every 3 s at Wrath, spreads effects from one
