@@ -114,7 +114,7 @@ public sealed class DoomCastVisual : MonoBehaviour
         // clone, after every ribbon exists.
         var root = new GameObject("GartatiaDoomEffectStaging"); root.SetActive(false);
         root.AddComponent<EffectComponent>(); root.AddComponent<VFXAttributes>();
-        var c = root.AddComponent<DoomCastVisual>(); c.IsVerdict = rainbow; c.IsRay = beam;
+        var visual = root.AddComponent<DoomCastVisual>(); visual.IsVerdict = rainbow; visual.IsRay = beam;
         // The verdict needs 9 lines: DrawVerdict uses 7 beams and 2 rings. The ray uses 1 line and
         // the punition spiral uses 3.
         int layers = beam ? 1 : rainbow ? 9 : 3;
@@ -129,9 +129,9 @@ public sealed class DoomCastVisual : MonoBehaviour
             if (mat.HasProperty("_EmColor")) mat.SetColor("_EmColor", color);
             if (mat.HasProperty("_EmPower")) mat.SetFloat("_EmPower", 1.1f);
             var go = new GameObject("Ribbon" + i); go.transform.SetParent(root.transform, false);
-            var l = go.AddComponent<LineRenderer>(); l.sharedMaterial = mat; l.useWorldSpace = false; l.generateLightingData = true;
-            l.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; l.receiveShadows = false;
-            l.positionCount = 25; l.numCapVertices = 2; l.numCornerVertices = 2;
+            var line = go.AddComponent<LineRenderer>(); line.sharedMaterial = mat; line.useWorldSpace = false; line.generateLightingData = true;
+            line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; line.receiveShadows = false;
+            line.positionCount = 25; line.numCapVertices = 2; line.numCornerVertices = 2;
         }
         var clone = PrefabAPI.InstantiateClone(root,
             beam ? rayName! : rainbow ? "SysavanGartatiaVerdict" : "SysavanGartatiaPunition", false);
@@ -195,16 +195,16 @@ public sealed class DoomCastVisual : MonoBehaviour
         if (IsVerdict) { DrawVerdict(f); return; }
         for (int i = 0; i < lines.Length; i++)
         {
-            var l = lines[i]; l.startWidth = l.endWidth = (IsVerdict ? .1f : .07f) * f;
+            var line = lines[i]; line.startWidth = line.endWidth = (IsVerdict ? .1f : .07f) * f;
             for (int p = 0; p < 25; p++)
             {
                 // Each of 25 points climbs to height 2. Ribbons are phase-offset by about 2.4
                 // radians and turn with time.
-                float t = p / 24f, a = t * 7 + i * 2.399f + elapsed * 4;
+                float t = p / 24f, angle = t * 7 + i * 2.399f + elapsed * 4;
                 // The base radius widens from 0.56 at spawn toward 1.96 at the end and narrows to
                 // 0 at the top.
                 float radius = 1.4f * (1 - t) * (elapsed / duration + .4f), y = t * 2;
-                l.SetPosition(p, new(Mathf.Cos(a) * radius, y, Mathf.Sin(a) * radius));
+                line.SetPosition(p, new(Mathf.Cos(angle) * radius, y, Mathf.Sin(angle) * radius));
             }
         }
     }
