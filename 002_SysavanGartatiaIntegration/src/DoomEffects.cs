@@ -130,11 +130,11 @@ internal static class DoomEffects
             float multiplier;
             if (id == AbilityId.Punition)
             {
-                int trackers = target.ConditionCount(owner);
+                int conditions = target.ConditionCount(owner);
                 // Targets with none of this owner's conditions are skipped and do not count as
                 // hits.
-                if (trackers == 0) continue;
-                multiplier = power.PunitionCoefficient(trackers) * SinEffects.NecroticMultiplier(player, victim);
+                if (conditions == 0) continue;
+                multiplier = power.PunitionCoefficient(conditions) * SinEffects.NecroticMultiplier(player, victim);
                 if (power.Rank >= Rank.Bronze)
                 {
                     // Progress is credited only when Penitence was not already running. Recasting
