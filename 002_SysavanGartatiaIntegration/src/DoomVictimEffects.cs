@@ -241,7 +241,7 @@ namespace Sysavan.Gartatia.Integration
         void Clear() { entries.Clear(); Publish(); }
         internal static void ClearAll()
         {
-            foreach (var sink in active.ToArray()) if (sink) sink.Clear();
+            foreach (var effects in active.ToArray()) if (effects) effects.Clear();
             active.Clear();
             // After victims clear, sources still holding Price buffs are recomputed down to zero.
             RefreshPrices();
