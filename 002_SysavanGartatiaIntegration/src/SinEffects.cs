@@ -80,7 +80,7 @@ internal static class SinEffects {
     if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || (int)report.damageInfo.dotIndex != -1 || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
     // When several players qualify, the one with the highest Hegemony step wins. The Sin goes on
     // the attacker, not the victim.
-    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var hegemony) && hegemony.RetaliationSinStacks != 0) { var b=p.Master.GetBody(); if (Live(b) && Allied(b,report.victimBody) && GartatiaProgressionRuntime.Hostile(b,report.attackerBody) && Vector3.Distance(b.corePosition,report.victimBody.corePosition) <= AuraRadius(b,hegemony) && (owner==null||hegemony.Step>best.Step)) {owner=p;best=hegemony;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
+    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var hegemony) && hegemony.RetaliationSinStacks != 0) { var body=p.Master.GetBody(); if (Live(body) && Allied(body,report.victimBody) && GartatiaProgressionRuntime.Hostile(body,report.attackerBody) && Vector3.Distance(body.corePosition,report.victimBody.corePosition) <= AuraRadius(body,hegemony) && (owner==null||hegemony.Step>best.Step)) {owner=p;best=hegemony;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
     catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin retaliation",e);}
   }
   internal static bool Activate(GartatiaProgressionRuntime.PlayerState owner,AbilityId ability,out string outcome,out float cooldown){
@@ -106,7 +106,7 @@ internal static class SinEffects {
   /// <summary>
   /// The world layer is included, so walls block the aim.
   /// </summary>
-  static HealthComponent Aim(CharacterBody source,float range){if(!source.inputBank)return null;var ray=source.inputBank.GetAimRay();if(Physics.Raycast(ray,out var hit,range,(int)(LayerIndex.world.mask|LayerIndex.entityPrecise.mask),QueryTriggerInteraction.Collide)){var hurt=hit.collider.GetComponent<HurtBox>();if(hurt&&hurt.healthComponent&&hurt.healthComponent.alive)return hurt.healthComponent;}return null;}
+  static HealthComponent Aim(CharacterBody source,float range){if(!source.inputBank)return null;var ray=source.inputBank.GetAimRay();if(Physics.Raycast(ray,out var hit,range,LayerIndex.world.mask|LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide)){var hurt=hit.collider.GetComponent<HurtBox>();if(hurt&&hurt.healthComponent&&hurt.healthComponent.alive)return hurt.healthComponent;}return null;}
   internal static void Tick(IEnumerable<GartatiaProgressionRuntime.PlayerState> current,float dt){
     if(!Ready||!NetworkServer.active)return;
     try{
