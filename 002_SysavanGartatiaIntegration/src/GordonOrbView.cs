@@ -48,9 +48,9 @@ namespace Sysavan.Gartatia.Integration {
                     float seed = i * 2.4f;
                     // Odd slots are blue and even slots orange, the same parity GordonOrbit passes
                     // to EmitRay.
-                    bool negative = (i & 1) != 0;
-                    Color color = negative ? new Color(0.16f, 0.52f, 1f) : new Color(1f, 0.46f, 0.08f);
-                    Color rim = negative ? new Color(0.52f, 0.77f, 1f) : new Color(1f, 0.76f, 0.35f);
+                    bool blue = (i & 1) != 0;
+                    Color color = blue ? new Color(0.16f, 0.52f, 1f) : new Color(1f, 0.46f, 0.08f);
+                    Color rim = blue ? new Color(0.52f, 0.77f, 1f) : new Color(1f, 0.76f, 0.35f);
                     int root = i * Layers;
                     Fill(ref cells[root], position, 0.185f, color, 0, false);
                     Fill(ref cells[root + 1], position, 0.165f, color, 32f * time + 49f * i, true);
