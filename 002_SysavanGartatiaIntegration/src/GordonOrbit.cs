@@ -116,9 +116,8 @@ namespace Sysavan.Gartatia.Integration {
             // Nothing is copied if the target is ineligible or resists.
             if (!SinEffects.Eligible(source, to) || SinEffects.TryResistAffliction(to)) return;
             if (from.body.HasBuff(ReaperContent.Necrotic)) {
-                NecroticAffliction current = from.GetComponent<NecroticAffliction>();
                 // Necrotic spreads only when the origin holds stacks owned by this source.
-                if ((current?.OwnedStacks(source) ?? 0) > 0) NecroticAffliction.ApplyOne(to, source);
+                if ((from.GetComponent<NecroticAffliction>()?.OwnedStacks(source) ?? 0) > 0) NecroticAffliction.ApplyOne(to, source);
             }
             if (from.GetComponent<LeechToxinEffect>()?.OwnedBy(source) == true)
                 LeechToxinEffect.Apply(to, source);
