@@ -64,7 +64,7 @@ internal static class DoomEffects
         var player = owner.Master.GetBody();
         if (!SinEffects.Eligible(player, victim)) return;
         // Either ability is enough to claim the victim and publish. Stacks below are added only on
-        // melee hits with TheSting that the victim does not resist.
+        // melee hits with BladeOfDoom that the victim does not resist.
         if (!DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.InexorableDoom, out _) &&
             !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out _)) return;
         var target = DoomVictimEffects.Get(victim);

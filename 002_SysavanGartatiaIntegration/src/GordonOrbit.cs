@@ -18,7 +18,7 @@ namespace Sysavan.Gartatia.Integration {
             world.OrbHost = null;
         }
         /// <summary>
-        /// Server only. Orbs exist only in Self or Line mode while the bond is usable at the
+        /// Server only. Orbs exist only in Internal or Manifested mode while the bond is usable at the
         /// current rank. Any other case clears them.
         /// </summary>
         internal static void UpdateOwner(GartatiaProgressionRuntime.PlayerState owner, GordonWorld world) {
@@ -34,12 +34,12 @@ namespace Sysavan.Gartatia.Integration {
                 Clear(owner); return;
             }
             bool self = world.Bond.Mode == FamiliarMode.Internal;
-            // In Line mode the orbs circle the first actor that has a body.
+            // In Manifested mode the orbs circle the first actor that has a body.
             CharacterBody host = self ? source : world.Actors.FirstOrDefault(a => a && a.GetBody())?.GetBody();
             if (!host || !host.healthComponent || !host.healthComponent.alive) { Clear(owner); return; }
             // On a host change, the old host's buffs are cleared before the new one is recorded.
             if (world.OrbHost != host) { Clear(owner); world.OrbHost = host; }
-            // Self mode gets half the orbs: 7 become 3.
+            // Internal mode gets half the orbs: 7 become 3.
             int orbs = self ? power.Orbs / 2 : power.Orbs;
             SinEffects.Set(host, GordonContent.Orbs, orbs);
             SinEffects.Set(source, GordonContent.Internal, self ? 1 : 0);
@@ -85,7 +85,7 @@ namespace Sysavan.Gartatia.Integration {
                         PowerEffects.OnHit(owner, health, false);
                 }
             }
-            // From Retribution rank: every 6 s, or every 3 s at Wrath, spreads effects from one
+            // From Silver rank: every 6 s, or every 3 s at Gold, spreads effects from one
             // foe to others. This needs at least two targets.
             if (power.Rank >= Rank.Silver && Time.time >= world.NextButterfly && targets.Length > 1) {
                 world.NextButterfly = Time.time + (power.Rank >= Rank.Gold ? 3 : 6);
@@ -93,7 +93,7 @@ namespace Sysavan.Gartatia.Integration {
                     b && b.healthComponent && b.healthComponent.alive);
                 if (!origin) return;
                 int jumps = power.Rank >= Rank.Gold ? 3 : 1;
-                // Jumps go to up to 1 foe (3 at Wrath) within 15 units of the origin, taken in
+                // Jumps go to up to 1 foe (3 at Gold) within 15 units of the origin, taken in
                 // targets' order.
                 foreach (CharacterBody next in targets.Where(b => origin &&
                         origin.healthComponent &&

@@ -7,7 +7,7 @@ using Sysavan.Gartatia.Core;
 
 namespace Sysavan.Gartatia.Integration {
     /// <summary>
-    /// Shows a flat portal under the owner only in Boss mode. It is built once from Gartatia's cloth
+    /// Shows a flat portal under the owner only in Ritual mode. It is built once from Gartatia's cloth
     /// material, then hidden and reused outside that mode.
     /// </summary>
     internal sealed class GordonRitualView : IDisposable {
