@@ -26,8 +26,8 @@ internal static class SinEffects {
     if(Ready) return;
     // Buff indices are assigned only after the catalog completes, so this must run after that
     // point.
-    foreach(var b in new[]{Sin,Price,Wages,Penance,Legacy,CastigateMark,Resistant,Integrity,AuraAlly,AuraEnemy,AuraResistance}) if(!b||(int)b.buffIndex==-1) throw new InvalidOperationException("Sin buffs are not present in the completed buff catalog");
-    foreach(var b in DoomEffects.Buffs) if(!b||(int)b.buffIndex==-1) throw new InvalidOperationException("Doom buffs are not registered");
+    foreach(var b in new[]{Sin,Price,Wages,Penance,Legacy,CastigateMark,Resistant,Integrity,AuraAlly,AuraEnemy,AuraResistance}) if(!b||b.buffIndex==BuffIndex.None) throw new InvalidOperationException("Sin buffs are not present in the completed buff catalog");
+    foreach(var b in DoomEffects.Buffs) if(!b||b.buffIndex==BuffIndex.None) throw new InvalidOperationException("Doom buffs are not registered");
     if(!SinNativeAccess.Prepare(typeof(DotController))) GartatiaPlugin.Warning("Native poison and blight stack access is unavailable. Gartatia will skip those stacks.");
     var damage=AccessTools.Method(typeof(HealthComponent),"TakeDamageProcess",new[]{typeof(DamageInfo)});
     var dot=AccessTools.Method(typeof(DotController),"InflictDot",new[]{typeof(InflictDotInfo).MakeByRefType()});
@@ -77,7 +77,7 @@ internal static class SinEffects {
   internal static void OnDamage(DamageReport report,IEnumerable<GartatiaProgressionRuntime.PlayerState> current) {
     // DoT ticks, zero-proc hits and Gartatia's own generated damage are excluded so retaliation
     // cannot chain off itself.
-    if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || (int)report.damageInfo.dotIndex != -1 || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
+    if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || report.damageInfo.dotIndex != DotController.DotIndex.None || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
     // When several players qualify, the one with the highest Hegemony step wins. The Sin goes on
     // the attacker, not the victim.
     try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var hegemony) && hegemony.RetaliationSinStacks != 0) { var body=p.Master.GetBody(); if (Live(body) && Allied(body,report.victimBody) && GartatiaProgressionRuntime.Hostile(body,report.attackerBody) && Vector3.Distance(body.corePosition,report.victimBody.corePosition) <= AuraRadius(body,hegemony) && (owner==null||hegemony.Step>best.Step)) {owner=p;best=hegemony;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
@@ -194,7 +194,7 @@ internal static class SinEffects {
   /// outermost call so only that call restores. Doom's multiplier applies to all damage; the
   /// Castigate mark multiplier applies only to periodic damage.
   /// </summary>
-  static void DamagePrefix(HealthComponent __instance,DamageInfo __0,out DamageState __state){__state=default;if(!Ready||!NetworkServer.active||__0==null||!__instance||!__instance.alive||!processing.Add(__0))return;__state=new(){Original=__0.damage,Owned=true};try{bool periodic=(int)__0.dotIndex!=-1||(__0.damageType.damageType&DamageType.DoT)!=0;if(!float.IsFinite(__0.damage)||__0.damage<=0)return;float multiplier=DoomEffects.DamageMultiplier(__0.attacker?__0.attacker.GetComponent<CharacterBody>():null,__instance)*(periodic?__instance.GetComponent<SinVictimEffects>()?.MarkedMultiplier()??1:1);float adjusted=__0.damage*multiplier;if(float.IsFinite(adjusted))__0.damage=adjusted;}catch(Exception e)when(EffectFailure.Recoverable(e)){__0.damage=__state.Original;EffectFailure.Reject("Sin damage adjustment",e);}}
+  static void DamagePrefix(HealthComponent __instance,DamageInfo __0,out DamageState __state){__state=default;if(!Ready||!NetworkServer.active||__0==null||!__instance||!__instance.alive||!processing.Add(__0))return;__state=new(){Original=__0.damage,Owned=true};try{bool periodic=__0.dotIndex!=DotController.DotIndex.None||(__0.damageType.damageType&DamageType.DoT)!=0;if(!float.IsFinite(__0.damage)||__0.damage<=0)return;float multiplier=DoomEffects.DamageMultiplier(__0.attacker?__0.attacker.GetComponent<CharacterBody>():null,__instance)*(periodic?__instance.GetComponent<SinVictimEffects>()?.MarkedMultiplier()??1:1);float adjusted=__0.damage*multiplier;if(float.IsFinite(adjusted))__0.damage=adjusted;}catch(Exception e)when(EffectFailure.Recoverable(e)){__0.damage=__state.Original;EffectFailure.Reject("Sin damage adjustment",e);}}
   /// <summary>
   /// The finalizer runs even when the method throws, so the caller's DamageInfo always gets its
   /// unscaled damage back and the processing entry is always removed. It returns the exception
