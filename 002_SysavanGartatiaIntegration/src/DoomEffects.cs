@@ -186,7 +186,7 @@ internal static class DoomEffects
 
     static bool Reward(Vector3 point)
     {
-        bool IsItem(PickupIndex pickup) => RewardItems.Resolve(pickup).Item2;
+        bool IsItem(PickupIndex pickup) => RewardItems.Resolve(pickup).Definition;
         if (!Run.instance) return false;
         float roll = UnityEngine.Random.value;
         // Random.value can return exactly 1, so the roll is kept just under 1 before tier lookup.
