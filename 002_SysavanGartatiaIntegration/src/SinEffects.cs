@@ -63,7 +63,7 @@ internal static class SinEffects {
       if(retaliation){if(Power(owner,AbilityId.Hegemony,out var hegemony)&&hegemony.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,hegemony.RetaliationSinStacks);return;}
       if(!melee||!Power(owner,AbilityId.Punish,out var punish))return;
       // previousTotal lets Applied report only the net stacks this hit added.
-      var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(punish,own.Sin,own.Penance,true);
+      var effects=SinVictimEffects.Get(target);var own=effects.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(punish,own.Sin,own.Penance,true);
       for(int i=0;i<plan.Necrotic;i++)NecroticAffliction.ApplyOne(target,source);
       // Sin and Wages can be resisted by the target; Penance is applied regardless.
       if(plan.Sin>0||plan.Wages>0){if(!TryResistAffliction(target)){own.Sin=SinRules.ClampStacks(own.Sin,plan.Sin);own.Wages=SinRules.ClampStacks(own.Wages,plan.Wages);}}
@@ -71,7 +71,7 @@ internal static class SinEffects {
       // Applied counts only a fresh application. Refreshing an active Price still extends it.
       if(plan.RefreshPrice){if(own.PriceUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.PriceUntil=Time.time+punish.PriceDuration;}
       if(plan.PenancePause>0)own.PenancePauseUntil=Time.time+plan.PenancePause;
-      entry.Publish();GartatiaProgressionRuntime.Instance?.Applied(source,own.Sin+own.Wages+own.Penance-previousTotal);if(plan.DirectCoefficient>0)Deal(source,target,source.damage*plan.DirectCoefficient,false);
+      effects.Publish();GartatiaProgressionRuntime.Instance?.Applied(source,own.Sin+own.Wages+own.Penance-previousTotal);if(plan.DirectCoefficient>0)Deal(source,target,source.damage*plan.DirectCoefficient,false);
     }catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin on-hit",e);}
   }
   internal static void OnDamage(DamageReport report,IEnumerable<GartatiaProgressionRuntime.PlayerState> current) {
@@ -90,7 +90,7 @@ internal static class SinEffects {
     try{
       if(ability==AbilityId.Castigate){
         var target=Aim(source,power.CastigateRange);if(!Eligible(source,target)){outcome="Castigate: aim at an enemy within 60m";return false;}
-        var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);if(own.MarkedUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.MarkedUntil=Time.time+power.CastigateDuration;entry.Publish();outcome="Castigate: marked · affliction damage ×"+power.CastigateMultiplier.ToString("F2");cooldown=power.CastigateCooldown;return true;
+        var effects=SinVictimEffects.Get(target);var own=effects.Own(owner,source);if(own.MarkedUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.MarkedUntil=Time.time+power.CastigateDuration;effects.Publish();outcome="Castigate: marked · affliction damage ×"+power.CastigateMultiplier.ToString("F2");cooldown=power.CastigateCooldown;return true;
       }
       if(ability!=AbilityId.FeastOfAbsolution)return false;
       int count=0;int hit=0;
@@ -149,7 +149,7 @@ internal static class SinEffects {
     // Allies can be cleansed freely; hostile targets must pass Eligible.
     if(!Live(source)||!Live(target)||target==source||hostile&&!Eligible(source,target.healthComponent))return 0;
     cleansed+=SinNativeAccess.RemovePoisonDots(target); foreach(var buff in new[]{ReaperContent.Necrotic,PowerEffects.LeechToxin})if(buff&&target.GetBuffCount(buff)>0){target.SetBuffCount(buff.buffIndex,0);cleansed++;}
-    var entry=target.healthComponent.GetComponent<SinVictimEffects>();if(entry)cleansed+=entry.Cleanse(!hostile);
+    var effects=target.healthComponent.GetComponent<SinVictimEffects>();if(effects)cleansed+=effects.Cleanse(!hostile);
     // Doom is notified of the other cleansed conditions before its own are counted in.
     target.healthComponent.GetComponent<DoomVictimEffects>()?.OtherConditionsCleansed(cleansed);
     cleansed+=DoomEffects.Cleanse(target,!hostile);if(cleansed>0){
