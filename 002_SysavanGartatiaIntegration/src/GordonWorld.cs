@@ -116,10 +116,10 @@ namespace Sysavan.Gartatia.Integration
                 GordonOrbit.Clear(owner);
                 // Leaving the ground, moving more than 1.25 m from the origin, dying or changing
                 // body makes Bond.Tick report an interruption, and Cancel refunds the gold.
-                var owns = alive && body == ritualBody && body.characterMotor &&
+                var valid = alive && body == ritualBody && body.characterMotor &&
                     body.characterMotor.isGrounded &&
                     Vector3.Distance(body.footPosition, RitualOrigin) <= 1.25f;
-                var step = Bond.Tick(dt, owns, doom);
+                var step = Bond.Tick(dt, valid, doom);
                 if (step == RitualStep.Cancelled)
                     Cancel(owner, "Gordon ritual interrupted; gold returned");
                 else if (step == RitualStep.Completed)
