@@ -63,11 +63,10 @@ internal static class DoomEffects
         if (!Ready || !NetworkServer.active || !owner.Master) return;
         var player = owner.Master.GetBody();
         if (!SinEffects.Eligible(player, victim)) return;
-        DoomPower power;
         // Either ability is enough to claim the victim and publish. Stacks below are added only on
-        // melee hits with TheSting that the victim does not resist.
+        // melee hits with BladeOfDoom that the victim does not resist.
         if (!DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.InexorableDoom, out _) &&
-            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out power)) return;
+            !DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out _)) return;
         var target = DoomVictimEffects.Get(victim);
         var entry = target.Own(owner, player);
         if (melee && DoomRules.TryAbility(owner.Progress.Snapshot(), AbilityId.BladeOfDoom, out var sting) &&
@@ -76,15 +75,15 @@ internal static class DoomEffects
             // The total is taken before stacking so only stacks actually added are credited. A
             // count already at 64 stays 64 and adds 0.
             int before = entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price;
-            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable, 1, 64);
+            entry.Vulnerable = SinRules.ClampStacks(entry.Vulnerable, 1, SinRules.MaxStacks);
             if (sting.Rank >= Rank.Bronze)
             {
-                entry.Spirit = SinRules.ClampStacks(entry.Spirit, 1, 64);
-                entry.Blood = SinRules.ClampStacks(entry.Blood, 1, 64);
-                entry.Flesh = SinRules.ClampStacks(entry.Flesh, 1, 64);
+                entry.Spirit = SinRules.ClampStacks(entry.Spirit, 1, SinRules.MaxStacks);
+                entry.Blood = SinRules.ClampStacks(entry.Blood, 1, SinRules.MaxStacks);
+                entry.Flesh = SinRules.ClampStacks(entry.Flesh, 1, SinRules.MaxStacks);
             }
             if (sting.Rank >= Rank.Silver)
-                entry.Price = SinRules.ClampStacks(entry.Price, 1, 64);
+                entry.Price = SinRules.ClampStacks(entry.Price, 1, SinRules.MaxStacks);
             GartatiaProgressionRuntime.Instance?.Applied(player,
                 entry.Vulnerable + entry.Spirit + entry.Blood + entry.Flesh + entry.Price - before);
         }
@@ -115,7 +114,7 @@ internal static class DoomEffects
                     Vector3.Distance(center, candidate.corePosition) <= radius &&
                     !Physics.Linecast(center, candidate.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     targets.Add(candidate.healthComponent);
-        int killed = 0; float stolen = 0; int hit_count = 0;
+        int awarded = 0; float dealt = 0; int hits = 0;
         foreach (var victim in targets)
         {
             if (!SinEffects.Eligible(player, victim)) continue;
@@ -131,11 +130,11 @@ internal static class DoomEffects
             float multiplier;
             if (id == AbilityId.Punition)
             {
-                int trackers = target.ConditionCount(owner);
+                int conditions = target.ConditionCount(owner);
                 // Targets with none of this owner's conditions are skipped and do not count as
                 // hits.
-                if (trackers == 0) continue;
-                multiplier = power.PunitionCoefficient(trackers) * SinEffects.NecroticMultiplier(player, victim);
+                if (conditions == 0) continue;
+                multiplier = power.PunitionCoefficient(conditions) * SinEffects.NecroticMultiplier(player, victim);
                 if (power.Rank >= Rank.Bronze)
                 {
                     // Progress is credited only when Penitence was not already running. Recasting
@@ -167,27 +166,27 @@ internal static class DoomEffects
                 // After damage the victim may be destroyed or its body swapped. Such a target is
                 // dropped without counting a hit or a reward.
                 if (!victim || !body || victim.body != body || body.healthComponent != victim) continue;
-                stolen += MathF.Max(0, before - victim.combinedHealth);
-                hit_count++;
+                dealt += MathF.Max(0, before - victim.combinedHealth);
+                hits++;
                 if (id == AbilityId.Verdict && !victim.alive && !rewardedBodies.Contains(victim))
                 {
                     rewardedBodies.Add(victim);
                     GartatiaProgressionRuntime.Instance?.Advance(owner, TrialKind.Verdict, 1);
-                    if (Reward(body.corePosition)) killed++;
+                    if (Reward(body.corePosition)) awarded++;
                 }
             }
         }
         // No confirmed hit means no cooldown is returned and the cast reports failure.
-        if (hit_count == 0) { outcome = id == AbilityId.Verdict ? "Verdict: no confirmed hit" : "Punition: no confirmed hit on an afflicted target"; return false; }
+        if (hits == 0) { outcome = id == AbilityId.Verdict ? "Verdict: no confirmed hit" : "Punition: no confirmed hit on an afflicted target"; return false; }
         cooldown = id == AbilityId.Verdict ? power.VerdictCooldown : power.PunitionCooldown;
-        outcome = (id == AbilityId.Verdict ? "Verdict" : "Punition") + ": " + hit_count + " targets · " +
-            stolen.ToString("F0") + " damage" + (killed > 0 ? " · " + killed + " items awarded" : "");
+        outcome = (id == AbilityId.Verdict ? "Verdict" : "Punition") + ": " + hits + " targets · " +
+            dealt.ToString("F0") + " damage" + (awarded > 0 ? " · " + awarded + " items awarded" : "");
         return true;
     }
 
     static bool Reward(Vector3 point)
     {
-        bool IsItem(PickupIndex pickup) => RewardItems.Resolve(pickup).Item2;
+        bool IsItem(PickupIndex pickup) => RewardItems.Resolve(pickup).Definition;
         if (!Run.instance) return false;
         float roll = UnityEngine.Random.value;
         // Random.value can return exactly 1, so the roll is kept just under 1 before tier lookup.
@@ -214,7 +213,7 @@ internal static class DoomEffects
     /// <summary>
     /// Half a point per Vulnerable stack, capped at 64 stacks, for at most 32.
     /// </summary>
-    internal static float ArmorPenalty(CharacterBody body) => Math.Min(64, body.GetBuffCount(Vulnerable)) * .5f;
+    internal static float ArmorPenalty(CharacterBody body) => Math.Min(SinRules.MaxStacks, body.GetBuffCount(Vulnerable)) * .5f;
 
     internal static void Reset() { DoomVictimEffects.ClearAll(); rewardedBodies.Clear(); nextTrack = 0; }
     static readonly HashSet<HealthComponent> rewardedBodies = [];
@@ -300,8 +299,7 @@ internal static class DoomEffects
             // elbow solve always has a bent-arm answer. For example, bones of .3 and .25 put the
             // wrist .5005 from the shoulder.
             var solvedWrist = shoulder + direction * (upperLength + foreLength) * .91f;
-            var point = DoomPlunge.Elbow(Numeric(shoulder), Numeric(solvedWrist), Numeric(elbow), Numeric(transform.right), upperLength, foreLength);
-            var solved = ToUnity(point);
+            var solved = ToUnity(DoomPlunge.Elbow(Numeric(shoulder), Numeric(solvedWrist), Numeric(elbow), Numeric(transform.right), upperLength, foreLength));
             Quaternion target = Quaternion.FromToRotation(elbow - shoulder, solved - shoulder) * upper.rotation;
             upper.rotation = Quaternion.Slerp(upper.rotation, target, blend);
             target = Quaternion.FromToRotation(hand.position - fore.position, solvedWrist - fore.position) * fore.rotation;
@@ -366,9 +364,9 @@ public sealed class DoomPlungeState : BaseSkillState
         if (!valid) return;
         elapsed += Time.fixedDeltaTime;
         if (!healthComponent || !healthComponent.alive) { if (isAuthority) outer.SetNextStateToMain(); return; }
-        plunge.SetBlend(Mathf.SmoothStep(0, 1, elapsed / .18f));
+        plunge.SetBlend(Mathf.SmoothStep(0, 1, elapsed / DoomPlunge.Windup));
         // The wind-up lasts .18 seconds. Landing before then returns to main with no blast.
-        if (!descending && elapsed >= .18f)
+        if (!descending && elapsed >= DoomPlunge.Windup)
         {
             descending = true;
             PlayCrossfade("FullBody, Override", "DiveFall", .04f);
@@ -390,7 +388,7 @@ public sealed class DoomPlungeState : BaseSkillState
             stalled = travelled < .008f ? stalled + Time.fixedDeltaTime : 0;
             lastPosition = characterBody.corePosition;
             if (stalled > .16f) { outer.SetNextStateToMain(); return; }
-            characterMotor.velocity = direction * 32;
+            characterMotor.velocity = direction * DoomPlunge.Speed;
         }
     }
     public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
@@ -444,8 +442,8 @@ public sealed class DoomPlungeLandState : BaseSkillState
     {
         base.FixedUpdate();
         elapsed += Time.fixedDeltaTime;
-        if (plunge) plunge.SetBlend(1 - Mathf.SmoothStep(0, 1, elapsed / .3f));
-        if (isAuthority && elapsed >= .3f) outer.SetNextStateToMain();
+        if (plunge) plunge.SetBlend(1 - Mathf.SmoothStep(0, 1, elapsed / DoomPlunge.Recovery));
+        if (isAuthority && elapsed >= DoomPlunge.Recovery) outer.SetNextStateToMain();
     }
     /// <summary>
     /// During the first .12 seconds only skill-level or higher interrupts apply.

@@ -87,10 +87,10 @@ namespace Sysavan.Gartatia.Integration
             {
                 if (!body) { priceSources.Remove(body); continue; }
                 int total = 0;
-                foreach (var e in active)
+                foreach (var effects in active)
                 {
-                    if (!e || !e.victim || !e.victim.alive) continue;
-                    foreach (var entry in e.entries) if (entry.Source == body && e.Valid(entry)) total += entry.Price;
+                    if (!effects || !effects.victim || !effects.victim.alive) continue;
+                    foreach (var entry in effects.entries) if (entry.Source == body && effects.Valid(entry)) total += entry.Price;
                 }
                 SinEffects.Set(body, DoomEffects.Price, total);
                 if (total == 0) priceSources.Remove(body);
@@ -170,17 +170,17 @@ namespace Sysavan.Gartatia.Integration
             // Snapshot the owner's stacks, including Necrotic, so gained is the net increase from
             // the clamps.
             int own = e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0);
-            if (e.Vulnerable > 0) e.Vulnerable = SinRules.ClampStacks(e.Vulnerable, 1, 64);
-            if (e.Spirit > 0) e.Spirit = SinRules.ClampStacks(e.Spirit, 1, 64);
-            if (e.Blood > 0) e.Blood = SinRules.ClampStacks(e.Blood, 1, 64);
-            if (e.Flesh > 0) e.Flesh = SinRules.ClampStacks(e.Flesh, 1, 64);
+            if (e.Vulnerable > 0) e.Vulnerable = SinRules.ClampStacks(e.Vulnerable, 1, SinRules.MaxStacks);
+            if (e.Spirit > 0) e.Spirit = SinRules.ClampStacks(e.Spirit, 1, SinRules.MaxStacks);
+            if (e.Blood > 0) e.Blood = SinRules.ClampStacks(e.Blood, 1, SinRules.MaxStacks);
+            if (e.Flesh > 0) e.Flesh = SinRules.ClampStacks(e.Flesh, 1, SinRules.MaxStacks);
             int gained = e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0) - own;
             GartatiaProgressionRuntime.Instance?.Applied(e.Source, gained);
             var wages = victim.GetComponent<SinVictimEffects>(); if (wages) wages.GrowExisting(e.Owner);
-            int own2 = victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0;
+            int necrotic = victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0;
             // Necrotic is added only when this source already has stacks below 256 and the buff is
             // present. This stack is added after gained is reported.
-            if (own2 > 0 && own2 < 256 && victim.body.HasBuff(ReaperContent.Necrotic)) NecroticAffliction.ApplyOne(victim, e.Source);
+            if (necrotic > 0 && necrotic < 256 && victim.body.HasBuff(ReaperContent.Necrotic)) NecroticAffliction.ApplyOne(victim, e.Source);
             if (e.Vulnerable + e.Spirit + e.Blood + e.Flesh + (victim.GetComponent<NecroticAffliction>()?.OwnedStacks(e.Source) ?? 0) > own) e.LastGrowthTime = Time.time;
         }
         void FixedUpdate() { Tick(); }
@@ -236,12 +236,12 @@ namespace Sysavan.Gartatia.Integration
             var attacker = source.healthComponent ? source.healthComponent.GetComponent<DoomVictimEffects>() : null;
             if (attacker) foreach (var e in attacker.entries) if (e.Source == target.body && attacker.Valid(e)) price = Math.Max(price, e.Price);
             // Capped at 64, so at most 1.96; a Price of 10 gives 1.15.
-            return 1f + Math.Min(64, price) * .015f;
+            return 1f + Math.Min(SinRules.MaxStacks, price) * .015f;
         }
         void Clear() { entries.Clear(); Publish(); }
         internal static void ClearAll()
         {
-            foreach (var sink in active.ToArray()) if (sink) sink.Clear();
+            foreach (var effects in active.ToArray()) if (effects) effects.Clear();
             active.Clear();
             // After victims clear, sources still holding Price buffs are recomputed down to zero.
             RefreshPrices();

@@ -18,7 +18,7 @@ namespace Sysavan.Gartatia.Integration {
             world.OrbHost = null;
         }
         /// <summary>
-        /// Server only. Orbs exist only in Self or Line mode while the bond is usable at the
+        /// Server only. Orbs exist only in Internal or Manifested mode while the bond is usable at the
         /// current rank. Any other case clears them.
         /// </summary>
         internal static void UpdateOwner(GartatiaProgressionRuntime.PlayerState owner, GordonWorld world) {
@@ -34,12 +34,12 @@ namespace Sysavan.Gartatia.Integration {
                 Clear(owner); return;
             }
             bool self = world.Bond.Mode == FamiliarMode.Internal;
-            // In Line mode the orbs circle the first actor that has a body.
+            // In Manifested mode the orbs circle the first actor that has a body.
             CharacterBody host = self ? source : world.Actors.FirstOrDefault(a => a && a.GetBody())?.GetBody();
             if (!host || !host.healthComponent || !host.healthComponent.alive) { Clear(owner); return; }
             // On a host change, the old host's buffs are cleared before the new one is recorded.
             if (world.OrbHost != host) { Clear(owner); world.OrbHost = host; }
-            // Self mode gets half the orbs: 7 become 3.
+            // Internal mode gets half the orbs: 7 become 3.
             int orbs = self ? power.Orbs / 2 : power.Orbs;
             SinEffects.Set(host, GordonContent.Orbs, orbs);
             SinEffects.Set(source, GordonContent.Internal, self ? 1 : 0);
@@ -68,24 +68,24 @@ namespace Sysavan.Gartatia.Integration {
                 if (!host || !source || !host.healthComponent || !host.healthComponent.alive) break;
                 // Orbs cycle through the targets: 5 orbs and 2 targets hit 0,1,0,1,0.
                 CharacterBody target = targets[i % targets.Length];
-                HealthComponent key = target ? target.healthComponent : null;
-                if (!SinEffects.Eligible(source, key)) continue;
+                HealthComponent health = target ? target.healthComponent : null;
+                if (!SinEffects.Eligible(source, health)) continue;
                 Vector3 origin = GordonOrbView.Position(host.corePosition, i, orbs, GordonOrbView.OrbitTime);
                 // Health plus barrier is sampled before the ray, so OnHit runs only when the hit
                 // actually lowered it.
-                float before = key.combinedHealth + key.barrier;
+                float before = health.combinedHealth + health.barrier;
                 DoomCastVisual.EmitRay(origin, target.corePosition,
                     (i & 1) != 0);
                 // The coefficient is 0.7 plus 0.08 per step: step 5 gives 1.1× the owner's damage.
-                if (SinEffects.Deal(source, key, source.damage * (0.7f + 0.08f * power.Step), false)) {
+                if (SinEffects.Deal(source, health, source.damage * (0.7f + 0.08f * power.Step), false)) {
                     // The target is checked again after Deal, because it may have died or changed
                     // its health component.
-                    if (target && key && target.healthComponent == key &&
-                            SinEffects.Eligible(source, key) && key.combinedHealth + key.barrier < before)
-                        PowerEffects.OnHit(owner, key, false);
+                    if (target && health && target.healthComponent == health &&
+                            SinEffects.Eligible(source, health) && health.combinedHealth + health.barrier < before)
+                        PowerEffects.OnHit(owner, health, false);
                 }
             }
-            // From Retribution rank: every 6 s, or every 3 s at Wrath, spreads effects from one
+            // From Silver rank: every 6 s, or every 3 s at Gold, spreads effects from one
             // foe to others. This needs at least two targets.
             if (power.Rank >= Rank.Silver && Time.time >= world.NextButterfly && targets.Length > 1) {
                 world.NextButterfly = Time.time + (power.Rank >= Rank.Gold ? 3 : 6);
@@ -93,7 +93,7 @@ namespace Sysavan.Gartatia.Integration {
                     b && b.healthComponent && b.healthComponent.alive);
                 if (!origin) return;
                 int jumps = power.Rank >= Rank.Gold ? 3 : 1;
-                // Jumps go to up to 1 foe (3 at Wrath) within 15 units of the origin, taken in
+                // Jumps go to up to 1 foe (3 at Gold) within 15 units of the origin, taken in
                 // targets' order.
                 foreach (CharacterBody next in targets.Where(b => origin &&
                         origin.healthComponent &&
@@ -116,9 +116,8 @@ namespace Sysavan.Gartatia.Integration {
             // Nothing is copied if the target is ineligible or resists.
             if (!SinEffects.Eligible(source, to) || SinEffects.TryResistAffliction(to)) return;
             if (from.body.HasBuff(ReaperContent.Necrotic)) {
-                NecroticAffliction current = from.GetComponent<NecroticAffliction>();
                 // Necrotic spreads only when the origin holds stacks owned by this source.
-                if ((current?.OwnedStacks(source) ?? 0) > 0) NecroticAffliction.ApplyOne(to, source);
+                if ((from.GetComponent<NecroticAffliction>()?.OwnedStacks(source) ?? 0) > 0) NecroticAffliction.ApplyOne(to, source);
             }
             if (from.GetComponent<LeechToxinEffect>()?.OwnedBy(source) == true)
                 LeechToxinEffect.Apply(to, source);
@@ -127,9 +126,9 @@ namespace Sysavan.Gartatia.Integration {
                 SinVictimEffects host = SinVictimEffects.Get(to);
                 SinVictimEffects.Entry copy = host.Own(owner, source);
                 int previous = copy.Sin + copy.Wages;
-                if (sin.Sin > 0) copy.Sin = SinRules.ClampStacks(copy.Sin, 1, 64);
+                if (sin.Sin > 0) copy.Sin = SinRules.ClampStacks(copy.Sin, 1, SinRules.MaxStacks);
                 if (sin.Wages > 0) copy.Wages = SinRules.ClampStacks(copy.Wages, 1,
-                    64);
+                    SinRules.MaxStacks);
                 host.Publish();
                 // Reports only the net change in this owner's stacks, so a target already at the
                 // limit adds nothing.
@@ -141,13 +140,13 @@ namespace Sysavan.Gartatia.Integration {
                 DoomVictimEffects.Entry copy = host.Own(owner, source);
                 int previous = copy.Vulnerable + copy.Spirit + copy.Blood + copy.Flesh;
                 if (doom.Vulnerable > 0) copy.Vulnerable = SinRules.ClampStacks(
-                    copy.Vulnerable, 1, 64);
+                    copy.Vulnerable, 1, SinRules.MaxStacks);
                 if (doom.Spirit > 0) copy.Spirit = SinRules.ClampStacks(
-                    copy.Spirit, 1, 64);
+                    copy.Spirit, 1, SinRules.MaxStacks);
                 if (doom.Blood > 0) copy.Blood = SinRules.ClampStacks(
-                    copy.Blood, 1, 64);
+                    copy.Blood, 1, SinRules.MaxStacks);
                 if (doom.Flesh > 0) copy.Flesh = SinRules.ClampStacks(
-                    copy.Flesh, 1, 64);
+                    copy.Flesh, 1, SinRules.MaxStacks);
                 host.Publish();
                 GartatiaProgressionRuntime.Instance?.Applied(source, copy.Vulnerable + copy.Spirit +
                     copy.Blood + copy.Flesh - previous);

@@ -26,8 +26,8 @@ internal static class SinEffects {
     if(Ready) return;
     // Buff indices are assigned only after the catalog completes, so this must run after that
     // point.
-    foreach(var b in new[]{Sin,Price,Wages,Penance,Legacy,CastigateMark,Resistant,Integrity,AuraAlly,AuraEnemy,AuraResistance}) if(!b||(int)b.buffIndex==-1) throw new InvalidOperationException("Sin buffs are not present in the completed buff catalog");
-    foreach(var b in DoomEffects.Buffs) if(!b||(int)b.buffIndex==-1) throw new InvalidOperationException("Doom buffs are not registered");
+    foreach(var b in new[]{Sin,Price,Wages,Penance,Legacy,CastigateMark,Resistant,Integrity,AuraAlly,AuraEnemy,AuraResistance}) if(!b||b.buffIndex==BuffIndex.None) throw new InvalidOperationException("Sin buffs are not present in the completed buff catalog");
+    foreach(var b in DoomEffects.Buffs) if(!b||b.buffIndex==BuffIndex.None) throw new InvalidOperationException("Doom buffs are not registered");
     if(!SinNativeAccess.Prepare(typeof(DotController))) GartatiaPlugin.Warning("Native poison and blight stack access is unavailable. Gartatia will skip those stacks.");
     var damage=AccessTools.Method(typeof(HealthComponent),"TakeDamageProcess",new[]{typeof(DamageInfo)});
     var dot=AccessTools.Method(typeof(DotController),"InflictDot",new[]{typeof(InflictDotInfo).MakeByRefType()});
@@ -60,27 +60,27 @@ internal static class SinEffects {
   internal static void OnHit(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target,bool retaliation=false,bool melee=false){
     if(!Ready||!NetworkServer.active||!owner.Master)return;var source=owner.Master.GetBody();if(!Eligible(source,target))return;
     try{
-      if(retaliation){if(Power(owner,AbilityId.Hegemony,out var h)&&h.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,h.RetaliationSinStacks);return;}
-      if(!melee||!Power(owner,AbilityId.Punish,out var n))return;
+      if(retaliation){if(Power(owner,AbilityId.Hegemony,out var hegemony)&&hegemony.RetaliationSinStacks>0)SinVictimEffects.Get(target).AddSin(owner,source,hegemony.RetaliationSinStacks);return;}
+      if(!melee||!Power(owner,AbilityId.Punish,out var punish))return;
       // previousTotal lets Applied report only the net stacks this hit added.
-      var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(n,own.Sin,own.Penance,true);
+      var effects=SinVictimEffects.Get(target);var own=effects.Own(owner,source);int previousTotal=own.Sin+own.Wages+own.Penance;var plan=SinRules.PlanPunish(punish,own.Sin,own.Penance,true);
       for(int i=0;i<plan.Necrotic;i++)NecroticAffliction.ApplyOne(target,source);
       // Sin and Wages can be resisted by the target; Penance is applied regardless.
       if(plan.Sin>0||plan.Wages>0){if(!TryResistAffliction(target)){own.Sin=SinRules.ClampStacks(own.Sin,plan.Sin);own.Wages=SinRules.ClampStacks(own.Wages,plan.Wages);}}
       own.Penance=SinRules.ClampStacks(own.Penance,plan.Penance);
       // Applied counts only a fresh application. Refreshing an active Price still extends it.
-      if(plan.RefreshPrice){if(own.PriceUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.PriceUntil=Time.time+n.PriceDuration;}
+      if(plan.RefreshPrice){if(own.PriceUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.PriceUntil=Time.time+punish.PriceDuration;}
       if(plan.PenancePause>0)own.PenancePauseUntil=Time.time+plan.PenancePause;
-      entry.Publish();GartatiaProgressionRuntime.Instance?.Applied(source,own.Sin+own.Wages+own.Penance-previousTotal);if(plan.DirectCoefficient>0)Deal(source,target,source.damage*plan.DirectCoefficient,false);
+      effects.Publish();GartatiaProgressionRuntime.Instance?.Applied(source,own.Sin+own.Wages+own.Penance-previousTotal);if(plan.DirectCoefficient>0)Deal(source,target,source.damage*plan.DirectCoefficient,false);
     }catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin on-hit",e);}
   }
   internal static void OnDamage(DamageReport report,IEnumerable<GartatiaProgressionRuntime.PlayerState> current) {
     // DoT ticks, zero-proc hits and Gartatia's own generated damage are excluded so retaliation
     // cannot chain off itself.
-    if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || (int)report.damageInfo.dotIndex != -1 || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
+    if (!Ready || !NetworkServer.active || report?.damageInfo == null || report.damageDealt <= 0 || report.damageInfo.procCoefficient <= 0 || report.damageInfo.dotIndex != DotController.DotIndex.None || (report.damageInfo.damageType.damageType & DamageType.DoT) != 0 || generated.Contains(report.damageInfo) || !Live(report.attackerBody) || !Live(report.victimBody)) return;
     // When several players qualify, the one with the highest Hegemony step wins. The Sin goes on
     // the attacker, not the victim.
-    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var h) && h.RetaliationSinStacks != 0) { var b=p.Master.GetBody(); if (Live(b) && Allied(b,report.victimBody) && GartatiaProgressionRuntime.Hostile(b,report.attackerBody) && Vector3.Distance(b.corePosition,report.victimBody.corePosition) <= AuraRadius(b,h) && (owner==null||h.Step>best.Step)) {owner=p;best=h;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
+    try { GartatiaProgressionRuntime.PlayerState owner=null;SinPower best=default; foreach(var p in current) if (p.Master && !p.Shade.Contains(report.victimBody) && Power(p,AbilityId.Hegemony,out var hegemony) && hegemony.RetaliationSinStacks != 0) { var body=p.Master.GetBody(); if (Live(body) && Allied(body,report.victimBody) && GartatiaProgressionRuntime.Hostile(body,report.attackerBody) && Vector3.Distance(body.corePosition,report.victimBody.corePosition) <= AuraRadius(body,hegemony) && (owner==null||hegemony.Step>best.Step)) {owner=p;best=hegemony;} } if(owner!=null) SinVictimEffects.Get(report.attackerBody.healthComponent).AddSin(owner,owner.Master.GetBody(),best.RetaliationSinStacks); }
     catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin retaliation",e);}
   }
   internal static bool Activate(GartatiaProgressionRuntime.PlayerState owner,AbilityId ability,out string outcome,out float cooldown){
@@ -90,7 +90,7 @@ internal static class SinEffects {
     try{
       if(ability==AbilityId.Castigate){
         var target=Aim(source,power.CastigateRange);if(!Eligible(source,target)){outcome="Castigate: aim at an enemy within 60m";return false;}
-        var entry=SinVictimEffects.Get(target);var own=entry.Own(owner,source);if(own.MarkedUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.MarkedUntil=Time.time+power.CastigateDuration;entry.Publish();outcome="Castigate: marked · affliction damage ×"+power.CastigateMultiplier.ToString("F2");cooldown=power.CastigateCooldown;return true;
+        var effects=SinVictimEffects.Get(target);var own=effects.Own(owner,source);if(own.MarkedUntil<=Time.time)GartatiaProgressionRuntime.Instance?.Applied(source,1);own.MarkedUntil=Time.time+power.CastigateDuration;effects.Publish();outcome="Castigate: marked · affliction damage ×"+power.CastigateMultiplier.ToString("F2");cooldown=power.CastigateCooldown;return true;
       }
       if(ability!=AbilityId.FeastOfAbsolution)return false;
       int count=0;int hit=0;
@@ -106,7 +106,7 @@ internal static class SinEffects {
   /// <summary>
   /// The world layer is included, so walls block the aim.
   /// </summary>
-  static HealthComponent Aim(CharacterBody source,float range){if(!source.inputBank)return null;var ray=source.inputBank.GetAimRay();if(Physics.Raycast(ray,out var hit,range,(int)(LayerIndex.world.mask|LayerIndex.entityPrecise.mask),QueryTriggerInteraction.Collide)){var hurt=hit.collider.GetComponent<HurtBox>();if(hurt&&hurt.healthComponent&&hurt.healthComponent.alive)return hurt.healthComponent;}return null;}
+  static HealthComponent Aim(CharacterBody source,float range){if(!source.inputBank)return null;var ray=source.inputBank.GetAimRay();if(Physics.Raycast(ray,out var hit,range,LayerIndex.world.mask|LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide)){var hurt=hit.collider.GetComponent<HurtBox>();if(hurt&&hurt.healthComponent&&hurt.healthComponent.alive)return hurt.healthComponent;}return null;}
   internal static void Tick(IEnumerable<GartatiaProgressionRuntime.PlayerState> current,float dt){
     if(!Ready||!NetworkServer.active)return;
     try{
@@ -125,7 +125,7 @@ internal static class SinEffects {
     // get a positive count. Bodies already in auraBodies are rewritten even at zero, which clears
     // their stacks after they leave every aura. Resistance stacks are the highest Hegemony step
     // plus one.
-    foreach(var body in CharacterBody.readOnlyInstancesList){if(!Live(body))continue;float ally=0,enemy=0;int resistance=0;foreach(var p2 in players){if(!p2.Master||!Power(p2,AbilityId.Hegemony,out var h))continue;var source=p2.Master.GetBody();if(!Live(source)||Vector3.Distance(source.corePosition,body.corePosition)>AuraRadius(source,h))continue;if(Allied(source,body)){ally=SinRules.MergeAuraArmor(ally,SinRules.AuraArmor(h,true,0),true);resistance=Math.Max(resistance,h.Step+1);}else if(GartatiaProgressionRuntime.Hostile(source,body))enemy=SinRules.MergeAuraArmor(enemy,SinRules.AuraArmor(h,false,body.healthComponent.GetComponent<SinVictimEffects>()?.Find(p2)?.Sin ?? 0),false);}if(ally>0||enemy<0||auraBodies.Contains(body)){Set(body,AuraAlly,(int)Math.Round(ally*4));Set(body,AuraEnemy,(int)Math.Round(-enemy*4));Set(body,AuraResistance,resistance);auraBodies.Add(body);}}
+    foreach(var body in CharacterBody.readOnlyInstancesList){if(!Live(body))continue;float ally=0,enemy=0;int resistance=0;foreach(var owner in players){if(!owner.Master||!Power(owner,AbilityId.Hegemony,out var hegemony))continue;var source=owner.Master.GetBody();if(!Live(source)||Vector3.Distance(source.corePosition,body.corePosition)>AuraRadius(source,hegemony))continue;if(Allied(source,body)){ally=SinRules.MergeAuraArmor(ally,SinRules.AuraArmor(hegemony,true,0),true);resistance=Math.Max(resistance,hegemony.Step+1);}else if(GartatiaProgressionRuntime.Hostile(source,body))enemy=SinRules.MergeAuraArmor(enemy,SinRules.AuraArmor(hegemony,false,body.healthComponent.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin ?? 0),false);}if(ally>0||enemy<0||auraBodies.Contains(body)){Set(body,AuraAlly,(int)Math.Round(ally*4));Set(body,AuraEnemy,(int)Math.Round(-enemy*4));Set(body,AuraResistance,resistance);auraBodies.Add(body);}}
     // Drops bodies Unity has destroyed so the set does not keep dead references.
     auraBodies.RemoveWhere(b=>!b);
   }
@@ -143,13 +143,13 @@ internal static class SinEffects {
   /// max health per Integrity stack, so 10 stacks on 1000 health add 25. Both count at most 10
   /// Integrity stacks. Non-finite results are dropped instead of being added.
   /// </summary>
-  static void Stats(CharacterBody body,RecalculateStatsAPI.StatHookEventArgs args){if(!Ready||!body)return;try{float a=-DoomEffects.ArmorPenalty(body)+(body.GetBuffCount(AuraAlly)-body.GetBuffCount(AuraEnemy))*.25f+Math.Min(10,body.GetBuffCount(Integrity))*2,r=Math.Min(10,body.GetBuffCount(Integrity))*body.maxHealth*.0025f;if(float.IsFinite(a)&&float.IsFinite(r)){args.armorAdd+=a;args.baseRegenAdd+=r;}}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin stat adjustment",e);}}
+  static void Stats(CharacterBody body,RecalculateStatsAPI.StatHookEventArgs args){if(!Ready||!body)return;try{float armor=-DoomEffects.ArmorPenalty(body)+(body.GetBuffCount(AuraAlly)-body.GetBuffCount(AuraEnemy))*.25f+Math.Min(10,body.GetBuffCount(Integrity))*2,regen=Math.Min(10,body.GetBuffCount(Integrity))*body.maxHealth*.0025f;if(float.IsFinite(armor)&&float.IsFinite(regen)){args.armorAdd+=armor;args.baseRegenAdd+=regen;}}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin stat adjustment",e);}}
   internal static int Cleanse(GartatiaProgressionRuntime.PlayerState caster,CharacterBody target,SinPower power,bool feast){
     var source=caster.Master.GetBody();bool hostile=!Allied(source,target);int cleansed=0;
     // Allies can be cleansed freely; hostile targets must pass Eligible.
     if(!Live(source)||!Live(target)||target==source||hostile&&!Eligible(source,target.healthComponent))return 0;
     cleansed+=SinNativeAccess.RemovePoisonDots(target); foreach(var buff in new[]{ReaperContent.Necrotic,PowerEffects.LeechToxin})if(buff&&target.GetBuffCount(buff)>0){target.SetBuffCount(buff.buffIndex,0);cleansed++;}
-    var entry=target.healthComponent.GetComponent<SinVictimEffects>();if(entry)cleansed+=entry.Cleanse(!hostile);
+    var effects=target.healthComponent.GetComponent<SinVictimEffects>();if(effects)cleansed+=effects.Cleanse(!hostile);
     // Doom is notified of the other cleansed conditions before its own are counted in.
     target.healthComponent.GetComponent<DoomVictimEffects>()?.OtherConditionsCleansed(cleansed);
     cleansed+=DoomEffects.Cleanse(target,!hostile);if(cleansed>0){
@@ -161,7 +161,7 @@ internal static class SinEffects {
   /// If the current count already meets or exceeds the cap, n is zero or negative and nothing is
   /// added. The Integrity cap of 10 matches the 10-stack limit in Stats.
   /// </summary>
-  static void Boons(CharacterBody target,int resistant,int integrity,SinPower power){int n=Math.Min(power.ResistantCap-target.GetBuffCount(Resistant),resistant);for(int i=0;i<n;i++)target.AddTimedBuff(Resistant,power.ResistantDuration);n=Math.Min(10-target.GetBuffCount(Integrity),integrity);for(int i=0;i<n;i++)target.AddTimedBuff(Integrity,power.IntegrityDuration);}
+  static void Boons(CharacterBody target,int resistant,int integrity,SinPower power){int count=Math.Min(power.ResistantCap-target.GetBuffCount(Resistant),resistant);for(int i=0;i<count;i++)target.AddTimedBuff(Resistant,power.ResistantDuration);count=Math.Min(10-target.GetBuffCount(Integrity),integrity);for(int i=0;i<count;i++)target.AddTimedBuff(Integrity,power.IntegrityDuration);}
   static void Recovery(CharacterBody target,SinPower power,int count){var plan=SinRules.PlanSinEater(power,count);Boons(target,plan.Resistant,plan.Integrity,power);}
   internal static void EssenceRecovery(GartatiaProgressionRuntime.PlayerState owner,float attempted,float restored){
     // Only healing that was attempted but neither restored nor needed becomes barrier. Example:
@@ -173,12 +173,12 @@ internal static class SinEffects {
   /// The healing amount is rescaled before the game applies it. A non-finite or negative result
   /// leaves it unchanged.
   /// </summary>
-  static void HealPrefix(HealthComponent __instance,ref float __0){if(!Ready||!NetworkServer.active||!__instance||!float.IsFinite(__0)||__0<=0)return;try{float h=__0*DoomEffects.HealingMultiplier(__instance);if(float.IsFinite(h)&&h>=0)__0=h;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("healing adjustment",e);}}
+  static void HealPrefix(HealthComponent __instance,ref float __0){if(!Ready||!NetworkServer.active||!__instance||!float.IsFinite(__0)||__0<=0)return;try{float healing=__0*DoomEffects.HealingMultiplier(__instance);if(float.IsFinite(healing)&&healing>=0)__0=healing;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("healing adjustment",e);}}
   /// <summary>
   /// Returning false skips InflictDot, so a resisted Poison or Blight is never applied. Other DoT
   /// types, and any failure here, let the original run.
   /// </summary>
-  static bool DotPrefix(ref InflictDotInfo __0){if(!Ready||!NetworkServer.active||!__0.victimObject||(__0.dotIndex!=DotController.DotIndex.Poison&&__0.dotIndex!=DotController.DotIndex.Blight))return true;try{var h=__0.victimObject.GetComponent<HealthComponent>();return !h||!TryResistAffliction(h);}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin poison resistance",e);return true;}}
+  static bool DotPrefix(ref InflictDotInfo __0){if(!Ready||!NetworkServer.active||!__0.victimObject||(__0.dotIndex!=DotController.DotIndex.Poison&&__0.dotIndex!=DotController.DotIndex.Blight))return true;try{var health=__0.victimObject.GetComponent<HealthComponent>();return !health||!TryResistAffliction(health);}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Sin poison resistance",e);return true;}}
   internal static bool TryResistAffliction(HealthComponent health){
     // Aura stacks a give (0.1 + 0.025·(a−1))·0.5, so 3 stacks give 0.075. Only the higher of this
     // and the owner's own Sin Eater chance is kept. Each Resistant stack adds 2%, counting at most
@@ -194,7 +194,7 @@ internal static class SinEffects {
   /// outermost call so only that call restores. Doom's multiplier applies to all damage; the
   /// Castigate mark multiplier applies only to periodic damage.
   /// </summary>
-  static void DamagePrefix(HealthComponent __instance,DamageInfo __0,out DamageState __state){__state=default;if(!Ready||!NetworkServer.active||__0==null||!__instance||!__instance.alive||!processing.Add(__0))return;__state=new(){Original=__0.damage,Owned=true};try{bool periodic=(int)__0.dotIndex!=-1||(__0.damageType.damageType&DamageType.DoT)!=0;if(!float.IsFinite(__0.damage)||__0.damage<=0)return;float multiplier=DoomEffects.DamageMultiplier(__0.attacker?__0.attacker.GetComponent<CharacterBody>():null,__instance)*(periodic?__instance.GetComponent<SinVictimEffects>()?.MarkedMultiplier()??1:1);float adjusted=__0.damage*multiplier;if(float.IsFinite(adjusted))__0.damage=adjusted;}catch(Exception e)when(EffectFailure.Recoverable(e)){__0.damage=__state.Original;EffectFailure.Reject("Sin damage adjustment",e);}}
+  static void DamagePrefix(HealthComponent __instance,DamageInfo __0,out DamageState __state){__state=default;if(!Ready||!NetworkServer.active||__0==null||!__instance||!__instance.alive||!processing.Add(__0))return;__state=new(){Original=__0.damage,Owned=true};try{bool periodic=__0.dotIndex!=DotController.DotIndex.None||(__0.damageType.damageType&DamageType.DoT)!=0;if(!float.IsFinite(__0.damage)||__0.damage<=0)return;float multiplier=DoomEffects.DamageMultiplier(__0.attacker?__0.attacker.GetComponent<CharacterBody>():null,__instance)*(periodic?__instance.GetComponent<SinVictimEffects>()?.MarkedMultiplier()??1:1);float adjusted=__0.damage*multiplier;if(float.IsFinite(adjusted))__0.damage=adjusted;}catch(Exception e)when(EffectFailure.Recoverable(e)){__0.damage=__state.Original;EffectFailure.Reject("Sin damage adjustment",e);}}
   /// <summary>
   /// The finalizer runs even when the method throws, so the caller's DamageInfo always gets its
   /// unscaled damage back and the processing entry is always removed. It returns the exception
@@ -207,7 +207,7 @@ internal static class SinEffects {
     // TakeDamage throws.
     if(!Eligible(source,target)||!float.IsFinite(damage)||damage<=0)return false;var info=new DamageInfo{attacker=source.gameObject,inflictor=source.gameObject,damage=damage,procCoefficient=0,crit=false,position=target.body.corePosition,dotIndex=DotController.DotIndex.None,damageType=dot?DamageType.DoT:DamageType.Generic};generated.Add(info);try{target.TakeDamage(info);return !info.rejected;}catch(Exception e)when(EffectFailure.Recoverable(e)){EffectFailure.Reject("Gartatia damage to one target",e);return false;}finally{generated.Remove(info);}
   }
-  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.FeastOfAbsolution,out var c)&&target?SinRules.LegacyDamageMultiplier(c,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
-  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Punish,out var n)&&target?SinRules.NecroticDamageMultiplier(n,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
+  internal static float ExecutionMultiplier(GartatiaProgressionRuntime.PlayerState owner,HealthComponent target)=>Ready&&Power(owner,AbilityId.FeastOfAbsolution,out var feast)&&target?SinRules.LegacyDamageMultiplier(feast,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Legacy??0,true):1;
+  internal static float NecroticMultiplier(CharacterBody source,HealthComponent target){var owner=Player(source);return Ready&&source&&owner!=null&&Power(owner,AbilityId.Punish,out var punish)&&target?SinRules.NecroticDamageMultiplier(punish,target.GetComponent<SinVictimEffects>()?.Find(owner)?.Sin??0,true):1;}
 }
 }
