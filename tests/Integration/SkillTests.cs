@@ -130,7 +130,9 @@ public class SkillTests
         var enemy = GartatiaHost.SpawnEnemy("LemurianMaster", new Vector3(0f, 0f, 14f));
         body.inputBank.aimDirection = enemy.corePosition - body.inputBank.aimOrigin;
         body.inputBank.skill2.PushState(true);
-        GartatiaHost.Frames(2);
+        // Three frames hold at least two fixed steps (0.02 s each at 60 frames a second): the
+        // press is taken in one frame's update and the state is entered at a later fixed step.
+        GartatiaHost.Frames(3);
         Assert.Contains(body.modelLocator.modelTransform.GetComponentsInChildren<Transform>(), t => t.name == "GartatiaHandOfTheReaper");
         body.inputBank.skill2.PushState(false);
         while (!Skills.Weapon(body).HasPendingState()) GartatiaHost.Frames(1);
