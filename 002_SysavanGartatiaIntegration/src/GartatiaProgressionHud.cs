@@ -221,7 +221,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
             chantBodyId = body.netId.Value;
             // Shade and Gordon rituals count down from 20 seconds. For example, 3.2 s elapsed
             // shows ceil(16.8) = 17. Colin's remaining time comes from the packet.
-            AddChant(FamiliarKind.Shade, packet.ShadeMode, packet.RitualElapsed, Mathf.CeilToInt(20f - packet.RitualElapsed));
+            AddChant(FamiliarKind.Shade, packet.ShadeMode, packet.ShadeElapsed, Mathf.CeilToInt(20f - packet.ShadeElapsed));
             AddChant(FamiliarKind.Colin, packet.ColinMode, packet.ColinElapsed, packet.ColinSecondsLeft);
             AddChant(FamiliarKind.Gordon, packet.GordonMode, packet.GordonElapsed, Mathf.CeilToInt(20f - packet.GordonElapsed));
         }
@@ -438,7 +438,7 @@ public sealed class GartatiaProgressionHud : MonoBehaviour
                 ? Mathf.CeilToInt(20f - packet.GordonElapsed) + "s ritual"
                 : packet.GordonMode + " · " + packet.GordonRemaining
             : i == 3 ? packet.ShadeMode == FamiliarMode.Ritual
-                ? Mathf.CeilToInt(20f - packet.RitualElapsed) + "s ritual"
+                ? Mathf.CeilToInt(20f - packet.ShadeElapsed) + "s ritual"
                 : packet.ShadeMode + " · " + packet.ShadeRemaining
                 : ColinDetail(packet) : "Locked";
         // Gordon cannot be summoned without its master prefab, so this overrides the mode text

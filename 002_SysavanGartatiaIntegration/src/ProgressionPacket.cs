@@ -42,8 +42,8 @@ internal sealed class ProgressionPacket : MessageBase {
     /// -2 means the bond has no vessel rank. The same applies to GordonRank.
     /// </summary>
     internal int ShadeRank = -2;
-    internal float RitualElapsed;
-    internal Vector3 RitualOrigin;
+    internal float ShadeElapsed;
+    internal Vector3 ShadeOrigin;
     internal uint[] ShadeActors = Array.Empty<uint>();
     internal FamiliarMode ColinMode;
     internal int ColinRemaining, ColinDeployed;
@@ -108,7 +108,7 @@ internal sealed class ProgressionPacket : MessageBase {
         packet.ShadeMode=p.Shade.Bond.Mode;
         packet.ShadeRemaining=p.Shade.Bond.Remaining;
         packet.ShadeRank=p.Shade.Bond.VesselRank is null ? -2 : (int)p.Shade.Bond.VesselRank.Value;
-        packet.RitualElapsed=(float)p.Shade.Bond.Elapsed;packet.RitualOrigin=p.Shade.RitualOrigin;
+        packet.ShadeElapsed=(float)p.Shade.Bond.Elapsed;packet.ShadeOrigin=p.Shade.RitualOrigin;
         // The Unity truthiness check drops destroyed actors before their ids are sent.
         packet.ShadeActors=p.Shade.Actors.Where(a=>a).Select(a=>a.netId.Value).ToArray();
         packet.ColinMode=p.Colin.Bond.Mode;
@@ -159,8 +159,8 @@ internal sealed class ProgressionPacket : MessageBase {
             ||!float.IsFinite(GordonElapsed)||GordonElapsed<0f||GordonElapsed>FamiliarBond.RitualSeconds)throw new FormatException("Gordon snapshot");
         if(!System.Enum.IsDefined(typeof(FamiliarMode),ShadeMode)||FamiliarBond.IsColinMerged(ShadeMode)
             ||ShadeRemaining<0||ShadeRemaining>42||ShadeRank<-2||ShadeRank>(int)Rank.AstralNexus
-            ||!ReaperAnchor.Finite(RitualOrigin)||float.IsNaN(RitualElapsed)||RitualElapsed<0f
-            ||RitualElapsed>FamiliarBond.RitualSeconds||ShadeActors.Length>4||ShadeActors.Any(id=>id==0)
+            ||!ReaperAnchor.Finite(ShadeOrigin)||float.IsNaN(ShadeElapsed)||ShadeElapsed<0f
+            ||ShadeElapsed>FamiliarBond.RitualSeconds||ShadeActors.Length>4||ShadeActors.Any(id=>id==0)
             ||ShadeActors.Distinct().Count()!=ShadeActors.Length)throw new FormatException("Familiar snapshot");
         foreach(var m in Missions) if(m.Length>512) throw new FormatException("Mission length");
         foreach(var c in Cooldowns) if(float.IsNaN(c)||float.IsInfinity(c)||c<0||c>10000) throw new FormatException("Cooldown");
@@ -171,7 +171,7 @@ internal sealed class ProgressionPacket : MessageBase {
         w.Write(Serial);
         w.Write(Revision);w.Write(Bosses);w.Write(Owned);w.Write(Awakened);w.Write(Notice);w.Write(NoticeSequence);
         foreach(var m in Missions) w.Write(m); foreach(var c in Cooldowns) w.Write(c);
-        w.Write((byte)ShadeMode);w.Write(ShadeRemaining);w.Write(ShadeRank);w.Write(RitualElapsed);w.Write(RitualOrigin);
+        w.Write((byte)ShadeMode);w.Write(ShadeRemaining);w.Write(ShadeRank);w.Write(ShadeElapsed);w.Write(ShadeOrigin);
         w.Write((byte)ShadeActors.Length);foreach(var id in ShadeActors) w.Write(id);
         w.Write((byte)GordonMode);w.Write(GordonRemaining);w.Write(GordonRank);
         w.Write(GordonElapsed);w.Write(GordonOrigin);w.Write(GordonActor);
@@ -197,7 +197,7 @@ internal sealed class ProgressionPacket : MessageBase {
         for(var i=0;i<5;i++) Missions[i]=r.ReadString();
         for(var i=0;i<20;i++) Cooldowns[i]=r.ReadSingle();
         ShadeMode=(FamiliarMode)r.ReadByte();ShadeRemaining=r.ReadInt32();ShadeRank=r.ReadInt32();
-        RitualElapsed=r.ReadSingle();RitualOrigin=r.ReadVector3();
+        ShadeElapsed=r.ReadSingle();ShadeOrigin=r.ReadVector3();
         // The count is checked before allocating, so a bad byte cannot size the array past 4.
         var count=r.ReadByte();if(count>4)throw new FormatException("Familiar count");
         ShadeActors=new uint[count];for(var i=0;i<count;i++)ShadeActors[i]=r.ReadUInt32();

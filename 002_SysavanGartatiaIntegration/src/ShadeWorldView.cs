@@ -57,7 +57,7 @@ namespace Sysavan.Gartatia.Integration
                         angle = p % 7 * 3 / 7f * MathF.PI * 2f + i * .43f;
                     // The sigil lies flat, 0.07 above the origin, which helps keep it from being
                     // hidden in the floor.
-                    line.SetPosition(p, packet.RitualOrigin + Vector3.up * .07f + new Vector3(MathF.Cos(angle) * radius, 0, MathF.Sin(angle) * radius));
+                    line.SetPosition(p, packet.ShadeOrigin + Vector3.up * .07f + new Vector3(MathF.Cos(angle) * radius, 0, MathF.Sin(angle) * radius));
                 }
             }
             var entity = ShadeWorld.Resolve(target);

@@ -65,7 +65,7 @@ public sealed class WorldSummonChant : MonoBehaviour
         uint id = body ? body.netId.Value : 0;
         ProgressionPacket packet = runtime && !body.hasEffectiveAuthority ? runtime.Views.Values.FirstOrDefault(p => p.HasFreshChant(id, Time.unscaledTime)) : null;
         Vector3 top = (head ? head.position : transform.position) + Vector3.up * 0.6f;
-        Show(0, packet, FamiliarKind.Shade, packet?.ShadeMode ?? FamiliarMode.Unsummoned, packet?.RitualElapsed ?? 0f, ref top);
+        Show(0, packet, FamiliarKind.Shade, packet?.ShadeMode ?? FamiliarMode.Unsummoned, packet?.ShadeElapsed ?? 0f, ref top);
         Show(1, packet, FamiliarKind.Colin, packet?.ColinMode ?? FamiliarMode.Unsummoned, packet?.ColinElapsed ?? 0f, ref top);
         Show(2, packet, FamiliarKind.Gordon, packet?.GordonMode ?? FamiliarMode.Unsummoned, packet?.GordonElapsed ?? 0f, ref top);
     }
