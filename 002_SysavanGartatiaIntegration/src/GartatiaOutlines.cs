@@ -65,7 +65,7 @@ internal sealed class GartatiaOutlines : IDisposable
                 nearby[i] = null;
                 if (!collider)
                     continue;
-                var interactable = collider.GetComponentInParent(typeof(IInteractable)) as Component;
+                var interactable = collider.GetComponentInParent(typeof(IInteractable));
                 if (interactable && !(interactable is CharacterBody) && !interactable.GetComponent<CharacterBody>()
                     && interactor)
                 {

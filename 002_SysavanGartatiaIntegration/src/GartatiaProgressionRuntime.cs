@@ -150,7 +150,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (NetworkServer.active)
         {
             if (!NetworkServer.handlers.ContainsKey(RequestMessage)) NetworkServer.RegisterHandler(RequestMessage, ReceiveRequest);
-            serverRegistered = NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) && handler == (NetworkMessageDelegate)ReceiveRequest;
+            serverRegistered = NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) && handler == ReceiveRequest;
             if (!serverRegistered && !collisionLogged) GartatiaPlugin.Warning("Another plugin owns the progression request ID. Gartatia remote progression is unavailable.");
             // The warning is logged once per collision and re-arms after registration succeeds
             // again.
@@ -163,7 +163,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
             if (client.isConnected)
             {
                 if (!client.handlers.ContainsKey(SnapshotMessage)) client.RegisterHandler(SnapshotMessage, ReceiveSnapshot);
-                if (client.handlers.TryGetValue(SnapshotMessage, out var handler) && handler == (NetworkMessageDelegate)ReceiveSnapshot) clients.Add(client); else clientCollision = true;
+                if (client.handlers.TryGetValue(SnapshotMessage, out var handler) && handler == ReceiveSnapshot) clients.Add(client); else clientCollision = true;
             }
         if (clientCollision && !clientCollisionLogged) GartatiaPlugin.Warning("Another plugin owns the snapshot ID. Gartatia remote input is unavailable on the affected connection.");
         clientCollisionLogged = clientCollision;
@@ -171,7 +171,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
     private bool SendToHost(ProgressionRequest request)
     {
         foreach (NetworkClient client in NetworkClient.allClients)
-            if (client.isConnected && client.handlers.TryGetValue(SnapshotMessage, out var handler) && handler == (NetworkMessageDelegate)ReceiveSnapshot) return client.Send(RequestMessage, request);
+            if (client.isConnected && client.handlers.TryGetValue(SnapshotMessage, out var handler) && handler == ReceiveSnapshot) return client.Send(RequestMessage, request);
         return false;
     }
     internal static bool IsGartatia(CharacterBody body) => body && GartatiaPlugin.RegisteredBody != BodyIndex.None && body.bodyIndex == GartatiaPlugin.RegisteredBody;
@@ -373,7 +373,7 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         if (!p.Master) return;
         var packet = ProgressionPacket.From(p); FillExtra(packet, p); LobbyProfiles.ApplyLocal(packet);
         Views[p.Master.netId.Value] = packet;
-        if (!NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) || handler != (NetworkMessageDelegate)ReceiveRequest) return;
+        if (!NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) || handler != ReceiveRequest) return;
         // Connections are deduplicated, so a connection with several players receives one copy of
         // each packet.
         foreach (var connection in PlayerCharacterMasterController.instances.Where(pc => pc && pc.networkUser && pc.networkUser.connectionToClient != null).Select(pc => pc.networkUser.connectionToClient).Distinct())
@@ -591,9 +591,9 @@ internal sealed partial class GartatiaProgressionRuntime : MonoBehaviour
         GlobalEventManager.onServerDamageDealt -= HandleDamage;
         PurchaseInteraction.onPurchaseGlobalServer -= HandlePurchase;
         // The handler is removed only if it is still this instance's delegate.
-        if (serverRegistered && NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) && handler == (NetworkMessageDelegate)ReceiveRequest) NetworkServer.UnregisterHandler(RequestMessage);
+        if (serverRegistered && NetworkServer.handlers.TryGetValue(RequestMessage, out var handler) && handler == ReceiveRequest) NetworkServer.UnregisterHandler(RequestMessage);
         foreach (NetworkClient client in clients)
-            if (client.handlers.TryGetValue(SnapshotMessage, out var clientHandler) && clientHandler == (NetworkMessageDelegate)ReceiveSnapshot) client.UnregisterHandler(SnapshotMessage);
+            if (client.handlers.TryGetValue(SnapshotMessage, out var clientHandler) && clientHandler == ReceiveSnapshot) client.UnregisterHandler(SnapshotMessage);
         // This is the same teardown as ResetRun, so no familiars or contracts outlive the
         // component.
         foreach (PlayerState player in Players.Values) { player.Contracts.Clear(); if (NetworkServer.active) { player.Shade.Despawn(rememberHealth: false); player.Colin.Dispose(); GordonOrbit.Clear(player); player.Gordon.Despawn(rememberHealth: false); } }
