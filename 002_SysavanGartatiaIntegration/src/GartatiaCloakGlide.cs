@@ -97,10 +97,9 @@ namespace Sysavan.Gartatia.Integration
         internal static bool Observed(CharacterBody b)
         {
             var glide = b ? b.GetComponent<GartatiaCloakGlide>() : null;
-            Rank rank;
             // For any body: a falling body no faster than 5 m/s with jump held counts as gliding.
             // 5 sits above the cap for ranks 0 and up.
-            return glide && Eligible(b, glide.machines) && Unlocked(b, out rank) && b.characterMotor.velocity.y >= -5f;
+            return glide && Eligible(b, glide.machines) && Unlocked(b, out _) && b.characterMotor.velocity.y >= -5f;
         }
         internal static float HeightAboveGround(CharacterBody b)
         {

@@ -151,7 +151,7 @@ namespace Sysavan.Gartatia.Integration
                 var span = point - last;
                 // Also sweeps from the previous point to this one, so thin walls between samples
                 // block the route.
-                if (Physics.CapsuleCast(last + Vector3.up * 0.6f, last + Vector3.up * 1.6f, 0.42f, span.normalized, out RaycastHit ignored, span.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
+                if (Physics.CapsuleCast(last + Vector3.up * 0.6f, last + Vector3.up * 1.6f, 0.42f, span.normalized, out _, span.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
                 last = point;
             }
             destination = last; return true;
